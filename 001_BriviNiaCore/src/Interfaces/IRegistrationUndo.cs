@@ -1,0 +1,9 @@
+namespace BriviNia.Core.Interfaces;
+
+public interface IRegistrationUndo
+{
+    /// <summary>
+    /// True when the registration was fully undone.
+    /// </summary>
+    Task<bool> UndoAsync();
+}

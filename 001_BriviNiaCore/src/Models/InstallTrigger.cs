@@ -1,0 +1,11 @@
+namespace BriviNia.Core.Models;
+
+/// <summary>
+/// Records what started an install.
+/// </summary>
+public enum InstallTrigger
+{
+    Manual,
+
+    Onboarding,
+}

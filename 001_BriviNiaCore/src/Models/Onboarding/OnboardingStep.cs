@@ -1,0 +1,11 @@
+namespace BriviNia.Core.Models.Onboarding;
+
+/// <summary>
+/// Onboarding steps, in order.
+/// </summary>
+public enum OnboardingStep
+{
+    Start,
+    Installing,
+    Complete,
+}

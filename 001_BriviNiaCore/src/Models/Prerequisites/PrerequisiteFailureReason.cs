@@ -1,0 +1,15 @@
+namespace BriviNia.Core.Models.Prerequisites;
+
+/// <summary>
+/// Reasons a prerequisite install failed.
+/// </summary>
+public enum PrerequisiteFailureReason
+{
+    ScriptNotFound,
+
+    ScriptNonZeroExit,
+
+    PostInstallProbeFailed,
+
+    OfficeNotInstallable,
+}

@@ -1,0 +1,10 @@
+namespace Torsavan.Layout.Search;
+
+/// <summary>
+/// Which moves the search may use.
+/// </summary>
+public enum MoveSet
+{
+    Single,
+    Compound
+}

@@ -1,0 +1,14 @@
+using System.Text.Json;
+using Torsavan.Product.Core.Ai.Runtime;
+using Torsavan.Product.Core.Ai.Tools;
+
+namespace Torsavan.Product.Core.Ai.Relay;
+
+/// <summary>
+/// Content is the tool output passed back to the remote side. IsError marks it as a failure.
+/// </summary>
+public sealed record RemoteToolCallResult(
+    string Content,
+    bool IsError,
+    string Outcome,
+    string RefusalReason);

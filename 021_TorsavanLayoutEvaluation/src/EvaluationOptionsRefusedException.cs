@@ -1,0 +1,10 @@
+using System;
+
+namespace Torsavan.Layout.Evaluation;
+
+/// <summary>Raised when evaluation options are refused at composition time.</summary>
+public sealed partial class EvaluationOptionsRefusedException : ArgumentException
+{
+    /// <summary>Why the options were refused.</summary>
+    public EvaluationOptionsRefusal Refusal { get; }
+}
