@@ -16,4 +16,13 @@ public sealed class CapacityExceededException : InvalidOperationException
 
     /// <summary>The count the call would have required.</summary>
     public int Requested { get; }
+
+    public CapacityExceededException(CapacityKind kind, int maximum, int count, int requested)
+        : base($"{kind} would reach {(long)count + requested}, past its maximum of {maximum}.")
+    {
+        Kind = kind;
+        Maximum = maximum;
+        Count = count;
+        Requested = requested;
+    }
 }

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Solver;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Solver;
 

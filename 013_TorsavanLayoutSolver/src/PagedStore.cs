@@ -1,5 +1,4 @@
 using System.Collections;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Solver;
 
@@ -239,7 +238,7 @@ internal sealed class PageTree<T>
         // span 64, first 128 and end 192.
         long span = 1L << (Bits * (level + 1));
         long first = index & ~(span - 1);
-        Emit(level == 0 ? PagedWriteKind.PageCreated : PagedWriteKind.ReferenceCreated,
+        Emit(level == 0 ? PagedWriteKind.PageCreated : PagedWriteKind.InnerNodeCreated,
             level, first, first + span, -1, reused);
     }
 
