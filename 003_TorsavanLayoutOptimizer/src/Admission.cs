@@ -297,8 +297,8 @@ internal static class Admission
             if (!fromSource[v] || !toSink[v])
             {
                 var direction = !fromSource[v] && !toSink[v]
-                    ? UnboundedDirection.Neither
-                    : !fromSource[v] ? UnboundedDirection.Expansion : UnboundedDirection.Contraction;
+                    ? UnboundedDirection.Both
+                    : !fromSource[v] ? UnboundedDirection.Below : UnboundedDirection.Above;
 
                 Stop(new UnboundedVariable(ids[v], direction, meter.Spent));
             }
@@ -357,7 +357,7 @@ internal static class Admission
 
     private static void Interrupt(WorkMeter meter)
     {
-        Stop(new KernelInterrupted(KernelPhase.Admission, meter.Cancelled ? KernelInterruptReason.Cancelled : KernelInterruptReason.WorkCeiling, meter.Spent));
+        Stop(new KernelInterrupted(KernelPhase.Admission, meter.Cancelled ? KernelInterruptReason.Cancelled : KernelInterruptReason.BudgetExhausted, meter.Spent));
     }
 
     /// <summary>

@@ -537,7 +537,7 @@ public static class CertificateChecker
 
             case Conflict<string, KernelRule> conflict:
                 return Report(
-                    CertificateVerdict.Infeasible,
+                    CertificateVerdict.PointInfeasible,
                     $"E found the point infeasible: a positive walk of {conflict.Walk.Count} " +
                     $"constraints with total {conflict.TotalWeight.ToFractionString()}",
                     input);

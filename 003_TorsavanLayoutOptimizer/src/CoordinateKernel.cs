@@ -84,7 +84,7 @@ public sealed class CoordinateKernel
         {
             Pay(meter);
 
-            if (system.TryAddVariable(admitted.Ids[v], out variables[v]) != AddOutcome.Accepted)
+            if (system.TryAddVariable(admitted.Ids[v], out variables[v]) != AddOutcome.Added)
             {
                 throw new KernelDefectException($"E refused variable '{admitted.Ids[v]}'");
             }
@@ -99,7 +99,7 @@ public sealed class CoordinateKernel
 
             ConstraintProvenance<string, KernelRule> provenance = new(new KernelRule(KernelRuleKind.Input, rule), [], false);
 
-            if (system.TryAddConstraint(variables[admitted.From[rule]], variables[admitted.To[rule]], admitted.W[rule], provenance, out handle) != AddOutcome.Accepted)
+            if (system.TryAddConstraint(variables[admitted.From[rule]], variables[admitted.To[rule]], admitted.W[rule], provenance, out handle) != AddOutcome.Added)
             {
                 throw new KernelDefectException($"E refused constraint '{admitted.ConstraintIds[rule]}'");
             }
@@ -174,7 +174,7 @@ public sealed class CoordinateKernel
 
                     // The reverse constraint has weight -W. Together with the input constraint
                     // from From to To with weight W, it pins x[To] - x[From] to exactly W.
-                    if (system.TryAddConstraint(variables[admitted.To[arc]], variables[admitted.From[arc]], -admitted.W[arc], faceProvenance, out handle) != AddOutcome.Accepted)
+                    if (system.TryAddConstraint(variables[admitted.To[arc]], variables[admitted.From[arc]], -admitted.W[arc], faceProvenance, out handle) != AddOutcome.Added)
                     {
                         throw new KernelDefectException($"E refused the face equality of '{admitted.ConstraintIds[arc]}'");
                     }
@@ -294,8 +294,8 @@ public sealed class CoordinateKernel
                 // The checker does not report why it stopped, so the reason is taken from the
                 // meter. Cancellation wins whenever either the meter or the token shows it.
                 throw Stopped(meter, meter.Cancelled || meter.Cancellation.IsCancellationRequested
-                    ? InterruptReason.Cancellation
-                    : InterruptReason.WorkExhausted);
+                    ? InterruptReason.Cancelled
+                    : InterruptReason.BudgetExhausted);
             default:
                 throw new KernelDefectException($"the certificate of {what} failed: {report.Verdict}, {report.Detail}");
         }
@@ -324,7 +324,7 @@ public sealed class CoordinateKernel
     private static KernelStopException Stopped(WorkMeter meter, InterruptReason reason) =>
         new(new KernelInterrupted(
             meter.Phase,
-            reason == InterruptReason.Cancellation ? KernelInterruptReason.Cancellation : KernelInterruptReason.WorkExhausted,
+            reason == InterruptReason.Cancelled ? KernelInterruptReason.Cancelled : KernelInterruptReason.BudgetExhausted,
             meter.Spent));
 
     private static void Pay(WorkMeter meter)
@@ -352,7 +352,7 @@ public sealed class CoordinateKernel
     private static KernelStopException Interrupt(WorkMeter meter) =>
         new(new KernelInterrupted(
             meter.Phase,
-            meter.Cancelled ? KernelInterruptReason.Cancellation : KernelInterruptReason.WorkExhausted,
+            meter.Cancelled ? KernelInterruptReason.Cancelled : KernelInterruptReason.BudgetExhausted,
             meter.Spent));
 }
 

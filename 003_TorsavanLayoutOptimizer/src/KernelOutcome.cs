@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using System.Numerics;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Optimizer;

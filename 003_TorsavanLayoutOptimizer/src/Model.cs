@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Numerics;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Optimizer;
