@@ -576,10 +576,10 @@ public static class CertificateChecker
         CertificateEvidence? input,
         bool? cancelled = null)
     {
-        // A stop shares the verdict of a solver domain refusal and differs only in its detail; an
+        // A stop is reported as Interrupted, the verdict the kernel reads as a budget outcome; an
         // explicit cancelled flag takes precedence over the meter's state.
         return Report(
-            CertificateVerdict.SolverDomainExceeded,
+            CertificateVerdict.Interrupted,
             (cancelled ?? meter.Cancelled) ? "cancelled" : "budget exhausted",
             input);
     }
