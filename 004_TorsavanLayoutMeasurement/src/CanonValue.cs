@@ -159,12 +159,6 @@ public sealed class CanonValue
     public string Sha256() => Canon.Sha256(Encode());
 }
 
-/// <summary>Which of the six values of the declared shape.</summary>
-public enum CanonKind
-{
-    Null, Bool, Integer, String, Array, Object
-}
-
 /// <summary>A value lies outside the declared shape, or bytes are not one such value.</summary>
 public sealed class CanonException : Exception
 {

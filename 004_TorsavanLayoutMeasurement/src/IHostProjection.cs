@@ -1,5 +1,3 @@
-using Torsavan.Layout.Canonical;
-
 namespace Torsavan.Layout.Measurement;
 
 /// A host projection: answers a host call with a predicted placement.

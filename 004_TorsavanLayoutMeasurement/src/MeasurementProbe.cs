@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Numerics;
 namespace Torsavan.Layout.Measurement;
 /// <summary>
 /// Names the host and the themes one measurement run covers.
@@ -28,10 +27,4 @@ public sealed class SnapshotOutcome
     public override string ToString() => Refusal is { } r
         ? $"refused {r}: {Detail}"
         : $"loaded {Snapshot!.Sha256}";
-}
-public enum SnapshotRefusal
-{
-    BothDead,
-    MeasureFail,
-    BandRefused,
 }

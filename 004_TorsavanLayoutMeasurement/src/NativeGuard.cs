@@ -1,4 +1,3 @@
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Measurement;
 
@@ -69,7 +68,7 @@ public sealed record NativeAnswer(
     IReadOnlyList<string> Reasons)
 {
     /// <summary>Only the four answered states.</summary>
-    public bool Answered => Verdict <= NativeVerdict.Unobserved;
+    public bool Answered => Verdict <= NativeVerdict.Invalid;
 
     /// <summary>
     /// A rejection never carries an observation id or a final-box answer; an empty detail gives no

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Measurement;

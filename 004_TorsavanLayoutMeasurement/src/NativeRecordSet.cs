@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Measurement;
 
@@ -330,15 +329,15 @@ public sealed class NativeRecordSet
         {
             // The whole observation was already derived and checked in an earlier run.
             var obs = (JObj)node;
-            var oid = obs["observationId"].Str!;
-            if (_obs.ContainsKey(oid))
+            var known = obs["observationId"].Str!;
+            if (_obs.ContainsKey(known))
                 throw Refused("DuplicateObservation", where);
             // Each identity hash maps to exactly one observation; a second record for the same
             // identity refuses the snapshot.
-            if (!_current.TryAdd(obs["identityHash"].Str!, oid))
+            if (!_current.TryAdd(obs["identityHash"].Str!, known))
                 throw Refused("IdentityAnsweredTwice", where);
-            _obs[oid] = (rel, i, obs);
-            _textOf[oid] = texts;
+            _obs[known] = (rel, i, obs);
+            _textOf[known] = texts;
             return;
         }
         if (node is not JObj o)

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Torsavan.Layout.Numerics;
 using static Torsavan.Layout.Measurement.Fields;
 
 namespace Torsavan.Layout.Measurement;

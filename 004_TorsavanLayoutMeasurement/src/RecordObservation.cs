@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Measurement;
 

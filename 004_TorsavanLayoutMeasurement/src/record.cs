@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Solver.Exact;
 
 namespace Torsavan.Layout.Measurement;
 
