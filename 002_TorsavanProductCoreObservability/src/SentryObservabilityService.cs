@@ -495,7 +495,7 @@ public sealed class SentryObservabilityService : IObservabilityService
         ObservabilitySeverity.Information => Sentry.BreadcrumbLevel.Info,
         ObservabilitySeverity.Warning => Sentry.BreadcrumbLevel.Warning,
         ObservabilitySeverity.Error => Sentry.BreadcrumbLevel.Error,
-        ObservabilitySeverity.Critical => Sentry.BreadcrumbLevel.Critical,
+        ObservabilitySeverity.Critical => Sentry.BreadcrumbLevel.Fatal,
         _ => Sentry.BreadcrumbLevel.Info,
     };
 

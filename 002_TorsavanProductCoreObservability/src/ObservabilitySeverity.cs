@@ -1,0 +1,10 @@
+namespace Torsavan.Product.Core.Observability;
+
+public enum ObservabilitySeverity
+{
+    Debug,
+    Information,
+    Warning,
+    Error,
+    Critical,
+}
