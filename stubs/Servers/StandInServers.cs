@@ -13,6 +13,7 @@ public static class StandInServers
         var app = builder.Build();
         app.UseWebSockets();
         // Each stand-in maps its own endpoints here.
+        app.MapSentryEnvelopes();
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
