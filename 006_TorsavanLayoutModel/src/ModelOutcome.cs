@@ -43,5 +43,5 @@ public readonly struct ModelOutcome<T>
     /// The default! placeholder is never exposed as accepted, because TryGetValue pairs it with
     /// IsAccepted false.
     /// </summary>
-    internal static ModelOutcome<T> Reject(ModelRejection rejection, string? parameter) => new(default!, rejection, parameter, false);
+    internal static ModelOutcome<T> Reject(ModelRejection rejection, string? field) => new(default!, rejection, field, false);
 }
