@@ -24,7 +24,7 @@ internal static class AxisExtensions
     public static bool IsDefinedSide(this Side side) => (uint)side <= (uint)Side.Bottom;
 
     /// <summary>The port side whose outward normal is <paramref name="axis"/> +/-1.</summary>
-    public static Side SideFacing(Axis axis, int sign) => axis is Axis.X
+    public static Side SideFacing(this Axis axis, int sign) => axis is Axis.X
         ? (sign > 0 ? Side.Right : Side.Left)
         : (sign > 0 ? Side.Bottom : Side.Top);
 

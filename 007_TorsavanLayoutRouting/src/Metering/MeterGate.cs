@@ -48,7 +48,7 @@ internal sealed class MeterGate
     public void ChargeSort(long count, long unitsPerComparison) =>
         Charge(WorkUnits.SortUpperBound(count, unitsPerComparison));
 
-    public BulkAdmission AdmitBulk(long count, long unitsEach)
+    public BulkAdmission AdmitBulk(long count, long unitsEach = 1)
     {
         Charge(count, unitsEach);
         return new BulkAdmission(this);

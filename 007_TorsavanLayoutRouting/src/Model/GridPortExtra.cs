@@ -1,6 +1,4 @@
-using Torsavan.Layout.Routing.External;
 using Torsavan.Layout.Routing.Geometry;
-using Torsavan.Layout.Routing.Internal;
 
 namespace Torsavan.Layout.Routing.Model;
 

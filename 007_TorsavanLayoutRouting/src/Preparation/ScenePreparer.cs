@@ -127,7 +127,7 @@ internal static class ScenePreparer
 
             rowsBuilder.Add(new SceneRow(rowIndex, band, position, range, new ExactInterval(start, end)));
         }
-        var rows = rowsBuilder.MoveToImmutable();
+        var sceneRows = rowsBuilder.MoveToImmutable();
 
         // Both the lanes-by-nodes scan and the per-lane tick are admitted up front. The total is
         // lanes × (nodes + 1).
@@ -193,7 +193,7 @@ internal static class ScenePreparer
 
         // Each band ticks once for itself and once per node and per row, so the total is bands ×
         // (nodes + rows + 1).
-        var bandAssignmentAdmission = gate.AdmitBulk(MeterGate.Multiply(bands.Length, MeterGate.Add(MeterGate.Add(nodes.Length, rows.Length), 1)), 1);
+        var bandAssignmentAdmission = gate.AdmitBulk(MeterGate.Multiply(bands.Length, MeterGate.Add(MeterGate.Add(nodes.Length, sceneRows.Length), 1)), 1);
         var bandsBuilder = ImmutableArray.CreateBuilder<SceneBand>(bands.Length);
         foreach (var band in bands)
         {
@@ -209,7 +209,7 @@ internal static class ScenePreparer
             }
 
             var rowIndices = ImmutableArray.CreateBuilder<int>();
-            foreach (var row in rows)
+            foreach (var row in sceneRows)
             {
                 bandAssignmentAdmission.Tick();
                 if (row.Band == band.Index)
@@ -355,7 +355,7 @@ internal static class ScenePreparer
             lanes,
             headers,
             bandRecords,
-            rows,
+            sceneRows,
             routes,
             arrowShapes,
             labels,

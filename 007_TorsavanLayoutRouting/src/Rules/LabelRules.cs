@@ -146,8 +146,8 @@ internal static class LabelRules
             if (!sink.Report("LabelSize", edgeId, null, () =>
                 !edge.HasLabel
                     ? "The edge has no label."
-                    : Invariant($"Label size {label.Box.Width} x {label.Box.Height} " +
-                        $"differs from the measured {edge.Label.Width} x {edge.Label.Height}.")))
+                    : Invariant($"Label size {label.Box.Width} x {label.Box.Height} ") +
+                        Invariant($"differs from the measured {edge.Label.Width} x {edge.Label.Height}.")))
                 return false;
         }
 
@@ -180,8 +180,8 @@ internal static class LabelRules
             {
                 ok = false;
                 if (!sink.Report("LabelCrossBand", edgeId, null, () =>
-                    Invariant($"Label cross extent [{rect.Min(cross)}, {rect.Max(cross)}] " +
-                        $"is not 4 inside the band [{band.Low}, {band.High}].")))
+                    Invariant($"Label cross extent [{rect.Min(cross)}, {rect.Max(cross)}] ") +
+                        Invariant($"is not 4 inside the band [{band.Low}, {band.High}].")))
                     return false;
             }
         }

@@ -296,7 +296,7 @@ internal static partial class ProblemValidator
         {
             RoutingProblem p = _p;
             _gate.Charge(FloatTest);
-            if (p.Flow is not (FlowDirection.Right or FlowDirection.Down or FlowDirection.Left or FlowDirection.Up))
+            if (p.Flow is not (FlowDirection.TopDown or FlowDirection.BottomUp or FlowDirection.LeftRight or FlowDirection.RightLeft))
             {
                 return Fail("UnknownEnumValue", null, $"Problem field Flow has undefined value {(int)p.Flow}.");
             }
@@ -317,7 +317,7 @@ internal static partial class ProblemValidator
                         : null)
                 ?? Each(p.Fixed.OccupiedPorts, FloatTest, (o, i) => !AxisExtensions.IsDefinedSide(o.Side)
                     ? Fail("UnknownEnumValue", null, $"Fixed.OccupiedPorts[{i}] field Side has undefined value {(int)o.Side}.")
-                    : o.Use is not (PortUse.Source or PortUse.Target)
+                    : o.Use is not (PortUse.Exit or PortUse.Entry)
                         ? Fail("UnknownEnumValue", null, $"Fixed.OccupiedPorts[{i}] field Use has undefined value {(int)o.Use}.")
                         : null);
         }
@@ -1377,7 +1377,7 @@ internal static partial class ProblemValidator
             var shape = FoldTurnShape.Classify(
                 new PlanFrame(_p.Flow), path.MoveToImmutable(),
                 r.FromSide, r.ToSide, _bandSign[fromBand], _bandSign[toBand], _bandForm[toBand]);
-            if (shape == FoldTurnShape.Refusal.Disallowed)
+            if (shape == FoldTurnKind.Invalid)
             {
                 return Fail("FoldTurnShape", null, $"Fold turn '{r.EdgeId}' with {r.Points.Length - 1} segments is not an allowed turn shape for a {FormName(_bandForm[toBand])} boundary.");
             }
@@ -1509,6 +1509,46 @@ internal static partial class ProblemValidator
 
                 return null;
             });
+        }
+
+        /// <summary>
+        /// Why a supplied label cross band does not fit the edge, checked in the order label,
+        /// natural return, decision source, lane crossing; null when the band is absent or fits.
+        /// The band bounds a return route's front label, so it exists only for a labelled natural
+        /// return out of a decision whose return leaves the source node's lane.
+        /// </summary>
+        private string? LabelCrossBandMismatch(RouterEdge e, int sourceKind, int sourceLane, int targetLane)
+        {
+            if (e.LabelCrossBand is null)
+            {
+                return null;
+            }
+
+            _gate.Charge(LabelCrossBandUnits);
+            if (e.Label is null)
+            {
+                return "is set on an edge without a label.";
+            }
+
+            if (!e.NaturalReturn)
+            {
+                return "is set on an edge that is not a natural return.";
+            }
+
+            if (sourceKind != NodeKind.Decision)
+            {
+                return "is set although the source node is not a decision.";
+            }
+
+            if (sourceLane < 0)
+            {
+                return "is set although the source node is lane-free.";
+            }
+
+            // A lane-free target counts as crossing out of the source lane, as for return lanes.
+            return targetLane >= 0 && targetLane == sourceLane
+                ? "is set although the return stays in the source lane."
+                : null;
         }
 
         /// <summary>
