@@ -1,4 +1,3 @@
-using Torsavan.Product.Core.Ai.Extensions;
 using Torsavan.Product.Core.Ai.Models;
 
 namespace Flowcharts.Core.Bridge;

@@ -1,4 +1,3 @@
-using Flowcharts.Core.Rendering;
 
 namespace Flowcharts.Core.Models;
 

@@ -25,8 +25,8 @@ namespace Flowcharts.Core.ZOrder
         /// <summary>True when the parent is the topmost shape on the slide.</summary>
         bool ParentIsTopmost();
 
-        /// <summary>One step: forward = one up, backward = one down.</summary>
-        void StepCompanion(bool forward);
+        /// <summary>One step: up = one up, otherwise one down.</summary>
+        void StepCompanion(bool up);
 
         /// <summary>
         /// Moves the companion straight to the top of the slide, in one call instead of many single

@@ -1,4 +1,3 @@
-using Flowcharts.Core.Families.Org.Domain;
 
 namespace Flowcharts.Core.Families.Org.Import;
 
