@@ -23,8 +23,8 @@ public sealed record FlowchartShapeMetadata
 	public string Label { get; init; } = string.Empty;
 
 	/// <summary>
-	/// Controls visible content. Default <see cref="ShapeContentMode.None"/> hides text
-	/// so a later icon stamp is legible.
+	/// Controls visible content. Default <see cref="ShapeContentMode.None"/>: text only, no icon
+	/// until one is stamped.
 	/// </summary>
 	public ShapeContentMode ContentMode { get; init; }
 

@@ -3,9 +3,6 @@ namespace Flowcharts.Core.Models;
 /// <summary>What kinds of content a shape presents.</summary>
 public enum ShapeContentMode
 {
-    /// <summary>No content mode stamped yet: neither icon nor text is set up.</summary>
-    None,
-
     /// <summary>Text only (classic / markdown-assigned shapes).</summary>
     Text,
 
@@ -14,4 +11,7 @@ public enum ShapeContentMode
 
     /// <summary>Both.</summary>
     IconText,
+
+    /// <summary>The name icon layout and metadata use for <see cref="Text"/>: no icon.</summary>
+    None = Text,
 }

@@ -14,6 +14,6 @@ public static class ThemeColorGridHelper
 
         int Apply(int c) => (int)MathF.Round(brightness >= 0f
             ? c + (255 - c) * brightness
-            : c * (1f + brightness));
+            : c * (1f + brightness), MidpointRounding.AwayFromZero);
     }
 }
