@@ -254,7 +254,7 @@ public sealed partial class AnthropicLlmStreamClient : ILlmStreamClient
                     // consumer never sees a stop event for an answer that did not complete.
                     yield return new LlmErrorEvent(
                         Message: "The response stream ended before the model finished.",
-                        Code: "incomplete_stream");
+                        ErrorType: "incomplete_stream");
                     yield break;
                 }
                 yield return enumerator.Current;

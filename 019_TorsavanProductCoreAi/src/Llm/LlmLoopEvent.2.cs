@@ -1,13 +1,6 @@
 namespace Torsavan.Product.Core.Ai.Llm;
 
 /// <summary>
-/// A private client-loop event surfaced by <see cref="ILlmStreamClient"/> for
-/// telemetry. These are NOT part of the provider-agnostic <see cref="LlmStreamEvent"/>
-/// wire model and carry no AI-writer vocabulary.
-/// </summary>
-public abstract record LlmLoopEvent;
-
-/// <summary>
 /// A terminal AI failure for one mutation turn: the private client loop raised this instead
 /// of completing, and <see cref="ILlmStreamClient"/> surfaces it the same way — a terminal,
 /// non-throwing event. Code/Message carry the exact, already-user-presentable copy the

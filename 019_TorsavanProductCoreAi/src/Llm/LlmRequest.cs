@@ -15,7 +15,7 @@ namespace Torsavan.Product.Core.Ai.Llm;
 /// </param>
 /// <param name="Tools">Tools the model may invoke, in advertised order.</param>
 /// <param name="Model">Model identifier, or null to use the implementation's default.</param>
-/// <param name="MaxOutputTokens">
+/// <param name="MaxTokens">
 /// Upper bound on generated tokens, or null to use the implementation's
 /// default.
 /// </param>
@@ -25,14 +25,20 @@ namespace Torsavan.Product.Core.Ai.Llm;
 /// <param name="MaxStreamRestarts">
 /// Cap on mid-stream restart attempts after a transient truncation.
 /// </param>
+/// <param name="Feature">The feature the call bills to (sent as a header), or null.</param>
+/// <param name="CachePrefix">Keep the tools+system+history prefix in the 1-hour prompt cache.</param>
+/// <param name="TraceTurnId">The traced turn this call is recorded against, or null.</param>
 public sealed record LlmRequest(
-    IReadOnlyList<LlmConversationMessage> Messages,
+    IReadOnlyList<LlmMessage> Messages,
     string? SystemPrompt,
     IReadOnlyList<LlmToolSpec> Tools,
     string? Model = null,
-    int? MaxOutputTokens = null,
+    int? MaxTokens = null,
     double? Temperature = null,
-    int MaxStreamRestarts = 1);
+    int MaxStreamRestarts = 1,
+    string? Feature = null,
+    bool CachePrefix = false,
+    string? TraceTurnId = null);
 
 /// <summary>
 /// One message in a conversation history, tagged with its speaker role.

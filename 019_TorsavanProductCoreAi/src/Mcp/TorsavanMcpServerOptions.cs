@@ -4,15 +4,15 @@ using Torsavan.Product.Core.Ai.Registries;
 namespace Torsavan.Product.Core.Ai.Mcp;
 
 /// <summary>
-/// Validate must be called before use: the required members cannot be left out when the object is
-/// created, but they can still be given null.
+/// Validate must be called before use: the options are filled in after creation (by the
+/// registration's configure callback), so the provenance and registries can still be unset or null.
 /// </summary>
 public sealed class TorsavanMcpServerOptions
 {
     public string ProductId { get; set; } = string.Empty;
-    public required ClientProvenance ClientProvenance { get; set; }
-    public required TorsavanKindRegistry KindRegistry { get; set; }
-    public required TorsavanStyleRegistries StyleRegistries { get; set; }
+    public ClientProvenance ClientProvenance { get; set; }
+    public TorsavanKindRegistry KindRegistry { get; set; }
+    public TorsavanStyleRegistries StyleRegistries { get; set; }
     public Func<string>? IdFactory { get; set; }
 
     /// <summary>

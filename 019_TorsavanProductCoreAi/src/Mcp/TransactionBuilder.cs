@@ -166,19 +166,19 @@ public sealed class TransactionBuilder
         null,
         HasLogicalChanges
             ? new LogicalChanges(
-                AddedNodes: _addNodes.Count > 0 ? _addNodes.ToArray() : null,
-                UpdatedNodes: _updateNodes.Count > 0 ? _updateNodes.ToArray() : null,
-                RemovedNodes: _removeNodes.Count > 0 ? _removeNodes.ToArray() : null,
-                AddedEdges: _addEdges.Count > 0 ? _addEdges.ToArray() : null,
-                UpdatedEdges: _updateEdges.Count > 0 ? _updateEdges.ToArray() : null,
-                RemovedEdges: _removeEdges.Count > 0 ? _removeEdges.ToArray() : null,
-                AddedGroups: _addGroups.Count > 0 ? _addGroups.ToArray() : null,
-                UpdatedGroups: _updateGroups.Count > 0 ? _updateGroups.ToArray() : null,
-                RemovedGroups: _removeGroups.Count > 0 ? _removeGroups.ToArray() : null)
+                AddNodes: _addNodes.Count > 0 ? _addNodes.ToArray() : null,
+                UpdateNodes: _updateNodes.Count > 0 ? _updateNodes.ToArray() : null,
+                RemoveNodes: _removeNodes.Count > 0 ? _removeNodes.ToArray() : null,
+                AddEdges: _addEdges.Count > 0 ? _addEdges.ToArray() : null,
+                UpdateEdges: _updateEdges.Count > 0 ? _updateEdges.ToArray() : null,
+                RemoveEdges: _removeEdges.Count > 0 ? _removeEdges.ToArray() : null,
+                AddGroups: _addGroups.Count > 0 ? _addGroups.ToArray() : null,
+                UpdateGroups: _updateGroups.Count > 0 ? _updateGroups.ToArray() : null,
+                RemoveGroups: _removeGroups.Count > 0 ? _removeGroups.ToArray() : null)
             : null,
         HasPresentationChanges
             ? new PresentationChanges(
-                SetStyles: _setStyle.Count > 0 ? _setStyle.ToArray() : null,
-                SetLayouts: _setLayout.Count > 0 ? _setLayout.ToArray() : null)
+                SetStyle: _setStyle.Count > 0 ? _setStyle.ToArray() : null,
+                SetLayout: _setLayout.Count > 0 ? _setLayout.ToArray() : null)
             : null);
 }

@@ -17,7 +17,7 @@ namespace Torsavan.Product.Core.Ai.Mcp;
 ///   <item><description><b>EndTransaction</b> commits via <see cref="ConflictResolver"/> against the live tip
 ///   and saves with that tip as the expected version, then returns the outcome.</description></item>
 /// </list>
-/// No instance state carries between turns, concurrent turns stay isolated. <see cref="OutcomeStatus.Flagged"/>
+/// No instance state carries between turns, concurrent turns stay isolated. <see cref="OutcomeStatus.PartiallyApplied"/>
 /// still saves the applied subset; only full <see cref="OutcomeStatus.Rejected"/> skips the write.
 /// </summary>
 public sealed class TurnLifecycle
@@ -105,7 +105,7 @@ public sealed class TurnLifecycle
     /// <summary>
     /// PreviewTransaction (dry-run): reads the store ONCE, resolves the buffered ops against the live head
     /// (falling back to the merge base), and DISCARDS the result (store untouched; the turn stays open).
-    /// Returns the resulting doc for an Applied/Flagged resolution, null on a full reject or when nothing
+    /// Returns the resulting doc for an Applied/PartiallyApplied resolution, null on a full reject or when nothing
     /// is buffered.
     /// </summary>
     public async Task<TorsavanDocument?> PreviewAsync(TurnContext turn, CancellationToken cancellationToken = default)
@@ -130,7 +130,7 @@ public sealed class TurnLifecycle
         (TorsavanDocument doc, TransactionOutcome outcome) =
             ConflictResolver.Resolve(liveHead, tx, _kindRegistry, _styleRegistries, turn.MergeBase, _layoutValidator);
 
-        // A Flagged result is still returned, since it carries the applied subset.
+        // A PartiallyApplied result is still returned, since it carries the applied subset.
         return outcome.Status == OutcomeStatus.Rejected ? null : doc;
     }
 

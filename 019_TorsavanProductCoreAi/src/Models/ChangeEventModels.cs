@@ -11,25 +11,25 @@ public sealed record TorsavanAiTransaction(
 );
 
 /// <summary>
-/// Only the first nine members are required. Correlation, session, request and snapshot references
-/// default to null when absent.
+/// Only the first nine members are required. Approval, client, correlation and conversation
+/// references and the intent default to null when absent.
 /// </summary>
 public sealed record TorsavanChangeEvent(
     int SchemaVersion,
     string DocumentId,
-    int DocumentRevision,
-    DateTimeOffset Timestamp,
+    int Revision,
+    DateTimeOffset OccurredAt,
     string ProductId,
     ClientProvenance Client,
     EventActor Actor,
     EventChanges Changes,
     EventOutcome Outcome,
-    string? EventId = null,
+    string? ApprovalId = null,
     DateTimeOffset? AppliedAt = null,
-    string? SessionId = null,
+    string? ClientId = null,
     string? CorrelationId = null,
-    string? RequestId = null,
-    string? DocumentSnapshotRef = null
+    string? ConversationId = null,
+    string? Intent = null
 );
 
 /// <summary>
@@ -38,6 +38,6 @@ public sealed record TorsavanChangeEvent(
 /// </summary>
 public sealed record EventChanges(int Tier, IReadOnlyDictionary<string, JsonElement> Payload);
 
-public sealed record EventOutcome(OutcomeStatus Status, IReadOnlyList<RejectedOp>? RejectedOps = null);
+public sealed record EventOutcome(OutcomeStatus Status, IReadOnlyList<RejectedOp>? Rejected = null);
 
 public sealed record HealthResponse(bool Ok, string Llm, string Db);

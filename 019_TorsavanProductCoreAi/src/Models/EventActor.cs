@@ -1,14 +1,13 @@
 namespace Torsavan.Product.Core.Ai.Models;
 
-/// <summary>Actor system-of-record. Populated by EventLog.Append only;
-/// clients cannot mint an entry. Built-in system actions: PromptId +
-/// PromptVersion null; model provenance is adapter-supplied and is null
-/// on a fully-mechanical apply (no model call). See §4.2.</summary>
+/// <summary>Who made a change: the actor type (<c>"ai"</c>, <c>"user"</c>...), its id and
+/// name when known, the transaction it belongs to, the model's confidence, the surface it came
+/// through and, for history steps, the operation (<c>undo</c> / <c>redo</c>).</summary>
 public sealed record EventActor(
-    string Kind,
-    string? ModelId = null,
-    string? PromptId = null,
-    string? PromptVersion = null,
-    double? Temperature = null,
+    string Type,
+    string? Id = null,
+    string? Name = null,
+    string? TransactionId = null,
+    double? Confidence = null,
     string? Surface = null,
-    string? Reason = null);
+    string? Operation = null);

@@ -308,7 +308,7 @@ public sealed class RelayConnector : IAsyncDisposable, IDisposable
         lock (_connectionLock)
             socket = _current;
 
-        var closing = socket?.CloseAsync(WebSocketCloseStatus.NormalClosure, _lifetime.Token) ?? Task.CompletedTask;
+        var closing = socket?.CloseAsync((int)WebSocketCloseStatus.NormalClosure, _lifetime.Token) ?? Task.CompletedTask;
         await Task.WhenAny(QuietAsync(closing), graceTask).ConfigureAwait(false);
 
         // Cancels the supervisor and every running call, aborts whatever the close did not finish,
@@ -620,7 +620,7 @@ public sealed class RelayConnector : IAsyncDisposable, IDisposable
         // A sign-out or a stop that landed while connecting did not see this socket; close it now.
         if (!_signedIn || _stopping)
         {
-            await session.CloseAsync(WebSocketCloseStatus.NormalClosure, lifetime).ConfigureAwait(false);
+            await session.CloseAsync((int)WebSocketCloseStatus.NormalClosure, lifetime).ConfigureAwait(false);
             return ConnectionOutcome.Abandoned;
         }
 
@@ -759,7 +759,7 @@ public sealed class RelayConnector : IAsyncDisposable, IDisposable
         if (answer.Report is { } report)
             NotifyCallCompleted(report);
 
-        await session.CloseAsync(WebSocketCloseStatus.NormalClosure, lifetime).ConfigureAwait(false);
+        await session.CloseAsync((int)WebSocketCloseStatus.NormalClosure, lifetime).ConfigureAwait(false);
     }
 
     private async Task AwaitCloseAnswerAsync(
@@ -899,7 +899,7 @@ public sealed class RelayConnector : IAsyncDisposable, IDisposable
     {
         try
         {
-            await session.CloseAsync(WebSocketCloseStatus.NormalClosure, _lifetime.Token).ConfigureAwait(false);
+            await session.CloseAsync((int)WebSocketCloseStatus.NormalClosure, _lifetime.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {

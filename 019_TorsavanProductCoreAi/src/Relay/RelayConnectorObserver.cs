@@ -63,29 +63,3 @@ public enum RelayConnectorState
     /// <summary>Stopped.</summary>
     Stopped,
 }
-
-/// <summary>Kind of an inbound relay message.</summary>
-internal enum RelayInboundKind
-{
-    /// <summary>
-    /// Oversize marks an inbound message rejected for its size rather than one parsed into a
-    /// session or call.
-    /// </summary>
-    Session,
-    Call,
-    Closed,
-    Oversize,
-}
-
-/// <summary>Kind of a frame sent by the relay server.</summary>
-internal enum RelayServerFrameKind
-{
-    /// <summary>
-    /// Unknown is a well-formed frame of an unrecognised kind; Malformed is one that could not be
-    /// parsed.
-    /// </summary>
-    Session,
-    Call,
-    Unknown,
-    Malformed,
-}

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Torsavan.Product.Core.Ai.Runtime;
-using Torsavan.Product.Core.Ai.Tools;
 
 namespace Torsavan.Product.Core.Ai.Relay;
 

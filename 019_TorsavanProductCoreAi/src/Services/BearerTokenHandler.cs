@@ -52,7 +52,7 @@ public sealed class BearerTokenHandler : DelegatingHandler {
 
         // The provider is required here despite the nullable field; a null provider makes this
         // line throw.
-        var token = await _provider!.GetTokenAsync(invalidate: false, cancellationToken).ConfigureAwait(false);
+        var token = await _provider!.GetTokenAsync(forceRefresh: false, cancellationToken).ConfigureAwait(false);
         ApplyToken(request, token);
 
         var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -68,7 +68,7 @@ public sealed class BearerTokenHandler : DelegatingHandler {
 
         string? refreshed;
         try {
-            refreshed = await _provider!.GetTokenAsync(invalidate: true, cancellationToken).ConfigureAwait(false);
+            refreshed = await _provider!.GetTokenAsync(forceRefresh: true, cancellationToken).ConfigureAwait(false);
         } catch {
             // The 401 response is disposed before the provider's exception propagates, since the
             // caller never receives it.

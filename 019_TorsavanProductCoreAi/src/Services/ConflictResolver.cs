@@ -224,9 +224,9 @@ public static class ConflictResolver
             return (before, new TransactionOutcome(OutcomeStatus.Rejected, structuralRejections));
         }
 
-        // Applied means nothing was refused. Reconciled means the merged document is returned with
+        // Applied means nothing was refused. PartiallyApplied means the merged document is returned with
         // some ops refused.
-        var status = opRejections.Count == 0 ? OutcomeStatus.Applied : OutcomeStatus.Reconciled;
+        var status = opRejections.Count == 0 ? OutcomeStatus.Applied : OutcomeStatus.PartiallyApplied;
         return (merged, new TransactionOutcome(status, opRejections.Count > 0 ? opRejections : NoRejections));
     }
 

@@ -252,13 +252,13 @@ public sealed class TracingLlmStreamClient : ILlmStreamClient {
         }
 
         var shape = new LlmCallShape(
-            MessageCount: request.Messages.Count,
-            LastMessageRole: last?.Role ?? string.Empty,
-            UserTextChars: userTextChars,
-            ToolResultBlocks: toolResults,
-            ImageBlocks: images,
+            Messages: request.Messages.Count,
+            NewestRole: last?.Role ?? string.Empty,
+            NewestTextChars: userTextChars,
+            NewestToolResults: toolResults,
+            NewestImages: images,
             ToolsOffered: request.Tools?.Count ?? 0,
-            OutputChars: outputText.Length,
+            OutputTextChars: outputText.Length,
             ToolCalls: toolCalls.Select(t => t.Name).ToArray());
 
         return (shape, new LlmCallContent(blocks, outputText, toolCalls.ToArray()));

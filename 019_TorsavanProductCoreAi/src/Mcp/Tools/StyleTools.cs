@@ -143,10 +143,9 @@ public static class StyleTools
             wireConstraints = list;
         }
 
-        // This tool always writes a diagram-wide layout, so TargetId is always null. Direction and
-        // spacing are passed through unchanged, and null means "keep current" or the default.
+        // This tool always writes a diagram-wide layout. Direction and spacing are passed through
+        // unchanged, and null means "keep current" or the default.
         ctx.Builder.AppendSetLayout(new SetLayoutOp(
-            TargetId: null,
             Direction: direction,
             Spacing: spacing,
             RepositionPinned: repositionPinned,
