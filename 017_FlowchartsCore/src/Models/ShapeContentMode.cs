@@ -11,4 +11,7 @@ public enum ShapeContentMode
 
     /// <summary>Both.</summary>
     IconText,
+
+    /// <summary>The name icon layout and metadata use for <see cref="Text"/>: no icon.</summary>
+    None = Text,
 }
