@@ -1,0 +1,12 @@
+namespace OfficePlatform.Contracts.Enums
+{
+    /// <summary>
+    /// Which kind of fill a FillSpec describes.
+    /// </summary>
+    public enum FillType
+    {
+        None,
+        Solid,
+        Gradient
+    }
+}

@@ -1,0 +1,16 @@
+using OfficePlatform.Contracts.ValueObjects;
+
+namespace OfficePlatform.Contracts
+{
+    /// <summary>
+    /// Writes one area of a shape's look from its spec; each call leaves the other areas as they
+    /// are.
+    /// </summary>
+    public interface IShapePropertyWriter
+    {
+        void ApplyFill(FillSpec spec);
+        void ApplyLine(LineSpec spec);
+        void ApplyText(TextSpec spec);
+        void ApplyEffects(EffectsSpec spec);
+    }
+}
