@@ -6,7 +6,7 @@ namespace OfficePlatform.Contracts
     /// <summary>
     /// One shape on a slide: its identity, geometry and look, read and written live.
     /// </summary>
-    public interface IShape : IShapePropertyWriter
+    public interface IShape
     {
         string Name { get; }
 
@@ -25,6 +25,11 @@ namespace OfficePlatform.Contracts
         void SetPosition(float left, float top);
         void SetSize(float width, float height);
         void SetAdjustment(int oneBasedIndex, float value);
+
+        void ApplyFill(FillSpec spec);
+        void ApplyLine(LineSpec spec);
+        void ApplyText(TextSpec spec);
+        void ApplyEffects(EffectsSpec spec);
 
         FillSpec ReadFill();
         LineSpec ReadLine();

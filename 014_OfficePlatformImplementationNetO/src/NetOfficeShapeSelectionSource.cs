@@ -10,7 +10,7 @@ namespace OfficePlatform.Implementation.NetOffice
     /// Wraps whichever shape range the current selection resolves to; every member re-reads that
     /// range on each call, so results follow the live selection.
     /// </summary>
-    internal sealed class NetOfficeShapeSelectionSource : IShapeSelectionSource
+    internal sealed class NetOfficeShapeSelectionSource : IShapeSelectionSource, OfficePlatform.Contracts.IShapeSelection
     {
         private readonly Application _app;
         private readonly Func<ShapeRange> _getShapeRange;

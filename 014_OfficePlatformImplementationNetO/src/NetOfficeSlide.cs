@@ -22,7 +22,7 @@ namespace OfficePlatform.Implementation.NetOffice
         private readonly ShapeLocator _lookup;
         private readonly ShapeLifecycleManager _lifecycle;
         private readonly SlideMetadataStore _metadata;
-        private readonly Func<Shape, IShape> _wrapShape;
+        private readonly Func<global::NetOffice.PowerPointApi.Shape, IShape> _wrapShape;
         private readonly RenderCycleController _renderCycle;
 
         public global::NetOffice.PowerPointApi.Slide NativeSlide { get; }
@@ -64,7 +64,7 @@ namespace OfficePlatform.Implementation.NetOffice
             ShapeLifecycleManager lifecycle,
             SlideMetadataStore metadata,
             RenderCycleController renderCycle,
-            Func<Shape, IShape> wrapShape,
+            Func<global::NetOffice.PowerPointApi.Shape, IShape> wrapShape,
             ISlideAnimations animations = null,
             ISlideExport export = null)
         {

@@ -23,7 +23,7 @@ namespace OfficePlatform.Implementation.NetOffice
             // The slide is fetched when the factory runs, so each call sees the presentation
             // active at that moment.
             _slideFactory = index => new NetOfficeSlide(app.ActivePresentation.Slides[index]);
-            _shapeSelection = new NetOfficeShapeSelection(app);
+            _shapeSelection = new NetOfficeShapeSelectionSource(app);
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace OfficePlatform.Implementation.NetOffice.Helpers
     {
         public IReadOnlyList<IShapeNode> TopLevelShapes { get; }
 
-        public ComSlideShapeSource(Slide slide)
+        public ComSlideShapeSource(global::NetOffice.PowerPointApi.Slide slide)
         {
             if (slide == null) throw new System.ArgumentNullException(nameof(slide));
             // The slide is only checked for null and is not read, so TopLevelShapes is always
@@ -67,7 +67,7 @@ namespace OfficePlatform.Implementation.NetOffice.Helpers
         private readonly ISlideShapeSource _source;
 
         /// <summary>Production constructor — wraps a live slide in the COM adapter.</summary>
-        public SlideShapeEnumerator(Slide slide)
+        public SlideShapeEnumerator(global::NetOffice.PowerPointApi.Slide slide)
             : this(new ComSlideShapeSource(slide))
         {
         }

@@ -14,7 +14,7 @@ internal sealed class ComShapeCollectionAdapter : IShapeCollectionAdapter
     /// Only AddShape updates this, so ApplyAdjustment acts on the last autoshape even after a
     /// textbox, line or polyline has been added.
     /// </summary>
-    private Shape? _lastCreatedShape;
+    private global::NetOffice.PowerPointApi.Shape? _lastCreatedShape;
 
     public ComShapeCollectionAdapter(global::NetOffice.PowerPointApi.Slide slide)
     {
@@ -24,7 +24,7 @@ internal sealed class ComShapeCollectionAdapter : IShapeCollectionAdapter
         _shapes = slide.Shapes;
     }
 
-    public Shape AddShape(MsoAutoShapeType type, string name, float left, float top, float width, float height)
+    public global::NetOffice.PowerPointApi.Shape AddShape(MsoAutoShapeType type, string name, float left, float top, float width, float height)
     {
         var shape = _shapes.AddShape(type, left, top, width, height);
         shape.Name = name;
@@ -32,21 +32,21 @@ internal sealed class ComShapeCollectionAdapter : IShapeCollectionAdapter
         return shape;
     }
 
-    public Shape AddTextbox(string name, float left, float top, float width, float height)
+    public global::NetOffice.PowerPointApi.Shape AddTextbox(string name, float left, float top, float width, float height)
     {
         var shape = _shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, left, top, width, height);
         shape.Name = name;
         return shape;
     }
 
-    public Shape AddPolyline(string name, float[,] safeArrayOfPoints)
+    public global::NetOffice.PowerPointApi.Shape AddPolyline(string name, float[,] safeArrayOfPoints)
     {
         var shape = _shapes.AddPolyline(safeArrayOfPoints);
         shape.Name = name;
         return shape;
     }
 
-    public Shape AddLine(string name, float x1, float y1, float x2, float y2)
+    public global::NetOffice.PowerPointApi.Shape AddLine(string name, float x1, float y1, float x2, float y2)
     {
         var shape = _shapes.AddLine(x1, y1, x2, y2);
         shape.Name = name;

@@ -144,7 +144,8 @@ internal sealed class ComShapeLifecycleSource : IShapeLifecycleSource
         {
             try
             {
-                result.Add(new ComShapeLifecycleEntry(_slide.Shapes[i]));
+                var shape = _slide.Shapes[i];
+                result.Add(shape.Type == global::NetOffice.OfficeApi.Enums.MsoShapeType.msoGroup ? new ComShapeLifecycleGroupEntry(shape) : new ComShapeLifecycleEntry(shape));
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
@@ -343,8 +344,8 @@ internal sealed class ShapeLifecycleManager : IShapeDeleteAdapter
         if (groupName is null)
             throw new ArgumentNullException(nameof(groupName));
 
-        // GetAll in ComShapeLifecycleSource makes only ComShapeLifecycleEntry objects, so for that
-        // source this cast is always null and an empty list comes back.
+        // GetAll in ComShapeLifecycleSource makes group entries for group shapes; a name that is
+        // missing or not a group gives an empty list.
         var target = _source.GetAll()
             .FirstOrDefault(s =>
                 string.Equals(s.Name, groupName, StringComparison.Ordinal)) as IShapeLifecycleGroupEntry;

@@ -19,16 +19,16 @@ internal sealed class ComSlideShapesAdapter : IComSlideShapes
 
     public string GetName(int oneBasedIndex) => _slide.Shapes[oneBasedIndex].Name;
 
-    public Shape GetShape(int oneBasedIndex) => _slide.Shapes[oneBasedIndex];
+    public global::NetOffice.PowerPointApi.Shape GetShape(int oneBasedIndex) => _slide.Shapes[oneBasedIndex];
 }
 
 internal sealed class ShapeLookupEntry : IShapeLookupEntry
 {
     public string Name { get; }
 
-    public Shape? NativeShape { get; }
+    public global::NetOffice.PowerPointApi.Shape? NativeShape { get; }
 
-    public ShapeLookupEntry(string name, Shape? nativeShape)
+    public ShapeLookupEntry(string name, global::NetOffice.PowerPointApi.Shape? nativeShape)
     {
         Name = name ?? throw new ArgumentNullException(nameof(name));
         NativeShape = nativeShape;

@@ -341,7 +341,7 @@ internal sealed class ShapeManager
     // Create-new Bezier path (BezierSpec). Single cubic segment via FreeformBuilder as one CurvedSegment.
     private global::NetOffice.PowerPointApi.Shape CreateNewBezier(BezierSpec spec)
     {
-        return new FreeformBuilder(_freeformFactory)
+        return new Helpers.FreeformBuilder(_freeformFactory)
             .Begin(spec.Start.X, spec.Start.Y)
             .AddSegment(new CurvedSegment(
                 spec.ControlPoint1.X, spec.ControlPoint1.Y,
