@@ -5,7 +5,6 @@ using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Scoring;
 
@@ -385,7 +384,7 @@ public sealed class AdmittedContext
         if (LaneReading is not null) return this;
         // The orientation the flow determines: a top-to-bottom or bottom-to-top flow means
         // Vertical, any other flow means Horizontal. The match is ordinal and case-sensitive.
-        string determined = Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop
+        string determined = Direction is FlowDirection.TopDown or FlowDirection.BottomUp
             ? "Vertical" : "Horizontal";
         bool any = false;
         foreach (var lane in Request.Lanes.Values)
@@ -469,12 +468,12 @@ public sealed class AdmittedContext
 
     /// <summary>
     /// Only two policies are served here: the context's own comparison is returned for
-    /// BodyCanonical20260805, and a lazily built context for ReadingForwardDagV2. Any other policy
+    /// ReadingForwardV1, and a lazily built context for ReadingForwardDagV2. Any other policy
     /// throws.
     /// </summary>
     internal ComparisonContext ComparisonFor(ComparisonPolicy policy)
     {
-        if (policy == ComparisonPolicy.BodyCanonical20260805) return Comparison;
+        if (policy == ComparisonPolicy.ReadingForwardV1) return Comparison;
         if (policy != ComparisonPolicy.ReadingForwardDagV2)
             throw new ArgumentOutOfRangeException(nameof(policy), "an undefined policy reached the context; the scorer refuses it first");
         ComparisonContext c = Comparison;
@@ -1023,7 +1022,7 @@ public sealed class AdmittedContext
     {
         ImmutableDictionary<string, Dyadic> none = ImmutableDictionary.Create<string, Dyadic>(StringComparer.Ordinal);
         if (InnerRectangle() is not { } inner) return none;
-        bool vertical = Request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        bool vertical = Request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         double pad = vertical ? 12 : 8;
         // The font cap is the floor under no rung, and the floor times the rung's enlargement
         // under a rung.
@@ -1401,8 +1400,12 @@ public sealed class AdmittedContext
         Request.Obstacles is null ? [] :
         [
             .. Request.Obstacles.Values.OrderBy(o => o.Id, ObstacleId.Ordinal)
-                .Select(o => new ObstacleReading(o.X, o.Y, o.Width, o.Height,
-                    o.LongMargin, o.ShortMargin, o.IsBackground, o.ClearancePt, o.Placeholder)),
+                .Select(o => new ObstacleReading(o.Id.Value, o.Bounds.X, o.Bounds.Y, o.Bounds.Width, o.Bounds.Height,
+                    o.IsBackground == true ? ObstacleRole.Background
+                    : o.Placeholder is { HasText: false } p && Scoring.SlideObstacles.IsPlaceholderKind(p.Kind) ? ObstacleRole.EmptyPlaceholder
+                    : ObstacleRole.Foreground,
+                    o.ClearancePt ?? Scoring.SlideObstacles.DefaultClearancePt, o.ClearancePt is not null,
+                    o.Placeholder?.Kind!, o.Placeholder?.HasText)),
         ];
 
     /// <summary>

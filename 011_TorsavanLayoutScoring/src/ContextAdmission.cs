@@ -179,8 +179,8 @@ public static class ContextAdmission
 
         switch (input.Basis)
         {
-            case MeasurementBasis.DeclaredOracle:
-            case MeasurementBasis.Calibration:
+            case MeasurementBasis.SyntheticTest:
+            case MeasurementBasis.Heuristic:
             case MeasurementBasis.HostTextFit:
                 break;
             default:

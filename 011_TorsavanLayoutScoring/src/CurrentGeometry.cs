@@ -98,9 +98,9 @@ public static class CurrentGeometry
     {
         // Twice the center, so the key stays exact; the guarded operations only fail on overflow.
         static bool Vertical(FlowDirection direction) =>
-            direction == FlowDirection.Down || direction == FlowDirection.Up;
+            direction == FlowDirection.TopDown || direction == FlowDirection.BottomUp;
         static bool MirrorsSpine(FlowDirection direction) =>
-            direction == FlowDirection.Up || direction == FlowDirection.Left;
+            direction == FlowDirection.BottomUp || direction == FlowDirection.RightLeft;
 
         // No boxes gives null rather than an empty map; boxes that all fail to key give an empty
         // map instead.

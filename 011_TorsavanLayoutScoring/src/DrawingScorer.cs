@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json;
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Solver;
@@ -208,14 +207,14 @@ public static class DrawingScorer
             Dyadic length = Dyadic.Zero;
             // A bend is any change in sign or axis between consecutive segments. The first segment
             // only seeds this value and is never counted as a bend.
-            var previous = (Sign: 0, Axis: 0);
+            var previous = (X: 0, Y: 0);
             for (int i = 0; i + 1 < route.Points.Count; i++)
             {
                 Pt<Plan> a = route.Points[i];
                 Pt<Plan> b = route.Points[i + 1];
                 var step = Geometry.Direction(a, b);
 
-                if (i > 0 && (step.Sign != previous.Sign || step.Axis != previous.Axis)) bends++;
+                if (i > 0 && (step.X != previous.X || step.Y != previous.Y)) bends++;
                 previous = step;
 
                 // Length is the Manhattan sum |dx|+|dy| per segment. For example, (0,0)→(3,4) adds
@@ -227,8 +226,8 @@ public static class DrawingScorer
 
                 // A route with fewer than two points writes no entry here. The boundary-end
                 // lookups below assume every inter-component edge has at least one segment.
-                if (i == 0) firstAxis[route.Id] = step.Axis;
-                lastAxis[route.Id] = step.Axis;
+                if (i == 0) firstAxis[route.Id] = step.Y;
+                lastAxis[route.Id] = step.Y;
             }
             totalBends += bends;
             totalLength = exact.Add(totalLength, length);
@@ -276,7 +275,7 @@ public static class DrawingScorer
         List<CrossingEvent> events = Crossings.Events(plan.Routes);
         // Crossings through an interior point and crossings at an endpoint both count. Touches and
         // overlaps are kept only as diagnostics.
-        List<CrossingEvent> interior = events.Where(e => e.Kind is EventKind.CrossAtInterior or EventKind.CrossAtEndpoint).ToList();
+        List<CrossingEvent> interior = events.Where(e => e.Kind is EventKind.Interior or EventKind.Bend).ToList();
 
         ContentExtent extent = Extent(plan, exact);
 
@@ -308,15 +307,15 @@ public static class DrawingScorer
 
         return ScoreOutcome.Accept(new ScoreVector(
             context, provenance, profile,
-            CrossingCount: interior.Count,
-            R1: r1.Count,
-            R2: r2.Count,
-            R3: r3.Count,
-            R4: r4.Count,
-            TotalBends: totalBends,
-            TotalLength: totalLength,
-            Canonical: CanonicalGeometry.Of(plan),
-            Diagnostics: diagnostics));
+            interior.Count,
+            r1.Count,
+            r2.Count,
+            r3.Count,
+            r4.Count,
+            totalBends,
+            totalLength,
+            CanonicalGeometry.Of(plan),
+            diagnostics));
     }
 
     /// <summary>

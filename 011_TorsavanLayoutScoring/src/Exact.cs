@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Roles;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Scoring;

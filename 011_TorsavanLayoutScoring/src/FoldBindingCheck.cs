@@ -168,7 +168,7 @@ public static class FoldBindingCheck
 
                 if (s.Hi < s.Lo)
                 {
-                    return No(FoldBindingRefusal.SubColumnSpanInvalid,
+                    return No(FoldBindingRefusal.SubColumnInverted,
                         "the sub-column of lane " + LaneKey(lane) + " and band " + b.ToString(CultureInfo.InvariantCulture) + " runs from " + s.Lo.ToFractionString() + " back to " + s.Hi.ToFractionString());
                 }
 
@@ -181,7 +181,7 @@ public static class FoldBindingCheck
             {
                 if (cellsOfLane[i + 1].Lo < Add(cellsOfLane[i].Hi, channel))
                 {
-                    return No(FoldBindingRefusal.SubColumnChannelViolated,
+                    return No(FoldBindingRefusal.SubColumnOverlap,
                         "in lane " + LaneKey(lane) + " band " + cellsOfLane[i + 1].Band.ToString(CultureInfo.InvariantCulture) + " starts at " + cellsOfLane[i + 1].Lo.ToFractionString() + ", less than " + channel.ToFractionString() + " after band " + cellsOfLane[i].Band.ToString(CultureInfo.InvariantCulture) + ", which ends at " + cellsOfLane[i].Hi.ToFractionString() + ", against the plan's band order");
                 }
             }
@@ -193,7 +193,7 @@ public static class FoldBindingCheck
                 // exactly, while inside a lane they only need to stay within it.
                 if (inner is null || cellsOfLane[0].Lo != inner.Value.MinX || cellsOfLane[^1].Hi != inner.Value.MaxX)
                 {
-                    return No(FoldBindingRefusal.SubColumnOutsideInnerRect,
+                    return No(FoldBindingRefusal.SubColumnBoundaryMismatch,
                         "outside lanes the sub-columns must start at the inner rectangle's " + (inner?.MinX.ToFractionString() ?? "(none)") + " and end at its " + (inner?.MaxX.ToFractionString() ?? "(none)") + "; given " + cellsOfLane[0].Lo.ToFractionString() + " and " + cellsOfLane[^1].Hi.ToFractionString());
                 }
             }
@@ -227,7 +227,7 @@ public static class FoldBindingCheck
             // must lie within 8 to 92.
             if (node.Box.MinX < Add(cell.Lo, inset) || Add(node.Box.MaxX, inset) > cell.Hi)
             {
-                return No(FoldBindingRefusal.NodeOutsideBand,
+                return No(FoldBindingRefusal.NodeOutsideSubColumn,
                     "node " + node.Id.Value + " spans " + node.Box.MinX.ToFractionString() + " to " + node.Box.MaxX.ToFractionString() + ", not inside band " + band.ToString(CultureInfo.InvariantCulture) + "'s sub-column " + cell.Lo.ToFractionString() + " to " + cell.Hi.ToFractionString() + " with the inset " + inset.ToFractionString());
             }
         }

@@ -1,11 +1,7 @@
 using System.Collections.Immutable;
 using System.Numerics;
 
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Roles;
-using Torsavan.Layout.Numerics.Independence;
-using Torsavan.Layout.Numerics.Waterline;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Scoring;

@@ -1,11 +1,6 @@
 using System.Collections.Immutable;
 
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Roles;
-using Torsavan.Layout.Numerics.Arithmetic;
-using Torsavan.Layout.Numerics.Independence;
-using Torsavan.Layout.Numerics.Waterline;
 
 namespace Torsavan.Layout.Scoring;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Roles;
 
 namespace Torsavan.Layout.Scoring;
 

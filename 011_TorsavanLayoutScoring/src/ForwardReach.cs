@@ -1,5 +1,4 @@
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Scoring;
 

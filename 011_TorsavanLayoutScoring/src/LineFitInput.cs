@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Model.Geometry;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Scoring;
 

@@ -201,7 +201,7 @@ public static class NodeIcons
             return hosted;
         }
 
-        IReadOnlyList<List<int>> paragraphs = ScriptedText.Paragraphs(record.Text ?? "");
+        List<List<int>> paragraphs = ScriptedText.Paragraphs(record.Text ?? "");
         (int widest, int breakCount) = ScriptedText.Wrap(paragraphs, (int)Math.Max(lineCount ?? 1L, paragraphs.Count));
         double font = Math.ScaleB((double)record.FontSizePt.Mantissa, record.FontSizePt.Exponent);
         const double LineHeight = 5d / 4d;

@@ -100,10 +100,10 @@ public static class OrderingConstraints {
         // Sense is +1 when the axis runs with the flow. Across the flow it is always +1, so order
         // across the flow follows the slide's axis.
         var (along, sense) = direction switch {
-            FlowDirection.LeftToRight => horizontal ? (true, 1) : (false, 1),
-            FlowDirection.RightToLeft => horizontal ? (true, -1) : (false, 1),
-            FlowDirection.TopToBottom => horizontal ? (false, 1) : (true, 1),
-            FlowDirection.BottomToTop => horizontal ? (false, 1) : (true, -1),
+            FlowDirection.LeftRight => horizontal ? (true, 1) : (false, 1),
+            FlowDirection.RightLeft => horizontal ? (true, -1) : (false, 1),
+            FlowDirection.TopDown => horizontal ? (false, 1) : (true, 1),
+            FlowDirection.BottomUp => horizontal ? (false, 1) : (true, -1),
             _ => throw new ArgumentOutOfRangeException(nameof(direction), "not a flow direction")
         };
         int sign = step * sense;

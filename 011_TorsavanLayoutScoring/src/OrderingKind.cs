@@ -2,18 +2,6 @@ using System;
 
 namespace Torsavan.Layout.Scoring;
 
-public enum OrderingRelation
-{
-    PinsEqual = 0,
-    OrderBelow = 1
-}
-public enum OrderingKind
-{
-    CompHoriz = 0,
-    CompVert = 1,
-    PlaceBelow = 2,
-    ColorEnd = 3
-}
 /// <summary>
 /// Record equality compares Kind, Sense and Reason along with the positional members.
 /// </summary>
@@ -33,5 +21,5 @@ public sealed record OrderingEntry(
     /// Exact while Mantissa * 2^Exponent fits in float; e.g. mantissa 3, exponent -2 gives 0.75.
     /// Larger mantissas or exponents round or overflow to infinity.
     /// </summary>
-    public float WeightBinary32 => (float)Math.ScaleB(Weight.Mantissa, Weight.Exponent);
+    public float WeightBinary32 => (float)Math.ScaleB((double)Weight.Mantissa, Weight.Exponent);
 }

@@ -11,10 +11,10 @@ internal sealed class Refusal
     public string? Detail { get; private set; }
 
     /// <summary>
-    /// Nothing is refused while Reason equals NoneRejected, so that value must never be passed to
+    /// Nothing is refused while Reason equals NoOutcome, so that value must never be passed to
     /// Set as a real reason.
     /// </summary>
-    public bool Any => Reason != ScoreRejection.NoneRejected;
+    public bool Any => Reason != ScoreRejection.NoOutcome;
 
     /// <summary>Record the reason unless one is already recorded, and answer 'nothing was scored',
     /// which is always false, so every read path can end with <c>return refusal.Set(...)</c>.</summary>

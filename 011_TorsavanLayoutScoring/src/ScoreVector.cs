@@ -103,6 +103,44 @@ internal readonly record struct CanonicalAtom
 /// </summary>
 internal static class CanonicalGeometry
 {
+    /// <summary>
+    /// The plan's geometry as atoms: nodes, routes, labels and lanes, each in ordinal id order, each
+    /// item its id then its exact coordinates (a route its point count first, a lane its header's
+    /// presence before the header).
+    /// </summary>
+    public static ImmutableArray<CanonicalAtom> Of(PlanDrawing plan)
+    {
+        var a = new List<CanonicalAtom>();
+        foreach (var node in plan.Nodes.Values.OrderBy(n => n.Id, Model.Identity.NodeId.Ordinal))
+        {
+            a.Add(CanonicalAtom.Of(node.Id.Value));
+            AddRect(a, node.Box);
+        }
+        foreach (var route in plan.Routes.OrderBy(r => r.Id, Model.Identity.EdgeId.Ordinal))
+        {
+            a.Add(CanonicalAtom.Of(route.Id.Value));
+            a.Add(CanonicalAtom.Of(route.Points.Count));
+            foreach (var p in route.Points)
+            {
+                a.Add(CanonicalAtom.Of(p.X));
+                a.Add(CanonicalAtom.Of(p.Y));
+            }
+        }
+        foreach (var label in plan.Labels.OrderBy(l => l.Id, Model.Identity.EdgeId.Ordinal))
+        {
+            a.Add(CanonicalAtom.Of(label.Id.Value));
+            AddRect(a, label.Box);
+        }
+        foreach (var lane in plan.Lanes.OrderBy(l => l.Id, Model.Identity.LaneId.Ordinal))
+        {
+            a.Add(CanonicalAtom.Of(lane.Id.Value));
+            AddRect(a, lane.Bounds);
+            a.Add(CanonicalAtom.Of(lane.Header is null ? 0 : 1));
+            if (lane.Header is { } header) AddRect(a, header);
+        }
+        return [.. a];
+    }
+
     private static void AddRect(List<CanonicalAtom> a, Rect<Plan> r)
     {
         a.Add(CanonicalAtom.Of(r.MinX));

@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Scoring;
@@ -322,8 +321,6 @@ public enum PolicyDomainCause
     MissingInnerRectangle, UnsupportedLaneOrientation, UnsupportedHeaderSide,
     NoEligibilityProof, ForeignEligibilityProof, DomainProfileMismatch,
 }
-
-public enum EventKind { Interior, Bend, Touch, Overlap }
 
 public enum OrderingKind {
     None = 0, AlongFlowOrder, SameLevel,

@@ -1,4 +1,3 @@
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Scoring;
 
