@@ -146,7 +146,7 @@ namespace NetOffice.PowerPointApi
             list.Insert(to, this);
         }
 
-        /// <summary>Puts a group's members back on the slide in its place and returns them.</summary>
+        /// <summary>Puts a group's members back on the slide in its place (and in the selection, if it was selected) and returns them.</summary>
         public ShapeRange Ungroup()
         {
             if (Type != MsoShapeType.msoGroup)
@@ -155,6 +155,8 @@ namespace NetOffice.PowerPointApi
             OwnerSlide.Items.RemoveAt(at);
             OwnerSlide.Items.InsertRange(at, Children);
             foreach (var c in Children) c.GroupParent = null;
+            var selection = OwnerSlide.Application.ActiveWindow?.Selection;
+            if (selection != null && selection.Shapes.Remove(this)) selection.Shapes.AddRange(Children);
             return new ShapeRange(OwnerSlide, Children);
         }
 

@@ -168,7 +168,7 @@ namespace NetOffice.PowerPointApi
 
         /// <summary>
         /// Replaces the shapes on the slide by one group holding them, placed at the front-most
-        /// member's position in the stacking order.
+        /// member's position in the stacking order; a selection holding members then holds the group.
         /// </summary>
         public Shape Group()
         {
@@ -179,6 +179,8 @@ namespace NetOffice.PowerPointApi
             foreach (var s in members) _slide.Items.Remove(s);
             var group = Shape.NewGroup(_slide, members);
             _slide.Items.Insert(at, group);
+            var selection = _slide.Application.ActiveWindow?.Selection;
+            if (selection != null && selection.Shapes.Intersect(members).Any()) selection.Shapes = new List<Shape> { group };
             return group;
         }
     }
