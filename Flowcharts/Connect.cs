@@ -28,6 +28,7 @@ public sealed partial class Connect
     };
 
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _streams = new(StringComparer.Ordinal);
+    private readonly Settings? _given;
     private Settings _settings = null!;
     private Application _application = null!;
     private SlideCommands _slides = null!;
@@ -35,10 +36,17 @@ public sealed partial class Connect
     private BridgeSink? _pushSink;
     private JsonObject _user = new();
 
+    public Connect()
+    {
+    }
+
+    /// <summary>A Connect that uses the given settings instead of the settings file.</summary>
+    internal Connect(Settings settings) => _given = settings;
+
     public void OnConnection(object application, int connectMode, object addInInst, ref Array custom)
     {
         addInInst.GetType().GetProperty("Object")!.SetValue(addInInst, this);
-        _settings = Settings.Load();
+        _settings = _given ?? Settings.Load();
         Log.Logger = new LoggerConfiguration().MinimumLevel.Debug()
             .WriteTo.TorsavanDebugViewer("Flowcharts").CreateLogger();
 

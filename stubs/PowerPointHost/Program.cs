@@ -8,7 +8,8 @@
 //                                          cancels a stream.
 //   {"type":"$shapes"}                     prints the active slide's shapes (after running streams end).
 //   {"call":"<bridge method>","args":[...]} a bridge call forwarded by stubs/TaskPaneHost; answered
-//                                          {"result":...}; a sink argument is given as the string "$sink".
+//                                          {"result":...} or {"error":...}; a sink argument is given as
+//                                          the string "$sink" (one sink object for every call).
 // Every sink callback is printed as {"sink":"Chunk|Done|Error|Response","args":[...]}.
 // At the end of input it waits for running streams and calls OnDisconnection.
 using System.Collections.Concurrent;
@@ -43,8 +44,16 @@ while ((line = Console.ReadLine()) != null)
     {
         var callArgs = message["args"]!.AsArray()
             .Select(a => a is JsonValue v && v.TryGetValue<string>(out var s) ? (s == "$sink" ? sink : (object)s) : null).ToArray();
-        object? result = typeof(Flowcharts.Connect).GetMethod((string)call!)!.Invoke((object)connect, callArgs);
-        Print(new JsonObject { ["result"] = JsonValue.Create(result) });
+        try
+        {
+            object? result = typeof(Flowcharts.Connect).GetMethod((string)call!)!.Invoke((object)connect, callArgs);
+            Print(new JsonObject { ["result"] = JsonValue.Create(result) });
+        }
+        catch (Exception ex)
+        {
+            Print(new JsonObject { ["error"] = (ex.InnerException ?? ex).Message });
+        }
+
         continue;
     }
 
