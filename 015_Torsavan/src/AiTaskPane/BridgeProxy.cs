@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
 using Torsavan.Product.Core.Bridge;
-using Torsavan.Product.Core.Browser;
-using Torsavan.Product.Core.Services.Outcomes;
 using Microsoft.Web.WebView2.WinForms;
 using Serilog;
 
