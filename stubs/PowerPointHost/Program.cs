@@ -111,7 +111,7 @@ public sealed class COMAddIn(string progId)
 /// <summary>Prints each sink callback as a JSON line (the pane side of the bridge).</summary>
 public sealed class PrintingSink(object output)
 {
-    public static readonly JsonSerializerOptions Relaxed = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    public static readonly JsonSerializerOptions Relaxed = new(JsonSerializerOptions.Default) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public Action<string>? Ended { get; set; }
 
