@@ -13,6 +13,8 @@ public static class StandInServers
         var app = builder.Build();
         app.UseWebSockets();
         // Each stand-in maps its own endpoints here.
+        app.MapAiGateway();
+        app.MapRelay();
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
