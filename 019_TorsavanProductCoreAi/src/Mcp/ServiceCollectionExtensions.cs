@@ -120,10 +120,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<TorsavanMcpServer>();
 
         // ModelContextProtocol SDK registration of the tool and
-        // resource types.
+        // resource types. The arrays are typed as type lists so the type-list overloads bind,
+        // not the generic ones that would take the array itself as the target object.
         services
             .AddMcpServer()
-            .WithTools(new[]
+            .WithTools((System.Collections.Generic.IEnumerable<System.Type>)new[]
             {
                 typeof(NodeTools),
                 typeof(EdgeTools),
@@ -131,7 +132,7 @@ public static class ServiceCollectionExtensions
                 typeof(StyleTools),
                 typeof(HistoryTools),
             })
-            .WithResources(new[] { typeof(DocumentResources) });
+            .WithResources((System.Collections.Generic.IEnumerable<System.Type>)new[] { typeof(DocumentResources) });
 
         // Returned for chaining; calling this method twice adds a second set of singleton
         // registrations for the same types.
