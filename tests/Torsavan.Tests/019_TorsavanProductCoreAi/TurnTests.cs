@@ -58,10 +58,13 @@ public sealed class TurnTests(StandIns standIns)
             ("setIntent", """{"text":"Group the review step"}"""),
         })
             Assert.False((await Ai.Call(services, tool, args)).IsError, tool);
+        var preview = await server.PreviewTurnAsync();
+        Assert.Equal("Draft", (await store.GetAsync("slide-1"))!.Logical.Nodes[0].Label);
         var outcome = await server.EndTurnAsync();
 
         Assert.Equal(OutcomeStatus.Applied, outcome.Status);
         var doc = (await store.GetAsync("slide-1"))!;
+        Assert.Equal(doc.Logical.Nodes, preview.Logical.Nodes);
         var node = Assert.Single(doc.Logical.Nodes);
         Assert.Equal(("Review", groupId), (node.Label, node.GroupId));
         Assert.Equal("Sales", Assert.Single(doc.Logical.Groups).Label);
