@@ -97,12 +97,12 @@ public sealed class RelayTests(StandIns standIns)
         public void CallCompleted(RemoteToolCallReport report) { lock (Reports) Reports.Add(report); }
     }
 
-    /// <summary>Real time, with every timer running twenty times faster, so a 5 s backoff takes 0.25 s.</summary>
+    /// <summary>Real time, with every timer running ten times faster, so a 5 s backoff takes 0.5 s.</summary>
     private sealed class FastTime : TimeProvider
     {
         public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
             base.CreateTimer(callback, state, Scale(dueTime), Scale(period));
 
-        private static TimeSpan Scale(TimeSpan t) => t <= TimeSpan.Zero || t == Timeout.InfiniteTimeSpan ? t : t / 20;
+        private static TimeSpan Scale(TimeSpan t) => t <= TimeSpan.Zero || t == Timeout.InfiniteTimeSpan ? t : t / 10;
     }
 }
