@@ -44,6 +44,8 @@ public sealed class RelayTests(StandIns standIns)
         })).Content.ReadFromJsonAsync<JsonObject>();
         Assert.False((bool)answer!["result"]!["isError"]!);
         Assert.Contains("Ship", (string?)answer["result"]!["content"]![0]!["text"]);
+        // The report follows the answer on the call's own task.
+        for (var i = 0; i < 100 && observer.Reports.Count == 0; i++) await Task.Delay(20);
         var report = Assert.Single(observer.Reports);
         Assert.Equal(("fc_add_nodes", "ok", false), (report.ToolName, report.Outcome, report.IsError));
 
