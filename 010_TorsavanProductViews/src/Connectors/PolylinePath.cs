@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using Torsavan.Product.Core.Connectors;
+using PathSegment = Torsavan.Product.Core.Connectors.PathSegment;
 
 namespace Torsavan.Product.Views.Connectors;
 
