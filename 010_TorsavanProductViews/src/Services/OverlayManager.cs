@@ -1,11 +1,11 @@
 using System.Windows;
 using Serilog;
 using Torsavan.Product.Core.Connectors;
+using Torsavan.Product.Core.Services;
 using Torsavan.Product.Views.Connectors;
-using Torsavan.Product.Views.Services;
 using Torsavan.Product.Views.Views;
 
-namespace Torsavan.Product.Core.Services;
+namespace Torsavan.Product.Views.Services;
 
 /// <summary>
 /// The add-in's overlays over PowerPoint. It makes the surfaces drawn over the slide (anchor
