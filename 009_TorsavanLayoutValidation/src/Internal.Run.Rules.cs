@@ -605,7 +605,7 @@ internal sealed partial class Run
         if (!arrivesUpstream) return false;
         (Torsavan.Layout.Model.Frames.Side? side, string _) = GeometrySide(anchor, route, false);
         // Only the geometry side StepBackward excuses the arrival.
-        return side == Torsavan.Layout.Model.Frames.Side.StepBackward;
+        return side == Torsavan.Layout.Model.Frames.Side.Top;
     }
 
     // Every tree's member edges have their ends in the band of the tree's anchor node.

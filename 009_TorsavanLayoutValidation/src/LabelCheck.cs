@@ -84,10 +84,10 @@ internal static class ReturnLabelCheck
             return "the labelled natural return has " + (points.Length - 1).ToString() + " segment(s); the BackSide construction has two";
         }
 
-        var vertical = direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        var vertical = direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         // +1 when the flow runs toward increasing coordinates; "against the flow" then means the
         // flow coordinate falls.
-        var towardEnd = direction is FlowDirection.TopToBottom or FlowDirection.LeftToRight ? 1 : -1;
+        var towardEnd = direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1 : -1;
         Dyadic Flow(P point) => vertical ? point.Y : point.X;
         Dyadic Cross(P point) => vertical ? point.X : point.Y;
         var points0 = points[0];
@@ -222,18 +222,18 @@ internal static class ProcessReturnLabelCheck
             return "the labelled natural return has " + (points.Length - 1).ToString() + " segment(s); its corridor construction has three or four";
         }
 
-        Dyadic Flow(P point) => direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? point.Y : point.X;
-        Dyadic Cross(P point) => direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? point.X : point.Y;
-        var towardEnd = direction is FlowDirection.TopToBottom or FlowDirection.LeftToRight ? 1 : -1;
+        Dyadic Flow(P point) => direction is FlowDirection.TopDown or FlowDirection.BottomUp ? point.Y : point.X;
+        Dyadic Cross(P point) => direction is FlowDirection.TopDown or FlowDirection.BottomUp ? point.X : point.Y;
+        var towardEnd = direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1 : -1;
         var points2 = points[0];
         var points3 = points[1];
         var last = points[2];
         var second = points3;
         var start = points2;
-        var sourceSide = direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop
+        var sourceSide = direction is FlowDirection.TopDown or FlowDirection.BottomUp
             ? X.Add(source.Y1, source.Y2)
             : X.Add(source.X1, source.X2);
-        var sourceFlow = direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop
+        var sourceFlow = direction is FlowDirection.TopDown or FlowDirection.BottomUp
             ? X.Add(source.X1, source.X2)
             : X.Add(source.Y1, source.Y2);
         // The start's doubled flow value equals the source's doubled flow midline, so the return
@@ -260,7 +260,7 @@ internal static class ProcessReturnLabelCheck
 
         var footprint = Box.FromXywh(X.F(label.X), X.F(label.Y), X.F(label.Width), X.F(label.Height));
         Dyadic crossLow, crossHigh, flowLow, flowHigh;
-        if (direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop)
+        if (direction is FlowDirection.TopDown or FlowDirection.BottomUp)
         {
             crossLow = footprint.X1;
             crossHigh = footprint.X2;
@@ -281,8 +281,8 @@ internal static class ProcessReturnLabelCheck
         }
 
         var flowStart = towardEnd > 0
-            ? direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? source.Y1 : source.X1
-            : direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? source.Y2 : source.X2;
+            ? direction is FlowDirection.TopDown or FlowDirection.BottomUp ? source.Y1 : source.X1
+            : direction is FlowDirection.TopDown or FlowDirection.BottomUp ? source.Y2 : source.X2;
         var near = towardEnd > 0 ? flowHigh : flowLow;
         var expected = towardEnd > 0 ? X.Sub(flowStart, d) : X.Add(flowStart, d);
         if (near != expected)

@@ -142,7 +142,7 @@ internal sealed partial class Run
     private bool LaneBusAdmitted(DrawnTree t, Side? plan)
     {
         _meter.Charge(1);
-        return plan == Side.HighX
+        return plan == Side.Right
                && _reqNodes.TryGetValue(t.NodeId, out var source)
                && source.Lane is { } lane
                && _lanes.ContainsKey(lane.Value);

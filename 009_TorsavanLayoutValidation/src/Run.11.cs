@@ -394,7 +394,7 @@ internal sealed partial class Run
             CeilQuarterOver(n.FloorWidth, num),
             CeilQuarterOver(n.FloorHeight, den)))
       : BigInteger.One;
-    var flow = _request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+    var flow = _request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
     // The exponent -2 makes the value copies × term / 4. For example, three copies of a decision
     // drawn top to bottom give 3 × 63 / 4.
     return Dyadic.Create(copies * (flow ? num : den), -2);
@@ -441,7 +441,7 @@ internal sealed partial class Run
   {
     var e = _reqEdges[edge];
     var inLane = SameLane(e.From.Value, e.To.Value);
-    var original = _request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+    var original = _request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
     // The default label extent follows the flow direction. A supplied label replaces it only when
     // it is larger.
     var label = original ? X.Of(40) : X.Of(22);
@@ -482,7 +482,7 @@ internal sealed partial class Run
     if (!string.Equals(l.Extent, LicenceCrossBody, StringComparison.Ordinal))
     { Refused(l, "binds extent " + (l.Extent ?? "(none)") + ", not CrossBody"); return; }
     if (InnerRect() is not { } inner) return;
-    var cross = _request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop
+    var cross = _request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp
       ? X.Sub(inner.X2, inner.X1) : X.Sub(inner.Y2, inner.Y1);
     // A missing available extent is refused the same way as a wrong one.
     if (l.Available is not { } recorded || X.F(recorded) != cross)

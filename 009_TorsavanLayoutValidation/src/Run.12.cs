@@ -584,7 +584,7 @@ internal sealed partial class Run
         get
         {
             FlowDirection d = _request.Map.Direction;
-            return d is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            return d is FlowDirection.TopDown or FlowDirection.BottomUp;
         }
     }
 
@@ -596,7 +596,7 @@ internal sealed partial class Run
         {
             FlowDirection d = _request.Map.Direction;
             // RightToLeft and BottomToTop both fall to -1.
-            return d is FlowDirection.TopToBottom or FlowDirection.LeftToRight ? 1 : -1;
+            return d is FlowDirection.TopDown or FlowDirection.LeftRight ? 1 : -1;
         }
     }
 
@@ -640,23 +640,15 @@ internal sealed partial class Run
     {
         switch (_request.Map.Direction)
         {
-            case FlowDirection.TopToBottom:
+            case FlowDirection.TopDown:
                 return downstream ? "Bottom" : "Top";
-            case FlowDirection.BottomToTop:
+            case FlowDirection.BottomUp:
                 return downstream ? "Top" : "Bottom";
-            case FlowDirection.LeftToRight:
+            case FlowDirection.LeftRight:
                 return downstream ? "Right" : "Left";
             // Any direction not listed above is read as RightToLeft.
             default:
                 return downstream ? "Left" : "Right";
         }
-    }
-
-    private sealed record LooseRun(IReadOnlyList<string> Members, IReadOnlyList<string> Links, IReadOnlyList<string> Attachments,
-        string? Entry, int AttachIndex, int EndLane)
-    {
-        // The validator's own record: the loose run's members in flow order, its
-        // links and attachments, the in-lane node it attaches to, the member index
-        // that attachment sits at (an end of the run), and the lane of that node.
     }
 }

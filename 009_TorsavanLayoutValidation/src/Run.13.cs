@@ -5,7 +5,6 @@ namespace Torsavan.Layout.Validation;
 using System.Diagnostics.CodeAnalysis;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Solver;
-using P = Solver.Pt;
 
 /// <summary>The validation of one artifact.</summary>
 internal sealed partial class Run

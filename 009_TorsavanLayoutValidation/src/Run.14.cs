@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Dyadic = Torsavan.Layout.Solver.Dyadic;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -147,7 +146,7 @@ internal sealed partial class Run
 		// Forward sites are always a bus. Left and right sites are a bus only when the record asks
 		// for one and the geometry passes AcrossBus. Every other site is a spine. A lane-bus that
 		// is admitted replaces this expectation below.
-		var topology = site == Side.Forward || (site is Side.Left or Side.Right) && string.Equals(t.Topology, "bus", StringComparison.Ordinal) && AcrossBus(t, place) ? "bus" : "spine";
+		var topology = site == Side.Bottom || (site is Side.Left or Side.Right) && string.Equals(t.Topology, "bus", StringComparison.Ordinal) && AcrossBus(t, place) ? "bus" : "spine";
 		var bus = (string.Equals(t.Topology, "lane-bus", StringComparison.Ordinal) || lanedTrunk) && LaneBusAdmitted(t, site);
 		if (!bus && !string.Equals(t.Topology, topology, StringComparison.Ordinal))
 			Bad(ValidationRule.MultiwayTopology, $"multiway tree {id} records the topology {t.Topology ?? "(none)"}; " +
@@ -163,7 +162,7 @@ internal sealed partial class Run
 		}
 		if (!SplitAnchor(t.NodeId))
 			Bad(ValidationRule.MultiwayTreeShape, $"multiway tree {id} is anchored at {t.NodeId}, which is not a decision", id);
-		if (site == null || site == Side.Back) Bad(ValidationRule.MultiwayTreeShape,
+		if (site == null || site == Side.Top) Bad(ValidationRule.MultiwayTreeShape,
 			$"multiway tree {id} leaves its decision's flow-start side, which never carries a forward departure", id);
 		var n = t.Members.Length;
 		if (n < 2) Bad(ValidationRule.TreeRecord, $"multiway tree {id} has {n} member(s); at least two are needed", id);

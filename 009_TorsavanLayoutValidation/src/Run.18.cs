@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torsavan.Layout.Geometry;
-using Torsavan.Layout.Model.Elements;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
-using Box = Torsavan.Layout.Geometry.Box;
 
 namespace Torsavan.Layout.Validation;
 

@@ -188,9 +188,9 @@ internal sealed partial class Run
                             facingLane
                                 ? LanePositions()[LaneText(e.To.Value)]
                                         > LanePositions()[LaneText(rc.Decision)]
-                                    ? Side.Cw
-                                    : Side.Ccw
-                                : Side.Ahead;
+                                    ? Side.Right
+                                    : Side.Left
+                                : Side.Bottom;
                         if (sep != expect)
                             Bad(
                                 ValidationRule.InLaneSidewaysOutsideFamily,
@@ -256,7 +256,7 @@ internal sealed partial class Run
                         }
                     }
                 }
-                if (sep is not (Side.Cw or Side.Ccw))
+                if (sep is not (Side.Right or Side.Left))
                     Bad(
                         ValidationRule.InLaneSidewaysOutsideFamily,
                         $"sideways branch {e2} of {rc.Decision} leaves its {rt.From} place, not a cross side",
@@ -264,7 +264,7 @@ internal sealed partial class Run
                     );
                 // A sideways branch leaving one cross side must enter its target on the opposite
                 // cross side, so the two places face each other.
-                var facing = sep == Side.Ccw ? Side.Cw : Side.Ccw;
+                var facing = sep == Side.Left ? Side.Right : Side.Left;
                 if (PlanPlace(e.To.Value, rt.To) != facing)
                     Bad(
                         ValidationRule.InLaneSidewaysOutsideFamily,
@@ -712,7 +712,7 @@ internal sealed partial class Run
             // arrive at a sink; the record's subset must match this in both directions.
             var stays =
                 SameLane(nid, e.To.Value)
-                && (s is Side.Cw or Side.Ccw)
+                && (s is Side.Right or Side.Left)
                 && !SinkArrivalRoute(id);
             if (stays != runs.Contains(id))
                 Bad(

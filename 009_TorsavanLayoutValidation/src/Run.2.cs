@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -317,7 +316,7 @@ internal sealed partial class Run {
 		// The flow direction fixes which lane orientation is accepted: Downward and Upward need
 		// Vertical lanes, and every other direction needs Horizontal ones.
 		var planLanes = _request.Map.Direction switch {
-			FlowDirection.Downward or FlowDirection.Upward => "Vertical",
+			FlowDirection.TopDown or FlowDirection.BottomUp => "Vertical",
 			_ => "Horizontal",
 		};
 		Side? headerPlanSide = null;

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

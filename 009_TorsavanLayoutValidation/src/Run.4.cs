@@ -47,7 +47,7 @@ namespace Torsavan.Layout.Validation {
             if (_request.Lanes.Count > 0) {
                 Bad(ValidationRule.BusOutsideFamily, "bus " + id + " is in a laned request; bus-join/1 is lane-free", new[] { id });
             }
-            if (PlanPlace(t.NodeId, place) != Side.FlowStart) {
+            if (PlanPlace(t.NodeId, place) != Side.Top) {
                 Bad(ValidationRule.BusOutsideFamily, "bus " + id + " is anchored at " + t.Place + ", not at its target's flow-start place", new[] { id });
             }
             var distinct = InputSized.Set(_meter, count, "Run.bus.distinct");
@@ -108,7 +108,7 @@ namespace Torsavan.Layout.Validation {
                 if (ForwardEntries(source) != 0 || ReturnTouchesAsHeader(source)) {
                     Bad(ValidationRule.BusOutsideFamily, "member " + member + " of " + id + " leaves " + source + ", which is not a chain start on R5's row", new[] { id, member });
                 }
-                if (PlanPlace(source, route.From) != Side.FlowEnd) {
+                if (PlanPlace(source, route.From) != Side.Bottom) {
                     Bad(ValidationRule.BusOutsideFamily, "member " + member + " of " + id + " does not leave its source's flow-end place", new[] { id, member });
                 }
                 // Shape is either one straight segment along the flow, or four points: drop along
@@ -599,11 +599,11 @@ namespace Torsavan.Layout.Validation {
         // Map a drawn point into the plan frame, where flow runs downwards.
         P ToPlan(P p) {
             switch (_request.Map.Direction) {
-                case FlowDirection.TopToBottom: return p;
-                case FlowDirection.LeftToRight: return new P(p.Y, p.X);
+                case FlowDirection.TopDown: return p;
+                case FlowDirection.LeftRight: return new P(p.Y, p.X);
                 // Each case turns its direction into downward flow; for bottom-to-top, Y is
                 // negated so flow increases downward.
-                case FlowDirection.BottomToTop: return new P(p.X, -p.Y);
+                case FlowDirection.BottomUp: return new P(p.X, -p.Y);
                 default: return new P(p.Y, -p.X);
             }
         }

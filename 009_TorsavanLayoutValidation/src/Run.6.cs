@@ -1,8 +1,5 @@
-using Torsavan.Layout.Drawing;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Forms;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -676,7 +673,7 @@ internal sealed partial class Run
     }
 
     private bool VerticalFlow =>
-        _request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        _request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
 
     private Dyadic FlowOf(P p) => VerticalFlow ? p.Y : p.X;
 

@@ -91,7 +91,7 @@ internal sealed partial class Run
             var sameSide = p.Length == 4 && lastRun == across;
             // A 3-point route ends on its run down, so it has to arrive at the target's flow-start
             // side.
-            if (p.Length == 3 && PlanPlace(to, route.To) != Side.North)
+            if (p.Length == 3 && PlanPlace(to, route.To) != Side.Top)
             {
                 ArrivalOut(h.Bent, "is drawn SideDown and does not enter the target's flow-start side");
             }
@@ -301,7 +301,7 @@ internal sealed partial class Run
             var target = PlanPlace(e.To.Value, r.To);
             // A branch must be one straight segment leaving a cross side and entering the opposite
             // side of its target, for example leaving on Atlantic and entering on Pacific.
-            if (r.Points.Length != 2 || place is not (Side.Atlantic or Side.Pacific) || target != (place == Side.Atlantic ? Side.Pacific : Side.Atlantic))
+            if (r.Points.Length != 2 || place is not (Side.Left or Side.Right) || target != (place == Side.Left ? Side.Right : Side.Left))
             {
                 PairOut(pc, $"has branch {e.Id.Value} not drawn straight from a cross side of {d} into its target's facing side");
                 continue;
@@ -309,7 +309,7 @@ internal sealed partial class Run
 
             // Normal needs the deeper branch on Pacific and the other on Atlantic; Mirror needs
             // the reverse. Comparing against normal checks both records with one test.
-            if ((e == deep ? place == Side.Pacific : place == Side.Atlantic) != normal)
+            if ((e == deep ? place == Side.Right : place == Side.Left) != normal)
             {
                 PairOut(pc, $"records {side} for {d}, and its branch {e.Id.Value} is drawn on plan {place}");
             }
@@ -324,7 +324,7 @@ internal sealed partial class Run
             if (r.Usable && string.Equals(r.Request.From.Value, d, System.StringComparison.Ordinal) && Forward(k))
             {
                 var place = PlanPlace(d, r.From);
-                if (place == Side.South)
+                if (place == Side.Bottom)
                 {
                     PairOut(pc, $"has a forward branch {k} at the flow place of {d}");
                 }
@@ -644,7 +644,7 @@ internal sealed partial class Run
                     continue;
                 }
 
-                if (PlanPlace(from, route.From) != Side.South || PlanPlace(to, route.To) != Side.South)
+                if (PlanPlace(from, route.From) != Side.Bottom || PlanPlace(to, route.To) != Side.Bottom)
                 {
                     continue;
                 }
@@ -687,7 +687,7 @@ internal sealed partial class Run
                 ReturnOut(edge, "joins two bands");
             }
 
-            if (PlanPlace(from, route.From) != Side.South || PlanPlace(to, route.To) != Side.South)
+            if (PlanPlace(from, route.From) != Side.Bottom || PlanPlace(to, route.To) != Side.Bottom)
             {
                 ReturnOut(edge, "does not leave and enter the flow-end sides");
             }
@@ -708,7 +708,7 @@ internal sealed partial class Run
                 // return's own exit there.
                 if (string.Equals(f2, from, System.StringComparison.Ordinal) || string.Equals(f2, to, System.StringComparison.Ordinal))
                 {
-                    if (PlanPlace(f2, r2.From) == Side.South)
+                    if (PlanPlace(f2, r2.From) == Side.Bottom)
                     {
                         ReturnOut(edge, $"shares the flow-end side of {f2} with {other}");
                     }
@@ -719,7 +719,7 @@ internal sealed partial class Run
                     continue;
                 }
 
-                if (PlanPlace(t2, r2.To) == Side.South)
+                if (PlanPlace(t2, r2.To) == Side.Bottom)
                 {
                     ReturnOut(edge, $"shares the flow-end side of {t2} with {other}");
                 }
@@ -815,7 +815,7 @@ internal sealed partial class Run
 
             // Leaves at the source's flow-end side, arrives at the target's
             // flow-start side.
-            if (PlanPlace(from, route.From) != Side.South || PlanPlace(to, route.To) != Side.North)
+            if (PlanPlace(from, route.From) != Side.Bottom || PlanPlace(to, route.To) != Side.Top)
             {
                 JogOut(edge, "does not leave the source's flow-end side into the target's flow-start side");
             }

@@ -1,12 +1,9 @@
 using System.Collections.Immutable;
 using System.Globalization;
-using Torsavan.Layout.Partitions;
-using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Validation.Support;
 using XDyadic = Torsavan.Layout.Solver.Dyadic;
 
 namespace Torsavan.Layout.Validation;
@@ -72,7 +69,7 @@ internal sealed partial class Run
         var targetSide = PlanPlace(targetNode, place);
         // A side-aligned group must sit on a Top or Right place of its target. A bank must sit on
         // the Back place. An unmapped place fails both.
-        if (sideAligned ? targetSide is not (Side.Top or Side.Right) : targetSide != Side.Back)
+        if (sideAligned ? targetSide is not (Side.Top or Side.Right) : targetSide != Side.Top)
             Bad(ValidationRule.IncomingGroupShape, "incoming group " + treeId + " is a " + t.Construction + " at " + t.Place + ", its target's " + (targetSide?.ToString() ?? "unmapped") + " place; a bank collects at the flow-start place and a side-aligned group at a side", [treeId!]);
 
         var members = t.Members.Length;
@@ -105,7 +102,7 @@ internal sealed partial class Run
                 // A source place passes when it maps to Forward. For a side-aligned group it also
                 // passes when it faces the target's side, which is the collinear member's start.
                 if (!PlaceF32.TryParse(fs, out var fromPlace) || PlanPlace(edge.From.Value, fromPlace) is not { } fromSide
-                    || (fromSide != Side.Forward && !(sideAligned && fromSide == Opposite(targetSide))))
+                    || (fromSide != Side.Bottom && !(sideAligned && fromSide == Opposite(targetSide))))
                     Bad(ValidationRule.IncomingGroupOutsideProjection, "incoming group " + treeId + ": the member " + m + " authors its start at " + fs + " of " + edge.From.Value + ", which is no source place of the group's construction (the flow-end place, or for a side-aligned group's collinear member the place facing the target)", [treeId!, m]);
             }
             if (!_routes.TryGetValue(m, out var route) || !route.Usable)
@@ -206,7 +203,7 @@ internal sealed partial class Run
                 ok = false;
                 continue;
             }
-            if (PlanPlace(r.Request.From.Value, r.From) != Side.Forward)
+            if (PlanPlace(r.Request.From.Value, r.From) != Side.Bottom)
             {
                 Bad(ValidationRule.IncomingGroupShape, "member " + name + " of " + treeId + " does not leave its source's flow-end midpoint", [treeId, name]);
                 ok = false;

@@ -80,14 +80,14 @@ internal sealed partial class Run
                     tree, e.Id.Value);
 
             if (e.FromSide is not null
-                && (!PlaceF32.TryParse(e.FromSide, out var side) || PlanPlace(source, side) != Side.End))
+                && (!PlaceF32.TryParse(e.FromSide, out var side) || PlanPlace(source, side) != Side.Bottom))
                 Bad(ValidationRule.ProcessForkOutsideProjection,
                     "fork " + tree + ": the exit " + e.Id.Value + " of " + source
                     + " authors its start at " + e.FromSide + ", which is not its source's flow-end place"
                     + "; an authored side is in the projection only where it is the fork's own", tree, e.Id.Value);
 
             if (e.ToSide is not null
-                && (!PlaceF32.TryParse(e.ToSide, out side) || PlanPlace(e.To.Value, side) != Side.Start))
+                && (!PlaceF32.TryParse(e.ToSide, out side) || PlanPlace(e.To.Value, side) != Side.Top))
                 Bad(ValidationRule.ProcessForkOutsideProjection,
                     "fork " + tree + ": the exit " + e.Id.Value + " of " + source
                     + " authors its end at " + e.ToSide + " of " + e.To.Value
@@ -114,7 +114,7 @@ internal sealed partial class Run
 
         // The anchor must be the source's flow-end place, the same place every authored start side
         // was checked against.
-        if (PlanPlace(source, place) != Side.End)
+        if (PlanPlace(source, place) != Side.Bottom)
             Bad(ValidationRule.ProcessForkOutsideProjection,
                 "fork " + tree + " is anchored at " + t.Place + ", not at its source's flow-end place", tree);
 
@@ -240,7 +240,7 @@ internal sealed partial class Run
                 continue;
             }
 
-            if (PlanPlace(s.Request.To.Value, s.To) != Side.Start)
+            if (PlanPlace(s.Request.To.Value, s.To) != Side.Top)
             {
                 Bad(ValidationRule.ProcessForkShape,
                     "member " + id + " of " + tree + " does not enter its target's flow-start midpoint", tree, id);

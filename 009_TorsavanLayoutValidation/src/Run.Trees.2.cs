@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torsavan.Layout.Diagnostics;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Canonical;
-using Torsavan.Layout.Model.Emission;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -79,7 +79,7 @@ internal sealed partial class Run
             // then one run along the collecting line into the place.
             if (pts.Length != 3 || !AlongFlow(pts[0], pts[1], out int flow) || flow != flowSign ||
                 !AlongCross(pts[1], pts[2], out int cross) || cross != -outward ||
-                PlanPlace(ri.Request.From!.Value, ri.From) != Side.Flow)
+                PlanPlace(ri.Request.From!.Value, ri.From) != Side.Bottom)
             {
                 int runsAcross = CrossRuns(pts, flowSign);
                 Bad(ValidationRule.IncomingGroupShape, "member " + name + " of " + tid +
@@ -188,8 +188,8 @@ internal sealed partial class Run
     {
         Side.Left => Side.Right,
         Side.Right => Side.Left,
-        Side.Back => Side.Flow,
-        Side.Flow => Side.Back,
+        Side.Top => Side.Bottom,
+        Side.Bottom => Side.Top,
         _ => null
     };
 
@@ -300,7 +300,7 @@ internal sealed partial class Run
         var tgt = p.TargetId;
         int idx = 0;
         // The side order here fixes the order groups must appear in the record.
-        foreach (var side in new[] { Side.Back, Side.Right, Side.Left, Side.Flow })
+        foreach (var side in new[] { Side.Top, Side.Right, Side.Left, Side.Bottom })
         {
             _meter.Charge(1L);
             PlaceName? site = PhysicalOf(tgt, side);
@@ -374,11 +374,11 @@ internal sealed partial class Run
         {
             // A multi-member group at the flow site has no construction, so any stated
             // construction there fails.
-            var construction = plan == Side.Back ? BankConstruction : plan == Side.Left || plan == Side.Right ? SideConstruction : "(none)";
+            var construction = plan == Side.Top ? BankConstruction : plan == Side.Left || plan == Side.Right ? SideConstruction : "(none)";
             if (!string.Equals(g.Construction, construction, StringComparison.Ordinal))
             {
                 Bad(ValidationRule.IncomingPartition, where + " draws its group at " + s + " as " + g.Construction +
-                    "; a nonsingleton group at the " + plan + " site is " + (plan == Side.Flow ? "not built" : construction), target);
+                    "; a nonsingleton group at the " + plan + " site is " + (plan == Side.Bottom ? "not built" : construction), target);
             }
             var tid = "IncomingGroup:" + target + ":" + s;
             // The name must be one of the valid incoming tree records; the name alone is not enough.
@@ -419,13 +419,13 @@ internal sealed partial class Run
         // from the facing place at a side. Bent: along the flow from the flow-end place, then across
         // into a side.
         bool ok = string.Equals(g.Construction, StraightConstruction, StringComparison.Ordinal) ? pts.Length == 2 &&
-            (plan == Side.Back ? AlongFlow(pts[0], pts[1], out int bf) && bf == flowSign &&
-                PlanPlace(r.Request.From!.Value, r.From) == Side.Flow
+            (plan == Side.Top ? AlongFlow(pts[0], pts[1], out int bf) && bf == flowSign &&
+                PlanPlace(r.Request.From!.Value, r.From) == Side.Bottom
             : plan == Side.Left || plan == Side.Right ? AlongCross(pts[0], pts[1], out int bc) &&
                 PlanPlace(r.Request.From!.Value, r.From) == Opposite(plan) : false)
             : string.Equals(g.Construction, BentConstruction, StringComparison.Ordinal) && (plan == Side.Left || plan == Side.Right) &&
                 pts.Length == 3 && AlongFlow(pts[0], pts[1], out int bf2) && bf2 == flowSign && AlongCross(pts[1], pts[2], out int bc2) &&
-                PlanPlace(r.Request.From!.Value, r.From) == Side.Flow;
+                PlanPlace(r.Request.From!.Value, r.From) == Side.Bottom;
         // Straight at the back site needs one flow-direction segment from the source's flow end;
         // straight at a side needs one cross segment from the facing side; bent needs a flow run
         // then a cross run into a side; any other combination fails.

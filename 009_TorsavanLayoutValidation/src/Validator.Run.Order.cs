@@ -139,7 +139,7 @@ internal sealed partial class Run
         bool alongX;
         switch (map.Direction)
         {
-            case Torsavan.Layout.Model.Frames.FlowDirection.TopToBottom or Torsavan.Layout.Model.Frames.FlowDirection.BottomToTop:
+            case Torsavan.Layout.Model.Frames.FlowDirection.TopDown or Torsavan.Layout.Model.Frames.FlowDirection.BottomUp:
                 alongX = false;
                 break;
             default:
