@@ -103,9 +103,9 @@ public static class FirstDomainEligibilityCheck
         try
         {
             meter.Poll();
-            // Only the DirectedAcyclicSegmentLayout profile sets R8 on the run; every other
+            // Only the R8 profile sets R8 on the run; every other
             // defined profile leaves it false.
-            var boundedWithinDefault = profile == DomainProfile.DirectedAcyclicSegmentLayout;
+            var boundedWithinDefault = profile == DomainProfile.R8;
             var run = new Run(context, meter) { R8 = boundedWithinDefault };
             var violations = run.Domain();
             if (violations.Count == 0)
@@ -172,14 +172,14 @@ public static class FirstDomainEligibilityCheck
     /// <summary>Which kind of unsupported shape a violated domain rule is.</summary>
     public static PolicyDomainCause CauseOf(ValidationRule rule) => rule switch
     {
-        ValidationRule.UnsupportedCycle => PolicyDomainCause.FirstFoldOrder,
-        ValidationRule.UnsupportedNodeKind => PolicyDomainCause.NodeKind,
-        ValidationRule.UnsupportedPin => PolicyDomainCause.Pin,
-        ValidationRule.UnsupportedObstacle => PolicyDomainCause.Map,
-        ValidationRule.UsableRectangleNotRecomputed => PolicyDomainCause.Map,
-        ValidationRule.MissingInnerRectangle => PolicyDomainCause.Boundary,
-        ValidationRule.UnsupportedLaneOrientation => PolicyDomainCause.BandGeometry,
-        ValidationRule.UnsupportedHeaderSide => PolicyDomainCause.HeaderOrderOrBundle,
+        ValidationRule.UnsupportedCycle => PolicyDomainCause.UnsupportedCycle,
+        ValidationRule.UnsupportedNodeKind => PolicyDomainCause.UnsupportedNodeKind,
+        ValidationRule.UnsupportedPin => PolicyDomainCause.UnsupportedPin,
+        ValidationRule.UnsupportedObstacle => PolicyDomainCause.UnsupportedObstacle,
+        ValidationRule.UsableRectangleNotRecomputed => PolicyDomainCause.UnsupportedObstacle,
+        ValidationRule.MissingInnerRectangle => PolicyDomainCause.MissingInnerRectangle,
+        ValidationRule.UnsupportedLaneOrientation => PolicyDomainCause.UnsupportedLaneOrientation,
+        ValidationRule.UnsupportedHeaderSide => PolicyDomainCause.UnsupportedHeaderSide,
         _ => throw new ArgumentOutOfRangeException(nameof(rule), rule, "not a request domain rule"),
     };
 }

@@ -517,7 +517,7 @@ internal static class LooseTwoCheck
                 if (count.Total > 2 + component.Beside || count.Decisions > component.Beside)
                 {
                     refused = true;
-                    Refuse(found, ValidationRule.LooseAttachmentCapacity,
+                    Refuse(found, ValidationRule.LooseTwoAttachment,
                         $"LooseAttachmentCapacity: {neighbour} takes {count.Total} "
                         + $"attachment(s), {count.Decisions} of them out of a Decision; "
                         + $"the {component.Beside} band(s) beside its lane give it at most "
@@ -533,7 +533,7 @@ internal static class LooseTwoCheck
         return refused ? null : components;
     }
 
-    private static string Root(Dictionary<string, string> parent, string x, ValidationMeter meter)
+    internal static string Root(Dictionary<string, string> parent, string x, ValidationMeter meter)
     {
         while (!string.Equals(parent[x], x, StringComparison.Ordinal))
         {

@@ -117,8 +117,8 @@ internal static class OrderingCheck
             OrderingRelation.Below => top1 >= bottom2,
             OrderingRelation.LeftOf => right1 <= left2,
             OrderingRelation.RightOf => left1 >= right2,
-            OrderingRelation.Parallel => X.Abs(X.Sub(X.Add(top1, bottom1), X.Add(top2, bottom2))) <= X.Of(1L),
-            OrderingRelation.Coaxial => X.Abs(X.Sub(X.Add(left1, right1), X.Add(left2, right2))) <= X.Of(1L),
+            OrderingRelation.SameRow => X.Abs(X.Sub(X.Add(top1, bottom1), X.Add(top2, bottom2))) <= X.Of(1L),
+            OrderingRelation.SameColumn => X.Abs(X.Sub(X.Add(left1, right1), X.Add(left2, right2))) <= X.Of(1L),
             _ => false,
         };
     }

@@ -43,7 +43,7 @@ internal static class X
     public static Dyadic Abs(Dyadic a) => a.Sign < 0 ? -a : a;
 
     /// <summary>Rendering for detail strings; printing is not arithmetic.</summary>
-    public static string S(Dyadic d) => d.ToString();
+    public static string S(this Dyadic d) => d.ToString();
 }
 
 /// <summary>

@@ -105,10 +105,10 @@ internal sealed partial class Run
         return true;
     }
 
-    private static bool PolygonMeets(List<(Rat X, Rat Y)> piece, (Rat X, Rat Y)[] outline)
+    private static bool PolygonMeets(List<(Rat X, Rat Y)> piece, params (Rat X, Rat Y)[] outline)
     {
-        return Geo.InteriorsMeet(System.Array.ConvertAll(piece.ToArray(), of),
-            System.Array.ConvertAll(outline, of));
+        return Geo.InteriorsMeet(System.Array.ConvertAll(piece.ToArray(), ToPoint),
+            System.Array.ConvertAll(outline, ToPoint));
     }
 
     /// <summary>

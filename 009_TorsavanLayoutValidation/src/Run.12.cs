@@ -218,8 +218,8 @@ internal sealed partial class Run
             {
                 continue;
             }
-            string fromRoot = LooseRoot(parent, edge.From.Value);
-            string toRoot = LooseRoot(parent, edge.To.Value);
+            string fromRoot = LooseTwoCheck.Root(parent, edge.From.Value, _meter);
+            string toRoot = LooseTwoCheck.Root(parent, edge.To.Value, _meter);
             if (!string.Equals(fromRoot, toRoot, StringComparison.Ordinal))
             {
                 if (string.CompareOrdinal(fromRoot, toRoot) < 0)
@@ -239,7 +239,7 @@ internal sealed partial class Run
         {
             _meter.Charge(1L);
             // The root test together with done makes sure each group is walked exactly once.
-            if (!string.Equals(LooseRoot(parent, root), root, StringComparison.Ordinal) || done.Contains(root))
+            if (!string.Equals(LooseTwoCheck.Root(parent, root, _meter), root, StringComparison.Ordinal) || done.Contains(root))
             {
                 continue;
             }
@@ -249,7 +249,7 @@ internal sealed partial class Run
             foreach (string id in ids)
             {
                 _meter.Charge(1L);
-                if (string.Equals(LooseRoot(parent, id), root, StringComparison.Ordinal))
+                if (string.Equals(LooseTwoCheck.Root(parent, id, _meter), root, StringComparison.Ordinal))
                 {
                     size++;
                 }
@@ -260,7 +260,7 @@ internal sealed partial class Run
             foreach (string id in ids)
             {
                 _meter.Charge(1L);
-                if (string.Equals(LooseRoot(parent, id), root, StringComparison.Ordinal))
+                if (string.Equals(LooseTwoCheck.Root(parent, id, _meter), root, StringComparison.Ordinal))
                 {
                     InputSized.Append(members, id);
                     InputSized.Add(inside, id);

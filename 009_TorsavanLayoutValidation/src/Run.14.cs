@@ -149,7 +149,7 @@ internal sealed partial class Run
 		var topology = site == Side.Bottom || (site is Side.Left or Side.Right) && string.Equals(t.Topology, "bus", StringComparison.Ordinal) && AcrossBus(t, place) ? "bus" : "spine";
 		var bus = (string.Equals(t.Topology, "lane-bus", StringComparison.Ordinal) || lanedTrunk) && LaneBusAdmitted(t, site);
 		if (!bus && !string.Equals(t.Topology, topology, StringComparison.Ordinal))
-			Bad(ValidationRule.MultiwayTopology, $"multiway tree {id} records the topology {t.Topology ?? "(none)"}; " +
+			Bad(ValidationRule.MultiwayTreeShape, $"multiway tree {id} records the topology {t.Topology ?? "(none)"}; " +
 				$"a tree at its decision's plan {site?.ToString() ?? "unmapped"} site is a {topology}", id);
 		if (t.TrackFamily == null)
 		{
@@ -290,7 +290,7 @@ internal sealed partial class Run
 		var reach = TerminalReach();
 		// After sorting, points[0] is the nearest split, so its distance is the trunk length.
 		if (points.Length > 0 && points[0].Distance < reach)
-			Bad(ValidationRule.MultiwayTrunkReach, $"the trunk of {id} is {X.S(points[0].Distance)} long, from the anchor to its first split point " +
+			Bad(ValidationRule.MultiwayTreeShape, $"the trunk of {id} is {X.S(points[0].Distance)} long, from the anchor to its first split point " +
 				$"{points[0].At}; at least {X.S(reach)} is needed", id);
 		// the spacing between nested split points along their shared ink: each point is compared with the
 		// nearest earlier point whose member range contains its own
@@ -306,7 +306,7 @@ internal sealed partial class Run
 				// Only the nearest enclosing point is compared. A wide enough gap ends the search
 				// without a finding.
 				if (gap >= JunctionSpacing) break;
-				Bad(ValidationRule.MultiwaySplitSpacing, $"split points {points[k].At} and {points[i].At} of {id} are {X.S(gap)} apart along the shared ink; at least 19 are needed", id);
+				Bad(ValidationRule.MultiwayTreeShape, $"split points {points[k].At} and {points[i].At} of {id} are {X.S(gap)} apart along the shared ink; at least 19 are needed", id);
 				break;
 			}
 		foreach (var sp in points) FamilyJunctionInRegion(t, ValidationRule.MultiwayTreeShape, sp.At, true);

@@ -113,7 +113,7 @@ internal sealed partial class Run {
             Dyadic sideMargin, endMargin;
             // Margins are enlarged only when a scale rung is set and the comparison basis is the
             // outline allowance; otherwise the plain margins apply.
-            if (s is not null && _context.Comparison.Basis == MeasurementBasis.OutlineAllowance) {
+            if (s is not null && _context.Comparison.Basis == MeasurementBasis.HostTextFit) {
                 sideMargin = s.Enlarge(MarginSide); endMargin = s.Enlarge(MarginEnd);
             }
             else { sideMargin = MarginSide; endMargin = MarginEnd; }

@@ -265,7 +265,7 @@ internal sealed partial class Run {
 				Off(ValidationRule.UnsupportedCycle, "edge " + edge.Id.Value + " is a self-loop on " + edge.From.Value, [edge.Id.Value]);
 			}
 		}
-		if (Capability == ValidationCapability.DualSeparationTwist
+		if (Capability == ValidationCapability.NaturalReturns
 			|| ValidationCapabilities.Fourth(Capability)) {
 			// A self-loop is already reported as a cycle, so the wider cycle search is skipped
 			// when one was seen.
@@ -323,7 +323,7 @@ internal sealed partial class Run {
 		foreach (var lane in _request.Lanes.Values) {
 			_meter.Read();
 			if (!string.Equals(lane.Orientation, planLanes, StringComparison.Ordinal)) {
-				Off(ValidationRule.UnsupportedLane, "lane " + lane.Id.Value + " orientation '" + (lane.Orientation ?? "(none)") + "'; under " + _request.Map.Direction + " lanes run " + planLanes, [lane.Id.Value]);
+				Off(ValidationRule.UnsupportedLaneOrientation, "lane " + lane.Id.Value + " orientation '" + (lane.Orientation ?? "(none)") + "'; under " + _request.Map.Direction + " lanes run " + planLanes, [lane.Id.Value]);
 			}
 			if (lane.HeaderSide is not null) {
 				var allowPlanBottom = Capability == ValidationCapability.LinkCompactLanes3 || ValidationCapabilities.Fourth(Capability);
@@ -331,7 +331,7 @@ internal sealed partial class Run {
 				// land on plan Top. Plan Bottom is also allowed under LinkCompactLanes3 or a
 				// fourth capability.
 				if (!Enum.TryParse(lane.HeaderSide, ignoreCase: false, out PhysicalPlace place) || !Enum.IsDefined(place) || !PlaceMap.ToPlan(_request.Map, place).TryGetValue(out var planSide) || (planSide != Side.Top && (!allowPlanBottom || planSide != Side.Bottom))) {
-					Off(ValidationRule.UnsupportedLane, "lane " + lane.Id.Value + " header on '" + lane.HeaderSide + "' is not the side that maps to plan Top" + (allowPlanBottom ? " or plan Bottom" : "") + " under " + _request.Map.Direction, [lane.Id.Value]);
+					Off(ValidationRule.UnsupportedHeaderSide, "lane " + lane.Id.Value + " header on '" + lane.HeaderSide + "' is not the side that maps to plan Top" + (allowPlanBottom ? " or plan Bottom" : "") + " under " + _request.Map.Direction, [lane.Id.Value]);
 				} else {
 					// All lanes must put their headers on one plan side. The first valid lane
 					// fixes the side, and a lane that differs is refused and does not change it.

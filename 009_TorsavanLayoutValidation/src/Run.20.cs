@@ -334,7 +334,7 @@ internal sealed partial class Run {
     // The tree's shared label (spec §The carrier semantics): at least 13.5 from its junction, and off
     // the shared tail.
     private void FamilyLabel(TreeInfo t, string id, Box box, P[] pts, int carrier) {
-        ValidationRule rule = t.Family == DecisionSplitFamily ? ValidationRule.SplitJunctionNull : ValidationRule.JigsawBlockTooLarge;
+        ValidationRule rule = t.Family == DecisionSplitFamily ? ValidationRule.DecisionSplitOutsideFamily : ValidationRule.FanInOutsideFamily;
         // The carrier segment's direction is the along axis; the label's distance from the
         // junction is measured along it, and on the shared tail's line only inside it.
         P cp = pts[carrier], cn = pts[carrier + 1];

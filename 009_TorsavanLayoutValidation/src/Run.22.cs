@@ -32,7 +32,7 @@ internal sealed partial class Run {
             var other = (PlaceName)pi;
             // Only the two places on the axis across from place are examined; the place itself and
             // the one opposite it are skipped.
-            if (other == place || PlaceF32.Outward(other).Dx == 0 == (PlaceF32.Outward(place).Dx == 0)) continue;
+            if (other == place || PlaceF32.Outward(other).X == 0 == (PlaceF32.Outward(place).X == 0)) continue;
             var gate = false;
             foreach (var (edge, route0) in _routes) {
                 var route = route0;
@@ -466,5 +466,55 @@ internal sealed partial class Run {
         if (placement.Regions.Length != regions)
             Bad(ValidationRule.RegionDecomposition, "the record lists " + placement.Regions.Length.ToString(CultureInfo.InvariantCulture) + " regions; the request has " + regions.ToString(CultureInfo.InvariantCulture), Array.Empty<string>());
         RegionColumns(placement, ids, index, rank, owner, RegionName);
+
+        // A node's dominators (postdominators): itself and those common to every predecessor
+        // (successor) on the forward skeleton; a node with none has only itself, as under a
+        // virtual source (sink). Row v of the matrix holds them: set[v * n + k] says k does.
+        void Dominate(bool[] set, int v, bool forward)
+        {
+            var first = true;
+            for (var u = 0; u < n; u++) {
+                _meter.Charge();
+                if (!(forward ? edge[u * n + v] : edge[v * n + u])) continue;
+                _meter.Charge(n);
+                for (var k = 0; k < n; k++) set[v * n + k] = first ? set[u * n + k] : set[v * n + k] && set[u * n + k];
+                first = false;
+            }
+            set[v * n + v] = true;
+        }
+
+        // The region a branching node opens, named as the region tree names it; -1 is the root.
+        string RegionName(int b) => b < 0 ? "region-root" : "region:" + ids[b];
+
+        // One rebuilt region against its record: the parent, entry, root merge (the merge the
+        // split dominates) and the members it owns, in ordinal order.
+        void CheckRegion(int b) {
+            var name = RegionName(b);
+            DrawnRegion? region = null;
+            foreach (var r in placement.Regions) {
+                _meter.Charge();
+                if (string.Equals(r.Id, name, StringComparison.Ordinal)) { region = r; break; }
+            }
+            if (region == null) {
+                Bad(ValidationRule.RegionDecomposition, "the record lists no region " + name + "; the forward skeleton has one", name);
+                return;
+            }
+            var parent = b < 0 ? null : RegionName(owner[b]);
+            var entry = b < 0 ? null : ids[b];
+            var rootMerge = b >= 0 && merge[b] >= 0 && dom[merge[b] * n + b] ? ids[merge[b]] : null;
+            var owned = InputSized.List<string>(_meter, n, "Run.regions.owned");
+            for (var v = 0; v < n; v++) {
+                _meter.Charge();
+                if (owner[v] == b) InputSized.Append(owned, ids[v]);
+            }
+            var same = owned.Count == region.Members.Length;
+            for (var i = 0; same && i < owned.Count; i++) same = string.Equals(owned[i], region.Members[i], StringComparison.Ordinal);
+            if (!string.Equals(region.Parent, parent, StringComparison.Ordinal) || !string.Equals(region.Entry, entry, StringComparison.Ordinal)
+                || !string.Equals(region.RootMerge, rootMerge, StringComparison.Ordinal) || !same)
+                Bad(ValidationRule.RegionDecomposition, "region " + name + " is recorded with parent " + (region.Parent ?? "none") + ", entry "
+                    + (region.Entry ?? "none") + ", root merge " + (region.RootMerge ?? "none") + " and members [" + string.Join(", ", region.Members)
+                    + "]; rebuilt it has parent " + (parent ?? "none") + ", entry " + (entry ?? "none") + ", root merge " + (rootMerge ?? "none")
+                    + " and members [" + string.Join(", ", owned) + "]", name);
+        }
     }
 }

@@ -241,8 +241,8 @@ internal sealed partial class Run
         // A free placement record takes precedence over a region placement when deciding the
         // declared layout.
         _layout = d.FreePlacement is not null
-            ? DeclaredLayout.Free
-            : d.RegionPlacement is not null ? DeclaredLayout.Region : DeclaredLayout.None;
+            ? DeclaredLayout.FreeRuns
+            : d.RegionPlacement is not null ? DeclaredLayout.Regions : DeclaredLayout.GridRows;
     }
 
     internal static readonly Dyadic HalfStroke = X.Frac(3, 2);
@@ -282,7 +282,7 @@ internal sealed partial class Run
     /// </summary>
     internal static P ToPoint((Rat X, Rat Y) p) => new((p.X * PolygonScale).ToDyadic(), (p.Y * PolygonScale).ToDyadic());
 
-    private sealed record NodeInfo(DrawnNode Drawn, Torsavan.Layout.Scoring.RequestNode Request, Box Box, P[] Outline, bool Diamond, System.ValueTuple<float, float>[] Places);
+    private sealed record NodeInfo(DrawnNode Drawn, Torsavan.Layout.Scoring.RequestNode Request, Box Box, P[] Outline, bool Diamond, (float X, float Y)[] Places);
     private sealed record RouteInfo(DrawnRoute Drawn, Torsavan.Layout.Scoring.RequestEdge Request, P[] Points, PlaceName From, PlaceName To, bool Usable);
     private sealed partial record LooseRun(System.Collections.Generic.List<string> Members, System.Collections.Generic.List<string> Links, System.Collections.Generic.List<string> Attachments, string? Neighbour, int AttachedEnd, int NeighbourLane);
 }

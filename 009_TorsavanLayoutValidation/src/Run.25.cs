@@ -8,11 +8,11 @@ internal sealed partial class Run
 {
     private sealed partial record LooseRun
     {
-        public List<string> Links { get => ti; init => ti = value; }
-        public List<string> Attachments { get => tj; init => tj = value; }
-        public string Neighbour { get => tk; init => tk = value; }
-        public int AttachedEnd { get => tl; init => tl = value; }
-        public int NeighbourLane { get => tm; init => tm = value; }
+        public List<string> Links { get; init; } = Links;
+        public List<string> Attachments { get; init; } = Attachments;
+        public string Neighbour { get; init; } = Neighbour;
+        public int AttachedEnd { get; init; } = AttachedEnd;
+        public int NeighbourLane { get; init; } = NeighbourLane;
 
         public void Deconstruct(out List<string> Members, out List<string> Links, out List<string> Attachments,
             out string Neighbour, out int AttachedEnd, out int NeighbourLane)
@@ -130,6 +130,8 @@ internal sealed partial class Run
             _num = num;
             _den = den;
         }
+
+        public Rat(BigInteger num) : this(num, BigInteger.One) { }
 
         public BigInteger Num => _num;
         public BigInteger Den => _den;

@@ -44,7 +44,7 @@ internal sealed partial class Run
         ObstacleClearance();
         if (ValidationCapabilities.Fourth(Capability)) NoCrossing();
         if (ValidationCapabilities.Fourth(Capability)) BendLicenceRules(d);
-        bool compactLanes = Capability is ValidationCapability.CompactLanes
+        bool compactLanes = Capability is ValidationCapability.LinkCompactLanes
             or ValidationCapability.LinkCompactLanes3
             or ValidationCapability.LinkCompactLanes4;
         // CompactLaneRules is told whether the drawing has a fold.
@@ -329,7 +329,7 @@ internal sealed partial class Run
                 var td = departure;
                 var ed = expectedDirection;
                 if (td != ed)
-                    Bad(ValidationRule.TerminalPort, "route " + id + " " + (role == "start" ? "leaves" : "enters") + " the " + side + " place of " + endpoint + " along "
+                    Bad(ValidationRule.Heading, "route " + id + " " + (role == "start" ? "leaves" : "enters") + " the " + side + " place of " + endpoint + " along "
                         + td + "; it must travel " + ed, [id, endpoint]);
 
                 if ((role == "start" ? info.Request.FromSide : info.Request.ToSide) is { } authored

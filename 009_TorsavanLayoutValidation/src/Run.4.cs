@@ -35,14 +35,14 @@ namespace Torsavan.Layout.Validation {
             // Returning before any per-member work keeps later arrays and loops bounded by the
             // limit.
             if (count > TreeMemberLimit) {
-                Bad(ValidationRule.BusMemberLimit, "bus " + id + " has " + count.ToString() + " members; the shared-ink family allows at most " + TreeMemberLimit.ToString(), new[] { id });
+                Bad(ValidationRule.TreeOutsideFamily, "bus " + id + " has " + count.ToString() + " members; the shared-ink family allows at most " + TreeMemberLimit.ToString(), new[] { id });
                 return null;
             }
             if (count < 2) {
                 Bad(ValidationRule.TreeRecord, "bus " + id + " has " + count.ToString() + " member(s); at least two are needed", new[] { id });
             }
             if (t.Arrowheads != 1) {
-                Bad(ValidationRule.BusArrowheads, "bus " + id + " records " + (t.Arrowheads?.ToString(CultureInfo.InvariantCulture) ?? "no") + " arrowhead(s); a bus records 1", new[] { id });
+                Bad(ValidationRule.TreeRecord, "bus " + id + " records " + (t.Arrowheads?.ToString(CultureInfo.InvariantCulture) ?? "no") + " arrowhead(s); a bus records 1", new[] { id });
             }
             if (_request.Lanes.Count > 0) {
                 Bad(ValidationRule.BusOutsideFamily, "bus " + id + " is in a laned request; bus-join/1 is lane-free", new[] { id });
@@ -235,7 +235,7 @@ namespace Torsavan.Layout.Validation {
                 }
             }
             if (t.Junctions.Length != count) {
-                Bad(ValidationRule.BusRecord, "bus " + id + " records " + t.Junctions.Length.ToString() + " junctions for " + count.ToString() + " members", new[] { id });
+                Bad(ValidationRule.TreeRecord, "bus " + id + " records " + t.Junctions.Length.ToString() + " junctions for " + count.ToString() + " members", new[] { id });
             }
             for (int k = 0; k < count && k < t.Junctions.Length; k++) {
                 _meter.Charge(2);
@@ -246,7 +246,7 @@ namespace Torsavan.Layout.Validation {
                 string name = id + "/j" + (k + 1).ToString();
                 if (!string.Equals(drawn.JunctionId, name, StringComparison.Ordinal) || !Bits(drawn.X, junctions[k].X) || !Bits(drawn.Y, junctions[k].Y)
                     || !string.Equals(drawn.Member, info.Members[k], StringComparison.Ordinal) || !string.Equals(drawn.BranchSide, branch, StringComparison.Ordinal)) {
-                    Bad(ValidationRule.BusRecord, "junction " + (k + 1).ToString() + " of " + id + " is recorded as " + drawn.JunctionId + " at (" + F(drawn.X) + ", " + F(drawn.Y) + ") for " + drawn.Member + " turning " + drawn.BranchSide
+                    Bad(ValidationRule.TreeRecord, "junction " + (k + 1).ToString() + " of " + id + " is recorded as " + drawn.JunctionId + " at (" + F(drawn.X) + ", " + F(drawn.Y) + ") for " + drawn.Member + " turning " + drawn.BranchSide
                         + "; rebuilt it is " + name + " at " + junctions[k].ToString() + " for " + info.Members[k] + " turning " + branch, new[] { id });
                 }
             }
@@ -254,7 +254,7 @@ namespace Torsavan.Layout.Validation {
             // anchor; for four members with one over the stem, that is 3 + 1 = 4.
             int intervals = count - first + 1;
             if (t.Segments.Length != intervals) {
-                Bad(ValidationRule.BusRecord, "bus " + id + " records " + t.Segments.Length.ToString() + " shared intervals; rebuilt it has " + intervals.ToString(), new[] { id });
+                Bad(ValidationRule.TreeRecord, "bus " + id + " records " + t.Segments.Length.ToString() + " shared intervals; rebuilt it has " + intervals.ToString(), new[] { id });
             }
             int j = 0;
             for (int k = first; k < count; k++) {

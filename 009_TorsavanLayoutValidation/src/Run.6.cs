@@ -692,7 +692,7 @@ internal sealed partial class Run
     private Side? PlanPlace(string node, PlaceName place)
     {
         Side side = default;
-        if (!PlaceMap.ToPlan(_request.Map, place).TryGetValue(ref side))
+        if (!PlaceMap.ToPlan(_request.Map, (PhysicalPlace)place).TryGetValue(out side))
             return null;
         // Only the along-flow sides trade places; the other sides keep their plan side.
         if (_foldSign is not null && _foldSign.TryGetValue(node, out int sign) && sign < 0 &&
@@ -702,7 +702,7 @@ internal sealed partial class Run
     }
 
     // A box as (cross low, cross high, flow low, flow high).
-    private (Dyadic, Dyadic, Dyadic, Dyadic) CrossFlow(Box b)
+    private (Dyadic Cross1, Dyadic Cross2, Dyadic Flow1, Dyadic Flow2) CrossFlow(Box b)
     {
         if (!VerticalFlow)
             return (b.Y1, b.Y2, b.X1, b.X2);

@@ -197,7 +197,7 @@ internal sealed partial class Run
             string t = r.Request.To.Value;
             // Only routes within one band can relate rows, because rows are counted separately per
             // band.
-            if (!_nodes.ContainsKey(s) || !_nodes.ContainsKey(t) || BandOf(d, s) != BandOf(d, t))
+            if (!_nodes.ContainsKey(s) || !_nodes.ContainsKey(t) || FrameOf(d, s) != FrameOf(d, t))
                 continue;
             // A straight two-point route across the flow means both ends share a row. Anything
             // else orders the target after the source.
@@ -264,7 +264,7 @@ internal sealed partial class Run
                 if (multiway.Family is null)
                     continue;
                 bool split = !multiway.Join;
-                Side? have = PlanPlace(multiway.Node, multiway.Place);
+                Side? have = PlanPlace(multiway.Node, multiway.Place!.Value);
                 // A split counts only when placed on the right, and a join only when placed on the
                 // bottom. Any other placement, or none, is skipped.
                 if ((split ? have != Side.Right : have != Side.Bottom))
@@ -274,9 +274,9 @@ internal sealed partial class Run
                     if (i != multiway.Straight)
                     {
                         if (last is null)
-                            last = TreeMember(multiway, split, i);
+                            last = FreeEnd(multiway, i);
                         else
-                            Union(parent, last, TreeMember(multiway, split, i));
+                            Union(parent, last, FreeEnd(multiway, i));
                     }
                 // The straight member is ordered only against the branch set. With no branch
                 // members, no relation is added.
@@ -284,8 +284,8 @@ internal sealed partial class Run
                     InputSized.Append<(string Prev, string Next, string Why)>(
                         later,
                         split
-                            ? (last, TreeMember(multiway, split, multiway.Straight), multiway.Declared.TreeId)
-                            : (TreeMember(multiway, split, multiway.Straight), last, multiway.Declared.TreeId));
+                            ? (last, FreeEnd(multiway, multiway.Straight), multiway.Declared.TreeId)
+                            : (FreeEnd(multiway, multiway.Straight), last, multiway.Declared.TreeId));
             }
         }
 
@@ -328,8 +328,8 @@ internal sealed partial class Run
             if (
                 ordering.Reason != null
                 || (
-                    ordering.Kind != OrderingKind.SuccessorSameRow
-                    && ordering.Kind != OrderingKind.SuccessorCrossAxisSameRow
+                    ordering.Kind != OrderingKind.AlongFlowOrder
+                    && ordering.Kind != OrderingKind.SameLevel
                 )
             )
                 continue;
@@ -338,14 +338,14 @@ internal sealed partial class Run
             if (
                 _nodes.TryGetValue(pi, out NodeInfo pinfo)
                 && _nodes.TryGetValue(pj, out NodeInfo panchor)
-                && BandOf(d, pi) == BandOf(d, pj)
+                && FrameOf(d, pi) == FrameOf(d, pj)
                 && OrderingCheck.Met(
                     ordering.Relation,
                     pinfo.Drawn,
                     panchor.Drawn
                 )
             )
-                if (ordering.Kind == OrderingKind.SuccessorCrossAxisSameRow)
+                if (ordering.Kind == OrderingKind.SameLevel)
                     Union(parent, pi, pj);
                 else
                     InputSized.Append<(string Prev, string Next, string Why)>(
@@ -387,7 +387,7 @@ internal sealed partial class Run
                     _meter.Charge(1);
                     if (
                         string.Equals(o, id, StringComparison.Ordinal)
-                        || BandOf(d, o) != BandOf(d, id)
+                        || FrameOf(d, o) != FrameOf(d, id)
                         || (around.TryGetValue(o, out bool otherOnly) && otherOnly)
                     )
                         continue;
@@ -542,7 +542,7 @@ internal sealed partial class Run
                     _meter.Charge(1);
                     if (
                         string.Equals(other, id, StringComparison.Ordinal)
-                        || BandOf(d, other) != BandOf(d, id)
+                        || FrameOf(d, other) != FrameOf(d, id)
                         || Open(other)
                     )
                         continue;
@@ -581,7 +581,7 @@ internal sealed partial class Run
             {
                 _meter.Charge(1);
                 if (
-                    BandOf(d, ids[j]) == BandOf(d, ni)
+                    FrameOf(d, ids[j]) == FrameOf(d, ni)
                     && row[Find(parent, ids[j])] == row[Find(parent, ni)]
                 )
                     share = ids[j];
@@ -592,14 +592,14 @@ internal sealed partial class Run
                 var (_, _, ob, oe) = CrossFlow(_nodes[ni].Box);
                 if (X.Add(pb, pe) != X.Add(ob, oe))
                     Bad(
-                        ValidationRule.GridRowAdjacency,
+                        ValidationRule.GridRowNotShared,
                         "nodes "
                             + share
                             + " and "
                             + ni
                             + " are on row "
                             + row[Find(parent, ni)].ToString(CultureInfo.InvariantCulture)
-                            + (d.Fold is not null ? " of band " + BandOf(d, ni).ToString(CultureInfo.InvariantCulture) : "")
+                            + (d.Fold is not null ? " of band " + FrameOf(d, ni).ToString(CultureInfo.InvariantCulture) : "")
                             + ", and their centres lie at "
                             + X.S(X.Half(X.Add(pb, pe))) + " and " + X.S(X.Half(X.Add(ob, oe)))
                             + " along the flow", share, ni);
@@ -619,6 +619,6 @@ internal sealed partial class Run
             foreach (string id in ids)
                 InputSized.Put<int>(_lanedRow, id, row[Find(parent, id)]);
         }
-        RowBands(d, ids, id => RowOf(row, parent, id), id => BandOf(d, id));
+        RowBands(d, ids, id => row[Find(parent, id)], id => FrameOf(d, id));
     }
 }

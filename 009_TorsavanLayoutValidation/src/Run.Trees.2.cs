@@ -534,7 +534,7 @@ internal sealed partial class Run
 
             int n = t.Members.Length;
 
-            if (PlanPlace(t.Node, t.Place) == Frames.Side.Trunk || string.Equals(t.Declared.Topology, "bus", StringComparison.Ordinal))
+            if (PlanPlace(t.Node, t.Place!.Value) == Model.Frames.Side.Bottom || string.Equals(t.Declared.Topology, "bus", StringComparison.Ordinal))
             {
                 // On a trunk or a bus the free members are linked together, and each of them
                 // is ordered before every constrained member.
@@ -599,6 +599,16 @@ internal sealed partial class Run
                 _meter.Charge(1L);
                 s3[i] = spine[i];
             }
+
+            // Dist is the rank of the split point where a member's private ink starts, nearest the
+            // anchor first; Tie puts a member that turns there before one running straight on.
+            int Dist(int i)
+            {
+                for (int k = 0; k < t.SplitPoints.Length; k++)
+                    if (t.SplitPoints[k].Distance == t.Private[i] && t.SplitPoints[k].At == t.PrivateAt[i]) return k;
+                return t.SplitPoints.Length;
+            }
+            int Tie(int i) => OnAlong(t, i);
 
             // The ordering uses Dist first, then Tie, then the member id by ordinal comparison.
             // This makes the order total, so the chain below is deterministic.

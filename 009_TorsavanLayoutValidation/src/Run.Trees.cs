@@ -23,8 +23,8 @@ internal sealed partial class Run
         int flowSign = BandFlowSign(bus);
         // Outward is nonzero only when the place's outward direction runs across the flow; it
         // keeps just that component as +1 or -1, and zero refuses the group below.
-        int outward = VerticalFlow == (PlaceF32.Outward(place).dx != 0)
-            ? (VerticalFlow ? PlaceF32.Outward(place).dx : PlaceF32.Outward(place).dy) : 0;
+        int outward = VerticalFlow == (PlaceF32.Outward(place).X != 0)
+            ? (VerticalFlow ? PlaceF32.Outward(place).X : PlaceF32.Outward(place).Y) : 0;
         var mem = InputSized.Array<string>(_meter, n, "Run.incoming.names");
         var pathList = InputSized.Array<P[]>(_meter, n, "Run.incoming.paths");
         var js = InputSized.Array<P>(_meter, n, "Run.incoming.junctions");

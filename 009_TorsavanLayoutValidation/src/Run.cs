@@ -92,7 +92,7 @@ internal sealed partial class Run
     private Dictionary<string, TreeInfo>? _twinOf;
     private GrowthList<TreeInfo>? _validTrees;
     private const int TreeMemberLimit = 16;
-    private GrowthList<(int A, int B, P Key)>? _crossingKeys;
+    private GrowthList<(int Component, int At, P Where)>? _crossingKeys;
     private Dictionary<string, int>? _routeIndex;
     private HashSet<string>? _around;
     private DeclaredLayout _layout;

@@ -12,7 +12,7 @@ internal sealed class ValidationMeter(long budget, CancellationToken cancellatio
     public bool Cancelled { get; private set; }
     public bool Exhausted { get; private set; }
 
-    public void Charge(long k)
+    public void Charge(long k = 1)
     {
         Poll();
         // An overspend drains the budget to zero before stopping, so every later Charge also

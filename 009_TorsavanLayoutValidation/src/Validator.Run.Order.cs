@@ -114,7 +114,7 @@ internal sealed partial class Run
                 var gap = sign > 0 ? X.Sub(low[row + 1], high[row]) : X.Sub(low[row], high[row + 1]);
                 if (gap < NodeGap)
                 {
-                    Bad(ValidationRule.RowBandSpacing, "rows " + row.ToString(CultureInfo.InvariantCulture) + " and "
+                    Bad(ValidationRule.GridRowBandsOverlap, "rows " + row.ToString(CultureInfo.InvariantCulture) + " and "
                         + (row + 1).ToString(CultureInfo.InvariantCulture) + (d.Fold == null ? "" : " of band " + shipped.ToString(CultureInfo.InvariantCulture))
                         + " are " + X.S(gap) + " apart along the flow; row bands keep " + X.S(NodeGap),
                         first);
@@ -537,14 +537,14 @@ internal sealed partial class Run
             // Icons are square: the stated width and height must both equal the stated size.
             if (shipSize != expected.Size || shipWidth != shipSize || shipHeight != shipSize)
             {
-                Bad(ValidationRule.IconSize, "node " + id + " states an icon of " + shipSize + " (box " + shipWidth + " x "
+                Bad(ValidationRule.IconSizeMismatch, "node " + id + " states an icon of " + shipSize + " (box " + shipWidth + " x "
                     + shipHeight + "); the policy gives " + expected.Size + " at the drawn font " + Drawn(bound.Drawn.FontPt)
                     + " on the drawn box " + iconWidth + " x " + iconHeight, id);
             }
 
             if (shipX != expected.X || shipY != expected.Y)
             {
-                Bad(ValidationRule.IconPlacement, "node " + id + "'s icon lies at (" + shipX + ", " + shipY
+                Bad(ValidationRule.IconGapViolated, "node " + id + "'s icon lies at (" + shipX + ", " + shipY
                     + "); the product's group centring puts it at (" + expected.X + ", " + expected.Y
                     + "), one gap from the label", id);
             }
