@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Torsavan.Layout.Scoring;
+using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
 using Xunit;
 
@@ -11,7 +12,8 @@ public class LayoutValidationTests
 
     // A TopDown request of 100 x 50 nodes with 12 pt text "t" on a 960 x 540 slide whose inner rectangle is
     // the slide less 20 all round.
-    private static AdmittedContext Admit((string Id, string Kind)[] nodes, (string Id, string From, string To)[] edges)
+    private static AdmittedContext Admit((string Id, string Kind)[] nodes, (string Id, string From, string To)[] edges,
+        JsonArray? obstacles = null)
     {
         JsonObject Text() => new() { ["text"] = "t", ["font"] = new JsonObject { ["family"] = "Arial", ["sizePt"] = 12 } };
         var request = new JsonObject
@@ -27,6 +29,7 @@ public class LayoutValidationTests
                 ["edges"] = new JsonArray([.. edges.Select(e => (JsonNode)new JsonObject
                     { ["id"] = e.Id, ["from"] = e.From, ["to"] = e.To, ["direction"] = "Forward" })]),
                 ["direction"] = "TopDown",
+                ["obstacles"] = obstacles ?? new JsonArray(),
                 ["canvas"] = new JsonObject
                 {
                     ["slideSize"] = new JsonObject { ["width"] = 960, ["height"] = 540 },
@@ -44,16 +47,21 @@ public class LayoutValidationTests
                 Measured = new MeasuredText(10, 14, 1), MeasurementConvention = Convention, Basis = MeasurementBasis.SyntheticTest,
             })],
         };
-        var outcome = ContextAdmission.Admit(request.ToJsonString(), input);
-        Assert.True(outcome.TryGetValue(out var context), outcome.ToString());
+        var outcome = obstacles is null
+            ? ContextAdmission.Admit(request.ToJsonString(), input)
+            : ContextAdmission.Admit(request.ToJsonString(), input, DomainProfile.R7, null!, SlideObstacles.Binding);
+        Assert.True(outcome.TryGetValue(out var context), $"{outcome.Rejection}: {outcome.Detail}");
         return context;
     }
 
     private static string Drawing((string Id, double X, double Y)[] nodes, params (string Id, string From, string FromSide, string To, string ToSide, (double X, double Y)[] Points)[] routes) =>
+        Drawing(12, nodes, routes);
+
+    private static string Drawing(double fontPt, (string Id, double X, double Y)[] nodes, params (string Id, string From, string FromSide, string To, string ToSide, (double X, double Y)[] Points)[] routes) =>
         new JsonObject
         {
             ["nodes"] = new JsonArray([.. nodes.Select(n => (JsonNode)new JsonObject
-                { ["nodeId"] = n.Id, ["box"] = new JsonObject { ["x"] = n.X, ["y"] = n.Y, ["width"] = 100, ["height"] = 50 }, ["fontPt"] = 12 })]),
+                { ["nodeId"] = n.Id, ["box"] = new JsonObject { ["x"] = n.X, ["y"] = n.Y, ["width"] = 100, ["height"] = 50 }, ["fontPt"] = fontPt })]),
             ["lanes"] = new JsonArray(),
             ["routes"] = new JsonArray([.. routes.Select(r => (JsonNode)new JsonObject
             {
@@ -77,5 +85,89 @@ public class LayoutValidationTests
         Assert.True(outcome.IsValidated, outcome.ToString());
         Assert.Contains("identity", outcome.Validated!.ChecksRun);
         Assert.Equal(64, outcome.Validated.Identity.Length);
+    }
+
+    [Theory]
+    [InlineData("end", ValidationRule.EndAtPlace, "e")]
+    [InlineData("missing", ValidationRule.Identity, "b")]
+    [InlineData("font", ValidationRule.Identity, "a")]
+    [InlineData("outside", ValidationRule.InnerRectangle, "a")]
+    [InlineData("diagonal", ValidationRule.RouteShape, "e")]
+    public void A_drawing_that_breaks_a_rule_is_refused_naming_the_rule_and_its_objects(string fault, ValidationRule rule, string named)
+    {
+        var context = Admit([("a", "1"), ("b", "2")], [("e", "a", "b")]);
+        (string, double, double)[] nodes = fault switch
+        {
+            "missing" => [("a", 100, 40)],
+            "outside" => [("a", 0, 40), ("b", 100, 140)],
+            _ => [("a", 100, 40), ("b", 100, 140)],
+        };
+        (double, double)[] points = fault switch
+        {
+            "end" => [(150, 90), (150, 130)],
+            "outside" => [(50, 90), (50, 115), (150, 115), (150, 140)],
+            "diagonal" => [(150, 90), (140, 140)],
+            _ => [(150, 90), (150, 140)],
+        };
+        var outcome = Validate(context, Drawing(fault == "font" ? 10 : 12, nodes, ("e", "a", "Bottom", "b", "Top", points)));
+        Assert.False(outcome.IsValidated);
+        Assert.Equal(FailureKind.Invalid, outcome.Failure!.Kind);
+        Assert.Contains(outcome.Failure.Violations, v => v.Rule == rule && v.Objects.Contains(named));
+    }
+
+    [Fact]
+    public void A_request_outside_the_first_domain_is_refused_before_the_drawing_is_read()
+    {
+        var context = Admit([("a", "1"), ("b", "1")], [("e", "a", "b"), ("f", "b", "a")]);
+        var outcome = Validate(context, "not json");
+        Assert.Equal(FailureKind.OutsideDomain, outcome.Failure!.Kind);
+        Assert.Equal(ValidationRule.UnsupportedCycle, Assert.Single(outcome.Failure.Rules));
+    }
+
+    private static Torsavan.Layout.Validation.DrawnNode Node(float x, float y) => new("n", x, y, 100, 50, 12, null);
+
+    [Theory]
+    [InlineData(OrderingRelation.Above, 0, 0, 0, 50, true)]
+    [InlineData(OrderingRelation.Above, 0, 10, 0, 50, false)]
+    [InlineData(OrderingRelation.Below, 0, 100, 0, 50, true)]
+    [InlineData(OrderingRelation.LeftOf, 0, 0, 100, 0, true)]
+    [InlineData(OrderingRelation.RightOf, 0, 0, 100, 0, false)]
+    [InlineData(OrderingRelation.SameRow, 300, 0.5, 0, 0, true)]
+    [InlineData(OrderingRelation.SameRow, 300, 1, 0, 0, false)]
+    [InlineData(OrderingRelation.SameColumn, 0.25, 300, 0, 0, true)]
+    public void Ordering_relations_are_met_on_the_exact_box_edges(OrderingRelation relation, float tx, float ty, float ax, float ay, bool met) =>
+        Assert.Equal(met, OrderingCheck.Met(relation, Node(tx, ty), Node(ax, ay)));
+
+    [Fact]
+    public void Keepouts_leave_the_maximal_rectangles_clear_of_each_grown_obstacle()
+    {
+        var obstacle = new JsonArray(new JsonObject
+        {
+            ["id"] = "o1", ["bounds"] = new JsonObject { ["x"] = 400, ["y"] = 200, ["width"] = 100, ["height"] = 100 },
+        });
+        var context = Admit([("a", "1")], [], obstacle);
+        var recount = UsableAreaValidator.Recompute(context, 1_000_000, CancellationToken.None);
+        Assert.Null(recount.Refusal);
+        // Four strips around the obstacle grown by its 8 pt clearance: left, right, above and below, none meeting it.
+        Assert.Equal(4, recount.Rectangles.Length);
+        foreach (var r in recount.Rectangles)
+            Assert.True(r.MaxX <= Dyadic.FromInteger(392) || r.MinX >= Dyadic.FromInteger(508) || r.MaxY <= Dyadic.FromInteger(192) || r.MinY >= Dyadic.FromInteger(308), r.ToString());
+        Assert.Equal(Enumerable.Range(0, 4), recount.Rectangles.Select(r => r.Index));
+    }
+
+    [Fact]
+    public void A_usable_area_is_refused_when_the_declared_rectangle_is_not_the_recomputed_one()
+    {
+        var obstacle = new JsonArray(new JsonObject
+        {
+            ["id"] = "o1", ["bounds"] = new JsonObject { ["x"] = 400, ["y"] = 200, ["width"] = 100, ["height"] = 100 },
+        });
+        var context = Admit([("a", "1")], [], obstacle);
+        var recount = UsableAreaValidator.Recompute(context, 1_000_000, CancellationToken.None);
+        var declared = recount.Rectangles[0] with { Index = 1 };
+        var (outcome, _, rectangle) = UsableAreaValidator.Validate(context, declared, Drawing([("a", 30, 30)]), 14f,
+            DrawingConvention.V45R4, ValidationCapability.FirstDomain, 1_000_000, CancellationToken.None);
+        Assert.Null(rectangle);
+        Assert.Equal(ValidationRule.UsableRectangleNotRecomputed, Assert.Single(outcome.Failure!.Rules));
     }
 }
