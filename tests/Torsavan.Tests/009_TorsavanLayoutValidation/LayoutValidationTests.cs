@@ -13,7 +13,7 @@ public class LayoutValidationTests
     // A TopDown request of 100 x 50 nodes with 12 pt text "t" on a 960 x 540 slide whose inner rectangle is
     // the slide less 20 all round.
     private static AdmittedContext Admit((string Id, string Kind)[] nodes, (string Id, string From, string To)[] edges,
-        JsonArray? obstacles = null)
+        JsonArray? obstacles = null, string? label = null)
     {
         JsonObject Text() => new() { ["text"] = "t", ["font"] = new JsonObject { ["family"] = "Arial", ["sizePt"] = 12 } };
         var request = new JsonObject
@@ -27,7 +27,10 @@ public class LayoutValidationTests
                 })]),
                 ["lanes"] = new JsonArray(),
                 ["edges"] = new JsonArray([.. edges.Select(e => (JsonNode)new JsonObject
-                    { ["id"] = e.Id, ["from"] = e.From, ["to"] = e.To, ["direction"] = "Forward" })]),
+                {
+                    ["id"] = e.Id, ["from"] = e.From, ["to"] = e.To, ["direction"] = "Forward",
+                    ["label"] = label is null ? null : new JsonObject { ["text"] = label, ["font"] = new JsonObject { ["family"] = "Arial", ["sizePt"] = 10 } },
+                })]),
                 ["direction"] = "TopDown",
                 ["obstacles"] = obstacles ?? new JsonArray(),
                 ["canvas"] = new JsonObject
@@ -45,7 +48,11 @@ public class LayoutValidationTests
             {
                 Kind = CarrierKind.Node, Id = n.Id, Width = 100, Height = 50, Text = "t", FontFamily = "Arial", FontSizePt = 12,
                 Measured = new MeasuredText(10, 14, 1), MeasurementConvention = Convention, Basis = MeasurementBasis.SyntheticTest,
-            })],
+            }).Concat(label is null ? [] : edges.Select(e => new CarrierRecordInput
+            {
+                Kind = CarrierKind.EdgeLabel, Id = e.Id, Width = 30, Height = 14, Text = label, FontFamily = "Arial", FontSizePt = 10, Wrap = "NoWrap",
+                Measured = new MeasuredText(20, 12, 1), MeasurementConvention = Convention, Basis = MeasurementBasis.SyntheticTest,
+            }))],
         };
         var outcome = obstacles is null
             ? ContextAdmission.Admit(request.ToJsonString(), input)
@@ -169,5 +176,20 @@ public class LayoutValidationTests
             DrawingConvention.V45R4, ValidationCapability.FirstDomain, 1_000_000, CancellationToken.None);
         Assert.Null(rectangle);
         Assert.Equal(ValidationRule.UsableRectangleNotRecomputed, Assert.Single(outcome.Failure!.Rules));
+    }
+
+    [Theory]
+    [InlineData(135, 125, null)]
+    [InlineData(300, 300, "far")]
+    [InlineData(151, 125, "on the ink")]
+    public void Labels_sit_on_their_carrier(double x, double y, string? fault)
+    {
+        var context = Admit([("a", "1"), ("b", "1")], [("e", "a", "b")], label: "yes");
+        var drawing = JsonNode.Parse(Drawing([("a", 100, 40), ("b", 100, 190)], ("e", "a", "Bottom", "b", "Top", [(150, 90), (150, 190)])))!;
+        drawing["labels"] = new JsonArray(new JsonObject
+            { ["edgeId"] = "e", ["box"] = new JsonObject { ["x"] = x, ["y"] = y, ["width"] = 30, ["height"] = 14 }, ["fontPt"] = 10 });
+        var outcome = Validate(context, drawing.ToJsonString());
+        if (fault is null) Assert.True(outcome.IsValidated, outcome.ToString());
+        else Assert.Contains(ValidationRule.LabelCarrier, outcome.Failure!.Rules);
     }
 }
