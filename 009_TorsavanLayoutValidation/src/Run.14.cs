@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Dyadic = Torsavan.Layout.Solver.Dyadic;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -147,10 +146,10 @@ internal sealed partial class Run
 		// Forward sites are always a bus. Left and right sites are a bus only when the record asks
 		// for one and the geometry passes AcrossBus. Every other site is a spine. A lane-bus that
 		// is admitted replaces this expectation below.
-		var topology = site == Side.Forward || (site is Side.Left or Side.Right) && string.Equals(t.Topology, "bus", StringComparison.Ordinal) && AcrossBus(t, place) ? "bus" : "spine";
+		var topology = site == Side.Bottom || (site is Side.Left or Side.Right) && string.Equals(t.Topology, "bus", StringComparison.Ordinal) && AcrossBus(t, place) ? "bus" : "spine";
 		var bus = (string.Equals(t.Topology, "lane-bus", StringComparison.Ordinal) || lanedTrunk) && LaneBusAdmitted(t, site);
 		if (!bus && !string.Equals(t.Topology, topology, StringComparison.Ordinal))
-			Bad(ValidationRule.MultiwayTopology, $"multiway tree {id} records the topology {t.Topology ?? "(none)"}; " +
+			Bad(ValidationRule.MultiwayTreeShape, $"multiway tree {id} records the topology {t.Topology ?? "(none)"}; " +
 				$"a tree at its decision's plan {site?.ToString() ?? "unmapped"} site is a {topology}", id);
 		if (t.TrackFamily == null)
 		{
@@ -163,7 +162,7 @@ internal sealed partial class Run
 		}
 		if (!SplitAnchor(t.NodeId))
 			Bad(ValidationRule.MultiwayTreeShape, $"multiway tree {id} is anchored at {t.NodeId}, which is not a decision", id);
-		if (site == null || site == Side.Back) Bad(ValidationRule.MultiwayTreeShape,
+		if (site == null || site == Side.Top) Bad(ValidationRule.MultiwayTreeShape,
 			$"multiway tree {id} leaves its decision's flow-start side, which never carries a forward departure", id);
 		var n = t.Members.Length;
 		if (n < 2) Bad(ValidationRule.TreeRecord, $"multiway tree {id} has {n} member(s); at least two are needed", id);
@@ -291,7 +290,7 @@ internal sealed partial class Run
 		var reach = TerminalReach();
 		// After sorting, points[0] is the nearest split, so its distance is the trunk length.
 		if (points.Length > 0 && points[0].Distance < reach)
-			Bad(ValidationRule.MultiwayTrunkReach, $"the trunk of {id} is {X.S(points[0].Distance)} long, from the anchor to its first split point " +
+			Bad(ValidationRule.MultiwayTreeShape, $"the trunk of {id} is {X.S(points[0].Distance)} long, from the anchor to its first split point " +
 				$"{points[0].At}; at least {X.S(reach)} is needed", id);
 		// the spacing between nested split points along their shared ink: each point is compared with the
 		// nearest earlier point whose member range contains its own
@@ -307,7 +306,7 @@ internal sealed partial class Run
 				// Only the nearest enclosing point is compared. A wide enough gap ends the search
 				// without a finding.
 				if (gap >= JunctionSpacing) break;
-				Bad(ValidationRule.MultiwaySplitSpacing, $"split points {points[k].At} and {points[i].At} of {id} are {X.S(gap)} apart along the shared ink; at least 19 are needed", id);
+				Bad(ValidationRule.MultiwayTreeShape, $"split points {points[k].At} and {points[i].At} of {id} are {X.S(gap)} apart along the shared ink; at least 19 are needed", id);
 				break;
 			}
 		foreach (var sp in points) FamilyJunctionInRegion(t, ValidationRule.MultiwayTreeShape, sp.At, true);
