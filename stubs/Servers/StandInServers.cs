@@ -16,6 +16,7 @@ public static class StandInServers
         app.MapSentryEnvelopes();
         app.MapAiGateway();
         app.MapRelay();
+        app.MapSignIn();
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
