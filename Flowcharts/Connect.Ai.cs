@@ -52,9 +52,8 @@ public sealed partial class Connect
 
         var gateway = new Uri(_settings.GatewayBaseUrl);
         var relay = new Uri(string.IsNullOrWhiteSpace(_settings.RelayBaseUrl) ? _settings.GatewayBaseUrl : _settings.RelayBaseUrl);
-        // The bearer goes only to the configured gateway and relay.
-        bool Permits(Uri? uri) => uri is not null && (Uri.Compare(uri, gateway, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
-                                                      || Uri.Compare(uri, relay, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0);
+        // The bearer goes only to the configured gateway and relay (over HTTP or their WebSocket).
+        bool Permits(Uri? uri) => uri is not null && (uri.Authority == gateway.Authority || uri.Authority == relay.Authority);
         var tokens = new CachingBearerTokenProvider(ct => SignInAsync(gateway, ct));
         HttpClient Client(Uri address) =>
             new(new BearerTokenHandler(tokens, Permits) { InnerHandler = new HttpClientHandler() }) { BaseAddress = address };

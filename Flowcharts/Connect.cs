@@ -72,8 +72,11 @@ public sealed partial class Connect
         foreach (var stream in _streams.Values) stream.Cancel();
         StopAi();
         Log.Information("[Connect] disconnected (mode {Mode})", removeMode);
-        SentryBootstrap.FlushOnExit();
-        _observability?.Shutdown();
+        if (_observability is not null)
+        {
+            SentryBootstrap.FlushOnExit();
+            _observability.Shutdown();
+        }
         Log.CloseAndFlush();
     }
 

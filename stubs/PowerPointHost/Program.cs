@@ -4,9 +4,9 @@
 // time, and writes one JSON line for each thing the add-in hands back:
 //   {"type":..., "id":..., "payload":...}  a pane message, as the task pane posts it: streams
 //                                          (IsBridgeStream) go to HandleBridgeStream, the rest to
-//                                          HandleBridgeRequest; {"type":"$cancel","payload":{"id"}}
-//                                          cancels a stream.
-//   {"type":"$shapes"}                     prints the active slide's shapes (after running streams end).
+//                                          HandleBridgeRequest, each after the streams before it
+//                                          end; {"type":"$cancel","payload":{"id"}} cancels a stream.
+//   {"type":"$shapes"}                     prints the active slide's shapes.
 //   {"call":"<bridge method>","args":[...]} a bridge call forwarded by stubs/TaskPaneHost; answered
 //                                          {"result":...} or {"error":...}; a sink argument is given as
 //                                          the string "$sink" (one sink object for every call).
@@ -59,9 +59,10 @@ while ((line = Console.ReadLine()) != null)
 
     var type = (string?)message["type"] ?? "";
     if (type == "$cancel") { connect.CancelBridgeStream((string)message["payload"]!["id"]!); continue; }
+    // A session runs in order: each pane message waits for the streams before it.
+    Task.WaitAll(running.Values.Select(r => r.Task).ToArray(), TimeSpan.FromMinutes(2));
     if (type == "$shapes")
     {
-        Task.WaitAll(running.Values.Select(r => r.Task).ToArray(), TimeSpan.FromMinutes(2));
         Print(Shapes(application));
         continue;
     }

@@ -44,7 +44,7 @@ internal sealed class ConnectSession : IDisposable
     }
 
     /// <summary>The pane side: records every callback the add-in makes.</summary>
-    public sealed class Sink
+    public class Sink
     {
         public readonly ConcurrentQueue<string> Responses = new();
         public readonly ConcurrentQueue<(string Kind, string Id, string? Json)> Frames = new();

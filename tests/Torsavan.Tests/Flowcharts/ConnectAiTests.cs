@@ -1,0 +1,110 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Flowcharts;
+using Microsoft.AspNetCore.Builder;
+using Torsavan.StandInServers;
+using Xunit;
+
+namespace Torsavan.Tests.FlowchartsStart;
+
+public sealed class ConnectAiTests : IAsyncLifetime
+{
+    private readonly WebApplication _servers = StandInServers.StandInServers.Start(0);
+    private ConnectSession _session = null!;
+
+    public Task InitializeAsync()
+    {
+        _session = new ConnectSession(new Settings(_servers.BaseAddress(), _servers.BaseAddress(), ""));
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        _session.Dispose();
+        await _servers.DisposeAsync();
+    }
+
+    private async Task<List<(string Kind, string Id, string? Json)>> Stream(string type, string prompt, Action<string>? onChunk = null)
+    {
+        var pane = onChunk is null ? _session.Pane : new CancellingSink(onChunk);
+        _session.Connect.HandleBridgeStream(new JsonObject
+        {
+            ["type"] = type, ["id"] = "s1", ["payload"] = new JsonObject { ["prompt"] = prompt },
+        }.ToJsonString(), pane);
+        var sink = (ConnectSession.Sink)pane;
+        await sink.Ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        return sink.Frames.ToList();
+    }
+
+    [Fact]
+    public async Task An_ai_turn_edits_the_slides_document_and_ends_with_its_stop_chunk()
+    {
+        var frames = await Stream("aiGenerateMermaidStream", "Draw: Order -> Paid? -> Ship");
+
+        Assert.Equal("done", frames[^1].Kind);
+        var chunks = frames.Where(f => f.Kind == "chunk").Select(f => JsonNode.Parse(f.Json!)!).ToList();
+        Assert.Equal(["addNodes", "addEdges"], chunks.Where(c => (string?)c["kind"] == "tool").Select(c => (string?)c["name"]));
+        var stop = chunks[^1];
+        Assert.Equal(("stop", "applied", 2), ((string?)stop["kind"], (string?)stop["transactionOutcome"], (int?)stop["newRevision"]));
+        Assert.Empty(stop["rejectedOps"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task A_cancelled_turn_ends_with_an_error_frame()
+    {
+        var frames = await Stream("aiGenerateMermaidStream", "Draw: A -> B", _ => _session.Connect.CancelBridgeStream("s1"));
+        Assert.Equal(("error", "cancelled"), (frames[^1].Kind, frames[^1].Json));
+    }
+
+    [Fact]
+    public async Task An_allowance_refusal_ends_the_turn_with_its_refusal()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_servers.BaseAddress() + "/") };
+        var token = (string?)(await (await http.PostAsync("v1/auth/token", null)).Content.ReadFromJsonAsync<JsonObject>())!["token"];
+        var spend = new HttpRequestMessage(HttpMethod.Post, "v1/messages")
+        {
+            Content = JsonContent.Create(new JsonObject
+            {
+                ["max_tokens"] = 1,
+                ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = new string('x', 760_000) }),
+            }),
+        };
+        spend.Headers.Add("Authorization", "Bearer " + token);
+        spend.Headers.Add("X-LLM-Product", "flowcharts");
+        (await http.SendAsync(spend)).EnsureSuccessStatusCode();
+
+        var frames = await Stream("aiGenerateMermaidStream", "Draw: A -> B");
+        var stop = JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!;
+        Assert.Equal(("ai_allowance_reached", "rejected"), ((string?)stop["refusalCode"], (string?)stop["transactionOutcome"]));
+    }
+
+    [Fact]
+    public async Task The_relay_is_offered_the_refine_tools_and_its_calls_edit_the_document()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_servers.BaseAddress() + "/") };
+        JsonObject? session = null;
+        for (var i = 0; i < 200 && session is null; i++, await Task.Delay(50))
+            session = (await http.GetFromJsonAsync<JsonArray>("v1/relay/sessions"))!.OfType<JsonObject>().FirstOrDefault(s => (bool)s["open"]!);
+        Assert.Contains("fc_add_nodes", session!["toolNames"]!.AsArray().Select(n => (string?)n));
+
+        var answer = await (await http.PostAsJsonAsync($"v1/relay/sessions/{session["sessionId"]}/mcp", new JsonObject
+        {
+            ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call",
+            ["params"] = new JsonObject { ["name"] = "fc_add_nodes", ["arguments"] = JsonNode.Parse("""{"nodes":[{"kind":"process","label":"Ship"}]}""") },
+        })).Content.ReadFromJsonAsync<JsonObject>();
+        Assert.False((bool)answer!["result"]!["isError"]!);
+
+        var frames = await Stream("aiRefineMermaidStream", "Add: Pack -> Ship");
+        Assert.Equal(3, (int?)JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!["newRevision"]);
+    }
+
+    /// <summary>A pane sink that hands every chunk to a callback as well.</summary>
+    private sealed class CancellingSink(Action<string> onChunk) : ConnectSession.Sink
+    {
+        public new void Chunk(string type, string id, string json)
+        {
+            base.Chunk(type, id, json);
+            onChunk(json);
+        }
+    }
+}
