@@ -24,7 +24,7 @@ namespace Flowcharts;
 /// </summary>
 public sealed partial class Connect
 {
-    private readonly InMemoryDocumentStore _documents = new();
+    private readonly DocumentHistory _documents = new(new InMemoryDocumentStore());
     private readonly AiBehaviors _behaviors = new();
     private ServiceProvider? _ai;
     private TorsavanMcpServer? _mcp;
@@ -39,6 +39,7 @@ public sealed partial class Connect
         var version = typeof(Connect).Assembly.GetName().Version?.ToString() ?? "0";
         var services = new ServiceCollection()
             .AddSingleton<IDocumentStore>(_documents)
+            .AddSingleton<IUndoRedoHost>(_documents)
             .AddSingleton<IChangeEventSink>(new NoOpChangeEventSink());
         services.AddTorsavanAiMcpServer(o =>
         {

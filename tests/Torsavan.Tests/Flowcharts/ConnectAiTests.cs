@@ -26,7 +26,7 @@ public sealed class ConnectAiTests : IAsyncLifetime
 
     private async Task<List<(string Kind, string Id, string? Json)>> Stream(string type, string prompt, Action<string>? onChunk = null)
     {
-        var pane = onChunk is null ? _session.Pane : new CancellingSink(onChunk);
+        var pane = onChunk is null ? new ConnectSession.Sink() : new CancellingSink(onChunk);
         _session.Connect.HandleBridgeStream(new JsonObject
         {
             ["type"] = type, ["id"] = "s1", ["payload"] = new JsonObject { ["prompt"] = prompt },
@@ -47,6 +47,16 @@ public sealed class ConnectAiTests : IAsyncLifetime
         var stop = chunks[^1];
         Assert.Equal(("stop", "applied", 2), ((string?)stop["kind"], (string?)stop["transactionOutcome"], (int?)stop["newRevision"]));
         Assert.Empty(stop["rejectedOps"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task The_models_undo_and_redo_step_through_the_slides_document_history()
+    {
+        static string? Hash(List<(string Kind, string Id, string? Json)> frames) =>
+            (string?)JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!["newLogicalHash"];
+        var drawn = Hash(await Stream("aiGenerateMermaidStream", "Draw: A -> B"));
+        Assert.Equal("", Hash(await Stream("aiRefineMermaidStream", "undo")));
+        Assert.Equal(drawn, Hash(await Stream("aiRefineMermaidStream", "redo")));
     }
 
     [Fact]
