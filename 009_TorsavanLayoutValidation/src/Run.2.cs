@@ -265,8 +265,9 @@ internal sealed partial class Run {
 				Off(ValidationRule.UnsupportedCycle, "edge " + edge.Id.Value + " is a self-loop on " + edge.From.Value, [edge.Id.Value]);
 			}
 		}
-		if (Capability == ValidationCapability.NaturalReturns
-			|| ValidationCapabilities.Fourth(Capability)) {
+		// natural-returns/1 stands in every capability past the first domain: link-compact-lanes/1
+		// to /3 name it in their texts as /4 does.
+		if (Capability != ValidationCapability.FirstDomain) {
 			// A self-loop is already reported as a cycle, so the wider cycle search is skipped
 			// when one was seen.
 			if (!sawSelfLoop) {

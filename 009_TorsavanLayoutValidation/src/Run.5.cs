@@ -100,7 +100,7 @@ sealed partial class Run
                 signs[i] = want;
                 if (b.Sign != want)
                 {
-                    Bad(ValidationRule.FoldRecord, "band " + i + " records sign " + b.Sign + "; rebuilt from the request's direction and the boundary forms it is " + want, ["fold"]);
+                    Bad(ValidationRule.FoldSign, "band " + i + " records sign " + b.Sign + "; rebuilt from the request's direction and the boundary forms it is " + want, ["fold"]);
                 }
                 // The transform follows the recorded sign, not the rebuilt one, so a band whose
                 // sign is wrong but consistent with its transform is reported only once.
@@ -323,7 +323,7 @@ sealed partial class Run
                 // The comparison is strict: bands whose padded boxes merely touch still fail.
                 if (!(boxes[i].X2 < boxes[i + 1].X1))
                 {
-                    Bad(ValidationRule.FoldMonotone, "band " + i + "'s box ends at " + X.S(boxes[i].X2)
+                    Bad(ValidationRule.FoldOrder, "band " + i + "'s box ends at " + X.S(boxes[i].X2)
                         + " on the band axis and band " + (i + 1) + "'s starts at "
                         + X.S(boxes[i + 1].X1), ["fold"]);
                 }
