@@ -671,6 +671,7 @@ internal sealed partial class Run
         this._treeOf = InputSized.Map<TreeInfo>(this._meter, this._routes.Count, "Run.trees.members");
         this._validTrees = new GrowthList<TreeInfo>(this._meter, "Run.trees.valid");
         this._incomingPartitions = d.IncomingPartitions;
+        this.SharedCaptions(d);
         if (d.Trees.Length == 0)
         {
             return;

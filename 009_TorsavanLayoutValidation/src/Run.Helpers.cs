@@ -46,10 +46,12 @@ internal sealed partial class Run
         return true;
     }
 
-    /// <summary>Rebuilds one declared tree from its members' routes by its kind. The comb kinds
-    /// (Fork, Join) have no rebuild here and are refused as a record this validator cannot check.</summary>
+    /// <summary>Rebuilds one declared tree from its members' routes by its kind; a kind no rebuild
+    /// reads is refused as a record this validator cannot check.</summary>
     private TreeInfo? Rebuild(DrawnTree t, bool twice) => t.Kind switch
     {
+        "Fork" or "Join" => CombRebuild(t, twice),
+        "Split" or "FanIn" => FamilyRebuild(t, twice),
         "Bus" => BusRebuild(t, twice),
         "IncomingGroup" => IncomingGroupRebuild(t, twice),
         "ProcessFork" => ProcessForkRebuild(t, twice),

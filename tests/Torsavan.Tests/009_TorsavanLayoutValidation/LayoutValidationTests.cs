@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Torsavan.Tests.LayoutValidation;
 
-public class LayoutValidationTests
+public partial class LayoutValidationTests
 {
     private const string Convention = "test/measure/1";
 
