@@ -1,0 +1,55 @@
+using System.Text.Json.Nodes;
+using Torsavan.Layout.Scoring;
+using Torsavan.Layout.Validation;
+using Xunit;
+
+namespace Torsavan.Tests.LayoutValidation;
+
+public partial class LayoutValidationTests
+{
+    private static ValidationOutcome Validate(AdmittedContext context, string drawing, ValidationCapability capability) =>
+        AdomainValidator.Validate(context, drawing, 14f, DrawingConvention.V45R4, capability, 10_000_000, CancellationToken.None);
+
+    // A multiway split at d's Bottom place (250, 90): both members run down the trunk and part at the split
+    // point, e1 toward b and e2 toward c, unless the fault anchors it at a process, sends both to one target or
+    // parts them before the terminal reach.
+    [Theory]
+    [InlineData("process", "which is not a decision")]
+    [InlineData("target", "shares its target")]
+    [InlineData("short", "the trunk of")]
+    public void A_multiway_split_is_refused_outside_its_shape(string fault, string reason)
+    {
+        var context = Admit([("d", fault == "process" ? "1" : "2"), ("b", "1"), ("c", "1")],
+            [("e1", "d", "b"), ("e2", "d", fault == "target" ? "b" : "c")]);
+        double split = fault == "short" ? 95 : 110;
+        var drawing = JsonNode.Parse(Drawing([("d", 200, 40), ("b", 100, 200), ("c", 300, 200)],
+            ("e1", "d", "Bottom", "b", "Top", [(250, 90), (250, split), (150, split), (150, 200)]),
+            ("e2", "d", "Bottom", fault == "target" ? "b" : "c", fault == "target" ? "Right" : "Top",
+                fault == "target" ? [(250, 90), (250, split), (260, split), (260, 225), (200, 225)] : [(250, 90), (250, split), (350, split), (350, 200)])))!;
+        drawing["mergeTrees"] = new JsonArray(new JsonObject
+        {
+            ["treeId"] = "MultiwaySplit:d:Bottom", ["kind"] = "MultiwaySplit", ["nodeId"] = "d", ["place"] = "Bottom",
+            ["members"] = new JsonArray("e1", "e2"), ["junctions"] = new JsonArray(), ["segments"] = new JsonArray(),
+            ["family"] = "multiway-split/1", ["topology"] = "bus", ["trackFamily"] = "multiway-tracks/1",
+        });
+        var outcome = Validate(context, drawing.ToJsonString(), ValidationCapability.LinkCompactLanes4Structural);
+        Assert.Contains(outcome.Failure!.Violations, v => v.Rule == ValidationRule.MultiwayTreeShape && v.Detail.Contains(reason));
+    }
+
+    // uniform-scale/1: the drawing declares its enlargement and the unscaled drawing; it is refused outside
+    // link-compact-lanes/4, off the ladder, and where its numbers are not the unscaled ones shrunk.
+    [Theory]
+    [InlineData(ValidationCapability.FirstDomain, 1.25, ValidationRule.UniformScaleOutOfScope)]
+    [InlineData(ValidationCapability.LinkCompactLanes4, 3, ValidationRule.UniformScaleFactor)]
+    [InlineData(ValidationCapability.LinkCompactLanes4, 1.25, ValidationRule.UniformScaleMismatch)]
+    public void A_uniform_scale_is_refused_off_its_ladder_or_its_unscaled_drawing(ValidationCapability capability, double enlargement, ValidationRule rule)
+    {
+        var context = Admit([("a", "1"), ("b", "1")], [("e", "a", "b")]);
+        var unscaled = Drawing([("a", 100, 40), ("b", 100, 140)], ("e", "a", "Bottom", "b", "Top", [(150, 90), (150, 140)]));
+        // The outer drawing repeats the unscaled one instead of shrinking it by the enlargement.
+        var drawing = JsonNode.Parse(unscaled)!;
+        drawing["uniformScale"] = new JsonObject { ["enlargement"] = enlargement, ["drawing"] = JsonNode.Parse(unscaled) };
+        var outcome = Validate(context, drawing.ToJsonString(), capability);
+        Assert.Equal(rule, Assert.Single(outcome.Failure!.Rules));
+    }
+}
