@@ -52,4 +52,33 @@ public partial class LayoutValidationTests
         var outcome = Validate(context, drawing.ToJsonString(), capability);
         Assert.Equal(rule, Assert.Single(outcome.Failure!.Rules));
     }
+    // fold/2 with two bands, a in band 0 and b in band 1 across a serpentine boundary, e the turn between them;
+    // each fault breaks one part of the record or the drawing the record is rebuilt from.
+    [Theory]
+    [InlineData("family", ValidationRule.FoldRecord)]
+    [InlineData("sign", ValidationRule.FoldSign)]
+    [InlineData("twice", ValidationRule.FoldPartition)]
+    [InlineData("overlap", ValidationRule.FoldOrder)]
+    public void A_fold_is_refused_where_its_record_or_bands_break_the_reading(string fault, ValidationRule rule)
+    {
+        var context = Admit([("a", "1"), ("b", "1")], [("e", "a", "b")]);
+        var drawing = JsonNode.Parse(fault == "overlap"
+            ? Drawing([("a", 100, 40), ("b", 150, 200)], ("e", "a", "Bottom", "b", "Bottom", [(150, 90), (150, 120), (200, 120), (200, 250)]))
+            : Drawing([("a", 100, 40), ("b", 300, 40)], ("e", "a", "Bottom", "b", "Bottom", [(150, 90), (150, 110), (350, 110), (350, 90)])))!;
+        JsonObject Band(int index, string node, int sign, string form, double x) => new()
+        {
+            ["index"] = index, ["nodes"] = new JsonArray(node), ["sign"] = sign, ["form"] = form,
+            ["planOrigin"] = new JsonObject { ["x"] = x, ["y"] = 40 }, ["transform"] = sign > 0 ? "identity" : "flow-mirror",
+        };
+        var second = Band(1, "b", fault == "sign" ? 1 : -1, "serpentine", 300);
+        if (fault == "twice") second["nodes"] = new JsonArray("b", "a");
+        drawing["fold"] = new JsonObject
+        {
+            ["family"] = fault == "family" ? "fold/1" : "fold/2", ["reading"] = "fold-reading/2",
+            ["bands"] = new JsonArray(Band(0, "a", 1, "none", 100), second),
+            ["turns"] = new JsonArray(new JsonObject { ["edgeId"] = "e", ["fromBand"] = 0, ["toBand"] = 1, ["shape"] = "end-around" }),
+        };
+        var outcome = Validate(context, drawing.ToJsonString(), ValidationCapability.LinkCompactLanes4);
+        Assert.Contains(rule, outcome.Failure!.Rules);
+    }
 }
