@@ -81,4 +81,20 @@ public partial class LayoutValidationTests
         var outcome = Validate(context, drawing.ToJsonString(), ValidationCapability.LinkCompactLanes4);
         Assert.Contains(rule, outcome.Failure!.Rules);
     }
+    // loose-bands/1: x is loose, a and b stand in lane L (x 200 to 500); a loose node lies outside every lane, at
+    // least 8 from them, and a lane node inside its lane.
+    [Theory]
+    [InlineData("loose inside", "x", "loose node x spans")]
+    [InlineData("lane outside", "a", "lane node a lies outside every lane")]
+    public void Loose_nodes_stand_outside_the_lanes_and_lane_nodes_inside(string fault, string named, string reason)
+    {
+        var context = Admit([("a", "1"), ("b", "1"), ("x", "1")], [("e", "a", "b")], loose: true);
+        double ax = fault == "lane outside" ? 40 : 300, xx = fault == "loose inside" ? 300 : 40;
+        var drawing = JsonNode.Parse(Drawing([("a", ax, 40), ("b", 300, 140), ("x", xx, 300)],
+            ("e", "a", "Bottom", "b", "Top", [(ax + 50, 90), (ax + 50, 115), (350, 115), (350, 140)])))!;
+        drawing["lanes"] = new JsonArray(new JsonObject
+            { ["laneId"] = "L", ["bounds"] = new JsonObject { ["x"] = 200, ["y"] = 20, ["width"] = 300, ["height"] = 500 } });
+        var outcome = Validate(context, drawing.ToJsonString(), ValidationCapability.LinkCompactLanes4);
+        Assert.Contains(outcome.Failure!.Violations, v => v.Rule == ValidationRule.LooseMembership && v.Objects.Contains(named) && v.Detail.Contains(reason));
+    }
 }

@@ -13,19 +13,26 @@ public partial class LayoutValidationTests
     // A TopDown request of 100 x 50 nodes with 12 pt text "t" on a 960 x 540 slide whose inner rectangle is
     // the slide less 20 all round.
     private static AdmittedContext Admit((string Id, string Kind)[] nodes, (string Id, string From, string To)[] edges,
-        JsonArray? obstacles = null, string? label = null)
+        JsonArray? obstacles = null, string? label = null, bool loose = false)
     {
         JsonObject Text() => new() { ["text"] = "t", ["font"] = new JsonObject { ["family"] = "Arial", ["sizePt"] = 12 } };
+        // Under loose the nodes named x... are loose, the rest stand in lane L.
+        JsonObject Placed(string id, JsonObject node)
+        {
+            if (loose && id.StartsWith('x')) node["loose"] = new JsonObject { ["authoredTopLeft"] = new JsonObject { ["x"] = 40, ["y"] = 40 } };
+            else if (loose) node["laneId"] = "L";
+            return node;
+        }
         var request = new JsonObject
         {
             ["intent"] = new JsonObject
             {
-                ["nodes"] = new JsonArray([.. nodes.Select(n => (JsonNode)new JsonObject
+                ["nodes"] = new JsonArray([.. nodes.Select(n => (JsonNode)Placed(n.Id, new JsonObject
                 {
                     ["id"] = n.Id, ["kind"] = n.Kind, ["text"] = Text(),
                     ["sizePolicy"] = new JsonObject { ["kind"] = "authoredFloor", ["floor"] = new JsonObject { ["width"] = 40, ["height"] = 20 } },
-                })]),
-                ["lanes"] = new JsonArray(),
+                }))]),
+                ["lanes"] = loose ? new JsonArray(new JsonObject { ["id"] = "L", ["orientation"] = "Vertical" }) : new JsonArray(),
                 ["edges"] = new JsonArray([.. edges.Select(e => (JsonNode)new JsonObject
                 {
                     ["id"] = e.Id, ["from"] = e.From, ["to"] = e.To, ["direction"] = "Forward",
@@ -54,7 +61,8 @@ public partial class LayoutValidationTests
                 Measured = new MeasuredText(20, 12, 1), MeasurementConvention = Convention, Basis = MeasurementBasis.SyntheticTest,
             }))],
         };
-        var outcome = obstacles is null
+        var outcome = loose ? ContextAdmission.Admit(request.ToJsonString(), input, DomainProfile.R7, null!, null!, null!, LooseBands.Binding)
+            : obstacles is null
             ? ContextAdmission.Admit(request.ToJsonString(), input)
             : ContextAdmission.Admit(request.ToJsonString(), input, DomainProfile.R7, null!, SlideObstacles.Binding);
         Assert.True(outcome.TryGetValue(out var context), $"{outcome.Rejection}: {outcome.Detail}");
