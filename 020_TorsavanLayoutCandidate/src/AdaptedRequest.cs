@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Sizes;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Serialization;
 using Torsavan.Layout.Optimizer;
 
 namespace Torsavan.Layout.Candidate;

@@ -7,7 +7,6 @@ using static Torsavan.Layout.Candidate.Values;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

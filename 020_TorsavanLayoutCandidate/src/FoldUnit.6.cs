@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Torsavan.Layout.Analysis;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Inputs;
 
 namespace Torsavan.Layout.Candidate;
 

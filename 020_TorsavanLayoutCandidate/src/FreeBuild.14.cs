@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Torsavan.Layout;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.State;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Text.Json;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Graphs;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics.Expressions;
-using Torsavan.Layout.Scoring.LayoutMetrics;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -2,8 +2,6 @@ namespace Torsavan.Layout.Candidate;
 
 using System.Linq;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.ValueObjects;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Numerics;
 using System.Security.Cryptography;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Grids;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Assets;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;

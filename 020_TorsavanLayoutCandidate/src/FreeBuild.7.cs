@@ -1,6 +1,5 @@
 using System;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Elements;
 using Torsavan.Layout.Model.Frames;
 
 namespace Torsavan.Layout.Candidate;

@@ -1,13 +1,9 @@
 using System.Globalization;
-using Torsavan.Layout.Geometry;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Shapes;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Validation;
 
 namespace Torsavan.Layout.Candidate;
 

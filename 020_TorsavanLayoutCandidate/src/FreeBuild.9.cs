@@ -1,7 +1,6 @@
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 

@@ -1,10 +1,8 @@
 using System.Globalization;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
-using Torsavan.Layout.Solver.Drawing;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -2,7 +2,6 @@ namespace Torsavan.Layout.Candidate;
 
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using Torsavan.Layout.Numerics;
 
 /// <summary>
 /// Result of the lane-row check for one pool: its direction and size, and one entry per fold form

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Numerics;
-using Torsavan.Layout.Model.Flow;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;

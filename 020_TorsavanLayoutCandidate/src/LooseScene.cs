@@ -5,7 +5,6 @@ using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Inv = Torsavan.Layout.Model.Inv;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -2,12 +2,8 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Text;
 
-using Torsavan.Layout.Model.Diagram;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
-using Torsavan.Layout.Optimizer.Hardened;
-using Torsavan.Layout.Optimizer.Loose;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Aesthetics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;

@@ -1,5 +1,4 @@
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Semantics;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -1,10 +1,6 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Object;
-using Torsavan.Layout.Model.Relation;
-using Torsavan.Layout.Model.Semantic;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using M = Torsavan.Layout.Model;
 

@@ -5,7 +5,6 @@ using System.Linq;
 namespace Torsavan.Layout.Candidate;
 
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Catalogue;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Solver;

@@ -3,12 +3,8 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using Torsavan.Layout.Diagnostics;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Graph;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Structural;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;

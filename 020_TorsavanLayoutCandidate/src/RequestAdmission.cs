@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Kernel;
 
 /// <summary><para>
 /// The admission stage: ingest, structural checks, then canonicalization. The first check that

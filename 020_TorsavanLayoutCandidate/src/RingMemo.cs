@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using Torsavan.Layout;
-using Torsavan.Layout.Model.Constraints;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.State;
 using Torsavan.Layout.Scoring;
 using static Torsavan.Layout.Candidate.ArrangementAdmission;
 

@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using System.Globalization;
-using Torsavan.Layout.Model.Diagnostics;
-using Torsavan.Layout.Model.Edit;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;

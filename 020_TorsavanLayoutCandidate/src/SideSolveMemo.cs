@@ -1,5 +1,4 @@
 using System;
-using Torsavan.Layout.Model.Execution;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Semantics;
 
 namespace Torsavan.Layout.Candidate;
 

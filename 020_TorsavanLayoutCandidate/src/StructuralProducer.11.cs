@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Numerics;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics.Diagnostics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 namespace Torsavan.Layout.Candidate;

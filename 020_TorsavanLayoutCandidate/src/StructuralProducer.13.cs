@@ -1,22 +1,10 @@
 namespace Torsavan.Layout.Candidate;
 
 using System.Collections.Immutable;
-using Torsavan.Layout.Model.Disclosure;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Graph;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Intent;
-using Torsavan.Layout.Model.Layout;
-using Torsavan.Layout.Model.Projection;
-using Torsavan.Layout.Model.Provenance;
-using Torsavan.Layout.Model.Route;
-using Torsavan.Layout.Model.Snapshot;
-using Torsavan.Layout.Model.Visibility;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
-using Torsavan.Layout.Optimizer.Single;
 using Torsavan.Layout.Scoring;
-using Torsavan.Layout.Scoring.Support;
 using Torsavan.Layout.Solver;
 
 public static partial class StructuralProducer

@@ -3,11 +3,8 @@ using System.Collections.Immutable;
 namespace Torsavan.Layout.Candidate;
 
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Diagnostics;
-using Torsavan.Layout.Model.Error;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 

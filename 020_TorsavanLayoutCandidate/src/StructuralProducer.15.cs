@@ -9,7 +9,6 @@ using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Validation;
 
 namespace Torsavan.Layout.Candidate;
 

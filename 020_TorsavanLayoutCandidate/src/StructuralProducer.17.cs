@@ -1,10 +1,6 @@
 using System.Collections.Immutable;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Assessment;
-using Torsavan.Layout.Model.Geometry;
-using Torsavan.Layout.Model.Graph;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Solver;
 using static Torsavan.Layout.Candidate.Geometry;

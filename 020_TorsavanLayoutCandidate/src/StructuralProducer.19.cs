@@ -1,4 +1,3 @@
-using Inv = Torsavan.Layout.Model.Validation.Inv;
 using Assignment = System.Collections.Generic.IReadOnlyDictionary<(Torsavan.Layout.Model.Identity.NodeId, Torsavan.Layout.Model.Identity.EdgeId), Torsavan.Layout.Model.Frames.Side>;
 
 namespace Torsavan.Layout.Candidate;
@@ -6,8 +5,6 @@ namespace Torsavan.Layout.Candidate;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Validation;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

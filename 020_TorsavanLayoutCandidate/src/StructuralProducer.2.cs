@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 

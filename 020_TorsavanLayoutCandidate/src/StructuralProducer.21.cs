@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
 using System.Text.Json;
-using Torsavan.Layout.Judgment;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 

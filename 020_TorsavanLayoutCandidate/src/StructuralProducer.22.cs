@@ -1,12 +1,9 @@
 using System.Runtime.CompilerServices;
 using Torsavan.Layout.Candidate;
-using Torsavan.Layout.Model.Carrier;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using OptContext = Torsavan.Layout.Model.Optimization.OptimizationContext;
-using Rect = Torsavan.Layout.Model.Geometry.RectInt;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Numerics;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

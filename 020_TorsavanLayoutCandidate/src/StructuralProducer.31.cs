@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;

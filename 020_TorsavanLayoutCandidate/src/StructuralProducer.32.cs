@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Enums;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Scoring;

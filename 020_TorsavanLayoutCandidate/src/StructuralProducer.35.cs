@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -1,4 +1,3 @@
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Solver;

@@ -1,7 +1,6 @@
 namespace Torsavan.Layout.Candidate;
 
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Relations;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

@@ -1,10 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using Torsavan.Layout.Model.Construction;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Outcome;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Declarations;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;

@@ -3,13 +3,8 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Graph;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Numbers;
-using Torsavan.Layout.Model.Solution;
-using Torsavan.Layout.Model.Value;
 using Torsavan.Layout.Optimizer;
-using Torsavan.Layout.Optimizer.Native;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

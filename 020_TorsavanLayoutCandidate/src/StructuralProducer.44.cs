@@ -1,9 +1,6 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Artifact;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Layout;
-using Torsavan.Layout.Model.Route;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;

@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Endpoints;
-using Torsavan.Layout.Model.Geometry;
-using Torsavan.Layout.Model.Changes;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Documents;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Numerics;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -4,9 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

@@ -1,13 +1,9 @@
 using System.Linq;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Canon;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Units.Ladder;
-using Torsavan.Layout.Units.Pendant;
 
 namespace Torsavan.Layout.Candidate;
 

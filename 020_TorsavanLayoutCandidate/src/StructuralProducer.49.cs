@@ -6,10 +6,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Scene;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Solver.Multiway;
 
 namespace Torsavan.Layout.Candidate;
 

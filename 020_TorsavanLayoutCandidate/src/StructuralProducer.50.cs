@@ -3,7 +3,6 @@ namespace Torsavan.Layout.Candidate;
 using System.Collections.Immutable;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 

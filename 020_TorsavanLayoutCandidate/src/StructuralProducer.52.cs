@@ -1,16 +1,7 @@
-using Torsavan.Layout.Computation;
-using Torsavan.Layout.DSL.Points;
-using Torsavan.Layout.Model.Diagram;
-using Torsavan.Layout.Model.Edges;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Nodes;
-using Torsavan.Layout.Numerics;
-using Torsavan.Layout.Optimizer.Compaction;
-using Torsavan.Layout.Optimizer.Search;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Solver.Passes;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Requests;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Solver;
-using Inv = Torsavan.Layout.Model.Inv;
 
 namespace Torsavan.Layout.Candidate;
 

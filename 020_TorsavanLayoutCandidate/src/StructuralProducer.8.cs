@@ -1,9 +1,6 @@
 using System.Collections.Immutable;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Specification;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
