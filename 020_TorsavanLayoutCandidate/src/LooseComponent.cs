@@ -13,7 +13,7 @@ public sealed record LooseComponent(
     ImmutableArray<NodeId> Members,
     ImmutableArray<EdgeId> Links,
     ImmutableArray<EdgeId> Attachments,
-    NodeId Neighbour,
+    NodeId? Neighbour,
     int AttachedEnd,
     ImmutableArray<LooseBand> Options)
 {

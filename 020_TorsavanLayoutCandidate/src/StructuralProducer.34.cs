@@ -15,10 +15,6 @@ public static partial class StructuralProducer
 {
     private sealed partial class Run
     {
-        private readonly AdaptedRequest _a; private readonly StageBudget _b; private readonly DomainRequest _req;
-        private readonly Dyadic _d;
-        private List<Item> _items;
-        private readonly Dictionary<NodeId, (Dyadic W, Dyadic H)> _half;
 
         /// <returns>The clearance the walls demand of the solved skeleton, counts, and the first violation's account.</returns>
         private (ClearanceDemand Next, string Why, int N, int Total, string FirstAccount) Clearances(

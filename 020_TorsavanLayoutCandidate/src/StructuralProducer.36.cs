@@ -61,12 +61,12 @@ public static partial class StructuralProducer
             // Items are ordered by lane, then kind, then ordinal id, so the joint solve sees the
             // same input order on every run.
             var items = _items.Where(it => it.BorderTerm).OrderBy(it => it.Lane, IntOrder).ThenBy(it => it.KindOrder, IntOrder).ThenBy(it => it.Id, StringComparer.Ordinal)
-                .Select(it => new BorderItem(it.Id, it.Lane, Value(it.XLow, x), Value(it.XHigh, x), it.Inset)).ToList();
+                .Select(it => new BorderItem((uint)it.Lane, it.Id, Value(it.XLow, x), Value(it.XHigh, x), it.Inset)).ToList();
             var sol = JointBorders(_inner.MinX, _inner.MaxX, _headerMin, items, tCentred, _b);
             if (sol.Outcome is { } failOutcome) throw new Failure(failOutcome, sol.Detail);
             Note("translation interval", sol.Low.ToFractionString() + " to " + sol.High.ToFractionString());
             // The borders are copied into a new array for the caller.
-            return (sol.T, sol.Borders.AsSpan().ToArray(), sol.Clamped);
+            return (sol.Translation, sol.Values.AsSpan().ToArray(), sol.ClampFired);
         }
     }
 }

@@ -350,7 +350,7 @@ public static partial class StructuralProducer
             }
         }
 
-        internal sealed class ColumnLinks
+        internal sealed class ColumnLinksScope
         {
             public System.Collections.Generic.List<int> all;
             public System.Collections.Generic.List<System.ValueTuple<int, int, string>> left;

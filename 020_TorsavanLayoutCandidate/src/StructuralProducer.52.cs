@@ -43,10 +43,6 @@ public static partial class StructuralProducer
 			+ (Sinks.IsEmpty ? "" : "; sink-rows/1 for " + string.Join(", ", Sinks.Select(s => s.Value)));
 	}
 
-	public sealed record BorderItem(string Id, int Lane, Dyadic Low, Dyadic High, Dyadic Inset);
-
-	public sealed record BorderSolution(string Outcome, string Detail,
-		Dyadic Low, Dyadic High, Dyadic T, bool Clamped, ImmutableArray<Dyadic> Borders);
 
 	internal readonly record struct ArrangementEntry(ArrangementKind Kind, NodeId Node, int Choice, NodeId? Second = null);
 
