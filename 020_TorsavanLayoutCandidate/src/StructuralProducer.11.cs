@@ -54,9 +54,6 @@ public static partial class StructuralProducer
 
     private static readonly Side[] RoleSideOrder = [Side.Flow, Side.Right, Side.Back, Side.Left];
 
-    private static string CountOfKind(ArrangementKind k, ref lq arrangement)
-        => Inv.S(arrangement.beyond.Count(e => e.Kind == k));
-
     /// The four sites an end node offers an incoming connection, its four
     /// working sides, as the incoming vector's alphabet has it: back, right,
     /// left, flow.
