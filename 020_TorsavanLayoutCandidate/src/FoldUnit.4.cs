@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Numerics;
 using System.Globalization;
 using System.Security.Cryptography;
-using static Torsavan.Layout.Candidate.Vocabulary;
-using static Torsavan.Layout.Candidate.Values;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
@@ -379,7 +377,7 @@ public sealed partial class FoldUnit
         diag["fold"] = "fold/2 with fold-reading/2: composition " + c + ", k " + k + ", cuts " + string.Join(",", c.Cuts.Select(x => x.ToString(CultureInfo.InvariantCulture))) + ", signs " + string.Join(",", sign.Select(s => s > 0 ? "+" : "-")) + ", turns " + string.Join(", ", doubled.Select(t => t.Edge.Value + " " + t.Shape)) + ", turn score " + boundary.ToFractionString() + ", ports " + string.Join(",", flowPorts.Select(x => x ? "flow" : "side")) + ", gutters " + string.Join(",", gutters) + ", band boxes " + string.Join("; ", bands.Select(p => p.OX.ToFractionString() + "," + p.OY.ToFractionString() + " " + p.Width.ToFractionString() + " x " + p.Height.ToFractionString())) + (TwoTurnException ? ", two-turn exception family" : "");
         // The plan is marked serpentine as soon as any band has a negative sign, and aligned
         // otherwise.
-        FoldPlan plan = new(bandOf.Select(kv => new KeyValuePair<NodeId, int>(kv.Key, kv.Value)), k, sign.Any(s => s < 0) ? FoldForm.Serpentine : FoldForm.Aligned, null);
+        FoldPlan plan = new(bandOf.Select(kv => new KeyValuePair<NodeId, int>(kv.Key, kv.Value)), k, sign.Any(s => s < 0) ? FoldForm.Serpentine : FoldForm.Newspaper, null);
         // Form entries are shifted by one, with "none" for band 0, so that they line up with the
         // signs and offsets of each band.
         var structural = new StructuralFold([.. sign], ["none", .. c.Forms], [.. bands.Select(x => (x.OX, x.OY))], [.. doubled]);

@@ -7,7 +7,6 @@ using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using static Torsavan.Layout.Model.Arithmetic.Canonical;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -4,7 +4,6 @@ using Torsavan.Layout;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
-using static Torsavan.Layout.Candidate.ArrangementAdmission;
 
 namespace Torsavan.Layout.Candidate;
 

@@ -3,7 +3,6 @@ using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Solver;
-using static Torsavan.Layout.Candidate.Geometry;
 using static Torsavan.Layout.Candidate.StructuralProducer;
 
 namespace Torsavan.Layout.Candidate;

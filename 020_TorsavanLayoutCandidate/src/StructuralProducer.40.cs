@@ -161,7 +161,7 @@ public static partial class StructuralProducer
                 // On a bus, low arms take sign -1 and high arms +1, so they fan to opposite sides
                 // of the trunk. On a spine both follow the site's outward sign.
                 s.Low.Add(NewMember(shape.Low[i],
-                    last ? (shape.LowContinues ? MultiwayKind.Continue : MultiwayKind.End) : MultiwayKind.Arm,
+                    last ? (shape.LowContinues ? MultiwayKind.Continue : MultiwayKind.Corner) : MultiwayKind.Drop,
                     bus ? -1 : outSign, i));
             }
 
@@ -169,7 +169,7 @@ public static partial class StructuralProducer
             {
                 bool last = i == shape.High.Length - 1;
                 s.High.Add(NewMember(shape.High[i],
-                    last ? (shape.HighContinues ? MultiwayKind.Continue : MultiwayKind.End) : MultiwayKind.Arm,
+                    last ? (shape.HighContinues ? MultiwayKind.Continue : MultiwayKind.Corner) : MultiwayKind.Drop,
                     1, i));
             }
 

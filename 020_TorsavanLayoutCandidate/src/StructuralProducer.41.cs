@@ -29,7 +29,7 @@ public static partial class StructuralProducer
             // vertical spine beside it.
             if (structure.Site == 0)
             {
-                if (member.Kind == MultiwayKind.Straight)
+                if (member.Kind == MultiwayKind.Direct)
                 {
                     var below = new Term(from, HH(from));
                     Dyadic rise = Leg(Sub(Sub(y[to], HH(to)), TermY(below, y)), labelH, start, end);
@@ -39,7 +39,7 @@ public static partial class StructuralProducer
                 }
 
                 Term bus = BusOf(structure);
-                if (member.Kind is MultiwayKind.Through or MultiwayKind.Terminal)
+                if (member.Kind is MultiwayKind.Through or MultiwayKind.Drop)
                 {
                     Dyadic drop = Leg(Sub(Sub(y[to], HH(to)), TermY(bus, y)), labelH, start, end);
                     var (a0, a1) = Centred(new Term(through ? from : to, Zero), labelW);
@@ -73,7 +73,7 @@ public static partial class StructuralProducer
             // The cross position is moved by half the target width toward the source, so the run
             // stops at the target's near edge.
             Dyadic cross = Add(CrossOf(structure.Decision, MultiwayVar.Cross(to)), sign > 0 ? -HW(to) : HW(to));
-            if (member.Kind == MultiwayKind.Straight)
+            if (member.Kind == MultiwayKind.Direct)
             {
                 Dyadic edge = sign > 0 ? HW(from) : -HW(from);
                 Dyadic run = Leg(sign > 0 ? Sub(cross, edge) : Sub(edge, cross), labelW, start, end);
@@ -82,7 +82,7 @@ public static partial class StructuralProducer
                 return (a0, a1, b0, b1, 0, run);
             }
 
-            if (member.Kind is MultiwayKind.Through or MultiwayKind.Terminal)
+            if (member.Kind is MultiwayKind.Through or MultiwayKind.Drop)
             {
                 Dyadic run = Leg(sign > 0 ? Sub(cross, spine) : Sub(spine, cross), labelW, start, end);
                 var (a0, a1) = Along(new Term(from, spine), sign, run, labelW);

@@ -37,7 +37,7 @@ public static partial class StructuralProducer
 
             // A node variable carries its own node's term; every other variable term
             // waits for its defining row, which succeeds before a read.
-            private Term? Resolve(MultiwayVar x) => x.Kind == MultiwayVarKind.Node
+            private Term? Resolve(MultiwayVar x) => x.Kind == MultiwayVarKind.Flow
                 ? new Term(x.Node, Zero)
                 : _defined.TryGetValue(x, out var t) ? t : (Term?)null;
 
