@@ -88,7 +88,7 @@ public static class ContextAdapter
             return AdaptOutcome.Refuse(AdaptRefusal.UnsupportedObstacle, $"obstacle {request.Obstacles.Keys.OrderBy(k => k, ObstacleId.Ordinal).First().Value}");
         // A top-to-bottom or bottom-to-top direction expects lanes recorded as "Vertical"; any
         // other direction expects "Horizontal".
-        var vertical = request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        var vertical = request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
 
         // Lanes, joined by authored id. A lane reorientation reading that is not derived
         // refuses the bundle whole. A lane whose orientation disagrees with the direction is

@@ -89,7 +89,7 @@ public static class EffectiveLanes
 
         var request = context.Request;
         var map = request.Map;
-        bool vertical = map.Direction is FlowDirection.Up or FlowDirection.Down;
+        bool vertical = map.Direction is FlowDirection.BottomUp or FlowDirection.TopDown;
 
         // The padded orientation is the one the flow direction reads, and each lane must be
         // authored in the crossing native orientation. For example, an Up flow reads lanes as

@@ -108,7 +108,7 @@ public sealed class LooseScene
 
     /// <summary>True when the map stacks the bands along the slide X axis.</summary>
     private static bool StackingIsX(FrameMap map) =>
-        map.Direction is FlowDirection.North or FlowDirection.South;
+        map.Direction is FlowDirection.BottomUp or FlowDirection.TopDown;
 
     /// <summary>
     /// Builds the scene for the context's band assignment rank: the loose nodes' and edges' floor

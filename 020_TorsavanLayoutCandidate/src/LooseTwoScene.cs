@@ -347,7 +347,7 @@ public sealed partial class LooseTwoScene
 
     /// <summary>Whether the map stacks along the x axis.</summary>
     private static bool StackingIsX(FrameMap map) =>
-        map.Direction == FlowDirection.LeftToRight || map.Direction == FlowDirection.RightToLeft;
+        map.Direction == FlowDirection.LeftRight || map.Direction == FlowDirection.RightLeft;
 
     /// <summary>The smallest <c>k</c> with <c>2^k &gt;= n</c>.</summary>
     private static int CeilLog2(int n) => n <= 1 ? 0 : 32 - System.Numerics.BitOperations.LeadingZeroCount((uint)(n - 1));

@@ -228,7 +228,7 @@ public static class PlacementRules
                 var label = key + ":" + (int)band!["index"]!;
                 // Fold bands count as steered only under a horizontal flow. In a vertical flow a
                 // negative fold band always counts against.
-                if (steered != null && key == "fold" && direction is FlowDirection.Right or FlowDirection.Left)
+                if (steered != null && key == "fold" && direction is FlowDirection.LeftRight or FlowDirection.RightLeft)
                     steered.Add(label);
                 foreach (JsonNode node in band["nodes"]?.AsArray() ?? new JsonArray())
                     bandOf[(string)node!] = (label, (int)band["sign"]!);
@@ -263,8 +263,8 @@ public static class PlacementRules
                 bends.Add(route);
             }
         }
-        bool flowIsY = direction is FlowDirection.Down or FlowDirection.Up;
-        int expected = direction is FlowDirection.Down or FlowDirection.Right ? 1 : -1;
+        bool flowIsY = direction is FlowDirection.TopDown or FlowDirection.BottomUp;
+        int expected = direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1 : -1;
         foreach (var (v, w) in forward)
         {
             bool hasV = bandOf.TryGetValue(v.Value, out var bv);
@@ -312,8 +312,8 @@ public static class PlacementRules
         var drawn = drawing.Nodes;
         int n = drawn.Length;
         if (n == 0) return (false, 0);
-        bool y = direction is FlowDirection.Down or FlowDirection.Up;
-        double sign = direction is FlowDirection.Down or FlowDirection.Right ? 1d : -1d;
+        bool y = direction is FlowDirection.TopDown or FlowDirection.BottomUp;
+        double sign = direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1d : -1d;
         var ids = new Dictionary<string, int>(n, StringComparer.Ordinal);
         var cx = new double[n];
         var cy = new double[n];
@@ -388,7 +388,7 @@ public static class PlacementRules
         // Rounding to two places before the > 0.5 test means a mean of 0.504 reads as 0.5 and
         // passes.
         double sourceMean = sources > 0 ? Math.Round(sum / sources, 2, MidpointRounding.ToEven) : 0d;
-        FlowDirection[] readings = [FlowDirection.Down, FlowDirection.Up, FlowDirection.Right, FlowDirection.Left];
+        FlowDirection[] readings = [FlowDirection.TopDown, FlowDirection.BottomUp, FlowDirection.LeftRight, FlowDirection.RightLeft];
         // Monotonicity of position against depth (Kendall τ-b).
         double Kendall(double[] values)
         {
@@ -416,8 +416,8 @@ public static class PlacementRules
         var tauX = Kendall(cx);
         double Tau(FlowDirection d) => d switch
         {
-            FlowDirection.Down => tauY, FlowDirection.Up => -tauY,
-            FlowDirection.Right => tauX, _ => -tauX,
+            FlowDirection.TopDown => tauY, FlowDirection.BottomUp => -tauY,
+            FlowDirection.LeftRight => tauX, _ => -tauX,
         };
         double own = Math.Round(Tau(direction), 2, MidpointRounding.ToEven);
         var best = direction;
@@ -433,7 +433,7 @@ public static class PlacementRules
         int late = 0;
         for (int i = 0; i < n; i++)
             if (hasOut[i] && !hasIn[i] && span > 0d && (rel[i] - lo) / span > 0.25) late++;
-        bool turned = (best is FlowDirection.Down or FlowDirection.Up) != y;
+        bool turned = (best is FlowDirection.TopDown or FlowDirection.BottomUp) != y;
         bool reads;
         // The detailed test is tried only for drawings that already look well oriented: a positive
         // own tau, at least 40% of pairs agreeing, sources in the first half of the flow, and no
@@ -466,13 +466,13 @@ public static class PlacementRules
         var inner = g["uniformScale"]?["drawing"]?.AsObject() ?? g;
         var along = direction switch
         {
-            FlowDirection.Down => "Down", FlowDirection.Up => "Up",
-            FlowDirection.Right => "Right", _ => "Left",
+            FlowDirection.TopDown => "Down", FlowDirection.BottomUp => "Up",
+            FlowDirection.LeftRight => "Right", _ => "Left",
         };
         var back = direction switch
         {
-            FlowDirection.Down => "Up", FlowDirection.Up => "Down",
-            FlowDirection.Right => "Left", _ => "Right",
+            FlowDirection.TopDown => "Up", FlowDirection.BottomUp => "Down",
+            FlowDirection.LeftRight => "Left", _ => "Right",
         };
         foreach (JsonNode run in inner["freePlacement"]?["runs"]?.AsArray() ?? new JsonArray())
         {
@@ -562,10 +562,10 @@ public static class PlacementRules
     /// </summary>
     private static int RunSign(string run, FlowDirection direction) => (direction, run) switch
     {
-        (FlowDirection.Down, "Down") or (FlowDirection.Up, "Up")
-            or (FlowDirection.Right, "Right") or (FlowDirection.Left, "Left") => 1,
-        (FlowDirection.Down or FlowDirection.Up, "Right") => 1,
-        (FlowDirection.Right or FlowDirection.Left, "Down") => 1,
+        (FlowDirection.TopDown, "Down") or (FlowDirection.BottomUp, "Up")
+            or (FlowDirection.LeftRight, "Right") or (FlowDirection.RightLeft, "Left") => 1,
+        (FlowDirection.TopDown or FlowDirection.BottomUp, "Right") => 1,
+        (FlowDirection.LeftRight or FlowDirection.RightLeft, "Down") => 1,
         _ => -1,
     };
 
@@ -609,7 +609,7 @@ public static class PlacementRules
         var g = JsonNode.Parse(drawing.GeometryJson)!.AsObject();
         var inner = g["uniformScale"]?["drawing"]?.AsObject() ?? g;
         int against = 0, total = 0;
-        bool across = direction is FlowDirection.Right or FlowDirection.Left;
+        bool across = direction is FlowDirection.LeftRight or FlowDirection.RightLeft;
         foreach (JsonNode band in inner["fold"]?["bands"]?.AsArray() ?? new JsonArray())
         {
             total++;
@@ -634,7 +634,7 @@ public static class PlacementRules
     public static bool TurnedAsRow(string run, FlowDirection direction)
     {
         bool against = RunSign(run, direction) < 0;
-        if (against && (direction is FlowDirection.Down or FlowDirection.Up)
+        if (against && (direction is FlowDirection.TopDown or FlowDirection.BottomUp)
             && (run is "Up" or "Down")) against = false;
         return against;
     }
@@ -667,8 +667,8 @@ public static class PlacementRules
         var drawn = drawing.Nodes;
         int n = drawn.Length;
         if (n == 0) return null;
-        bool y = direction is FlowDirection.Down or FlowDirection.Up;
-        double sign = direction is FlowDirection.Down or FlowDirection.Right ? 1d : -1d;
+        bool y = direction is FlowDirection.TopDown or FlowDirection.BottomUp;
+        double sign = direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1d : -1d;
         var ids = new Dictionary<string, int>(n, StringComparer.Ordinal);
         var rel = new double[n];
         double lo = double.MaxValue, hi = double.MinValue;
@@ -945,7 +945,7 @@ public static class PlacementRules
             int hits = 0;
             var offenders = new List<string>();
             var flow = _request.Map.Direction;
-            bool alongY = flow is FlowDirection.Down or FlowDirection.Up;
+            bool alongY = flow is FlowDirection.TopDown or FlowDirection.BottomUp;
             // Iterate the ids sorted so the offender list is deterministic.
             foreach (var u in _request.Nodes.Values.OrderBy(n => n.Id, NodeId.Ordinal))
             {
@@ -1126,8 +1126,8 @@ public static class PlacementRules
             float a, b;
             switch (_request.Map.Direction)
             {
-                case FlowDirection.Up: (a, b) = (-1f, 1f); break;
-                case FlowDirection.Left: (a, b) = (1f, -1f); break;
+                case FlowDirection.BottomUp: (a, b) = (-1f, 1f); break;
+                case FlowDirection.RightLeft: (a, b) = (1f, -1f); break;
                 // Down and Right share the default signs. The quadrant for a sink mirrors the one
                 // for a source.
                 default: (a, b) = (-1f, -1f); break;
@@ -1211,9 +1211,9 @@ public static class PlacementRules
         /// <summary>The flow's source side, in physical terms.</summary>
         private static PhysicalPlace FlowStart(FlowDirection d) => d switch
         {
-            FlowDirection.Down => PhysicalPlace.Top,
-            FlowDirection.Up => PhysicalPlace.Bottom,
-            FlowDirection.Right => PhysicalPlace.Left,
+            FlowDirection.TopDown => PhysicalPlace.Top,
+            FlowDirection.BottomUp => PhysicalPlace.Bottom,
+            FlowDirection.LeftRight => PhysicalPlace.Left,
             _ => PhysicalPlace.Right,
         };
 

@@ -372,9 +372,9 @@ public static class ReferenceDrawing
         // comes last. Any flow not named here is treated as Right.
         string[] preference = flow switch
         {
-            Torsavan.Layout.Model.Frames.FlowDirection.Down => ["Down", "Right", "Left", "Up"],
-            Torsavan.Layout.Model.Frames.FlowDirection.Up => ["Up", "Right", "Left", "Down"],
-            Torsavan.Layout.Model.Frames.FlowDirection.Left => ["Left", "Down", "Up", "Right"],
+            Torsavan.Layout.Model.Frames.FlowDirection.TopDown => ["Down", "Right", "Left", "Up"],
+            Torsavan.Layout.Model.Frames.FlowDirection.BottomUp => ["Up", "Right", "Left", "Down"],
+            Torsavan.Layout.Model.Frames.FlowDirection.RightLeft => ["Left", "Down", "Up", "Right"],
             _ => ["Right", "Down", "Up", "Left"],
         };
         foreach (string direction in preference)

@@ -223,7 +223,7 @@ public static class UsableArea
         b.Charge(n + (long)n * CeilLog2(n) + lc + (long)lc * CeilLog2(lc));
         // The flow runs vertically for the top-down and bottom-up directions, so "along" means
         // height there and width otherwise.
-        var c = context.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        var c = context.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         var poolWidth = Add(r.PoolMaxX, -r.PoolMinX);
         var poolHeight = Add(r.PoolMaxY, -r.PoolMinY);
         var alongPool = c ? poolHeight : poolWidth;
