@@ -65,7 +65,7 @@ public static class CandidateSolver {
       if (outcome is KernelInterrupted stopped) {
         return SolveOutcome.Refuse(SolveRefusal.Interrupted, stopped,
           "b1c " + stopped.Phase + " " + stopped.Reason,
-          stopped.Reason == KernelInterruptReason.Cancelled ? StageStop.Cancelled : StageStop.Budget);
+          stopped.Reason == KernelInterruptReason.Cancelled ? StageStop.Cancelled : StageStop.BudgetExhausted);
       }
       if (outcome is not Optimal optimal) {
         return SolveOutcome.Refuse(SolveRefusal.NotOptimal, outcome, outcome.GetType().Name, null);

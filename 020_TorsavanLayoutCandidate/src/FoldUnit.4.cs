@@ -277,7 +277,7 @@ public sealed partial class FoldUnit
                     false, false, false, null, true, true, true, true, true, true, true, null);
                 if (retained.Outcome == "Interrupted")
                     throw new StageBudget.StopException(default(StagePhase), b.Cancellation.IsCancellationRequested
-                        ? StageStop.Cancelled : StageStop.Exhausted);
+                        ? StageStop.Cancelled : StageStop.BudgetExhausted);
                 // A layout that bends under a licence is refused here in the same way as a missing
                 // one.
                 if (retained.Envelope is null || lay2 is null || lay2.Licensed)

@@ -173,7 +173,7 @@ public sealed partial class FoldUnit
         // Only an interrupted outcome stops the stage here; cancellation is reported apart from
         // budget exhaustion, and other refusals are left to the caller's null check.
         if (outcome.Refusal == CandidateRefusal.Interrupted)
-            throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.Budget);
+            throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
     }
 
     // The word a geometric route carries; zero-length segments and diagonals do not belong to

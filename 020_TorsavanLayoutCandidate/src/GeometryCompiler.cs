@@ -14,8 +14,8 @@ public static class GeometryCompiler
 {
 public const string Objective = "route-length/1";
 
-private static readonly VarKey PoolStart = new(Axis.Y, VarRole.PoolMin, null);
-private static readonly VarKey PoolEnd = new(Axis.Y, VarRole.PoolMax, null);
+private static readonly VarKey PoolStart = new(Axis.Y, VarRole.PoolStart, null);
+private static readonly VarKey PoolEnd = new(Axis.Y, VarRole.PoolEnd, null);
 
 public const long PairTableCapacity = 1L << 24;
 
@@ -934,7 +934,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
             if (!objSet.Contains(a) || !objSet.Contains(b) || a.Equals(b))
                 throw Refuse(CompileRefusal.UnknownObject, "crossing permission names an unknown segment");
             if (!cross.Add((a, b)))
-                throw Refuse(CompileRefusal.PairHasSeveralRelations,
+                throw Refuse(CompileRefusal.PairRelationDuplicated,
                     "crossing permitted twice for " + a + ", " + b);
         }
         var gapNames = _gap.ToDictionary(kv => kv.Key, kv => kv.Value.Name);
@@ -972,8 +972,8 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
                 // stated separation, facing either way. Crossing permission
                 // is a segment fact; there is no node-node relation to uphold.
                 if (declarations != 1 || crossing) throw Refuse(
-                    declarations == 0 ? CompileRefusal.PairHasNoRelation
-                        : CompileRefusal.PairHasSeveralRelations,
+                    declarations == 0 ? CompileRefusal.PairRelationMissing
+                        : CompileRefusal.PairRelationDuplicated,
                     "node pair " + a + ", " + b + " needs exactly one stated"
                     + " separation under the structural family, has "
                     + Inv.S(declarations + (crossing ? 1 : 0)));
@@ -986,7 +986,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
             if (!needs)
             {
                 if (declarations > 0 || crossing) throw Refuse(
-                    CompileRefusal.PairRelationForbidden,
+                    CompileRefusal.PairRelationIneligible,
                     "pair " + a + ", " + b + " (" + row + ") takes no stated relation");
                 // Nodes of two bands are ordered by the fold, not by a
                 // relation of their own.
@@ -997,13 +997,13 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
                 continue;
             }
             if (crossing && row != PairRow.SegmentSegmentPerpendicular)
-                throw Refuse(CompileRefusal.PairRelationForbidden,
+                throw Refuse(CompileRefusal.PairRelationIneligible,
                     "crossing permitted for " + a + ", " + b
                     + ", which are not perpendicular segments of different routes");
             var total = declarations + (crossing ? 1 : 0);
-            if (total == 0) throw Refuse(CompileRefusal.PairHasNoRelation,
+            if (total == 0) throw Refuse(CompileRefusal.PairRelationMissing,
                 "pair " + a + ", " + b + " (" + row + ") has no relation");
-            if (total > 1) throw Refuse(CompileRefusal.PairHasSeveralRelations,
+            if (total > 1) throw Refuse(CompileRefusal.PairRelationDuplicated,
                 "pair " + a + ", " + b + " (" + row + ") has " + Inv.S(total) + " relations");
             pairs.Add(crossing
                 ? new PairEntry(a, b, row, RelationKind.CrossingPermitted, null)
@@ -1150,11 +1150,11 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
         return PlacePoint(_req.Edge(e).To, choice.To, choice.Word.Steps[last].Axis);
     }
 
-    private static VarKey Boundary(int i) => new(Axis.X, VarRole.Boundary, Refs.Boundary(i));
+    private static VarKey Boundary(int i) => new(Axis.X, VarRole.LaneBoundary, Refs.Boundary(i));
 
-    private static VarKey HeaderVar(LaneId l) => new(Axis.Y, VarRole.HeaderExtent, Refs.Header(l));
+    private static VarKey HeaderVar(LaneId l) => new(Axis.Y, VarRole.HeaderEdge, Refs.Header(l));
 
-    private static VarKey LabelVar(EdgeId e, Axis a) => new(a, VarRole.LabelAxis, Refs.Label(e));
+    private static VarKey LabelVar(EdgeId e, Axis a) => new(a, VarRole.LabelAnchor, Refs.Label(e));
 
     private (Expr Min, Expr Max) Extent(ObjRef o, Axis a)
     {
@@ -1694,7 +1694,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
     }
 
     private VarKey SubVar(int lane, int position, int side)
-        => new(Axis.X, VarRole.SubColumn,
+        => new(Axis.X, VarRole.SubColumnBoundary,
             Refs.Boundary((lane * _fold!.BandCount + position) * 2 + side));
 
     private bool Laned => _req.Lanes.Length > 0;

@@ -195,7 +195,7 @@ public sealed partial class LaneSerpentineUnit
         {
             b.Poll();
             throw new StageBudget.StopException(StagePhase.Factory,
-                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.Exhausted);
+                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
         }
         return solution;
     }
@@ -846,7 +846,7 @@ public sealed partial class LaneSerpentineUnit
             null, null, null, null, null, null, null, null, null, null);
         if (opened.Refusal == CandidateRefusal.Interrupted)
             throw new StageBudget.StopException(default(StagePhase),
-                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.Exhausted);
+                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
         if (opened.Candidate is null)
             throw new Refused("CandidateRefused", opened.Refusal + " " + opened.Detail);
         var separations = new List<SeparationChoice>();
@@ -887,7 +887,7 @@ public sealed partial class LaneSerpentineUnit
             null, null, null, null, null, null, null, null, null, null);
         if (separated.Refusal == CandidateRefusal.Interrupted)
             throw new StageBudget.StopException(default(StagePhase),
-                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.Exhausted);
+                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
         if (separated.Candidate is null)
             throw new Refused("CandidateRefused", separated.Refusal + " " + separated.Detail);
         var candidate = separated.Candidate.WithLaneColumns(@record)

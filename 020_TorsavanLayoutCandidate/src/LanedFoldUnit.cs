@@ -472,7 +472,7 @@ public sealed partial class LanedFoldUnit
       Array.Empty<CrossingPermission>(), Array.Empty<AlignmentWindow>(), labelChoices, b, _d, ConventionProfile.R9,
       trees, null, null, null, roles, placement, null, null, null, null);
     if (first.Refusal == CandidateRefusal.Interrupted)
-      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Interrupted : StageStop.Outcome);
+      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
     if (first.Candidate == null)
       throw new Refused("CandidateRefused", first.Refusal + " " + first.Detail);
     var separations = new List<SeparationChoice>();
@@ -513,7 +513,7 @@ public sealed partial class LanedFoldUnit
       Array.Empty<AlignmentWindow>(), labelChoices, b, _d, ConventionProfile.R9,
       trees, null, null, null, roles, placement, null, null, null, null);
     if (second.Refusal == CandidateRefusal.Interrupted)
-      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Interrupted : StageStop.Outcome);
+      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
     if (second.Candidate == null)
       throw new Refused("CandidateRefused", second.Refusal + " " + second.Detail);
     var candidate = second.Candidate.WithLanedFold(record)
@@ -1306,7 +1306,7 @@ public sealed partial class LanedFoldUnit
     if (outcome is not Solution<string, string> solution)
     {
       b.Poll();
-      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Interrupted : StageStop.Outcome);
+      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
     }
     return solution;
   }
@@ -1487,7 +1487,7 @@ public sealed partial class LanedFoldUnit
     if (outcome is not Solution<string, string> solution)
     {
       b.Poll();
-      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Interrupted : StageStop.Outcome);
+      throw new StageBudget.StopException(StagePhase.Factory, b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
     }
     return solution;
   }

@@ -83,7 +83,7 @@ public sealed partial class LooseTwoScene
             // pairing.
             foreach (var p in _peers[i])
             {
-                if (Bands[Attached[p].Index] == band && vector[p] == (int)AttachmentTemplate.Plain)
+                if (Bands[Attached[p].Index] == band && vector[p] == (int)AttachmentTemplate.Straight)
                 {
                     pair = p;
                 }
@@ -250,7 +250,7 @@ public sealed partial class LooseTwoScene
 
     /// <summary>Contact-template rank within a neighbour group — flow-start first, then plain, then flow-end.</summary>
     private static int TemplateRank(AttachmentTemplate t) =>
-        t == AttachmentTemplate.Plain ? 1 : t == AttachmentTemplate.FlowStart ? 0 : 2;
+        t == AttachmentTemplate.Straight ? 1 : t == AttachmentTemplate.FlowStart ? 0 : 2;
 
     /// <summary>The plans' canonical order — ascending edge ordinal.</summary>
     private static int PlanOrder(LooseTwoPlan p, LooseTwoPlan q) =>

@@ -457,7 +457,7 @@ public static partial class StructuralProducer
         if (tree == null)
             throw new StageBudget.StopException(
                 StagePhase.Factory,
-                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.Budget);
+                b.Cancellation.IsCancellationRequested ? StageStop.Cancelled : StageStop.BudgetExhausted);
         // The spend on the tree is kept apart from the spend on the rest and passed to
         // KeptPositions.
         var treeSpent = b.Spent - start;

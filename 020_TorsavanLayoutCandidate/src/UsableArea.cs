@@ -66,13 +66,13 @@ public static class UsableArea
                 // The comparisons are strict, so a keep-out that only touches the inner
                 // rectangle's edge, or has zero width or height, meets nothing. It is reported as
                 // ignored and is never cut along.
-                var meets = X0 < inner.MaxX && X1 > inner.MinX && Y0 < inner.MaxY && Y1 > inner.MinY;
+                var meets = X0 < inner.Right && X1 > inner.X && Y0 < inner.Bottom && Y1 > inner.Y;
                 if (meets)
                 {
                     // The keep-out is clipped to the inner rectangle, so every cut it adds lies
                     // within the inner edges.
                     keepouts.Add(new UsableAreaKeepout(o.Id, o.Clearance, o.ClearanceAuthored,
-                        Max(X0, inner.MinX), Max(Y0, inner.MinY), Min(X1, inner.MaxX), Min(Y1, inner.MaxY)));
+                        Max(X0, inner.X), Max(Y0, inner.Y), Min(X1, inner.Right), Min(Y1, inner.Bottom)));
                 }
                 else
                     ignored.Add(record + ": misses the inner rectangle's interior");
@@ -83,7 +83,7 @@ public static class UsableArea
             // and 153 x 153 grid rectangles before any freedom test.
             const int ceiling = 8;
             if (keepouts.Count > ceiling)
-                return Ball(UsableAreaStop.TooManyKeepouts,
+                return Ball(UsableAreaStop.ObstacleLimitExceeded,
                     $"{keepouts.Count.ToString(CultureInfo.InvariantCulture)} foreground keep-outs meet the inner rectangle's interior, more than the declared limit of {ceiling.ToString(CultureInfo.InvariantCulture)}",
                     ImmutableArray<UsableRectangle>.Empty);
 
@@ -92,10 +92,10 @@ public static class UsableArea
             var k = 2 * keepouts.Count + 2;
             // This covers the sort of both cut lists, each of k values.
             b.Charge(2L * k * CeilLog2(k));
-            var xs = new List<Dyadic> { inner.MinX, inner.MaxX };
+            var xs = new List<Dyadic> { inner.X, inner.Right };
             xs.AddRange(keepouts.SelectMany(c => new[] { c.MinX, c.MaxX }));
             var cutsX = Distinct(xs.ToArray());
-            var ys = new List<Dyadic> { inner.MinY, inner.MaxY };
+            var ys = new List<Dyadic> { inner.Y, inner.Bottom };
             ys.AddRange(keepouts.SelectMany(c => new[] { c.MinY, c.MaxY }));
             var cutsY = Distinct(ys.ToArray());
             var xCount = cutsX.Length;
@@ -144,8 +144,8 @@ public static class UsableArea
 
             b.Charge(survivors.Count * (long)CeilLog2(survivors.Count));
             // The distance rank's reference point is the doubled inner center.
-            var cx = Add(inner.MinX, inner.MaxX);
-            var cy = Add(inner.MinY, inner.MaxY);
+            var cx = Add(inner.X, inner.Right);
+            var cy = Add(inner.Y, inner.Bottom);
             var sorted = survivors.ToArray();
             // Rank compares all four edges last, so two distinct survivors never tie. The order,
             // and with it the index each rectangle gets, depends only on the inputs.
@@ -153,7 +153,7 @@ public static class UsableArea
             b.Charge(8);
             var rectangles = sorted.Select((r, i) => new UsableRectangle(i, r.X0, r.Y0, r.X1, r.Y1))
                 .ToImmutableArray();
-            return Ball(UsableAreaStop.CompleteSet,
+            return Ball(UsableAreaStop.Found,
                 $"{rectangles.Length.ToString(CultureInfo.InvariantCulture)} maximal free rectangle(s) from {keepouts.Count.ToString(CultureInfo.InvariantCulture)} keep-out(s)",
                 rectangles);
         }
@@ -339,8 +339,8 @@ public static class UsableArea
         if (box is not { } b) return Dyadic.Zero;
         // Right slack minus left slack. For example, inner x 0..100 and box x 10..80 give (100 -
         // 80) - (10 - 0) = 10.
-        var right = Add(Add(ir.MaxX, -b.X1), -Add(b.X0, -ir.MinX));
-        var bottom = Add(Add(ir.MaxY, -b.Y1), -Add(b.Y0, -ir.MinY));
+        var right = Add(Add(ir.Right, -b.X1), -Add(b.X0, -ir.X));
+        var bottom = Add(Add(ir.Bottom, -b.Y1), -Add(b.Y0, -ir.Y));
         return Add(Abs(right), Abs(bottom));
     }
 
