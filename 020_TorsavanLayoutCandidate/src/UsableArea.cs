@@ -50,10 +50,10 @@ public static class UsableArea
                 b.Charge(2);
                 switch (o.Role)
                 {
-                    case ObstacleRole.Decoration:
+                    case ObstacleRole.Background:
                         facts.Add($"obstacle {o.Id} is background: it excludes no space and the drawing may lie over it");
                         continue;
-                    case ObstacleRole.Placeholder:
+                    case ObstacleRole.EmptyPlaceholder:
                         facts.Add($"obstacle {o.Id} is an empty {o.PlaceholderKind} placeholder: it excludes no space");
                         continue;
                 }
