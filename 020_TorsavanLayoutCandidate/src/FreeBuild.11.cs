@@ -491,9 +491,9 @@ internal sealed partial class FreeBuild
                 var order = g.Length == 3
                     ? TreeOrder(g).Select(x => _req.Edges[x].Id).ToArray().ToImmutableArray()
                     : ids;
-                // A site whose plan is P2N is recorded as a bus; every other site is recorded as a
+                // A site whose plan side is Bottom is recorded as a bus; every other site is recorded as a
                 // spine.
-                var c = new TreeChoice(false, _id[_from[i]], site, order) { Multiway = true, Topology = Plan(_sFrom[i]) == Side.P2N ? "bus" : "spine" };
+                var c = new TreeChoice(false, _id[_from[i]], site, order) { Multiway = true, Topology = Plan(_sFrom[i]) == Side.Bottom ? "bus" : "spine" };
                 trees.Add(Materializer.FreeMultiwayRecord(c, routes, _b));
 
                 // the beside-trunk partition where there is one; otherwise every member branches at the site itself

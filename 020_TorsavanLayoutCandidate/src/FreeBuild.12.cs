@@ -548,12 +548,12 @@ internal sealed partial class FreeBuild
     // either way.
     private bool StraightRoom(int u, int d)
     {
-        int g = ArrivalGate(d, Side.North);
+        int g = ArrivalGate(d, Side.Top);
         if (g < 0) return false;
         // The gate index divides back into column and row by _ny. The row gives the gate's y
         // coordinate.
         long above = _ys[g % _ny];
-        long py = Port(u, Side.South).Item2;
+        long py = Port(u, Side.Bottom).Item2;
         return PartsBeforeGate(above, py, TrunkLength(_dE));
     }
 
@@ -595,13 +595,13 @@ internal sealed partial class FreeBuild
             // Any other route attaching to either end - whatever side it takes -
             // stays past the lead's own line: a merged lead's plain ride above
             // reads its port as the run's own canvas (its up line).
-            if ((_from[j] == u && _sFrom[j] == Side.South)
-                || (_to[j] == u && _sTo[j] == Side.South)
-                || (_from[j] == d && _sFrom[j] == Side.North)
-                || (_to[j] == d && _sTo[j] == Side.North)) return;
+            if ((_from[j] == u && _sFrom[j] == Side.Bottom)
+                || (_to[j] == u && _sTo[j] == Side.Bottom)
+                || (_from[j] == d && _sFrom[j] == Side.Top)
+                || (_to[j] == d && _sTo[j] == Side.Top)) return;
         }
-        _sFrom[far] = Side.South;
-        _sTo[far] = Side.North;
+        _sFrom[far] = Side.Bottom;
+        _sTo[far] = Side.Top;
     }
 
     // One trial route with the rules' side extensions on, until the drawing no

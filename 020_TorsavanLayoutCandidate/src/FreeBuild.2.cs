@@ -42,7 +42,7 @@ internal sealed partial class FreeBuild
                 case Side.Left:
                     _padLo[1, _col[t]] = System.Math.Max(_padLo[1, _col[t]], _arrive);
                     break;
-                case Side.Down:
+                case Side.Bottom:
                     _padHi[0, Hg(_run[t], _row[t] + 1)] = System.Math.Max(_padHi[0, Hg(_run[t], _row[t] + 1)], _arrive);
                     break;
                 default:
@@ -66,7 +66,7 @@ internal sealed partial class FreeBuild
                     case Side.Left:
                         Raise(_padLo, 1, _col[u], _dE + _lw[e] + 19456);
                         break;
-                    case Side.Down:
+                    case Side.Bottom:
                         Raise(_padHi, 0, Hg(_run[u], _row[u] + 1), _dE + _lh[e] + 19456);
                         break;
                     default:
@@ -145,8 +145,8 @@ internal sealed partial class FreeBuild
             _b.Step();
             if (at.TryGetValue((_run[v], _row[v] + 1, _col[v]), out int below))
             {
-                int down = LineAt(v, Side.Down);
-                int up = LineAt(below, Side.Up);
+                int down = LineAt(v, Side.Bottom);
+                int up = LineAt(below, Side.Top);
                 // Only two distinct lines need a second track; one line running straight down
                 // between the two nodes is found at both ends and passes the check.
                 if (down >= 0 && up >= 0 && down != up && _th[Hg(_run[v], _row[v] + 1)] < 2)
@@ -183,9 +183,9 @@ internal sealed partial class FreeBuild
                     _tv[0] = System.Math.Max(_tv[0], 1);
                 if (side == Side.Right && _col[v] == _cols - 1)
                     _tv[_cols] = System.Math.Max(_tv[_cols], 1);
-                if (side == Side.Up && _row[v] == 0)
+                if (side == Side.Top && _row[v] == 0)
                     _th[Hg(_run[v], 0)] = System.Math.Max(_th[Hg(_run[v], 0)], 1);
-                if (side == Side.Down && _row[v] == _way[_run[v]].Rows - 1)
+                if (side == Side.Bottom && _row[v] == _way[_run[v]].Rows - 1)
                 {
                     int g = Hg(_run[v], _way[_run[v]].Rows);
                     _th[g] = System.Math.Max(_th[g], 1);
@@ -478,7 +478,7 @@ internal sealed partial class FreeBuild
         {
             Side.Left => (-1.0, 0.0),
             Side.Right => (1.0, 0.0),
-            Side.Up => (0.0, -1.0),
+            Side.Top => (0.0, -1.0),
             _ => (0.0, 1.0),
         };
         // The cost ranges from 0 when the side points straight at the other node to 2 when it

@@ -518,7 +518,7 @@ sealed partial class FreeBuild
             // The same wall is grown twice; the non-short-circuit or keeps both Add calls running.
             return Add(_tv, wall) | Add(_tv, wall);
         }
-        if (_why == "no room for the label" && _path[e] is { Count: 2 } fold && fold[0].R == fold[1].R && Math.Abs(_col[a] - _col[b]) == 1)
+        if (_why == "no room for the label" && _path[e] is { Count: 2 } fold && fold[0].Y == fold[1].Y && Math.Abs(_col[a] - _col[b]) == 1)
         {
             int wall = Math.Max(_col[a], _col[b]);
             return Add(_tv, wall) | Add(_tv, wall);
@@ -530,10 +530,10 @@ sealed partial class FreeBuild
             long gap = 0, boundary = 0;
             int ai = _laneOf[a];
             for (int k = 0; k + 1 < labelled.Count; k++)
-                if (labelled[k].C == labelled[k + 1].C && labelled[k].C > _border[ai] && labelled[k].C < _border[ai + 1] && Math.Abs(labelled[k + 1].R - labelled[k].R) > gap)
+                if (labelled[k].X == labelled[k + 1].X && labelled[k].X > _border[ai] && labelled[k].X < _border[ai + 1] && Math.Abs(labelled[k + 1].Y - labelled[k].Y) > gap)
                 {
                     var (c, r) = labelled[k];
-                    boundary = c; gap = Math.Abs(labelled[k + 1].R - labelled[k].R);
+                    boundary = c; gap = Math.Abs(labelled[k + 1].Y - labelled[k].Y);
                 }
             for (int c = 0; gap > 0 && c <= _cols; c++)
             {

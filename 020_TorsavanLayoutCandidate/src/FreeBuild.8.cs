@@ -79,7 +79,7 @@ internal sealed partial class FreeBuild
         // The gutter's first track: below the owner's row band and its pad.
         var sy1 = _rowTop[Rr(_run[v], _row[v])] + _rowH[Rr(_run[v], _row[v])] + _padHi[0, Hg(_run[v], _row[v] + 1)];
         // v's own gate below it, on the trunk's column
-        int cs = Gate(v, Side.Down, -1);
+        int cs = Gate(v, Side.Bottom, -1);
         if (cs < 0 || cs / _ny != vi) return "its trunk has no gate (lane bus of " + arrow + ")";
         // Each drop's column and the track of its target's gate.
         var k = cont >= 0 ? n - 1 : n;
@@ -91,7 +91,7 @@ internal sealed partial class FreeBuild
         {
             var cut = _to[stack[a]];
             col[a] = Array.BinarySearch(_xs, _cx[cut]);
-            var hg2 = Gate(cut, Side.Up, stack[a]);
+            var hg2 = Gate(cut, Side.Top, stack[a]);
             if (col[a] < 0 || hg2 < 0 || hg2 / _ny != col[a])
                 return "the drop into " + _id[cut].Value + " has no track (lane bus of " + arrow + ")";
             end[a] = hg2 % _ny;
@@ -177,7 +177,7 @@ internal sealed partial class FreeBuild
         var last0 = k > 0 ? nr[k - 1] : cs % _ny;
         if (cont >= 0)
         {
-            var cutC = Gate(_to[cont], Side.Up, cont);
+            var cutC = Gate(_to[cont], Side.Top, cont);
             // The continuing member must enter on the trunk's own column, below the deepest drop's
             // track, or the trunk would fold back on itself.
             if (cutC < 0 || cutC / _ny != vi || cutC % _ny <= last0)
@@ -190,10 +190,10 @@ internal sealed partial class FreeBuild
             int a3 = stack[a2x];
             var cut = _to[a3];
             if (a3 == cont)
-            { _forkPath[a3] = Merge([Port(v, Side.Down), Port(cut, Side.Up)]); continue; }
+            { _forkPath[a3] = Merge([Port(v, Side.Bottom), Port(cut, Side.Top)]); continue; }
             Walk(vi, nr[a2x], col[a2x], nr[a2x]);            // the mid-row piece
             Walk(col[a2x], nr[a2x], col[a2x], end[a2x]);      // the anchor stem
-            _forkPath[a3] = Merge([Port(v, Side.Down), (tx, yr[a2x]), (_cx[cut], yr[a2x]), Port(cut, Side.Up)]);
+            _forkPath[a3] = Merge([Port(v, Side.Bottom), (tx, yr[a2x]), (_cx[cut], yr[a2x]), Port(cut, Side.Top)]);
         }
         // Every cell is checked before any cell is written, so a failing bus leaves the ownership
         // grid untouched.

@@ -93,6 +93,9 @@ internal sealed partial class FreeBuild
         public FreeOutcome Stands { get; set; }
     }
 
+    /// <summary>The plain drawing a room split held, if any.</summary>
+    private readonly record struct RoomHeld(FreeOutcome Plain);
+
     // The request, read: nodes.
     private int _n;
     private NodeId[] _id;
@@ -128,7 +131,7 @@ internal sealed partial class FreeBuild
     private long[] _headerMin = [];
     private long _flipSum;
     private bool _noAvoid;
-    private (long Plain, long Grown) _room;
+    private RoomHeld _room;
 
     // How this build reads the variant and the sweep.
     private bool _ring, _mirror, _across, _flip;
@@ -254,7 +257,7 @@ internal sealed partial class FreeBuild
     private bool _keepStubs;
     private int _straightOn = -1;
     private bool _ruleUsed;
-    private List<int> _declaring;
+    private HashSet<string> _declaring;
     private readonly HashSet<int> _farFrom = [];
     private readonly List<string> _farReleased = [];
 

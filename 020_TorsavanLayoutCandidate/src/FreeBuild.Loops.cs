@@ -20,7 +20,7 @@ internal sealed partial class FreeBuild
         for (var e = 0; e < _m; e++)
         {
             // Only forward edges leaving a decision box through a sideways face are candidates.
-            if (_ret[e] || _kind[_from[e]] != ShapeKind.Decision || _sFrom[e] is not (Side.West or Side.East))
+            if (_ret[e] || _kind[_from[e]] != ShapeKind.Decision || _sFrom[e] is not (Side.Left or Side.Right))
             {
                 continue;
             }
@@ -41,7 +41,7 @@ internal sealed partial class FreeBuild
             var v = _from[e];
             var t = _to[e];
             if (fixedNodes.Contains(t) || _run[t] != _run[v] || LaneOf(t) != LaneOf(v) || row[t] == row[v] || col[t] == col[v]
-                || _sFrom[e] == Side.East != (col[t] > col[v]) || grew.Contains((t, row[v])))
+                || _sFrom[e] == Side.Right != (col[t] > col[v]) || grew.Contains((t, row[v])))
             {
                 continue;
             }
@@ -528,8 +528,8 @@ internal sealed partial class FreeBuild
         }
         return side switch
         {
-            Side.West => (_rowBan[v] & 1) != 0,
-            Side.East => (_rowBan[v] & 2) != 0,
+            Side.Left => (_rowBan[v] & 1) != 0,
+            Side.Right => (_rowBan[v] & 2) != 0,
             _ => false,
         };
     }
@@ -917,8 +917,8 @@ internal sealed partial class FreeBuild
         {
             var v = _from[e];
             var t = _to[e];
-            if (_ret[e] && _col[v] == _col[t] && _sFrom[e] != _sTo[e] && _sFrom[e] is not (Side.East or Side.West)
-                && _sTo[e] is not (Side.East or Side.West))
+            if (_ret[e] && _col[v] == _col[t] && _sFrom[e] != _sTo[e] && _sFrom[e] is not (Side.Right or Side.Left)
+                && _sTo[e] is not (Side.Right or Side.Left))
             {
                 // Two edges never share a face: the source moves if it can, else the target.
                 if (SideFree(v, _sTo[e], e))
@@ -969,9 +969,9 @@ internal sealed partial class FreeBuild
         var v = _from[e];
         (long[,] Pad, int Face, int Band, long Gap) growth = _sFrom[e] switch
         {
-            Side.East => (_padLo, 0, RightGutter(v), _dE + _lw[e] + 19456L),
-            Side.West => (_padLo, 1, _col[v], _dE + _lw[e] + 19456L),
-            Side.South => (_padHi, 0, Hg(_run[v], _row[v] + 1), _dE + _lh[e] + 19456L),
+            Side.Right => (_padLo, 0, RightGutter(v), _dE + _lw[e] + 19456L),
+            Side.Left => (_padLo, 1, _col[v], _dE + _lw[e] + 19456L),
+            Side.Bottom => (_padHi, 0, Hg(_run[v], _row[v] + 1), _dE + _lh[e] + 19456L),
             _ => (_padHi, 1, Hg(_run[v], _row[v]), _dE + _lh[e] + 19456L),
         };
         var (pad, face, band, gap) = growth;

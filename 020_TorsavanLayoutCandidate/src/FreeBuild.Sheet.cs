@@ -276,7 +276,7 @@ internal sealed partial class FreeBuild
             if (_forkOf[e] >= 0) { branches.Add((_req.Edges[e].Id, site)); continue; }
             var place = Physical(_sFrom[e]);
             branches.Add((_req.Edges[e].Id, place));
-            var side = _sFrom[e] == Side.South ? 0 : _sFrom[e] == Side.North ? 1 : 2;
+            var side = _sFrom[e] == Side.Bottom ? 0 : _sFrom[e] == Side.Top ? 1 : 2;
             if (!groups.TryGetValue(side, out var group)) groups[side] = group = (place, new());
             group.Ids.Add(_req.Edges[e].Id);
         }

@@ -13,7 +13,7 @@ namespace Torsavan.Layout.Candidate;
 
 /// <summary>A maximal run of same-kind ring steps: its ways across the gutter, the rows each
 /// way spans, and the signed flow direction along it.</summary>
-internal readonly record struct FreeRunWay(
+internal record struct FreeRunWay(
     bool Vertical, int Sign, int First, int Count, int Rows)
 {
     /// <summary>
