@@ -13,7 +13,7 @@ namespace Torsavan.Layout.Candidate;
 internal sealed partial class FreeBuild
 {
     private static readonly long Pitch = Units(Convention.RouteToRoute);
-    private static readonly (int, int)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
+    private static readonly (int Dx, int Dy)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
     private static readonly Comparer<int> IntOrder = Comparer<int>.Create((p, q) => p.CompareTo(q));
     private static readonly Comparer<long> LongOrder = Comparer<long>.Create((p, q) => p.CompareTo(q));
     private static readonly int[] RightFirst = [1, 0, 2, 3];

@@ -259,7 +259,7 @@ internal sealed partial class FreeBuild
         // A node with no far branches and no caption keeps one site holding the whole tree.
         if (!_farFrom.Contains(v) && caption is null)
         {
-            var only = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(tree, BranchAtSite));
+            var only = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(tree, id => new MultiwayBranchChoice(id, site)));
             return new MultiwayPartitionChoice(_id[v],
                 System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(only),
                 System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(new MultiwaySiteChoice[] { new(site, true, tree) }));
