@@ -329,7 +329,7 @@ internal sealed partial class FreeBuild
                 var d = (_row[x] - row) * dr;
                 // Along a column, a cell of another run in that column always blocks. A cell of
                 // this run blocks only when it lies 1 to count steps ahead.
-                if (_run[x] != run || d is >= 1 and <= count) return false;
+                if (_run[x] != run || d >= 1 && d <= count) return false;
             }
         }
         return true;

@@ -87,7 +87,7 @@ internal sealed partial class FreeBuild
     private static long UnitsInward(Dyadic d, bool lower)
     {
         Dyadic scaled = default;
-        if (!d.TryScaleByPowerOfTwo(12, ref scaled))
+        if (!d.TryScaleByPowerOfTwo(12, out scaled))
         {
             throw new Refusal("FreeSizeOffGrid", "the value " + d.ToFractionString() + " is out of range");
         }

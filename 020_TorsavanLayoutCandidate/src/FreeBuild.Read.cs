@@ -155,6 +155,12 @@ internal sealed partial class FreeBuild
         Departure = _dE,
         Order = order,
         Direction = _across ? "across" : "down",
+        Unit = U,
+        Margin = _arrive,
+        Pitch = Pitch,
+        OuterEdge = OuterEdge,
+        NodeLane = NodeLane,
+        BendTrim = 19456,
     };
 
     /// <summary>
