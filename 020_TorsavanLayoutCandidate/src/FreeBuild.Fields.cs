@@ -63,35 +63,9 @@ internal sealed partial class FreeBuild
         public string Detail { get; } = detail;
     }
 
-    /// <summary>The inputs one routing attempt of a fold starts from.</summary>
-    internal sealed record MemoAttempt(HashSet<(int, int, Side)> Banned, bool ClaimsOff, List<int>[] JoinOrder, bool ReturnsLast);
-
-    /// <summary>One fold's remembered visit: its attempts, the inputs it left, and what it reported.</summary>
-    internal sealed record MemoFold(MemoAttempt Grid, MemoAttempt Last, HashSet<(int, int, Side)> Banned, bool ClaimsOff,
-        List<int>[] JoinOrder, int Failed, bool NoFitSet, string NoFit, bool FailedSet, int LastFailed, MemoSides Sides,
-        long ChainWork);
-
+    /// <summary>The sides, joins and claims a fold left, so a replayed fold can put them back.</summary>
     internal sealed partial record MemoSides(Side[] From, Side[] To, int[] JoinOf, bool[] JoinParted, Side[] TrunkTo,
         bool Claims, bool ClaimsBound, bool EdgeSides);
-
-    /// <summary>One routed fold: how it was laid (rank count, pass, rows, columns, bans, join order,
-    /// claims and returns) and what it drew.</summary>
-    private sealed class RoutedFold(int k, int pass, int[] row, (int[], int, int[], int[], int[]) columns,
-        HashSet<(int, int, Side)> banned, List<int>[] joinOrder, bool claimsOff, bool returnsLast)
-    {
-        public int K { get; } = k;
-        public int Pass { get; } = pass;
-        public int[] Row { get; } = row;
-        public (int[], int, int[], int[], int[]) Columns { get; } = columns;
-        public HashSet<(int, int, Side)> Banned { get; } = banned;
-        public List<int>[] JoinOrder { get; } = joinOrder;
-        public bool ClaimsOff { get; } = claimsOff;
-        public bool ReturnsLast { get; } = returnsLast;
-        public long Work { get; set; }
-        public (long bends, long length) Totals { get; set; }
-        public FreeOutcome Drawn { get; set; }
-        public FreeOutcome Stands { get; set; }
-    }
 
     /// <summary>The plain drawing a room split held, if any.</summary>
     private readonly record struct RoomHeld(FreeOutcome Plain);
