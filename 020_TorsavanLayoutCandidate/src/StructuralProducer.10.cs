@@ -98,7 +98,7 @@ public static partial class StructuralProducer
             // the roles, and roleCount + p indexes the p-th role.
             var roleCount = order.Count - roles;
             // "Behind X, opposite the placed Y": the pairs a producer may declare, named by position.
-            var pairs = new List<(int A, int B, NodeId Backward, Side Face, bool RoleTouched)>();
+            var pairs = new List<(int A, int B, NodeId Backward, PairFace Face, bool RoleTouched)>();
             for (var i = 0; i < order.Count; i++)
             {
                 b.Step();
@@ -108,14 +108,14 @@ public static partial class StructuralProducer
                     // Only role slots 4 and 5 declare pairs, each one with both the upstream and
                     // the downstream face.
                     for (var d = 4; d < 6; d++)
-                    { b.Step(); pairs.Add((i, d, p.Node, Side.Upstream, true)); pairs.Add((i, d, p.Node, Side.Downstream, true)); }
+                    { b.Step(); pairs.Add((i, d, p.Node, PairFace.Upstream, true)); pairs.Add((i, d, p.Node, PairFace.Downstream, true)); }
                     continue;
                 }
                 if (p.Kind == RegionPositionKind.Merge)
                 {
                     // Without lanes, the merge's last slot keeps its node above.
                     if (request.Lanes.Length == 0 && p.Domain > 1 && p.Domain - 1 >= 3)
-                        pairs.Add((i, p.Domain - 1, p.Node, Side.Above, false));
+                        pairs.Add((i, p.Domain - 1, p.Node, PairFace.Above, false));
                     continue;
                 }
                 NodeId? backward = null;
@@ -127,12 +127,12 @@ public static partial class StructuralProducer
                 {
                     b.Step();
                     // Slots 1 and 3 face downstream; every other slot from 1 up faces upstream.
-                    var side = d is 1 or 3 ? Side.Downstream : Side.Upstream;
+                    var side = d is 1 or 3 ? PairFace.Downstream : PairFace.Upstream;
                     var touched = p.Kind == RegionPositionKind.Branch || d >= 3;
                     pairs.Add((i, d, pred, side, false));
                     // On touched slots the position's own node takes the face opposite its
                     // predecessor's. Otherwise the node keeps Above.
-                    pairs.Add((i, d, p.Node, touched ? (side == Side.Upstream ? Side.Downstream : Side.Upstream) : Side.Above, false));
+                    pairs.Add((i, d, p.Node, touched ? (side == PairFace.Upstream ? PairFace.Downstream : PairFace.Upstream) : PairFace.Above, false));
                 }
             }
             var seams = ImmutableArray.CreateBuilder<(int A, int B, int T, int F)>();
@@ -215,15 +215,15 @@ public static partial class StructuralProducer
                 if (outbound.Count == 1)
                 {
                     if (through.Contains(outbound[0].Id)) continue;
-                    if (RegionInLane(request, n.Id, outbound[0].To, b)) anchored[PairPlace(index[outbound[0].To], Side.Above)] = true;
+                    if (RegionInLane(request, n.Id, outbound[0].To, b)) anchored[PairPlace(index[outbound[0].To], PairFace.Above)] = true;
                 }
                 else if (outbound.Count == 2 && RegionBranchesInLane(request, n.Id, returns, b))
                 {
                     var a = outbound[0].To; var c = outbound[1].To;
                     // c reaching a is tested first, so if both reach each other, a is the one
                     // anchored.
-                    if (ForwardReaches(outs, c, a, b)) anchored[PairPlace(index[a], Side.Above)] = true;
-                    else if (ForwardReaches(outs, a, c, b)) anchored[PairPlace(index[c], Side.Above)] = true;
+                    if (ForwardReaches(outs, c, a, b)) anchored[PairPlace(index[a], PairFace.Above)] = true;
+                    else if (ForwardReaches(outs, a, c, b)) anchored[PairPlace(index[c], PairFace.Above)] = true;
                 }
             }
 
@@ -246,14 +246,14 @@ public static partial class StructuralProducer
                     member[d] = p.Kind switch
                     {
                         RegionPositionKind.Role =>
-                            d >= 4 ? [PairPlace(node, Side.Upstream), PairPlace(node, Side.Downstream)] : [],
+                            d >= 4 ? [PairPlace(node, PairFace.Upstream), PairPlace(node, PairFace.Downstream)] : [],
                         // Without lanes, the merge joins the pair graph once, on its last slot.
-                        RegionPositionKind.Merge => request.Lanes.Length == 0 && d == p.Domain - 1 && d >= 3 ? [PairPlace(node, Side.Above)] : [],
+                        RegionPositionKind.Merge => request.Lanes.Length == 0 && d == p.Domain - 1 && d >= 3 ? [PairPlace(node, PairFace.Above)] : [],
                         RegionPositionKind.Branch => back < 0 ? [] : d == 0
-                            ? [PairPlace(node, Side.Above)]
-                            : [PairPlace(back, d == 1 ? Side.Downstream : Side.Upstream), PairPlace(node, d == 1 ? Side.Upstream : Side.Downstream)],
+                            ? [PairPlace(node, PairFace.Above)]
+                            : [PairPlace(back, d == 1 ? PairFace.Downstream : PairFace.Upstream), PairPlace(node, d == 1 ? PairFace.Upstream : PairFace.Downstream)],
                         RegionPositionKind.Chain => back < 0 || d <= 0 ? [] :
-                            [PairPlace(back, d is 1 or 3 ? Side.Downstream : Side.Upstream), PairPlace(node, d <= 2 ? Side.Above : d == 3 ? Side.Upstream : Side.Downstream)],
+                            [PairPlace(back, d is 1 or 3 ? PairFace.Downstream : PairFace.Upstream), PairPlace(node, d <= 2 ? PairFace.Above : d == 3 ? PairFace.Upstream : PairFace.Downstream)],
                         _ => [],
                     };
                 }
@@ -272,10 +272,10 @@ public static partial class StructuralProducer
     /// Places are node * 3 + face: node 4 gives Above 12, Upstream 13, Downstream 14. Any side
     /// other than the two named maps to the Above slot.
     /// </summary>
-    internal static int PairPlace(int node, Side side) => node * 3 + side switch
+    internal static int PairPlace(int node, PairFace side) => node * 3 + side switch
     {
-        Side.Downstream => 2,
-        Side.Upstream => 1,
+        PairFace.Downstream => 2,
+        PairFace.Upstream => 1,
         _ => 0,
     };
 

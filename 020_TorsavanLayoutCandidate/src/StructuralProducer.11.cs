@@ -52,7 +52,7 @@ public static partial class StructuralProducer
 
     private static readonly Comparer<int> IntOrder = Comparer<int>.Create((p, q) => p.CompareTo(q));
 
-    private static readonly Side[] RoleSideOrder = [Side.Flow, Side.Right, Side.Back, Side.Left];
+    private static readonly Side[] RoleSideOrder = [Side.Bottom, Side.Right, Side.Top, Side.Left];
 
     /// The four sites an end node offers an incoming connection, its four
     /// working sides, as the incoming vector's alphabet has it: back, right,
@@ -343,7 +343,7 @@ public static partial class StructuralProducer
                 // other member, including every back-site member, leaves from the flow side.
                 var start = group.Site is 1 or 2 && (group.Singleton ? group.Value == 0 : ReferenceEquals(member, group.Collinear))
                     ? Opposite(group.Place)
-                    : Side.Flow;
+                    : Side.Bottom;
                 // Both ends are tested against the authored request. A misfit at either end
                 // refuses this choice alone, naming the start and end sides this group would use.
                 if (!AuthoredSideFits(_req.Map, member.Spec.FromSide, start) || !AuthoredSideFits(_req.Map, member.Spec.ToSide, group.Place))

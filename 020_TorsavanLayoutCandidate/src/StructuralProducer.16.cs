@@ -190,16 +190,16 @@ public static partial class StructuralProducer
         private int LaneOf(NodeId n) => _lane[n];
 
         /// <summary>
-        /// Equal lanes count as Above.
+        /// Lanes increase toward Right; equal lanes count as Left.
         /// </summary>
-        private static Side Facing(int fromLane, int toLane) => toLane > fromLane ? Side.Below : Side.Above;
+        private static Side Facing(int fromLane, int toLane) => toLane > fromLane ? Side.Right : Side.Left;
         /// <summary>
-        /// Any side other than Above, Below or Left maps to Left.
+        /// Any side other than Top, Bottom or Left maps to Left.
         /// </summary>
         private static Side Opposite(Side s) => s switch
         {
-            Side.Above => Side.Below,
-            Side.Below => Side.Above,
+            Side.Top => Side.Bottom,
+            Side.Bottom => Side.Top,
             Side.Left => Side.Right,
             _ => Side.Left,
         };

@@ -92,7 +92,7 @@ public static partial class StructuralProducer
 					carry.Add(e.Id);
 			}
 			var eligibleSet = eligible.ToHashSet();
-			var order = new[] { Side.South, Side.East, Side.West, Side.North };
+			var order = new[] { Side.Bottom, Side.Right, Side.Left, Side.Top };
 			var members = ImmutableArray.CreateBuilder<NodeId>();
 			var roles = ImmutableArray.CreateBuilder<ImmutableArray<LanedRole>>();
 			foreach (var d in candidates)
@@ -108,14 +108,14 @@ public static partial class StructuralProducer
 				var normal = new Dictionary<EdgeId, Side>();
 				var shelves = branches.Where(e => !e.To.Equals(d) && !eligibleSet.Contains(e.To));
 				foreach (var e in shelves)
-					normal[e.Id] = Rank(e.To) > Rank(d) ? Side.East : Side.West;
-				normal[inLane[0].Id] = Side.South;
+					normal[e.Id] = Rank(e.To) > Rank(d) ? Side.Right : Side.Left;
+				normal[inLane[0].Id] = Side.Bottom;
 				if (inLane.Count == 2)
 				{
 					var backTo = forward.Where(f => f.To.Equals(inLane[1].To) && !f.From.Equals(d)).Select(f => Rank(f.From)).ToList();
 					// The second in-lane branch goes west only when the first other feeder of its
 					// target is shallower than the decision.
-					normal[inLane[1].Id] = backTo.Count > 0 && backTo[0] < Rank(d) ? Side.West : Side.East;
+					normal[inLane[1].Id] = backTo.Count > 0 && backTo[0] < Rank(d) ? Side.Left : Side.Right;
 				}
 				// Every arrangement of distinct sides over the branches; the first normal one
 				// leads the member's roles, the others follow as variants.
@@ -180,7 +180,7 @@ public static partial class StructuralProducer
 			// Any node that some edge enters can never be a root.
 			firstIntoChild.Add(e.To);
 			// One unfit edge is enough to disqualify its source, whatever its other edges are.
-			if (returns.Contains(e.Id) || e.HasLabel || !AuthoredSideFits(req.Map, e.FromSide, Side.South) || !AuthoredSideFits(req.Map, e.ToSide, Side.North))
+			if (returns.Contains(e.Id) || e.HasLabel || !AuthoredSideFits(req.Map, e.FromSide, Side.Bottom) || !AuthoredSideFits(req.Map, e.ToSide, Side.Top))
 				inIntoDecision.Add(e.From);
 			if (!leaves.TryGetValue(e.From, out var list))
 				leaves[e.From] = list = [];

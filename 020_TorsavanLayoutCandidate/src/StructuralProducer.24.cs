@@ -10,9 +10,9 @@ public static partial class StructuralProducer
         private void StructuralBend(EdgePlan p, Side toward, BendLicence licence)
         {
             var mult = toward == Side.Right ? +1 : -1;
-            // Any licence other than far-side flow always gives the down-then-side shape leaving
+            // Any licence other than a strict alternate path gives the down-then-side shape leaving
             // by the side opposite the bend.
-            if (licence.Kind != BendLicenceKind.FarSideFlow)
+            if (licence.Kind != BendLicenceKind.StrictAlternatePath)
             {
                 // RX-I2/RX-I1 (r11/1): a side decision entered from its near side leaves by the same side.
                 Set(p, Shape.DownSide, Side.Bottom, Opposite(toward), mult);

@@ -55,7 +55,7 @@ public static partial class StructuralProducer
 
             if (ordering is not null)
                 foreach (var entry in ordering)
-                    if (entry.Kind == OrderingKind.SameRow) Union(entry.Target, entry.Anchor);
+                    if (entry.Kind == OrderingKind.SameLevel) Union(entry.Target, entry.Anchor);
 
             // Rows are computed per merged group, keyed by its representative; sorting by ordinal
             // keeps the queue order, and so the result, independent of dictionary order.
@@ -91,7 +91,7 @@ public static partial class StructuralProducer
             if (ordering is not null)
                 foreach (var entry in ordering)
                 {
-                    if (entry.Kind != OrderingKind.LaterRow) continue;
+                    if (entry.Kind != OrderingKind.AlongFlowOrder) continue;
                     _b.Step();
                     // Along orients the entry into its earlier and later node before both are
                     // mapped to their groups.

@@ -76,7 +76,7 @@ public static partial class StructuralProducer
                     // choice deterministic.
                     foreach (var (axis, left) in new[]
                     {
-                        (Axis.Vertical, true), (Axis.Vertical, false), (Axis.Horizontal, true), (Axis.Horizontal, false)
+                        (Axis.Y, true), (Axis.Y, false), (Axis.X, true), (Axis.X, false)
                     })
                     {
                         // Node pairs use the fixed node clearance; other pairs rely on the
@@ -139,24 +139,24 @@ public static partial class StructuralProducer
             {
                 // Node centres are pinned to their planned coordinates on both axes relative to
                 // the origin.
-                restrictions.Add(new MetricRestriction("translated-content", Axis.Horizontal, NodeT(n.Id), MetricTerm.Origin, X[n.Id]));
-                restrictions.Add(new MetricRestriction("translated-content", Axis.Vertical, NodeT(n.Id), MetricTerm.Origin, Y[n.Id]));
+                restrictions.Add(new MetricRestriction("translated-content", Axis.X, NodeT(n.Id), MetricTerm.Origin, X[n.Id]));
+                restrictions.Add(new MetricRestriction("translated-content", Axis.Y, NodeT(n.Id), MetricTerm.Origin, Y[n.Id]));
             }
             if (_laned)
             {
                 // Lane boundaries run from 0 to the lane count inclusive, so the borders array
                 // needs lanes + 1 entries.
                 for (int k = 0; k <= _lanes; k++)
-                    restrictions.Add(new MetricRestriction("joint-border", Axis.Horizontal, new MetricTerm(MetricTermKind.LaneBoundary, null, null, k), MetricTerm.Origin, borders[k]));
-                restrictions.Add(new MetricRestriction("full-pool", Axis.Vertical, new MetricTerm(MetricTermKind.PoolStart, null, null, 0), MetricTerm.Origin, _inner.MinY));
-                restrictions.Add(new MetricRestriction("full-pool", Axis.Vertical, new MetricTerm(MetricTermKind.PoolEnd, null, null, 0), MetricTerm.Origin, _inner.MaxY));
+                    restrictions.Add(new MetricRestriction("joint-border", Axis.X, new MetricTerm(MetricTermKind.LaneBoundary, null, null, k), MetricTerm.Origin, borders[k]));
+                restrictions.Add(new MetricRestriction("full-pool", Axis.Y, new MetricTerm(MetricTermKind.PoolStart, null, null, 0), MetricTerm.Origin, _inner.MinY));
+                restrictions.Add(new MetricRestriction("full-pool", Axis.Y, new MetricTerm(MetricTermKind.PoolEnd, null, null, 0), MetricTerm.Origin, _inner.MaxY));
             }
             // Concrete values for the planner's parameterised dyadics: the recorded evidence becomes the
             // checker's restriction, so planned geometry and reproduced geometry are compared, not decided.
             foreach (var p in _e.Values.Where(p => p.Shape == Shape.AroundSide))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                restrictions.Add(new MetricRestriction("corridor", Axis.X,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
             }
             // Each shape pins the tracks its route plan defines: horizontal tracks take the X of
@@ -166,20 +166,20 @@ public static partial class StructuralProducer
                 var rt = routes[p.Spec.Id];
                 if (p.Shape == Shape.AroundBack)
                 {
-                    restrictions.Add(new MetricRestriction("source-margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
-                    restrictions.Add(new MetricRestriction("under-run", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
-                    restrictions.Add(new MetricRestriction("margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item1));
+                    restrictions.Add(new MetricRestriction("source-margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("under-run", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
+                    restrictions.Add(new MetricRestriction("margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item1));
                 }
                 else if (p.Shape == Shape.UnderBack)
                 {
-                    restrictions.Add(new MetricRestriction("under-run", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
-                    restrictions.Add(new MetricRestriction("margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
+                    restrictions.Add(new MetricRestriction("under-run", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
+                    restrictions.Add(new MetricRestriction("margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
                 }
                 else
                 {
-                    restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("corridor", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                     if (p.Shape == Shape.OuterCorridorTop)
-                        restrictions.Add(new MetricRestriction("corridor-above", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
+                        restrictions.Add(new MetricRestriction("corridor-above", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
                 }
             }
             // The outer check only skips the pass when no planned edge has a density shape.
@@ -187,12 +187,12 @@ public static partial class StructuralProducer
                 foreach (var p in AllSorted().Where(p => p.Shape is Shape.DensityStraight or Shape.DensityExitA))
                 {
                     var rt = routes[p.Spec.Id];
-                    restrictions.Add(new MetricRestriction("licensed-arrival", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("licensed-arrival", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                 }
             foreach (var p in AllSorted().Where(p => p.Shape == Shape.CombDrop))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("comb-arm", Axis.Vertical,
+                restrictions.Add(new MetricRestriction("comb-arm", Axis.Y,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
             }
             if (_v4)
@@ -201,29 +201,29 @@ public static partial class StructuralProducer
                     var rt = routes[p.Spec.Id];
                     string what = p.Shape == Shape.BusDrop ? "bus-level" : p.Shape == Shape.ForwardJog ? "jog-run"
                         : p.Shape == Shape.ForkDrop ? "fork-bus-level" : "same-row-corridor";
-                    restrictions.Add(new MetricRestriction(what, Axis.Vertical,
+                    restrictions.Add(new MetricRestriction(what, Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
                 }
             if (_multiwayParts is not null) MultiwayRestrictions(restrictions, routes);
             foreach (var p in AllSorted().Where(p => p.Shape is Shape.JoinTop or Shape.JoinCorridor))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                restrictions.Add(new MetricRestriction("corridor", Axis.X,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                 if (p.Shape == Shape.JoinCorridor)
-                    restrictions.Add(new MetricRestriction("join-arm", Axis.Vertical,
+                    restrictions.Add(new MetricRestriction("join-arm", Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
             }
             if (_v4)
                 foreach (var p in AllSorted().Where(p => p.Shape is Shape.LoopTop or Shape.LoopCorridor))
                 {
                     var rt = routes[p.Spec.Id];
-                    restrictions.Add(new MetricRestriction("fork-arm", Axis.Vertical,
+                    restrictions.Add(new MetricRestriction("fork-arm", Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
-                    restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                    restrictions.Add(new MetricRestriction("corridor", Axis.X,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
                     if (p.Shape == Shape.LoopCorridor)
-                        restrictions.Add(new MetricRestriction("join-arm", Axis.Vertical,
+                        restrictions.Add(new MetricRestriction("join-arm", Axis.Y,
                             new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item2));
                 }
             // Without the v2 option no checker binding is passed; with it, a candidate that

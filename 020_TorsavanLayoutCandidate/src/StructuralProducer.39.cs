@@ -25,7 +25,7 @@ public static partial class StructuralProducer
                 if (ordered.Count == 0) continue;
                 if (tree.Family == "decision-split/1")
                 {
-                    if (tree.Place == Side.Back)
+                    if (tree.Place == Side.Top)
                     {
                         var decision = tree.Node;
                         // Every turning member's target has to clear the decision's half-height
@@ -43,7 +43,7 @@ public static partial class StructuralProducer
                     }
                     continue;
                 }
-                if (tree.Place == Side.Back)
+                if (tree.Place == Side.Top)
                 {
                     var into = tree.Node; var junction = ordered[0].Spec.From;
                     // The join node must sit at least a tail length LT beyond the junction, so the
@@ -58,7 +58,7 @@ public static partial class StructuralProducer
                         sys.AddConstraint(v[junction], v[outOf], Add(HH(outOf), gap), Why("SinkStraightBeforeJunction", straight.Spec.Id.Value));
                     }
                 }
-                else if (tree.Place == Side.Front)
+                else if (tree.Place == Side.Bottom)
                     if (straight is not null)
                     {
                         var above = straight.Spec.From; var below = ordered[0].Spec.From;
@@ -109,7 +109,7 @@ public static partial class StructuralProducer
                 }
                 // For back fan-ins, each member keeps its own sign and clears the join by
                 // half-width plus _d, with label room added when the member is labelled.
-                if (tree.Place == Side.Back) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
+                if (tree.Place == Side.Top) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
                 foreach (var member in ordered.Where(t => t.Spec.HasLabel)) TreeGe(sys, v, member.Spec.From, tree.Node, member.Sign, Add(HW(member.Spec.From), Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction)), "FanInLabelBeforeJunction", member.Spec.Id.Value);
             }
         }
@@ -130,7 +130,7 @@ public static partial class StructuralProducer
         private (Term A, Term B, Term C, Term D, int I, Dyadic N) SplitLabel(EdgePlan p)
         {
             (var across, var along) = _label[p.Spec.Id]; var opening = p.Spec.From;
-            if (p.Tree.Place == Side.Back)
+            if (p.Tree.Place == Side.Top)
             {
                 var zC = Add(HH(opening), _d);
                 return (new Term(opening, -Half(across)), new Term(opening, Half(across)), new Term(opening, zC), new Term(opening, Add(zC, along)), 0, Add(_d, Half(along)));

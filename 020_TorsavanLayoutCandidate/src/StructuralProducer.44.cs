@@ -36,9 +36,9 @@ public static partial class StructuralProducer
                 {
                     far = HeaderPlaceOf(spec, side);
                 }
-                else if (side == Side.Down)
+                else if (side == Side.Bottom)
                 {
-                    far = Side.Down;
+                    far = Side.Bottom;
                 }
                 if (far is { } place &&
                     held.TryGetValue((spec.To, place), out holder) && !holder.Equals(edge))
@@ -189,8 +189,8 @@ public static partial class StructuralProducer
                 }
             }
             // The ReturningLane pattern is a decision reached from another lane, whose onward
-            // branch continues further in the same direction. An edge that already has an
-            // ExitCorner licence is not reused.
+            // branch continues further in the same direction. An edge that already has a
+            // ReturningLane licence is not reused.
             if (_laned)
             {
                 foreach (var ret in flows)
@@ -202,7 +202,7 @@ public static partial class StructuralProducer
                         structured.Contains(x) ||
                         _threeWay.Contains(x) ||
                         (_structuralBends.TryGetValue(ret.Spec.Id, out var leaveLi) &&
-                         leaveLi.Kind == BendLicenceKind.ExitCorner))
+                         leaveLi.Kind == BendLicenceKind.ReturningLane))
                     {
                         continue;
                     }
@@ -290,8 +290,8 @@ public static partial class StructuralProducer
                 {
                     // The bent edge leaves Down and enters the target's side p. Every other
                     // deferred arrival in the lane then runs across from p into the opposite side.
-                    Set(awayBend, Shape.DownSide, Side.Down, p,
-                        p == Side.Along ? 1 : -1);
+                    Set(awayBend, Shape.DownSide, Side.Bottom, p,
+                        p == Side.Left ? 1 : -1);
                     _used.Add(new UsedLicence(li, awayBend.Spec.Id));
                 });
                 foreach (var q in waiting.Lane)
@@ -318,15 +318,15 @@ public static partial class StructuralProducer
         {
             // This applies only when Down of node is held by an edge that has a licensed bend. The
             // branch p is then moved to an across route.
-            if (!_v4 || !ForcedBends || _solved || Free(node, Side.Down) ||
-                !_ends.TryGetValue((node, Side.Down), out var held) ||
+            if (!_v4 || !ForcedBends || _solved || Free(node, Side.Bottom) ||
+                !_ends.TryGetValue((node, Side.Bottom), out var held) ||
                 !LicensedBend(_e[held]))
             {
                 return false;
             }
             _b.Step();
             var mover = _e[held];
-            var preferred = LaneOf(mover.Spec.To) > LaneOf(node) ? Side.Along
+            var preferred = LaneOf(mover.Spec.To) > LaneOf(node) ? Side.Left
                 : LaneOf(mover.Spec.To) < LaneOf(node) ? Side.Right : Side.Right;
             Side[] sides = [preferred, Opposite(preferred)];
             // The preferred side is tried first, then its opposite. A side is used only when it is
@@ -452,7 +452,7 @@ public static partial class StructuralProducer
                 {
                     continue;
                 }
-                if (s != (fwd ? Side.Left : Side.Down))
+                if (s != (fwd ? Side.Left : Side.Bottom))
                 {
                     order.Add(s);
                 }
@@ -492,7 +492,7 @@ public static partial class StructuralProducer
 
         private void DecisionRoute(EdgePlan p)
         {
-            int SignInto(Side target) => target == Side.Along ? 1 : -1;
+            int SignInto(Side target) => target == Side.Left ? 1 : -1;
             var (u, v) = (p.Spec.From, p.Spec.To);
             Side? atSource = _forced.TryGetValue((u, p.Spec.Id), out var sv) ? sv : null;
             Side? atTarget = _forced.TryGetValue((v, p.Spec.Id), out var tv) ? tv : null;
@@ -509,7 +509,7 @@ public static partial class StructuralProducer
                 var f = Facing(LaneOf(u), LaneOf(v));
                 var op = Opposite(f);
                 var atS = atSource ?? (atTarget == op
-                    ? Free(u, f) ? f : Side.Down : f);
+                    ? Free(u, f) ? f : Side.Bottom : f);
                 var atT = atTarget ?? (atS == f
                     ? Free(v, op) ? op : Side.Left : op);
                 if (atS == f && atT == op)
@@ -520,9 +520,9 @@ public static partial class StructuralProducer
                 {
                     Set(p, Shape.SideDown, f, Side.Left, f == Side.Right ? 1 : -1);
                 }
-                else if (atS == Side.Down && atT == op)
+                else if (atS == Side.Bottom && atT == op)
                 {
-                    Set(p, Shape.DownSide, Side.Down, op, SignInto(op));
+                    Set(p, Shape.DownSide, Side.Bottom, op, SignInto(op));
                 }
                 else
                 {
@@ -534,46 +534,46 @@ public static partial class StructuralProducer
                 // Within a lane, a missing end is filled to match the forced one. An across start
                 // gets the opposite side if that side is free, otherwise Left. A Left entry
                 // implies a Down start, and a Down start implies a Left entry.
-                if (atSource is Side.Along or Side.Right &&
+                if (atSource is Side.Left or Side.Right &&
                     atTarget is null)
                 {
                     atTarget = Free(v, Opposite(atSource.Value))
                         ? Opposite(atSource.Value)
                         : Side.Left;
                 }
-                else if (atTarget is Side.Along or Side.Right &&
+                else if (atTarget is Side.Left or Side.Right &&
                     atSource is null)
                 {
                     atSource = Free(u, Opposite(atTarget.Value))
                         ? Opposite(atTarget.Value)
-                        : Side.Down;
+                        : Side.Bottom;
                 }
                 else if (atTarget == Side.Left && atSource is null)
                 {
-                    atSource = Side.Down;
+                    atSource = Side.Bottom;
                 }
-                else if (atSource == Side.Down && atTarget is null)
+                else if (atSource == Side.Bottom && atTarget is null)
                 {
                     atTarget = Side.Left;
                 }
                 // With nothing forced, the default is Down into Left, which is the straight Down
                 // shape.
-                var cs = atSource ?? Side.Down;
+                var cs = atSource ?? Side.Bottom;
                 var e = atTarget ?? Side.Left;
                 switch (cs, e)
                 {
-                    case (Side.Down, Side.Left):
-                        Set(p, Shape.Down, Side.Down, Side.Left, 1);
+                    case (Side.Bottom, Side.Left):
+                        Set(p, Shape.Down, Side.Bottom, Side.Left, 1);
                         break;
-                    case (Side.Along or Side.Right, var te)
+                    case (Side.Left or Side.Right, var te)
                         when te == Opposite(cs):
                         Set(p, Shape.Across, cs, te, cs == Side.Right ? 1 : -1);
                         break;
-                    case (Side.Along or Side.Right, Side.Left):
+                    case (Side.Left or Side.Right, Side.Left):
                         Set(p, Shape.SideDown, cs, Side.Left, cs == Side.Right ? 1 : -1);
                         break;
-                    case (Side.Down, var te) when te is Side.Along or Side.Right:
-                        Set(p, Shape.DownSide, Side.Down, te, SignInto(te));
+                    case (Side.Bottom, var te) when te is Side.Left or Side.Right:
+                        Set(p, Shape.DownSide, Side.Bottom, te, SignInto(te));
                         break;
                     default:
                         throw Undeclared();

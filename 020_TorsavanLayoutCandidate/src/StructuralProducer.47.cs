@@ -35,7 +35,7 @@ public static partial class StructuralProducer
         {
             var s = p.Spec.From; var t = p.Spec.To;
             if (!JoinAllowed(t) && !JoinAnyNode(t)) return false;
-            if (!Free(s, Side.Below)) return false;
+            if (!Free(s, Side.Bottom)) return false;
             // The side opposite toward is tried first, so it wins whenever both sides hold a
             // joinable return.
             foreach (var side in new[] { Opposite(toward), toward })
@@ -46,7 +46,7 @@ public static partial class StructuralProducer
                 // nothing recorded.
                 _asked.Add((t, p.Spec.Id));
                 // Here the sign is positive on the left, the reverse of JoinReturn's forward join.
-                SetShared(p, Shape.DownSide, Side.Below, side, side == Side.Left ? 1 : -1, join: true);
+                SetShared(p, Shape.DownSide, Side.Bottom, side, side == Side.Left ? 1 : -1, join: true);
                 Note("return-join/1 " + p.Spec.Id.Value, "into " + t.Value + "'s " + side + " with return " + q.Value + " as one bus");
                 return true;
             }
@@ -337,7 +337,7 @@ public static partial class StructuralProducer
             // Only entries without a reason, of kind Along or Same, whose target and anchor are
             // both request nodes stay open; the rest are ignored.
             foreach (var e in entries)
-                if (e.Reason is null && e.Kind is OrderingKind.Along or OrderingKind.Same
+                if (e.Reason is null && e.Kind is OrderingKind.AlongFlowOrder or OrderingKind.SameLevel
                     && nodes.Contains(e.Target) && nodes.Contains(e.Anchor))
                     open.Add(e);
             // Priority order decides which of two clashing entries survives the greedy pass in
@@ -348,7 +348,7 @@ public static partial class StructuralProducer
         private static (NodeId Bottom, NodeId High) Along(OrderingEntry e)
             => e.Sense > 0 ? (e.Anchor, e.Target) : (e.Target, e.Anchor);
         private static bool RowHolds(Dictionary<NodeId, int> rows, OrderingEntry e)
-            => e.Kind == OrderingKind.Same ? rows[e.Target] == rows[e.Anchor] : (rows[Along(e).High] > rows[Along(e).Bottom]);
+            => e.Kind == OrderingKind.SameLevel ? rows[e.Target] == rows[e.Anchor] : (rows[Along(e).High] > rows[Along(e).Bottom]);
         private static string Turns(List<OrderingEntry> entries, string separator)
         {
             var sb = new System.Text.StringBuilder();

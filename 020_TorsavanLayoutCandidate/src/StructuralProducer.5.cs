@@ -306,9 +306,9 @@ public static partial class StructuralProducer
 
     private static Side CertifiedSide(BendLicence licence, Side facing)
     {
-        // Only an intervening-target licence widens the side to Either; every other kind of
+        // Only an intervening-target licence widens the side to the flow side; every other kind of
         // licence keeps the facing side.
         if (licence.Kind != BendLicenceKind.InterveningTarget) return facing;
-        return Side.Either;
+        return Side.Bottom;
     }
 }

@@ -83,7 +83,7 @@ public static partial class StructuralProducer {
         /// Flow roles print as "flow"; any other side prints its enum name followed by "sideways".
         /// </summary>
         public string Name => "decision-roles/1 at " + Decision.Value + ": "
-            + String.Join(", ", Roles.Select(r => r.Edge.Value + " " + (r.Role == Side.Flow ? "flow" : r.Role.ToString() + " sideways")));
+            + String.Join(", ", Roles.Select(r => r.Edge.Value + " " + (r.Role == Side.Bottom ? "flow" : r.Role.ToString() + " sideways")));
     }
 
     private sealed record TreeMember(EdgeId Edge, TreeRole Role, Shape Shape, Side From, Side To, int Sign);

@@ -191,8 +191,8 @@ public static partial class StructuralProducer
                 }
                 else if (ownLane)
                 {
-                    semanticSides = [Side.Down, Side.Right, Side.Left];
-                    supportedSides = [Side.Down, Side.Right, Side.Left];
+                    semanticSides = [Side.Bottom, Side.Right, Side.Left];
+                    supportedSides = [Side.Bottom, Side.Right, Side.Left];
                 }
                 else
                 {
@@ -247,7 +247,7 @@ public static partial class StructuralProducer
 
             if (inLane.Count >= 1)
             {
-                normal[inLane[0].Id] = Side.Down;
+                normal[inLane[0].Id] = Side.Bottom;
             }
 
             if (inLane.Count == 2)

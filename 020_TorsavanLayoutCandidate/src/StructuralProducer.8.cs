@@ -67,7 +67,7 @@ public static partial class StructuralProducer
     /// </summary>
     private static Side Mirror(Side s) => s switch
     {
-        Side.North => Side.South, Side.South => Side.North, Side.West => Side.East, _ => Side.West,
+        Side.Left => Side.Right, Side.Right => Side.Left, Side.Top => Side.Bottom, _ => Side.Top,
     };
 
     /// <summary>
@@ -126,8 +126,8 @@ public static partial class StructuralProducer
                 // member a straight drop, and flagged as over capacity.
                 if (ordered.Count > 3)
                 {
-                    offers.Add(new SplitOffer(decision, Side.East,
-                        [.. ordered.Select(e => new TreeMember(e.Id, TreeRole.Straight, Shape.Down, Side.East, Side.West, 1))],
+                    offers.Add(new SplitOffer(decision, Side.Bottom,
+                        [.. ordered.Select(e => new TreeMember(e.Id, TreeRole.Straight, Shape.Down, Side.Bottom, Side.Top, 1))],
                         [], "DecisionSplitOverCapacity"));
                     continue;
                 }
@@ -139,9 +139,9 @@ public static partial class StructuralProducer
                 var sides = new List<Side>();
                 // For lanes +1 and +2, all targets lie on the positive side, so South is tried
                 // first; mixed or zero offsets try East first.
-                if (sideFracs.All(l => l > 0)) sides.AddRange([Side.South, Side.East, Side.North]);
-                else if (sideFracs.All(l => l < 0)) sides.AddRange([Side.North, Side.East, Side.South]);
-                else sides.AddRange([Side.East, Side.South, Side.North]);
+                if (sideFracs.All(l => l > 0)) sides.AddRange([Side.Right, Side.Bottom, Side.Left]);
+                else if (sideFracs.All(l => l < 0)) sides.AddRange([Side.Left, Side.Bottom, Side.Right]);
+                else sides.AddRange([Side.Bottom, Side.Right, Side.Left]);
                 // Each offer pairs one group assignment with one companion assignment; the total
                 // is their product per side, and it may be zero when either side yields nothing.
                 foreach (var s in sides)
@@ -166,7 +166,7 @@ public static partial class StructuralProducer
             // An assignment made only of straight members is dropped; the split needs at least one
             // turn.
             if (!acc.Any(m => m.Role == TreeRole.Turn)) yield break;
-            if (s is Side.South or Side.North)
+            if (s is Side.Right or Side.Left)
             {
                 var straight = acc.FirstOrDefault(m => m.Role == TreeRole.Straight);
                 if (straight is not null)
@@ -175,7 +175,7 @@ public static partial class StructuralProducer
                     // member whose lane lies beyond it rejects the whole assignment, so straight
                     // lanes cannot run against the side order.
                     var strait = LaneIndexOf(req, members[acc.IndexOf(straight)].To);
-                    var sign = s == Side.South ? 1 : -1;
+                    var sign = s == Side.Right ? 1 : -1;
                     for (var k = 0; k < acc.Count; k++)
                         if (acc[k].Role == TreeRole.Straight && sign * (strait - LaneIndexOf(req, members[k].To)) < 0)
                             yield break;
@@ -195,9 +195,9 @@ public static partial class StructuralProducer
             if (acc.Any(m => SplitDirection(s, m) == direction)) continue;
             // The sign gives which way the target must lie: +1 means a lane at or below, -1 at or
             // above, and 0 the decision's own lane.
-            var sgn = direction == Side.South ? 1 : direction == Side.North ? -1
-                : shape is Shape.SideDown or Shape.Across ? (s == Side.South ? 1 : -1)
-                : approach switch { Side.South => -1, Side.North => 1, _ => 0 };
+            var sgn = direction == Side.Right ? 1 : direction == Side.Left ? -1
+                : shape is Shape.SideDown or Shape.Across ? (s == Side.Right ? 1 : -1)
+                : approach switch { Side.Right => -1, Side.Left => 1, _ => 0 };
             // For example, with sign +1 a target at lane 2 under a decision at lane 3 is rejected.
             if (sgn > 0 ? tl < dl : sgn < 0 ? tl > dl : tl != dl) continue; // one step along the designated side
             acc.Add(new TreeMember(e.Id, role, shape, s, approach, geomSign));
@@ -211,8 +211,8 @@ public static partial class StructuralProducer
     /// <summary>The side a group member steps toward: its role along the splitting node's side.</summary>
     private static Side SplitDirection(Side trunk, TreeMember m) =>
         m.Role == TreeRole.Straight ? trunk
-        : trunk is Side.South or Side.North ? Side.East
-        : m.To == Side.North ? Side.South : Side.North;
+        : trunk is Side.Right or Side.Left ? Side.Bottom
+        : m.To == Side.Left ? Side.Right : Side.Left;
 
     /// <summary>
     /// The (role, direction, shape, approach side, geometry sign) alphabet of the split local form over one
@@ -220,19 +220,19 @@ public static partial class StructuralProducer
     /// </summary>
     private static IEnumerable<(TreeRole, Side, Shape, Side, int)> SplitMemberOptions(Side s)
     {
-        if (s is Side.South or Side.North)
+        if (s is Side.Right or Side.Left)
         {
-            var sign = s == Side.South ? 1 : -1;
-            yield return (TreeRole.Turn, Side.East, Shape.SideDown, Side.West, sign);
-            yield return (TreeRole.Straight, s, Shape.SideDown, Side.West, sign);
+            var sign = s == Side.Right ? 1 : -1;
+            yield return (TreeRole.Turn, Side.Bottom, Shape.SideDown, Side.Top, sign);
+            yield return (TreeRole.Straight, s, Shape.SideDown, Side.Top, sign);
             yield return (TreeRole.Straight, s, Shape.Across, Mirror(s), sign);
             yield break;
         }
-        yield return (TreeRole.Straight, Side.East, Shape.Down, Side.West, 1);
-        yield return (TreeRole.Straight, Side.East, Shape.DownSide, Side.North, 1);
-        yield return (TreeRole.Straight, Side.East, Shape.DownSide, Side.South, -1);
-        yield return (TreeRole.Turn, Side.South, Shape.DownSide, Side.North, 1);
-        yield return (TreeRole.Turn, Side.North, Shape.DownSide, Side.South, -1);
+        yield return (TreeRole.Straight, Side.Bottom, Shape.Down, Side.Top, 1);
+        yield return (TreeRole.Straight, Side.Bottom, Shape.DownSide, Side.Left, 1);
+        yield return (TreeRole.Straight, Side.Bottom, Shape.DownSide, Side.Right, -1);
+        yield return (TreeRole.Turn, Side.Right, Shape.DownSide, Side.Left, 1);
+        yield return (TreeRole.Turn, Side.Left, Shape.DownSide, Side.Right, -1);
     }
 
     /// <summary>The split companions' roles and sides over their enumerated order (§1, §14.3).</summary>
@@ -252,18 +252,18 @@ public static partial class StructuralProducer
         // side. Off-lane companions get a single form chosen by their licence.
         if (tl == dl)
         {
-            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Down, Side.East, Side.West, 1));
-            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Across, Side.South, Side.North, 1));
-            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Across, Side.North, Side.South, -1));
+            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Down, Side.Bottom, Side.Top, 1));
+            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Across, Side.Right, Side.Left, 1));
+            options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Across, Side.Left, Side.Right, -1));
         }
         else
         {
             var sign = tl > dl ? 1 : -1;
-            var side = tl > dl ? Side.South : Side.North;
+            var side = tl > dl ? Side.Right : Side.Left;
             if (bends.TryGetValue(e.Id, out var iem) && iem.Kind == BendLicenceKind.InterveningTarget)
-                options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.DownSide, Side.East, Mirror(side), sign));
+                options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.DownSide, Side.Bottom, Mirror(side), sign));
             else if (bends.TryGetValue(e.Id, out var sap) && sap.Kind == BendLicenceKind.StrictAlternatePath)
-                options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.SideDown, side, Side.West, sign));
+                options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.SideDown, side, Side.Top, sign));
             else
                 options.Add(new TreeMember(e.Id, TreeRole.Straight, Shape.Across, side, Mirror(side), sign));
         }

@@ -161,10 +161,10 @@ public static partial class StructuralProducer
             if (acc.Any(m => FanInApproach(s, m) == approach))
                 continue;
             // A bent member leaving a decision needs a licence of the matching kind. SideDown
-            // needs InterveningSource and DownSide needs InterveningTarget. A missing licence
+            // needs StrictAlternatePath and DownSide needs InterveningTarget. A missing licence
             // rules the option out.
             if (decision && shape == Shape.SideDown &&
-                (licence is null || licence.Kind != BendLicenceKind.InterveningSource))
+                (licence is null || licence.Kind != BendLicenceKind.StrictAlternatePath))
                 continue;
             if (decision && shape == Shape.DownSide &&
                 (licence is null || licence.Kind != BendLicenceKind.InterveningTarget))

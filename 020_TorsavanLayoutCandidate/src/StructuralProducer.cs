@@ -81,10 +81,10 @@ public static partial class StructuralProducer
     /// target, by site.</summary>
     internal static Side IncomingSiteSide(int site) => site switch
     {
-        0 => Side.West,
-        1 => Side.East,
-        2 => Side.North,
-        _ => Side.South,
+        0 => Side.Left,
+        1 => Side.Right,
+        2 => Side.Top,
+        _ => Side.Bottom,
     };
 
     /// <summary>Each site's supported value entries in ascending order.
