@@ -59,7 +59,7 @@ public static partial class StructuralProducer
     /// left, flow.
     internal static readonly string[] IncomingSiteNames = ["back", "right", "left", "flow"];
 
-    private sealed partial class Run(AdaptedRequest a, AdmittedContext ctx, ProposalSlot slot, StageBudget b, SortedDictionary<string, string> diag)
+    private sealed partial class Run
     {
         private List<IncomingParticipant>? _incoming;
         private Dictionary<NodeId, Dyadic>? _crossKey;
@@ -84,26 +84,26 @@ public static partial class StructuralProducer
         private List<(NodeId, ImmutableArray<EdgeId>)>? _forkRoots;
         private Dictionary<EdgeId, int>? _forkRank;
         private HashSet<NodeId>? _forkTargets;
-        private readonly AdaptedRequest _a = a;
-        private readonly AdmittedContext _ctx = ctx;
-        private readonly ProposalSlot _slot = slot;
-        private readonly StageBudget _b = b;
-        private readonly SortedDictionary<string, string> _diag = diag;
-        private readonly DomainRequest _req = a.Adapted.Domain;
-        private readonly FrameMap _map = a.Adapted.Domain.Map;
-        private readonly Dyadic _d = a.Adapted.Optimized.D;
+        private readonly AdaptedRequest _a;
+        private readonly AdmittedContext _ctx;
+        private readonly ProposalSlot _slot;
+        private readonly StageBudget _b;
+        private readonly SortedDictionary<string, string> _diag;
+        private readonly DomainRequest _req;
+        private readonly FrameMap _map;
+        private readonly Dyadic _d;
         private int _lanes;
         private bool _laned;
         private Rect<Plan> _inner;
         private Dyadic _thickness;
-        private readonly string _profile = a.Adapted.Optimized.Identity.ScoringProfile;
+        private readonly string _profile;
         /// <summary>
         /// The profile flags nest: every profile that sets _v4 also sets _v3, and every profile
         /// that sets _v3 also sets _v2. Code can therefore test the weakest flag it needs.
         /// </summary>
-        private readonly bool _v2 = a.Adapted.Optimized.Identity.ScoringProfile is "weighted-violation-arbitration/2" or "weighted-violation-arbitration/3" or "weighted-violation-arbitration/4" or "weighted-violation-arbitration/5" or "weighted-violation-arbitration/6";
-        private readonly bool _v3 = a.Adapted.Optimized.Identity.ScoringProfile is "weighted-violation-arbitration/3" or "weighted-violation-arbitration/4" or "weighted-violation-arbitration/5" or "weighted-violation-arbitration/6";
-        private readonly bool _v4 = a.Adapted.Optimized.Identity.ScoringProfile is "weighted-violation-arbitration/4" or "weighted-violation-arbitration/5" or "weighted-violation-arbitration/6";
+        private readonly bool _v2;
+        private readonly bool _v3;
+        private readonly bool _v4;
         private bool _flowEnd;
         private EdgePlan[] _forward = [];
         private bool _byIndex;

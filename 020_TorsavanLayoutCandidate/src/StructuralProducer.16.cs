@@ -163,7 +163,7 @@ public static partial class StructuralProducer
             // instead of claiming both ports below.
             if (ReturnJoinsAt(p, shape, to))
             {
-                SetShared(p, shape, from, to, sign, arrival: true);
+                SetShared(p, shape, from, to, sign, join: true);
                 return;
             }
 

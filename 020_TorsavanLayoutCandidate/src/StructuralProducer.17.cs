@@ -67,7 +67,7 @@ public static partial class StructuralProducer
             // (WithDecisionArrangement).
             var branching = _v4
                 ? new List<NodeId>()
-                : [.. _req.Nodes.Where(n => n.Kind == NodeKind.Decision).Select(n => n.Id)];
+                : [.. _req.Nodes.Where(n => n.Kind == ShapeKind.Decision).Select(n => n.Id)];
             // Without _v4, arrangement 0 means no decision swap; arrangement k from 1 to the
             // decision count picks the k-th decision in document order. For example, with 3
             // decisions, arrangement 2 picks the second. Any value past that count leaves decision
@@ -257,7 +257,7 @@ public static partial class StructuralProducer
             // Tail and Around slots draw ahead of the R1 walk, so the walk treats their edges as
             // that tree's own subjects.
             if (_slot.Around != 0) RouteAround();
-            foreach (var n in _req.Nodes.Where(n => n.Kind == NodeKind.Decision).Select(n => n.Id))
+            foreach (var n in _req.Nodes.Where(n => n.Kind == ShapeKind.Decision).Select(n => n.Id))
             {
                 // When a Swap picked a decision, every other decision is skipped in this R1 pass;
                 // their edges fall to the later passes.
@@ -461,7 +461,7 @@ public static partial class StructuralProducer
                     var held = RegionRole(n, inLane, own);
                     // A tee on this decision places both branches itself. The first gets the true
                     // flag and the second the false flag.
-                    if (_tee is { } tee && tee.Decision.Equals(n))
+                    if (_tee is { } tee && tee.outer.Equals(n))
                     {
                         Attempt(inLane[0], () => TeeBranch(n, inLane[0], true));
                         Attempt(inLane[1], () => TeeBranch(n, inLane[1], false));
@@ -516,10 +516,10 @@ public static partial class StructuralProducer
             PlaceSharedTargets();
             if (_tee is { } teePair)
             {
-                At("R1t", teePair.Decision);
-                foreach (var q in ListOf(ForwardIn(teePair.Merge)))
+                At("R1t", teePair.outer);
+                foreach (var q in ListOf(ForwardIn(teePair.outer2)))
                 {
-                    var side = TeeSide(teePair.Decision, q.Spec.From);
+                    var side = TeeSide(teePair.outer, q.Spec.From);
                     Attempt(q, () =>
                     {
                         // Every in-edge of the tee's merge goes Across toward the side TeeSide
@@ -528,8 +528,8 @@ public static partial class StructuralProducer
                         StitchDown(q);
                     });
                 }
-                Note("R1t", "decision " + teePair.Decision.Value + ", merge "
-                    + teePair.Merge.Value + " on its column, both branches across");
+                Note("R1t", "decision " + teePair.outer.Value + ", merge "
+                    + teePair.outer2.Value + " on its column, both branches across");
             }
             // r1c/7's last pass of this drawing floor: the incoming
             // vector brackets every otherwise-unaided incoming edge once

@@ -97,7 +97,7 @@ public static partial class StructuralProducer
                 {
                     // The option's order letter travels with it so the note for the chosen option
                     // names which rule produced it.
-                    options.Add(new JoinOption(side, JoinShape(side, departure), Sign(side), departure, order));
+                    options.Add(new JoinOption(order, side, JoinShape(side, departure), departure, Sign(side)));
                     tried.Add($"({order}) {side.ToString().ToLowerInvariant()}, as option {options.Count}");
                 }
             }
@@ -130,7 +130,7 @@ public static partial class StructuralProducer
             // and the choice fails rather than drop the label.
             if (pick.Shape == Shape.SideDown && p.Spec.HasLabel)
                 throw new Failure("UnsupportedLabelPlacement", $"entry {p.Spec.Id.Value} would join Top through a SideDown arm, which has no flow segment of its own to carry its label");
-            SetShared(p, pick.Shape, pick.From, pick.Place, pick.Sign, arrowFinish: true);
+            SetShared(p, pick.Shape, pick.From, pick.Place, pick.Sign, join: true);
             Note($"join {v.Value} {pick.Place}", $"displaced entry {p.Spec.Id.Value} takes option ({pick.Order}) {pick.Place} as {pick.Shape}{(options.Count > 1 ? $" of {Inv.S(options.Count)} options" : "")}");
         }
 
@@ -244,7 +244,7 @@ public static partial class StructuralProducer
                     join = join.Sign == 0 ? LT : Add(join, JunctionSpacing);
                     _4.Bundle[q.Spec.Id] = (Zero, join);
                     BundleTree(true, v, Side.Top);
-                    SetShared(q, Shape.JoinCorridor, near, Side.Top, near == Side.Left ? 1 : -1, arrowFinish: true);
+                    SetShared(q, Shape.JoinCorridor, near, Side.Top, near == Side.Left ? 1 : -1, join: true);
                     corridors.Add(near);
                     lines.Add($"{q.Spec.Id.Value} fan-in from {near} of {u.Value}, join junction {join.ToFractionString()} above {v.Value}");
                 }
@@ -253,7 +253,7 @@ public static partial class StructuralProducer
                     fork = fork.Sign == 0 ? LT : Add(fork, JunctionSpacing);
                     _4.Bundle[q.Spec.Id] = (fork, Zero);
                     BundleTree(false, u, Side.Bottom);
-                    SetShared(q, Shape.ForkCorridor, Side.Bottom, far, far == Side.Left ? 1 : -1, arrowFinish: false);
+                    SetShared(q, Shape.ForkCorridor, Side.Bottom, far, far == Side.Left ? 1 : -1, join: false);
                     corridors.Add(far);
                     lines.Add($"{q.Spec.Id.Value} fan-out into {far} of {v.Value}, fork junction {fork.ToFractionString()} below {u.Value}");
                 }

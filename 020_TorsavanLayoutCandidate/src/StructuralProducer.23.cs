@@ -85,6 +85,12 @@ public static partial class StructuralProducer
                 var h = l.Spec.To;     // the header
                 var sg = l.Sign;
                 var track = TrackOf(u, columns);
+                // A node's place across the track from u, turned so that positive points toward
+                // the side the corridor runs on, plus the given offset; off is empty before a
+                // placement, and every node then stands level with u.
+                Dyadic WidthAt(NodeId n, Dyadic offset) => sg > 0
+                    ? Add(Sub(off.GetValueOrDefault(n, Zero), off.GetValueOrDefault(u, Zero)), offset)
+                    : -Add(Sub(off.GetValueOrDefault(n, Zero), off.GetValueOrDefault(u, Zero)), offset);
                 // It stacks on by its own standing chord and joins the run at the header it starts
                 // on (Rule 51.2, Rule 48.13); every temporal bound is the fold's (Rule 58.5, Rule 53.4.2).
                 var yMin = Min(y[u], y[h]);
@@ -240,6 +246,10 @@ public static partial class StructuralProducer
                 var lo = Math.Min(LaneOf(p.Spec.From), LaneOf(p.Spec.To));
                 var hi = Math.Max(LaneOf(p.Spec.From), LaneOf(p.Spec.To));
                 var un = p.Spec.From;
+                // As WidthAt, from the return's target toward the side the margin runs on.
+                Dyadic Width(NodeId n, Dyadic offset) => p.Sign > 0
+                    ? Add(Sub(off.GetValueOrDefault(n, Zero), off.GetValueOrDefault(p.Spec.To, Zero)), offset)
+                    : -Add(Sub(off.GetValueOrDefault(n, Zero), off.GetValueOrDefault(p.Spec.To, Zero)), offset);
                 var gap = Add(y[p.Spec.From], HH(p.Spec.From));
                 foreach (var n in _req.Nodes.Select(n => n.Id).OrderBy(n => n, NodeId.Ordinal))
                 {

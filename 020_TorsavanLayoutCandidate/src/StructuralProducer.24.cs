@@ -95,13 +95,13 @@ public static partial class StructuralProducer
             // Each declared pendant entry that is a column link is paired with every three-way
             // decision, so one entry can add several nestings and several side-branch column
             // links.
-            var column = Columns().column;
+            var column = Columns().Column;
             // declared edges only, so the nesting (and any clearance drop) are the same whichever sink arrangement a convention adds
             foreach (var id in _pendants.Entries.Where(_columnLinks.Contains).OrderBy(i => i, EdgeId.Ordinal).ToList())
             {
                 var entry = _e[id];
                 var source = entry.Spec.From;
-                foreach (var d in _req.Nodes.Select(n => n.Id).Where(Three))
+                foreach (var d in _req.Nodes.Select(n => n.Id).Where(_threeWay.Contains))
                 {
                     _b.Step();
                     // The side branch taken is the first forward branch that does not lead back to
@@ -154,7 +154,7 @@ public static partial class StructuralProducer
             foreach (var d in _req.Nodes.Where(n => n.Kind == ShapeKind.Decision).Select(n => n.Id))
             {
                 _b.Step();
-                if (d.Equals(swapped) || (_tee is { } tee && tee.Tee.Equals(d)) || _threeWay.Contains(d)) continue;
+                if (d.Equals(swapped) || (_tee is { } tee && tee.outer.Equals(d)) || _threeWay.Contains(d)) continue;
                 // SE-C1: the space decision shapes alongside its region; the outer/far-entry/forced-far ladder gives it nothing more
                 if (SpaceSide(d) is not null) continue;
                 // SE-C2: a decision keeping its declared Left/Right independent shape does not stand in a ladder

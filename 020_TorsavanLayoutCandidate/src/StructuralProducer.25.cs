@@ -176,14 +176,14 @@ public static partial class StructuralProducer
                 if (p.Shape == Shape.ForkDrop) { Link(p.Spec.From, p.Spec.To, _forkRank[p.Spec.Id]); continue; }
                 if (MultiwayMember(p)) { Link(p.Spec.From, p.Spec.To, MultiwayStep(p)); continue; }
                 if (p.Shape == Shape.BusDrop && _bankMiddle != null
-                    && _bankMiddle.TryGetValue(p.Spec.To, out var pair) && pair.Producer.Equals(p.Spec.From))
+                    && _bankMiddle.TryGetValue(p.Spec.To, out var pair) && pair.Item1.Equals(p.Spec.From))
                 {
                     Link(p.Spec.From, p.Spec.To, 0); continue;
                 }
                 if (_regionSteps != null && _regionSteps.TryGetValue(p.Spec.Id, out int s)) { Link(p.Spec.From, p.Spec.To, s); }
             }
             // A T's merge and sink share a column as well.
-            if (_tee is { } tt) { Link(tt.Merge, tt.Sink, 0); }
+            if (_tee is { } tt) { Link(tt.outer, tt.outer2, 0); }
 
             var column = _column;
             var step = _colStep;
@@ -257,13 +257,13 @@ public static partial class StructuralProducer
                 if (p.Shape == Shape.ForkDrop) { Link(p.Spec.From, p.Spec.To, _forkRank[p.Spec.Id]); continue; }
                 if (MultiwayMember(p)) { Link(p.Spec.From, p.Spec.To, MultiwayStep(p)); continue; }
                 if (p.Shape == Shape.BusDrop && _bankMiddle != null
-                    && _bankMiddle.TryGetValue(p.Spec.To, out var pair) && pair.Producer.Equals(p.Spec.From))
+                    && _bankMiddle.TryGetValue(p.Spec.To, out var pair) && pair.Item1.Equals(p.Spec.From))
                 {
                     Link(p.Spec.From, p.Spec.To, 0); continue;
                 }
                 if (_regionSteps != null && _regionSteps.TryGetValue(p.Spec.Id, out int s)) { Link(p.Spec.From, p.Spec.To, s); }
             }
-            if (_tee is { } tt) { Link(tt.Merge, tt.Sink, 0); }
+            if (_tee is { } tt) { Link(tt.outer, tt.outer2, 0); }
             var column = new Dictionary<NodeId, int>();
             var step = new Dictionary<NodeId, int>();
             int columns = 0;
@@ -455,7 +455,7 @@ public static partial class StructuralProducer
                     && (JoinableAt(q, face) || ReturnJoinable(q, face))
                     && Free(u, Side.Bottom))
                 {
-                    SetShared(p, Shape.DownSide, Side.Bottom, face, face == Side.Left ? 1 : -1, displace: true);
+                    SetShared(p, Shape.DownSide, Side.Bottom, face, face == Side.Left ? 1 : -1, join: true);
                     Note("join " + v.Value + " " + face,
                         "entry " + p.Spec.Id.Value + " finds no free place pair; its preferred place " + face
                         + " is held by entry " + q.Spec.Id.Value + ", whose tree it joins");
@@ -472,7 +472,7 @@ public static partial class StructuralProducer
                 && ReturnJoinable(_e[rowner], face)
                 && Free(u, Side.Bottom))
             {
-                SetShared(p, Shape.DownSide, Side.Bottom, face, face == Side.Left ? 1 : -1, displace: true);
+                SetShared(p, Shape.DownSide, Side.Bottom, face, face == Side.Left ? 1 : -1, join: true);
                 Note("return-join/1 " + p.Spec.Id.Value,
                     "into " + v.Value + "'s " + face + " with return " + rowner.Value + " as one bus, at any node");
                 return;

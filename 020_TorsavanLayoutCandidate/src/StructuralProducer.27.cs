@@ -37,8 +37,8 @@ public static partial class StructuralProducer
                 else down.Add(plan);
             }
 
-            foreach (var row in _rows)
-                for (var t = 1; t < row.Count; t++) Union(row[t - 1], row[t]);
+            foreach (var held in _rows)
+                for (var t = 1; t < held.Count; t++) Union(held[t - 1], held[t]);
 
             if (_sameRow is not null)
                 foreach (var (a, c) in _sameRow) Union(a, c);
@@ -127,6 +127,23 @@ public static partial class StructuralProducer
                 throw new Failure("GridRowConflict", "the later-row relations of the arrangement form a cycle through the rows of " + string.Join(", ", roots.Where(SomeBefore).Select(c => c.Value)));
 
             return nodes.ToDictionary(n => n, RowOf);
+
+            // Union-find over the rows: each group is named by its root, the smaller id of the two
+            // joined, so roots do not depend on the order of the unions.
+            NodeId Find(NodeId n)
+            {
+                while (!parent[n].Equals(n)) n = parent[n] = parent[parent[n]];
+                return n;
+            }
+            void Union(NodeId a, NodeId c)
+            {
+                var (ra, rc) = (Find(a), Find(c));
+                if (ra.Equals(rc)) return;
+                if (NodeId.Ordinal.Compare(ra, rc) < 0) parent[rc] = ra; else parent[ra] = rc;
+            }
+            bool NoneBefore(NodeId c) => before[c] == 0;
+            bool SomeBefore(NodeId c) => before[c] > 0;
+            int RowOf(NodeId n) => row[Find(n)];
         }
 
         /// <summary>Half the height of each row band: the tallest node on the row, or half the label of a link across it.</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
+using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 

@@ -97,6 +97,14 @@ public static partial class StructuralProducer
             // Exactly one distinct main column is allowed. With none or with two, the check below
             // refuses the arrangement.
             var mains = feeders.Select(f => f.Right).Distinct().ToList();
+            // A feeder out of a column that is itself fed joins two side columns, not a side
+            // column and the main one.
+            bool FeederBetween((int Left, int Right, int Side, string Id) f) => feeders.Any(g => g.Right == f.Left);
+            int FeedersOn(int side) => feeders.Count(f => f.Side == side);
+            // A side is clear when every feeder on it enters the one main column.
+            bool SideClear(int side) => feeders.Where(f => f.Side == side).All(f => f.Right == mains[0]);
+            // Feeders on one side stand in the order of their own columns.
+            int FeederOrder((int Left, int Right, int Side, string Id) f) => f.Left;
             // Two main columns, overlapping feeder spans, or a feeder joining two script columns
             // make the ordinal below undetermined; a main column with no feeder is undetermined too. All
             // named as limits, not as requests that cannot be laid out.
@@ -109,15 +117,15 @@ public static partial class StructuralProducer
                 // nothing contradicts anything; there is simply no order.
                 if (feeders.Count == 0)
                     throw new Failure("ColumnOrderUndetermined",
-                        Where() + ": no feeder orders the columns; a limit of this producer, not a claim that the request is infeasible");
+                        RuleAt() + ": no feeder orders the columns; a limit of this producer, not a claim that the request is infeasible");
                 throw new Failure("OverlappingColumnRegionsOutOfScope",
-                    Where() + ": nested or overlapping column regions, a limit of this producer, not a claim that the request is infeasible");
+                    RuleAt() + ": nested or overlapping column regions, a limit of this producer, not a claim that the request is infeasible");
             }
             // Every column except the main one needs exactly one feeder. For example, 4 columns
             // need 3 feeders, and 2 feeders would leave one column unplaced.
             if (feeders.Count + 1 != count)
                 throw new Failure("ColumnOrderUndetermined",
-                    Where() + ": a column has no feeder that orders it; a limit of this producer, not a claim that the request is infeasible");
+                    RuleAt() + ": a column has no feeder that orders it; a limit of this producer, not a claim that the request is infeasible");
             var order = new List<int>();
             // Left-side feeders are sorted by FeederOrder and placed before the main column.
             // Right-side feeders follow it in the same sort order.
@@ -125,7 +133,7 @@ public static partial class StructuralProducer
             order.Add(mains[0]);
             order.AddRange(feeders.Where(f => f.Side > 0).OrderBy(FeederOrder, IntOrder).Select(f => f.Left));
             // The order is logged before returning, so the chosen arrangement can be traced.
-            Note("R5 columns", Where() + "; order " + string.Join(", ", order.Select(c => Inv.S(c))));
+            Note("R5 columns", RuleAt() + "; order " + string.Join(", ", order.Select(c => Inv.S(c))));
             return order;
         }
 
@@ -173,10 +181,10 @@ public static partial class StructuralProducer
             foreach (var link in _pendants.Nested)
             {
                 _b.Step();
-                int host = columns[link.Host], pendant = columns[link.Pendant];
+                int host = columns[link.Parent], pendant = columns[link.My];
                 // The link's Order decides whether the host or the pendant column comes first. The
                 // id text only labels the entry.
-                left.Add(link.Order > 0 ? (host, pendant, "SE-R2 " + link.Host.Value) : (pendant, host, "SE-R2 " + link.Host.Value));
+                left.Add(link.Sign > 0 ? (host, pendant, "SE-R2 " + link.Parent.Value) : (pendant, host, "SE-R2 " + link.Parent.Value));
             }
             var ready = new List<int>();
             var rest = all.ToList();
@@ -190,7 +198,7 @@ public static partial class StructuralProducer
                 // which means the links form a cycle.
                 if (free.Count == 0)
                     throw new Failure("OverlappingColumnRegionsOutOfScope",
-                        Where() + ": the links order the columns in a cycle; a limit of this producer, not a claim that the request is infeasible");
+                        RuleAt() + ": the links order the columns in a cycle; a limit of this producer, not a claim that the request is infeasible");
                 // A pendant region orders its two columns as a pair (SE-R2/R6): a column of one whose
                 // partner is already placed beats an unplaced or undecided column of that pass, so the two
                 // columns read one conduit, and two readier columns with no link between them tie.
@@ -200,14 +208,14 @@ public static partial class StructuralProducer
                 // as undetermined, not resolved by picking one.
                 if (free.Count > 1)
                     throw new Failure("ColumnOrderUndetermined",
-                        Where() + ": no link orders columns " + string.Join(" and ", free.Select(c => Inv.S(c)))
+                        RuleAt() + ": no link orders columns " + string.Join(" and ", free.Select(c => Inv.S(c)))
                         + "; a limit of this producer, not a claim that the request is infeasible");
                 // The new column is placed before the next pass, so columns linked after it become
                 // free.
                 ready.Add(free[0]);
                 rest.Remove(free[0]);
             }
-            Note("SE-R1 columns", Where() + "; order " + string.Join(", ", ready.Select(c => Inv.S(c))));
+            Note("SE-R1 columns", RuleAt() + "; order " + string.Join(", ", ready.Select(c => Inv.S(c))));
             return ready;
         }
 

@@ -67,7 +67,7 @@ public static partial class StructuralProducer
             foreach (var extra in members.Skip(1))
             {
                 extra.CorridorOffset = LT; // the common stem: clear of the stem's own outcome
-                SetShared(extra, Shape.BusDrop, Side.Bottom, Side.Top, left.Contains(extra) ? 1 : -1, shared: true);
+                SetShared(extra, Shape.BusDrop, Side.Bottom, Side.Top, left.Contains(extra) ? 1 : -1, join: true);
             }
             Note("bus-join/1 " + v.Value + " Top", "members " + string.Join(",", members.Select(p => p.Spec.Id.Value)) + "; " + (centre == null ? "stem between the sources" : "stem under " + centre.Spec.From.Value + (decision == null ? "" : ", its decision branch") + (left.Count > 0 && right.Count > 0 ? ", a four-arm junction" : ", a three-arm junction")) + "; left " + string.Join(",", left.Select(p => p.Spec.Id.Value)) + ", right " + string.Join(",", right.Select(p => p.Spec.Id.Value)) + "; stem " + LT.ToFractionString());
             return true;

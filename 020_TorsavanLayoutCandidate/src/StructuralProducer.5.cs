@@ -71,7 +71,7 @@ public static partial class StructuralProducer
         // Both exits must reach the same spine node, and that node must be a plain Node other than
         // d, must not touch any returning edge, and must have exactly two forward arrivals;
         // otherwise there is no merge.
-        if (m is null || !m.Equals(Spine(targets[1].To)) || m.Equals(d) || req.Node(m).Kind != NodeKind.Node
+        if (m is null || !m.Equals(Spine(targets[1].To)) || m.Equals(d) || req.Node(m).Kind != ShapeKind.Node
           || returnEnds.Contains(m) || forward.Count(e => e.To.Equals(m)) != 2) return null;
         return m;
     }
