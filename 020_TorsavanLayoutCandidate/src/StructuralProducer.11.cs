@@ -200,7 +200,7 @@ public static partial class StructuralProducer
         {
             // The offer is recomputed on every call, and its cost is charged to the stage budget
             // through the step callback.
-            var offered = OfferedIncoming(_req, _returns, () => _b.Step()).Participants;
+            var offered = OfferedIncoming(_req, _returns, () => _b.Step()).Offered;
 
             // THE SHAPE, checked before anything reads a declaration: one value per
             // forward incoming edge of each target. Anything else — a longer or

@@ -139,7 +139,7 @@ public static partial class StructuralProducer
         /// True only when the view reserves some Right or Bottom side and no Left or Top side;
         /// without a view it is false.
         /// </summary>
-        private bool ExitOnlyBand => View is { } view && view.Reserved.Any(r => r.Side is Side.Right or Side.Bottom) && !view.Reserved.Any(r => r.Side is Side.Left or Side.Top);
+        private bool ExitOnlyBand => View is { } view && view.Reserved.Any(r => r.side is Side.Right or Side.Bottom) && !view.Reserved.Any(r => r.side is Side.Left or Side.Top);
 
         private void Ladders(NodeId? swapped)
         {
@@ -236,7 +236,7 @@ public static partial class StructuralProducer
                 throw new Failure("ThreeWayPlacesOutsideFamily", $"decision {d.Value}: R1s would send two of its three branches to the flow place; a limit of r1c/1, not a claim that the request is infeasible");
             // A role pick applies only to its own decision; every other decision takes the first
             // role.
-            var role = _rolePick is { } p && p.D.Equals(d) ? p.Role : 0;
+            var role = _rolePick is { } p && p.node.Equals(d) ? p.z : 0;
             var (flow, left, right) = roles[role];
             // The role ids must all be in the same-lane list, or the lookups below throw.
             var byId = inLane.ToDictionary(q => q.Spec.Id);

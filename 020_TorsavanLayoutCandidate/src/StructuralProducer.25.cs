@@ -33,8 +33,8 @@ public static partial class StructuralProducer
                     // A cache hit still charges the budget the same number of steps as the
                     // original search. This keeps the step count the same however many queries
                     // repeat.
-                    Replay(hit.Steps);
-                    return hit.Result;
+                    Replay(hit.Len);
+                    return hit.Clear;
                 }
                 // A fresh stamp acts as an empty visited set without clearing _markFrom. A node
                 // counts as seen only when its mark equals this stamp.
@@ -214,12 +214,12 @@ public static partial class StructuralProducer
                     for (int i = 0; i < list.Count; i++)
                     {
                         var l = list[i];
-                        int nx = l.To;
+                        int nx = l.Down;
                         // The first assignment wins. If a cycle of links sums to a non-zero
                         // offset, the later disagreeing link is ignored rather than reported.
                         if (column[nx] >= 0) { continue; }
                         column[nx] = columns;
-                        step[nx] = step[cur] + l.Step;
+                        step[nx] = step[cur] + l.Up;
                         order[visited++] = nx;
                     }
                 }
@@ -429,7 +429,7 @@ public static partial class StructuralProducer
                     {
                         LooseTwoProducer.SideColumn(
                             ref _sideTargets, v, u, t == Side.Left ? 1 : -1,
-                            p.Spec.HasLabel ? LooseTwoProducer.Larger(LT, Add(Half(_label[p.Spec.Id].W), _d)) : LT, _b);
+                            p.Spec.HasLabel ? LooseTwoProducer.Larger(LT, Add(Half(_label[p.Spec.Id].X), _d)) : LT, _b);
                         Note(LooseTwoProducer.DownSideKey(p.Spec.Id),
                             LooseTwoProducer.DownSideNote(u, t, v));
                     }
@@ -477,7 +477,7 @@ public static partial class StructuralProducer
                     "into " + v.Value + "'s " + face + " with return " + rowner.Value + " as one bus, at any node");
                 return;
             }
-            throw new PlaceConflict(v, null, p.Spec.Id);
+            throw new PlaceConflict(v, null, p.Spec.Id, null);
         }
 
         /// <summary>
@@ -595,7 +595,7 @@ public static partial class StructuralProducer
                 _b.Step();
                 // The ends are counted by a scan over all ends for each node, so the cost grows
                 // with nodes times ends.
-                int ends = _ends.Keys.Count(k => k.Node.Equals(n.Id));
+                int ends = _ends.Keys.Count(k => k.Item1.Equals(n.Id));
                 // More than four ends is an error only without _v3. With _v3, shared places can
                 // carry more.
                 if (ends > 4 && !_v3)

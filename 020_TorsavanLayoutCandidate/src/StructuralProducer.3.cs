@@ -213,7 +213,7 @@ public static partial class StructuralProducer
 		// d appears twice, so the clearance is simply the larger of d and ProtectedArrival. With d
 		// = 5 and ProtectedArrival = 7, a pooled single adds 14 and any other gap adds 28.
 		var clearance = Max(d, d, ProtectedArrival);
-		var allowance = gap == GapAlternative.PooledSingle
+		var allowance = gap == GapAlternative.Gmin
 			? Twice(clearance)
 			: Twice(Twice(clearance));
 		return Add(extent, allowance);
@@ -408,7 +408,7 @@ internal static int ArrangementCount(AdaptedRequest adapted, Torsavan.Layout.Sco
 		long product = 1;
 		// The product is taken unchecked, so many returns with several sides each can overflow a
 		// long. For example, three returns offering 2, 2 and 3 sides give 12.
-		foreach (var o in options) product *= o.Sides.Length;
+		foreach (var o in options) product *= o.Options.Length;
 		return product;
 	}
 }

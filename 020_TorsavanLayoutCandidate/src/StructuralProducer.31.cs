@@ -194,7 +194,7 @@ public static partial class StructuralProducer
                     var cx = p.Sign > 0 ? p.CorridorOffset : -p.CorridorOffset;
                     // BundleRuns must have a value for this shape; the null-forgiving Value throws
                     // if it does not.
-                    var dy = Add(HH(a), BundleRuns(p)!.Value.Src);
+                    var dy = Add(HH(a), BundleRuns(p)!.Value.Item1);
                     return new()
                     {
                         (X(a, sx), Yt(a, HH(a))), (X(a, sx), Yt(a, dy)), (X(a, cx), Yt(a, dy)), (X(a, cx), Yt(b, sx)),
@@ -205,8 +205,8 @@ public static partial class StructuralProducer
                 {
                     var cx = p.Sign > 0 ? p.CorridorOffset : -p.CorridorOffset;
                     var runs = BundleRuns(p)!.Value;
-                    var sy = Add(HH(a), runs.Src);
-                    var ty = -Add(HH(b), runs.Tgt);
+                    var sy = Add(HH(a), runs.Item1);
+                    var ty = -Add(HH(b), runs.Item2);
                     return new()
                     {
                         (X(a, sx), Yt(a, HH(a))), (X(a, sx), Yt(a, sy)), (X(a, cx), Yt(a, sy)), (X(a, cx), Yt(b, ty)),

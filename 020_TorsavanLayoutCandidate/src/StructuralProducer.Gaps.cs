@@ -50,6 +50,39 @@ public static partial class StructuralProducer
         private static Dictionary<NodeId, int> NoColumns => [];
         private static Fourth? NoFourth => null;
 
+        /// <summary>
+        /// One edge end that a place unit may move: the edge, the node it sits on, the partner
+        /// node of a same-lane return that moves with it, the straight place a decision branch
+        /// keeps, and the header of a cross-lane return keyed on its source.
+        /// </summary>
+        private sealed partial record Mover(EdgeId Edge, NodeId Node, NodeId? Coupled, Side? Straight, NodeId? Header)
+        {
+            /// <summary>Every node the mover occupies: its own, and its coupled partner's.</summary>
+            public IEnumerable<NodeId> Nodes => Coupled is { } c ? [Node, c] : [Node];
+        }
+
+        private static readonly IComparer<NodeId> NodeOrder = NodeId.Ordinal;
+
+        /// <summary>A node's four places in the order they are offered.</summary>
+        private static readonly Side[] PlaceOrder = [Side.Top, Side.Left, Side.Right, Side.Bottom];
+
+        /// <summary>
+        /// A label's two ends across the tracks, at the settled track offsets of the nodes its
+        /// box is measured from; null while either is unsettled.
+        /// </summary>
+        private (Dyadic, Dyadic)? Label(EdgePlan p, Dictionary<NodeId, Dyadic> y, Dictionary<NodeId, int> columns)
+        {
+            if (Label(p, y) is not { } t) return null;
+            if (!_trackOff.TryGetValue(t.Item1.Node, out var a) || !_trackOff.TryGetValue(t.Item2.Node, out var c)) return null;
+            return (Add(a, t.Item1.Offset), Add(c, t.Item2.Offset));
+        }
+
+        /// <summary>Names the sink already holding a sub-column position, for a refusal's detail.</summary>
+        private string HeldBy(int position) =>
+            _subColumns?.FirstOrDefault(c => c.Item4 == position) is { Item3: { } holder }
+                ? ", and " + holder.Value + " already holds that position"
+                : "";
+
         /// <summary>Raises an optional demand to at least <paramref name="v"/>.</summary>
         private static void Raise(ref Dyadic? need, Dyadic v) => need = need is { } n ? Max(n, v) : v;
 
