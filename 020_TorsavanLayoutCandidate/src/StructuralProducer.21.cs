@@ -43,7 +43,7 @@ public static partial class StructuralProducer
                 if (tree.Bus)
                 {
                     // When the place has no physical side, TryGetValue leaves side at its default.
-                    _map.ToPhysical(tree.Place).TryGetValue(out var side);
+                    PlaceMap.ToPhysical(_map, tree.Place).TryGetValue(out var side);
                     result.Add(new TreeChoice(true, tree.Node, side,
                         [.. tree.Members.Select(m => m.Spec.Id)])
                     {
@@ -91,7 +91,7 @@ public static partial class StructuralProducer
                     }
                 }
 
-                _map.ToPhysical(tree.Place).TryGetValue(out var placeSide);
+                PlaceMap.ToPhysical(_map, tree.Place).TryGetValue(out var placeSide);
                 result.Add(new TreeChoice(tree.Join, tree.Node, placeSide,
                     [.. order.Select(r => r.Member.Spec.Id)])
                 {

@@ -44,7 +44,7 @@ public static partial class StructuralProducer
                         || p.Shape is Shape.FarSideUp or Shape.FarSideDown or Shape.OverLoop or Shape.UnderLoop;
                     // a bent label on a side-down edge takes the target's lane
                     var lane = bent && p.Shape == Shape.SideDown ? LaneOf(p.Spec.To) : LaneOf(p.Spec.From);
-                    list.Add(new Item(1, "L:" + p.Spec.Id.Value, l.A, l.B, l.Far, l.Gap, lane, LabelInk, band));
+                    list.Add(new Item(1, "L:" + p.Spec.Id.Value, l.Item1, l.Item2, l.Item3, l.Item4, lane, LabelInk, band));
                 }
 
                 // the licensed detour's middle segment
@@ -54,8 +54,8 @@ public static partial class StructuralProducer
                     // Order puts the lower term first, so subtracting HalfStroke from the first
                     // and adding it to the second widens the box by a full stroke across. With
                     // offsets 4 and 10 and a half stroke of 1, the box spans 3 to 11.
-                    var (a, b) = Order(pts[1].A, pts[2].A, y, false);
-                    var (q, r) = Order(pts[1].B, pts[2].B, y, true);
+                    var (a, b) = Order(pts[1].X, pts[2].X, y, false);
+                    var (q, r) = Order(pts[1].Y, pts[2].Y, y, true);
                     list.Add(new Item(2, "S:" + p.Spec.Id.Value + "#1", a with { Offset = Sub(a.Offset, HalfStroke) }, b with { Offset = Add(b.Offset, HalfStroke) },
                         q with { Offset = Sub(q.Offset, HalfStroke) }, r with { Offset = Add(r.Offset, HalfStroke) }, LaneOf(p.Spec.To), LabelInk, true));
                 }

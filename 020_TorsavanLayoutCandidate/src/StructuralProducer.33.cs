@@ -43,8 +43,8 @@ public static partial class StructuralProducer
                     {
                         // Example: with a half height of 20, Above of 6 and LabelToJunction of 10,
                         // the label top is at 36 below the source centre.
-                        var departs = run.Value.Above.Sign > 0
-                            ? Add(Add(HH(lane), run.Value.Above), LabelToJunction)
+                        var departs = run.Value.Item1.Sign > 0
+                            ? Add(Add(HH(lane), run.Value.Item1), LabelToJunction)
                             : Add(HH(lane), _d);
                         return new(new Term(lane, -Half(above)),
                             new Term(lane, Half(above)),
@@ -205,7 +205,7 @@ public static partial class StructuralProducer
                     var objCh = HH(lane); var busCh = BundleRuns(p);
                     // This dereferences BundleRuns without a check, so these corridor shapes
                     // expect bundle runs under every labelled source.
-                    var cbTop = Add(Add(objCh, busCh!.Value.Above), BendClear);
+                    var cbTop = Add(Add(objCh, busCh!.Value.Item1), BendClear);
                     return new(new Term(lane, Sub(depCh, Half(above))),
                         new Term(lane, Add(depCh, Half(above))),
                         new Term(lane, cbTop), new Term(lane, Add(cbTop, below)),

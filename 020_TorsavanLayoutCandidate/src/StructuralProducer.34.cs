@@ -32,8 +32,8 @@ public static partial class StructuralProducer
                 {
                     _b.Step();
                     var a = pts[s]; var b = pts[s + 1];
-                    var xa = Value(a.Lat, x); var xb = Value(b.Lat, x);
-                    var ya = Value(a.Along, y); var yb = Value(b.Along, y);
+                    var xa = Value(a.X, x); var xb = Value(b.X, x);
+                    var ya = Value(a.Y, y); var yb = Value(b.Y, y);
                     var vert = ya == yb;
                     // Only the last segment carries the arrowhead, so its ink is widened by the
                     // arrow's half base instead of half the stroke.
@@ -56,7 +56,7 @@ public static partial class StructuralProducer
                         var account = $"ink of {p.Spec.Id.Value}#{Inv.S(s)} beside {m.Value}";
                         if (all) { if (n++ == 0) why = account; continue; }
                         var (vn, dn, kf, kc) = vert
-                            ? (a.Along, HH(m), y[m], ya) : (a.Lat, HW(m), x[m], xa);
+                            ? (a.Y, HH(m), y[m], ya) : (a.X, HW(m), x[m], xa);
                         // The demand separates the segment's track from the node by the node's
                         // half extent, the clearance and the ink half width, corrected by the
                         // track's offset, whose sign depends on which side of the node the segment
@@ -78,9 +78,9 @@ public static partial class StructuralProducer
             {
                 var w = LooseTwoProducer.Scan(loosePart, ns, _half, _items, x, y, _d, all, _b);
                 // A demand or a reason from the loose-two scan ends the whole check at once.
-                if (w.Next is not null || w.Why is not null) return w;
-                if (n == 0 && w.N > 0) why = w.FirstAccount;
-                n += w.N; total += w.Total;
+                if (w.Demand is not null || w.FixedDetail is not null) return w;
+                if (n == 0 && w.Witnesses > 0) why = w.Summary;
+                n += w.Witnesses; total += w.Total;
             }
             foreach (var a in ns)
                 foreach (var b in ns)

@@ -38,7 +38,7 @@ public static partial class StructuralProducer
             {
                 // A missing physical mapping leaves the endpoint at its default value rather than
                 // failing here.
-                _map.ToPhysical(p.From).TryGetValue(out var f); _map.ToPhysical(p.To).TryGetValue(out var t);
+                PlaceMap.ToPhysical(_map, p.From).TryGetValue(out var f); PlaceMap.ToPhysical(_map, p.To).TryGetValue(out var t);
                 var parsed = RouteWord.Parse(Word(p)); edges.Add(new EdgeChoice(p.Spec.Id, f, t, parsed));
                 // One track gap per route segment, keyed by edge id and segment index, so each
                 // segment's track axis is checked on its own.

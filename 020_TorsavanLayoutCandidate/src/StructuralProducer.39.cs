@@ -54,7 +54,7 @@ public static partial class StructuralProducer
                         // A labelled straight member leaves room for its label along the flow plus
                         // LabelToJunction. Otherwise the gap is the larger of _d and
                         // JunctionSpacing.
-                        var outOf = straight.Spec.From; var gap = straight.Spec.HasLabel ? Add(Add(_d, _label[straight.Spec.Id].Along), LabelToJunction) : Max(_d, JunctionSpacing);
+                        var outOf = straight.Spec.From; var gap = straight.Spec.HasLabel ? Add(Add(_d, _label[straight.Spec.Id].Y), LabelToJunction) : Max(_d, JunctionSpacing);
                         sys.AddConstraint(v[junction], v[outOf], Add(HH(outOf), gap), Why("SinkStraightBeforeJunction", straight.Spec.Id.Value));
                     }
                 }
@@ -64,7 +64,7 @@ public static partial class StructuralProducer
                         var above = straight.Spec.From; var below = ordered[0].Spec.From;
                         if (straight.Shape == Shape.SideDown) sys.AddConstraint(v[above], v[below], JunctionSpacing, Why("FanInBehindJunction", straight.Spec.Id.Value));
                         if (straight.Shape == Shape.SideUp && straight.Spec.HasLabel)
-                            sys.AddConstraint(v[above], v[below], Add(Add(Add(HH(above), _d), _label[straight.Spec.Id].Along), LabelToJunction), Why("FanInLabelBeforeJunction", straight.Spec.Id.Value));
+                            sys.AddConstraint(v[above], v[below], Add(Add(Add(HH(above), _d), _label[straight.Spec.Id].Y), LabelToJunction), Why("FanInLabelBeforeJunction", straight.Spec.Id.Value));
                     }
             }
         }
@@ -102,15 +102,15 @@ public static partial class StructuralProducer
                     {
                         var sign = tree.Place == Side.Left ? 1 : -1; var lows = straight.Spec.From; var last = ordered[0].Spec.From;
                         var gap = JunctionSpacing;
-                        if (straight.Shape == Shape.Across) gap = Add(HW(lows), straight.Spec.HasLabel ? Max(JunctionSpacing, Add(Add(_d, _label[straight.Spec.Id].Across), LabelToJunction)) : JunctionSpacing);
+                        if (straight.Shape == Shape.Across) gap = Add(HW(lows), straight.Spec.HasLabel ? Max(JunctionSpacing, Add(Add(_d, _label[straight.Spec.Id].X), LabelToJunction)) : JunctionSpacing);
                         TreeGe(sys, v, lows, last, sign, gap, "FanInBehindJunction", straight.Spec.Id.Value);
                     }
                     continue;
                 }
                 // For back fan-ins, each member keeps its own sign and clears the join by
                 // half-width plus _d, with label room added when the member is labelled.
-                if (tree.Place == Side.Top) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
-                foreach (var member in ordered.Where(t => t.Spec.HasLabel)) TreeGe(sys, v, member.Spec.From, tree.Node, member.Sign, Add(HW(member.Spec.From), Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction)), "FanInLabelBeforeJunction", member.Spec.Id.Value);
+                if (tree.Place == Side.Top) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].X), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
+                foreach (var member in ordered.Where(t => t.Spec.HasLabel)) TreeGe(sys, v, member.Spec.From, tree.Node, member.Sign, Add(HW(member.Spec.From), Add(Add(_d, _label[member.Spec.Id].X), LabelToJunction)), "FanInLabelBeforeJunction", member.Spec.Id.Value);
             }
         }
 

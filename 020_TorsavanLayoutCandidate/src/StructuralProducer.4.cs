@@ -320,8 +320,8 @@ public static partial class StructuralProducer
     {
       // A hit replays exactly as many steps as the first computation took, so a step budget or
       // counter sees the same cost whether or not the answer was kept.
-      for (var i = 0L; i < hit.Steps; i++) step.Invoke();
-      return (T)hit.Value;
+      for (var i = 0L; i < hit.Score; i++) step.Invoke();
+      return (T)hit.Attempt;
     }
     var steps = 0L;
     // The wrapper counts each step before forwarding it; the count stored with the answer is what

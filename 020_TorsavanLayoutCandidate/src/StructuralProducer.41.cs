@@ -215,7 +215,7 @@ public static partial class StructuralProducer
         {
             // The mapping result is ignored. When the place has no physical counterpart, place
             // keeps its default value.
-            _map.ToPhysical(tree.Place).TryGetValue(out PhysicalPlace place);
+            PlaceMap.ToPhysical(_map, tree.Place).TryGetValue(out PhysicalPlace place);
             return new TreeChoice(false, tree.Node, place, tree.Members.Select(m => m.Spec.Id).ToImmutableArray())
             {
                 Multiway = true,
@@ -247,7 +247,7 @@ public static partial class StructuralProducer
                     }
 
                     // As with the tree choice, an unmapped site leaves place at its default.
-                    _map.ToPhysical(MultiwayDomain.SideOf(structure.Site)).TryGetValue(out PhysicalPlace place);
+                    PlaceMap.ToPhysical(_map, MultiwayDomain.SideOf(structure.Site)).TryGetValue(out PhysicalPlace place);
                     // The edges are sorted ordinally so the site and branch choices come out in a
                     // stable order.
                     ImmutableArray<EdgeId> edges = MembersOf(structure)

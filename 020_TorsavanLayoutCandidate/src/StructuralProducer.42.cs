@@ -314,7 +314,7 @@ public static partial class StructuralProducer
             var to = p.Spec.To;
             // Labelled edges also reserve the label gap and the distance from label to junction,
             // so the label fits between bus and target.
-            var marker = p.Spec.HasLabel ? Add(_label[p.Spec.Id].gap, LabelToJunction) : Zero;
+            var marker = p.Spec.HasLabel ? Add(_label[p.Spec.Id].Y, LabelToJunction) : Zero;
             sys.AddConstraint(v[from], v[to], Add(Add(Add(Add(HH(from), _d), marker), LT), HH(to)), Why("FanInStraightBelowBus", p.Spec.Id.Value));
         }
 

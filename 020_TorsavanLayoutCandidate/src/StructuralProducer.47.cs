@@ -221,7 +221,7 @@ public static partial class StructuralProducer
             View is null && p.Return && p.Spec.HasLabel && !IsDecision(p.Spec.From)
             && p.Shape is Shape.AroundSide or Shape.OuterCorridorTop or Shape.OuterCorridorBottom
             && ReturnLabelAuthority.ServesProcess(_ctx, p.Spec.Id);
-        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].H),
+        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].Y),
             (ProcessCorridorLabel(p) && p.Shape != Shape.OuterCorridorTop ? ArrowClear : Add(LabelInk, HalfStroke)));
         /// <summary>The clearance a corridor return's label needs across its track: the farthest reach,
         /// relative to the return's source on its side, of every node, other label and corridor segment

@@ -14,11 +14,11 @@ public static partial class StructuralProducer {
             // ImmutableArray fields go through the default comparer, so two offers with equal
             // members held in different arrays can hash differently.
             return ((((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(this.EqualityContract) * -1521134295
-                + System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Identity.NodeId>.Default.GetHashCode(this.dsy)) * -1521134295
-                + System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Frames.Side>.Default.GetHashCode(this.dsz)) * -1521134295
-                + System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.GetHashCode(this.dta)) * -1521134295
-                + System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.GetHashCode(this.dtb)) * -1521134295
-                + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(this.dtc);
+                + System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Identity.NodeId>.Default.GetHashCode(this.Decision)) * -1521134295
+                + System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Frames.Side>.Default.GetHashCode(this.Trunk)) * -1521134295
+                + System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.GetHashCode(this.Members)) * -1521134295
+                + System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.GetHashCode(this.Others)) * -1521134295
+                + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(this.Refusal);
         }
         /// <summary>
         /// Reference equality short-circuits first, then a null check, then the exact type, then
@@ -26,18 +26,18 @@ public static partial class StructuralProducer {
         /// array they wrap, not by their elements.
         /// </summary>
         public bool Equals(StructuralProducer.SplitOffer? other) {
-            return (object)this == (object)other || ((object)other != null && this.EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Identity.NodeId>.Default.Equals(this.dsy, other.dsy) && System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Frames.Side>.Default.Equals(this.dsz, other.dsz) && System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.Equals(this.dta, other.dta) && System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.Equals(this.dtb, other.dtb) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(this.dtc, other.dtc));
+            return (object)this == (object)other || ((object)other != null && this.EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Identity.NodeId>.Default.Equals(this.Decision, other.Decision) && System.Collections.Generic.EqualityComparer<Torsavan.Layout.Model.Frames.Side>.Default.Equals(this.Trunk, other.Trunk) && System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.Equals(this.Members, other.Members) && System.Collections.Generic.EqualityComparer<System.Collections.Immutable.ImmutableArray<StructuralProducer.TreeMember>>.Default.Equals(this.Others, other.Others) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(this.Refusal, other.Refusal));
         }
         /// <summary>
         /// Copy constructor used by with-expressions. It is a shallow copy, so both records share
         /// the same member arrays and the same strings.
         /// </summary>
         private SplitOffer(StructuralProducer.SplitOffer original) {
-            this.dsy = original.dsy;
-            this.dsz = original.dsz;
-            this.dta = original.dta;
-            this.dtb = original.dtb;
-            this.dtc = original.dtc;
+            this.Decision = original.Decision;
+            this.Trunk = original.Trunk;
+            this.Members = original.Members;
+            this.Others = original.Others;
+            this.Refusal = original.Refusal;
         }
         /// <summary>
         /// Decision, Trunk, Members, Others and Refusal come out in this order.

@@ -163,7 +163,7 @@ public static partial class StructuralProducer
 							Set(e, Shape.ForwardU, side, side, sign);
 							// A label drawn under the boxes widens the corridor to half the label
 							// width past each box's gap, and never below the floor.
-							if (UnderBoxesLabel(e)) e.CorridorOffset = Max(floor, CeilInt(Add(Add(HW(u), _d), Half(_label[e.Spec.Id].Width))), CeilInt(Add(Add(HW(v), _d), Half(_label[e.Spec.Id].Width))));
+							if (UnderBoxesLabel(e)) e.CorridorOffset = Max(floor, CeilInt(Add(Add(HW(u), _d), Half(_label[e.Spec.Id].X))), CeilInt(Add(Add(HW(v), _d), Half(_label[e.Spec.Id].X))));
 						}
 						else
 						{
@@ -175,7 +175,7 @@ public static partial class StructuralProducer
 								if (Free(u, opposite) && Free(v, opposite))
 								{
 									Set(e, Shape.ForwardU, opposite, opposite, opposite == Side.Right ? 1 : -1);
-									if (UnderBoxesLabel(e)) e.CorridorOffset = Max(floor, CeilInt(Add(Add(HW(u), _d), Half(_label[e.Spec.Id].Width))), CeilInt(Add(Add(HW(v), _d), Half(_label[e.Spec.Id].Width))));
+									if (UnderBoxesLabel(e)) e.CorridorOffset = Max(floor, CeilInt(Add(Add(HW(u), _d), Half(_label[e.Spec.Id].X))), CeilInt(Add(Add(HW(v), _d), Half(_label[e.Spec.Id].X))));
 								}
 								else
 								{
@@ -243,8 +243,8 @@ public static partial class StructuralProducer
 			if (!a.Spec.HasLabel) return 0;
 			var x = _ctx.Labels[a.Spec.Id.Value]; var y = _ctx.Labels[b.Spec.Id.Value]; int c;
 			if ((c = string.CompareOrdinal(x.Text, y.Text)) != 0) return c;
-			if ((c = _label[a.Spec.Id].Width.CompareTo(_label[b.Spec.Id].Width)) != 0) return c;
-			if ((c = _label[a.Spec.Id].Height.CompareTo(_label[b.Spec.Id].Height)) != 0) return c;
+			if ((c = _label[a.Spec.Id].X.CompareTo(_label[b.Spec.Id].X)) != 0) return c;
+			if ((c = _label[a.Spec.Id].Y.CompareTo(_label[b.Spec.Id].Y)) != 0) return c;
 			if ((c = string.CompareOrdinal(x.FontFamily, y.FontFamily)) != 0) return c;
 			if ((c = x.FontSizePt.CompareTo(y.FontSizePt)) != 0) return c;
 			if ((c = Nullable.Compare(x.Bold, y.Bold)) != 0) return c;
