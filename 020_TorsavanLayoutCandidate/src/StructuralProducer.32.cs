@@ -66,8 +66,8 @@ public static partial class StructuralProducer
                     var pts = Points(p);
                     // This is the last segment, from point Count - 2 to point Count - 1. Its id
                     // carries the index of its first point.
-                    var (a, b) = Order(pts[pts.Count - 2].A, pts[pts.Count - 1].A, y, false);
-                    var (q, r) = Order(pts[pts.Count - 2].B, pts[pts.Count - 1].B, y, true);
+                    var (a, b) = Order(pts[pts.Count - 2].X, pts[pts.Count - 1].X, y, false);
+                    var (q, r) = Order(pts[pts.Count - 2].Y, pts[pts.Count - 1].Y, y, true);
                     list.Add(new Item(2, "S:" + p.Spec.Id.Value + "#" + Inv.S(pts.Count - 2), a with { Offset = Sub(a.Offset, HalfStroke) }, b with { Offset = Add(b.Offset, HalfStroke) },
                         q with { Offset = Sub(q.Offset, HalfStroke) }, r with { Offset = Add(r.Offset, HalfStroke) }, LaneOf(p.Spec.To), LabelInk, true));
                 }
@@ -80,8 +80,8 @@ public static partial class StructuralProducer
                     // from point 1 to point 2. Either way the id suffix is "#1", so a shape that
                     // meets more than one of these tests can produce duplicate ids.
                     int j = p.Shape is Shape.OverLoop or Shape.UnderLoop ? 2 : 1;
-                    var (a, b) = Order(pts[j].A, pts[j + 1].A, y, false);
-                    var (q, r) = Order(pts[j].B, pts[j + 1].B, y, true);
+                    var (a, b) = Order(pts[j].X, pts[j + 1].X, y, false);
+                    var (q, r) = Order(pts[j].Y, pts[j + 1].Y, y, true);
                     list.Add(new Item(2, "S:" + p.Spec.Id.Value + "#1", a with { Offset = Sub(a.Offset, HalfStroke) }, b with { Offset = Add(b.Offset, HalfStroke) },
                         q with { Offset = Sub(q.Offset, HalfStroke) }, r with { Offset = Add(r.Offset, HalfStroke) }, LaneOf(p.Spec.From), LabelInk, true));
                 }
@@ -103,15 +103,15 @@ public static partial class StructuralProducer
                         if ((p.Shape == Shape.UnderBack || p.Shape == Shape.AroundBack) && i == k) continue;
                         if ((p.Shape == Shape.UnderBack || p.Shape == Shape.AroundBack) && i > k)
                         {
-                            var (ua, ub) = Order(pts[i].A, pts[i + 1].A, y, false);
-                            var (uq, ur) = Order(pts[i].B, pts[i + 1].B, y, true);
+                            var (ua, ub) = Order(pts[i].X, pts[i + 1].X, y, false);
+                            var (uq, ur) = Order(pts[i].Y, pts[i + 1].Y, y, true);
                             list.Add(new Item(2, "S:" + p.Spec.Id.Value + "#" + Inv.S(i), ua with { Offset = Sub(ua.Offset, HalfStroke) }, ub with { Offset = Add(ub.Offset, HalfStroke) },
                                 uq with { Offset = Sub(uq.Offset, HalfStroke) }, ur with { Offset = Add(ur.Offset, HalfStroke) }, LaneOf(p.Spec.To), LabelInk, true));
                         }
                         else
                         {
-                            var (fa, fb) = Order(pts[i].A, pts[i + 1].A, y, false);
-                            var (fq, fr) = Order(pts[i].B, pts[i + 1].B, y, true);
+                            var (fa, fb) = Order(pts[i].X, pts[i + 1].X, y, false);
+                            var (fq, fr) = Order(pts[i].Y, pts[i + 1].Y, y, true);
                             list.Add(new Item(2, "S:" + p.Spec.Id.Value + "#" + Inv.S(i), fa with { Offset = Sub(fa.Offset, HalfStroke) }, fb with { Offset = Add(fb.Offset, HalfStroke) },
                                 fq with { Offset = Sub(fq.Offset, HalfStroke) }, fr with { Offset = Add(fr.Offset, HalfStroke) }, LaneOf(p.Spec.From), LabelInk, true));
                         }
