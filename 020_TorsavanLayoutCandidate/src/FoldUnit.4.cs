@@ -64,10 +64,14 @@ public sealed partial class FoldUnit
             var placed = new Placed { Index = i, Sign = sign[i], Nodes = nodes, Layout = L1, Local = local };
             // Every side that an in-band edge takes at either endpoint is recorded, so that a turn
             // later treats that side as taken and does not choose it.
-            foreach (var pl in L1.Places) { var s = _req.Edge(pl.Key); placed.Used.Add((s.From, placed.Map(pl.Value.Source))); placed.Used.Add((s.To, placed.Map(pl.Value.Target))); }
+            foreach (var pl in L1.Places) { var s = _req.Edge(pl.Key); placed.Used.Add((s.From, placed.Map(pl.Value.Exit))); placed.Used.Add((s.To, placed.Map(pl.Value.Entry))); }
             bands.Add(placed);
             diag[$"band {i}"] = (sign[i] > 0 ? "+" : "-") + " " + string.Join(",", nodes.Select(n => n.Value)) + "; layout " + origin;
         }
+        // The turn edges of boundary i run from band i to band i + 1.
+        List<EdgeSpec> turns(int i) => _forward.Where(e => bandOf[e.From] == i && bandOf[e.To] == i + 1).OrderBy(e => e.Id, EdgeId.Ordinal).ToList();
+        // The gutter between band i and band i + 1 as last placed.
+        Dyadic UnifiedFloor(int i) => Sub(bands[i + 1].OX, bands[i].X1);
         var B = new List<List<EdgeSpec>>();
         for (int i = 0; i + 1 < k; i++)
         {
@@ -87,6 +91,7 @@ public sealed partial class FoldUnit
         var turnRoutes = new Dictionary<EdgeId, List<(Dyadic, Dyadic)>>();
         var turnLabels = new Dictionary<EdgeId, (Dyadic, Dyadic, Dyadic, Dyadic, int, Dyadic)>();
         var turnPlaces = new Dictionary<EdgeId, (Side, Side)>();
+        var scope = new jb { dlw = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
         var doubled = new List<FoldTurn>();
         var straightNotes = new List<string>();
         Dyadic? uniform = null;
@@ -139,6 +144,28 @@ public sealed partial class FoldUnit
                             bool entryFree = !coil && !next.Used.Contains((edge.To, Side.Left)) && !doubles.Contains((edge.To, Side.Left));
                             string? shape = null;
                             var why = new List<string>();
+                            // The turn shapes (je) read the boundary's bands, floor and gutter and
+                            // the turn's own state (jf, jg); these hand it over and take back the
+                            // raise and the shape.
+                            var turn = new je { from = prev, to = next, dml = new jd { floor = floor, dmh = new jc { uniform = uniform, dmf = scope } } };
+                            (jf, jg) Frame() => (new jf { raise = raise }, new jg { positioned = positioned, why = why, edge = edge, shape = shape, label = label, exitSide = exitSide, relX = relX, nw = nw, exitC = exitC, relY = relY });
+                            void Straight() { var (fa, fg) = Frame(); turn.dmp(ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
+                            void Offset(Func<Dyadic> origin, string name) { var (fa, fg) = Frame(); turn.dmq(origin, name, ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
+                            Dyadic joinTarget() => turn.dmr();
+                            Dyadic gutter() => new jh { placedBands = bands.Take(i + 1).ToList(), dms = turn }.dmt();
+                            Dyadic AtFloor(Dyadic x) => turn.dmn(x);
+                            // The bands placed so far and the turn's route keep within the inner
+                            // rectangle's flow extent.
+                            bool Within()
+                            {
+                                var top = next.OY; var bottom = next.Y1;
+                                foreach (var x in bands.Take(i + 1)) { top = Min(top, x.OY); bottom = Max(bottom, x.Y1); }
+                                if (turnRoutes.TryGetValue(edge.Id, out var route))
+                                    foreach (var p in route) { top = Min(top, p.Item2); bottom = Max(bottom, p.Item2); }
+                                return Sub(bottom, top) <= innerH;
+                            }
+                            // A shape found and then ruled out leaves no route, sides or label.
+                            void Dead(string reason) { shape = null; why.Add(reason); turnRoutes.Remove(edge.Id); turnLabels.Remove(edge.Id); turnPlaces.Remove(edge.Id); }
                             if (form == Serpentine)
                             {
                                 var outer = prev.Sign > 0 ? Side.Bottom : Side.Top;
@@ -298,8 +325,8 @@ public sealed partial class FoldUnit
                 foreach (var pl in lay2.Places)
                 {
                     var s2 = _req.Edge(pl.Key);
-                    retainedPlaced.Used.Add((s2.From, retainedPlaced.Map(pl.Value.Source)));
-                    retainedPlaced.Used.Add((s2.To, retainedPlaced.Map(pl.Value.Target)));
+                    retainedPlaced.Used.Add((s2.From, retainedPlaced.Map(pl.Value.Exit)));
+                    retainedPlaced.Used.Add((s2.To, retainedPlaced.Map(pl.Value.Entry)));
                 }
                 bands[gi] = retainedPlaced;
                 diag[$"band {gi}"] += "; laid out again on the shared column tracks";
@@ -323,7 +350,7 @@ public sealed partial class FoldUnit
                 var (x1, Y1) = plc.G((lx1, ly1));
                 labels[lb.Key] = (Min(x0, x1), Max(x0, x1), Min(Y0, Y1), Max(Y0, Y1), anchor, halfH);
             }
-            foreach (var pl in plc.Layout.Places) sides[pl.Key] = (plc.Map(pl.Value.Source), plc.Map(pl.Value.Target));
+            foreach (var pl in plc.Layout.Places) sides[pl.Key] = (plc.Map(pl.Value.Exit), plc.Map(pl.Value.Entry));
         }
         // Turn routes, labels and sides are written after the band contents, so for the turn edges
         // they replace any entry the bands made.
@@ -339,6 +366,7 @@ public sealed partial class FoldUnit
         // example, an inner width of 100 with content 60 starts the content 20 in.
         var tx = Sub(Add(inner.MinX, Half(Sub(innerW, ex))), envMinX);
         var ty = Sub(Add(inner.MinY, Half(Sub(innerH, ey))), envMinBend);
+        (Dyadic X, Dyadic Y) Shift((Dyadic X, Dyadic Y) p) => (Add(p.X, tx), Add(p.Y, ty));
         foreach (var key in centres.Keys.ToList()) centres[key] = Shift(centres[key]);
         foreach (var key in bends.Keys.ToList()) bends[key] = bends[key].Select(Shift).ToList();
         foreach (var key in labels.Keys.ToList()) { var l = labels[key]; labels[key] = (Add(l.X0, tx), Add(l.X1, tx), Add(l.Y0, ty), Add(l.Y1, ty), l.Anchor, l.HalfH); }

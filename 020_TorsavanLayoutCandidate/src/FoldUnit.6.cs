@@ -38,8 +38,9 @@ public sealed partial class FoldUnit
         }
 
         var rankList = rank.Select(kv => (kv.Key, kv.Value)).ToList();
-        var laneOrder = _req.Nodes.GroupBy(n => (n.Layer, n.Lane))
-                                  .Select(g => (g.Key.Layer, g.Key.Lane, (IReadOnlyList<NodeId>)g.Select(n => n.Id).ToList())).ToList();
+        // Planned extents and rank cells (je's sibling jo) read the composed geometry.
+        var extents = new jo { bandOf = bandOf, signs = signs, rank = rank, centres = centres, dnd = this, routes = routes, labels = labels };
+        var laneOrder = _req.Nodes.GroupBy(extents.dng).Select(extents.dnh).ToList();
 
         var choices = new List<EdgeChoice>();
         var gaps = new List<TrackGap>();
@@ -91,7 +92,7 @@ public sealed partial class FoldUnit
                 // Node pairs always use the fixed NodeGap; other pairs use the clearance the
                 // convention states for that axis.
                 var gap = node ? NodeGap : Convention.StatedClearance(co.Candidate, A!, B!, ax).Value;
-                var ba = _a.Bounds(A!, ax); var bb = _a.Bounds(B!, ax);
+                (Dyadic Lo, Dyadic Hi) ba = extents.dnk(A!, ax), bb = extents.dnk(B!, ax);
                 var limit = beyond ? Sub(bb.Lo, ba.Hi) : Sub(ba.Lo, bb.Hi);
                 if (limit >= gap) { made = new SeparationChoice(A!, B!, ax, beyond); break; }
             }
