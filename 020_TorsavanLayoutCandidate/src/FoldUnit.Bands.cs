@@ -69,6 +69,8 @@ public sealed partial class FoldUnit
             if (built.Envelope is null || layout is null || layout.Licensed) continue;
             s.Built++;
             var local = LocalRefusal(s.Nodes, layout, b);
+            if (local is null && SpanScreen && Sub(LocalBox(s.Nodes, layout, b).MaxY, LocalBox(s.Nodes, layout, b).MinY) > _body)
+                local = "the band's flow span passes the body " + _body.ToFractionString();
             if (local is not null)
             {
                 s.RefusedLocally++;

@@ -1,0 +1,29 @@
+using System;
+using Torsavan.Layout.Optimizer;
+using Torsavan.Layout.Scoring;
+
+namespace Torsavan.Layout.Candidate;
+
+/// <summary>The fold's global certificates and its band span screen.</summary>
+public sealed partial class FoldUnit
+{
+    /// <summary>Under fold-span-screen/1 a band proposal whose flow span passes the body is not
+    /// retained.</summary>
+    public bool SpanScreen { get; init; }
+
+    /// <summary>The global fold certificates (a node too large for the inner rectangle, or the
+    /// node areas above its area): the certificate's message when one holds, for every cut, form
+    /// and band layout alike; null when none does.</summary>
+    public static (string? Message, FoldStepEnd End) DoesNotFitFolded(AdaptedRequest adapted, AdmittedContext context, StageBudget b)
+    {
+        ArgumentNullException.ThrowIfNull(adapted);
+        ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(b);
+        var proposals = FoldBounds.Propose(adapted.Request, adapted.Sizes, ConventionProfile.R9, Convention.DepartureDefault, b);
+        if (proposals.Status == FoldProposalStatus.Cancelled || b.Cancellation.IsCancellationRequested)
+            return (null, FoldStepEnd.Interrupted);
+        return proposals.Status == FoldProposalStatus.DoesNotFitFolded
+            ? ("DoesNotFitFolded: " + proposals.Global + ": " + proposals.Detail, FoldStepEnd.Done)
+            : (null, FoldStepEnd.Done);
+    }
+}
