@@ -31,7 +31,7 @@ public sealed record BendLicence(
         var path = string.Join(",", Path.Select(e => e.Value));
         // A null Decision leaves an empty slot between kind and branches.
         return $"{Kind} {Decision?.Value} [{string.Join(",", Branches.Select(b => b.Value))}]"
-             + (Kind == BendLicenceKind.ForcedBend
+             + (Kind == BendLicenceKind.StrictAlternatePath
                 ? $" path {path} forcing {Forcing.Value}"
                 : string.Empty)
              + (Kind == BendLicenceKind.SpaceOverflow

@@ -68,7 +68,7 @@ public static class BendLicences
     {
         Dyadic sum = default;
         // Sums outside the dyadic domain throw ArithmeticException instead of wrapping.
-        if (!Dyadic.TryAdd(a, b, ref sum))
+        if (!Dyadic.TryAdd(a, b, out sum))
             throw new ArithmeticException($"{a.ToFractionString()} + {b.ToFractionString()} is outside the dyadic domain");
         return sum;
     }
@@ -99,7 +99,7 @@ public static class BendLicences
                 _cross[node.Id] = _vertical ? width : height;
             }
             foreach (var record in context.Records)
-                if (record.Kind == CarrierKind.Label && record.Width is { } w && record.Height is { } h)
+                if (record.Kind == CarrierKind.EdgeLabel && record.Width is { } w && record.Height is { } h)
                 {
                     step();
                     var edge = req.Edges.FirstOrDefault(e => string.Equals(e.Id.Value, record.Id, StringComparison.Ordinal));

@@ -65,7 +65,7 @@ public sealed class Candidate : IEquatable<Candidate>
             // fold with no defined vocabulary.
             if (!Enum.IsDefined(profile))
             {
-                return CandidateOutcome.Refuse(CandidateRefusal.ProhibitedConvention,
+                return CandidateOutcome.Refuse(CandidateRefusal.UndefinedProfile,
                     $"the convention profile {(int)profile} is not defined");
             }
             // A terminator's rule is beyond the R4 recursion, so a profile that does not admit
@@ -798,7 +798,7 @@ public sealed class Candidate : IEquatable<Candidate>
             }
             var sideResult = PlaceMap.ToPlan(request.Map, tree.Place);
             // A place that does not map to a plan side counts as not South.
-            var expectedSpine = sideResult.TryGetValue(out var planSide) && planSide == Side.South;
+            var expectedSpine = sideResult.TryGetValue(out var planSide) && planSide == Side.Bottom;
             // Both must agree: the stated Straight must equal the derived through member (both
             // null also agree), and the topology must be "bus" when the place maps to South and
             // "spine" otherwise.

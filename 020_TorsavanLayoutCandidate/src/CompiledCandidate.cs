@@ -7,6 +7,7 @@ using System.Numerics;
 
 using System.Security.Cryptography;
 using System.Collections.Immutable;
+using System.Collections.ObjectModel;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
@@ -61,7 +62,7 @@ public sealed class CompiledAxis
         var cons = new List<KernelConstraint>();
         cons.AddRange(Constraints.Select(c => new KernelConstraint(
             c.Id, c.From?.Name ?? OriginName, c.To?.Name ?? OriginName, ToConstant(c.Weight))));
-        return new KernelProblem(new ImmutableListView<string>(names), new ImmutableArrayView<long>(coeffs), new ImmutableListView<KernelConstraint>(cons));
+        return new KernelProblem(new ReadOnlyCollection<string>(names), new ReadOnlyCollection<long>(coeffs), new ReadOnlyCollection<KernelConstraint>(cons));
     }
     /// <summary>Deterministic text for identity.</summary>
     public string Serialize()

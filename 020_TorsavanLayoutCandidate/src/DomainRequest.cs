@@ -90,7 +90,7 @@ public sealed class DomainRequest
 		{
 			foreach (var l in Lanes)
 				if (l.HeaderSide is { } place
-					&& PlaceMap.ToPlan(Map, place).TryGetValue(out var side) && side == Side.Far)
+					&& PlaceMap.ToPlan(Map, place).TryGetValue(out var side) && side == Side.Bottom)
 					return true;
 			return false;
 		}

@@ -157,18 +157,18 @@ public static class EffectiveLanes
         }
 
         // The effective header side is the physical place the flow maps the header side to.
-        PlaceMap.ToPhysical(map, Side.NoHeader).TryGetValue(out var place);
+        PlaceMap.ToPhysical(map, Side.Top).TryGetValue(out var place);
         string effectiveSide = place switch
         {
-            PhysicalPlace.L => "Left",
-            PhysicalPlace.R => "Right",
-            PhysicalPlace.T => "Top",
+            PhysicalPlace.Left => "Left",
+            PhysicalPlace.Right => "Right",
+            PhysicalPlace.Top => "Top",
             _ => "Bottom",
         };
 
         // This is taken from the effective physical place, not from the flow direction above, so
         // the floor and reserve follow the side the header actually lands on.
-        bool vertical_ = place is PhysicalPlace.T or PhysicalPlace.B;
+        bool vertical_ = place is PhysicalPlace.Top or PhysicalPlace.Bottom;
         var nativeFloor = vertical_
             ? LaneReorientation.NativeTopBottom : LaneReorientation.NativeLeftRight;
         // The reserve added to a header's measured height along the effective side.
@@ -198,7 +198,7 @@ public static class EffectiveLanes
                               $"assigned minimum along its authored {lane.HeaderSide} side, " +
                               $"which has no reading on the effective {effectiveSide} side");
             Dyadic sum = default;
-            if (!Dyadic.TryAdd(record.MeasuredHeight, effectiveHeight, ref sum))
+            if (!Dyadic.TryAdd(record.MeasuredHeight, effectiveHeight, out sum))
                 throw new InvalidOperationException(
                     "a header's measured height left the Dyadic domain");
             // Worked example: a measured height of 9.3 on the top side plus 8 gives 17.3, which
@@ -219,7 +219,7 @@ public static class EffectiveLanes
         {
             b.Step();
             // Only stack records are rewritten; every other kind passes through unchanged.
-            records.Add(record.Kind == CarrierKind.Stack
+            records.Add(record.Kind == CarrierKind.LaneHeader
                 ? record with { Thickness = extent }
                 : record);
         }

@@ -85,7 +85,7 @@ public static class FoldBounds
         {
             // On a stop no height is known; the flow height and gap, computed before the budget
             // was entered, are still reported.
-            return new(e.Stop == StageStop.Cancelled ? FoldWorkEnd.Cancelled : FoldWorkEnd.ExceptionalBudget, null,
+            return new(e.Stop == StageStop.Cancelled ? FoldWorkEnd.Cancelled : FoldWorkEnd.BudgetEnded, null,
                 innerFlow, gap, [], b.Spent - start);
         }
     }
@@ -129,7 +129,7 @@ public static class FoldBounds
         {
             // The message holds the phase and stop kind; the order is empty because the graph may
             // not be complete.
-            return new(e.Stop == StageStop.Cancelled ? FoldProposalStatus.Cancelled : FoldProposalStatus.Exceptional,
+            return new(e.Stop == StageStop.Cancelled ? FoldProposalStatus.Cancelled : FoldProposalStatus.BudgetEnded,
                 [], innerFlow, gap, null, null, [], [], null, $"{e.Phase} {e.Stop}", b.Spent - start);
         }
     }
@@ -455,7 +455,7 @@ public static class FoldBounds
             List<FoldProposal> plans = InputSized.List<FoldProposal>(b, 0, "fold.plans");
             int? kLo = Form(FoldForm.Newspaper, ks, plans);
             int? kLoSerpentine = Form(FoldForm.Serpentine, ks, plans);
-            FoldProposalStatus status = kLo is not null || kLoSerpentine is not null ? FoldProposalStatus.Completed : FoldProposalStatus.NoPlanOffered;
+            FoldProposalStatus status = kLo is not null || kLoSerpentine is not null ? FoldProposalStatus.Proposed : FoldProposalStatus.NoPlanOffered;
             string message = status != FoldProposalStatus.NoPlanOffered
                 ? $"k_lo {kLo} newspaper, {kLoSerpentine} serpentine"
                 : $"no k from 2 to {n} has a balanced split with every band bound within {innerFlow0}";

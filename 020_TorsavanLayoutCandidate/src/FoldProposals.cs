@@ -30,7 +30,7 @@ public sealed class FlowBound
         Work = work;
     }
 
-    /// <summary>How the enumeration ended; <see cref="FoldWorkEnd.Exact"/> is the only one a reader may rank.</summary>
+    /// <summary>How the enumeration ended; <see cref="FoldWorkEnd.Completed"/> is the only one a reader may rank.</summary>
     public FoldWorkEnd End { get; }
 
     /// <summary>The minimum tier length the enumeration found, if any.</summary>
@@ -51,7 +51,7 @@ public sealed class FlowBound
     /// <summary>
     /// True only when the enumeration ended exactly and the found length exceeds the inner extent.
     /// </summary>
-    public bool RulesOutFit => End == FoldWorkEnd.Exact && Length is { } length && length > InnerExtent;
+    public bool RulesOutFit => End == FoldWorkEnd.Completed && Length is { } length && length > InnerExtent;
 }
 
 /// <summary>

@@ -801,8 +801,8 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
                     : Convention.HalfStroke;
                 // The upper of the two places is taken as outer, and the clearance is measured
                 // across both axes from the node half extents less each mark's ink.
-                var (outer, inner) = p.Place is PhysicalPlace.TopLeft
-                    or PhysicalPlace.TopRight
+                var (outer, inner) = p.Place is PhysicalPlace.Top
+                    or PhysicalPlace.Bottom
                     ? (p, q) : (q, p);
                 var gap = Sub(halves.Y, Ink(inner.Entry));
                 var gapLefRight = Sub(halves.X, Ink(outer.Entry));
@@ -1074,7 +1074,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
         var h = default(Dyadic);
         // Halving can leave the dyadic domain. When it does, the candidate is refused and no
         // rounded value is used.
-        if (!d.TryScaleByPowerOfTwo(-1, ref h))
+        if (!d.TryScaleByPowerOfTwo(-1, out h))
             throw Refuse(CompileRefusal.DomainExceeded, "half of " + d);
         return h;
     }
@@ -1082,7 +1082,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
     private static Dyadic Add(Dyadic a, Dyadic b)
     {
         var r = default(Dyadic);
-        return Dyadic.TryAdd(a, b, ref r) ? r
+        return Dyadic.TryAdd(a, b, out r) ? r
             : throw Refuse(CompileRefusal.DomainExceeded, a + " + " + b);
     }
 
@@ -1595,7 +1595,7 @@ private sealed class Run(AdmittedSizes sizes, Candidate c,
         // An entry on a one-segment edge is marked as a straight entry, and every other incidence
         // is marked as a track incidence. The equality itself is the same in both cases.
         var rule = !departure && segments == 1
-            ? ConstraintRule.IncidenceStraightEntry : ConstraintRule.IncidenceTrack;
+            ? ConstraintRule.StraightEquality : ConstraintRule.IncidencePoint;
         Eq(step.TrackAxis, Track(segment.Edge, segment.K),
             PlacePoint(node, place, step.TrackAxis),
             P(RelationKind.Incidence, rule, p.A, p.B));

@@ -22,7 +22,7 @@ public interface ILineSideRouting
 
     int RouteBends(int line);
 
-    List<Side> Choices(int line, bool isOut);
+    List<Side> Choices(int line, bool fromEnd);
 
     int LeastBends(int line, Side from, Side to);
 
@@ -30,9 +30,9 @@ public interface ILineSideRouting
 
     bool Try(int line, Side from, Side to);
 
-    IReadOnlyList<(bool, Side, int, bool, bool)> HeldSides(int line);
+    IReadOnlyList<(bool FromEnd, Side End, int AtPartner, bool PartnerFromEnd, bool ClosesIfMoved)> HeldSides(int line);
 
-    List<Side> Choices(int line, bool isOut, int released);
+    List<Side> Choices(int line, bool fromEnd, int among);
 
     bool TryPair(int line, Side from, Side to, int other, Side otherFrom, Side otherTo);
 }

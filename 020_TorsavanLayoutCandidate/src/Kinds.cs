@@ -240,6 +240,8 @@ public enum PairRow
     TreeSpineShared,
     TreeJunctionContact,
     TreeLabelShared,
+    TreeParallelConflict,
+    TreeParallelTouch,
 }
 
 internal enum ParallelShape

@@ -511,8 +511,8 @@ public sealed class LooseScene
                 var end = c.Members[c.AttachedEnd];
                 // Before sits ahead of the first lane, so the lane node leaves by the AfterHeader
                 // side and the member meets it on the Footer side. After is the reverse.
-                Side cut = band == LooseBand.Before ? Side.AfterHeader : Side.Footer;
-                Side den = band == LooseBand.Before ? Side.Footer : Side.AfterHeader;
+                Side cut = band == LooseBand.Before ? Side.Left : Side.Right;
+                Side den = band == LooseBand.Before ? Side.Right : Side.Left;
                 PlaceMap.ToPhysical(Map, cut).TryGetValue(out var dir);
                 PlaceMap.ToPhysical(Map, den).TryGetValue(out var far);
                 if (taken.Contains((col, dir)))
@@ -557,8 +557,8 @@ public sealed class LooseScene
                 // makes it run from the earlier member to the later one, and Place refused
                 // parallel pairs just above.
                 var l = between[0];
-                PlaceMap.ToPhysical(Map, Side.Downstream).TryGetValue(out var exit);
-                PlaceMap.ToPhysical(Map, Side.Upstream).TryGetValue(out var entry);
+                PlaceMap.ToPhysical(Map, Side.Bottom).TryGetValue(out var exit);
+                PlaceMap.ToPhysical(Map, Side.Top).TryGetValue(out var entry);
                 if (Port(Nodes[from].Kind, nodeBoxes[from], exit, out failure) is not { } nearPort
                     || Port(Nodes[to].Kind, nodeBoxes[to], entry, out failure) is not { } farPort)
                 { return null; }
@@ -658,7 +658,7 @@ public sealed class LooseScene
     private static Dyadic Add(Dyadic a, Dyadic b)
     {
         var r = default(Dyadic);
-        if (!Dyadic.TryAdd(a, b, ref r)) { throw new InvalidOperationException("a loose band value left the Dyadic domain"); }
+        if (!Dyadic.TryAdd(a, b, out r)) { throw new InvalidOperationException("a loose band value left the Dyadic domain"); }
         return r;
     }
 
@@ -667,7 +667,7 @@ public sealed class LooseScene
     private static Dyadic Half(Dyadic a)
     {
         var r = default(Dyadic);
-        if (!a.TryScaleByPowerOfTwo(-1, ref r)) { throw new InvalidOperationException("half of a loose band value left the Dyadic domain"); }
+        if (!a.TryScaleByPowerOfTwo(-1, out r)) { throw new InvalidOperationException("half of a loose band value left the Dyadic domain"); }
         return r;
     }
 
@@ -1082,8 +1082,8 @@ public sealed class LooseScene
     public string? LabelClearanceShort(Dyadic d, StageBudget b, string context)
     {
         ArgumentNullException.ThrowIfNull(b);
-        PlaceMap.ToPhysical(Map, Side.Downstream).TryGetValue(out var toward);
-        PlaceMap.ToPhysical(Map, Side.Upstream).TryGetValue(out var fromBehind);
+        PlaceMap.ToPhysical(Map, Side.Bottom).TryGetValue(out var toward);
+        PlaceMap.ToPhysical(Map, Side.Top).TryGetValue(out var fromBehind);
         var fixedGap = Dyadic.Create(BigInteger.One, -2);
         const string prefix = "loose-clearance-screen/1";
         foreach (var c in Analysis.Components)

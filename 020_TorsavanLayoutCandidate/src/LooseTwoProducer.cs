@@ -89,9 +89,9 @@ internal static class LooseTwoProducer
         => scene is not null && scene.Reserves(n, s);
 
     /// <summary>The forward (entry, exit) counts a loose node derives from its attached relations.</summary>
-    internal static int Entries(LooseTwoScene? scene, NodeId n) => scene?.EndsAt(n).Entries ?? 0;
+    internal static int Entries(LooseTwoScene? scene, NodeId n) => scene?.EndsAt(n).Incoming ?? 0;
 
-    internal static int Exits(LooseTwoScene? scene, NodeId n) => scene?.EndsAt(n).Exits ?? 0;
+    internal static int Exits(LooseTwoScene? scene, NodeId n) => scene?.EndsAt(n).Outgoing ?? 0;
 
     internal static int Ends(LooseTwoScene? scene, NodeId n)
     {
@@ -106,19 +106,19 @@ internal static class LooseTwoProducer
     /// <summary>loose-bands/2 SideDown target placement: the bound scene reserves the source's standard side, the source is a plain node, the target has a single forward entry outside a decision branch, and the other side is free.</summary>
     internal static bool SideDownTargetPlacement(LooseTwoScene? scene, NodeId source, ShapeKind sourceKind, Side standard,
         bool otherSideFree, int targetForwardEntries, bool decisionBranch)
-        => scene is { IsBound: true } && scene.Reserves(source, standard) && sourceKind is ShapeKind.Node
+        => scene is { IsBound: true } && scene.Reserves(source, standard) && sourceKind is ShapeKind.Process
             && targetForwardEntries == 1 && !decisionBranch && otherSideFree;
 
     /// <summary>The standard SideDown placement: the bound scene reserves the source's flow-end (Bottom) side, with the shared conditions on the source and the target.</summary>
     internal static bool StandardSideDownPlacement(LooseTwoScene? scene, NodeId source, ShapeKind sourceKind,
         int targetForwardEntries, bool decisionBranch)
-        => scene is { IsBound: true } && scene.Reserves(source, Side.Bottom) && sourceKind is ShapeKind.Node
+        => scene is { IsBound: true } && scene.Reserves(source, Side.Bottom) && sourceKind is ShapeKind.Process
             && targetForwardEntries == 1 && !decisionBranch;
 
     /// <summary>The facing-side rule: where <paramref name="source"/> reserves its Left side and not its Right one, the two cross sides swap; every other side stays.</summary>
     internal static Side FacingOrder(LooseTwoScene? scene, NodeId source, Side s)
-        => scene is { IsBound: true } && scene.Reserves(source, Side.Lo) && !scene.Reserves(source, Side.Hi)
-            ? (s == Side.Lo ? Side.Hi : Side.Lo) : s;
+        => scene is { IsBound: true } && scene.Reserves(source, Side.Left) && !scene.Reserves(source, Side.Right)
+            ? (s == Side.Left ? Side.Right : Side.Left) : s;
 
     /// <summary>The down collector's column write at the target's own key. One budget step.</summary>
     internal static void SideColumn(ref Dictionary<NodeId, (NodeId Source, int Sign, Dyadic Reach)>? targets,
@@ -133,7 +133,7 @@ internal static class LooseTwoProducer
     /// <summary>The placement constraint's target applicability: the bound scene reserves the target's Top side, with the shared conditions on the source and the target.</summary>
     internal static bool DownSideTargetPlacement(LooseTwoScene? scene, NodeId target, ShapeKind sourceKind,
         int targetForwardEntries, bool decisionBranch)
-        => scene is { IsBound: true } && scene.Reserves(target, Side.Top) && sourceKind is ShapeKind.Node
+        => scene is { IsBound: true } && scene.Reserves(target, Side.Top) && sourceKind is ShapeKind.Process
             && targetForwardEntries == 1 && !decisionBranch;
 
     internal static Dyadic Larger(Dyadic a, Dyadic b) => Max(a, b);
@@ -143,16 +143,16 @@ internal static class LooseTwoProducer
 
     internal static string DownSideNote(NodeId source, Side enter, NodeId target)
         => target.Value + " takes a column of its own beyond " + source.Value + ", entered by its "
-            + (enter == Side.Lo ? "Left" : "Right") + " side; its Top holds an attachment of this proposal";
+            + (enter == Side.Left ? "Left" : "Right") + " side; its Top holds an attachment of this proposal";
 
     internal static string PlacementKey(EdgeId edge) => "loose-bands/2 attachment-aware SideDown target placement " + edge.Value;
 
     internal static string PlacementNote(NodeId source, Side leave, NodeId target)
-        => source.Value + " leaves its " + (leave == Side.Lo ? "Left" : "Right") + " side for " + target.Value
+        => source.Value + " leaves its " + (leave == Side.Left ? "Left" : "Right") + " side for " + target.Value
             + ", whose column lies beyond it; its other cross side holds an attachment of this proposal";
 
     internal static string StandardPlacementNote(NodeId source, Side leave, NodeId target)
-        => source.Value + " leaves its " + (leave == Side.Lo ? "Left" : "Right") + " side for " + target.Value
+        => source.Value + " leaves its " + (leave == Side.Left ? "Left" : "Right") + " side for " + target.Value
             + ", whose column lies beyond it; its flow-end side holds an attachment of this proposal";
 
     /// <summary>The clearance scan: every attachment segment against every other node's box and every ordinary label item, and, when the scene groups bands, against the same-band loose boxes and later attachments. The first breach becomes a demand; with <paramref name="all"/> the scan counts witnesses instead. Returns the demand, a why on a fixed track, or the witness count, the pair total and the first witness.</summary>
@@ -379,7 +379,7 @@ internal static class LooseTwoProducer
         // from the neighbour.
         if (k == segments) return (new(null, plan.PortCross), new(n, plan.Delta));
         if (plan.Template == AttachmentTemplate.Straight)
-            return (new(n, plan.NeighbourSide == Side.Hi ? nb.W : -nb.W), new(n, Dyadic.Zero));
+            return (new(n, plan.NeighbourSide == Side.Right ? nb.W : -nb.W), new(n, Dyadic.Zero));
         // A corner plan starts at the neighbour's Bottom for FlowEnd and at its Top otherwise. It
         // then turns at the neighbour's x and Delta.
         if (k == 0) return (new(n, Dyadic.Zero), new(n, plan.Template == AttachmentTemplate.FlowEnd ? nb.H : -nb.H));
@@ -437,7 +437,7 @@ internal static class LooseTwoProducer
     private static string Template(AttachmentTemplate t) => t == AttachmentTemplate.Straight ? "Straight"
         : t == AttachmentTemplate.FlowEnd ? "FlowEnd" : "FlowStart";
 
-    private static string SideName(Side s) => s == Side.Lo ? "Left" : s == Side.Hi ? "Right" : s == Side.Top ? "Top" : "Bottom";
+    private static string SideName(Side s) => s == Side.Left ? "Left" : s == Side.Right ? "Right" : s == Side.Top ? "Top" : "Bottom";
 
     /// <summary>A weight of the deterministic sort: n times the bit length of n - 1.</summary>
     private static long SortWork(int n) => n <= 1 ? 0L : (long)n * (32 - System.Numerics.BitOperations.LeadingZeroCount((uint)(n - 1)));
@@ -450,7 +450,7 @@ internal static class LooseTwoProducer
         Dyadic s = default;
         // Every sum here is checked. Leaving the Dyadic domain fails the stage rather than
         // wrapping.
-        return Dyadic.TryAdd(a, b, ref s) ? s : throw new StructuralProducer.Failure(
+        return Dyadic.TryAdd(a, b, out s) ? s : throw new StructuralProducer.Failure(
             "DomainExceeded", "a loose-bands/2 value left the Dyadic domain");
     }
 

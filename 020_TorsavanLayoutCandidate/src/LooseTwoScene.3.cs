@@ -114,8 +114,8 @@ public sealed partial class LooseTwoScene
     public static Side SiteOf(AttachmentTemplate template, int band) => template switch
     {
         AttachmentTemplate.Straight => band == 0 ? Side.Top : Side.Bottom,
-        AttachmentTemplate.FlowEnd => Side.Outby,
-        _ => Side.Inby,
+        AttachmentTemplate.FlowEnd => Side.Bottom,
+        _ => Side.Top,
     };
 
     /// <summary>

@@ -276,7 +276,7 @@ public sealed partial class LooseTwoScene {
         foreach (var m in g.Members)
         {
             var s = m.Side == 0 ? k : -k;
-            _ = PlaceMap.ToPhysical(Map, s < 0 ? Side.LeftOrUp : Side.RightOrDown).TryGetValue(out var place);
+            _ = PlaceMap.ToPhysical(Map, s < 0 ? Side.Left : Side.Right).TryGetValue(out var place);
             var cross = s < 0 ? Sub(cx, m.Offset) : Add(cx, m.Offset);
             // A member with no fork rank gets zero here; only the Fork and Loop shapes read this
             // value.

@@ -95,8 +95,8 @@ public sealed partial class LooseTwoScene
         ImmutableArray<ImmutableArray<Dyadic>> offsets, ImmutableArray<(Dyadic, Dyadic)> extent,
         ImmutableArray<(NodeId Node, Dyadic Position, Dyadic Size,
             ImmutableArray<NodeId> Slot)> extents,
-        ImmutableArray<(NodeId Node, int Band, NodeId Slot, Dyadic BandStart,
-            Dyadic TierStart, Dyadic ShapeSize, Dyadic Depth)> boxes,
+        ImmutableArray<(NodeId Node, int Component, NodeId Track, Dyadic XLow,
+            Dyadic XHigh, Dyadic ChromLow, Dyadic ChromHigh)> boxes,
         HashSet<(NodeId Node, Side Side)> reserved,
         Dictionary<NodeId, (int Offset, int Length)> ends,
         OrdinalVector order, ImmutableArray<(NodeId, NodeId, Dyadic)> rows,
@@ -198,8 +198,8 @@ public sealed partial class LooseTwoScene
         ImmutableArray<NodeId> Slot)> Extents { get; }
 
     /// <summary>The bend boxes the key's struts occupy.</summary>
-    public ImmutableArray<(NodeId Node, int Band, NodeId Slot, Dyadic BandStart,
-        Dyadic TierStart, Dyadic ShapeSize, Dyadic Depth)> Boxes { get; }
+    public ImmutableArray<(NodeId Node, int Component, NodeId Track, Dyadic XLow,
+        Dyadic XHigh, Dyadic ChromLow, Dyadic ChromHigh)> Boxes { get; }
 
     /// <summary>The key this drawing belongs to.</summary>
     public string Key { get; }

@@ -611,7 +611,7 @@ public static partial class Materializer
 
             IdArray(w, "branches", licence.Branches.Select(e => e.Value));
             Str(w, "bent", u.Bent.Value);
-            if (licence.Kind == BendLicenceKind.Forced)
+            if (licence.Kind == BendLicenceKind.StrictAlternatePath)
             {
                 IdArray(w, "path", licence.Path.Select(e => e.Value));
                 Str(w, "forcingEdge", licence.Forcing.Value);

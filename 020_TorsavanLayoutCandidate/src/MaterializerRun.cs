@@ -523,7 +523,7 @@ public static partial class Materializer
             {
                 Side.Left => new(Add(cx, -h.Item1), cy),
                 Side.Right => new(Add(cx, h.Item1), cy),
-                Side.Below => new(cx, Add(cy, -h.Item2)),
+                Side.Top => new(cx, Add(cy, -h.Item2)),
                 _ => new(cx, Add(cy, h.Item2)),
             };
         }
@@ -558,7 +558,7 @@ public static partial class Materializer
             {
                 PhysicalPlace.Left => PlaceF32Port.Place.Left,
                 PhysicalPlace.Right => PlaceF32Port.Place.Right,
-                PhysicalPlace.Above => PlaceF32Port.Place.Top,
+                PhysicalPlace.Top => PlaceF32Port.Place.Top,
                 _ => PlaceF32Port.Place.Bottom,
             };
             var expected = PlaceF32Port.Point(box.X, box.Y, box.Width, box.Height, side, false, false);

@@ -163,7 +163,7 @@ public static class MultiwayDomain
                 else mask = (1 << FlowEnd) | (1 << RightSite) | (1 << LeftSite);
                 if (x.FromSide is { } hinted)
                 {
-                    var side = req.Map.ToPlan(hinted);
+                    var side = PlaceMap.ToPlan(req.Map, hinted);
                     if (side.TryGetValue(out var s))
                     {
                         var site = SiteOf(s);

@@ -21,7 +21,7 @@ public static class NodeInset
     /// <summary>
     /// Same three kinds as the string overload; the two must be kept in step.
     /// </summary>
-    public static bool Declares(ShapeKind kind) => kind is ShapeKind.Rectangle or ShapeKind.Ellipse or ShapeKind.Rhombus;
+    public static bool Declares(ShapeKind kind) => kind is ShapeKind.Process or ShapeKind.Decision or ShapeKind.Terminator;
 
     /// <summary>
     /// The inset is 2 on the left and right sides and 1 on the top and bottom ends.

@@ -93,7 +93,7 @@ public sealed record ProposalSlot(Dyadic D, GapAlternative Gap, SpacingPolicy Sp
     /// <summary>The order the bands take down the ring; the empty vector is the default.</summary>
     public OrdinalVector BandOrder { get; init; }
     /// <inheritdoc />
-    public override string ToString() => "D" + D.ToFractionString() + " " + Gap + " " + (Spacing == SpacingPolicy.Unit ? "UG" : "PM") + " arrangement " + Inv.S(Arrangement)
+    public override string ToString() => "D" + D.ToFractionString() + " " + Gap + " " + (Spacing == SpacingPolicy.UniformRequiredGap ? "UG" : "PM") + " arrangement " + Inv.S(Arrangement)
         + (Roles.IsEmpty ? "" : " roles " + Roles) + (Forks.IsEmpty ? "" : " forks " + Forks)
         + (Multiway.IsEmpty ? "" : " multiway " + Multiway + (SharedStretch ? " shared" : ""))
         + (Incoming.IsEmpty ? "" : " incoming " + Incoming + " constructions " + Constructions)

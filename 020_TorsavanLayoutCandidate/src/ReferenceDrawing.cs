@@ -450,11 +450,11 @@ public static class ReferenceDrawing
             {
                 nodes[record.Id] = record;
             }
-            else if (record.Kind == CarrierKind.Label)
+            else if (record.Kind == CarrierKind.EdgeLabel)
             {
                 labels[record.Id] = record;
             }
-            else if (record.Kind == CarrierKind.HeaderBand)
+            else if (record.Kind == CarrierKind.LaneHeader)
             {
                 bands[record.Id] = record;
             }
@@ -518,18 +518,16 @@ public static class ReferenceDrawing
             // Right bands must also move their start so that they still end at the lane's far
             // edge.
             case "Top" when Fits(drawn.Height, ref band):
-                drawn.Height = band.Thickness;
+                drawn = drawn with { Height = band.Thickness };
                 return drawn;
             case "Left" when Fits(drawn.Width, ref band):
-                drawn.Width = band.Thickness;
+                drawn = drawn with { Width = band.Thickness };
                 return drawn;
             case "Bottom" when Fits(drawn.Height, ref band) && FarStart(bounds.Y, bounds.Height, ref band) is float top:
-                drawn.Y = top;
-                drawn.Height = band.Thickness;
+                drawn = drawn with { Y = top, Height = band.Thickness };
                 return drawn;
             case "Right" when Fits(drawn.Width, ref band) && FarStart(bounds.X, bounds.Width, ref band) is float left:
-                drawn.X = left;
-                drawn.Width = band.Thickness;
+                drawn = drawn with { X = left, Width = band.Thickness };
                 return drawn;
         }
 

@@ -261,7 +261,7 @@ public sealed class RegionPairScreen
     {
         // The shared place of h does not depend on the side, so it is computed once for both
         // sides.
-        var place2 = Torsavan.Layout.Candidate.StructuralProducer.PairPlace(h, Torsavan.Layout.Model.Frames.Side.Shared);
+        var place2 = Torsavan.Layout.Candidate.StructuralProducer.PairPlace(h, PairFace.Above);
         foreach (var side in Sides)
         {
             if (Held(Torsavan.Layout.Candidate.StructuralProducer.PairPlace(u, side))) continue;
@@ -271,6 +271,6 @@ public sealed class RegionPairScreen
         return true;
     }
 
-    private static readonly Torsavan.Layout.Model.Frames.Side[] Sides =
-        [Torsavan.Layout.Model.Frames.Side.Side1, Torsavan.Layout.Model.Frames.Side.Side2];
+    private static readonly PairFace[] Sides =
+        [PairFace.Upstream, PairFace.Downstream];
 }

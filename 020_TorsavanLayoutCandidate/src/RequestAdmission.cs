@@ -3,6 +3,7 @@ namespace Torsavan.Layout.Candidate;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model.Frames;
@@ -64,7 +65,7 @@ public static class RequestAdmission
             return RequestOutcome.Refuse(input, RequestRefusal.NullEntry, "a list is null");
 
         if (!FrameMap.Create(input.Direction).TryGetValue(out var map))
-            return RequestOutcome.Refuse(input, RequestRefusal.UnsupportedDirection, $"{input.Direction}");
+            return RequestOutcome.Refuse(input, RequestRefusal.UnknownDirection, $"{input.Direction}");
 
         var nodes = InputSized.List<NodeSpec>(b, input.Nodes.Count, "admission.nodes");
         for (int i = 0; i < input.Nodes.Count; i++) { b.Step(); nodes.Add(input.Nodes[i]); }
@@ -95,9 +96,9 @@ public static class RequestAdmission
                 // The result of TryGetValue is ignored: a header side the frame map cannot place
                 // leaves sd at its default, and only Side.Begin, or Side.Cap under shared ink,
                 // passes the check below.
-                map.ToPlan(ps).TryGetValue(out var sd);
-                bool capZone = capability == AdmissionCapability.SharedInk && sd == Side.Cap;
-                if (sd != Side.Begin && !capZone)
+                PlaceMap.ToPlan(map, ps).TryGetValue(out var sd);
+                bool capZone = capability == AdmissionCapability.SharedInk && sd == Side.Bottom;
+                if (sd != Side.Top && !capZone)
                     return RequestOutcome.Refuse(input, RequestRefusal.UnsupportedHeaderSide, $"lane {l.Id.Value} header on {ps} maps to plan {sd}");
                 // All lane headers must map to one plan side; the first lane with a header fixes
                 // it, and lanes without a header are not compared.
@@ -150,8 +151,8 @@ public static class RequestAdmission
             var ids = new List<NodeId>(); ids.AddRange(nodes.Select(n => n.Id));
             var pairs = new List<(EdgeId, NodeId, NodeId)>(); pairs.AddRange(edges.Select(e => (e.Id, e.From, e.To)));
             analysis = StructuralAnalyzer.Analyze(
-                new ImmutableArrayAdapter<NodeId>(ids),
-                new ImmutableArrayAdapter<(EdgeId, NodeId, NodeId)>(pairs), b, input.Upstream);
+                new ReadOnlyCollection<NodeId>(ids),
+                new ReadOnlyCollection<(EdgeId, NodeId, NodeId)>(pairs), b, input.Upstream);
         }
         List<NodeId>? beyond = null;
         // Degree and port checks run after the cycle check, so a cyclic request is refused for its
@@ -232,7 +233,7 @@ public static class RequestAdmission
                 // An end with no authored side takes no place and cannot collide.
                 if (side is not { } place) continue;
                 if (occupied.TryGetValue((node, place), out var other))
-                    return ((isTo && other.Source) ? RequestRefusal.SharedEndpointPlace : RequestRefusal.PortOccupied,
+                    return ((isTo && other.Source) ? RequestRefusal.UnsupportedMerge : RequestRefusal.AuthoredPlaceShared,
                             $"edges {other.Edge.Value} and {e.Id.Value} are both authored on {place} of node {node.Value}");
                 // The stored flag is true for a target end, so other.Source is true when the
                 // earlier holder is a target end; this is the flag read by the refusal above.
