@@ -108,12 +108,12 @@ public sealed partial class LooseTwoScene
 
     /// <summary>
     /// The site a template puts an end of a band's bundle on: a straight end
-    /// on the top for <paramref name="band"/> 0 and on the bottom for any other
-    /// band, a flow end outby, and a contraflow end inby.
+    /// on the left for <paramref name="band"/> 0 and on the right for any other
+    /// band, a flow end at the bottom, and a contraflow end at the top.
     /// </summary>
     public static Side SiteOf(AttachmentTemplate template, int band) => template switch
     {
-        AttachmentTemplate.Straight => band == 0 ? Side.Top : Side.Bottom,
+        AttachmentTemplate.Straight => band == 0 ? Side.Left : Side.Right,
         AttachmentTemplate.FlowEnd => Side.Bottom,
         _ => Side.Top,
     };
