@@ -503,7 +503,7 @@ internal sealed partial class FreeBuild
 
         // The launches, as offered by cost.
         var launch = new List<(long Cost, int At, int C0, int C1, int C2, int Cell, int Head,
-            (int P0, int P1, int P2, int Lone, int Aux, int Fork) Pick)>(17);
+            int P0, int P1, int P2, int Lone, int Aux, int Fork)>(17);
         var ls = TrunkSides(from, _trunkFrom[lead], members);
         int[][] certs = new int[ls.Count][];
         for (int li = 0; li < ls.Count; li++)
@@ -586,7 +586,7 @@ internal sealed partial class FreeBuild
                                         Offer(launch, (
                                             adj + a0[c * 4 + p1] + a1[c * 4 + p2]
                                                 + bnd * BendCost,
-                                            li, i0, i1, -1, c, svh, (p1, p2, -1, -1, -1, -1)));
+                                            li, i0, i1, -1, c, svh, p1, p2, -1, -1, -1, -1));
                                     }
                                 }
                             }
@@ -609,16 +609,16 @@ internal sealed partial class FreeBuild
             // failed launch leaves no marks.
             var cells0 = ((int[])_owner.Clone(), (bool[])_hFree.Clone(), (bool[])_vFree.Clone(), (bool[])_hUsed.Clone(), (bool[])_vUsed.Clone(), (bool[])_blocked.Clone());
             _b.Charge(_nx * _ny);
-            var picks = new[] { l.C0, l.C1, l.C2 }; var heads = new[] { l.Pick.P0, l.Pick.P1, l.Pick.P2 };
+            var picks = new[] { l.C0, l.C1, l.C2 }; var heads = new[] { l.P0, l.P1, l.P2 };
             var lines = new (Torsavan.Layout.Model.Frames.Side S, int Gate, int H, int P)[n];
             for (int k = 0; k < n; k++) { var c = cands[k][picks[k]]; lines[k] = (c.S, c.Gate, c.H, heads[k]); }
-            bool laid = TrunkLaid(members, ls[l.At], order, l.Head, lines, l.Pick.Lone, l.Pick.Aux, l.Pick.Fork, lo, hi);
+            bool laid = TrunkLaid(members, ls[l.At], order, l.Head, lines, l.Lone, l.Aux, l.Fork, lo, hi);
             if (laid)
             {
                 var la = (_xs[l.Cell / _ny], _ys[l.Cell % _ny]);
-                var lp = l.Pick.Fork >= 0 ? (_xs[l.Pick.Fork / _ny], _ys[l.Pick.Fork % _ny]) : la;
+                var lp = l.Fork >= 0 ? (_xs[l.Fork / _ny], _ys[l.Fork % _ny]) : la;
                 bool done = true;
-                for (int k = 0; done && k < n; k++) done = TrunkLabel(members[k], l.Pick.Lone >= 0 && k != l.Pick.Lone ? lp : la);
+                for (int k = 0; done && k < n; k++) done = TrunkLabel(members[k], l.Lone >= 0 && k != l.Lone ? lp : la);
                 if (done) return true;
                 // When labelling fails, each member's path and label are cleared, and it gets its
                 // own arrival side back and the lead's original leaving side.

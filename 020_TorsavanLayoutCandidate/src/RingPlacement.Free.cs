@@ -13,17 +13,17 @@ internal record struct FreeRunWay(
     bool Vertical, int Sign, int First, int Count, int Rows)
 {
     /// <summary>
-    /// Vertical runs with positive sign flow bottom to top, horizontal ones left to right; FlowEnd
-    /// is always the side opposite FlowStart.
+    /// Vertical runs with positive sign flow top to bottom (down the rows), horizontal ones left to
+    /// right; FlowEnd is always the side opposite FlowStart.
     /// </summary>
-    public Side FlowStart => Vertical ? (Sign > 0 ? Side.Bottom : Side.Top) : (Sign > 0 ? Side.Left : Side.Right);
-    public Side FlowEnd => Vertical ? (Sign > 0 ? Side.Top : Side.Bottom) : (Sign > 0 ? Side.Right : Side.Left);
+    public Side FlowStart => Vertical ? (Sign > 0 ? Side.Top : Side.Bottom) : (Sign > 0 ? Side.Left : Side.Right);
+    public Side FlowEnd => Vertical ? (Sign > 0 ? Side.Bottom : Side.Top) : (Sign > 0 ? Side.Right : Side.Left);
 
     /// <summary>
     /// Only upward vertical runs count as going with the flow.
     /// </summary>
     public bool WithFlow => Vertical && Sign > 0;
 
-    /// <summary>The local way's row, from the bottom.</summary>
+    /// <summary>The local way's row, from the top.</summary>
     public int Row(int local) => Sign > 0 ? local : Rows - 1 - local;
 }
