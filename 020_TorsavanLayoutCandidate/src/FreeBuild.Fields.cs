@@ -140,7 +140,7 @@ internal sealed partial class FreeBuild
     private int[] _laneDeep;
     private int _laneTop;
     private int[][] _laneAt;
-    private bool _laneFits;
+    private bool _laneFits = true;
     private int[] _gapBefore;
     private int[] _gapAfter;
     private int[] _gapRank;

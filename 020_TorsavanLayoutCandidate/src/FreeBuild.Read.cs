@@ -102,6 +102,8 @@ internal sealed partial class FreeBuild
             if (_a.Sizes.HeaderMinimumCross.TryGetValue(lane, out var least)) _headerMin[l] = Units(least);
         }
         _flipSum = _ix0 + _ix1;
+        Merges(false);
+        SideLines();
     }
 
     /// <summary>A slide width and height as layout (across, along) lengths.</summary>
