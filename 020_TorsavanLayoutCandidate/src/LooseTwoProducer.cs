@@ -9,7 +9,7 @@ using Torsavan.Layout.Solver;
 namespace Torsavan.Layout.Candidate;
 
 /// <summary>loose-bands/2 through the ordinary candidate path of <c>link-compact-lanes/4</c>.</summary>
-internal static class LooseTwoProducer
+internal static partial class LooseTwoProducer
 {
     private const string NoScene = " names no loose-bands/2 scene on the sizes it is built with";
     private const string OutsideFamily = "loose-bands/2 is built only on an unfolded laned proposal of link-compact-lanes/4";
