@@ -207,7 +207,7 @@ public static partial class StructuralProducer
             // shorter prefix, a coordinate with no site — is an argument the family
             // did not offer, so it refuses before touching state.
             var slots = 0;
-            foreach (var o in offered) slots += o.ForwardIncoming.Length;
+            foreach (var o in offered) slots += o.Edges.Length;
             // The vector must hold exactly one site per forward incoming edge across all offered
             // targets. For example, targets with 2 and 3 forward incoming edges need a vector of
             // length 5. The check runs before any per-target work, and nothing on the run is
@@ -221,7 +221,7 @@ public static partial class StructuralProducer
             var siteAt = 0;
             foreach (var o in offered)
             {
-                var forward = o.ForwardIncoming;
+                var forward = o.Edges;
                 var chosen = new int[forward.Length];
                 for (var k = 0; k < forward.Length; k++)
                 {

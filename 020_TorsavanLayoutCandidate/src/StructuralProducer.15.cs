@@ -363,7 +363,7 @@ public static partial class StructuralProducer {
         private EdgePlan[] _allSorted = [];
         private int[] _q1 = [], _q2 = [], _markFrom = [], _markTo = [];
         private NodeId[] _id1 = [];
-        private Dictionary<long, (HashSet<NodeId>, int)> _spanMemo = new();
+        private Dictionary<long, (HashSet<NodeId> Reach, int Charge)> _spanMemo = new();
         private Dictionary<long, (bool Clear, int Len)> _reachMemo = new();
         private Dictionary<NodeId, int> _toSink = new(), _depth = new();
         private readonly List<(NodeId Source, EdgeId Edge)> _asked = new();
@@ -396,8 +396,8 @@ public static partial class StructuralProducer {
         public bool SharedStretches { get; init; } = true; // R218
         private ImmutableArray<NodeId> _sharedDecisions = ImmutableArray<NodeId>.Empty;
         private ImmutableArray<BendLicence> _licences = ImmutableArray<BendLicence>.Empty;
-        private Dictionary<NodeId, (BendLicence Licence, EdgePlan A, EdgePlan B)> _sharedTargets = NoShared;
-        private readonly List<(NodeId Target, List<EdgePlan> Pair)> _sharedPending = [];
+        private Dictionary<NodeId, (BendLicence Licence, EdgePlan Corner, EdgePlan Return)> _sharedTargets = NoShared;
+        private readonly List<(NodeId Node, List<EdgePlan> Lane)> _sharedPending = [];
         public bool MergeArrival { get; init; } = true;
         private readonly Dictionary<NodeId, (Side Side, EdgeId Edge)> _mergeSeen = [];
         public bool SidewaysTail { get; init; } = true; // R219

@@ -318,7 +318,7 @@ public static partial class StructuralProducer
                     // `ten` — or not at all when the token is absent,
                     // whatever the ordinary preferences would score.
                     if (_v4 && _structuralBends.TryGetValue(p.Spec.Id, out var licence))
-                        Attempt(p, () => LicencedBend(p, licence));
+                        Attempt(p, () => StructuralBend(p, s, licence));
                     else Attempt(p, () => DownRightWrap(p));
                 }
                 // r1c/7's sequence 2: the decision's own forward edges drawn
@@ -571,7 +571,7 @@ public static partial class StructuralProducer
             // above); a PIPELINE terminal's rule lives on ITS OWN floor
             // instead, the sir-50 bay below. The tree half:
             foreach (var p in RegionReturnOrder(AllSorted()
-                .Where(p => p is { Return: true, Spec.Kind: not EdgeKind.Incoming }).ToArray()))
+                .Where(p => p is { Return: true } && p.Tree is not { Incoming: true }).ToArray()))
             {
                 // Returns go from u (lower) back up to h. Same-lane returns need a straight
                 // forward column from h down to u.
@@ -629,18 +629,17 @@ public static partial class StructuralProducer
                             if (!f.Assigned) Set(f, Shape.Down, Side.Bottom, Side.Top, 1);
                         Attempt(p, () =>
                         {
-                            var dip = Fir(CorridorDip.Value);
                             var half = Add(_d, HalfStroke);
-                            var protect = Max(Additive(HW(u), half),
-                                Additive(HW(h), half),
-                                Additive(HW(u), _d),
-                                Additive(HW(h), ProtectedArrival));
+                            var protect = Max(Add(HW(u), half),
+                                Add(HW(h), half),
+                                Add(HW(u), _d),
+                                Add(HW(h), ProtectedArrival));
                             // The return column sits clear of both boxes: the largest of their
                             // half widths plus _d and a half stroke, u plus _d, and h plus the
                             // protected arrival, rounded up, plus the corridor dip. For example,
                             // if h's half width plus ProtectedArrival is the largest, that sum,
                             // rounded up and plus the dip, is the offset.
-                            ReturnColumn(p, (int)CeiledInt(protect) + dip);
+                            ReturnColumn(p, Add(CeilInt(protect), CorridorDip));
                         });
                         // CorridorOffset repeats the clearance without the dip, so it is always
                         // the dip smaller than the column ReturnColumn was given.
@@ -766,8 +765,8 @@ public static partial class StructuralProducer
                     // place keeps the ordinary branch below, for a
                     // return included (SPEC.md "Rule: entry turns
                     // (r1c/23)"; sirl-03c/20).
-                    Attempt(p, () => p.Return ? ReachEdge(p, Facing(LaneOf(r3), LaneOf(p.Spec.From)), r3)
-                        : UpRightWrap(p));
+                    Attempt(p, () => { if (p.Return) ReachEdge(p, Facing(LaneOf(r3), LaneOf(p.Spec.From)), r3);
+                        else UpRightWrap(p); });
             }
             At("the remaining edges", null);
             // Anything still unassigned is drawn as Plain. An unplaced return at this point fails,
@@ -803,7 +802,7 @@ public static partial class StructuralProducer
             foreach (var p in _e.Values.Where(p => p is
             {
                 Shape: not (Shape.Across or Shape.Down),
-                Spec: { Revision: ObjectRevision.Current, Kind: EdgeKind.Forward },
+                Return: false,
             }))
             {
                 // veil-hold/1's sink arrival edge (sirl-d6/65 panel;
@@ -825,7 +824,7 @@ public static partial class StructuralProducer
             if (_used.Count > 0)
             {
                 Note("bend-licence/2", string.Join("; ", _used.Select(u =>
-                    u.Edge.Value + "→" + u.ExpectedHost.Value + "@" + u.Token)));
+                    u.Bent.Value + "→" + u.Licence.Decision.Value + "@" + u.Licence.Kind)));
             }
         }
     }

@@ -28,7 +28,7 @@ public static partial class StructuralProducer
             MetricTerm NodeT(NodeId bus) => new(MetricTermKind.NodeCentre, bus, null, 0);
             // Every node must carry a group, since the null-forgiving access throws on a node
             // without one; nodes sharing a group value and cross-lane flag form one lane.
-            var lanes = _req.Nodes.GroupBy(n => (n.Group!.Value, n.Group.CrossLane)).Select(g => (g.Key.Value, g.Key.CrossLane, (IReadOnlyList<NodeId>)g.Select(n => n.Id).ToList())).ToList();
+            var lanes = _req.Nodes.GroupBy(n => (rank[n.Id], n.Lane)).Select(g => (g.Key.Item1, g.Key.Lane, (IReadOnlyList<NodeId>)g.OrderBy(n => X[n.Id], DyadicOrder).Select(n => n.Id).ToList())).ToList();
             var edges = new List<EdgeChoice>();
             var tracks = new List<TrackGap>();
             var caps = new List<LabelChoice>();
@@ -114,7 +114,7 @@ public static partial class StructuralProducer
                 // Positive when the target lies in a later row than the source, zero for the same
                 // row, negative for an earlier row.
                 var cmp = rank[p.Spec.To].CompareTo(rank[p.Spec.From]);
-                var rel = ForwardAround(p) ? EdgeRelation.ForwardAround : cmp > 0 ? EdgeRelation.Forward
+                var rel = ForwardAround(p) ? EdgeRelation.Around : cmp > 0 ? EdgeRelation.Forward
                     : cmp == 0 ? EdgeRelation.SameRow : EdgeRelation.Return;
                 // A backward edge into a sink is recorded as a sink arrival, which also exempts it
                 // from the forward-against-flow check below.
@@ -230,13 +230,41 @@ public static partial class StructuralProducer
             // carries a structural record gets the combined lanes-plus-structural checker instead
             // of the profile's own.
             var result = ProposalEnvelope.Bind(ProposalFamilies.Structural, outcome.Candidate, _a.Sizes, PolicyOf(_profile),
-                evidence: evidence, edges: commitments, restrictions: restrictions,
-                checkerBinding: _v2 ? (outcome.Candidate.CarriesStructuralRecord ? "link-compact-lanes/4+structural/1" : CheckerOf(_profile)) : null);
+                returns: evidence, commitments: commitments, restrictions: restrictions,
+                checker: _v2 ? (outcome.Candidate.CarriesStructuralRecord ? "link-compact-lanes/4+structural/1" : CheckerOf(_profile)) : null);
             if (result.Envelope is null) throw new Failure("EnvelopeRefused", $"{result.Refusal} {result.Detail}");
             // Only the first bend's position is listed for each bent edge, after its corner names.
             Note("bends", string.Join(", ", AllSorted().Where(p => p.Bends.Count > 0)
                 .Select(p => p.Spec.Id.Value + ":" + string.Join("+", p.Bends.Select(b => b.Corner)) + "@" + Inv.S(p.Bends[0].At))));
             return result.Envelope;
+
+            // A planned object's extent along an axis: a box, a route segment with its stroke, a
+            // label's claim, or a lane header's band.
+            (Dyadic, Dyadic) Extent(ObjRef o, Axis axis)
+            {
+                switch (o.Kind)
+                {
+                    case ObjKind.Node:
+                        var node = (NodeId)o.Id;
+                        return axis == Axis.X ? (Sub(X[node], HW(node)), Add(X[node], HW(node))) : (Sub(Y[node], HH(node)), Add(Y[node], HH(node)));
+                    case ObjKind.Segment:
+                        var segment = (SegmentRef)o.Id;
+                        var path = routes[segment.Edge];
+                        var (start, end) = (path[segment.K], path[segment.K + 1]);
+                        return axis == Axis.X ? (Min(start.Item1, end.Item1), Max(start.Item1, end.Item1)) : (Min(start.Item2, end.Item2), Max(start.Item2, end.Item2));
+                    case ObjKind.Label:
+                        var label = labels[((LabelRef)o.Id).Edge];
+                        return axis == Axis.X ? (label.Item1, label.Item2) : (label.Item3, label.Item4);
+                    case ObjKind.Header:
+                        var lane = ((HeaderRef)o.Id).Lane;
+                        var at = _req.LaneIndex(lane);
+                        if (axis == Axis.X) return (borders[at], borders[at + 1]);
+                        return _flowEnd ? (Sub(_inner.MaxY, _a.Sizes.HeaderThickness[lane]), _inner.MaxY)
+                            : (_inner.MinY, Add(_inner.MinY, _a.Sizes.HeaderThickness[lane]));
+                    default:
+                        throw new Failure("PlannedClearanceViolated", "no planned extent for " + o);
+                }
+            }
         }
 
         /// <summary>

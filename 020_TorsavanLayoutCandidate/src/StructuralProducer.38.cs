@@ -146,7 +146,7 @@ public static partial class StructuralProducer
             {
                 if (_roleOffer is not { } roleOffer) return null;
                 return
-                new[] { new RoleChoice(roleOffer.Decision, ImmutableCollectionsMarshal.AsImmutableArray([.. roleOffer.Roles.Where(r => r.Side != Side.Bottom).Select(r => r.Branch)]))};
+                new[] { new RoleChoice(roleOffer.Decision, ImmutableCollectionsMarshal.AsImmutableArray([.. roleOffer.Roles.Where(r => r.Role != Side.Bottom).Select(r => r.Edge)]))};
             }
             return LanedRoleChoices();
         }

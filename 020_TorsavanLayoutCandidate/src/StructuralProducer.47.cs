@@ -19,9 +19,8 @@ public static partial class StructuralProducer
             var s = p.Spec.From; var t = p.Spec.To;
             // The return joins only when its source side is free and a forward edge already ends
             // at the target on that same side and can be joined there.
-            var join = (JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
-                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side);
-            if (!join) return false;
+            if (!((JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
+                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side))) return false;
             // The sign is positive on the right side and negative on the left, and the same side
             // is used at both source and target.
             SetShared(p, shape, side, side, side == Side.Right ? 1 : -1, join: true);

@@ -67,11 +67,26 @@ public static partial class StructuralProducer
         // Only a node with exactly two forward exits to two distinct targets can open a tee; any
         // other fan-out returns null.
         if (targets.Count != 2 || targets[0].To.Equals(targets[1].To)) return null;
+        // A branch's spine node: its target's run of single forward exits inside d's lane,
+        // followed to the first node two forward edges arrive at; null when the run forks, leaves
+        // the lane or ends first.
+        NodeId Spine(NodeId n)
+        {
+            var seen = new HashSet<NodeId>();
+            while (n is not null && seen.Add(n) && Equals(req.Node(n)?.Lane, lane))
+            {
+                if (forward.Count(e => e.To.Equals(n)) >= 2) return n;
+                var exits = forward.Where(e => e.From.Equals(n)).ToList();
+                if (exits.Count != 1) return null;
+                n = exits[0].To;
+            }
+            return null;
+        }
         var m = Spine(targets[0].To);
         // Both exits must reach the same spine node, and that node must be a plain Node other than
         // d, must not touch any returning edge, and must have exactly two forward arrivals;
         // otherwise there is no merge.
-        if (m is null || !m.Equals(Spine(targets[1].To)) || m.Equals(d) || req.Node(m).Kind != ShapeKind.Node
+        if (m is null || !m.Equals(Spine(targets[1].To)) || m.Equals(d) || req.Node(m).Kind != ShapeKind.Process
           || returnEnds.Contains(m) || forward.Count(e => e.To.Equals(m)) != 2) return null;
         return m;
     }
@@ -259,21 +274,21 @@ public static partial class StructuralProducer
         }
         catch (Failure f)
         {
+            // Run may be null here when the failure came from binding or construction, so every
+            // field read from it is null-guarded with a neutral default.
             var rejected = new StructuralProposal
             {
                 Slot = slot, Outcome = f.Outcome, Detail = f.Message,
                 Diagnostics = diag.ToImmutableSortedDictionary(StringComparer.Ordinal),
+                RefusedInArrangement = run is not null && !run.Arranged,
+                PlaceAlternatives = slot.Place == 0 && run is { } r0 ? r0.JoinAlternatives : 0,
+                SinkRowAlternatives = run?.SinkRowAlternatives ?? 0,
+                SinkRowDomains = run?.SinkRowDomains ?? System.Collections.Immutable.ImmutableArray<int>.Empty,
+                // -1 means no region role was held, either because the run never started or because
+                // it did not record one.
+                RegionRoleHeld = run?.RegionRoleHeld ?? -1,
+                RegionSeen = run?.RegionSeenBeforeArranged,
             };
-            // Run may be null here when the failure came from binding or construction, so every
-            // field read from it is null-guarded with a neutral default.
-            rejected.RefusedInArrangement = run is not null && !run.Arranged;
-            rejected.PlaceAlternatives = slot.Place == 0 && run is { } r0 ? r0.JoinAlternatives : 0;
-            rejected.SinkRowAlternatives = run?.SinkRowAlternatives ?? 0;
-            rejected.SinkRowDomains = run?.SinkRowDomains ?? System.Collections.Immutable.ImmutableArray<int>.Empty;
-            // -1 means no region role was held, either because the run never started or because it
-            // did not record one.
-            rejected.RegionRoleHeld = run?.RegionRoleHeld ?? -1;
-            rejected.RegionSeen = run?.RegionSeenBeforeArranged;
             rejected.HeldAtReturns = run?.HeldAtReturns;
             rejected.SpanBoundExceededAt = run?.SpanBoundExceededAt;
             rejected.OrderingShaped = run?.OrderingShaped ?? false;

@@ -142,7 +142,7 @@ public static partial class StructuralProducer
             /// </summary>
             internal bool IsParallelAcross(EdgePlan q)
             {
-                return q.Shape == StructuralProducer.Shape.Across && Outer.Outer.Owner.LaneOf(q.Spec.To) == Outer.Outer.Owner.LaneOf(d) && q.Sign == Outer.entry.Sign && !Outer.Outer.Owner._columnLinks.Contains(q.Spec.Id);
+                return q.Shape == Shape.Across && Outer.Outer.Owner.LaneOf(q.Spec.To) == Outer.Outer.Owner.LaneOf(d) && q.Sign == Outer.entry.Sign && !Outer.Outer.Owner._columnLinks.Contains(q.Spec.Id);
             }
         }
 
@@ -399,7 +399,7 @@ public static partial class StructuralProducer
                     .Where(at)
                     .OrderBy(c => c.Item1, StructuralProducer.IntOrder)
                     .ThenBy(c => c.Item2, System.StringComparer.Ordinal)
-                    .Select(c => Run.dqf(c.Item1) + " " + c.Item2));
+                    .Select(c => Inv.S(c.Item1) + " " + c.Item2));
             }
 
             internal bool AtAx(System.ValueTuple<int, string, Dyadic, Dyadic, Dyadic, Dyadic> c)

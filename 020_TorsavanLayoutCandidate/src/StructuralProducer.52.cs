@@ -221,7 +221,19 @@ public static partial class StructuralProducer
 		public Dyadic UnderOffset { get; set; }
 		public Dyadic MarginOffset { get; set; }
 		public Dyadic SourceMarginOffset { get; set; }
+		/// <summary>Whether a comb arm's source was hoisted by the structure.</summary>
+		public HoistAdmission HoistAdmission { get; set; }
+		/// <summary>The verdict on a return's footprint.</summary>
+		public ReturnFootprintOutcome ReturnOutcome { get; set; }
+		/// <summary>The route's bends: each corner's name and the index of its point.</summary>
+		public List<(string Corner, int At)> Bends { get; } = [];
 	}
+
+	/// <summary>How a comb arm's source came to stand where it does.</summary>
+	internal enum HoistAdmission { None, Structural }
+
+	/// <summary>The verdict on a return's footprint; Unchecked until a construction accepts it.</summary>
+	internal enum ReturnFootprintOutcome { Unchecked, Accepted }
 
 	/// <summary>
 	/// One addend of a settled offset's decomposition: a ruler pinned between

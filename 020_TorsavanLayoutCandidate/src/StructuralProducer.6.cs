@@ -45,7 +45,7 @@ public static partial class StructuralProducer
         {
             for (int lane = 0; lane < req.Lanes.Length; lane++)
             {
-                if (req.Lanes[lane].Members.Contains(node))
+                if (Equals(req.Node(node)?.Lane, req.Lanes[lane].Id))
                 {
                     return lane;
                 }

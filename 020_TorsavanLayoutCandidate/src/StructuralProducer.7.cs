@@ -183,7 +183,7 @@ public static partial class StructuralProducer
     {
         DomainRequest req = adapted.Request;
 
-        void Step() => b.Tick();
+        void Step() => b.Step();
 
         HashSet<EdgeId> returns = req.Analysis?.Returns.Select(r => r.Edge).ToHashSet() ?? new HashSet<EdgeId>();
         ImmutableArray<BendLicence> licences = Licences(adapted, context, Step);

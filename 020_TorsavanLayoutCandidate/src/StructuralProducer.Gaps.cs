@@ -41,7 +41,7 @@ public static partial class StructuralProducer
         // Fresh empty values for the run's per-arrangement maps, so a run that fills one never
         // writes into another's.
         private static HashSet<NodeId> NoDecisions => [];
-        private static Dictionary<NodeId, (BendLicence Licence, EdgePlan A, EdgePlan B)> NoShared => [];
+        private static Dictionary<NodeId, (BendLicence Licence, EdgePlan Corner, EdgePlan Return)> NoShared => [];
         private static Dictionary<EdgeId, BendLicence> NoBends => [];
         private static Dictionary<NodeId, BendLicence> NoSpaceBends => [];
         private static Dictionary<NodeId, Ladder> NoLadders => [];
