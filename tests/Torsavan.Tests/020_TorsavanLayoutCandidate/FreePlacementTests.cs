@@ -1,0 +1,59 @@
+using System.Collections.Immutable;
+using Torsavan.Layout.Candidate;
+using Torsavan.Layout.Model;
+using Torsavan.Layout.Model.Frames;
+using Torsavan.Layout.Model.Identity;
+using Torsavan.Layout.Solver;
+using Xunit;
+
+namespace Torsavan.Tests.LayoutCandidate;
+
+public class FreePlacementTests
+{
+    private static T Ok<T>(ModelOutcome<T> o) { Assert.True(o.TryGetValue(out var v)); return v; }
+
+    private static Dyadic D(long v) => Dyadic.FromInteger(v);
+
+    // A start, a step, a decision and its two labelled branches: free placement lays them top
+    // down, the decision's branches as one split tree, every line orthogonal from side to side.
+    [Fact]
+    public void DrawsASmallRequestWithOrthogonalRoutesBetweenTheNamedSides()
+    {
+        var nodes = new (string Id, ShapeKind Kind)[] { ("a", ShapeKind.Terminator), ("b", ShapeKind.Process), ("c", ShapeKind.Decision), ("d", ShapeKind.Process), ("e", ShapeKind.Terminator) }
+            .Select(n => new NodeSpec(Ok(NodeId.Create(n.Id)), n.Kind, null!)).ToImmutableArray();
+        var edges = new (string Id, string From, string To, bool Label)[] { ("ab", "a", "b", false), ("bc", "b", "c", false), ("cd", "c", "d", true), ("ce", "c", "e", true) }
+            .Select(e => new EdgeSpec(Ok(EdgeId.Create(e.Id)), Ok(NodeId.Create(e.From)), Ok(NodeId.Create(e.To)), null, null, e.Label)).ToImmutableArray();
+        var request = new DomainRequest(FrameMap.TopDown, nodes, ImmutableArray<LaneSpec>.Empty, edges);
+        var sizes = new AdmittedSizes(
+            nodes.ToImmutableDictionary(n => n.Id, _ => Ok(Size<Slide>.Create(D(72), D(36)))),
+            edges.Where(e => e.HasLabel).ToImmutableDictionary(e => e.Id, _ => Ok(Size<Slide>.Create(D(16), D(10)))),
+            ImmutableDictionary<LaneId, Dyadic>.Empty,
+            Ok(Rect<Slide>.Create(new Pt<Slide>(D(0), D(0)), new Pt<Slide>(D(600), D(800)))));
+        var adapted = new AdaptedRequest(request, sizes, DrawingFacts.TestDefaults(request), "test");
+
+        var outcome = FreePlacement.Draw(adapted, Convention.DepartureDefault, 0, new StageBudget(50_000_000));
+
+        Assert.Null(outcome.Refusal);
+        var drawing = outcome.Drawing!;
+        var box = drawing.Nodes.ToDictionary(n => n.Id.Value, n => n.Box);
+        Assert.Equal(5, box.Count);
+        Assert.True(box["a"].Y < box["b"].Y && box["b"].Y < box["c"].Y && box["c"].Y < box["d"].Y);
+        Assert.Equal(4, drawing.Routes.Length);
+        foreach (var r in drawing.Routes)
+        {
+            for (int i = 0; i + 1 < r.Points.Length; i++)
+                Assert.True(r.Points[i].X == r.Points[i + 1].X || r.Points[i].Y == r.Points[i + 1].Y, r.Id.Value + " bends off the axes");
+            Assert.True(OnSide(box[r.From.Value], r.FromSide, r.Points[0]), r.Id.Value + " leaves off its " + r.FromSide + " side");
+            Assert.True(OnSide(box[r.To.Value], r.ToSide, r.Points[^1]), r.Id.Value + " arrives off its " + r.ToSide + " side");
+        }
+        Assert.Equal(["cd", "ce"], drawing.Labels.Select(l => l.Id.Value).Order());
+    }
+
+    private static bool OnSide(Box32 b, PhysicalPlace side, (float X, float Y) p) => side switch
+    {
+        PhysicalPlace.Left => p.X == b.X && p.Y >= b.Y && p.Y <= b.Y + b.Height,
+        PhysicalPlace.Right => p.X == b.X + b.Width && p.Y >= b.Y && p.Y <= b.Y + b.Height,
+        PhysicalPlace.Top => p.Y == b.Y && p.X >= b.X && p.X <= b.X + b.Width,
+        _ => p.Y == b.Y + b.Height && p.X >= b.X && p.X <= b.X + b.Width,
+    };
+}
