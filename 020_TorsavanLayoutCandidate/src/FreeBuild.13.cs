@@ -13,7 +13,7 @@ namespace Torsavan.Layout.Candidate;
 internal sealed partial class FreeBuild
 {
     private static readonly long Pitch = Units(Convention.RouteToRoute);
-    private static readonly (int, int)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
+    private static readonly (int Dx, int Dy)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
     private static readonly Comparer<int> IntOrder = Comparer<int>.Create((p, q) => p.CompareTo(q));
     private static readonly Comparer<long> LongOrder = Comparer<long>.Create((p, q) => p.CompareTo(q));
     private static readonly int[] RightFirst = [1, 0, 2, 3];
@@ -329,7 +329,7 @@ internal sealed partial class FreeBuild
                 var d = (_row[x] - row) * dr;
                 // Along a column, a cell of another run in that column always blocks. A cell of
                 // this run blocks only when it lies 1 to count steps ahead.
-                if (_run[x] != run || d is >= 1 and <= count) return false;
+                if (_run[x] != run || d >= 1 && d <= count) return false;
             }
         }
         return true;

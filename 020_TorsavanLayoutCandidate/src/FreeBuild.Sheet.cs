@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 
@@ -260,7 +259,7 @@ internal sealed partial class FreeBuild
         // A node with no far branches and no caption keeps one site holding the whole tree.
         if (!_farFrom.Contains(v) && caption is null)
         {
-            var only = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(tree, BranchAtSite));
+            var only = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(tree, id => new MultiwayBranchChoice(id, site)));
             return new MultiwayPartitionChoice(_id[v],
                 System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(only),
                 System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(new MultiwaySiteChoice[] { new(site, true, tree) }));
@@ -276,7 +275,7 @@ internal sealed partial class FreeBuild
             if (_forkOf[e] >= 0) { branches.Add((_req.Edges[e].Id, site)); continue; }
             var place = Physical(_sFrom[e]);
             branches.Add((_req.Edges[e].Id, place));
-            var side = _sFrom[e] == Side.South ? 0 : _sFrom[e] == Side.North ? 1 : 2;
+            var side = _sFrom[e] == Side.Bottom ? 0 : _sFrom[e] == Side.Top ? 1 : 2;
             if (!groups.TryGetValue(side, out var group)) groups[side] = group = (place, new());
             group.Ids.Add(_req.Edges[e].Id);
         }

@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.Immutable;
-using Torsavan.Layout.Model.Authoring;
-using Torsavan.Layout.Model.Evaluation;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Report;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using static Torsavan.Layout.Model.Arithmetic.Canonical;
 
 namespace Torsavan.Layout.Candidate;
 
@@ -100,8 +95,8 @@ public sealed partial class LooseTwoScene
         ImmutableArray<ImmutableArray<Dyadic>> offsets, ImmutableArray<(Dyadic, Dyadic)> extent,
         ImmutableArray<(NodeId Node, Dyadic Position, Dyadic Size,
             ImmutableArray<NodeId> Slot)> extents,
-        ImmutableArray<(NodeId Node, int Band, NodeId Slot, Dyadic BandStart,
-            Dyadic TierStart, Dyadic ShapeSize, Dyadic Depth)> boxes,
+        ImmutableArray<(NodeId Node, int Component, NodeId Track, Dyadic XLow,
+            Dyadic XHigh, Dyadic ChromLow, Dyadic ChromHigh)> boxes,
         HashSet<(NodeId Node, Side Side)> reserved,
         Dictionary<NodeId, (int Offset, int Length)> ends,
         OrdinalVector order, ImmutableArray<(NodeId, NodeId, Dyadic)> rows,
@@ -203,8 +198,8 @@ public sealed partial class LooseTwoScene
         ImmutableArray<NodeId> Slot)> Extents { get; }
 
     /// <summary>The bend boxes the key's struts occupy.</summary>
-    public ImmutableArray<(NodeId Node, int Band, NodeId Slot, Dyadic BandStart,
-        Dyadic TierStart, Dyadic ShapeSize, Dyadic Depth)> Boxes { get; }
+    public ImmutableArray<(NodeId Node, int Component, NodeId Track, Dyadic XLow,
+        Dyadic XHigh, Dyadic ChromLow, Dyadic ChromHigh)> Boxes { get; }
 
     /// <summary>The key this drawing belongs to.</summary>
     public string Key { get; }
@@ -352,7 +347,7 @@ public sealed partial class LooseTwoScene
 
     /// <summary>Whether the map stacks along the x axis.</summary>
     private static bool StackingIsX(FrameMap map) =>
-        map.Direction == FlowDirection.LeftToRight || map.Direction == FlowDirection.RightToLeft;
+        map.Direction == FlowDirection.LeftRight || map.Direction == FlowDirection.RightLeft;
 
     /// <summary>The smallest <c>k</c> with <c>2^k &gt;= n</c>.</summary>
     private static int CeilLog2(int n) => n <= 1 ? 0 : 32 - System.Numerics.BitOperations.LeadingZeroCount((uint)(n - 1));

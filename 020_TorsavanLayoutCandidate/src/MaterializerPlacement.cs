@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Text;
 using System.Text.Json;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Aesthetics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
@@ -612,7 +611,7 @@ public static partial class Materializer
 
             IdArray(w, "branches", licence.Branches.Select(e => e.Value));
             Str(w, "bent", u.Bent.Value);
-            if (licence.Kind == BendLicenceKind.Forced)
+            if (licence.Kind == BendLicenceKind.StrictAlternatePath)
             {
                 IdArray(w, "path", licence.Path.Select(e => e.Value));
                 Str(w, "forcingEdge", licence.Forcing.Value);

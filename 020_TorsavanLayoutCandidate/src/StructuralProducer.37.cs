@@ -1,7 +1,6 @@
 namespace Torsavan.Layout.Candidate;
 
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Model.Diagnostics;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
@@ -29,7 +28,7 @@ public static partial class StructuralProducer
             MetricTerm NodeT(NodeId bus) => new(MetricTermKind.NodeCentre, bus, null, 0);
             // Every node must carry a group, since the null-forgiving access throws on a node
             // without one; nodes sharing a group value and cross-lane flag form one lane.
-            var lanes = _req.Nodes.GroupBy(n => (n.Group!.Value, n.Group.CrossLane)).Select(g => (g.Key.Value, g.Key.CrossLane, (IReadOnlyList<NodeId>)g.Select(n => n.Id).ToList())).ToList();
+            var lanes = _req.Nodes.GroupBy(n => (rank[n.Id], n.Lane)).Select(g => (g.Key.Item1, g.Key.Lane, (IReadOnlyList<NodeId>)g.OrderBy(n => X[n.Id], DyadicOrder).Select(n => n.Id).ToList())).ToList();
             var edges = new List<EdgeChoice>();
             var tracks = new List<TrackGap>();
             var caps = new List<LabelChoice>();
@@ -39,7 +38,7 @@ public static partial class StructuralProducer
             {
                 // A missing physical mapping leaves the endpoint at its default value rather than
                 // failing here.
-                _map.ToPhysical(p.From).TryGetValue(out var f); _map.ToPhysical(p.To).TryGetValue(out var t);
+                PlaceMap.ToPhysical(_map, p.From).TryGetValue(out var f); PlaceMap.ToPhysical(_map, p.To).TryGetValue(out var t);
                 var parsed = RouteWord.Parse(Word(p)); edges.Add(new EdgeChoice(p.Spec.Id, f, t, parsed));
                 // One track gap per route segment, keyed by edge id and segment index, so each
                 // segment's track axis is checked on its own.
@@ -77,7 +76,7 @@ public static partial class StructuralProducer
                     // choice deterministic.
                     foreach (var (axis, left) in new[]
                     {
-                        (Axis.Vertical, true), (Axis.Vertical, false), (Axis.Horizontal, true), (Axis.Horizontal, false)
+                        (Axis.Y, true), (Axis.Y, false), (Axis.X, true), (Axis.X, false)
                     })
                     {
                         // Node pairs use the fixed node clearance; other pairs rely on the
@@ -115,7 +114,7 @@ public static partial class StructuralProducer
                 // Positive when the target lies in a later row than the source, zero for the same
                 // row, negative for an earlier row.
                 var cmp = rank[p.Spec.To].CompareTo(rank[p.Spec.From]);
-                var rel = ForwardAround(p) ? EdgeRelation.ForwardAround : cmp > 0 ? EdgeRelation.Forward
+                var rel = ForwardAround(p) ? EdgeRelation.Around : cmp > 0 ? EdgeRelation.Forward
                     : cmp == 0 ? EdgeRelation.SameRow : EdgeRelation.Return;
                 // A backward edge into a sink is recorded as a sink arrival, which also exempts it
                 // from the forward-against-flow check below.
@@ -140,24 +139,24 @@ public static partial class StructuralProducer
             {
                 // Node centres are pinned to their planned coordinates on both axes relative to
                 // the origin.
-                restrictions.Add(new MetricRestriction("translated-content", Axis.Horizontal, NodeT(n.Id), MetricTerm.Origin, X[n.Id]));
-                restrictions.Add(new MetricRestriction("translated-content", Axis.Vertical, NodeT(n.Id), MetricTerm.Origin, Y[n.Id]));
+                restrictions.Add(new MetricRestriction("translated-content", Axis.X, NodeT(n.Id), MetricTerm.Origin, X[n.Id]));
+                restrictions.Add(new MetricRestriction("translated-content", Axis.Y, NodeT(n.Id), MetricTerm.Origin, Y[n.Id]));
             }
             if (_laned)
             {
                 // Lane boundaries run from 0 to the lane count inclusive, so the borders array
                 // needs lanes + 1 entries.
                 for (int k = 0; k <= _lanes; k++)
-                    restrictions.Add(new MetricRestriction("joint-border", Axis.Horizontal, new MetricTerm(MetricTermKind.LaneBoundary, null, null, k), MetricTerm.Origin, borders[k]));
-                restrictions.Add(new MetricRestriction("full-pool", Axis.Vertical, new MetricTerm(MetricTermKind.PoolStart, null, null, 0), MetricTerm.Origin, _inner.MinY));
-                restrictions.Add(new MetricRestriction("full-pool", Axis.Vertical, new MetricTerm(MetricTermKind.PoolEnd, null, null, 0), MetricTerm.Origin, _inner.MaxY));
+                    restrictions.Add(new MetricRestriction("joint-border", Axis.X, new MetricTerm(MetricTermKind.LaneBoundary, null, null, k), MetricTerm.Origin, borders[k]));
+                restrictions.Add(new MetricRestriction("full-pool", Axis.Y, new MetricTerm(MetricTermKind.PoolStart, null, null, 0), MetricTerm.Origin, _inner.MinY));
+                restrictions.Add(new MetricRestriction("full-pool", Axis.Y, new MetricTerm(MetricTermKind.PoolEnd, null, null, 0), MetricTerm.Origin, _inner.MaxY));
             }
             // Concrete values for the planner's parameterised dyadics: the recorded evidence becomes the
             // checker's restriction, so planned geometry and reproduced geometry are compared, not decided.
             foreach (var p in _e.Values.Where(p => p.Shape == Shape.AroundSide))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                restrictions.Add(new MetricRestriction("corridor", Axis.X,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
             }
             // Each shape pins the tracks its route plan defines: horizontal tracks take the X of
@@ -167,20 +166,20 @@ public static partial class StructuralProducer
                 var rt = routes[p.Spec.Id];
                 if (p.Shape == Shape.AroundBack)
                 {
-                    restrictions.Add(new MetricRestriction("source-margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
-                    restrictions.Add(new MetricRestriction("under-run", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
-                    restrictions.Add(new MetricRestriction("margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item1));
+                    restrictions.Add(new MetricRestriction("source-margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("under-run", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
+                    restrictions.Add(new MetricRestriction("margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item1));
                 }
                 else if (p.Shape == Shape.UnderBack)
                 {
-                    restrictions.Add(new MetricRestriction("under-run", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
-                    restrictions.Add(new MetricRestriction("margin", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
+                    restrictions.Add(new MetricRestriction("under-run", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
+                    restrictions.Add(new MetricRestriction("margin", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
                 }
                 else
                 {
-                    restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("corridor", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                     if (p.Shape == Shape.OuterCorridorTop)
-                        restrictions.Add(new MetricRestriction("corridor-above", Axis.Vertical, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
+                        restrictions.Add(new MetricRestriction("corridor-above", Axis.Y, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
                 }
             }
             // The outer check only skips the pass when no planned edge has a density shape.
@@ -188,12 +187,12 @@ public static partial class StructuralProducer
                 foreach (var p in AllSorted().Where(p => p.Shape is Shape.DensityStraight or Shape.DensityExitA))
                 {
                     var rt = routes[p.Spec.Id];
-                    restrictions.Add(new MetricRestriction("licensed-arrival", Axis.Horizontal, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
+                    restrictions.Add(new MetricRestriction("licensed-arrival", Axis.X, new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                 }
             foreach (var p in AllSorted().Where(p => p.Shape == Shape.CombDrop))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("comb-arm", Axis.Vertical,
+                restrictions.Add(new MetricRestriction("comb-arm", Axis.Y,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
             }
             if (_v4)
@@ -202,42 +201,70 @@ public static partial class StructuralProducer
                     var rt = routes[p.Spec.Id];
                     string what = p.Shape == Shape.BusDrop ? "bus-level" : p.Shape == Shape.ForwardJog ? "jog-run"
                         : p.Shape == Shape.ForkDrop ? "fork-bus-level" : "same-row-corridor";
-                    restrictions.Add(new MetricRestriction(what, Axis.Vertical,
+                    restrictions.Add(new MetricRestriction(what, Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
                 }
             if (_multiwayParts is not null) MultiwayRestrictions(restrictions, routes);
             foreach (var p in AllSorted().Where(p => p.Shape is Shape.JoinTop or Shape.JoinCorridor))
             {
                 var rt = routes[p.Spec.Id];
-                restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                restrictions.Add(new MetricRestriction("corridor", Axis.X,
                     new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item1));
                 if (p.Shape == Shape.JoinCorridor)
-                    restrictions.Add(new MetricRestriction("join-arm", Axis.Vertical,
+                    restrictions.Add(new MetricRestriction("join-arm", Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item2));
             }
             if (_v4)
                 foreach (var p in AllSorted().Where(p => p.Shape is Shape.LoopTop or Shape.LoopCorridor))
                 {
                     var rt = routes[p.Spec.Id];
-                    restrictions.Add(new MetricRestriction("fork-arm", Axis.Vertical,
+                    restrictions.Add(new MetricRestriction("fork-arm", Axis.Y,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 1), MetricTerm.Origin, rt[1].Item2));
-                    restrictions.Add(new MetricRestriction("corridor", Axis.Horizontal,
+                    restrictions.Add(new MetricRestriction("corridor", Axis.X,
                         new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 2), MetricTerm.Origin, rt[2].Item1));
                     if (p.Shape == Shape.LoopCorridor)
-                        restrictions.Add(new MetricRestriction("join-arm", Axis.Vertical,
+                        restrictions.Add(new MetricRestriction("join-arm", Axis.Y,
                             new MetricTerm(MetricTermKind.Track, null, p.Spec.Id, 3), MetricTerm.Origin, rt[3].Item2));
                 }
             // Without the v2 option no checker binding is passed; with it, a candidate that
             // carries a structural record gets the combined lanes-plus-structural checker instead
             // of the profile's own.
             var result = ProposalEnvelope.Bind(ProposalFamilies.Structural, outcome.Candidate, _a.Sizes, PolicyOf(_profile),
-                evidence: evidence, edges: commitments, restrictions: restrictions,
-                checkerBinding: _v2 ? (outcome.Candidate.CarriesStructuralRecord ? "link-compact-lanes/4+structural/1" : CheckerOf(_profile)) : null);
+                returns: evidence, commitments: commitments, restrictions: restrictions,
+                checker: _v2 ? (outcome.Candidate.CarriesStructuralRecord ? "link-compact-lanes/4+structural/1" : CheckerOf(_profile)) : null);
             if (result.Envelope is null) throw new Failure("EnvelopeRefused", $"{result.Refusal} {result.Detail}");
             // Only the first bend's position is listed for each bent edge, after its corner names.
             Note("bends", string.Join(", ", AllSorted().Where(p => p.Bends.Count > 0)
                 .Select(p => p.Spec.Id.Value + ":" + string.Join("+", p.Bends.Select(b => b.Corner)) + "@" + Inv.S(p.Bends[0].At))));
             return result.Envelope;
+
+            // A planned object's extent along an axis: a box, a route segment with its stroke, a
+            // label's claim, or a lane header's band.
+            (Dyadic, Dyadic) Extent(ObjRef o, Axis axis)
+            {
+                switch (o.Kind)
+                {
+                    case ObjKind.Node:
+                        var node = (NodeId)o.Id;
+                        return axis == Axis.X ? (Sub(X[node], HW(node)), Add(X[node], HW(node))) : (Sub(Y[node], HH(node)), Add(Y[node], HH(node)));
+                    case ObjKind.Segment:
+                        var segment = (SegmentRef)o.Id;
+                        var path = routes[segment.Edge];
+                        var (start, end) = (path[segment.K], path[segment.K + 1]);
+                        return axis == Axis.X ? (Min(start.Item1, end.Item1), Max(start.Item1, end.Item1)) : (Min(start.Item2, end.Item2), Max(start.Item2, end.Item2));
+                    case ObjKind.Label:
+                        var label = labels[((LabelRef)o.Id).Edge];
+                        return axis == Axis.X ? (label.Item1, label.Item2) : (label.Item3, label.Item4);
+                    case ObjKind.Header:
+                        var lane = ((HeaderRef)o.Id).Lane;
+                        var at = _req.LaneIndex(lane);
+                        if (axis == Axis.X) return (borders[at], borders[at + 1]);
+                        return _flowEnd ? (Sub(_inner.MaxY, _a.Sizes.HeaderThickness[lane]), _inner.MaxY)
+                            : (_inner.MinY, Add(_inner.MinY, _a.Sizes.HeaderThickness[lane]));
+                    default:
+                        throw new Failure("PlannedClearanceViolated", "no planned extent for " + o);
+                }
+            }
         }
 
         /// <summary>

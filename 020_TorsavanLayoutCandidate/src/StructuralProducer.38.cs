@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Relations;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
@@ -68,7 +67,7 @@ public static partial class StructuralProducer
             foreach (var extra in members.Skip(1))
             {
                 extra.CorridorOffset = LT; // the common stem: clear of the stem's own outcome
-                SetShared(extra, Shape.BusDrop, Side.Bottom, Side.Top, left.Contains(extra) ? 1 : -1, shared: true);
+                SetShared(extra, Shape.BusDrop, Side.Bottom, Side.Top, left.Contains(extra) ? 1 : -1, join: true);
             }
             Note("bus-join/1 " + v.Value + " Top", "members " + string.Join(",", members.Select(p => p.Spec.Id.Value)) + "; " + (centre == null ? "stem between the sources" : "stem under " + centre.Spec.From.Value + (decision == null ? "" : ", its decision branch") + (left.Count > 0 && right.Count > 0 ? ", a four-arm junction" : ", a three-arm junction")) + "; left " + string.Join(",", left.Select(p => p.Spec.Id.Value)) + ", right " + string.Join(",", right.Select(p => p.Spec.Id.Value)) + "; stem " + LT.ToFractionString());
             return true;
@@ -147,7 +146,7 @@ public static partial class StructuralProducer
             {
                 if (_roleOffer is not { } roleOffer) return null;
                 return
-                new[] { new RoleChoice(roleOffer.Decision, ImmutableCollectionsMarshal.AsImmutableArray([.. roleOffer.Roles.Where(r => r.Side != Side.Bottom).Select(r => r.Branch)]))};
+                new[] { new RoleChoice(roleOffer.Decision, ImmutableCollectionsMarshal.AsImmutableArray([.. roleOffer.Roles.Where(r => r.Role != Side.Bottom).Select(r => r.Edge)]))};
             }
             return LanedRoleChoices();
         }

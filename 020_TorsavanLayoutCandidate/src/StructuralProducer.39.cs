@@ -1,10 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using Torsavan.Layout.Model.Construction;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Outcome;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Solver;
 
@@ -28,7 +25,7 @@ public static partial class StructuralProducer
                 if (ordered.Count == 0) continue;
                 if (tree.Family == "decision-split/1")
                 {
-                    if (tree.Place == Side.Back)
+                    if (tree.Place == Side.Top)
                     {
                         var decision = tree.Node;
                         // Every turning member's target has to clear the decision's half-height
@@ -46,7 +43,7 @@ public static partial class StructuralProducer
                     }
                     continue;
                 }
-                if (tree.Place == Side.Back)
+                if (tree.Place == Side.Top)
                 {
                     var into = tree.Node; var junction = ordered[0].Spec.From;
                     // The join node must sit at least a tail length LT beyond the junction, so the
@@ -57,17 +54,17 @@ public static partial class StructuralProducer
                         // A labelled straight member leaves room for its label along the flow plus
                         // LabelToJunction. Otherwise the gap is the larger of _d and
                         // JunctionSpacing.
-                        var outOf = straight.Spec.From; var gap = straight.Spec.HasLabel ? Add(Add(_d, _label[straight.Spec.Id].Along), LabelToJunction) : Max(_d, JunctionSpacing);
+                        var outOf = straight.Spec.From; var gap = straight.Spec.HasLabel ? Add(Add(_d, _label[straight.Spec.Id].Y), LabelToJunction) : Max(_d, JunctionSpacing);
                         sys.AddConstraint(v[junction], v[outOf], Add(HH(outOf), gap), Why("SinkStraightBeforeJunction", straight.Spec.Id.Value));
                     }
                 }
-                else if (tree.Place == Side.Front)
+                else if (tree.Place == Side.Bottom)
                     if (straight is not null)
                     {
                         var above = straight.Spec.From; var below = ordered[0].Spec.From;
                         if (straight.Shape == Shape.SideDown) sys.AddConstraint(v[above], v[below], JunctionSpacing, Why("FanInBehindJunction", straight.Spec.Id.Value));
                         if (straight.Shape == Shape.SideUp && straight.Spec.HasLabel)
-                            sys.AddConstraint(v[above], v[below], Add(Add(Add(HH(above), _d), _label[straight.Spec.Id].Along), LabelToJunction), Why("FanInLabelBeforeJunction", straight.Spec.Id.Value));
+                            sys.AddConstraint(v[above], v[below], Add(Add(Add(HH(above), _d), _label[straight.Spec.Id].Y), LabelToJunction), Why("FanInLabelBeforeJunction", straight.Spec.Id.Value));
                     }
             }
         }
@@ -105,15 +102,15 @@ public static partial class StructuralProducer
                     {
                         var sign = tree.Place == Side.Left ? 1 : -1; var lows = straight.Spec.From; var last = ordered[0].Spec.From;
                         var gap = JunctionSpacing;
-                        if (straight.Shape == Shape.Across) gap = Add(HW(lows), straight.Spec.HasLabel ? Max(JunctionSpacing, Add(Add(_d, _label[straight.Spec.Id].Across), LabelToJunction)) : JunctionSpacing);
+                        if (straight.Shape == Shape.Across) gap = Add(HW(lows), straight.Spec.HasLabel ? Max(JunctionSpacing, Add(Add(_d, _label[straight.Spec.Id].X), LabelToJunction)) : JunctionSpacing);
                         TreeGe(sys, v, lows, last, sign, gap, "FanInBehindJunction", straight.Spec.Id.Value);
                     }
                     continue;
                 }
                 // For back fan-ins, each member keeps its own sign and clears the join by
                 // half-width plus _d, with label room added when the member is labelled.
-                if (tree.Place == Side.Back) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
-                foreach (var member in ordered.Where(t => t.Spec.HasLabel)) TreeGe(sys, v, member.Spec.From, tree.Node, member.Sign, Add(HW(member.Spec.From), Add(Add(_d, _label[member.Spec.Id].Across), LabelToJunction)), "FanInLabelBeforeJunction", member.Spec.Id.Value);
+                if (tree.Place == Side.Top) { var decision = tree.Node; foreach (var member in ordered) TreeGe(sys, v, member.Spec.From, decision, member.Sign, Add(HW(member.Spec.From), member.Spec.HasLabel ? Add(Add(_d, _label[member.Spec.Id].X), LabelToJunction) : _d), "FanInLabelBeforeJunction", member.Spec.Id.Value); continue; }
+                foreach (var member in ordered.Where(t => t.Spec.HasLabel)) TreeGe(sys, v, member.Spec.From, tree.Node, member.Sign, Add(HW(member.Spec.From), Add(Add(_d, _label[member.Spec.Id].X), LabelToJunction)), "FanInLabelBeforeJunction", member.Spec.Id.Value);
             }
         }
 
@@ -133,7 +130,7 @@ public static partial class StructuralProducer
         private (Term A, Term B, Term C, Term D, int I, Dyadic N) SplitLabel(EdgePlan p)
         {
             (var across, var along) = _label[p.Spec.Id]; var opening = p.Spec.From;
-            if (p.Tree.Place == Side.Back)
+            if (p.Tree.Place == Side.Top)
             {
                 var zC = Add(HH(opening), _d);
                 return (new Term(opening, -Half(across)), new Term(opening, Half(across)), new Term(opening, zC), new Term(opening, Add(zC, along)), 0, Add(_d, Half(along)));

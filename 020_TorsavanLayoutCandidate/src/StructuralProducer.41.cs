@@ -3,13 +3,8 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Graph;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Numbers;
-using Torsavan.Layout.Model.Solution;
-using Torsavan.Layout.Model.Value;
 using Torsavan.Layout.Optimizer;
-using Torsavan.Layout.Optimizer.Native;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -34,7 +29,7 @@ public static partial class StructuralProducer
             // vertical spine beside it.
             if (structure.Site == 0)
             {
-                if (member.Kind == MultiwayKind.Straight)
+                if (member.Kind == MultiwayKind.Direct)
                 {
                     var below = new Term(from, HH(from));
                     Dyadic rise = Leg(Sub(Sub(y[to], HH(to)), TermY(below, y)), labelH, start, end);
@@ -44,7 +39,7 @@ public static partial class StructuralProducer
                 }
 
                 Term bus = BusOf(structure);
-                if (member.Kind is MultiwayKind.Through or MultiwayKind.Terminal)
+                if (member.Kind is MultiwayKind.Through or MultiwayKind.Drop)
                 {
                     Dyadic drop = Leg(Sub(Sub(y[to], HH(to)), TermY(bus, y)), labelH, start, end);
                     var (a0, a1) = Centred(new Term(through ? from : to, Zero), labelW);
@@ -78,7 +73,7 @@ public static partial class StructuralProducer
             // The cross position is moved by half the target width toward the source, so the run
             // stops at the target's near edge.
             Dyadic cross = Add(CrossOf(structure.Decision, MultiwayVar.Cross(to)), sign > 0 ? -HW(to) : HW(to));
-            if (member.Kind == MultiwayKind.Straight)
+            if (member.Kind == MultiwayKind.Direct)
             {
                 Dyadic edge = sign > 0 ? HW(from) : -HW(from);
                 Dyadic run = Leg(sign > 0 ? Sub(cross, edge) : Sub(edge, cross), labelW, start, end);
@@ -87,7 +82,7 @@ public static partial class StructuralProducer
                 return (a0, a1, b0, b1, 0, run);
             }
 
-            if (member.Kind is MultiwayKind.Through or MultiwayKind.Terminal)
+            if (member.Kind is MultiwayKind.Through or MultiwayKind.Drop)
             {
                 Dyadic run = Leg(sign > 0 ? Sub(cross, spine) : Sub(spine, cross), labelW, start, end);
                 var (a0, a1) = Along(new Term(from, spine), sign, run, labelW);
@@ -220,7 +215,7 @@ public static partial class StructuralProducer
         {
             // The mapping result is ignored. When the place has no physical counterpart, place
             // keeps its default value.
-            _map.ToPhysical(tree.Place).TryGetValue(out PhysicalPlace place);
+            PlaceMap.ToPhysical(_map, tree.Place).TryGetValue(out PhysicalPlace place);
             return new TreeChoice(false, tree.Node, place, tree.Members.Select(m => m.Spec.Id).ToImmutableArray())
             {
                 Multiway = true,
@@ -252,7 +247,7 @@ public static partial class StructuralProducer
                     }
 
                     // As with the tree choice, an unmapped site leaves place at its default.
-                    _map.ToPhysical(MultiwayDomain.SideOf(structure.Site)).TryGetValue(out PhysicalPlace place);
+                    PlaceMap.ToPhysical(_map, MultiwayDomain.SideOf(structure.Site)).TryGetValue(out PhysicalPlace place);
                     // The edges are sorted ordinally so the site and branch choices come out in a
                     // stable order.
                     ImmutableArray<EdgeId> edges = MembersOf(structure)

@@ -4,9 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Model.Geometry;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -21,9 +19,8 @@ public static partial class StructuralProducer
             var s = p.Spec.From; var t = p.Spec.To;
             // The return joins only when its source side is free and a forward edge already ends
             // at the target on that same side and can be joined there.
-            var join = (JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
-                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side);
-            if (!join) return false;
+            if (!((JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
+                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side))) return false;
             // The sign is positive on the right side and negative on the left, and the same side
             // is used at both source and target.
             SetShared(p, shape, side, side, side == Side.Right ? 1 : -1, join: true);
@@ -37,7 +34,7 @@ public static partial class StructuralProducer
         {
             var s = p.Spec.From; var t = p.Spec.To;
             if (!JoinAllowed(t) && !JoinAnyNode(t)) return false;
-            if (!Free(s, Side.Below)) return false;
+            if (!Free(s, Side.Bottom)) return false;
             // The side opposite toward is tried first, so it wins whenever both sides hold a
             // joinable return.
             foreach (var side in new[] { Opposite(toward), toward })
@@ -48,7 +45,7 @@ public static partial class StructuralProducer
                 // nothing recorded.
                 _asked.Add((t, p.Spec.Id));
                 // Here the sign is positive on the left, the reverse of JoinReturn's forward join.
-                SetShared(p, Shape.DownSide, Side.Below, side, side == Side.Left ? 1 : -1, join: true);
+                SetShared(p, Shape.DownSide, Side.Bottom, side, side == Side.Left ? 1 : -1, join: true);
                 Note("return-join/1 " + p.Spec.Id.Value, "into " + t.Value + "'s " + side + " with return " + q.Value + " as one bus");
                 return true;
             }
@@ -223,7 +220,7 @@ public static partial class StructuralProducer
             View is null && p.Return && p.Spec.HasLabel && !IsDecision(p.Spec.From)
             && p.Shape is Shape.AroundSide or Shape.OuterCorridorTop or Shape.OuterCorridorBottom
             && ReturnLabelAuthority.ServesProcess(_ctx, p.Spec.Id);
-        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].H),
+        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].Y),
             (ProcessCorridorLabel(p) && p.Shape != Shape.OuterCorridorTop ? ArrowClear : Add(LabelInk, HalfStroke)));
         /// <summary>The clearance a corridor return's label needs across its track: the farthest reach,
         /// relative to the return's source on its side, of every node, other label and corridor segment
@@ -339,7 +336,7 @@ public static partial class StructuralProducer
             // Only entries without a reason, of kind Along or Same, whose target and anchor are
             // both request nodes stay open; the rest are ignored.
             foreach (var e in entries)
-                if (e.Reason is null && e.Kind is OrderingKind.Along or OrderingKind.Same
+                if (e.Reason is null && e.Kind is OrderingKind.AlongFlowOrder or OrderingKind.SameLevel
                     && nodes.Contains(e.Target) && nodes.Contains(e.Anchor))
                     open.Add(e);
             // Priority order decides which of two clashing entries survives the greedy pass in
@@ -350,7 +347,7 @@ public static partial class StructuralProducer
         private static (NodeId Bottom, NodeId High) Along(OrderingEntry e)
             => e.Sense > 0 ? (e.Anchor, e.Target) : (e.Target, e.Anchor);
         private static bool RowHolds(Dictionary<NodeId, int> rows, OrderingEntry e)
-            => e.Kind == OrderingKind.Same ? rows[e.Target] == rows[e.Anchor] : (rows[Along(e).High] > rows[Along(e).Bottom]);
+            => e.Kind == OrderingKind.SameLevel ? rows[e.Target] == rows[e.Anchor] : (rows[Along(e).High] > rows[Along(e).Bottom]);
         private static string Turns(List<OrderingEntry> entries, string separator)
         {
             var sb = new System.Text.StringBuilder();

@@ -6,10 +6,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Scene;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Solver.Multiway;
 
 namespace Torsavan.Layout.Candidate;
 
@@ -39,7 +37,7 @@ public static partial class StructuralProducer
 
             // A node variable carries its own node's term; every other variable term
             // waits for its defining row, which succeeds before a read.
-            private Term? Resolve(MultiwayVar x) => x.Kind == MultiwayVarKind.Node
+            private Term? Resolve(MultiwayVar x) => x.Kind == MultiwayVarKind.Flow
                 ? new Term(x.Node, Zero)
                 : _defined.TryGetValue(x, out var t) ? t : (Term?)null;
 

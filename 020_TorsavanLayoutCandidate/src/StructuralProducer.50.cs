@@ -3,7 +3,6 @@ namespace Torsavan.Layout.Candidate;
 using System.Collections.Immutable;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -143,7 +142,7 @@ public static partial class StructuralProducer
             /// </summary>
             internal bool IsParallelAcross(EdgePlan q)
             {
-                return q.Shape == StructuralProducer.Shape.Across && Outer.Outer.Owner.LaneOf(q.Spec.To) == Outer.Outer.Owner.LaneOf(d) && q.Sign == Outer.entry.Sign && !Outer.Outer.Owner._columnLinks.Contains(q.Spec.Id);
+                return q.Shape == Shape.Across && Outer.Outer.Owner.LaneOf(q.Spec.To) == Outer.Outer.Owner.LaneOf(d) && q.Sign == Outer.entry.Sign && !Outer.Outer.Owner._columnLinks.Contains(q.Spec.Id);
             }
         }
 
@@ -351,7 +350,7 @@ public static partial class StructuralProducer
             }
         }
 
-        internal sealed class ColumnLinks
+        internal sealed class ColumnLinksScope
         {
             public System.Collections.Generic.List<int> all;
             public System.Collections.Generic.List<System.ValueTuple<int, int, string>> left;
@@ -400,7 +399,7 @@ public static partial class StructuralProducer
                     .Where(at)
                     .OrderBy(c => c.Item1, StructuralProducer.IntOrder)
                     .ThenBy(c => c.Item2, System.StringComparer.Ordinal)
-                    .Select(c => Run.dqf(c.Item1) + " " + c.Item2));
+                    .Select(c => Inv.S(c.Item1) + " " + c.Item2));
             }
 
             internal bool AtAx(System.ValueTuple<int, string, Dyadic, Dyadic, Dyadic, Dyadic> c)

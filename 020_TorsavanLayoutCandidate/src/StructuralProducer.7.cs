@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Numerics;
-using Torsavan.Layout.Model.Defaults;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Optimizer;
@@ -184,7 +183,7 @@ public static partial class StructuralProducer
     {
         DomainRequest req = adapted.Request;
 
-        void Step() => b.Tick();
+        void Step() => b.Step();
 
         HashSet<EdgeId> returns = req.Analysis?.Returns.Select(r => r.Edge).ToHashSet() ?? new HashSet<EdgeId>();
         ImmutableArray<BendLicence> licences = Licences(adapted, context, Step);
