@@ -319,7 +319,7 @@ public static partial class StructuralProducer
                     // whatever the ordinary preferences would score.
                     if (_v4 && _structuralBends.TryGetValue(p.Spec.Id, out var licence))
                         Attempt(p, () => StructuralBend(p, s, licence));
-                    else Attempt(p, () => DownRightWrap(p));
+                    else Attempt(p, () => Straight(p));
                 }
                 // r1c/7's sequence 2: the decision's own forward edges drawn
                 // to their nearest side, nearest target box first (then edge
@@ -749,7 +749,7 @@ public static partial class StructuralProducer
                 // it (candidate/53 §2; sirl-012).
                 latest = SpineStraight(r3, latest);
                 if (!latest.Assigned && !_deferred.Contains(latest.Spec.Id))
-                    Attempt(latest, () => UpRight(latest));
+                    Attempt(latest, () => TryStraight(latest));
                 // Edges with a safe deferral are left out of this join. The remaining feeders are
                 // attempted in order, and any already assigned are left to Attempt.
                 var feeders = ForwardIn(r3).Where(p => !SafeDeferral(p, r3)).ToList();
@@ -775,7 +775,7 @@ public static partial class StructuralProducer
             {
                 if (p.Return) throw new Failure("UnsupportedEdgeShape", "return "
                     + p.Spec.Id.Value + " is not placed");
-                Attempt(p, () => Plain(p));
+                Attempt(p, () => Straight(p));
             }
             if (Placing) PlaceSinks();
             if (_rolesTwo) RoleSidesDrawn();

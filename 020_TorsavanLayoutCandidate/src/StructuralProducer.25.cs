@@ -171,7 +171,7 @@ public static partial class StructuralProducer
                 // The first matching branch decides the offset. An edge that matches none of them,
                 // and has no region step, adds no link and so leaves its ends free to fall in
                 // separate columns.
-                if (p.Shape == Shape.Straight) { Link(p.Spec.From, p.Spec.To, 0); continue; }
+                if (p.Shape == Shape.Down) { Link(p.Spec.From, p.Spec.To, 0); continue; }
                 if (p.Shape == Shape.Across) { Link(p.Spec.From, p.Spec.To, p.Sign); continue; }
                 if (p.Shape == Shape.ForkDrop) { Link(p.Spec.From, p.Spec.To, _forkRank[p.Spec.Id]); continue; }
                 if (MultiwayMember(p)) { Link(p.Spec.From, p.Spec.To, MultiwayStep(p)); continue; }
@@ -252,7 +252,7 @@ public static partial class StructuralProducer
                 _b.Step();
                 if (!p.Assigned || p.Return || LaneOf(p.Spec.From) != LaneOf(p.Spec.To)) { continue; }
                 if (p.Shape == Shape.Across && _columnLinks.Contains(p.Spec.Id)) { continue; }
-                if (p.Shape == Shape.Straight) { Link(p.Spec.From, p.Spec.To, 0); continue; }
+                if (p.Shape == Shape.Down) { Link(p.Spec.From, p.Spec.To, 0); continue; }
                 if (p.Shape == Shape.Across) { Link(p.Spec.From, p.Spec.To, p.Sign); continue; }
                 if (p.Shape == Shape.ForkDrop) { Link(p.Spec.From, p.Spec.To, _forkRank[p.Spec.Id]); continue; }
                 if (MultiwayMember(p)) { Link(p.Spec.From, p.Spec.To, MultiwayStep(p)); continue; }
@@ -555,7 +555,7 @@ public static partial class StructuralProducer
                     }
                     // An assigned edge is followed only when straight; an unassigned one only
                     // when the source's Bottom and the target's Top are free.
-                    if (p.Assigned && p.Shape != Shape.Straight)
+                    if (p.Assigned && p.Shape != Shape.Down)
                     {
                         continue;
                     }

@@ -22,74 +22,15 @@ public static partial class StructuralProducer
         /// <summary>How many flow levels an edge spans: its nearest targets and sources come first.</summary>
         private int Order(EdgePlan p) => _depth.GetValueOrDefault(p.Spec.To) - _depth.GetValueOrDefault(p.Spec.From);
 
-        /// <summary>A corridor beside both ends clears their boxes and the protected arrival.</summary>
-        private Dyadic CorridorClear(NodeId u, NodeId v) => CeilInt(Max(Add(HW(u), Add(_d, HalfStroke)),
-            Add(HW(v), Add(_d, HalfStroke)), Add(HW(u), _d), Add(HW(v), ProtectedArrival)));
-
         /// <summary>
-        /// Sets the first shape whose two places are free; when none is, the first is claimed, so
-        /// its conflict names the holder.
-        /// </summary>
-        private void SetFirst(EdgePlan p, params (Shape Shape, Side From, Side To)[] options)
-        {
-            var pick = options.FirstOrDefault(o => Free(p.Spec.From, o.From) && Free(p.Spec.To, o.To));
-            if (pick.Shape == Shape.Unassigned) pick = options[0];
-            if (pick.Shape == Shape.ForwardU) p.CorridorOffset = CorridorClear(p.Spec.From, p.Spec.To);
-            Set(p, pick.Shape, pick.From, pick.To,
-                pick.Shape == Shape.DownSide ? (pick.To == Side.Left ? 1 : -1) : pick.From == Side.Left ? -1 : 1);
-        }
-
-        /// <summary>
-        /// A decision branch: straight down its lane when both places are free, else wrapped
-        /// round on a side of its own; across into another lane when the facing sides are free,
-        /// else left Right for the later rules.
-        /// </summary>
-        private void DownRightWrap(EdgePlan p)
-        {
-            if (p.Assigned) return;
-            var (f, t) = (p.Spec.From, p.Spec.To);
-            if (LaneOf(f) == LaneOf(t))
-            {
-                SetFirst(p, (Shape.Down, Side.Bottom, Side.Top), (Shape.ForwardU, Side.Right, Side.Right), (Shape.ForwardU, Side.Left, Side.Left));
-                return;
-            }
-            var s = Facing(LaneOf(f), LaneOf(t));
-            if (Free(f, s) && Free(t, Opposite(s))) Set(p, Shape.Across, s, Opposite(s), SideSign(s));
-            else p.Shape = Shape.Right;
-        }
-
-        /// <summary>The straight entry of a join: down its lane, or across from the neighbouring lane.</summary>
-        private void UpRight(EdgePlan p)
-        {
-            var (f, t) = (p.Spec.From, p.Spec.To);
-            if (LaneOf(f) == LaneOf(t)) { if (Free(f, Side.Bottom) && Free(t, Side.Top)) Set(p, Shape.Down, Side.Bottom, Side.Top, 1); return; }
-            var s = Facing(LaneOf(f), LaneOf(t));
-            if (Free(f, s) && Free(t, Opposite(s))) Set(p, Shape.Across, s, Opposite(s), SideSign(s));
-        }
-
-        /// <summary>
-        /// Any other entry: on a licensed bend's side into the target's top; else straight when
-        /// free, wrapped round a side in its own lane, and across, over-and-down or
-        /// down-and-over from another lane.
+        /// Any other entry: on a licensed bend's <paramref name="bend"/> side into the target's
+        /// top, else straight or bent as the places allow; an edge already placed stays.
         /// </summary>
         private void UpRightWrap(EdgePlan p, Side? bend = null)
         {
             if (p.Assigned) return;
-            if (bend is { } side) { Set(p, Shape.SideDown, side, Side.Top, SideSign(side)); return; }
-            Plain(p);
-        }
-
-        /// <summary>The remaining edges' shapes, the first whose places are free.</summary>
-        private void Plain(EdgePlan p)
-        {
-            var (f, t) = (p.Spec.From, p.Spec.To);
-            if (LaneOf(f) == LaneOf(t))
-            {
-                SetFirst(p, (Shape.Down, Side.Bottom, Side.Top), (Shape.ForwardU, Side.Right, Side.Right), (Shape.ForwardU, Side.Left, Side.Left));
-                return;
-            }
-            var s = Facing(LaneOf(f), LaneOf(t));
-            SetFirst(p, (Shape.Across, s, Opposite(s)), (Shape.SideDown, s, Side.Top), (Shape.DownSide, Side.Bottom, Opposite(s)));
+            if (bend is { } side) Set(p, Shape.SideDown, side, Side.Top, SideSign(side));
+            else Straight(p);
         }
 
         /// <summary>A ladder's second branch leaves the decision's <paramref name="side"/>.</summary>
@@ -97,7 +38,8 @@ public static partial class StructuralProducer
         {
             if (LaneOf(p.Spec.From) == LaneOf(p.Spec.To))
             {
-                p.CorridorOffset = CorridorClear(p.Spec.From, p.Spec.To);
+                p.CorridorOffset = CeilInt(Max(Add(HW(p.Spec.From), Add(_d, HalfStroke)), Add(HW(p.Spec.To), Add(_d, HalfStroke)),
+                    Add(HW(p.Spec.From), _d), Add(HW(p.Spec.To), ProtectedArrival)));
                 Set(p, Shape.ForwardU, side, side, SideSign(side));
             }
             else if (side == Facing(LaneOf(p.Spec.From), LaneOf(p.Spec.To)) && Free(p.Spec.To, Opposite(side)))
