@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Numerics;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Model.Frames;
-using Torsavan.Layout.Numerics.Diagnostics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 namespace Torsavan.Layout.Candidate;
@@ -54,9 +53,6 @@ public static partial class StructuralProducer
     private static readonly Comparer<int> IntOrder = Comparer<int>.Create((p, q) => p.CompareTo(q));
 
     private static readonly Side[] RoleSideOrder = [Side.Flow, Side.Right, Side.Back, Side.Left];
-
-    private static string CountOfKind(ArrangementKind k, ref lq arrangement)
-        => Inv.S(arrangement.beyond.Count(e => e.Kind == k));
 
     /// The four sites an end node offers an incoming connection, its four
     /// working sides, as the incoming vector's alphabet has it: back, right,

@@ -1,16 +1,7 @@
-using Torsavan.Layout.Computation;
-using Torsavan.Layout.DSL.Points;
-using Torsavan.Layout.Model.Diagram;
-using Torsavan.Layout.Model.Edges;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Nodes;
-using Torsavan.Layout.Numerics;
-using Torsavan.Layout.Optimizer.Compaction;
-using Torsavan.Layout.Optimizer.Search;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Solver.Passes;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 
@@ -52,10 +43,6 @@ public static partial class StructuralProducer
 			+ (Sinks.IsEmpty ? "" : "; sink-rows/1 for " + string.Join(", ", Sinks.Select(s => s.Value)));
 	}
 
-	public sealed record BorderItem(string Id, int Lane, Dyadic Low, Dyadic High, Dyadic Inset);
-
-	public sealed record BorderSolution(string Outcome, string Detail,
-		Dyadic Low, Dyadic High, Dyadic T, bool Clamped, ImmutableArray<Dyadic> Borders);
 
 	internal readonly record struct ArrangementEntry(ArrangementKind Kind, NodeId Node, int Choice, NodeId? Second = null);
 
