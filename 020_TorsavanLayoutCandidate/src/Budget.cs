@@ -164,7 +164,7 @@ public sealed class WorkBank
 /// <summary>Sized collection acquisition: the capacity charge precedes the
 /// acquisition AND is recorded against the reservation, so the spent ledger and
 /// its record agree on every stop path.</summary>
-internal static class InputSized
+internal static partial class InputSized
 {
     public static List<T> List<T>(StageBudget b, long elements, string site)
     {
