@@ -26,7 +26,7 @@ internal static partial class InputSized
     public static T[]? Slots<T>(IRouterMeter meter, int elements, string site) =>
         meter.TryCharge(elements) ? new T[elements] : null;
 
-    public static byte[]? Bytes(IRouterMeter meter, int length, string site) =>
+    public static byte[]? Bytes(IRouterMeter meter, long length, string site) =>
         meter.TryCharge(length) ? new byte[length] : null;
 
     /// <summary>The lower-case hexadecimal text of the bytes, charged one unit per character.</summary>
