@@ -1,3 +1,4 @@
+using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;
@@ -28,4 +29,9 @@ public static class ConventionProfiles
         !HasClearancesAtD(profile) ? Convention.InterLayerGap
         : departure.TryScaleByPowerOfTwo(1, out var both) ? both
         : throw new ArithmeticException("the rank gap left the Dyadic domain");
+
+    /// <summary>The domain profile a convention profile runs on: R4 and R7 on the first
+    /// (process-decision) domain, R8 and R9, which admit terminators, on R8's.</summary>
+    public static DomainProfile DomainOf(ConventionProfile profile) =>
+        AdmitsTerminator(profile) ? DomainProfile.R8 : DomainProfile.R7;
 }
