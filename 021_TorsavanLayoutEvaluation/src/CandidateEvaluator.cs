@@ -32,7 +32,7 @@ public static class CandidateEvaluator
 
     /// <summary>Runs ONE candidate under the declared scoring
     /// <see cref="EvaluationOptions"/>. An undefined policy throws
-    /// <see cref="EvaluationOptionsRefusedException"/> before any stage runs; DepartureRank refuses
+    /// <see cref="EvaluationOptionsRefusedException"/> before any stage runs; ReadingForwardDagV2 refuses
     /// an eligibility proof made for another context or domain profile.</summary>
     public static LeafOutcome EvaluateCandidate(
         AdmittedContext context, Candidate.Candidate candidate,
@@ -55,7 +55,7 @@ public static class CandidateEvaluator
         CancellationToken cancellation, Seams seams, EvaluationOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
-        if (!options.Policy.IsDefined())
+        if (!ComparisonPolicies.IsDefined(options.Policy))
             throw new EvaluationOptionsRefusedException(EvaluationOptionsRefusal.UndefinedPolicy,
                 ComparisonPolicies.NameOf(options.Policy) + " is not a defined comparison policy");
         // Every spend from here on goes through this one budget; OnBudget sees it before any stage
@@ -81,15 +81,15 @@ public static class CandidateEvaluator
             // The domain profile is derived from the candidate's convention profile; a candidate
             // whose domain differs from the one the context was admitted under stops here, before
             // the policy, adapter or solver spends anything.
-            var evalProfile = candidate.Profile.DomainOf();
+            var evalProfile = ConventionProfiles.DomainOf(candidate.Profile);
             if (evalProfile != context.Profile)
                 return Out(LeafKind.Incompatible, "DomainProfileMismatch",
-                    $"the candidate's {candidate.Profile} runs on {evalProfile.NameOf()}, " +
-                    $"but the context was admitted under {context.Profile.NameOf()}");
+                    $"the candidate's {candidate.Profile} runs on {DomainProfiles.NameOf(evalProfile)}, " +
+                    $"but the context was admitted under {DomainProfiles.NameOf(context.Profile)}");
             // the comparison policy is consumed once, before any adapter, solver, materializer,
-            // validator or scorer effect. DepartureRank needs an eligibility proof for this context.
+            // validator or scorer effect. ReadingForwardDagV2 needs an eligibility proof for this context.
             FirstDomainEligibility? verifier = null;
-            if (options.Policy == ComparisonPolicy.DepartureRank)
+            if (options.Policy == ComparisonPolicy.ReadingForwardDagV2)
             {
                 var eligibility = options.Eligibility;
                 if (eligibility is not null)
@@ -100,16 +100,16 @@ public static class CandidateEvaluator
                     // either one never reaches the scorer.
                     if (!eligibility.Binds(context))
                         return new LeafOutcome(LeafKind.UnsupportedPolicyDomain,
-                            "UnsupportedPolicyDomain." + PolicyDomainCause.IneligibilityContextMismatch,
+                            "UnsupportedPolicyDomain." + PolicyDomainCause.ForeignEligibilityProof,
                             "the eligibility proof was made for context " + eligibility.ContextIdentity +
                                 ", not for this context object", b.Spent)
-                        { Cause = PolicyDomainCause.IneligibilityContextMismatch };
+                        { Cause = PolicyDomainCause.ForeignEligibilityProof };
                     if (eligibility.Profile != evalProfile)
                         return new LeafOutcome(LeafKind.UnsupportedPolicyDomain,
-                            "UnsupportedPolicyDomain." + PolicyDomainCause.IneligibilityProfileMismatch,
-                            "the eligibility proof was made under " + eligibility.Profile.NameOf() +
-                                ", not " + evalProfile.NameOf(), b.Spent)
-                        { Cause = PolicyDomainCause.IneligibilityProfileMismatch };
+                            "UnsupportedPolicyDomain." + PolicyDomainCause.DomainProfileMismatch,
+                            "the eligibility proof was made under " + DomainProfiles.NameOf(eligibility.Profile) +
+                                ", not " + DomainProfiles.NameOf(evalProfile), b.Spent)
+                        { Cause = PolicyDomainCause.DomainProfileMismatch };
                 }
                 else
                 {
@@ -124,13 +124,13 @@ public static class CandidateEvaluator
                         case EligibilityKind.Eligible:
                             verifier = checked_.Proof;
                             break;
-                        case EligibilityKind.PolicyDomain:
+                        case EligibilityKind.Refused:
                             return new LeafOutcome(LeafKind.UnsupportedPolicyDomain,
                                 "UnsupportedPolicyDomain." + checked_.Cause, checked_.Detail, b.Spent)
                                 { Cause = checked_.Cause };
                         case EligibilityKind.Cancelled:
                             return Out(LeafKind.Cancelled, "Eligibility", "cancelled");
-                        case EligibilityKind.EvaluationBudgetExhausted:
+                        case EligibilityKind.BudgetExhausted:
                             return Out(LeafKind.Interrupted, "Eligibility", "budget exhausted");
                         default:
                             return Out(LeafKind.GeneratorDefect, "Eligibility." + checked_.Kind, checked_.Detail);
@@ -139,7 +139,7 @@ public static class CandidateEvaluator
             }
             // the pure adapter.
             var adapted = ContextAdapter.Adapt(context, candidate.Profile, b);
-            if (adapted.Refusal == AdaptRefusal.StageBudgetCancelled)
+            if (adapted.Refusal == AdaptRefusal.Interrupted)
                 return StageStopped(null, "Adapter");
             if (adapted.Refusal is { } badMap)
                 return Out(LeafKind.GeneratorDefect, "Adapter." + badMap, adapted.Detail);
@@ -157,7 +157,7 @@ public static class CandidateEvaluator
                     "the candidate carries D = " + candidate.DepartureLength.ToFractionString() +
                     ", the evaluation was asked for " + d.ToString("R", CultureInfo.InvariantCulture));
             var c = GeometryCompiler.Compile(adapted.Adapted.Sizes, candidate, seams.Controls, b);
-            if (c.Refusal == CompileRefusal.StageBudgetCancelled)
+            if (c.Refusal == CompileRefusal.Interrupted)
                 return StageStopped(null, "Compilation");
             if (c.Refusal is { } badC)
                 return Out(Classify(badC), "Compile." + badC, c.Detail);
@@ -175,7 +175,7 @@ public static class CandidateEvaluator
                     adapted.Adapted.Facts, b)
                 : Materializer.Materialize(compiled, sx.Solved, sy.Solved, adapted.Adapted.Sizes,
                     adapted.Adapted.Facts, b);
-            if (located.Refusal == MaterializeRefusal.StageBudgetCancelled)
+            if (located.Refusal == MaterializeRefusal.Interrupted)
                 return StageStopped(located.Stop, "Materialization");
             if (located.Refusal == MaterializeRefusal.MaterializationFailed)
                 return Out(LeafKind.MaterializationFailed, "MaterializationFailed", located.Detail);
@@ -193,9 +193,9 @@ public static class CandidateEvaluator
             // declared token as the expected length; the validator's own spending is absorbed.
             var convention = candidate.Profile switch
             {
-                ConventionProfile.BoxNub => DrawingConvention.BoxNub,
-                ConventionProfile.CenterNub => DrawingConvention.CenterNub,
-                ConventionProfile.Twin => DrawingConvention.Twin,
+                ConventionProfile.R7 => DrawingConvention.V45R7,
+                ConventionProfile.R8 => DrawingConvention.V45R8,
+                ConventionProfile.R9 => DrawingConvention.V45R9,
                 _ => default(DrawingConvention)
             };
             // The declared d is passed as the expected length rather than the candidate's; the two
@@ -209,7 +209,7 @@ public static class CandidateEvaluator
             if (failure is not null)
                 return failure.Kind switch
                 {
-                    FailureKind.StageBudgetExhausted => Out(LeafKind.Interrupted, "Validation", "budget exhausted"),
+                    FailureKind.BudgetExhausted => Out(LeafKind.Interrupted, "Validation", "budget exhausted"),
                     FailureKind.Cancelled => Out(LeafKind.Cancelled, "Validation", "cancelled"),
                     FailureKind.NegativeBudget => Out(LeafKind.EngineDefect, "Validation.NegativeBudget", failure.ToString()),
                     _ => new LeafOutcome(LeafKind.ValidationFailed, "Validation." + failure.Kind, failure.ToString(), b.Spent)
@@ -221,7 +221,7 @@ public static class CandidateEvaluator
                 };
             // the scoring charge: one step per drawn node, lane, label and route plus one, and one
             // per route point, charged before the domain check and the scoring pass.
-            b.Enter(StagePhase.ScoringIdentity);
+            b.Enter(StagePhase.Scoring);
             // Worked example: 3 nodes, 1 lane, 2 labels and 2 routes give 3+1+2+2+1 = 9 steps,
             // then one step per route point; the sum is checked so an overflow throws instead of
             // wrapping.
@@ -270,7 +270,7 @@ public static class CandidateEvaluator
     {
         // Solver stops keep their own Stop value, so a cancel reported by the solver is not
         // relabelled as exhaustion.
-        if (o.Refusal == SolveRefusal.StageBudgetCancelled) return stop(o.Stop, "Solve." + axis);
+        if (o.Refusal == SolveRefusal.Interrupted) return stop(o.Stop, "Solve." + axis);
         if (o.Refusal == SolveRefusal.CertificateMismatch)
             return @out(LeafKind.EngineDefect, "Solve.CertificateMismatch", o.Detail);
         // Rejection is the only kernel result that carries a witness; every other failing kernel
@@ -299,22 +299,22 @@ public static class CandidateEvaluator
         var n = r.WitnessConstraintIds.Count;
         // Both builders are sized to the witness count up front, and each id adds one step
         // together with its provenance, so ids and provenance line up index for index.
-        var ids = EvaluationSized.Builder<string>(b, n, "Evaluation.witness.ids");
-        var prov = EvaluationSized.Builder<Provenance>(b, n, "Evaluation.witness.provenance");
+        var ids = InputSized.Builder<string>(b, n, "Evaluation.witness.ids");
+        var prov = InputSized.Builder<Provenance>(b, n, "Evaluation.witness.provenance");
         for (var i = 0; i < n; i++)
         {
             b.Step();
             var id = r.WitnessConstraintIds[i];
-            EvaluationSized.Append(ids, id);
-            EvaluationSized.Append(prov, system.ProvenanceOf(id));
+            InputSized.Append(ids, id);
+            InputSized.Append(prov, system.ProvenanceOf(id));
         }
         // The outcome is rebuilt so Spent includes the witness steps charged above, not the
         // smaller amount recorded when the original outcome was made.
         return new LeafOutcome(o.Kind, o.Name, o.Detail, b.Spent)
         {
             RejectedAxis = axis,
-            WitnessConstraintIds = EvaluationSized.Freeze(ids),
-            WitnessProvenance = EvaluationSized.Freeze(prov)
+            WitnessConstraintIds = InputSized.Freeze(ids),
+            WitnessProvenance = InputSized.Freeze(prov)
         };
     }
 
@@ -322,13 +322,8 @@ public static class CandidateEvaluator
     /// incompatible carriage; every other refusal is a generator defect.</summary>
     internal static LeafKind Classify(CompileRefusal r) => r switch
     {
-        CompileRefusal.NptGridOverflow or
-            CompileRefusal.IncompatibleProfile or CompileRefusal.GlyphMeasureOverrun or
-            CompileRefusal.NodeClassMismatch or
-            CompileRefusal.LabelTextMismatchW or CompileRefusal.LaneEndpointPolicy or
-            CompileRefusal.CrossingDeclarationMismatch or CompileRefusal.CrossingBandWidthDeficit or
-            CompileRefusal.CrossingBandHeightDeficit or CompileRefusal.LengthUnjustified or
-            CompileRefusal.EndpointBandInfeasible => LeafKind.Incompatible,
+        CompileRefusal.DomainExceeded or
+            CompileRefusal.UnsupportedDepartureLength => LeafKind.Incompatible,
         _ => LeafKind.GeneratorDefect
     };
 

@@ -21,4 +21,6 @@ public enum LeafKind
     Interrupted,
     Cancelled,
     UnsupportedPolicyDomain,
+    /// <summary>Validated under a contour-policy capability that contract C does not score yet.</summary>
+    ValidationSucceeded,
 }

@@ -9,8 +9,8 @@ namespace Torsavan.Layout.Evaluation;
 /// Exactly one of these per leaf, every time: a leaf missing from the
 /// ledger is the SkippedLeaf contamination the fold refuses.  Completed
 /// outcomes contribute their witness evidence directly; Rejected
-/// contributes negative knowledge; Unsupported, Errored and
-/// ExecutionIncomplete are budget-feasible-but-baseline-incomparable
+/// contributes negative knowledge; UnsupportedPolicyDomain, EngineDefect and
+/// Interrupted are budget-feasible-but-baseline-incomparable
 /// (blueprint section 5.7).</summary>
 public sealed class LeafOutcome
 {
@@ -42,11 +42,11 @@ public sealed class LeafOutcome
     /// </summary>
     public LeafKind Kind { get; }
 
-    /// <summary>False for the baseline-incomparable kinds (unsupported,
-    /// errored, execution incomplete); true for every other kind.</summary>
+    /// <summary>False for the baseline-incomparable kinds (unsupported policy domain,
+    /// engine defect, interrupted); true for every other kind.</summary>
     public bool IsCompleted =>
-        Kind is not (LeafKind.Unsupported or LeafKind.Errored
-             or LeafKind.ExecutionIncomplete);
+        Kind is not (LeafKind.UnsupportedPolicyDomain or LeafKind.EngineDefect
+             or LeafKind.Interrupted);
 
     /// <summary>The owning cause of a BindingDomain leaf.</summary>
     public PolicyDomainCause Cause { get; init; }

@@ -149,7 +149,7 @@ public static class ProposalEvaluator
                 return Interrupted(materialize.Stop, "Materialization");
             // Only an unschedulable materialization is a proper leaf failure; any other
             // materialize refusal is reported as an engine defect.
-            if (materialize.Refusal == MaterializeRefusal.Unschedulable)
+            if (materialize.Refusal == MaterializeRefusal.MaterializationFailed)
                 return Outcome(LeafKind.MaterializationFailed,
                     "MaterializationFailed", materialize.Detail);
             if (materialize.Refusal is { } mRefusal)
@@ -165,22 +165,22 @@ public static class ProposalEvaluator
             // reason, never an unnamed leaf.
             var convention = candidate.Profile switch
             {
-                ConventionProfile.StagingRightAngle => DrawingConvention.StagingRightAngle,
-                ConventionProfile.UniversalRightAngle => DrawingConvention.ProductionRightAngle,
-                ConventionProfile.Discovery => DrawingConvention.ProductionPlacement,
-                _ => DrawingConvention.Core,
+                ConventionProfile.R7 => DrawingConvention.V45R7,
+                ConventionProfile.R8 => DrawingConvention.V45R8,
+                ConventionProfile.R9 => DrawingConvention.V45R9,
+                _ => DrawingConvention.V45R4,
             };
             // The checker string is matched exactly and ordinally, so a version or a suffix it
             // does not list falls through to the default capability.
             var validation = envelope.Checker switch
             {
-                "link-compact-lanes/1" => ValidationCapability.LostEdgeOrphanByIncidentLane,
-                "link-compact-lanes/2" => ValidationCapability.LostEdgeOrphanByBracketLane,
-                "link-compact-lanes/3" => ValidationCapability.LinkCompactLanes,
-                "link-compact-lanes/4" => ValidationCapability.LinkContourPolicy,
-                "link-compact-lanes/4+structural/1" => ValidationCapability.LinkContourPolicyStructural,
+                "link-compact-lanes/1" => ValidationCapability.LinkCompactLanes,
+                "link-compact-lanes/2" => ValidationCapability.LinkCompactLanes2,
+                "link-compact-lanes/3" => ValidationCapability.LinkCompactLanes3,
+                "link-compact-lanes/4" => ValidationCapability.LinkCompactLanes4,
+                "link-compact-lanes/4+structural/1" => ValidationCapability.LinkCompactLanes4Structural,
                 "natural-returns/1" => ValidationCapability.NaturalReturns,
-                _ => ValidationCapability.StagingProductionGeometry,
+                _ => ValidationCapability.FirstDomain,
             };
             // The pre-A afterlife: the accepted handoff's first drawing,
             // validated against A's context under the captured relaxations —
@@ -254,17 +254,17 @@ public static class ProposalEvaluator
         // INV-46 — a contour-policy seam stops at ValidationSucceeded until
         // contract C scores fresh contour metrics (contract
         // downstream-drawing-metrics): FailureCount 0, Admissible false.
-        if (validation is ValidationCapability.LinkCompactLanes
-            or ValidationCapability.LinkContourPolicy
-            or ValidationCapability.LinkContourPolicyStructural)
+        if (validation is ValidationCapability.LinkCompactLanes3
+            or ValidationCapability.LinkCompactLanes4
+            or ValidationCapability.LinkCompactLanes4Structural)
         {
             // Each contour-policy capability records which checker version validated it;
-            // LinkCompactLanes takes the fallback note.
+            // LinkCompactLanes3 takes the fallback note.
             string? note = validation switch
             {
-                ValidationCapability.LinkContourPolicyStructural =>
+                ValidationCapability.LinkCompactLanes4Structural =>
                     "validated under link-compact-lanes/4+structural/1; contract C not run",
-                ValidationCapability.LinkContourPolicy =>
+                ValidationCapability.LinkCompactLanes4 =>
                     "validated under link-compact-lanes/4; contract C not run",
                 _ => "validated under link-compact-lanes/3; contract C not run",
             };

@@ -227,7 +227,7 @@ public sealed class RouterAlternatives
         if (stop is null) return new RouterStep(RouterStepKind.Faulted, budget.Spent, false);
         return stop.Kind switch
         {
-            RoutingStopKind.NotFound => new RouterStep(RouterStepKind.Exhausted, budget.Spent, false)
+            RoutingStopKind.Exhausted => new RouterStep(RouterStepKind.Exhausted, budget.Spent, false)
             {
                 Detail = stop.Reason,
             },

@@ -1,4 +1,5 @@
 using System;
+using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Routing;
 
 namespace Torsavan.Layout.Evaluation;
@@ -60,7 +61,7 @@ internal static class RouterIdentities
         {
             return null;
         }
-        var result = EvaluationSized.Bytes(meter, identity.Length, DocumentSite);
+        var result = InputSized.Bytes(meter, identity.Length, DocumentSite);
         if (result is null)
         {
             identity = new RouterIdentityOutcome(
@@ -139,7 +140,7 @@ internal static class RouterIdentities
             // Length is still reported on refusal so callers can see how far writing got.
             return new RouterIdentityOutcome(null, writer.Refusal, writer.Length);
         }
-        var identity = EvaluationSized.LowerHex(meter, digest, IdentitySite);
+        var identity = InputSized.LowerHex(meter, digest, IdentitySite);
         if (identity is not null)
         {
             return new RouterIdentityOutcome(

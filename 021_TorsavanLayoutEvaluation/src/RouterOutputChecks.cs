@@ -4,6 +4,7 @@ using System.Numerics;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Routing;
+using Side = Torsavan.Layout.Routing.Side;
 using static System.BitConverter;
 
 namespace Torsavan.Layout.Evaluation;
@@ -107,7 +108,7 @@ internal static class RouterOutputChecks
         {
             return RouterOutputVerdict.Of(RouterOutputFault.LabelSet, "");
         }
-        var supplied = EvaluationSized.Slots<bool>(meter, edges.Length, Site + ".labels");
+        var supplied = InputSized.Slots<bool>(meter, edges.Length, Site + ".labels");
         if (supplied is null || !meter.TryCharge(placed.Length * (2 + Log(edges.Length))))
         {
             return RouterOutputVerdict.Halted;
@@ -148,8 +149,8 @@ internal static class RouterOutputChecks
     {
         var original = seam.Drawing;
         verdict = RouterOutputVerdict.Halted;
-        var routes = EvaluationSized.Builder<DrawnRoute32>(meter, original.Routes.Length, Site + ".routes");
-        var labels = EvaluationSized.Builder<DrawnLabel32>(meter, original.Labels.Length, Site + ".labels");
+        var routes = InputSized.Builder<DrawnRoute32>(meter, original.Routes.Length, Site + ".routes");
+        var labels = InputSized.Builder<DrawnLabel32>(meter, original.Labels.Length, Site + ".labels");
         if (routes is null || labels is null ||
             !meter.TryCharge(((original.Routes.Length + original.Labels.Length) * (1 + Log(problem.Edges.Length))) +
                 ((long)original.Labels.Length * solution.Labels.Length)))
@@ -161,27 +162,27 @@ internal static class RouterOutputChecks
             var index = EdgeIndex(problem.Edges, route.Id.Value);
             if (index < 0)
             {
-                EvaluationSized.Append(routes, route);
+                InputSized.Append(routes, route);
                 continue;
             }
             var answered = solution.Routes[index];
-            var points = EvaluationSized.Builder<(float X, float Y)>(meter, answered.Points.Length, Site + ".points");
+            var points = InputSized.Builder<(float X, float Y)>(meter, answered.Points.Length, Site + ".points");
             if (points is null)
             {
                 return null;
             }
             foreach (var point in answered.Points)
             {
-                EvaluationSized.Append(points, (point.X, point.Y));
+                InputSized.Append(points, (point.X, point.Y));
             }
-            EvaluationSized.Append(routes, new DrawnRoute32(route.Id, route.From, PlaceOf(answered.FromSide), route.To,
-                PlaceOf(answered.ToSide), EvaluationSized.Freeze(points)));
+            InputSized.Append(routes, new DrawnRoute32(route.Id, route.From, PlaceOf(answered.FromSide), route.To,
+                PlaceOf(answered.ToSide), InputSized.Freeze(points)));
         }
         foreach (var label in original.Labels)
         {
             if (EdgeIndex(problem.Edges, label.Id.Value) < 0)
             {
-                EvaluationSized.Append(labels, label);
+                InputSized.Append(labels, label);
                 continue;
             }
             var placed = LabelOf(solution, label.Id.Value);
@@ -190,16 +191,16 @@ internal static class RouterOutputChecks
                 verdict = RouterOutputVerdict.Of(RouterOutputFault.LabelSet, label.Id.Value);
                 return null;
             }
-            EvaluationSized.Append(labels, new DrawnLabel32(label.Id,
+            InputSized.Append(labels, new DrawnLabel32(label.Id,
                 new Box32(placed.Box.X, placed.Box.Y, placed.Box.Width, placed.Box.Height),
                 seam.Adapted.Facts.LabelFontPt[label.Id]));
         }
         var callee = meter.Callee();
         var stage = new StageBudget(callee.Allowance, meter.Step?.Cancellation ?? default);
-        var merged = Materializer.Remerge(seam.Compiled, original, EvaluationSized.Freeze(routes),
-            EvaluationSized.Freeze(labels), stage);
-        var end = merged.Refusal != MaterializeRefusal.Withdrawn ? RouterCalleeEnd.Completed :
-            merged.Stop == StageStop.Cancelled ? RouterCalleeEnd.Cancelled : RouterCalleeEnd.Exhausted;
+        var merged = Materializer.Remerge(seam.Compiled, original, InputSized.Freeze(routes),
+            InputSized.Freeze(labels), stage);
+        var end = merged.Refusal != MaterializeRefusal.Interrupted ? RouterCalleeEnd.Completed :
+            merged.Stop == StageStop.Cancelled ? RouterCalleeEnd.Cancelled : RouterCalleeEnd.BudgetExhausted;
         if (!meter.Absorb(callee, stage.Spent, end))
         {
             return null;

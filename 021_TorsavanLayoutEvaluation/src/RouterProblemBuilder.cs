@@ -5,6 +5,7 @@ using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Routing;
+using Side = Torsavan.Layout.Routing.Side;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using FlowDirection = Torsavan.Layout.Routing.FlowDirection;
@@ -70,8 +71,8 @@ internal static class RouterProblemBuilder
             return preGate;
 
         var count = drawing.Nodes.Length;
-        var order = EvaluationSized.Slots<int>(meter, count, $"{Site}.order");
-        var centres = EvaluationSized.Slots<Dyadic>(meter, count, $"{Site}.centres");
+        var order = InputSized.Slots<int>(meter, count, $"{Site}.order");
+        var centres = InputSized.Slots<Dyadic>(meter, count, $"{Site}.centres");
         if (order is null || centres is null
                           || !meter.TryCharge(count * NodeUnits + Sorting(count)))
             return RouterProblemOutcome.Halted;
@@ -95,7 +96,7 @@ internal static class RouterProblemBuilder
         // depend on drawing order.
         Array.Sort(order, new NodeOrder(drawing.Nodes));
 
-        var nodes = EvaluationSized.Builder<RouterNode>(meter, count,
+        var nodes = InputSized.Builder<RouterNode>(meter, count,
             $"{Site}.nodes");
         if (nodes is null) return RouterProblemOutcome.Halted;
         foreach (var index in order)
@@ -103,7 +104,7 @@ internal static class RouterProblemBuilder
             var node = drawing.Nodes[index];
             var b = node.Box;
             var kind = request.Node(node.Id).Kind;
-            EvaluationSized.Append(nodes,
+            InputSized.Append(nodes,
                 new RouterNode(
                     node.Id.Value,
                     KindOf(kind),
@@ -121,12 +122,12 @@ internal static class RouterProblemBuilder
         var classed = Edges(seam, centres, out var edgeGate, meter);
         if (edgeGate is not null) return edgeGate;
         if (classed is not { } edges) return RouterProblemOutcome.Halted;
-        var bands = EvaluationSized.Builder<FoldBand>(meter, 1, $"{Site}.bands");
-        var banded = EvaluationSized.Builder<BandRows>(meter, 1, $"{Site}.rows");
+        var bands = InputSized.Builder<FoldBand>(meter, 1, $"{Site}.bands");
+        var banded = InputSized.Builder<BandRows>(meter, 1, $"{Site}.rows");
         if (bands is null || banded is null) return RouterProblemOutcome.Halted;
-        // A single fan band spans all rows, index 0 with count 1, so every row sits in band 0.
-        EvaluationSized.Append(bands, new FoldBand(0, 1, BoundaryForm.Fan));
-        EvaluationSized.Append(banded, new BandRows(0, rows.Value));
+        // A single unfolded band spans all rows, index 0 with count 1, so every row sits in band 0.
+        InputSized.Append(bands, new FoldBand(0, 1, BoundaryForm.None));
+        InputSized.Append(banded, new BandRows(0, rows.Value));
         var fixes = new FixedAggregate(
             "",
             ImmutableArray<FixedRoute>.Empty,
@@ -147,9 +148,9 @@ internal static class RouterProblemBuilder
             keepouts.Value,
             ImmutableArray<RouterLane>.Empty,
             ImmutableArray<HeaderBand>.Empty,
-            EvaluationSized.Freeze(bands),
-            EvaluationSized.Freeze(banded),
-            EvaluationSized.Freeze(nodes),
+            InputSized.Freeze(bands),
+            InputSized.Freeze(banded),
+            InputSized.Freeze(nodes),
             edges,
             fixes with { Identity = fixedKey });
         var identity = RouterIdentities.Problem(problem, meter);
@@ -188,8 +189,8 @@ internal static class RouterProblemBuilder
 
     private static int KindOf(ShapeKind k) => k switch
     {
-        ShapeKind.Plain => 1,
-        ShapeKind.Gateway => 2,
+        ShapeKind.Process => 1,
+        ShapeKind.Decision => 2,
         _ => 3,
     };
 
@@ -248,11 +249,11 @@ internal static class RouterProblemBuilder
         }
         var all = context.ObstacleReadings();
         var count = 0;
-        // Only label obstacles become keepouts; counting them first sizes the builder and the
+        // Only foreground obstacles become keepouts; counting them first sizes the builder and the
         // per-keepout charge exactly.
         foreach (var obstacle in all)
-            if (obstacle.Role == ObstacleRole.Label) count++;
-        var boxes = EvaluationSized.Builder<Keepout>(meter, count,
+            if (obstacle.Role == ObstacleRole.Foreground) count++;
+        var boxes = InputSized.Builder<Keepout>(meter, count,
             $"{Site}.keepouts");
         if (boxes is null || !meter.TryCharge(EdgeUnits * count))
         {
@@ -261,7 +262,7 @@ internal static class RouterProblemBuilder
         }
         foreach (var obstacle in all)
         {
-            if (obstacle.Role != ObstacleRole.Label) continue;
+            if (obstacle.Role != ObstacleRole.Foreground) continue;
             var minX = obstacle.GrownMinX;
             var minY = obstacle.GrownMinY;
             var maxX = obstacle.GrownMaxX;
@@ -278,12 +279,12 @@ internal static class RouterProblemBuilder
                     obstacle.Id);
                 return null;
             }
-            EvaluationSized.Append(boxes,
+            InputSized.Append(boxes,
                 new Keepout(
                     obstacle.Id,
                     new Rect(minXf, minYf, maxXf, maxYf)));
         }
-        return EvaluationSized.Freeze(boxes);
+        return InputSized.Freeze(boxes);
     }
 
     private static ImmutableArray<ImmutableArray<string>>? Rows(
@@ -294,13 +295,13 @@ internal static class RouterProblemBuilder
         RouterMeter meter)
     {
         var count = order.Length;
-        var working = EvaluationSized.Slots<int>(meter, count,
+        var working = InputSized.Slots<int>(meter, count,
             $"{Site}.rowOrder");
         if (working is null
             || !meter.TryCharge(count + Sorting(count)))
             return null;
         for (var i = 0; i < count; i++) working[i] = order[i];
-        var rank = EvaluationSized.Slots<int>(meter, count, $"{Site}.rank");
+        var rank = InputSized.Slots<int>(meter, count, $"{Site}.rank");
         if (rank is null) return null;
         // Rank records each node's position in the ordinal id order, so nodes sharing a centre
         // keep that order inside their row and the sort result does not depend on Array.Sort's
@@ -315,7 +316,7 @@ internal static class RouterProblemBuilder
         for (var i = 0; i < count; i++)
             if (i == 0 || centres[working[i]] != centres[working[i - 1]])
                 rowCount++;
-        var rows = EvaluationSized.Builder<ImmutableArray<string>>(meter,
+        var rows = InputSized.Builder<ImmutableArray<string>>(meter,
             rowCount, $"{Site}.rows");
         if (rows is null) return null;
         for (var start = 0; start < count;)
@@ -323,16 +324,16 @@ internal static class RouterProblemBuilder
             var end = start + 1;
             while (end < count
                    && centres[working[end]] == centres[working[start]]) end++;
-            var row = EvaluationSized.Builder<string>(meter, end - start,
+            var row = InputSized.Builder<string>(meter, end - start,
                 $"{Site}.row");
             if (row is null) return null;
             for (var i = start; i < end; i++)
-                EvaluationSized.Append(row,
+                InputSized.Append(row,
                     drawing.Nodes[working[i]].Id.Value);
-            EvaluationSized.Append(rows, EvaluationSized.Freeze(row));
+            InputSized.Append(rows, InputSized.Freeze(row));
             start = end;
         }
-        return EvaluationSized.Freeze(rows);
+        return InputSized.Freeze(rows);
     }
 
     private static ImmutableArray<RouterEdge>? Edges(
@@ -357,7 +358,7 @@ internal static class RouterProblemBuilder
         long detours = 0;
         foreach (var choice in candidate.RoleChoices)
             detours += choice.Sideways.Length;
-        var order = EvaluationSized.Slots<int>(meter, count,
+        var order = InputSized.Slots<int>(meter, count,
             $"{Site}.edgeOrder");
         if (order is null
             || !meter.TryCharge(count
@@ -370,7 +371,7 @@ internal static class RouterProblemBuilder
         for (var i = 0; i < count; i++) order[i] = i;
         // Edges are sorted by ordinal id for the same reason as nodes.
         Array.Sort(order, new RouteOrder(routes));
-        var edges = EvaluationSized.Builder<RouterEdge>(meter, count,
+        var edges = InputSized.Builder<RouterEdge>(meter, count,
             $"{Site}.edges");
         if (edges is null)
         {
@@ -409,7 +410,7 @@ internal static class RouterProblemBuilder
             }
             var spec = request.Edge(route.Id);
             var pair = request.Analysis.IsReturn(route.Id);
-            var gateway = request.Node(route.From).Kind == ShapeKind.Gateway;
+            var gateway = request.Node(route.From).Kind == ShapeKind.Decision;
             // An edge is marked valid only when it is not a return edge and either leaves a
             // gateway or joins two nodes with the same doubled centre.
             var valid = !pair
@@ -428,30 +429,30 @@ internal static class RouterProblemBuilder
                 }
                 label = new LabelSize(width, height);
             }
-            var preferred = EvaluationSized.Builder<PortPair>(meter, 1,
+            var preferred = InputSized.Builder<PortPair>(meter, 1,
                 $"{Site}.pairs");
             if (preferred is null)
             {
                 gate = RouterProblemOutcome.Halted;
                 return null;
             }
-            EvaluationSized.Append(preferred,
+            InputSized.Append(preferred,
                 new PortPair(SideOf(route.FromSide), SideOf(route.ToSide)));
-            EvaluationSized.Append(edges,
+            InputSized.Append(edges,
                 new RouterEdge(
                     route.Id.Value,
                     route.From.Value,
                     route.To.Value,
                     pair,
                     valid,
-                    EvaluationSized.Freeze(preferred),
+                    InputSized.Freeze(preferred),
                     label,
                     null,
                     Sideways(candidate, route.Id)
                         ? seam.DepartureLengthPt : null,
                     null));
         }
-        return EvaluationSized.Freeze(edges);
+        return InputSized.Freeze(edges);
     }
 
     private static int IndexOf(MaterializedDrawing drawing, NodeId id)

@@ -53,7 +53,7 @@ internal sealed class RouterProblemOutcome
     /// <summary>
     /// A refusal, with its gate and fact line.
     /// </summary>
-    internal static RouterProblemOutcome Gated(RouterGate gate, string detail) => new(null, gate, detail, false);
+    internal static RouterProblemOutcome Gated(RouterGate gate, string detail = "") => new(null, gate, detail, false);
 
     /// <summary>
     /// The outcome of a gate result: a stopped result is a halt, any other a refusal.

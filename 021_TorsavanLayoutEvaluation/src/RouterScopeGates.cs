@@ -33,7 +33,7 @@ internal static class RouterScopeGates
 
         var candidate = seam.Candidate;
         var request = candidate.Request;
-        if (seam.Validation != ValidationCapability.ConstraintLegal)
+        if (seam.Validation != ValidationCapability.FirstDomain)
         {
             return RouterGateResult.Of(RouterGate.Capability, "");
         }
@@ -72,7 +72,7 @@ internal static class RouterScopeGates
 
         foreach (var node in request.Nodes)
         {
-            if (node.Kind is not (ShapeKind.Rectangle or ShapeKind.RoundedRectangle or ShapeKind.Ellipse))
+            if (node.Kind is not (ShapeKind.Process or ShapeKind.Decision or ShapeKind.Terminator))
             {
                 return RouterGateResult.Of(RouterGate.NodeKind, node.Id.Value);
             }
@@ -164,7 +164,7 @@ internal static class RouterScopeGates
             return RouterGateResult.Halted;
         }
 
-        var utf8 = EvaluationSized.Utf8(meter, json, JsonSite);
+        var utf8 = InputSized.Utf8(meter, json, JsonSite);
         // A null encoding is taken as a halt, not as a record fault.
         if (utf8 is null || !meter.TryCharge(utf8.Length))
         {
