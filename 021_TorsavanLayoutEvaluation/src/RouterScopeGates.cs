@@ -25,7 +25,7 @@ internal static class RouterScopeGates
     /// </summary>
     internal static RouterGateResult Check(ProposalSeam seam, RouterMeter meter)
     {
-        // (a) capability — the router evaluates only constraint-legal scenes.
+        // (a) capability — the router evaluates only scenes checked under link-compact-lanes/1.
         if (!meter.TryCharge(1))
         {
             return RouterGateResult.Halted;
@@ -33,7 +33,7 @@ internal static class RouterScopeGates
 
         var candidate = seam.Candidate;
         var request = candidate.Request;
-        if (seam.Validation != ValidationCapability.FirstDomain)
+        if (seam.Validation != ValidationCapability.LinkCompactLanes)
         {
             return RouterGateResult.Of(RouterGate.Capability, "");
         }
