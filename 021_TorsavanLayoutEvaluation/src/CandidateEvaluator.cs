@@ -52,7 +52,8 @@ public static class CandidateEvaluator
 
     internal static LeafOutcome Evaluate(
         AdmittedContext context, Candidate.Candidate candidate, float d, long budget,
-        CancellationToken cancellation, Seams seams, EvaluationOptions options)
+        CancellationToken cancellation, Seams seams, EvaluationOptions options,
+        (FoldPlan Plan, FoldEligibility Proof)? fold = null)
     {
         ArgumentNullException.ThrowIfNull(options);
         if (!ComparisonPolicies.IsDefined(options.Policy))
@@ -156,7 +157,9 @@ public static class CandidateEvaluator
                 return Out(LeafKind.Incompatible, "DepartureMismatch",
                     "the candidate carries D = " + candidate.DepartureLength.ToFractionString() +
                     ", the evaluation was asked for " + d.ToString("R", CultureInfo.InvariantCulture));
-            var c = GeometryCompiler.Compile(adapted.Adapted.Sizes, candidate, seams.Controls, b);
+            var c = fold is { } folded
+                ? GeometryCompiler.CompileFolded(adapted.Adapted.Sizes, candidate, folded.Plan, seams.Controls, b)
+                : GeometryCompiler.Compile(adapted.Adapted.Sizes, candidate, seams.Controls, b);
             if (c.Refusal == CompileRefusal.Interrupted)
                 return StageStopped(null, "Compilation");
             if (c.Refusal is { } badC)
@@ -236,6 +239,9 @@ public static class CandidateEvaluator
             if (!checkedD.TryGetValue(out var drawing))
                 return Out(LeafKind.EngineDefect, "ScoringDisagrees",
                     "the validator accepted a drawing C's domain check refuses: " + checkedD);
+            // A folded run is bound to its plan's bands and scored under the fold policy instead.
+            if (fold is not null)
+                return FoldEvaluator.ScoreFolded(context, drawing, fold.Value, result.Validated, geometric, b, seams);
             var scored = DrawingScorer.Score(context, drawing, options.Policy, verifier);
             if (!scored.TryGetValue(out var vector))
                 return Out(LeafKind.EngineDefect, "ScoringDisagrees",
