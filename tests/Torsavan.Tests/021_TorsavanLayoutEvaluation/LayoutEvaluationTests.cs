@@ -3,6 +3,7 @@ using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Routing;
 using Torsavan.Layout.Scoring;
+using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
 using Xunit;
 using Side = Torsavan.Layout.Routing.Side;
@@ -118,6 +119,25 @@ public class LayoutEvaluationTests
         Assert.Equal(LeafKind.Scored, step.Leaf!.Kind);
         Assert.Equal((1, 1), (router.Emitted, router.WholeValid));
         Assert.Equal(router.ProblemIdentity, step.Provenance!.ProblemIdentity);
+    }
+
+    [Fact]
+    public void A_folded_candidate_is_bound_to_its_plans_sub_columns_and_scored_under_its_own_fold_proof_only()
+    {
+        var context = Admit();
+        var candidate = Propose(context).Candidate;
+        var plan = new FoldPlan(candidate.Request.Nodes.Select(n => KeyValuePair.Create(n.Id, 0)), 1, FoldForm.Newspaper, null);
+        FoldEligibility Proof(AdmittedContext c) =>
+            FoldEligibilityCheck.Check(c, c.Profile, FoldEvaluator.BandsOf(plan), Budget, CancellationToken.None).Proof!;
+
+        var leaf = FoldEvaluator.EvaluateFolded(context, candidate, plan, Proof(context), 14f, Budget, CancellationToken.None);
+        var foreign = FoldEvaluator.EvaluateFolded(context, candidate, plan, Proof(Admit()), 14f, Budget, CancellationToken.None);
+
+        Assert.Equal(LeafKind.Scored, leaf.Kind);
+        // Outside lanes the one band's sub-column spans the inner rectangle.
+        Assert.Equal(new FoldSubColumn(null, 0, Dyadic.FromInteger(20), Dyadic.FromInteger(940)), Assert.Single(leaf.Fold.Binding.SubColumns));
+        Assert.Empty(leaf.Fold.Reading.Transitions);
+        Assert.Equal((LeafKind.UnsupportedPolicyDomain, PolicyDomainCause.ForeignEligibilityProof), (foreign.Kind, foreign.Cause));
     }
 
     [Theory]
