@@ -19,9 +19,8 @@ public static partial class StructuralProducer
             var s = p.Spec.From; var t = p.Spec.To;
             // The return joins only when its source side is free and a forward edge already ends
             // at the target on that same side and can be joined there.
-            var join = (JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
-                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side);
-            if (!join) return false;
+            if (!((JoinAllowed(t) || JoinAnyNode(t)) && Free(s, side)
+                && _ends.TryGetValue((t, side), out var q) && ForwardJoinable(_e[q], side))) return false;
             // The sign is positive on the right side and negative on the left, and the same side
             // is used at both source and target.
             SetShared(p, shape, side, side, side == Side.Right ? 1 : -1, join: true);
@@ -221,7 +220,7 @@ public static partial class StructuralProducer
             View is null && p.Return && p.Spec.HasLabel && !IsDecision(p.Spec.From)
             && p.Shape is Shape.AroundSide or Shape.OuterCorridorTop or Shape.OuterCorridorBottom
             && ReturnLabelAuthority.ServesProcess(_ctx, p.Spec.Id);
-        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].H),
+        private Dyadic CorridorLabelRow(EdgePlan p) => Add(Add(Add(HH(p.Spec.From), _d), _label[p.Spec.Id].Y),
             (ProcessCorridorLabel(p) && p.Shape != Shape.OuterCorridorTop ? ArrowClear : Add(LabelInk, HalfStroke)));
         /// <summary>The clearance a corridor return's label needs across its track: the farthest reach,
         /// relative to the return's source on its side, of every node, other label and corridor segment
