@@ -74,8 +74,8 @@ public static class FoldEvaluator
     /// <summary>The drawing's sub-columns: for each lane (or the inner rectangle outside lanes), the
     /// bands in reading order from the lane's left edge, each ending the inset after the rightmost
     /// block of its band in that lane (where it starts, when the band has none there), the next
-    /// starting the channel later, and the last ending at the lane's right edge. Cutting each band
-    /// as early as its blocks allow, these bind whenever any sub-columns would.</summary>
+    /// starting the channel later, and the last ending at the lane's right edge: each band is cut
+    /// as early as its blocks allow, leaving the later bands the most room.</summary>
     internal static ImmutableArray<FoldSubColumn> SubColumnsOf(
         AdmittedContext context, DomainCheckedDrawing drawing, FoldBands bands)
     {
