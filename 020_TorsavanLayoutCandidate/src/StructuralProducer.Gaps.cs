@@ -48,7 +48,7 @@ public static partial class StructuralProducer
         private static HashSet<EdgeId> NoEdges => [];
         private static PendantColumns NoPendants => new();
         private static Dictionary<NodeId, int> NoColumns => [];
-        private static Fourth? NoFourth => null;
+        private static Fourth NoFourth => new();
 
         /// <summary>
         /// One edge end that a place unit may move: the edge, the node it sits on, the partner
