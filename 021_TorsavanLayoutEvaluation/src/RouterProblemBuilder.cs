@@ -73,7 +73,8 @@ internal static class RouterProblemBuilder
         var count = drawing.Nodes.Length;
         var order = InputSized.Slots<int>(meter, count, $"{Site}.order");
         var centres = InputSized.Slots<Dyadic>(meter, count, $"{Site}.centres");
-        if (order is null || centres is null
+        var along = InputSized.Slots<Dyadic>(meter, count, $"{Site}.rowCentres");
+        if (order is null || centres is null || along is null
                           || !meter.TryCharge(count * NodeUnits + Sorting(count)))
             return RouterProblemOutcome.Halted;
         for (var i = 0; i < count; i++)
@@ -81,13 +82,16 @@ internal static class RouterProblemBuilder
             order[i] = i;
             var b = drawing.Nodes[i].Box;
             // The centre is kept doubled (2·pos + size) so it stays an exact dyadic without
-            // halving; e.g. Y=10, Height=5 gives 25 rather than 12.5. Rows compare these doubled
-            // values, so only equality and order matter.
+            // halving; e.g. Y=10, Height=5 gives 25 rather than 12.5. Straight edges compare these
+            // doubled cross-axis values, rows the flow-axis ones, so only equality and order matter.
             var centre = Dyadic.FromBinary32(horizontal ? b.Y : b.X);
+            var flow = Dyadic.FromBinary32(horizontal ? b.X : b.Y);
             if (!Dyadic.TryAdd(centre, centre, out var doubled)
                 || !Dyadic.TryAdd(doubled,
                     Dyadic.FromBinary32(horizontal ? b.Height : b.Width),
-                    out centres[i]))
+                    out centres[i])
+                || !Dyadic.TryAdd(flow, flow, out var twice)
+                || !Dyadic.TryAdd(twice, Dyadic.FromBinary32(horizontal ? b.Width : b.Height), out along[i]))
                 return RouterProblemOutcome.Gated(
                     RouterGate.PoolNotBinary32,
                     drawing.Nodes[i].Id.Value);
@@ -117,7 +121,7 @@ internal static class RouterProblemBuilder
                     Port(b, PlaceF32Port.Place.Bottom)));
         }
 
-        var rows = Rows(drawing, order, centres, sign, meter);
+        var rows = Rows(drawing, order, along, sign, meter);
         if (rows is null) return RouterProblemOutcome.Halted;
         var classed = Edges(seam, centres, out var edgeGate, meter);
         if (edgeGate is not null) return edgeGate;
