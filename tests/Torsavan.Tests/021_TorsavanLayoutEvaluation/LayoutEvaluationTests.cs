@@ -1,11 +1,13 @@
 using System.Text.Json.Nodes;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
+using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Routing;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
 using Xunit;
+using Axis = Torsavan.Layout.Candidate.Axis;
 using Side = Torsavan.Layout.Routing.Side;
 
 namespace Torsavan.Tests.LayoutEvaluation;
@@ -15,8 +17,9 @@ public class LayoutEvaluationTests
     private const long Budget = 100_000_000;
     private const string Measure = "test/measure/1";
 
-    // A TopDown request a -> b of 100 x 50 nodes with 12 pt text on a 960 x 540 slide.
-    private static AdmittedContext Admit()
+    // A TopDown request a -> b of 100 x 50 nodes with 12 pt text on a 960 x 540 slide, admitted
+    // under the first domain (R7) or, for the structural family's proposals, under R8.
+    private static AdmittedContext Admit(DomainProfile profile = DomainProfile.R7)
     {
         string[] ids = ["a", "b"];
         JsonObject Text() => new() { ["text"] = "t", ["font"] = new JsonObject { ["family"] = "Arial", ["sizePt"] = 12 } };
@@ -50,16 +53,32 @@ public class LayoutEvaluationTests
                 Measured = new MeasuredText(10, 14, 1), MeasurementConvention = Measure, Basis = MeasurementBasis.SyntheticTest,
             })],
         };
-        var outcome = ContextAdmission.Admit(request.ToJsonString(), input);
+        var outcome = ContextAdmission.Admit(request.ToJsonString(), input, profile);
         Assert.True(outcome.TryGetValue(out var context), $"{outcome.Rejection}: {outcome.Detail}");
         return context;
     }
 
-    // The structural producer's first proposal for the context, at the default departure length.
+    // A first-domain candidate of the context, as the search builds one: the request adapted under
+    // R7, a above b, one straight edge from a's bottom to b's top, at the default departure length.
+    private static Candidate Chain(AdmittedContext context)
+    {
+        var adapted = ContextAdapter.Adapt(context, ConventionProfile.R7);
+        Assert.Null(adapted.Refusal);
+        var request = adapted.Adapted!.Request;
+        var (a, b, e) = (request.Nodes[0].Id, request.Nodes[1].Id, request.Edges[0].Id);
+        var made = Candidate.Create(request, [(a, 0), (b, 1)], [(0, null, [a]), (1, null, [b])],
+            [new EdgeChoice(e, PhysicalPlace.Bottom, PhysicalPlace.Top, RouteWord.Of(new Step(Axis.Y, 1)))],
+            [new TrackGap("g:e#0", Axis.X, [Refs.Segment(e, 0)])], [], [], [], [],
+            departureLength: Convention.DepartureDefault, profile: ConventionProfile.R7);
+        return Assert.IsType<Candidate>(made.Candidate);
+    }
+
+    // The structural producer's first proposal for an R8 context: the request adapted under the
+    // structural convention (R9) with natural returns, at the default departure length.
     private static ProposalEnvelope Propose(AdmittedContext context)
     {
         var budget = new StageBudget(Budget);
-        var adapted = ContextAdapter.Adapt(context, ConventionProfile.R7, budget);
+        var adapted = ContextAdapter.Adapt(context, StructuralScope.Convention, AdmissionCapability.NaturalReturns, budget);
         Assert.Null(adapted.Refusal);
         var slot = new ProposalSlot(Convention.DepartureDefault, GapAlternative.Gmin, SpacingPolicy.UniformRequiredGap, 0);
         var proposal = StructuralProducer.Build(adapted.Adapted!, context, slot, budget);
@@ -85,7 +104,7 @@ public class LayoutEvaluationTests
     {
         var context = Admit();
 
-        var leaf = CandidateEvaluator.EvaluateCandidate(context, Propose(context).Candidate, 14f, Budget, CancellationToken.None);
+        var leaf = CandidateEvaluator.EvaluateCandidate(context, Chain(context), 14f, Budget, CancellationToken.None);
 
         Assert.Equal(LeafKind.Scored, leaf.Kind);
         Assert.NotNull(leaf.Validated);
@@ -97,7 +116,7 @@ public class LayoutEvaluationTests
     [Fact]
     public void A_proposal_is_evaluated_and_hands_out_the_seam_of_its_drawing()
     {
-        var context = Admit();
+        var context = Admit(DomainProfile.R8);
 
         var leaf = ProposalEvaluator.EvaluateProposal(context, Propose(context), 14f, Budget, CancellationToken.None, out var seam);
 
@@ -111,7 +130,7 @@ public class LayoutEvaluationTests
     [Fact]
     public void The_router_answers_the_seam_with_an_alternative_that_is_validated_and_scored()
     {
-        var router = RouterAlternatives.Open(Seam(Admit()), new RouterMeter(Budget));
+        var router = RouterAlternatives.Open(Seam(Admit(DomainProfile.R8)), new RouterMeter(Budget));
 
         var step = router.Next(Budget, CancellationToken.None);
 
@@ -125,7 +144,7 @@ public class LayoutEvaluationTests
     public void A_folded_candidate_is_bound_to_its_plans_sub_columns_and_scored_under_its_own_fold_proof_only()
     {
         var context = Admit();
-        var candidate = Propose(context).Candidate;
+        var candidate = Chain(context);
         var plan = new FoldPlan(candidate.Request.Nodes.Select(n => KeyValuePair.Create(n.Id, 0)), 1, FoldForm.Newspaper, null);
         FoldEligibility Proof(AdmittedContext c) =>
             FoldEligibilityCheck.Check(c, c.Profile, FoldEvaluator.BandsOf(plan), Budget, CancellationToken.None).Proof!;
@@ -148,7 +167,7 @@ public class LayoutEvaluationTests
     {
         var context = Admit();
 
-        var leaf = CandidateEvaluator.EvaluateCandidate(context, Propose(context).Candidate, d, budget, CancellationToken.None);
+        var leaf = CandidateEvaluator.EvaluateCandidate(context, Chain(context), d, budget, CancellationToken.None);
 
         Assert.Equal((kind, name), (leaf.Kind, leaf.Name));
     }
@@ -169,7 +188,7 @@ public class LayoutEvaluationTests
         var other = FirstDomainEligibilityCheck.Check(Admit(), Budget, CancellationToken.None).Proof;
         var options = new EvaluationOptions { Policy = ComparisonPolicy.ReadingForwardDagV2, Eligibility = other! };
 
-        var leaf = CandidateEvaluator.EvaluateCandidate(context, Propose(context).Candidate, 14f, Budget, CancellationToken.None, options);
+        var leaf = CandidateEvaluator.EvaluateCandidate(context, Chain(context), 14f, Budget, CancellationToken.None, options);
 
         Assert.Equal((LeafKind.UnsupportedPolicyDomain, PolicyDomainCause.ForeignEligibilityProof), (leaf.Kind, leaf.Cause));
     }
@@ -179,7 +198,7 @@ public class LayoutEvaluationTests
     [InlineData(ValidationCapability.NaturalReturns, RouterGate.Capability)]
     public void The_router_takes_only_scenes_checked_under_link_compact_lanes_1(ValidationCapability capability, RouterGate gate)
     {
-        var s = Seam(Admit());
+        var s = Seam(Admit(DomainProfile.R8));
         var seam = new ProposalSeam(s.Context, s.Envelope, s.Adapted, s.Compiled, s.Drawing, s.DepartureLengthPt,
             s.Convention, capability, s.Relaxations);
 
@@ -192,7 +211,7 @@ public class LayoutEvaluationTests
     public void Router_output_checks_refuse_a_route_that_leaves_its_node_elsewhere_than_at_its_port()
     {
         var meter = Meter();
-        var problem = RouterProblemBuilder.Build(Seam(Admit()), meter).Problem;
+        var problem = RouterProblemBuilder.Build(Seam(Admit(DomainProfile.R8)), meter).Problem;
         Assert.True(new OrthogonalRouter().Start(problem, meter).TryNext(out var solution, out _));
         var route = Assert.Single(solution.Routes);
         var first = route.Points[0];
