@@ -3,7 +3,6 @@ namespace Torsavan.Layout.Candidate;
 using System.Collections.Immutable;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -351,7 +350,7 @@ public static partial class StructuralProducer
             }
         }
 
-        internal sealed class ColumnLinks
+        internal sealed class ColumnLinksScope
         {
             public System.Collections.Generic.List<int> all;
             public System.Collections.Generic.List<System.ValueTuple<int, int, string>> left;
