@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
-using Torsavan.Layout.OptionSet;
 
 namespace Torsavan.Layout.Search;
 

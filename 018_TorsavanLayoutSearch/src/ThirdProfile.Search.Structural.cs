@@ -22,7 +22,7 @@ internal static partial class ThirdProfileSearch
             {
                 return (UnitOutcome.Evaluated, used, 0, null, FoldedStructuralBoundary);
             }
-            if (biz.DiagnosticSlot is { } diagnostic)
+            if (_options.DiagnosticSlot is { } diagnostic)
             {
                 return DiagnosticUnit(stage, index, d, slice, used, diagnostic);
             }
@@ -142,7 +142,7 @@ internal static partial class ThirdProfileSearch
             // overspending.
             foreach (var (multiway, incoming, constructions) in block.Slots(cost =>
             {
-                if (biy.IsCancellationRequested)
+                if (_token.IsCancellationRequested)
                 {
                     Latched = true;
                     return false;
@@ -196,7 +196,7 @@ internal static partial class ThirdProfileSearch
             {
                 return null;
             }
-            bool roles = !biz.WithoutRegionRoles;
+            bool roles = !_options.WithoutRegionRoles;
             // Regions are walked only once per unit, under the primary gap and even spacing; the
             // walk itself offers every gap and spacing for each cursor.
             if (gap != GapAlternative.Primary || spacing != SpacingPolicy.Even)
@@ -207,9 +207,9 @@ internal static partial class ThirdProfileSearch
             // estimate.
             _regionLearned.Clear();
             int floor = _multiwayDiscovery?.Floor ?? 0;
-            FrameMap map = bjb.Request.Map;
+            FrameMap map = _request.Request.Map;
             var halves = new Dictionary<NodeId, Dyadic>();
-            foreach (NodeSpec node in bjb.Request.Nodes)
+            foreach (NodeSpec node in _request.Request.Nodes)
             {
                 if (slice - used <= 0)
                 {
@@ -220,8 +220,8 @@ internal static partial class ThirdProfileSearch
                 // ordering.
                 halves[node.Id] = Half(map.ToPlan(_ad.Sizes.Nodes[node.Id]).Height);
             }
-            var orderBudget = new StageBudget(slice - used, biy);
-            var orders = StructuralProducer.RegionValueOrders(bjb.Request, halves, d, orderBudget, roles);
+            var orderBudget = new StageBudget(slice - used, _token);
+            var orders = StructuralProducer.RegionValueOrders(_request.Request, halves, d, orderBudget, roles);
             used += orderBudget.Spent;
             // A missing result, or one that does not cover every region position, is taken as the
             // order budget running out.
@@ -229,8 +229,8 @@ internal static partial class ThirdProfileSearch
             {
                 return (UnitOutcome.Interrupted, used, proposals, best, "the slice ended while region-order/1 ordered the region cursor's values");
             }
-            var clashBudget = new StageBudget(slice - used, biy);
-            var placeClashes = StructuralProducer.RegionPlaceClashes(bjb.Request, clashBudget, roles);
+            var clashBudget = new StageBudget(slice - used, _token);
+            var placeClashes = StructuralProducer.RegionPlaceClashes(_request.Request, clashBudget, roles);
             used += clashBudget.Spent;
             if (placeClashes is not { } clashes)
             {
@@ -239,8 +239,8 @@ internal static partial class ThirdProfileSearch
             RegionSideScreen? sides = null;
             if (roles)
             {
-                var sideBudget = new StageBudget(slice - used, biy);
-                sides = StructuralProducer.RegionReturnSides(bjb.Request, sideBudget);
+                var sideBudget = new StageBudget(slice - used, _token);
+                sides = StructuralProducer.RegionReturnSides(_request.Request, sideBudget);
                 used += sideBudget.Spent;
                 if (sides is null || sides.Positions != domains.Length)
                 {
@@ -302,7 +302,7 @@ internal static partial class ThirdProfileSearch
             }
             // The split-across pass reuses the same ranks and clashes, but only runs with region
             // roles and when it is not turned off.
-            if (!roles || biz.WithoutRegionSplitAcross)
+            if (!roles || _options.WithoutRegionSplitAcross)
             {
                 return null;
             }
@@ -323,7 +323,7 @@ internal static partial class ThirdProfileSearch
             int position;
             do
             {
-                if (biy.IsCancellationRequested)
+                if (_token.IsCancellationRequested)
                 {
                     Latched = true;
                     return (UnitOutcome.Interrupted, used, proposals, best, "cancelled while staggered-regions/1 read the region cursor");
@@ -380,7 +380,7 @@ internal static partial class ThirdProfileSearch
                     }
                     // With refusal scoping turned off the cursor is still refused, but the step
                     // falls back to the ordinary one-position advance.
-                    if (refused && !biz.WithoutRegionRefusalScope)
+                    if (refused && !_options.WithoutRegionRefusalScope)
                     {
                         scope = earliest;
                     }
@@ -392,7 +392,7 @@ internal static partial class ThirdProfileSearch
                             return (UnitOutcome.Interrupted, used, proposals, best, "the slice ended at the remembered refusals of region cursor " + cursorVector);
                         }
                         refused = learned.HasValue;
-                        if (learned is int learnedScope && !biz.WithoutRegionRefusalScope)
+                        if (learned is int learnedScope && !_options.WithoutRegionRefusalScope)
                         {
                             // Below -1 the remembered refusal covers the whole cursor space, so
                             // nothing further can be drawn from this walk.
@@ -405,7 +405,7 @@ internal static partial class ThirdProfileSearch
                     }
                     if (!refused && sides is not null)
                     {
-                        var sideBudget = new StageBudget(slice - used, biy);
+                        var sideBudget = new StageBudget(slice - used, _token);
                         int? side = sides.Screen(values, sideBudget);
                         used += sideBudget.Spent;
                         if (side is not int sideScope)

@@ -7,11 +7,8 @@ using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Measurement;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
-using Torsavan.Layout.Optimizer.Diagnostics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
-using Torsavan.Layout.Structural;
 using Torsavan.Layout.Validation;
 
 namespace Torsavan.Layout.Search;
@@ -110,7 +107,7 @@ internal static partial class ThirdProfileSearch
 
             // Cancellation latches the run, so later steps see it. Exhaustion alone ends the stage
             // with the same reason but leaves the latch as it is.
-            if (meter.Cause == RouterMeterCause.Cancelled || biy.IsCancellationRequested)
+            if (meter.Cause == RouterMeterCause.Cancelled || _token.IsCancellationRequested)
             {
                 Latched = true;
                 return "Interrupted";
@@ -137,7 +134,7 @@ internal static partial class ThirdProfileSearch
             // The step is funded only by what remains of the slice, and the amount actually spent
             // is added to used even when the charge fails, so a refused charge still counts what
             // it consumed.
-            var budget = new StageBudget(slice - used, biy);
+            var budget = new StageBudget(slice - used, _token);
             if (!meter.BeginStep(budget))
             {
                 return false;
@@ -235,10 +232,10 @@ internal static partial class ThirdProfileSearch
                 return "Unfunded";
             }
 
-            var (mandatory, detail, imbalance, spread, rectified) = StructuralLayout.MandatoryWithImbalance(_ad, leaf, proposal, biz);
+            var (mandatory, detail, imbalance, spread, rectified) = StructuralLayout.MandatoryWithImbalance(_ad, leaf, proposal, _options);
             var crossings = leaf.Validated.Crossings.Length;
             NativeGate gate = null;
-            if (mandatory && bja is INativeSizeSource source)
+            if (mandatory && _sizes is INativeSizeSource source)
             {
                 // The gate pays from the flat text allowance, or from the
                 // candidate's own meter when one is given.
@@ -248,7 +245,7 @@ internal static partial class ThirdProfileSearch
                 // cancellation. The gate sees either kind of refusal as UnitMeter.Ended.
                 Func<long, bool> pay = k =>
                 {
-                    if (biy.IsCancellationRequested)
+                    if (_token.IsCancellationRequested)
                     {
                         Latched = true;
                         return false;
@@ -301,7 +298,7 @@ internal static partial class ThirdProfileSearch
                 return "Recheck";
             }
 
-            var result = bja is ISyntheticSizeProvider ? "; text gate not run: synthetic sizes" : gate != null ? $"; {gate}" : "; text gate not run: ineligible";
+            var result = _sizes is ISyntheticSizeProvider ? "; text gate not run: synthetic sizes" : gate != null ? $"; {gate}" : "; text gate not run: ineligible";
             var failed = gate?.Failed is { Count: > 0 };
             var status = !mandatory ? "Ineligible" : failed ? "TextGateFailed" : gate == null || gate.Passed ? crossings == 0 ? "Eligible" : "EligibleWithCrossings" : "EligiblePendingTextGate";
             var rowEligible = mandatory && !failed;
@@ -362,41 +359,41 @@ internal static partial class ThirdProfileSearch
                 FamilyGroup = GroupOf(stage),
             };
             // The framing knobs: each disables one key group.
-            if (!biz.WithoutDecisionBends && key.Quality != null)
+            if (!_options.WithoutDecisionBends && key.Quality != null)
             {
                 key = key with { Bends = DecisionBendsOf(leaf.Materialized, proposal.Envelope.Candidate) };
             }
 
-            if (!biz.WithoutMergeArrival && key.Quality != null)
+            if (!_options.WithoutMergeArrival && key.Quality != null)
             {
                 key = key with { Joins = proposal.MergedArrivals };
             }
 
             // The return-joins and shared-stretches terms add to the Joins set above. If the
             // merge-arrival knob is off, they add to the initial value instead.
-            if (!biz.WithoutReturnJoin && key.Quality != null && proposal.ReturnJoins > 0)
+            if (!_options.WithoutReturnJoin && key.Quality != null && proposal.ReturnJoins > 0)
             {
                 key = key with { Joins = key.Joins + proposal.ReturnJoins };
             }
 
-            if (!biz.WithoutSharedStretches && key.Quality != null && proposal.SharedStretches > 0)
+            if (!_options.WithoutSharedStretches && key.Quality != null && proposal.SharedStretches > 0)
             {
                 key = key with { Joins = key.Joins + proposal.SharedStretches };
             }
 
             // Offset spines are governed by the shared-stretches knob, not by a knob of their own.
-            if (!biz.WithoutSharedStretches && key.Quality != null && proposal.OffsetSpines > 0)
+            if (!_options.WithoutSharedStretches && key.Quality != null && proposal.OffsetSpines > 0)
             {
                 key = key with { OffsetSpines = proposal.OffsetSpines };
             }
 
-            if (!biz.WithoutSidewaysTail && key.Quality != null && proposal.SidewaysTails > 0)
+            if (!_options.WithoutSidewaysTail && key.Quality != null && proposal.SidewaysTails > 0)
             {
                 key = key with { Runs = proposal.SidewaysTails };
             }
 
             // Either around knob enables the around terms. Both must be off to skip them.
-            if (!biz.WithoutReturnAround || !biz.WithoutForwardAround)
+            if (!_options.WithoutReturnAround || !_options.WithoutForwardAround)
             {
                 if (key.Quality != null)
                 {
@@ -407,33 +404,33 @@ internal static partial class ThirdProfileSearch
                 }
             }
 
-            if (!biz.WithoutReadingDirection && leaf.Materialized is { } placed && bjb.Request.Analysis is { } premises)
+            if (!_options.WithoutReadingDirection && leaf.Materialized is { } placed && _request.Request.Analysis is { } premises)
             {
                 // Built once per request, read-only.
-                _forwardEnds ??= premises.Forward.Select(id => bjb.Request.Edges.First(e => e.Id.Equals(id))).Select(e => (e.From, e.To)).ToList();
-                var (backwards, startsOff) = biz.WithoutOrientation ? (false, 0) : PlacementRules.Orientation(placed, _forwardEnds, bjb.Request.Map.Direction);
+                _forwardEnds ??= premises.Forward.Select(id => _request.Request.Edges.First(e => e.Id.Equals(id))).Select(e => (e.From, e.To)).ToList();
+                var (backwards, startsOff) = _options.WithoutOrientation ? (false, 0) : PlacementRules.Orientation(placed, _forwardEnds, _request.Request.Map.Direction);
                 key = key with
                 {
-                    AgainstReading = PlacementRules.AgainstReading(placed, _forwardEnds, bjb.Request.Map.Direction, biz.WithLinesAgainstFlow, !biz.WithoutReadingKinds),
+                    AgainstReading = PlacementRules.AgainstReading(placed, _forwardEnds, _request.Request.Map.Direction, _options.WithLinesAgainstFlow, !_options.WithoutReadingKinds),
                     Lines = placed.Routes.Length,
-                    StrictReading = !biz.WithoutStrictReading,
+                    StrictReading = !_options.WithoutStrictReading,
                     Backwards = backwards,
                     StartsOff = startsOff,
                 };
-                if (!biz.WithoutReadingKinds)
+                if (!_options.WithoutReadingKinds)
                 {
-                    var (turned, turns) = PlacementRules.TurnedRuns(placed, bjb.Request.Map.Direction);
-                    key = key with { ReadingKinds = true, Turned = turned, Turns = turns, TurnAllowance = biz.ReadingTurnAllowance };
+                    var (turned, turns) = PlacementRules.TurnedRuns(placed, _request.Request.Map.Direction);
+                    key = key with { ReadingKinds = true, Turned = turned, Turns = turns, TurnAllowance = _options.ReadingTurnAllowance };
                 }
             }
 
-            if (!biz.WithoutRouteTerms && leaf.Materialized is { } routed)
+            if (!_options.WithoutRouteTerms && leaf.Materialized is { } routed)
             {
                 var (bends, over, off) = PlacementRules.RouteTerms(routed);
                 key = key with { RouteBends = bends, OverMinimum = over, LabelsOff = off };
             }
 
-            if (biz.WithClearanceEight && leaf.Materialized is { } cleared)
+            if (_options.WithClearanceEight && leaf.Materialized is { } cleared)
             {
                 key = key with { UnderFourteen = PlacementRules.UnderFourteen(cleared) };
             }
@@ -516,7 +513,7 @@ internal static partial class ThirdProfileSearch
         }
 
         /// <summary>The count of complete return assignments, computed once.</summary>
-        private long ReturnFamily => _returnFamily ??= StructuralProducer.ReturnAlternatives(bjb.Request, biz.Profile, !biz.WithoutReturnAround);
+        private long ReturnFamily => _returnFamily ??= StructuralProducer.ReturnAlternatives(_request.Request, _options.Profile, !_options.WithoutReturnAround);
 
         /// <summary>The lexicographic best of a held set via [ChooseReturns], honoring its exhaustion note.</summary>
         private Result ChooseReturns(List<Result> group, bool exhausted = true)

@@ -93,7 +93,7 @@ internal static partial class ThirdProfileSearch
             LeafOutcome leaf, Dyadic? turnScore, int bands)
         {
             // Other profiles get no stage quality and callers receive null.
-            if (biz.Profile != "link-compact-lanes/4") return null;
+            if (_options.Profile != "link-compact-lanes/4") return null;
             var m = leaf.Materialized;
             var classes = new HashSet<((int, int), float, float)>();
             int deepest = 0, containment = 0;
@@ -107,7 +107,7 @@ internal static partial class ThirdProfileSearch
             }
             var envelope = proposal.Envelope;
             (int Ar, int Gap) geometry;
-            if (biz.StageQualityFive && !envelope.Candidate.MultiwayPartitions.IsEmpty
+            if (_options.StageQualityFive && !envelope.Candidate.MultiwayPartitions.IsEmpty
                 && leaf.Validated is { } validated)
                 geometry = GeometryTerms.Of(m, envelope.Candidate, envelope.FoldPlan,
                     envelope.Candidate.SinkArrivals, validated.AuthorizedTransitions);
@@ -125,7 +125,7 @@ internal static partial class ThirdProfileSearch
                 turnScore ?? Dyadic.Zero, bands,
                 slot.D == Convention.DepartureDefault ? 0 : 1)
             { AgainstFlow = arrowheadGap, LinesCompared = !committed,
-              Version = QualityName(biz), SizeArea = _textBox ? DrawnArea(m) : null };
+              Version = QualityName(_options), SizeArea = _textBox ? DrawnArea(m) : null };
             return quality;
         }
 
@@ -135,19 +135,19 @@ internal static partial class ThirdProfileSearch
         /// </summary>
         private (Dictionary<LaneId, HeaderSizing> Sizes, string Reason) HeaderBrackets(INativeSizeSource native, IMeasurementMeter meter)
         {
-            var headered = bjb.Request.Lanes.Where(l => l.HasHeader).ToList();
+            var headered = _request.Request.Lanes.Where(l => l.HasHeader).ToList();
             var sizes = new Dictionary<LaneId, HeaderSizing>();
             // With no headered lanes an empty map and an empty reason are returned.
             if (headered.Count == 0) return (sizes, "");
-            bool vertical = bjb.Request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            bool vertical = _request.Request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
             var thicknessPad = vertical ? Dyadic.FromInteger(12) : Dyadic.FromInteger(8);
-            var inner = bjb.Request.Map.ToPlan(bjb.Sizes.Inner);
+            var inner = _request.Request.Map.ToPlan(_request.Sizes.Inner);
             var cross = Sub(inner.MaxX, inner.MinX);
             var missing = new List<string>();
             var floors = new Dictionary<LaneId, (Dyadic Floor, NativeHeaderReading At)>();
             foreach (var lane in headered)
             {
-                var floor = bix.HeaderBandFloor(lane.Id) ?? Dyadic.Zero;
+                var floor = _context.HeaderBandFloor(lane.Id) ?? Dyadic.Zero;
                 floors[lane.Id] = (floor, Buf(lane.Id, floor, cross));
             }
             foreach (var (laneId, bracket) in floors)
@@ -220,14 +220,14 @@ internal static partial class ThirdProfileSearch
                 // Readings equal to the stored lines and block need no new height.
                 if (r.Item1 == _lines[key] && r.Item2 == _blocks[key]) continue; // stable
                 var fresh = NativeSizeProvider.HeightNeed(
-                    NativeQueries.PresetOf(bix.NodeAuthoring(n.Id).Value.Item1).Value,
+                    NativeQueries.PresetOf(_context.NodeAuthoring(n.Id).Value.Item1).Value,
                     Exact.FromDyadic(r.Item2),
-                    NativeSizeProvider.NeedFloor(bix, n.Id).Item2).Value;
+                    NativeSizeProvider.NeedFloor(_context, n.Id).Item2).Value;
                 // A recomputed height equal to the current one changes nothing.
                 if (fresh == _ad.Sizes.Nodes[n.Id].Height) continue;
                 // A height change whose ratio still holds describes the same grid and is not redone.
                 if (_ratio && RatioHolds(_ad.Sizes.Nodes[n.Id].Height, fresh)) continue;
-                int level = NativeSizeProvider.LevelOf(bix, n.Id, _level);
+                int level = NativeSizeProvider.LevelOf(_context, n.Id, _level);
                 // Counts how often this node was stretched at this level.
                 _rechecks[key] = _rechecks.GetValueOrDefault(key) + 1;
                 // Both the current level and the node's own level get the new need and readings;

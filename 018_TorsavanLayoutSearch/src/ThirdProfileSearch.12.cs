@@ -23,7 +23,7 @@ internal static partial class ThirdProfileSearch
             var needs = _needs;
             // Sorting by height, then area, then id gives a deterministic order. It also makes
             // every class a contiguous run, so cut positions alone describe the classes.
-            var byKind = bjb.SizedNodes.GroupBy(n => n.Kind).OrderBy(g => (int)g.Key)
+            var byKind = _request.SizedNodes.GroupBy(n => n.Kind).OrderBy(g => (int)g.Key)
                 .Select(g => g.Select(n => n.Id)
                     .OrderBy(n => needs[(n, level)].height, DyadicOrder)
                     .ThenBy(n => needs[(n, level)].area, DyadicOrder)
@@ -131,9 +131,9 @@ internal static partial class ThirdProfileSearch
         private long Scale(NodeId n, ShapeKind kind, int level)
         {
             var (height, area) = _needs[(n, level)];
-            var authored = bix.NodeAuthoring(n)!.Value;
+            var authored = _context.NodeAuthoring(n)!.Value;
             var fromSizes = KindRatio.LowerScale(kind,
-                SizeOrigin.IsUserMinimum(bix.NodeSizePolicy(n)), authored.minW, authored.minH);
+                SizeOrigin.IsUserMinimum(_context.NodeSizePolicy(n)), authored.minW, authored.minH);
             // Whichever bound is stronger wins. An authored minimum can raise the scale above what
             // the needs alone require.
             return Math.Max(fromSizes, KindRatio.Least(kind, height, area));
@@ -146,9 +146,9 @@ internal static partial class ThirdProfileSearch
         private List<Dictionary<NodeId, (Dyadic Width, Dyadic Height)>> RatioChain(int level)
         {
             var scale = new Dictionary<NodeId, long>();
-            foreach (var n in bjb.SizedNodes)
+            foreach (var n in _request.SizedNodes)
                 scale[n.Id] = Scale(n.Id, n.Kind, level);
-            var byKind = bjb.SizedNodes.GroupBy(n => n.Kind).OrderBy(g => (int)g.Key).ToList();
+            var byKind = _request.SizedNodes.GroupBy(n => n.Kind).OrderBy(g => (int)g.Key).ToList();
             var kinds = byKind.Select(g => g.Key).ToList();
             // Ordering by scale keeps equal scales adjacent, so a cut can separate them into
             // classes that each share one scale.

@@ -7,7 +7,6 @@ using System.Text.Json;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Candidate;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
@@ -27,8 +26,8 @@ internal static partial class ThirdProfileSearch
         private UnitOutcome? TextNeeds(bool fresh, Func<long, bool> charge, out string why)
         {
             why = "";
-            var scripted = (IContentNeedProvider)bja;
-            foreach (var n in bjb.SizedNodes)
+            var scripted = (IContentNeedProvider)_sizes;
+            foreach (var n in _request.SizedNodes)
             {
                 if (_textBoxes.TryGetValue(n.Id, out _))
                 {
@@ -45,7 +44,7 @@ internal static partial class ThirdProfileSearch
                 {
                     var stop = (UnitOutcome?)null;
                     var stopped = "";
-                    var box = TextBoxSizing.Of(n.Kind, TextBoxSizing.LowerScale(bix, n.Id, n.Kind), scripted.Levels(bix, n.Id), level =>
+                    var box = TextBoxSizing.Of(n.Kind, TextBoxSizing.LowerScale(_context, n.Id, n.Kind), scripted.Levels(_context, n.Id), level =>
                     {
                         var ls = level.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         if (_textNeeds.TryGetValue((n.Id, level), out var cached))
@@ -67,7 +66,7 @@ internal static partial class ThirdProfileSearch
                             stopped = $"before the provider call for node {n.Id.Value} at line level {ls}";
                             return null;
                         }
-                        var got = scripted.Need(bix, n.Id, level);
+                        var got = scripted.Need(_context, n.Id, level);
                         if (got is null)
                         {
                             stop = UnitOutcome.MissingMeasurement;
@@ -104,11 +103,11 @@ internal static partial class ThirdProfileSearch
                 if (!fresh || charge(_tableWork)) return null;
                 return "while the class table of text-box/1 was opened again";
             }
-            var (boxes, scale) = TextBoxSizing.Groups(bjb.SizedNodes, id => _textBoxes[id].Scale);
+            var (boxes, scale) = TextBoxSizing.Groups(_request.SizedNodes, id => _textBoxes[id].Scale);
             // The depth is at least 1 even with no descriptors, so the table always has one layer.
             var depth = 1;
             foreach (var d in Descriptors) depth = Math.Max(depth, d.Level);
-            var work = TextBoxSizing.Work(boxes, depth, bjb.SizedNodes.Length);
+            var work = TextBoxSizing.Work(boxes, depth, _request.SizedNodes.Length);
             // The whole table is charged before any of it is built, so an interrupted build leaves
             // no partial layer behind.
             if (!charge(work)) return "while the class table of text-box/1 was built";
@@ -121,7 +120,7 @@ internal static partial class ThirdProfileSearch
                     var a = TextBoxSizing.At(table, g, L);
                     var scales = TextBoxSizing.ClassScales(boxes, a);
                     var per = new Dictionary<NodeId, (Dyadic, Dyadic)>();
-                    foreach (var n in bjb.SizedNodes)
+                    foreach (var n in _request.SizedNodes)
                     {
                         var (i, j) = scale[n.Id];
                         per[n.Id] = KindRatio.Box(n.Kind, scales[i][j]);
@@ -160,7 +159,7 @@ internal static partial class ThirdProfileSearch
         /// </summary>
         private string? FlowSpanPrecheck(Dyadic d, bool fresh = false)
         {
-            var req = bjb.Request;
+            var req = _request.Request;
             var map = req.Map;
             var analysis = req.Analysis;
             var returns = analysis?.Returns.Select(r => r.Edge).ToHashSet() ?? new HashSet<EdgeId>();
@@ -201,7 +200,7 @@ internal static partial class ThirdProfileSearch
                         var jump = Add(t[u], gap);
                         if (jump > t[v]) t[v] = jump;
                     }
-                    else if (biz.Profile == "link-compact-lanes/4")
+                    else if (_options.Profile == "link-compact-lanes/4")
                     {
                         // On a fresh check, a decision feeding a placement sink does not pull that
                         // sink down.
@@ -277,7 +276,7 @@ internal static partial class ThirdProfileSearch
             }
             // Stage-quality/5 raises no structural floor: its gate is the whole
             // four-coordinate order in the vector grid, so the floor is 0.
-            var floor = biz.StageQualityFive ? 0 : multiwayFloor;
+            var floor = _options.StageQualityFive ? 0 : multiwayFloor;
             if (slot.Attachments.IsEmpty)
             {
                 var loose = LooseTwoSizes.Of(_ad.Sizes);
@@ -351,7 +350,7 @@ internal static partial class ThirdProfileSearch
         {
             _structuralOffered++;
             StructuralStep = null;
-            if (biy.IsCancellationRequested)
+            if (_token.IsCancellationRequested)
             {
                 Latched = true;
                 return ("Interrupted", null);
@@ -370,23 +369,23 @@ internal static partial class ThirdProfileSearch
             do
             {
                 _order++;
-                var budget = new StageBudget(slice - used, biy);
-                proposal = StructuralProducer.Build(_ad, _ctx, slot!, budget, biz.Profile, enableMultiway: true, dispatcher: !biz.WithoutRegionRoles, split: !biz.WithoutRegionSplitAcross, side: !biz.WithoutRegionSideEntry, ladder: !biz.WithoutRegionLadderRoles, laneRows: biz.RegionLanes, poolBound: !biz.WithoutLanePoolBound, assignmentScreen: !biz.WithoutReturnAssignmentScreen, captureHeld: captureHeld, held: held, decisionSide: !biz.WithoutDecisionEntrySide, forcedBends: !biz.WithoutForcedBends, laneSides: !biz.WithoutLaneSides, decisionBends: !biz.WithoutDecisionBends, branchBends: biz.WithBranchBends, spanBound: biz.WithSpanBound, spanBoundShadow: biz.SpanBoundShadow, memo: _solveMemo, mergeArrival: !biz.WithoutMergeArrival, returnAround: !biz.WithoutReturnAround, crossLaneJogs: !biz.WithoutCrossLaneJogs, returnJoin: !biz.WithoutReturnJoin, sharedStretches: !biz.WithoutSharedStretches, sidewaysTail: !biz.WithoutSidewaysTail, forwardAround: !biz.WithoutForwardAround, ordering: honour);
+                var budget = new StageBudget(slice - used, _token);
+                proposal = StructuralProducer.Build(_ad, _ctx, slot!, budget, _options.Profile, enableMultiway: true, dispatcher: !_options.WithoutRegionRoles, split: !_options.WithoutRegionSplitAcross, side: !_options.WithoutRegionSideEntry, ladder: !_options.WithoutRegionLadderRoles, laneRows: _options.RegionLanes, poolBound: !_options.WithoutLanePoolBound, assignmentScreen: !_options.WithoutReturnAssignmentScreen, captureHeld: captureHeld, held: held, decisionSide: !_options.WithoutDecisionEntrySide, forcedBends: !_options.WithoutForcedBends, laneSides: !_options.WithoutLaneSides, decisionBends: !_options.WithoutDecisionBends, branchBends: _options.WithBranchBends, spanBound: _options.WithSpanBound, spanBoundShadow: _options.SpanBoundShadow, memo: _solveMemo, mergeArrival: !_options.WithoutMergeArrival, returnAround: !_options.WithoutReturnAround, crossLaneJogs: !_options.WithoutCrossLaneJogs, returnJoin: !_options.WithoutReturnJoin, sharedStretches: !_options.WithoutSharedStretches, sidewaysTail: !_options.WithoutSidewaysTail, forwardAround: !_options.WithoutForwardAround, ordering: honour);
                 // The spent budget is added before judging, because Judge works on the updated
                 // total.
                 used += budget.Spent;
                 before = group?.Count ?? 0;
                 judged = Judge(stage, index, slot, proposal, budget.Spent, slice, ref used, ref proposals, ref best, group: group);
-            } while (DropOne(proposal, judged.State, group, before, honour) && !biy.IsCancellationRequested && slice - used > 0);
+            } while (DropOne(proposal, judged.State, group, before, honour) && !_token.IsCancellationRequested && slice - used > 0);
             return judged;
         }
 
-        private bool HeldScreen(List<Result>? group, ProposalSlot? slot) => group is not null && slot!.Place == 0 && !biz.WithoutReturnPlaceScreen;
+        private bool HeldScreen(List<Result>? group, ProposalSlot? slot) => group is not null && slot!.Place == 0 && !_options.WithoutReturnPlaceScreen;
 
         private IReadOnlyDictionary<(NodeId, Side), EdgeId>? HeldOf(StructuralProposal? placeZero, ProposalSlot? slot)
         {
             // The held entries are only reused when they came from a proposal for this exact slot.
-            if (biz.WithoutReturnPlaceScreen || placeZero?.HeldAtReturns is not { } held ||
+            if (_options.WithoutReturnPlaceScreen || placeZero?.HeldAtReturns is not { } held ||
                 !placeZero.Slot.Equals(slot))
                 return null;
             return held;

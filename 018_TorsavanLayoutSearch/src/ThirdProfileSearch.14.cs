@@ -9,7 +9,6 @@ using Torsavan.Layout.Measurement;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
@@ -37,7 +36,7 @@ internal static partial class ThirdProfileSearch
 				}
 				// With StageQualityFive the floor drops to zero, which disables the licensed-bend
 				// breach check and lets the floor stop require zero licensed bends.
-				int floor = biz.StageQualityFive ? 0 : multiwayFloor;
+				int floor = _options.StageQualityFive ? 0 : multiwayFloor;
 				var (step, proposal) = ProposeStructural(stage, index, slot, slice, ref used, ref proposals, ref best);
 				built = proposal;
 				if (step == "Interrupted")
@@ -88,7 +87,7 @@ internal static partial class ThirdProfileSearch
 				// interrupted attempts.
 				_structuralOffered++;
 				StructuralStep = null;
-				if (biy.IsCancellationRequested)
+				if (_token.IsCancellationRequested)
 				{
 					Latched = true;
 					return ("Interrupted", null);
@@ -107,19 +106,19 @@ internal static partial class ThirdProfileSearch
 					_order++;
 					// Each build gets a fresh budget of exactly what remains in the slice, and
 					// what it spent is added to used before judging, so Judge sees the charge.
-					var budget = new StageBudget(slice - used, biy);
-					proposal = StructuralProducer.Build(_ad, _ctx, slot, budget, biz.Profile, true,
-						!biz.WithoutRegionRoles, !biz.WithoutRegionSplitAcross, !biz.WithoutRegionSideEntry,
-						!biz.WithoutRegionLadderRoles, biz.RegionLanes, !biz.WithoutLanePoolBound,
-						!biz.WithoutReturnAssignmentScreen, false, null, !biz.WithoutDecisionEntrySide,
-						!biz.WithoutForcedBends, !biz.WithoutLaneSides, !biz.WithoutDecisionBends, biz.WithBranchBends,
-						biz.WithSpanBound, biz.SpanBoundShadow, _solveMemo, !biz.WithoutMergeArrival,
-						!biz.WithoutReturnAround, !biz.WithoutCrossLaneJogs, !biz.WithoutReturnJoin,
-						!biz.WithoutSharedStretches, !biz.WithoutSidewaysTail, !biz.WithoutForwardAround, honoured);
+					var budget = new StageBudget(slice - used, _token);
+					proposal = StructuralProducer.Build(_ad, _ctx, slot, budget, _options.Profile, true,
+						!_options.WithoutRegionRoles, !_options.WithoutRegionSplitAcross, !_options.WithoutRegionSideEntry,
+						!_options.WithoutRegionLadderRoles, _options.RegionLanes, !_options.WithoutLanePoolBound,
+						!_options.WithoutReturnAssignmentScreen, false, null, !_options.WithoutDecisionEntrySide,
+						!_options.WithoutForcedBends, !_options.WithoutLaneSides, !_options.WithoutDecisionBends, _options.WithBranchBends,
+						_options.WithSpanBound, _options.SpanBoundShadow, _solveMemo, !_options.WithoutMergeArrival,
+						!_options.WithoutReturnAround, !_options.WithoutCrossLaneJogs, !_options.WithoutReturnJoin,
+						!_options.WithoutSharedStretches, !_options.WithoutSidewaysTail, !_options.WithoutForwardAround, honoured);
 					used += budget.Spent;
 					judged = Judge(stage, index, slot, proposal, budget.Spent, slice, ref used, ref proposals, ref best, null, 1, null);
 				}
-				while (DropOne(proposal, judged.Item1, null, 0, honoured) && !biy.IsCancellationRequested && slice - used > 0L);
+				while (DropOne(proposal, judged.Item1, null, 0, honoured) && !_token.IsCancellationRequested && slice - used > 0L);
 				return judged;
 			}
 
@@ -179,7 +178,7 @@ internal static partial class ThirdProfileSearch
 				long charged = 0L;
 				var meter = new UnitMeter(units =>
 				{
-					if (biy.IsCancellationRequested)
+					if (_token.IsCancellationRequested)
 					{
 						Latched = true;
 						return false;
@@ -227,28 +226,28 @@ internal static partial class ThirdProfileSearch
 			/// </summary>
 			private (long, string, bool) StructuralDiscovery(long credit)
 			{
-				StructuralAnalysis? analysis = bjb.Request.Analysis;
+				StructuralAnalysis? analysis = _request.Request.Analysis;
 				int returns = analysis == null ? 0 : analysis.Returns.Length;
 				// The returns step costs one unit plus one per natural return; the multiway and
 				// region budgets are drawn only after it is paid.
 				long spent = 1L + returns;
 				if (spent > credit)
 				{
-					return (0L, "DiscoveryInterrupted: the structural discovery needs " + bjw(spent) + " units and the credit holds " + bjw(credit), true);
+					return (0L, "DiscoveryInterrupted: the structural discovery needs " + FormatCount(spent) + " units and the credit holds " + FormatCount(credit), true);
 				}
-				var multiwayBudget = new StageBudget(credit - spent, biy);
-				_multiwayDiscovery = MultiwayDomain.Discover(bjb.Request, multiwayBudget, false);
+				var multiwayBudget = new StageBudget(credit - spent, _token);
+				_multiwayDiscovery = MultiwayDomain.Discover(_request.Request, multiwayBudget, false);
 				if (_multiwayDiscovery == null)
 				{
-					return (spent + multiwayBudget.Spent, "DiscoveryInterrupted: the multiway discovery stopped after " + bjw(multiwayBudget.Spent) + " units of the credit " + bjw(credit - spent), true);
+					return (spent + multiwayBudget.Spent, "DiscoveryInterrupted: the multiway discovery stopped after " + FormatCount(multiwayBudget.Spent) + " units of the credit " + FormatCount(credit - spent), true);
 				}
 				spent += multiwayBudget.Spent;
 				int multiwayFloor = _multiwayDiscovery.Floor;
-				var regionBudget = new StageBudget(credit - spent, biy);
-				_regionDomains = StructuralProducer.RegionDomains(bjb.Request, regionBudget, !biz.WithoutRegionRoles, biz.RegionLanes);
+				var regionBudget = new StageBudget(credit - spent, _token);
+				_regionDomains = StructuralProducer.RegionDomains(_request.Request, regionBudget, !_options.WithoutRegionRoles, _options.RegionLanes);
 				if (_regionDomains is not { } domains)
 				{
-					return (spent + regionBudget.Spent, "DiscoveryInterrupted: the region discovery stopped after " + bjw(regionBudget.Spent) + " units of the credit " + bjw(credit - spent), true);
+					return (spent + regionBudget.Spent, "DiscoveryInterrupted: the region discovery stopped after " + FormatCount(regionBudget.Spent) + " units of the credit " + FormatCount(credit - spent), true);
 				}
 				spent += regionBudget.Spent;
 				// When both multiway decisions and region domains exist, the region cursor is
@@ -262,12 +261,12 @@ internal static partial class ThirdProfileSearch
 				string region = multiwayBoundary
 					? RegionMultiwayBoundary
 					: domains.IsEmpty
-						? bjb.Request.Lanes.Length > 0 && biz.RegionLanes
+						? _request.Request.Lanes.Length > 0 && _options.RegionLanes
 							? "no region cursor position (region-lanes/1: no region step inside a lane)"
 							: "no region cursor position (lane-free requests only in this build)"
-						: "region cursor of " + bjw(domains.Length) + " position(s), domains " + string.Join(",", domains.Select(x => bjw(x)));
-				return (spent, "structural discovery " + bjw(spent) + " (natural returns " + bjw(returns) + ", "
-					+ MultiwayFound(_multiwayDiscovery) + ", multiway floor " + bjw(multiwayFloor) + "; " + region + ")", false);
+						: "region cursor of " + FormatCount(domains.Length) + " position(s), domains " + string.Join(",", domains.Select(x => FormatCount(x)));
+				return (spent, "structural discovery " + FormatCount(spent) + " (natural returns " + FormatCount(returns) + ", "
+					+ MultiwayFound(_multiwayDiscovery) + ", multiway floor " + FormatCount(multiwayFloor) + "; " + region + ")", false);
 			}
 
 			private bool StructuralOffers =>
@@ -286,7 +285,7 @@ internal static partial class ThirdProfileSearch
 					{
 						SizeDescriptor descriptor = Descriptors[index];
 						bool isNew = stage == newStage;
-						if (Latched || biy.IsCancellationRequested)
+						if (Latched || _token.IsCancellationRequested)
 						{
 							Latched = true;
 							Units.Add(new UnitRow(Names[stage], index, descriptor, UnitOutcome.Unreached, 0L, 0L, 0, "cancellation latched before the unit opened"));
@@ -350,7 +349,7 @@ internal static partial class ThirdProfileSearch
 			/// </summary>
 			public (Result?, long, string, bool) StructuralPhase(long credit, Schedule plan)
 			{
-				if (Latched || biy.IsCancellationRequested)
+				if (Latched || _token.IsCancellationRequested)
 				{
 					Latched = true;
 					return (null, 0L, "DiscoveryInterrupted: cancellation latched before the structural discovery", true);
@@ -383,7 +382,7 @@ internal static partial class ThirdProfileSearch
 					(lent, left, lending) = StructuralLend(plan, left, ref best);
 				}
 				string bestLine = best != null
-					? "the best is " + best.StageName + (best.Key.Quality is { } quality ? " (" + quality.ToString() + ")" : "") + ", classes " + bjx(best.Key.Classes)
+					? "the best is " + best.StageName + (best.Key.Quality is { } quality ? " (" + quality.ToString() + ")" : "") + ", classes " + FormatUnits(best.Key.Classes)
 					: "no structural result";
 				// Bookkeeping is subtracted because lent already counts sweep costs; this keeps
 				// discovery + execution + bookkeeping + left equal to the credit.
@@ -391,11 +390,11 @@ internal static partial class ThirdProfileSearch
 				string line = discoveryLine + "; " + StructuralStageLine(8, rowsBefore) + "; " + StructuralStageLine(9, rowsBefore) + "; "
 					+ Names[10] + " and " + Names[11]
 					+ " not run (named boundary: the folded structural stages S2 regions and S4 regions wait for the fold composition contract); first pass "
-					+ bjx(firstPass) + " (" + Names[8] + " " + bjx(firstEight) + " of " + bjx(firstGrant) + ", " + Names[9] + " " + bjx(firstNine)
-					+ "; bookkeeping " + bjx(firstBookkeeping) + ", " + bjx(plan.Proved) + " descriptor count(s) left out on proof); "
-					+ lending + "; execution " + bjx(execution) + ", bookkeeping " + bjx(plan.Bookkeeping) + ", left " + bjx(left) + "; "
-					+ bestLine + "; ledger of the structural credit: discovery " + bjx(discovery) + " + execution " + bjx(execution)
-					+ " + bookkeeping " + bjx(plan.Bookkeeping) + " + left " + bjx(left) + " = " + bjx(credit);
+					+ FormatUnits(firstPass) + " (" + Names[8] + " " + FormatUnits(firstEight) + " of " + FormatUnits(firstGrant) + ", " + Names[9] + " " + FormatUnits(firstNine)
+					+ "; bookkeeping " + FormatUnits(firstBookkeeping) + ", " + FormatUnits(plan.Proved) + " descriptor count(s) left out on proof); "
+					+ lending + "; execution " + FormatUnits(execution) + ", bookkeeping " + FormatUnits(plan.Bookkeeping) + ", left " + FormatUnits(left) + "; "
+					+ bestLine + "; ledger of the structural credit: discovery " + FormatUnits(discovery) + " + execution " + FormatUnits(execution)
+					+ " + bookkeeping " + FormatUnits(plan.Bookkeeping) + " + left " + FormatUnits(left) + " = " + FormatUnits(credit);
 				return (best, discovery + firstPass + lent, line, false);
 			}
 
@@ -405,7 +404,7 @@ internal static partial class ThirdProfileSearch
 				for (int index = 0; index < Descriptors.Count; index++)
 				{
 					SizeDescriptor descriptor = Descriptors[index];
-					if (Latched || biy.IsCancellationRequested)
+					if (Latched || _token.IsCancellationRequested)
 					{
 						Latched = true;
 						Units.Add(new UnitRow(Names[stage], index, descriptor, UnitOutcome.Unreached, 0L, 0L, 0, "cancellation latched before the unit opened"));
@@ -469,7 +468,7 @@ internal static partial class ThirdProfileSearch
 						ended = "no never-started unit is eligible";
 						break;
 					}
-					if (Latched || biy.IsCancellationRequested)
+					if (Latched || _token.IsCancellationRequested)
 					{
 						Latched = true;
 						ended = "cancellation latched";
@@ -478,7 +477,7 @@ internal static partial class ThirdProfileSearch
 					long sweep = eligible.Count + eligible.Sum(stage => LendCost(plan, stage));
 					if (sweep > pool)
 					{
-						ended = "BookkeepingUnfunded: a sweep needs " + bjy(sweep) + " units and the pool holds " + bjy(pool);
+						ended = "BookkeepingUnfunded: a sweep needs " + FormatUnits(sweep) + " units and the pool holds " + FormatUnits(pool);
 						break;
 					}
 					pool -= sweep;
@@ -514,7 +513,7 @@ internal static partial class ThirdProfileSearch
 							UnitRow last = Units[Units.Count - 1];
 							// RunUnit is expected to have appended this unit's row, and the
 							// lending note is added to it.
-							Units[Units.Count - 1] = last with { Detail = last.Detail + "; started by lending with " + bjy(slice) + " units" };
+							Units[Units.Count - 1] = last with { Detail = last.Detail + "; started by lending with " + FormatUnits(slice) + " units" };
 							spent += slice - left;
 							pool += left;
 							if (result != null && (best == null || result.Key.CompareTo(best.Key) < 0))
@@ -527,7 +526,7 @@ internal static partial class ThirdProfileSearch
 					// charged for bookkeeping again and again.
 					if (!any)
 					{
-						ended = "a sweep started no unit (the pool held " + bjy(lent) + ")";
+						ended = "a sweep started no unit (the pool held " + FormatUnits(lent) + ")";
 						break;
 					}
 				}
@@ -546,8 +545,8 @@ internal static partial class ThirdProfileSearch
 						unstarted.Clear();
 					}
 				}
-				string line = "structural lending " + (neverStarted == 0 ? "inactive" : "active") + ": " + bjy(neverStarted)
-					+ " never-started unit(s), " + bjy(started) + " started over " + bjy(sweeps) + " sweep(s), ended: " + ended;
+				string line = "structural lending " + (neverStarted == 0 ? "inactive" : "active") + ": " + FormatUnits(neverStarted)
+					+ " never-started unit(s), " + FormatUnits(started) + " started over " + FormatUnits(sweeps) + " sweep(s), ended: " + ended;
 				return (spent, pool, line);
 			}
 
@@ -557,8 +556,8 @@ internal static partial class ThirdProfileSearch
 				{
 					return (UnitOutcome.Interrupted, used, proposals, best, "the slice ended before region-split-across/1's pass");
 				}
-				var budget = new StageBudget(slice - used, biy);
-				RegionSplitTable? table = StructuralProducer.RegionSplitTables(bjb.Request, budget);
+				var budget = new StageBudget(slice - used, _token);
+				RegionSplitTable? table = StructuralProducer.RegionSplitTables(_request.Request, budget);
 				used += budget.Spent;
 				if (table == null)
 				{
@@ -581,7 +580,7 @@ internal static partial class ThirdProfileSearch
 				{
 					// A row is kept as it is before FirstRole, or when refusal scope is on and the
 					// row has a single rank. Otherwise it gets the two extra positions 4 and 5.
-					if (h < table.FirstRole || !biz.WithoutRegionRefusalScope && !RegionExtends(ranks[h]))
+					if (h < table.FirstRole || !_options.WithoutRegionRefusalScope && !RegionExtends(ranks[h]))
 					{
 						extended[h] = ranks[h];
 					}
@@ -606,7 +605,7 @@ internal static partial class ThirdProfileSearch
 			/// </summary>
 			private bool RegionScope(int held, IReadOnlyList<bool>? seen, int[][] ranks, long slice, ref long used, ref int hold, ref int skip)
 			{
-				if (biz.WithoutRegionRefusalScope)
+				if (_options.WithoutRegionRefusalScope)
 				{
 					return true;
 				}

@@ -22,7 +22,7 @@ internal static partial class ThirdProfileSearch
         private int? RegionLearned(int[] values, int[][] ranks, long slice, ref long used, out bool ended)
         {
             ended = false;
-            if (biz.WithoutRegionLadderRoles || biz.WithoutRegionRefusalScope || _regionLearned.Count == 0)
+            if (_options.WithoutRegionLadderRoles || _options.WithoutRegionRefusalScope || _regionLearned.Count == 0)
             {
                 return null;
             }
@@ -69,7 +69,7 @@ internal static partial class ThirdProfileSearch
         {
             // A seen list of another length cannot be lined up with ranks by index, so nothing is
             // learned.
-            if (biz.WithoutRegionLadderRoles || biz.WithoutRegionRefusalScope || seen.Count != ranks.Length)
+            if (_options.WithoutRegionLadderRoles || _options.WithoutRegionRefusalScope || seen.Count != ranks.Length)
             {
                 return true;
             }
@@ -131,12 +131,12 @@ internal static partial class ThirdProfileSearch
             // Cleared first so a disabled or unfinished read never leaves a screen from an earlier
             // call in place.
             _regionPairs = null!;
-            if (biz.WithoutRegionReturnPairs)
+            if (_options.WithoutRegionReturnPairs)
             {
                 return null;
             }
-            StageBudget budget = new StageBudget(slice - used, biy);
-            RegionPairScreen? screen = StructuralProducer.RegionReturnPairs(bjb.Request, budget, roles);
+            StageBudget budget = new StageBudget(slice - used, _token);
+            RegionPairScreen? screen = StructuralProducer.RegionReturnPairs(_request.Request, budget, roles);
             used += budget.Spent;
             // A screen built for another number of positions cannot be indexed by this unit's
             // values, so it is treated like a read the slice did not finish.
@@ -161,7 +161,7 @@ internal static partial class ThirdProfileSearch
             {
                 return -1;
             }
-            StageBudget budget = new StageBudget(slice - used, biy);
+            StageBudget budget = new StageBudget(slice - used, _token);
             int? refused = screen.Screen(values, budget);
             used += budget.Spent;
             if (refused >= 0)
@@ -187,7 +187,7 @@ internal static partial class ThirdProfileSearch
         /// </summary>
         private void LearnPool(StructuralProposal proposal)
         {
-            if (biz.WithoutLanePoolBound)
+            if (_options.WithoutLanePoolBound)
             {
                 return;
             }
@@ -268,7 +268,7 @@ internal static partial class ThirdProfileSearch
 
         private MultiwayDiscovery? SharedLadder(long slice, ref long used)
         {
-            if (biz.WithoutSharedStretches || !SharedLadderOpen || _structuralDrawn)
+            if (_options.WithoutSharedStretches || !SharedLadderOpen || _structuralDrawn)
             {
                 return null;
             }
@@ -280,8 +280,8 @@ internal static partial class ThirdProfileSearch
                 {
                     return null;
                 }
-                StageBudget budget = new StageBudget(slice - used, biy);
-                MultiwayDiscovery? discovery = MultiwayDomain.Discover(bjb.Request, budget, true);
+                StageBudget budget = new StageBudget(slice - used, _token);
+                MultiwayDiscovery? discovery = MultiwayDomain.Discover(_request.Request, budget, true);
                 used += budget.Spent;
                 if (discovery is null)
                 {
@@ -297,7 +297,7 @@ internal static partial class ThirdProfileSearch
 
         private bool TailLadder(long slice, ref long used)
         {
-            if (biz.WithoutSidewaysTail || !SharedLadderOpen || _structuralDrawn)
+            if (_options.WithoutSidewaysTail || !SharedLadderOpen || _structuralDrawn)
             {
                 return false;
             }
@@ -308,8 +308,8 @@ internal static partial class ThirdProfileSearch
                 {
                     return false;
                 }
-                StageBudget budget = new StageBudget(slice - used, biy);
-                ImmutableArray<NodeId>? tail = StructuralProducer.Tail(bjb.Request, budget);
+                StageBudget budget = new StageBudget(slice - used, _token);
+                ImmutableArray<NodeId>? tail = StructuralProducer.Tail(_request.Request, budget);
                 used += budget.Spent;
                 if (tail is null)
                 {
@@ -338,7 +338,7 @@ internal static partial class ThirdProfileSearch
             ref Result? best)
         {
             // Always tries at least one variant, even when bjc is zero or negative.
-            for (int variant = 0; variant < Math.Max(1, bjc); variant++)
+            for (int variant = 0; variant < Math.Max(1, _arrangements); variant++)
             {
                 var ended = StructuralOne(stage, index, new ProposalSlot(d, gap, spacing, variant, 0) { Tail = tail }, 0,
                     slice, ref used, ref proposals, ref best);
@@ -374,8 +374,8 @@ internal static partial class ThirdProfileSearch
 
         private bool JoinLadder()
         {
-            return !biz.WithoutReturnJoin
-                && bjb.Request.Analysis is StructuralAnalysis analysis
+            return !_options.WithoutReturnJoin
+                && _request.Request.Analysis is StructuralAnalysis analysis
                 && !analysis.Returns.IsEmpty
                 && SharedLadderOpen
                 && !_structuralDrawn;
@@ -392,7 +392,7 @@ internal static partial class ThirdProfileSearch
             ref int proposals,
             ref Result? best)
         {
-            for (int variant = 0; variant < Math.Max(1, bjc); variant++)
+            for (int variant = 0; variant < Math.Max(1, _arrangements); variant++)
             {
                 var ended = StructuralOne(stage, index, new ProposalSlot(d, gap, spacing, variant, 0) { JoinAny = true }, 0,
                     slice, ref used, ref proposals, ref best);
@@ -411,7 +411,7 @@ internal static partial class ThirdProfileSearch
 
         private int? AroundLadder(long slice, ref long used)
         {
-            if (biz.WithoutForwardAround || !SharedLadderOpen || _structuralDrawn)
+            if (_options.WithoutForwardAround || !SharedLadderOpen || _structuralDrawn)
             {
                 return null;
             }
@@ -421,8 +421,8 @@ internal static partial class ThirdProfileSearch
                 {
                     return null;
                 }
-                StageBudget budget = new StageBudget(slice - used, biy);
-                int? count = StructuralProducer.AroundCandidateCount(bjb.Request, budget);
+                StageBudget budget = new StageBudget(slice - used, _token);
+                int? count = StructuralProducer.AroundCandidateCount(_request.Request, budget);
                 used += budget.Spent;
                 if (count is null)
                 {
@@ -447,7 +447,7 @@ internal static partial class ThirdProfileSearch
             ref int proposals,
             ref Result? best)
         {
-            for (int variant = 0; variant < Math.Max(1, bjc); variant++)
+            for (int variant = 0; variant < Math.Max(1, _arrangements); variant++)
             {
                 var ended = StructuralOne(stage, index, new ProposalSlot(d, gap, spacing, variant, 0) { Around = around }, 0,
                     slice, ref used, ref proposals, ref best);
@@ -478,7 +478,7 @@ internal static partial class ThirdProfileSearch
             OrdinalVector attachments = default;
             OrdinalVector bandOrder = default;
             bool unfunded = false;
-            StageBudget budget = new StageBudget(slice - used, biy);
+            StageBudget budget = new StageBudget(slice - used, _token);
             bool found = scene.TryFirstSlot(budget, ref attachments, ref bandOrder, ref unfunded);
             used += budget.Spent;
             if (unfunded)
@@ -509,7 +509,7 @@ internal static partial class ThirdProfileSearch
                             + " ended at " + slot;
                         return ended;
                     }
-                    budget = new StageBudget(slice - used, biy);
+                    budget = new StageBudget(slice - used, _token);
                     // Continues from the slot just built rather than from the working vectors,
                     // which TryNextSlot overwrites.
                     found = scene.TryNextSlot(slot.Attachments, slot.BandOrder, budget, ref attachments, ref bandOrder,
@@ -539,7 +539,7 @@ internal static partial class ThirdProfileSearch
         {
             // Latching cancellation here makes this message and later ones read "cancelled"
             // instead of "the slice ended".
-            if (biy.IsCancellationRequested)
+            if (_token.IsCancellationRequested)
             {
                 Latched = true;
             }

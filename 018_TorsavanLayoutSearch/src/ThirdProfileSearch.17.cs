@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Measurement;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;

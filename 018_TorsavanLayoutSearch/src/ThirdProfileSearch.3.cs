@@ -11,7 +11,6 @@ using System.Threading;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
@@ -428,6 +427,7 @@ internal static partial class ThirdProfileSearch
         private StructuralOptions _options;
         private ISizeProvider _sizes;
         private AdaptedRequest _request;
+        private readonly int _arrangements;
         private int _unitIndex;
         public readonly List<ProposalRow> Rows;
         public readonly List<UnitRow> Units;

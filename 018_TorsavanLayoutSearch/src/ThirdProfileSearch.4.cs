@@ -11,12 +11,12 @@ namespace Torsavan.Layout.Search;
 internal static partial class ThirdProfileSearch {
     private sealed partial class Run {
         public Run(AdmittedContext context, CancellationToken token, StructuralOptions opt, ISizeProvider provider, AdaptedRequest adapted, int arrangements) {
-            bix = context;
-            biy = token;
-            biz = opt;
-            bja = provider;
-            bjb = adapted;
-            bjc = arrangements;
+            _context = context;
+            _token = token;
+            _options = opt;
+            _sizes = provider;
+            _request = adapted;
+            _arrangements = arrangements;
             Rows = new();
             Units = new();
             _needs = new();
@@ -26,14 +26,14 @@ internal static partial class ThirdProfileSearch {
             _brackets = new();
             _blocks = new();
             _rechecks = new();
-            _ratio = biz.Profile == "link-compact-lanes/4";
-            _textBox = biz.Profile == "link-compact-lanes/4" && biz.NodeSizing != null;
+            _ratio = _options.Profile == "link-compact-lanes/4";
+            _textBox = _options.Profile == "link-compact-lanes/4" && _options.NodeSizing != null;
             _textNeeds = new();
             _textBoxes = new();
             _tableWork = -1;
             _chainAreas = new();
             LabelWidths = new();
-            _solveMemo = new SideSolveMemo { ProbesOff = biz.WithoutProbeMemo, Bank = biz.Bank ?? new WorkBank() };
+            _solveMemo = new SideSolveMemo { ProbesOff = _options.WithoutProbeMemo, Bank = _options.Bank ?? new WorkBank() };
             _chains = new();
             _assignments = new();
             Clock = Stopwatch.StartNew();
@@ -62,7 +62,7 @@ internal static partial class ThirdProfileSearch {
             BoundRows = new();
             ClosedByFloor = new();
             _nogoods = new();
-            _routerOn = biz.Router.Mode != default;
+            _routerOn = _options.Router.Mode != default;
             _tally = new RouterRunSummary();
             _groupNotes = new(ReferenceEqualityComparer.Instance);
             Diagnostic = new();
@@ -72,7 +72,7 @@ internal static partial class ThirdProfileSearch {
         }
 
         private AdaptedRequest Controlled(AdaptedRequest a)
-            => biz.WithoutOffCentreLanes ? a with { CentredLanesOnly = true } : a;
+            => _options.WithoutOffCentreLanes ? a with { CentredLanesOnly = true } : a;
 
         private bool SpaceOverflowLicensed(ref long remaining) {
             var steps = 0L;
@@ -91,18 +91,18 @@ internal static partial class ThirdProfileSearch {
 
         private StageQuality FoldedFloor(int stage) {
             var kinds = new HashSet<int>();
-            foreach (var node in bjb.SizedNodes) {
+            foreach (var node in _request.SizedNodes) {
                 kinds.Add((int)node.Kind);
             }
             // The need terms count only when the provider supplies content needs; a need for every
             // sized node then gives, for example, 1 and 12 for twelve nodes.
-            var needs = bja is IContentNeedProvider ? 1 : 0;
-            return new StageQuality(0, biz.WithClassFloors ? ClassFloor : kinds.Count, needs, needs * bjb.SizedNodes.Length,
-                Dyadic.Zero, 2, Base(stage) == 2 ? 0 : 1) { AgainstFlow = AgainstFlowFloor, Version = QualityName(biz) };
+            var needs = _sizes is IContentNeedProvider ? 1 : 0;
+            return new StageQuality(0, _options.WithClassFloors ? ClassFloor : kinds.Count, needs, needs * _request.SizedNodes.Length,
+                Dyadic.Zero, 2, Base(stage) == 2 ? 0 : 1) { AgainstFlow = AgainstFlowFloor, Version = QualityName(_options) };
         }
 
         private int AgainstFlowFloor
-            => _afPremiseBroken ? 0 : _returnCount ??= bjb.Request.Analysis?.Returns.Length ?? 0;
+            => _afPremiseBroken ? 0 : _returnCount ??= _request.Request.Analysis?.Returns.Length ?? 0;
 
         private bool DeclaredStageStopReached(Result incumbent, int stage, int reachableFrom, Schedule plan) {
             // The stop needs a zero-crossing incumbent; a null incumbent or null key falls through
@@ -112,7 +112,7 @@ internal static partial class ThirdProfileSearch {
             }
             // Outside the compact-lanes profile the first zero-crossing result ends the stage,
             // with no quality floor.
-            if (biz.Profile != "link-compact-lanes/4") {
+            if (_options.Profile != "link-compact-lanes/4") {
                 return true;
             }
             if (!AtClassFloor(incumbent)) {
@@ -143,21 +143,21 @@ internal static partial class ThirdProfileSearch {
 
         private StageQuality UnfoldedFloor(int stage) {
             var kinds = new HashSet<int>();
-            foreach (var node in bjb.SizedNodes) {
+            foreach (var node in _request.SizedNodes) {
                 kinds.Add((int)node.Kind);
             }
-            var classes = biz.WithClassFloors ? ClassFloor : kinds.Count;
+            var classes = _options.WithClassFloors ? ClassFloor : kinds.Count;
             if (Base(stage) == 0) {
-                return new StageQuality(0, classes, 0, 0, Dyadic.Zero, 1, 0) { AgainstFlow = AgainstFlowFloor, LinesCompared = false, Version = QualityName(biz) };
+                return new StageQuality(0, classes, 0, 0, Dyadic.Zero, 1, 0) { AgainstFlow = AgainstFlowFloor, LinesCompared = false, Version = QualityName(_options) };
             }
-            var needs = bja is IContentNeedProvider ? 1 : 0;
-            return new StageQuality(0, classes, needs, needs * bjb.SizedNodes.Length, Dyadic.Zero, 1, 1) { AgainstFlow = AgainstFlowFloor, Version = QualityName(biz) };
+            var needs = _sizes is IContentNeedProvider ? 1 : 0;
+            return new StageQuality(0, classes, needs, needs * _request.SizedNodes.Length, Dyadic.Zero, 1, 1) { AgainstFlow = AgainstFlowFloor, Version = QualityName(_options) };
         }
 
         private bool UnitStops(int stage, Result best) {
             // Only unit stages (base 0 or 1) of the compact-lanes profile must meet the floor; any
             // other stop is accepted as is.
-            if (biz.Profile != "link-compact-lanes/4" || Base(stage) is not (0 or 1)) {
+            if (_options.Profile != "link-compact-lanes/4" || Base(stage) is not (0 or 1)) {
                 return true;
             }
             var atFloor = AtFloor(best);
@@ -173,7 +173,7 @@ internal static partial class ThirdProfileSearch {
                && best.Key.Bends == 0 && best.Key.Joins == 0 && best.Key.OffsetSpines == 0 && best.Key.Around == 0 && best.Key.Runs == 0;
 
         private bool StopsAt(int stage, Result best, ProposalSlot group, bool placing, RowReach reach) {
-            var unitStage = biz.Profile == "link-compact-lanes/4" && Base(stage) is 0 or 1;
+            var unitStage = _options.Profile == "link-compact-lanes/4" && Base(stage) is 0 or 1;
             // With no row reach the best result counts as judged; with one, it is judged only if
             // its rows lie below the reached rows.
             var judged = best != null && (reach?.JudgedBelow(best.Key.Slot.Rows) ?? true);
@@ -223,14 +223,14 @@ internal static partial class ThirdProfileSearch {
         }
 
         public int ClassFloor
-            => _classFloor ??= bjb.SizedNodes.Select(n => ClassUnit(n.Kind)).Distinct().Count();
+            => _classFloor ??= _request.SizedNodes.Select(n => ClassUnit(n.Kind)).Distinct().Count();
 
         private (int, int) ClassUnit(ShapeKind kind)
             => _textBox ? TextBoxSizing.GroupOf(kind, null) : ((int)kind, 0);
 
         private bool AtClassFloor(Result r)
             => r.Key.Bends == 0 && r.Key.Joins == 0 && r.Key.OffsetSpines == 0 && r.Key.Around == 0 && r.Key.Runs == 0
-               && (biz.Profile != "link-compact-lanes/4" || r.Key.Classes <= ClassFloor);
+               && (_options.Profile != "link-compact-lanes/4" || r.Key.Classes <= ClassFloor);
 
         public bool Closes(Result r) => r?.Key is { Crossings: 0 } && AtClassFloor(r);
 
@@ -238,7 +238,7 @@ internal static partial class ThirdProfileSearch {
             if (!Closes(r)) {
                 return false;
             }
-            if (biz.Profile != "link-compact-lanes/4" || r.Key.Quality is null) {
+            if (_options.Profile != "link-compact-lanes/4" || r.Key.Quality is null) {
                 return true;
             }
             var stage = Array.IndexOf(Names, r.StageName);
@@ -251,10 +251,10 @@ internal static partial class ThirdProfileSearch {
         }
 
         private string ClosedDetail(int stage) {
-            if (biz.Profile != "link-compact-lanes/4" || !Folded(stage) && !IsLane(stage)) {
+            if (_options.Profile != "link-compact-lanes/4" || !Folded(stage) && !IsLane(stage)) {
                 return "after the stage's first zero-crossing result";
             }
-            return QualityName(biz) + ": the incumbent meets the folded stage's floor, so no reachable unit can improve the total key";
+            return QualityName(_options) + ": the incumbent meets the folded stage's floor, so no reachable unit can improve the total key";
         }
 
         private static int ClassOf(int stage) => Base(stage) switch {
@@ -283,7 +283,7 @@ internal static partial class ThirdProfileSearch {
                 var descriptor = Descriptors[j];
                 if (_chains.TryGetValue(descriptor.Level, out var chain) && descriptor.Split < chain.Count
                     && !plan.Keys.ContainsKey((descriptor.Level, descriptor.Split))) {
-                    work += bjb.SizedNodes.Length;
+                    work += _request.SizedNodes.Length;
                 }
             }
             // When the budget cannot pay for the proof, the unreduced count is returned, so the
@@ -333,13 +333,13 @@ internal static partial class ThirdProfileSearch {
 
         private int? AssignmentClasses(int j) {
             var descriptor = Descriptors[j];
-            if (bja is not ISyntheticSizeProvider || !_ratio || !_chains.TryGetValue(descriptor.Level, out var chain) || descriptor.Split >= chain.Count) {
+            if (_sizes is not ISyntheticSizeProvider || !_ratio || !_chains.TryGetValue(descriptor.Level, out var chain) || descriptor.Split >= chain.Count) {
                 return null;
             }
             // A class is the shape group together with both need values, so two same-kind nodes
             // with different needs count as two.
             var units = new HashSet<((int, int), Dyadic, Dyadic)>();
-            foreach (var node in bjb.SizedNodes) {
+            foreach (var node in _request.SizedNodes) {
                 if (chain[descriptor.Split].TryGetValue(node.Id, out var need)) {
                     units.Add((ClassUnit(node.Kind), need.Item1, need.Item2));
                 }
@@ -366,7 +366,7 @@ internal static partial class ThirdProfileSearch {
         private string DominationTerm(Result inc, int stage, int j) {
             // Domination applies only to new stages of the compact-lanes profile when the
             // incumbent has zero crossings and no bends, joins, offset spines, around or runs.
-            if (inc?.Key is not { Crossings: 0 } key || biz.Profile != "link-compact-lanes/4" || !IsNew(stage)) {
+            if (inc?.Key is not { Crossings: 0 } key || _options.Profile != "link-compact-lanes/4" || !IsNew(stage)) {
                 return null;
             }
             if (key.Bends != 0 || key.Joins != 0 || key.OffsetSpines != 0 || key.Around != 0 || key.Runs != 0) {

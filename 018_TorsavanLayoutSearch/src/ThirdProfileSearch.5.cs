@@ -5,11 +5,9 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Torsavan.Layout.Candidate;
-using Torsavan.Layout.Consumers;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Measurement;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
@@ -28,7 +26,7 @@ internal static partial class ThirdProfileSearch
                 "phase N " + why + "; its new-family scope is unsearched, and no offer or unit count is claimed for it";
             // A cancellation seen here is latched, so every later phase and unit also stops
             // without opening.
-            if (Latched || _cancel.IsCancellationRequested)
+            if (Latched || _token.IsCancellationRequested)
             {
                 Latched = true;
                 return (incumbent, 0, Unsearched("not started: cancellation latched"),
@@ -55,15 +53,15 @@ internal static partial class ThirdProfileSearch
 
             // Discovery runs under its own budget capped at the whole transfer; what it spends is
             // charged even when it ends without offers.
-            var prepass = new StageBudget(transfer, _cancel);
+            var prepass = new StageBudget(transfer, _token);
             var offers = StructuralProducer.DiscoverNewFamilies(_request!, _context!, prepass);
             var discoveryCharge = prepass.Spent;
             if (offers is null)
             {
-                if (_cancel.IsCancellationRequested)
+                if (_token.IsCancellationRequested)
                     Latched = true;
                 return (incumbent, discoveryCharge, Unsearched("discovery ended after " + Plural(discoveryCharge)
-                        + " units (" + (_cancel.IsCancellationRequested ? "cancellation" : "the transferred "
+                        + " units (" + (_token.IsCancellationRequested ? "cancellation" : "the transferred "
                         + Plural(transfer) + " ended") + ")"), new List<(int, string)>(), true);
             }
 
@@ -245,7 +243,7 @@ internal static partial class ThirdProfileSearch
             for (int j = 0; j < Descriptors!.Count; j++)
             {
                 var desc = Descriptors[j];
-                if (Latched || _cancel.IsCancellationRequested)
+                if (Latched || _token.IsCancellationRequested)
                 {
                     Latched = true;
                     Units!.Add(new UnitRow(Names[stage], j, desc, UnitOutcome.Unreached, 0, 0, 0,
@@ -302,7 +300,7 @@ internal static partial class ThirdProfileSearch
                     reason = "no never-started unit is eligible";
                     break;
                 }
-                if (Latched || _cancel.IsCancellationRequested)
+                if (Latched || _token.IsCancellationRequested)
                 {
                     Latched = true;
                     reason = "cancellation latched";
@@ -431,7 +429,7 @@ internal static partial class ThirdProfileSearch
                     Units!.Add(new UnitRow(Names[stage], j, desc, hold, 0, 0, 0, holdDetail));
                     continue;
                 }
-                if (Latched || _cancel.IsCancellationRequested)
+                if (Latched || _token.IsCancellationRequested)
                 {
                     Latched = true;
                     Units!.Add(new UnitRow(Names[stage], j, desc, UnitOutcome.Unreached, 0, 0, 0,

@@ -1,16 +1,11 @@
 using System.Collections.Immutable;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Measurement;
-using Torsavan.Layout.Model.Abstractions;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Model.Specializations;
-using Torsavan.Layout.Layout;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
-using Torsavan.Layout.Probes;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Evaluation;
-using Torsavan.Layout.Trace;
 using Torsavan.Layout.Validation;
 using System.Numerics;
 using System.Text.Json;
@@ -24,7 +19,7 @@ internal static partial class ThirdProfileSearch
     /// </summary>
     private sealed partial class Run
     {
-        public bool Conserving => biz.Profile == "link-compact-lanes/4" && biz.WorkSchedule != "work-slices/1" && biz.ConservingSlices;
+        public bool Conserving => _options.Profile == "link-compact-lanes/4" && _options.WorkSchedule != "work-slices/1" && _options.ConservingSlices;
 
         /// <summary>The slice a unit is offered: half of what remains when
         /// conserving, otherwise one unit's share of it.</summary>
@@ -61,7 +56,7 @@ internal static partial class ThirdProfileSearch
                 long slice;
                 // Once cancellation is seen the latch stays set, so every later unit in either
                 // lane is recorded as unreached without being run.
-                if (Latched || biy.IsCancellationRequested)
+                if (Latched || _token.IsCancellationRequested)
                 {
                     Latched = true;
                     Units.Add(new UnitRow(Names[stageIndex], index, descriptor, UnitOutcome.Unreached, 0, 0, 0, "cancellation latched before the unit opened"));
@@ -148,7 +143,7 @@ internal static partial class ThirdProfileSearch
                     }
                 var stages = CanonicalStages.Where(s => plan.Unstarted.TryGetValue(s, out var waiting) && waiting.Count > 0).ToList();
                 if (stages.Count == 0) { ended = "no never-started unit is eligible"; break; }
-                if (Latched || biy.IsCancellationRequested) { Latched = true; ended = "cancellation latched"; break; }
+                if (Latched || _token.IsCancellationRequested) { Latched = true; ended = "cancellation latched"; break; }
                 // One unit per eligible stage plus one per never-started unit; for example two
                 // stages holding 3 and 1 waiting units need 2 + 4 = 6.
                 long need = stages.Count + stages.Sum(s => (long)plan.Unstarted[s].Count);
@@ -184,7 +179,7 @@ internal static partial class ThirdProfileSearch
                         plan.Deferred.Remove((stage, index));
                         started = true; lent++;
                         long left = amount;
-                        var result = RunUnit(stage, index, Descriptors[index], bji(stage), amount, eligible: 1, ref left, plan);
+                        var result = RunUnit(stage, index, Descriptors[index], DOf(stage), amount, eligible: 1, ref left, plan);
                         // This relies on RunUnit having appended the row for this unit last.
                         Units[^1] = Units[^1] with { Detail = Units[^1].Detail + "; started by lending with " + amount + " units" };
                         spent += amount - left; pool += left;
@@ -230,7 +225,7 @@ internal static partial class ThirdProfileSearch
             int replayed = 0, finished = 0;
             long used = WorkSlices.Replay(credit, cuts.Select(i => Units[i].Slice).ToList(), k =>
             {
-                if (Latched || biy.IsCancellationRequested) { Latched = true; return false; }
+                if (Latched || _token.IsCancellationRequested) { Latched = true; return false; }
                 var cut = Units[cuts[k]];
                 var stageIndex = Array.IndexOf(Names, cut.Stage);
                 // Only stage indexes below 8 are tested for domination; for others the incumbent
@@ -266,7 +261,7 @@ internal static partial class ThirdProfileSearch
                 Units[index] = first with
                 {
                     Spent = cut.Spent + spent, Proposals = cut.Proposals + orderings,
-                    Detail = first.Detail + "; conserving-slices/1: run again on " + bjj(slice) + " units after a slice of " + bjj(cut.Slice) + " cut it (" + cut.Detail + ")",
+                    Detail = first.Detail + "; conserving-slices/1: run again on " + FormatUnits(slice) + " units after a slice of " + FormatUnits(cut.Slice) + " cut it (" + cut.Detail + ")",
                 };
                 replayed++;
                 // A replay that was cut again still counts as replayed but not as finished.
@@ -274,7 +269,7 @@ internal static partial class ThirdProfileSearch
                 if (result is not null && (best is null || result.Key.CompareTo(best.Key) < 0)) best = result;
                 return slice - reported;
             });
-            string coverage = "conserving-slices/1 replay on " + bjj(credit) + " units left above the sealing reserve: " + bjj(cuts.Count) + " cut unit(s), " + bjj(replayed) + " run again, " + bjj(finished) + " of them to their end, " + bjj(used) + " units spent";
+            string coverage = "conserving-slices/1 replay on " + FormatUnits(credit) + " units left above the sealing reserve: " + FormatUnits(cuts.Count) + " cut unit(s), " + FormatUnits(replayed) + " run again, " + FormatUnits(finished) + " of them to their end, " + FormatUnits(used) + " units spent";
             return (best, used, coverage);
         }
     }

@@ -83,9 +83,9 @@ internal static partial class ThirdProfileSearch
                         return Stopped(reason);
                     }
                 }
-                else if (_provider is ISyntheticSizeProvider synthetic)
+                else if (_sizes is ISyntheticSizeProvider synthetic)
                 {
-                    foreach (NodeSpec node in _adapted.SizedNodes)
+                    foreach (NodeSpec node in _request.SizedNodes)
                     {
                         // A need that is already cached makes no new provider call. When
                         // materializing, it is still charged ProviderCallUnits so the cost matches
@@ -103,7 +103,7 @@ internal static partial class ThirdProfileSearch
                             return Stopped("before the provider call for node " + node.Id.Value);
                         }
                         (Dyadic, Dyadic)? need;
-                        if (_provider is IContentNeedProvider content)
+                        if (_sizes is IContentNeedProvider content)
                         {
                             ScriptedNeed? scripted = content.Need(_context, node.Id, desc.Level);
                             // A content provider may return no scripted need. Lines are stored
@@ -116,7 +116,7 @@ internal static partial class ThirdProfileSearch
                         }
                         else
                         {
-                            need = synthetic.Need(_adapted, node.Id, desc.Level);
+                            need = synthetic.Need(_request, node.Id, desc.Level);
                         }
                         if (!need.HasValue)
                         {
@@ -129,10 +129,10 @@ internal static partial class ThirdProfileSearch
                 }
                 else
                 {
-                    INativeSizeSource source = (INativeSizeSource)_provider;
+                    INativeSizeSource source = (INativeSizeSource)_sizes;
                     UnitMeter meter = new UnitMeter(Charge);
                     List<NodeId> missing = new List<NodeId>();
-                    foreach (NodeSpec node in _adapted.SizedNodes)
+                    foreach (NodeSpec node in _request.SizedNodes)
                     {
                         // Several requested levels can map to one native level. Needs are cached
                         // under the native level and copied to desc.Level, so the source is asked
@@ -166,7 +166,7 @@ internal static partial class ThirdProfileSearch
                                 // The meter charges inside the query and throws Ended once the
                                 // budget runs out. Nothing is cached for that node, so the query
                                 // runs again on the next visit.
-                                answer = source.Need(_context, _adapted, node.Id, level, meter);
+                                answer = source.Need(_context, _request, node.Id, level, meter);
                             }
                             catch (UnitMeter.Ended)
                             {
@@ -211,7 +211,7 @@ internal static partial class ThirdProfileSearch
                     // Building the chain is charged as the square of the sized node count, with at
                     // least 1 unit. For example, 12 nodes cost 144 units, and zero nodes still
                     // cost 1.
-                    long cells = (long)_adapted.SizedNodes.Length * _adapted.SizedNodes.Length;
+                    long cells = (long)_request.SizedNodes.Length * _request.SizedNodes.Length;
                     if (!Charge(Math.Max(1L, cells)))
                     {
                         return Stopped("while the chain at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " was built");
@@ -222,7 +222,7 @@ internal static partial class ThirdProfileSearch
                 }
                 else if (materialize)
                 {
-                    if (!Charge(Math.Max(1L, (long)_adapted.SizedNodes.Length * _adapted.SizedNodes.Length)))
+                    if (!Charge(Math.Max(1L, (long)_request.SizedNodes.Length * _request.SizedNodes.Length)))
                     {
                         return Stopped("while the chain at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " was opened again");
                     }
@@ -267,7 +267,7 @@ internal static partial class ThirdProfileSearch
                         return (UnitOutcome.PrecheckPruned, used, 0, null, "grid-carry/1: every proposal of this unit was refused at the request's own size for a reason the scale does not change");
                     }
                 }
-                if (_provider is ISyntheticSizeProvider && _ratio)
+                if (_sizes is ISyntheticSizeProvider && _ratio)
                 {
                     // The admission and adaptation for each assignment are cached by key. A null
                     // entry means it was refused, so later visits reuse that refusal without
@@ -279,10 +279,10 @@ internal static partial class ThirdProfileSearch
                         {
                             // This assumes every text record has a matching sized node. First
                             // throws if one is missing.
-                            NodeId nodeId = _adapted.SizedNodes.First((NodeSpec n) => string.Equals(n.Id.Value, record.Id, StringComparison.Ordinal)).Id;
+                            NodeId nodeId = _request.SizedNodes.First((NodeSpec n) => string.Equals(n.Id.Value, record.Id, StringComparison.Ordinal)).Id;
                             if (_textBox)
                             {
-                                sizings[nodeId] = TextSizing(nodeId, _adapted.KindOf(nodeId), assignment[nodeId]);
+                                sizings[nodeId] = TextSizing(nodeId, _request.KindOf(nodeId), assignment[nodeId]);
                                 continue;
                             }
                             var (needWidth, needHeight) = _needs[(nodeId, desc.Level)];
@@ -298,15 +298,15 @@ internal static partial class ThirdProfileSearch
                         }
                         // Adaptation may spend only what is left of the slice. Its spending is
                         // added to used whether it succeeds or fails.
-                        StageBudget budget = new StageBudget(slice - used, _cancel);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_solver), budget);
+                        StageBudget budget = new StageBudget(slice - used, _token);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         // When the budget runs out, nothing is cached for this key, so the
                         // adaptation runs again on the next visit. If a cancel was requested,
                         // Latched is set so later units stop as well.
                         if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
                         {
-                            if (_cancel.IsCancellationRequested)
+                            if (_token.IsCancellationRequested)
                             {
                                 Latched = true;
                             }
@@ -337,11 +337,11 @@ internal static partial class ThirdProfileSearch
                     _ctx = admitted.Value.Item1;
                     _ad = Controlled(admitted.Value.Item2);
                 }
-                else if (_provider is ISyntheticSizeProvider)
+                else if (_sizes is ISyntheticSizeProvider)
                 {
                     foreach (var (nodeId, (width, height)) in assignment)
                     {
-                        var admittedSize = _adapted.Sizes.Nodes[nodeId];
+                        var admittedSize = _request.Sizes.Nodes[nodeId];
                         // Without ratio sizing, the assignment has to match the admitted sizes
                         // exactly, since no new context is built for it.
                         if (admittedSize.Width != width || admittedSize.Height != height)
@@ -350,7 +350,7 @@ internal static partial class ThirdProfileSearch
                         }
                     }
                     _ctx = _context;
-                    _ad = Controlled(_adapted);
+                    _ad = Controlled(_request);
                 }
                 else
                 {
@@ -360,7 +360,7 @@ internal static partial class ThirdProfileSearch
                     {
                         try
                         {
-                            var (sizes, detail) = HeaderBrackets((INativeSizeSource)_provider, new UnitMeter(Charge));
+                            var (sizes, detail) = HeaderBrackets((INativeSizeSource)_sizes, new UnitMeter(Charge));
                             if (sizes == null)
                             {
                                 return (UnitOutcome.MissingMeasurement, used, 0, null, detail);
@@ -380,12 +380,12 @@ internal static partial class ThirdProfileSearch
                             _assigned[assignmentKey] = null;
                             return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment is not admitted: " + outcome.ToString());
                         }
-                        StageBudget budget = new StageBudget(slice - used, _cancel);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_solver), budget);
+                        StageBudget budget = new StageBudget(slice - used, _token);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
                         {
-                            if (_cancel.IsCancellationRequested)
+                            if (_token.IsCancellationRequested)
                             {
                                 Latched = true;
                             }
@@ -430,7 +430,7 @@ internal static partial class ThirdProfileSearch
                 }
                 // The precheck is charged one unit per edge and node plus one. For example, 10
                 // edges and 6 nodes cost 17 units.
-                if (!Charge(_adapted.Request.Edges.Length + _adapted.Request.Nodes.Length + 1))
+                if (!Charge(_request.Request.Edges.Length + _request.Request.Nodes.Length + 1))
                 {
                     return Stopped("in the flow-span precheck");
                 }
@@ -439,16 +439,16 @@ internal static partial class ThirdProfileSearch
                 {
                     return (UnitOutcome.PrecheckPruned, used, 0, null, spanReason);
                 }
-                if (_solver.Profile == "link-compact-lanes/4" && !_solver.WithoutLooseClearanceScreen && _ad.Sizes.Loose is LooseScene loose)
+                if (_options.Profile == "link-compact-lanes/4" && !_options.WithoutLooseClearanceScreen && _ad.Sizes.Loose is LooseScene loose)
                 {
-                    StageBudget looseBudget = new StageBudget(slice - used, _cancel);
+                    StageBudget looseBudget = new StageBudget(slice - used, _token);
                     string? clearance = loose.LabelClearanceShort(d, looseBudget, "the unfolded unit ends before any proposal is built", ref cancelled);
                     used += looseBudget.Spent;
                     // The cancelled flag is set by the screen through ref when its budget or the
                     // cancel token ends the screen.
                     if (cancelled)
                     {
-                        if (_cancel.IsCancellationRequested)
+                        if (_token.IsCancellationRequested)
                         {
                             Latched = true;
                         }

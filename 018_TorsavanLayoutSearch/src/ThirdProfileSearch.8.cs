@@ -4,7 +4,6 @@ using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Measurement;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
@@ -29,7 +28,7 @@ internal static partial class ThirdProfileSearch {
             if (_foldBlocked is null && !_foldCertified) {
                 // Each step gets a fresh budget over what is left of the slice, and AdvanceSpent
                 // charges it afterwards, so every step sees only the remainder.
-                var certBudget = new StageBudget(slice - used, biy);
+                var certBudget = new StageBudget(slice - used, _token);
                 var (certMessage, certEnd) =
                     FoldUnit.DoesNotFitFolded(_ad, _ctx, certBudget);
                 AdvanceSpent(certBudget);
@@ -64,12 +63,12 @@ internal static partial class ThirdProfileSearch {
 
             // The span screen is on only for the link-compact-lanes/4 profile, and the caller can
             // still turn it off there.
-            var unit = new FoldUnit(_ad, _ctx, Prepass, d, biz.Profile) {
-                SpanScreen = biz.Profile == "link-compact-lanes/4"
-                    && !biz.WithoutFoldSpanScreen,
-                EntrySide = !biz.WithoutDecisionEntrySide
+            var unit = new FoldUnit(_ad, _ctx, Prepass, d, _options.Profile) {
+                SpanScreen = _options.Profile == "link-compact-lanes/4"
+                    && !_options.WithoutFoldSpanScreen,
+                EntrySide = !_options.WithoutDecisionEntrySide
             };
-            var budget = new StageBudget(slice - used, biy);
+            var budget = new StageBudget(slice - used, _token);
             var planned = unit.Plan(budget);
             AdvanceSpent(budget);
             if (planned == FoldStepEnd.Interrupted)
@@ -78,7 +77,7 @@ internal static partial class ThirdProfileSearch {
             // stage moves on rather than retrying a layout the fold plan cannot cover.
             if (unit.Limit is { } limitMessage)
                 return (UnitOutcome.Evaluated, used, 0, null, limitMessage);
-            budget = new StageBudget(slice - used, biy);
+            budget = new StageBudget(slice - used, _token);
             var (listed, compositions) = unit.Compositions(budget, UnitProposalCeiling);
             AdvanceSpent(budget);
             if (listed == FoldStepEnd.Interrupted)
@@ -91,7 +90,7 @@ internal static partial class ThirdProfileSearch {
             // named in the closing line.
             var n = Math.Min(compositions.Count, UnitProposalCeiling);
             for (var i = 0; i < n; i++) {
-                if (biy.IsCancellationRequested) {
+                if (_token.IsCancellationRequested) {
                     Latched = true;
                     return (UnitOutcome.Interrupted, used, proposals, incumbent,
                         $"cancelled at composition {compositions[i]}{Stats()}");
@@ -108,7 +107,7 @@ internal static partial class ThirdProfileSearch {
                 var stream = unit.Stream(compositions[i]);
                 while (true) {
                     _order++;
-                    budget = new StageBudget(slice - used, biy);
+                    budget = new StageBudget(slice - used, _token);
                     // A drained stream yields its Final entry, so every pass of the loop has a
                     // proposal to judge.
                     var composed = stream.Next(budget) ?? stream.Final;
@@ -158,7 +157,7 @@ internal static partial class ThirdProfileSearch {
                     ? $"best with {withResult.Key.Crossings.ToString(CultureInfo.InvariantCulture)} crossing(s)"
                     : incumbent is not null
                         ? $"a zero-crossing result at composition {firstBest}, the"
-                            + $" unit's best under {QualityName(biz)} after its"
+                            + $" unit's best under {QualityName(_options)} after its"
                             + $" {n.ToString(CultureInfo.InvariantCulture)} offered compositions"
                         : $"OfferedFoldPlansExhausted: {n.ToString(CultureInfo.InvariantCulture)}"
                             + " compositions tried, none eligible")
@@ -182,28 +181,28 @@ internal static partial class ThirdProfileSearch {
             // the serpentine half's line at every exit before its walk starts
             var serpentineLine = "; lane-serpentine/1: not started, its whole walk is unsearched";
             var unit = new LanedFoldUnit(_ad, _ctx, Prepass, d) {
-                LanePool = !biz.WithoutLanePoolBound,
-                Jogs = !biz.WithoutLanedJogs,
-                Stacks = !biz.WithoutLanedStacks,
-                LooseScreen = !biz.WithoutLooseClearanceScreen,
-                SpanBound = biz.WithSpanBound
+                LanePool = !_options.WithoutLanePoolBound,
+                Jogs = !_options.WithoutLanedJogs,
+                Stacks = !_options.WithoutLanedStacks,
+                LooseScreen = !_options.WithoutLooseClearanceScreen,
+                SpanBound = _options.WithSpanBound
             };
             // Charges a step's spending to used and latches cancellation, so exit lines can tell a
             // cancel from an ended slice.
-            void Absorb(StageBudget mb) { used += mb.Spent; if (biy.IsCancellationRequested) Latched = true; }
+            void Absorb(StageBudget mb) { used += mb.Spent; if (_token.IsCancellationRequested) Latched = true; }
             string ReasonNames() => refusals.Count <= 0 ? ""
                 : " (" + string.Join(", ", refusals.Select(of => of.Key + " x" + Dec(of.Value))) + ")";
             string Report() => $"laned-fold/1: {Dec(listed)} composition(s) listed, {Dec(proposals)} built, {Dec(refused)} refused by name" + ReasonNames() + "; " + unit.Summary;
-            var planBudget = new StageBudget(slice - used, biy);
+            var planBudget = new StageBudget(slice - used, _token);
             // With the laned fold left out, the plan counts as completed so the serpentine half
             // still runs.
-            var planned = biz.WithoutLanedFold ? FoldStepEnd.Completed : unit.Plan(planBudget);
+            var planned = _options.WithoutLanedFold ? FoldStepEnd.Completed : unit.Plan(planBudget);
             Absorb(planBudget);
             if (planned == FoldStepEnd.Interrupted)
                 return (UnitOutcome.Interrupted, used, 0, null,
                     (Latched ? "cancelled" : "the slice ended") + " in the laned-fold plan" + serpentineLine);
             string fold;
-            if (biz.WithoutLanedFold)
+            if (_options.WithoutLanedFold)
                 fold = "laned-fold/1: left out by the caller (WithoutLanedFold)";
             else if (unit.Limit is { } foldLimit)
                 fold = $"laned-fold/1: {foldLimit}";
@@ -225,7 +224,7 @@ internal static partial class ThirdProfileSearch {
                             + $" {Dec(k)} or more bands can beat it; " + Report();
                         break;
                     }
-                    var compositionsBudget = new StageBudget(slice - used, biy);
+                    var compositionsBudget = new StageBudget(slice - used, _token);
                     // listed is passed so compositions are numbered across every k rather than
                     // restarting at each band count.
                     var (end, compositionsAt) = unit.CompositionsAt(k, listed, compositionsBudget);
@@ -237,7 +236,7 @@ internal static partial class ThirdProfileSearch {
                     listed += compositionsAt.Count;
                     foreach (var composition in compositionsAt)
                         foreach (var axis in gapAxes) {
-                            if (biy.IsCancellationRequested) {
+                            if (_token.IsCancellationRequested) {
                                 Latched = true;
                                 return (UnitOutcome.Interrupted, used, proposals, incumbent,
                                     $"cancelled at composition {composition}; " + Report() + serpentineLine);
@@ -247,7 +246,7 @@ internal static partial class ThirdProfileSearch {
                                     $"the slice ended at composition {composition} {axis};"
                                     + $" first not tried {composition} {axis}; " + Report() + serpentineLine);
                             _order++;
-                            var buildBudget = new StageBudget(slice - used, biy);
+                            var buildBudget = new StageBudget(slice - used, _token);
                             var structure = unit.Build(composition, axis, buildBudget);
                             used += buildBudget.Spent;
                             // never-built refusals are counted by name
@@ -281,13 +280,13 @@ internal static partial class ThirdProfileSearch {
                 if (fold.Length == 0)
                     fold = "every composition of every k was judged; " + Report();
             }
-            if (biz.WithoutLaneSerpentine)
+            if (_options.WithoutLaneSerpentine)
                 return (UnitOutcome.Evaluated, used, proposals, incumbent,
                     fold + "; lane-serpentine/1: left out by the caller (WithoutLaneSerpentine)");
             var serpentine = new LaneSerpentineUnit(_ad, _ctx, Prepass, d) {
-                LanePool = !biz.WithoutLanePoolBound
+                LanePool = !_options.WithoutLanePoolBound
             };
-            var serpentineBudget = new StageBudget(slice - used, biy);
+            var serpentineBudget = new StageBudget(slice - used, _token);
             var laidOut = serpentine.Plan(serpentineBudget);
             Absorb(serpentineBudget);
             if (laidOut == FoldStepEnd.Interrupted)
@@ -306,13 +305,13 @@ internal static partial class ThirdProfileSearch {
                 return (UnitOutcome.Evaluated, used, proposals, incumbent,
                     fold + $"; lane-serpentine/1: {serpentineLimit}");
             for (;;) {
-                if (biy.IsCancellationRequested) {
+                if (_token.IsCancellationRequested) {
                     Latched = true;
                     return (UnitOutcome.Interrupted, used, proposals, incumbent,
                         $"cancelled while the lane-serpentine plans were walked; {fold}; "
                         + Walked() + Unsearched());
                 }
-                var nextBudget = new StageBudget(slice - used, biy);
+                var nextBudget = new StageBudget(slice - used, _token);
                 var (nextEnd, serpentinePlan) = serpentine.Next(nextBudget);
                 Absorb(nextBudget);
                 if (nextEnd == FoldStepEnd.Interrupted)
@@ -345,7 +344,7 @@ internal static partial class ThirdProfileSearch {
                 // repeat a laned-fold index.
                 var at = serpentinePlan with { Index = serpentineListed + serpentinePlan.Index };
                 foreach (var axis in gapAxes) {
-                    if (biy.IsCancellationRequested) {
+                    if (_token.IsCancellationRequested) {
                         Latched = true;
                         return (UnitOutcome.Interrupted, used, proposals, incumbent,
                             $"cancelled at plan {at.Index}; {fold}; {Walked()}{Unsearched()}");
@@ -355,7 +354,7 @@ internal static partial class ThirdProfileSearch {
                             $"the slice ended at plan {at.Index} {axis}; first not tried"
                             + $" {at} {axis}; {fold}; {Walked()}{Unsearched()}");
                     _order++;
-                    var buildBudget = new StageBudget(slice - used, biy);
+                    var buildBudget = new StageBudget(slice - used, _token);
                     var structure = serpentine.Build(at, axis, buildBudget);
                     used += buildBudget.Spent;
                     // Built counts every Build call, including refusals, so it can be larger than
@@ -418,7 +417,7 @@ internal static partial class ThirdProfileSearch {
         private string? LaneDominationTerm(Result? inc, int stage, int j) {
             // The term applies only to a crossing-free incumbent in a lane stage under
             // link-compact-lanes/4.
-            if (!(inc is { Key.Crossings: 0 } && biz.Profile == "link-compact-lanes/4"
+            if (!(inc is { Key.Crossings: 0 } && _options.Profile == "link-compact-lanes/4"
                 && IsLane(stage))) return null;
             var t = inc.Key;
             // Any bend, join, offset spine, around or run disqualifies the incumbent, so no term

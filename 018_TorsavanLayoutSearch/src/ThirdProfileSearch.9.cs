@@ -9,7 +9,6 @@ using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Model;
 using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -23,17 +22,17 @@ internal static partial class ThirdProfileSearch
         {
             // The returned flag is true only when scope is left unsearched because of cancellation
             // or missing work. Skips by configuration or by bound return false.
-            if (biz.WithoutLanedFold && biz.WithoutLaneSerpentine)
+            if (_options.WithoutLanedFold && _options.WithoutLaneSerpentine)
                 return (incumbent, 0L, "phase L (lane-phase/1) not started: the caller left out both laned families (WithoutLanedFold, WithoutLaneSerpentine)", false);
 
             string refusal = PoolRefusal;
             if (refusal != null)
                 return (incumbent, 0L, "phase L (lane-phase/1) not started: LaneHeadersExceedPool (" + refusal + "), so nothing is registered or charged", false);
 
-            if (LooseTwoSizes.Of(bjb.Sizes) is not null)
+            if (LooseTwoSizes.Of(_request.Sizes) is not null)
                 return (incumbent, 0L, "phase L (lane-phase/1) not started: the run is bound to a loose-bands/2 band assignment, and loose-bands/2 is built only on an unfolded laned proposal, so laned-fold/1 and lane-serpentine/1 are outside its declared family (LooseBandOutsideFamily)", false);
 
-            if (Latched || biy.IsCancellationRequested)
+            if (Latched || _token.IsCancellationRequested)
             {
                 Latched = true;
                 return (incumbent, 0L, "phase L (lane-phase/1) not started: cancellation latched; its laned-fold/1 and lane-serpentine/1 scope is unsearched", true);
@@ -62,7 +61,7 @@ internal static partial class ThirdProfileSearch
             // for execution.
             long registration = 2L * Descriptors.Count;
             if (transfer <= registration)
-                return (incumbent, 0L, "phase L (lane-phase/1) not started: " + bjt(transfer) + " unit(s) left after phase N cannot fund its registration of " + bjt(registration) + "; its laned-fold/1 and lane-serpentine/1 scope is unsearched", true);
+                return (incumbent, 0L, "phase L (lane-phase/1) not started: " + FormatCount(transfer) + " unit(s) left after phase N cannot fund its registration of " + FormatCount(registration) + "; its laned-fold/1 and lane-serpentine/1 scope is unsearched", true);
 
             long left = transfer - registration;
             Result best = incumbent;
@@ -80,7 +79,7 @@ internal static partial class ThirdProfileSearch
                 (int stage, int index) = units[p];
                 SizeDescriptor descriptor = Descriptors[index];
 
-                if (Latched || biy.IsCancellationRequested)
+                if (Latched || _token.IsCancellationRequested)
                 {
                     Latched = true;
                     Units.Add(new UnitRow(Names[stage], index, descriptor, UnitOutcome.Unreached, 0L, 0L, 0, "cancellation latched before the unit opened"));
@@ -133,7 +132,7 @@ internal static partial class ThirdProfileSearch
                 StageQuality quality = best.Key.Quality;
                 outcome = "the best is phase L's, " + best.StageName
                     + (quality is null ? "" : " (" + quality + ")")
-                    + ", classes " + bjt(best.Key.Classes);
+                    + ", classes " + FormatCount(best.Key.Classes);
             }
             else
             {
@@ -141,8 +140,8 @@ internal static partial class ThirdProfileSearch
             }
 
             string summary = "phase L (lane-phase/1, laned-fold/1 under lane-columns/1 and lane-serpentine/1): registration "
-                + bjt(registration) + "; " + StageSummary(6) + "; " + StageSummary(7)
-                + "; execution " + bjt(spent - registration) + ", left " + bjt(left) + "; " + outcome;
+                + FormatCount(registration) + "; " + StageSummary(6) + "; " + StageSummary(7)
+                + "; execution " + FormatCount(spent - registration) + ", left " + FormatCount(left) + "; " + outcome;
             return (best, spent, summary, false);
 
             string StageSummary(int stage)
@@ -154,7 +153,7 @@ internal static partial class ThirdProfileSearch
                     if (Units[row].Name == Names[stage])
                         rows++;
                 }
-                return Names[stage] + " " + bjt(rows) + " unit(s)";
+                return Names[stage] + " " + FormatCount(rows) + " unit(s)";
             }
         }
 
@@ -171,7 +170,7 @@ internal static partial class ThirdProfileSearch
             if (slot.Arrangement >= TreeWaveStart)
                 TreeReached.Add(slot.Arrangement);
 
-            if (biy.IsCancellationRequested)
+            if (_token.IsCancellationRequested)
             {
                 Latched = true;
                 return ("Interrupted", null);
@@ -183,12 +182,12 @@ internal static partial class ThirdProfileSearch
             // matches the same choices at every other one.
             ProposalSlot key = slot with { Gap = default, Spacing = default };
             string predicted = null;
-            if (!biz.WithoutGridNogoods && _nogoods.TryGetValue(key, out var known))
+            if (!_options.WithoutGridNogoods && _nogoods.TryGetValue(key, out var known))
             {
                 // Without shadow mode a known refusal is replayed for one unit of work instead of
                 // being rebuilt. In shadow mode the proposal is still built and the prediction is
                 // only checked.
-                if (!biz.GridNogoodShadow)
+                if (!_options.GridNogoodShadow)
                 {
                     _order++;
                     used++;
@@ -211,13 +210,13 @@ internal static partial class ThirdProfileSearch
             do
             {
                 _order++;
-                var budget = new StageBudget(slice - used, biy);
-                proposal = StructuralProducer.Build(_ad, _ctx, slot, budget, biz.Profile, IsNew(stage), true, true, true, true, true,
-                    !biz.WithoutLanePoolBound, !biz.WithoutReturnAssignmentScreen, captureHeld, held,
-                    !biz.WithoutDecisionEntrySide, !biz.WithoutForcedBends, !biz.WithoutLaneSides, !biz.WithoutDecisionBends,
-                    biz.WithBranchBends, biz.WithSpanBound, biz.SpanBoundShadow, _solveMemo,
-                    !biz.WithoutMergeArrival, !biz.WithoutReturnAround, !biz.WithoutCrossLaneJogs, !biz.WithoutReturnJoin,
-                    !biz.WithoutSharedStretches, !biz.WithoutSidewaysTail, !biz.WithoutForwardAround, honoured);
+                var budget = new StageBudget(slice - used, _token);
+                proposal = StructuralProducer.Build(_ad, _ctx, slot, budget, _options.Profile, IsNew(stage), true, true, true, true, true,
+                    !_options.WithoutLanePoolBound, !_options.WithoutReturnAssignmentScreen, captureHeld, held,
+                    !_options.WithoutDecisionEntrySide, !_options.WithoutForcedBends, !_options.WithoutLaneSides, !_options.WithoutDecisionBends,
+                    _options.WithBranchBends, _options.WithSpanBound, _options.SpanBoundShadow, _solveMemo,
+                    !_options.WithoutMergeArrival, !_options.WithoutReturnAround, !_options.WithoutCrossLaneJogs, !_options.WithoutReturnJoin,
+                    !_options.WithoutSharedStretches, !_options.WithoutSidewaysTail, !_options.WithoutForwardAround, honoured);
                 used += budget.Spent;
 
                 if (!proposal.OrderingShaped)
@@ -225,7 +224,7 @@ internal static partial class ThirdProfileSearch
                     // Refusals are learned only from real refusals: not ordering-shaped, not
                     // duplicates, with no envelope, and only for outcomes in GridNogoods.Proven.
                     // TryAdd keeps the first proposal stored for a key.
-                    if (!biz.WithoutGridNogoods && proposal.Outcome != null && !proposal.Duplicate && proposal.Envelope is null)
+                    if (!_options.WithoutGridNogoods && proposal.Outcome != null && !proposal.Duplicate && proposal.Envelope is null)
                     {
                         string met = proposal.Outcome;
                         if (predicted != null)
@@ -260,14 +259,14 @@ internal static partial class ThirdProfileSearch
                 if (!DropOne(proposal, judged.Item1, group, groupBefore, honoured))
                     break;
             }
-            while (!biy.IsCancellationRequested && slice - used > 0L);
+            while (!_token.IsCancellationRequested && slice - used > 0L);
 
             return judged;
         }
 
         private void TallySpanBound(ProposalSlot slot, StructuralProposal proposal, long built)
         {
-            if (!biz.SpanBoundShadow || proposal.SpanBoundExceededAt is not long exceededAt)
+            if (!_options.SpanBoundShadow || proposal.SpanBoundExceededAt is not long exceededAt)
                 return;
 
             if (proposal.Envelope is not null)
@@ -303,7 +302,7 @@ internal static partial class ThirdProfileSearch
 
             if (proposal.Outcome == "Interrupted")
             {
-                if (biy.IsCancellationRequested)
+                if (_token.IsCancellationRequested)
                     Latched = true;
                 return ("Interrupted", proposal);
             }
@@ -324,7 +323,7 @@ internal static partial class ThirdProfileSearch
                 return (null, proposal);
             }
 
-            string mismatch = StructuralLayout.ProfileMismatch(proposal.Envelope, biz.Profile,
+            string mismatch = StructuralLayout.ProfileMismatch(proposal.Envelope, _options.Profile,
                 IsStructuralStage(stage) && !PlainTail(slot) && !PlainJoin(slot) && !PlainAround(slot));
             if (mismatch != null)
             {
@@ -337,7 +336,7 @@ internal static partial class ThirdProfileSearch
 
             // The default departure gets a clearance of 14; every other departure gets 8.
             float clearance = slot.D == Convention.DepartureDefault ? 14f : 8f;
-            LeafOutcome leaf = ProposalEvaluator.EvaluateProposal(_ctx, proposal.Envelope, clearance, biz.Relaxations, slice - used, biy, out ProposalSeam seam);
+            LeafOutcome leaf = ProposalEvaluator.EvaluateProposal(_ctx, proposal.Envelope, clearance, _options.Relaxations, slice - used, _token, out ProposalSeam seam);
             if (!_routerOn)
                 seam = null;
             used += leaf.Spent;
@@ -352,7 +351,7 @@ internal static partial class ThirdProfileSearch
 
             if (leaf.Kind is LeafKind.Exhausted or LeafKind.Cancelled)
             {
-                if (leaf.Kind == LeafKind.Cancelled || biy.IsCancellationRequested)
+                if (leaf.Kind == LeafKind.Cancelled || _token.IsCancellationRequested)
                     Latched = true;
                 return ("Interrupted", proposal);
             }
@@ -398,7 +397,7 @@ internal static partial class ThirdProfileSearch
             ref Result best, Dyadic? turnScore, int bands, List<Result> group, Result own)
         {
             string[] names = Names;
-            bool repair = biz.Router.Mode == RouterMode.Repair;
+            bool repair = _options.Router.Mode == RouterMode.Repair;
 
             _tally.Attempts++;
             // Repair mode is not applied to grouped proposals. The attempt is tallied as outside
@@ -409,7 +408,7 @@ internal static partial class ThirdProfileSearch
                 return null;
             }
 
-            RoutingGrant grant = RoutingGrant.For(biz.Router, slice, used);
+            RoutingGrant grant = RoutingGrant.For(_options.Router, slice, used);
             if (!grant.Started)
             {
                 _tally.NotStarted++;
@@ -476,7 +475,7 @@ internal static partial class ThirdProfileSearch
                         }
                     }
 
-                    RouterStep step = alternatives.Next(slice - used, biy);
+                    RouterStep step = alternatives.Next(slice - used, _token);
                     used += step.Spent;
                     if (groupNote != null && step.Emitted)
                         groupNote[0]++;
@@ -484,7 +483,7 @@ internal static partial class ThirdProfileSearch
                     if (step.Kind == RouterStepKind.WholeValid)
                     {
                         LeafOutcome leaf = step.Leaf;
-                        var budget = new StageBudget(slice - used, biy);
+                        var budget = new StageBudget(slice - used, _token);
                         string outcome = "Unfunded";
                         List<Result> admitted = group == null ? null : new List<Result>(1);
                         _lastHeld = null;

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Search;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Validation;
