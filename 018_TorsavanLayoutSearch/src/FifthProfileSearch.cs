@@ -65,7 +65,7 @@ internal static class FifthProfileSearch
         if (missing.Length > 0) return (StructuralSearchOutcome.MissingMeasurement, string.Join("; ", reasons));
         // Running out of allowance still returns the kept winner, as best found at the work limit,
         // when one exists.
-        if (cut.Length > 0 || allowanceEnded) return (winnerExists ? StructuralSearchOutcome.BestFoundAtWorkLimit : StructuralSearchOutcome.WorkLimit, string.Join("; ", reasons));
+        if (cut.Length > 0 || allowanceEnded) return (winnerExists ? StructuralSearchOutcome.BestFoundAtWorkLimit : StructuralSearchOutcome.BudgetEnded, string.Join("; ", reasons));
         if (ceiling.Length > 0) return (StructuralSearchOutcome.UsableRectangleCeilingReached, string.Join("; ", reasons));
         // A winner with no outcome of its own counts as the first valid drawing in declared order.
         if (winner != null) return (winner.InnerOutcome ?? StructuralSearchOutcome.FirstValidInDeclaredOrder, "");

@@ -190,10 +190,10 @@ internal sealed partial class FreeProgress
 	/// </summary>
 	private static FlowDirection Reversed(FlowDirection direction) => direction switch
 	{
-		FlowDirection.LeftToRight => FlowDirection.RightToLeft,
-		FlowDirection.RightToLeft => FlowDirection.LeftToRight,
-		FlowDirection.TopToBottom => FlowDirection.BottomToTop,
-		_ => FlowDirection.TopToBottom,
+		FlowDirection.LeftRight => FlowDirection.RightLeft,
+		FlowDirection.RightLeft => FlowDirection.LeftRight,
+		FlowDirection.TopDown => FlowDirection.BottomUp,
+		_ => FlowDirection.TopDown,
 	};
 
 	/// <summary>
@@ -238,7 +238,7 @@ internal sealed partial class FreeProgress
 			}
 		}
 
-		bool flowIsY = _read.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+		bool flowIsY = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
 		var positionsBefore = Positions(before);
 		var positionsAfter = Positions(after);
 		double[] offsetsBefore = RunOffsets(positionsBefore, record, run, flowIsY);
@@ -367,7 +367,7 @@ internal sealed partial class FreeProgress
 			floors[node] = floor;
 		}
 
-		char axis = _read.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? 'v' : 'h';
+		char axis = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp ? 'v' : 'h';
 		// The pool is scaled by the rung's enlargement, so at 1.5 the fallback box runs from 36,36
 		// to 1404,774.
 		double scale = best.Rung is { } rung ? D(rung.Enlargement) : 1;

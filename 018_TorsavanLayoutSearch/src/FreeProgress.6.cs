@@ -97,7 +97,7 @@ internal sealed partial class FreeProgress
     {
         // Applies only in the second round, to a non-ring sideways flow without lanes.
         if (_second && !ring && drawn.Record is not null && _read.LaneCount <= 0 &&
-            (_read.Direction is FlowDirection.Right or FlowDirection.Left) &&
+            (_read.Direction is FlowDirection.LeftRight or FlowDirection.RightLeft) &&
             drawn.Record.Runs.Any(r => r.Direction == "Up" && r.Members.Length > 1))
             return " has a column read upward, refused";
         return null;

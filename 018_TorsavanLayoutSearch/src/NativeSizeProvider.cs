@@ -1,3 +1,6 @@
+
+using Exact = Torsavan.Layout.Measurement.Exact;
+
 namespace Torsavan.Layout.Search;
 
 using System;

@@ -33,7 +33,7 @@ internal static class NudgeCorners
     /// <param name="forward">
     /// The forward edges as (from, to) pairs. Null takes each route's own from/to.
     /// </param>
-    internal static Jogs? Apply(MaterializedDrawing drawing, IReadOnlyList<Candidate> plan,
+    internal static Jogs? Apply(MaterializedDrawing drawing, IReadOnlyList<NudgeCensus.Candidate> plan,
         FlowDirection direction, IReadOnlyList<(NodeId From, NodeId To)>? forward = null)
     {
         ArgumentNullException.ThrowIfNull(drawing);
@@ -60,7 +60,7 @@ internal static class NudgeCorners
 
         // Top-to-bottom and bottom-to-top flows run vertically.
         bool vfree = direction is
-            FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            FlowDirection.TopDown or FlowDirection.BottomUp;
 
         Dictionary<string, List<(float, float)>> points = new(StringComparer.Ordinal);
         Dictionary<string, (PhysicalPlace, PhysicalPlace)> sides = new(StringComparer.Ordinal);
@@ -74,7 +74,7 @@ internal static class NudgeCorners
         foreach (DrawnNode32 node in drawing.Nodes) boxes[node.Id.Value] = node.Box;
         List<string> detail = new(plan.Count);
 
-        foreach (Candidate candidate in plan)
+        foreach (NudgeCensus.Candidate candidate in plan)
         {
             if (candidate.Ends.Count == 0 || !boxes.TryGetValue(candidate.Node, out Box32 box)) return null;
             (string line, bool start) = candidate.Ends[0];

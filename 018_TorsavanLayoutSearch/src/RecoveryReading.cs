@@ -20,7 +20,7 @@ internal static class RecoveryReading
 
     /// <summary>Whether a request is read this way: flowing top to bottom with no lanes.</summary>
     public static bool Reads(FlowDirection direction, int lanes) =>
-        direction == FlowDirection.TopToBottom && lanes == 0;
+        direction == FlowDirection.TopDown && lanes == 0;
 
     /// <summary>The members the runs hold, the reading's own account of how many it read the chart by.</summary>
     public static long Members(IReadOnlyList<FreeRun> runs)

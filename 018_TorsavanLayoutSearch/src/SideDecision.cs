@@ -12,7 +12,7 @@ internal sealed record SideDecision(
     /// <summary>
     /// True when the decision rests on the sketch.
     /// </summary>
-    public bool IsSketchTie => Basis is SideBasis.SketchTie or SideBasis.SketchInfluenced;
+    public bool IsSketchTie => Basis is SideBasis.Sketch or SideBasis.Fallback;
 
     /// <summary>
     /// The proof term is appended in parentheses only when it is not empty.

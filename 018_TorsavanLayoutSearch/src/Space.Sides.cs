@@ -66,7 +66,7 @@ internal sealed partial class Space
                 var (t1, t2) = PlacePoint(ri.Target, ri.ToSide, f.NodeX, rowY);
                 for (int i = 0; i < ri.Segments; i++)
                 {
-                    if (ri.Step(i).TrackAxis != Axis.Vertical) continue;
+                    if (ri.Step(i).TrackAxis != Axis.Y) continue;
                     if (i == 0) ri.Track[i] = s2;
                     else if (i == ri.Segments - 1) ri.Track[i] = t2;
                     else
@@ -108,8 +108,8 @@ internal sealed partial class Space
                 case ObjKind.Node:
                     {
                         int n = G.Index[(NodeId)o.Id];
-                        double c = a == Axis.Horizontal ? f.NodeX[n] : rowY[n];
-                        double hw = a == Axis.Horizontal ? _halfW[n] : _halfH[n];
+                        double c = a == Axis.X ? f.NodeX[n] : rowY[n];
+                        double hw = a == Axis.X ? _halfW[n] : _halfH[n];
                         return (c - hw, c + hw);
                     }
                 case ObjKind.Segment:
@@ -131,10 +131,10 @@ internal sealed partial class Space
                         double x, ty;
                         // The label centre is moved along the first step from the source side by
                         // the along distance; across it, it stays on the first track.
-                        if (first.Axis == Axis.Horizontal) { x = px + first.Sign * along; ty = ri.Track[0]; }
+                        if (first.Axis == Axis.X) { x = px + first.Sign * along; ty = ri.Track[0]; }
                         else { ty = py + first.Sign * along; x = ri.Track[0]; }
-                        double c = a == Axis.Horizontal ? x : ty;
-                        double hw = Dbl(a == Axis.Horizontal ? lb.Along : lb.Away);
+                        double c = a == Axis.X ? x : ty;
+                        double hw = Dbl(a == Axis.X ? lb.Along : lb.Away);
                         return (c - hw, c + hw);
                     }
                 default: throw new InvalidOperationException("no sketch extent for " + o);
@@ -148,7 +148,7 @@ internal sealed partial class Space
             var ri = routeOf[s.Edge];
             var st = ri.Step(s.K);
             int n = ri.Segments;
-            double Along((double X, double Y) p) => st.Axis == Axis.Horizontal ? p.X : p.Y;
+            double Along((double X, double Y) p) => st.Axis == Axis.X ? p.X : p.Y;
             double prev = s.K == 0 ? Along(PlacePoint(ri.Source, ri.FromSide, f.NodeX, rowY)) : ri.Track[s.K - 1];
             double next = s.K == n - 1 ? Along(PlacePoint(ri.Target, ri.ToSide, f.NodeX, rowY)) : ri.Track[s.K + 1];
             // A segment of zero length also counts as running against its sign.
@@ -228,8 +228,8 @@ internal sealed partial class Space
             }
             // Last resort: the pair is separated on the axis where their centres lie further
             // apart.
-            var A = DimsAt(a, Axis.Horizontal); var B = DimsAt(a, Axis.Vertical);
-            var C = DimsAt(b, Axis.Horizontal); var D = DimsAt(b, Axis.Vertical);
+            var A = DimsAt(a, Axis.X); var B = DimsAt(a, Axis.Y);
+            var C = DimsAt(b, Axis.X); var D = DimsAt(b, Axis.Y);
             double dh = (C.Lo + C.Hi - A.Lo - A.Hi) / 2;
             double dv = (D.Lo + D.Hi - B.Lo - B.Hi) / 2;
             Fallbacks++;
@@ -239,7 +239,7 @@ internal sealed partial class Space
             LastFallbacks.Add((a, b));
             FallbackLog?.Add(bucket + " | " + a + " " + b + " | words " + string.Join(" ; ", f.Routes.Select(x => x.Choice.From + ">" + x.Choice.To + " " + x.Choice.Word.Text)) + " | A x[" + A.Lo + "," + A.Hi + "] y[" + B.Lo + "," + B.Hi + "] B x[" + C.Lo + "," + C.Hi + "] y[" + D.Lo + "," + D.Hi + "]");
             // Ties go to the vertical axis, and a zero difference puts a before b.
-            return Decide(Math.Abs(dv) >= Math.Abs(dh) ? new(a, b, Axis.Vertical, dv >= 0) : new(a, b, Axis.Horizontal, dh >= 0), SideBasis.Fallback, "");
+            return Decide(Math.Abs(dv) >= Math.Abs(dh) ? new(a, b, Axis.Y, dv >= 0) : new(a, b, Axis.X, dh >= 0), SideBasis.Fallback, "");
         }
         var chosen = new List<SeparationChoice>();
         for (int i = 0; i < objs.Count; i++)
@@ -254,7 +254,7 @@ internal sealed partial class Space
             }
             // Segments and labels stay below every lane header.
             if (a.Kind is ObjKind.Segment or ObjKind.Label)
-                foreach (var l in lanesWithHeaders) { _m.Step(); chosen.Add(new(a, l, Axis.Vertical, false)); }
+                foreach (var l in lanesWithHeaders) { _m.Step(); chosen.Add(new(a, l, Axis.Y, false)); }
         }
         return chosen;
     }
@@ -373,7 +373,7 @@ internal sealed partial class Space
         }
         else return null;
 
-        var axes = new[] { Axis.Vertical, Axis.Horizontal };
+        var axes = new[] { Axis.Y, Axis.X };
         for (int ai = 0; ai < 2; ai++)
         {
             var axis = axes[ai];

@@ -35,7 +35,7 @@ internal sealed partial class Space
             if (_fold == null) AssignBands(ri, ranks[ri.Source], ranks[ri.Target], maxRank);
             else AssignFoldBands(ri, ranks);
             foreach (var b in ri.Band) if (b is int bk) band[bk] = band.GetValueOrDefault(bk) + 1;
-            foreach (var st in ch.Word.Steps) if (st.Axis == Axis.Horizontal) across[id]++; else along[id]++;
+            foreach (var st in ch.Word.Steps) if (st.Axis == Axis.X) across[id]++; else along[id]++;
         }
         long total = Windows.Length;
         // Each band multiplies by its segment count, since a gap with n tracks offers n orders.
@@ -445,15 +445,15 @@ internal sealed partial class Space
         if (band != _bandOf[ri.Target]) return;
         int m = ri.Segments;
         var horizontals = new List<int>();
-        for (int i = 1; i < m - 1; i++) if (ri.Step(i).Axis == Axis.Horizontal) horizontals.Add(i);
+        for (int i = 1; i < m - 1; i++) if (ri.Step(i).Axis == Axis.X) horizontals.Add(i);
         if (horizontals.Count == 0) return;
         int rowMax = 0;
         for (int v = 0; v < G.Nodes.Length; v++) if (_bandOf[v] == band) rowMax = Math.Max(rowMax, ranks[v]);
         int dir = _fold.IsReversed(band) ? -1 : 1;
         // The direction is flipped in a reversed band, so toward and away read in the band's own
         // reading direction.
-        int toward = dir * (ri.Step(0).Axis == Axis.Vertical ? ri.Step(0).Sign : ri.Step(1).Sign);
-        int away = dir * (ri.Step(m - 1).Axis == Axis.Vertical ? ri.Step(m - 1).Sign : ri.Step(m - 2).Sign);
+        int toward = dir * (ri.Step(0).Axis == Axis.Y ? ri.Step(0).Sign : ri.Step(1).Sign);
+        int away = dir * (ri.Step(m - 1).Axis == Axis.Y ? ri.Step(m - 1).Sign : ri.Step(m - 2).Sign);
         int r = ranks[ri.Source], t = ranks[ri.Target];
         int rr = Math.Clamp(toward > 0 ? r : r - 1, -1, rowMax);
         int rt = Math.Clamp(away > 0 ? t - 1 : t, -1, rowMax);
@@ -524,7 +524,7 @@ internal sealed partial class Space
             var (t1, t2) = PlacePoint(ri.Target, ri.ToSide, f.NodeX, rowY);
             for (int k = 0; k < ri.Segments; k++)
             {
-                if (ri.Step(k).TrackAxis != Axis.Vertical) continue;
+                if (ri.Step(k).TrackAxis != Axis.Y) continue;
                 if (k == 0) ri.Track[k] = s2;
                 else if (k == ri.Segments - 1) ri.Track[k] = t2;
                 else if (ri.Band[k] is int bk)

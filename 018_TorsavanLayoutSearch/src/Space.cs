@@ -106,7 +106,7 @@ internal sealed partial class Space
             // Only edges within one lane offer a window; transitions of a
             // folded layout never do.
             if ((G.LaneOf[G.Index[e.From]] == G.LaneOf[G.Index[e.To]]) && (_fold == null || !IsTransition(e)))
-                TryWindow(e.From, e.To, Axis.Horizontal);
+                TryWindow(e.From, e.To, Axis.X);
         }
         // The comparer puts null first, so window index 0 always means no window.
         Windows = [.. ws.OrderBy(w => w, Comparer<AlignmentWindow>.Create(CompareWindow))];
@@ -337,7 +337,7 @@ internal sealed partial class Space
                     bsign[k] = level;
                     prev = k;
                     if (!tracks.TryGetValue(bk, out var list)) tracks[bk] = list = [];
-                    var (lo, _) = TravelExtent(ri, k, Axis.Horizontal, nodeX, null);
+                    var (lo, _) = TravelExtent(ri, k, Axis.X, nodeX, null);
                     list.Add((level, lo, ri.Edge, k));
                     gapOf[sref] = _fold == null ? BandName(bk) : FoldBandName(bk);
                 }
@@ -367,7 +367,7 @@ internal sealed partial class Space
                 var swap = order_.ToBuilder(); (swap[j], swap[j + 1]) = (order_[j + 1], order_[j]);
                 seq.Add(swap.ToImmutable());
             }
-            gapSeq.Add(new GapSpec(_fold == null ? BandName(bk) : FoldBandName(bk), Axis.Vertical, [.. seq]) { Band = bk });
+            gapSeq.Add(new GapSpec(_fold == null ? BandName(bk) : FoldBandName(bk), Axis.Y, [.. seq]) { Band = bk });
         }
         // Gaps are sorted by name, so a leaf's T indices refer to this name order.
         gapSeq.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
@@ -462,11 +462,11 @@ internal sealed partial class Space
         int m = ri.Segments;
         var horizontals = new List<int>();
         // Only inner horizontal segments get a band; the first and last segments touch the nodes.
-        for (int i = 1; i < m - 1; i++) if (ri.Step(i).Axis == Axis.Horizontal) horizontals.Add(i);
+        for (int i = 1; i < m - 1; i++) if (ri.Step(i).Axis == Axis.X) horizontals.Add(i);
         if (horizontals.Count == 0) return;
         // The direction is taken from the first vertical step, the first or the second step.
-        int toward = ri.Step(0).Axis == Axis.Vertical ? ri.Step(0).Sign : ri.Step(1).Sign;
-        int away = ri.Step(m - 1).Axis == Axis.Vertical ? ri.Step(m - 1).Sign : ri.Step(m - 2).Sign;
+        int toward = ri.Step(0).Axis == Axis.Y ? ri.Step(0).Sign : ri.Step(1).Sign;
+        int away = ri.Step(m - 1).Axis == Axis.Y ? ri.Step(m - 1).Sign : ri.Step(m - 2).Sign;
         // Moving down puts the segment in the gap below the source rank rs, otherwise in the gap
         // above it (rs - 1); -1 is the gap above rank 0.
         int rr = Math.Clamp(toward > 0 ? rs : rs - 1, -1, maxRank);
@@ -502,7 +502,7 @@ internal sealed partial class Space
         {
             // Only segments whose track is an x coordinate are set here; y tracks are set in
             // Derive once rows exist.
-            if (ri.Step(k).TrackAxis != Axis.Horizontal) continue;
+            if (ri.Step(k).TrackAxis != Axis.X) continue;
             if (k == 0) ri.Track[k] = s.X;
             else if (k == m - 1) ri.Track[k] = t.X;
             else
@@ -522,7 +522,7 @@ internal sealed partial class Space
     // or the node side points at the ends of the route.
     private (double Lo, double Hi) TravelExtent(RouteInfo ri, int k, Axis axis, double[] nodeX, double[] rowY)
     {
-        double At((double X, double Y) p) => axis == Axis.Horizontal ? p.X : p.Y;
+        double At((double X, double Y) p) => axis == Axis.X ? p.X : p.Y;
         int m = ri.Segments;
         // A segment's travel runs between the tracks of its two neighbours, which lie on the other
         // axis.
@@ -650,7 +650,7 @@ internal sealed partial class Space
         Dyadic along = default;
         // The half extent used is the one along the first step's axis: the along half for a
         // horizontal step, the away half otherwise.
-        Dyadic.TryAdd(ri.Step(0).Axis == Axis.Horizontal ? half.Along : half.Away,
+        Dyadic.TryAdd(ri.Step(0).Axis == Axis.X ? half.Along : half.Away,
             ConventionProfiles.HasClearancesAtD(_opt.Convention) ? Departure : Convention.LabelToBox, ref along);
         return along;
     }

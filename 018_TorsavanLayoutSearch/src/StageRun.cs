@@ -140,16 +140,16 @@ internal sealed class StageRun
             _mode = _opt.ForceMode
                 ?? (_exact && _size <= _opt.ExhaustiveLimit ? SearchMode.Exhaustive : SearchMode.Neighbourhood);
 
-            if (_mode == SearchMode.Exhaustive) { Exhaustive(); end = Incumbent is null ? StageEnd.NothingEvaluated : StageEnd.Finished; }
-            else { Neighbourhood(); end = Incumbent is null ? StageEnd.NoScoredStart : StageEnd.LocalMinimum; }
+            if (_mode == SearchMode.Exhaustive) { Exhaustive(); end = Incumbent is null ? StageEnd.OfferedSpaceExhausted : StageEnd.Exhausted; }
+            else { Neighbourhood(); end = Incumbent is null ? StageEnd.RestartsExhaustedWithoutIncumbent : StageEnd.LocalOptimum; }
         }
         catch (SearchStopException s)
         {
             end = s.Kind switch
             {
                 MeterStop.Cancelled => StageEnd.Cancelled,
-                MeterStop.StageQuota => StageEnd.QuotaEnded,
-                MeterStop.TotalBudget => StageEnd.TotalBudgetEnded,
+                MeterStop.Quota => StageEnd.QuotaEnded,
+                MeterStop.Total => StageEnd.TotalBudgetEnded,
                 _ => StageEnd.TotalBudgetEnded,
             };
         }

@@ -252,7 +252,7 @@ public static class StructuralLayout
         {
             // A deadline hit while adapting is reported as cancellation when the token fired, and
             // as budget exhaustion otherwise.
-            return Fail(cancellation.IsCancellationRequested ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.BudgetExhausted,
+            return Fail(cancellation.IsCancellationRequested ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.BudgetEnded,
                 adapted.Detail);
         }
         var adaptedRequest = adapted.Adapted;
@@ -365,7 +365,7 @@ public static class StructuralLayout
             // bare exhaustion.
             if (spent >= budget)
             {
-                return Fail(fallback is null ? StructuralSearchOutcome.BudgetExhausted : StructuralSearchOutcome.FallbackWithCrossings,
+                return Fail(fallback is null ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.FallbackWithCrossings,
                     "budget ended before proposal " + Ordinal(order), fallback);
             }
             var slice = new StageBudget(budget - spent, cancellation);
@@ -382,7 +382,7 @@ public static class StructuralLayout
             {
                 return Fail(cancellation.IsCancellationRequested
                         ? StructuralSearchOutcome.Cancelled
-                        : fallback is null ? StructuralSearchOutcome.BudgetExhausted : StructuralSearchOutcome.FallbackWithCrossings,
+                        : fallback is null ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.FallbackWithCrossings,
                     proposal.Detail, fallback);
             }
             // The ceiling is checked after the build, so the proposal past the ceiling is built
@@ -421,7 +421,7 @@ public static class StructuralLayout
             }
             if (leaf.Kind == LeafKind.BudgetExhausted)
             {
-                return Fail(fallback is null ? StructuralSearchOutcome.BudgetExhausted : StructuralSearchOutcome.FallbackWithCrossings,
+                return Fail(fallback is null ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.FallbackWithCrossings,
                     "budget ended during evaluation", fallback);
             }
             // Solved counts every proposal that reached validation, whether it passed or failed.
@@ -452,7 +452,7 @@ public static class StructuralLayout
             firstEligible ??= sw.ElapsedTicks;
             if (crossings == 0)
             {
-                return Fail(StructuralSearchOutcome.EligibleDrawing, "proposal " + Ordinal(order) + " " + slot,
+                return Fail(StructuralSearchOutcome.FirstValidInDeclaredOrder, "proposal " + Ordinal(order) + " " + slot,
                     (row, leaf, proposal.Envelope, imbalance));
             }
             // Only eligible drawings with crossings become the fallback. The first one is kept
@@ -737,7 +737,7 @@ public static class StructuralLayout
             }
         }
 
-        var vertical = req.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        var vertical = req.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         var inner = adapted.Sizes.Inner;
         var cross = vertical ? (inner.MinX, inner.MaxX) : (inner.MinY, inner.MaxY);
         var flow = vertical ? (inner.MinY, inner.MaxY) : (inner.MinX, inner.MaxX);
@@ -910,10 +910,10 @@ public static class StructuralLayout
     /// count, in edge id order.</summary>
     private static string Travel(DomainRequest req, MaterializedDrawing d)
     {
-        var vertical = req.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+        var vertical = req.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         // Forward is +1 for top-to-bottom and left-to-right, and -1 for the two reverse
         // directions.
-        var forward = req.Map.Direction is FlowDirection.TopToBottom or FlowDirection.LeftToRight ? 1 : -1;
+        var forward = req.Map.Direction is FlowDirection.TopDown or FlowDirection.LeftRight ? 1 : -1;
         var total = Dyadic.Zero;
         var backward = new List<string>();
         var bends = new List<string>();

@@ -24,7 +24,7 @@ internal static partial class ThirdProfileSearch
             var m = r.Leaf.Materialized;
             var req = _ad.Request;
             var returns = req.Analysis?.Returns.Select(x => x.Edge).ToHashSet() ?? new HashSet<EdgeId>();
-            bool vertical = req.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            bool vertical = req.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
             var lanes = m.Lanes.Select(l => (Id: l.Id, Lo: l.MinMain, Hi: l.MaxMain))
                 .OrderBy(l => l.Lo, DyadicOrder).ToList();
             int crossings = 0;
@@ -139,7 +139,7 @@ internal static partial class ThirdProfileSearch
             var sizes = new Dictionary<LaneId, HeaderSizing>();
             // With no headered lanes an empty map and an empty reason are returned.
             if (headered.Count == 0) return (sizes, "");
-            bool vertical = _request.Request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            bool vertical = _request.Request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
             var thicknessPad = vertical ? Dyadic.FromInteger(12) : Dyadic.FromInteger(8);
             var inner = _request.Request.Map.ToPlan(_request.Sizes.Inner);
             var cross = Sub(inner.MaxX, inner.MinX);

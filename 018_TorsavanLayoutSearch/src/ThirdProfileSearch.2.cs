@@ -425,7 +425,7 @@ internal static partial class ThirdProfileSearch
         // Pending is checked before cancellation, and it never carries a winner.
         if (best?.Pending == true)
         {
-            return (latched ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.Pending, null);
+            return (latched ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.MissingMeasurement, null);
         }
         // Phase N never extends the unattributed enumeration or changes its winner.
         if (fourth && best?.Key is { Crossings: > 0 })
@@ -471,7 +471,7 @@ internal static partial class ThirdProfileSearch
         {
             return (StructuralSearchOutcome.MissingMeasurement, null);
         }
-        return (truncated ? StructuralSearchOutcome.WorkLimit : StructuralSearchOutcome.Infeasible, null);
+        return (truncated ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.NoEligibleDrawingInDeclaredSearch, null);
     }
 
     // First hop: existing stages keep their placement, the structural ladder sits at its contracted position, phase N's prefix labels its own stages.

@@ -177,7 +177,7 @@ internal static partial class ThirdProfileSearch
         if (best != null && coverage.SizeSearchTruncated)
         {
             StageQuality quality = best.Key.Quality;
-            return Finish(StructuralSearchOutcome.WorkLimit,
+            return Finish(StructuralSearchOutcome.BestFoundAtWorkLimit,
                 "WorkLimit: the allowance of " + N(w)
                 + " units ended before the structural stages completed (first not reached " + coverage.FirstNotReached
                 + "); the best validated drawing among those explored, " + best.StageName
@@ -188,7 +188,7 @@ internal static partial class ThirdProfileSearch
         if (best != null)
         {
             StageQuality quality = best.Key.Quality;
-            return Finish(StructuralSearchOutcome.DeclaredExhaustion,
+            return Finish(StructuralSearchOutcome.BestInDeclaredSearch,
                 best.StageName + (quality == null ? "" : " (" + quality + ")")
                 + "; termination DeclaredExhaustion: every reachable unit of the structural stages was judged; within the structural family alone, no comparison with phase E or tree-waves, no global optimality claimed", best);
         }
@@ -230,9 +230,9 @@ internal static partial class ThirdProfileSearch
         // Deferred counts as a first gap here but not in notReached, and judged excludes only
         // NotReached, InsufficientWork and Interrupted. Deferred units are therefore counted as
         // judged.
-        UnitRow first = units.FirstOrDefault(u => u.Outcome is UnitOutcome.Deferred or UnitOutcome.NotReached or UnitOutcome.InsufficientWork);
-        int notReached = units.Count(u => u.Outcome is UnitOutcome.NotReached or UnitOutcome.InsufficientWork);
-        int judged = units.Count(u => !(u.Outcome is UnitOutcome.NotReached or UnitOutcome.InsufficientWork or UnitOutcome.Interrupted));
+        UnitRow first = units.FirstOrDefault(u => u.Outcome is UnitOutcome.Deferred or UnitOutcome.Unreached or UnitOutcome.UnitUnfunded);
+        int notReached = units.Count(u => u.Outcome is UnitOutcome.Unreached or UnitOutcome.UnitUnfunded);
+        int judged = units.Count(u => !(u.Outcome is UnitOutcome.Unreached or UnitOutcome.UnitUnfunded or UnitOutcome.Interrupted));
         // Interrupted units and the caller's unsearched flag both make truncation true, even when
         // no unit is NotReached.
         bool truncated = (notReached > 0 || units.Any(u => u.Outcome == UnitOutcome.Interrupted)) | unsearched;

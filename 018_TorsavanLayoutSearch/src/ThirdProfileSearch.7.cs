@@ -60,7 +60,7 @@ internal static partial class ThirdProfileSearch
                     {
                         // A chain of n steps ends at step n - 1. For example, with 3 steps the
                         // text reads "ends at step 2".
-                        return (UnitOutcome.ChainEnded, used, 0, null, ChainAt(desc.Level) + " ends at step " + (reached.Count - 1).ToString(CultureInfo.InvariantCulture));
+                        return (UnitOutcome.BeyondChainEnd, used, 0, null, ChainAt(desc.Level) + " ends at step " + (reached.Count - 1).ToString(CultureInfo.InvariantCulture));
                     }
                     if (_assignments.Contains((stage, AssignmentKey(reached[desc.Split]))))
                     {
@@ -122,7 +122,7 @@ internal static partial class ThirdProfileSearch
                         {
                             // The first node with no need pair ends the unit. Needs already stored
                             // for earlier nodes stay cached.
-                            return (UnitOutcome.NeedMissing, used, 0, null, "no need pair for node " + node.Id.Value + " at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + "; the flow-span precheck is deferred and prunes nothing");
+                            return (UnitOutcome.MissingMeasurement, used, 0, null, "no need pair for node " + node.Id.Value + " at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + "; the flow-span precheck is deferred and prunes nothing");
                         }
                         _needs[(node.Id, desc.Level)] = need.GetValueOrDefault();
                     }
@@ -195,7 +195,7 @@ internal static partial class ThirdProfileSearch
                     {
                         // All missing nodes are reported together, and only the count and the
                         // first id appear in the text.
-                        return (UnitOutcome.NeedMissing, used, 0, null, "no answered need at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " for " + missing.Count.ToString(CultureInfo.InvariantCulture) + " node(s), first " + missing[0].Value + "; their intents go to the missing-query file; the flow-span precheck is deferred and prunes nothing");
+                        return (UnitOutcome.MissingMeasurement, used, 0, null, "no answered need at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " for " + missing.Count.ToString(CultureInfo.InvariantCulture) + " node(s), first " + missing[0].Value + "; their intents go to the missing-query file; the flow-span precheck is deferred and prunes nothing");
                     }
                 }
                 if (_textBox)
@@ -230,7 +230,7 @@ internal static partial class ThirdProfileSearch
                 List<Dictionary<NodeId, (Dyadic, Dyadic)>> chain = _chains[desc.Level];
                 if (desc.Split >= chain.Count)
                 {
-                    return (UnitOutcome.ChainEnded, used, 0, null, ChainAt(desc.Level) + " ends at step " + (chain.Count - 1).ToString(CultureInfo.InvariantCulture));
+                    return (UnitOutcome.BeyondChainEnd, used, 0, null, ChainAt(desc.Level) + " ends at step " + (chain.Count - 1).ToString(CultureInfo.InvariantCulture));
                 }
                 Dictionary<NodeId, (Dyadic, Dyadic)> assignment = chain[desc.Split];
                 string assignmentKey = AssignmentKey(assignment);
@@ -320,7 +320,7 @@ internal static partial class ThirdProfileSearch
                         _assigned[assignmentKey] = admitted;
                         if (!admitted.HasValue)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "the ratio assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the ratio assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
                         }
                     }
                     else
@@ -346,7 +346,7 @@ internal static partial class ThirdProfileSearch
                         // exactly, since no new context is built for it.
                         if (admittedSize.Width != width || admittedSize.Height != height)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "node " + nodeId.Value + " is " + width.ToFractionString() + " x " + height.ToFractionString() + " in this assignment and " + admittedSize.Width.ToFractionString() + " x " + admittedSize.Height.ToFractionString() + " in the admitted context");
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "node " + nodeId.Value + " is " + width.ToFractionString() + " x " + height.ToFractionString() + " in this assignment and " + admittedSize.Width.ToFractionString() + " x " + admittedSize.Height.ToFractionString() + " in the admitted context");
                         }
                     }
                     _ctx = _context;
@@ -397,7 +397,7 @@ internal static partial class ThirdProfileSearch
                         _assigned[assignmentKey] = admitted;
                         if (!admitted.HasValue)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "the assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
                         }
                     }
                     else

@@ -109,7 +109,7 @@ internal static partial class ThirdProfileSearch
                 long unitSlice = SliceOf(left, open);
                 if (unitSlice == 0L)
                 {
-                    Units.Add(new UnitRow(Names[stage], index, descriptor, left <= 0L ? UnitOutcome.Exhausted : UnitOutcome.Unfunded, 0L, 0L, 0,
+                    Units.Add(new UnitRow(Names[stage], index, descriptor, left <= 0L ? UnitOutcome.Exhausted : UnitOutcome.UnitUnfunded, 0L, 0L, 0,
                         left <= 0L ? "phase L's work ended" : "a slice of 0 units"));
                     continue;
                 }

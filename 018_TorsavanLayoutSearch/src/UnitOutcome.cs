@@ -14,5 +14,13 @@ public enum UnitOutcome
     Duplicate,
     PrecheckPruned,
     MissingMeasurement,
-    AssignmentOutsideContext
+    AssignmentOutsideContext,
+    /// <summary>The unit ran its proposals to the end.</summary>
+    Exhausted,
+    /// <summary>The unit's work budget ended before it finished.</summary>
+    WorkBudget,
+    /// <summary>The unit stopped at a proof's limit.</summary>
+    ProofLimit,
+    /// <summary>The unit was put off to a later sweep.</summary>
+    Deferred
 }
