@@ -1,6 +1,3 @@
-
-using Exact = Torsavan.Layout.Measurement.Exact;
-
 namespace Torsavan.Layout.Search;
 
 using System;
@@ -13,6 +10,8 @@ using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
+using Exact = Torsavan.Layout.Measurement.Exact;
+using DrawnLabel = Torsavan.Layout.Validation.DrawnLabel;
 
 /// <summary>
 /// The native size authority as the search consumes it: the one record-set lookup that the

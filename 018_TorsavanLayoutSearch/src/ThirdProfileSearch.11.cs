@@ -8,6 +8,7 @@ using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
+using Exact = Torsavan.Layout.Measurement.Exact;
 
 namespace Torsavan.Layout.Search;
 

@@ -224,7 +224,7 @@ internal static partial class ThirdProfileSearch
 			/// multiway, then region. It returns the units spent, a ledger phrase and whether
 			/// discovery was interrupted. Each later step only gets what the earlier ones left.
 			/// </summary>
-			private (long, string, bool) StructuralDiscovery(long credit)
+			private (long Charged, string Line, bool Unsearched) StructuralDiscovery(long credit)
 			{
 				StructuralAnalysis? analysis = _request.Request.Analysis;
 				int returns = analysis == null ? 0 : analysis.Returns.Length;

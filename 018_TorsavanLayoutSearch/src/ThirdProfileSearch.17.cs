@@ -27,8 +27,6 @@ internal static partial class ThirdProfileSearch
 		}
 		public sealed class Ended : Exception;
 	}
-
-	internal enum GroupStop { Continue, Stop, Defer }
 }
 
 internal readonly struct ReturnRank

@@ -7,6 +7,7 @@ using Torsavan.Layout.Measurement;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
+using Exact = Torsavan.Layout.Measurement.Exact;
 
 namespace Torsavan.Layout.Search;
 

@@ -209,6 +209,45 @@ internal static partial class ThirdProfileSearch
             return Finish(StructuralSearchOutcome.NoEligibleDrawingInDeclaredSearch, N(run.Built) + " proposals built, none eligible" + noSlot + rejected, null);
         }
         return Finish(StructuralSearchOutcome.BudgetEnded, "WorkLimit: the allowance of " + N(w) + " units ended with no validated drawing" + noSlot + rejected, null);
+
+        // The run-name mark leads every reason the run writes.
+        string Tag(string text) => mark.Length == 0 ? text : mark + "; " + text;
+        ProposalRow StampRow(ProposalRow r) => r with { Detail = Tag(r.Detail) };
+        UnitRow StampUnit(UnitRow u) => u with { Detail = Tag(u.Detail) };
+
+        // Every outcome after the diagnostic slot carries the sealed winner when there is one,
+        // the run's tables and the structural-isolated/1 fingerprint; a structural-only run is
+        // never a production result, so it stays provisional.
+        StructuralLayoutResult Finish(StructuralSearchOutcome outcome, string detail, Result? winner) => new()
+        {
+            Scope = scope,
+            Outcome = outcome,
+            Detail = Tag(detail + "; " + summary),
+            Drawing = winner?.Leaf.Validated,
+            Materialized = winner?.Leaf.Materialized,
+            Vector = winner?.Leaf.Vector,
+            Envelope = winner?.Envelope,
+            Winner = winner is null ? null : StampRow(winner.Row),
+            DrawingContext = winner?.Context,
+            DepartureLength = winner is null ? null : DepartureOf(winner),
+            Crossings = winner?.Key.Crossings ?? 0,
+            Imbalance = winner?.Imbalance,
+            Router = winner?.Router,
+            RouterSession = winner?.Session,
+            Proposals = ImmutableCollectionsMarshal.AsImmutableArray(run.Rows.Select(StampRow).ToArray()),
+            ProposalsBuilt = run.Built,
+            ProposalsRejectedCheaply = run.Cheap,
+            CandidatesSolvedAndValidated = run.Solved,
+            FirstEligibleTicks = run.FirstEligibleTicks,
+            ElapsedTicks = clock.ElapsedTicks,
+            Spent = spent,
+            Provisional = true,
+            Coverage = coverage,
+            Units = ImmutableCollectionsMarshal.AsImmutableArray(run.Units.Select(StampUnit).ToArray()),
+            Prepass = prepass4,
+            Finalization = finalization,
+            Fingerprint = fingerprint,
+        };
     }
 
     /// <summary>

@@ -152,6 +152,8 @@ internal static partial class ThirdProfileSearch
             var schedule = new Schedule(second);
             var best = incumbent;
             int rowsBefore = Units.Count;
+            // Each folded stage's units recorded in this pass, by outcome.
+            string StageFold(int st) => new StageTally { run = this, incumbent = incumbent, rowsBefore = rowsBefore }.Outcomes(st);
             // S1 gets the first slice, and S3 gets everything S1 did not spend, so S1's savings go
             // to S3.
             long firstSlice = WorkSlices.FirstStage(remaining);

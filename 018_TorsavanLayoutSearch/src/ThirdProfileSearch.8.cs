@@ -162,6 +162,22 @@ internal static partial class ThirdProfileSearch {
                         : $"OfferedFoldPlansExhausted: {n.ToString(CultureInfo.InvariantCulture)}"
                             + " compositions tried, none eligible")
                 + bounded + "; " + unit.Summary + Stats());
+
+            // A step's spending is charged to used, and cancellation is latched, so the exit
+            // lines can tell a cancel from an ended slice.
+            void AdvanceSpent(StageBudget step) {
+                used += step.Spent;
+                if (_token.IsCancellationRequested) Latched = true;
+            }
+
+            // A step stopped by its budget or by cancellation ends the unit as interrupted before
+            // any composition is judged.
+            (UnitOutcome, long, int, Result?, string) TimedOut(string where)
+                => (UnitOutcome.Interrupted, used, 0, incumbent,
+                    (Latched ? "cancelled " : "the slice ended ") + where + Stats());
+
+            // The unit's attempts and the built candidates the judge turned down.
+            string Stats() => "; " + Dec(attempts) + " attempt(s), " + Dec(failed) + " rejected";
         }
 
         /// <summary>The laned unit: the laned-fold compositions by ascending band count,
