@@ -34,7 +34,7 @@ internal sealed partial class FreeProgress
             string? skipped = null;
             bool last = false;
             // Skipped assignments are noted but kept out of bandSets, so they never widen a size.
-            while (assignments.TryNext(work, ref bands, ref skipped, ref last))
+            while (assignments.TryNext(work, out bands, out skipped, out last))
             {
                 if (skipped is not null)
                     Notes.Add("loose-bands/2 bands " + string.Join<int>(",", bands) + " skipped: " + skipped);

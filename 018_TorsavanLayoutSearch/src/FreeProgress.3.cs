@@ -368,7 +368,7 @@ internal sealed partial class FreeProgress
                 var replayCancelled = false;
                 // The replay charges the recorded work to the budget. If it cannot be charged in
                 // full, the call stops, and a cancel marks Stopped.
-                var kept = Bank!.TryBank(orientationBudget, argument.Item5.Runs, ref replayCancelled);
+                var kept = Bank!.TryBank(orientationBudget, argument.Item5.Runs, out replayCancelled);
                 spent += orientationBudget.Spent;
                 var cut = label + " variant " + number.ToString(CultureInfo.InvariantCulture);
                 if (!kept) { Notes.Add(cut + " Interrupted"); if (replayCancelled) Stopped = true; else Cut(token); return Tried.Stop; }
@@ -377,7 +377,7 @@ internal sealed partial class FreeProgress
                 Notes.Add(cut + " FreeNoFit as in " + argument.Item1);
                 continue;
             }
-            var box = seeding ? FreePlacement.DrawSeeded(adapted, departure, orientationBudget, ref done, sweep, rules with { WithoutCommonRows = true }, rung)
+            var box = seeding ? FreePlacement.DrawSeeded(adapted, departure, orientationBudget, out done, sweep, rules with { WithoutCommonRows = true }, rung)
                 : FreePlacement.Draw(adapted, departure, ring ? 4 + number : number, orientationBudget, sweep, restated with { WithoutCommonRows = true }, rung, rowsPerLane, ring ? _ringMemo[at] : null, unmirrored, Bank);
             spent += orientationBudget.Spent;
             if (seeding) _seedSpent += orientationBudget.Spent;

@@ -142,7 +142,7 @@ internal sealed partial class FreeProgress
         if (read.ReturnLabels is { Derived: false } || read.ProcessLabels is { Derived: false })
         {
             var labelBudget = StageBudget.Unlimited();
-            if (ReturnLabelAuthority.TryDerive(read, labelBudget, ref derived) is { } labelled)
+            if (ReturnLabelAuthority.TryDerive(read, labelBudget, out derived) is { } labelled)
                 read = labelled.Context;
             Spent += labelBudget.Spent;
         }

@@ -149,7 +149,7 @@ internal static class LooseTwoSearch
         {
             // The cursor step, paid from what is left of the credit.
             var ledger = new Torsavan.Layout.Candidate.StageBudget(credit - spent, token);
-            bool got = assignments.TryNext(ledger, ref bands, ref skip, ref cut);
+            bool got = assignments.TryNext(ledger, out bands, out skip, out cut);
             spent += ledger.Spent;
             scheduled += ledger.Spent;
             // A cut cursor step is checked before the got flag, so running out of credit inside

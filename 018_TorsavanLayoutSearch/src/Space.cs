@@ -78,8 +78,8 @@ internal sealed partial class Space
             m.Step();
             var l = P(sizes.Labels[e.Id]);
             // Half-extents of the declared label size.
-            l.Width.TryScaleByPowerOfTwo(-1, ref p);
-            l.Height.TryScaleByPowerOfTwo(-1, ref q);
+            l.Width.TryScaleByPowerOfTwo(-1, out p);
+            l.Height.TryScaleByPowerOfTwo(-1, out q);
             _labelHalf[e.Id] = (p, q);
             maxLabel = Math.Max(maxLabel, Math.Max(Dbl(l.Width), Dbl(l.Height)));
         }

@@ -479,7 +479,7 @@ internal static partial class ThirdProfileSearch
             OrdinalVector bandOrder = default;
             bool unfunded = false;
             StageBudget budget = new StageBudget(slice - used, _token);
-            bool found = scene.TryFirstSlot(budget, ref attachments, ref bandOrder, ref unfunded);
+            bool found = scene.TryFirstSlot(budget, out attachments, out bandOrder, out unfunded);
             used += budget.Spent;
             if (unfunded)
             {
@@ -512,8 +512,8 @@ internal static partial class ThirdProfileSearch
                     budget = new StageBudget(slice - used, _token);
                     // Continues from the slot just built rather than from the working vectors,
                     // which TryNextSlot overwrites.
-                    found = scene.TryNextSlot(slot.Attachments, slot.BandOrder, budget, ref attachments, ref bandOrder,
-                        ref unfunded);
+                    found = scene.TryNextSlot(slot.Attachments, slot.BandOrder, budget, out attachments, out bandOrder,
+                        out unfunded);
                     used += budget.Spent;
                     if (unfunded)
                     {

@@ -84,7 +84,7 @@ internal static partial class ThirdProfileSearch
             {
                 // A cancellation request latches the run before the budget is checked, so Cut and
                 // EndedAt report "cancelled" rather than "the slice ended".
-                if (run._cancellation.IsCancellationRequested)
+                if (run._token.IsCancellationRequested)
                 {
                     run.Latched = true;
                     return false;
@@ -136,8 +136,8 @@ internal static partial class ThirdProfileSearch
                 // Each enumeration step gets a fresh budget sized to what is left of the slice,
                 // and its spending is added to used straight after, so proposals and enumeration
                 // draw on one slice.
-                var budget = new StageBudget(slice - used, run._cancellation);
-                bool found = scene.TryFirstSlot(budget, ref attachments, ref bandOrder, ref cut);
+                var budget = new StageBudget(slice - used, run._token);
+                bool found = scene.TryFirstSlot(budget, out attachments, out bandOrder, out cut);
                 used += budget.Spent;
                 if (cut)
                 {
@@ -167,10 +167,10 @@ internal static partial class ThirdProfileSearch
                             run.AttachmentFirstNotReached ??= run.Names[stage] + " unit " + index.ToString(CultureInfo.InvariantCulture) + " ended at " + slot;
                             return ended;
                         }
-                        budget = new StageBudget(slice - used, run._cancellation);
+                        budget = new StageBudget(slice - used, run._token);
                         // The next vector is sought from the slot just proposed, not from the out
                         // variables, which the call overwrites.
-                        found = scene.TryNextSlot(slot.Attachments, slot.BandOrder, budget, ref attachments, ref bandOrder, ref cut);
+                        found = scene.TryNextSlot(slot.Attachments, slot.BandOrder, budget, out attachments, out bandOrder, out cut);
                         used += budget.Spent;
                         if (cut)
                         {
@@ -192,9 +192,16 @@ internal static partial class ThirdProfileSearch
                 return Stop("a zero-crossing result at the floor, the stop deferred to the end of the slot's attachment vectors: a later vector could tie every term before it and win on the imbalance or the place");
             }
 
+            /// <summary>A stop the unit deferred: the zero-crossing result at the floor ends the unit
+            /// as evaluated once the slot's vectors or rows are done.</summary>
+            internal (UnitOutcome, long, int, Result, string) Stop(string? note)
+            {
+                return (UnitOutcome.Evaluated, used, proposals, best, note ?? "a zero-crossing result at the floor, the stop deferred to the end of the arrangement's sink rows");
+            }
+
             internal (UnitOutcome, long, int, Result, string) AttachmentsCut(ProposalSlot at)
             {
-                if (run._cancellation.IsCancellationRequested)
+                if (run._token.IsCancellationRequested)
                 {
                     run.Latched = true;
                 }

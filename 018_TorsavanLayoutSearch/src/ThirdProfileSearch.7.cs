@@ -442,7 +442,7 @@ internal static partial class ThirdProfileSearch
                 if (_options.Profile == "link-compact-lanes/4" && !_options.WithoutLooseClearanceScreen && _ad.Sizes.Loose is LooseScene loose)
                 {
                     StageBudget looseBudget = new StageBudget(slice - used, _token);
-                    string? clearance = loose.LabelClearanceShort(d, looseBudget, "the unfolded unit ends before any proposal is built", ref cancelled);
+                    string? clearance = loose.LabelClearanceShort(d, looseBudget, "the unfolded unit ends before any proposal is built", out cancelled);
                     used += looseBudget.Spent;
                     // The cancelled flag is set by the screen through ref when its budget or the
                     // cancel token ends the screen.
@@ -462,9 +462,9 @@ internal static partial class ThirdProfileSearch
                 best = null;
                 proposals = 0;
                 // Fresh units cover only the tree-wave range of arrangements, while others cover 0
-                // up to SpineCount.
+                // up to the arrangement count.
                 int first = (fresh ? TreeWaveStart : 0);
-                int end = (fresh ? TreeWaveEnd : SpineCount);
+                int end = (fresh ? TreeWaveEnd : _arrangements);
                 GapAlternative[] gaps = new GapAlternative[2]
                 {
                     GapAlternative.Unconditioned,
@@ -562,6 +562,30 @@ internal static partial class ThirdProfileSearch
                 // When every option has been tried, the unit is exhausted, and the best drawing
                 // with the fewest crossings is returned if one was found.
                 return (UnitOutcome.Exhausted, used, proposals, best, (best != null) ? ("best with " + best.Key.Crossings.ToString(CultureInfo.InvariantCulture) + " crossing(s)") : "no eligible drawing");
+
+                // The unit's state as its scope holds it: the scope's rules spend, cut, size and
+                // propose, and what they change is read back into the unit.
+                UnitScope Scope() => new UnitScope { run = this, slice = slice, used = used, desc = desc, proposals = proposals, best = best, stage = stage, index = index, d = d };
+                T Back<T>(UnitScope scope, T value)
+                {
+                    used = scope.used;
+                    proposals = scope.proposals;
+                    best = scope.best;
+                    return value;
+                }
+                bool Charge(long k)
+                {
+                    var scope = Scope();
+                    return Back(scope, scope.Spend(k));
+                }
+                (UnitOutcome, long, int, Result?, string) Stopped(string? where) => Scope().Cut(where ?? "");
+                (UnitOutcome, long, int, Result?, string) Deferred(string? note) => Scope().Stop(note);
+                NodeSizing GatedSizing(KeyValuePair<NodeId, (Dyadic, Dyadic)> kv) => Scope().SizingOf(kv);
+                (UnitOutcome, long, int, Result?, string)? Propose(ProposalSlot slot, bool placing, RowReach? reach, out StructuralProposal built, bool ceiling)
+                {
+                    var scope = Scope();
+                    return Back(scope, scope.ProposeAttached(slot, placing, reach, out built, ceiling));
+                }
             }
         }
     }
