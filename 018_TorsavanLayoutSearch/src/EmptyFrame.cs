@@ -106,7 +106,7 @@ public static class EmptyFrame
         var reading = context.LanesInOrder();
         // Zero lanes still produce a valid, empty arrangement and are not refused.
         if (reading.IsEmpty) return ImmutableArray<DrawnLane32>.Empty;
-        var vertical = context.Direction is Ttb or Btt;
+        var vertical = context.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
         // Every lane frame must match the direction, Vertical for Ttb/Btt and Horizontal
         // otherwise. A single mismatch refuses the arrangement.
         foreach (var (_, frame, _, _, _) in reading)

@@ -224,6 +224,18 @@ internal static partial class ThirdProfileSearch
 			/// multiway, then region. It returns the units spent, a ledger phrase and whether
 			/// discovery was interrupted. Each later step only gets what the earlier ones left.
 			/// </summary>
+			// A structural stage's units recorded after rowsBefore, by outcome.
+			private string StructuralStageLine(int stage, int rowsBefore)
+				=> new StageTally { run = this, rowsBefore = rowsBefore }.Outcomes(stage);
+
+			// A stage takes part in a lending sweep while it holds never-started units; its
+			// bookkeeping is one unit per such unit.
+			private static bool LendEligible(Schedule plan, int stage)
+				=> new UnstartedStages { plan = plan }.HasUnstarted(stage);
+
+			private static long LendCost(Schedule plan, int stage)
+				=> new UnstartedStages { plan = plan }.UnstartedCount(stage);
+
 			private (long Charged, string Line, bool Unsearched) StructuralDiscovery(long credit)
 			{
 				StructuralAnalysis? analysis = _request.Request.Analysis;
