@@ -129,7 +129,7 @@ public static class Layout
         // The domain check runs before any charged work; a mismatch throws and spends nothing.
         if (context.Profile != ConventionProfiles.DomainOf(options.Convention)) throw new DomainProfileMismatchException($"the search runs {options.Convention} on {DomainProfiles.NameOf(ConventionProfiles.DomainOf(options.Convention))}, but the context was admitted under {DomainProfiles.NameOf(context.Profile)}");
         FirstDomainEligibility? eligibility = null;
-        if (options.Policy == ComparisonPolicy.AdmittedFiniteLength)
+        if (options.Policy == ComparisonPolicy.ReadingForwardDagV2)
         {
             var e = FirstDomainEligibilityCheck.Check(context, context.Profile, m.Available, cancellation);
             // The check spends against what is available, and its spending is absorbed so the
@@ -137,10 +137,10 @@ public static class Layout
             m.Absorb(e.Spent);
             switch (e.Kind)
             {
-                case EligibilityKind.Admits: eligibility = e.Proof; break;
-                case EligibilityKind.Unsupported: throw new UnsupportedPolicyDomainException(e.Cause, e.Detail);
+                case EligibilityKind.Eligible: eligibility = e.Proof; break;
+                case EligibilityKind.Refused: throw new UnsupportedPolicyDomainException(e.Cause, e.Detail);
                 case EligibilityKind.Cancelled: return Mk(SearchStatus.Cancelled, null, null, null);
-                case EligibilityKind.BudgetEnded: return Mk(SearchStatus.NoValidDrawing, NoValidReason.BudgetEnded, null, null);
+                case EligibilityKind.BudgetExhausted: return Mk(SearchStatus.NoValidDrawing, NoValidReason.BudgetEnded, null, null);
                 default: throw new InvalidOperationException("the eligibility check ended " + e);
             }
         }

@@ -61,7 +61,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
     public IReadOnlyList<NativeResolution> Resolutions => _resolutions;
 
     /// <summary>Every refused question, by inline reason. The next worklist.</summary>
-    public NativeMissingQueries Missing { get; } = [];
+    public NativeMissingQueries Missing { get; } = new();
 
     /// <summary>
     /// Whether this source can size the candidate at all — the search's typed refusal
@@ -272,7 +272,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
             Orientation: orientation,
             NumLines: 0, AutoWidth: true,
             X: Exact.FromDyadic(band.MinX), Y: Exact.FromDyadic(band.MinY),
-            W: horizontal ? e : t, H: horizontal ? t : e), who: "probe");
+            W: horizontal ? e : t, H: horizontal ? t : e), purpose: "probe");
         if (shape is null)
         {
             return new NativeHeaderReading(Dyadic.Zero, Dyadic.Zero, 0,
@@ -288,7 +288,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         }
         // Only a verified measurement with a stored observation is read. Every other verdict
         // produces a zero-sized reading that carries the verdict as its reason.
-        if (resolution.Answer.Verdict != NativeVerdict.VerifiedMeasurement
+        if (resolution.Answer.Verdict != NativeVerdict.Complete
             || resolution.Answer.ObservationId is not { } id
             || _resolver.Set.Observation(id) is not { } observation)
         {
@@ -453,7 +453,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
                     // The probe keeps the label's realized width but replaces its height with the
                     // probe height, so that it reaches the index domain.
                     var probeIntent = NativeQueries.RecordIntent(cls, NativeLabelIntent(l, record,
-                        NativeQueries.LabelProbeHeight(NsExact(l.Width)), [adjustment]), who: "probe");
+                        NativeQueries.LabelProbeHeight(NsExact(l.Width)), [adjustment]), purpose: "probe");
                     if (probeIntent is not null)
                     {
                         Missing.Add(probeIntent);

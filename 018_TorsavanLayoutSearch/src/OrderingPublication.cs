@@ -133,14 +133,14 @@ internal static class OrderingPublication
         {
             // Edges that touch count as met, so a target whose left equals the anchor's right is
             // before it.
-            case OrderingRelation.before: return left >= anchorRight;
-            case OrderingRelation.after: return right <= anchorLeft;
-            case OrderingRelation.above: return bottom <= anchorTop;
-            case OrderingRelation.below: return top >= anchorBottom;
+            case OrderingRelation.RightOf: return left >= anchorRight;
+            case OrderingRelation.LeftOf: return right <= anchorLeft;
+            case OrderingRelation.Above: return bottom <= anchorTop;
+            case OrderingRelation.Below: return top >= anchorBottom;
             // Doubled centres are compared so no halving is needed. For example, 0 to 10 gives 10
             // and 1 to 10 gives 11, which are within one of each other, so they count as aligned.
-            case OrderingRelation.sameColumn: return Close(Plus(left, right), Plus(anchorLeft, anchorRight));
-            case OrderingRelation.sameRow: return Close(Plus(top, bottom), Plus(anchorTop, anchorBottom));
+            case OrderingRelation.SameColumn: return Close(Plus(left, right), Plus(anchorLeft, anchorRight));
+            case OrderingRelation.SameRow: return Close(Plus(top, bottom), Plus(anchorTop, anchorBottom));
             default: throw new ArgumentOutOfRangeException(nameof(relation), "not an ordering relation");
         }
     }

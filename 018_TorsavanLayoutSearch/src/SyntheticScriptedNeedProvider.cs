@@ -178,7 +178,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
         Exact end = declared ? Exact.FromDyadic(NodeInset.End) : NativeQueries.NodeMarginEnd * insetShare;
         // The rung enlargement grows only native margins and only when the comparison basis is at
         // least the tallest.
-        if (!declared && context.Rung is { } honoured && context.Comparison.Basis == MeasurementBasis.AtLeastTallest)
+        if (!declared && context.Rung is { } honoured && context.Comparison.Basis == MeasurementBasis.HostTextFit)
         {
             side *= Exact.FromDyadic(honoured.Enlargement);
             end *= Exact.FromDyadic(honoured.Enlargement);
