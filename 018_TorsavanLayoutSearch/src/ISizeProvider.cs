@@ -25,5 +25,5 @@ public interface ISizeProvider
 /// </summary>
 public interface ISyntheticSizeProvider : ISizeProvider
 {
-    (Dyadic Thickness, Dyadic Extent)? Need(AdaptedRequest request, NodeId node, int level);
+    (Dyadic Width, Dyadic Height)? Need(AdaptedRequest request, NodeId node, int level);
 }
