@@ -245,7 +245,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         var cls = _classes[context.Comparison.MeasurementConvention.Value ?? ""];
         // Single throws when the lane has no record or has duplicate records; this path never
         // returns a refusal for those cases.
-        var record = context.Records.Single(r => r.Kind == CarrierKind.Lane
+        var record = context.Records.Single(r => r.Kind == CarrierKind.LaneHeader
             && string.Equals(r.Id, lane.Value, StringComparison.Ordinal));
         var side = adapted.Request.Lanes.Single(x => x.Id.Equals(lane)).HeaderSide?.ToString()
             ?? "";
@@ -464,7 +464,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         // Lanes without a header band have no drawn header text and are not counted.
         foreach (var lane in drawing.Drawing.Lanes.Where(x => x.HeaderBand is not null))
         {
-            var record = context.Records.Single(r => r.Kind == CarrierKind.Lane
+            var record = context.Records.Single(r => r.Kind == CarrierKind.LaneHeader
                 && string.Equals(r.Id, lane.Id, StringComparison.Ordinal));
             var requested = adapted.Request.Lanes.Single(x => string.Equals(x.Id.Value, lane.Id, StringComparison.Ordinal));
             var side = requested.HeaderSide?.ToString() ?? "";

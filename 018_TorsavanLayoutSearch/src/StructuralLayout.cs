@@ -206,7 +206,7 @@ public static class StructuralLayout
         var cheap = 0;
         var solved = 0;
         long? firstEligible = null;
-        if (scope.Outcome != StructuralOutcome.Definable)
+        if (scope.Outcome != StructuralOutcome.InScope)
         {
             // Each check below returns before any proposal is built, so rows stay empty and built
             // stays zero in these results.

@@ -32,7 +32,7 @@ internal static partial class ThirdProfileSearch
             Exact.FromDyadic(Dyadic.TryAdd(inner.MaxX, -inner.MinX, out Dyadic w) ? w : Dyadic.Zero);
         foreach (
             MeasurementRecord r in context
-                .Records.Where(r => r.Kind == CarrierKind.Label)
+                .Records.Where(r => r.Kind == CarrierKind.EdgeLabel)
                 .OrderBy(r => r.Id, StringComparer.Ordinal)
         )
         {

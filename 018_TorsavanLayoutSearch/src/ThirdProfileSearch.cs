@@ -276,7 +276,7 @@ internal static partial class ThirdProfileSearch
         // found.
         var jTop = 1;
         var byId = context.Records.Where(r => r.Kind ==
-                                              CarrierKind.Label).ToDictionary(r =>
+                                              CarrierKind.EdgeLabel).ToDictionary(r =>
             r.Id, r => r.Text ?? "", StringComparer.Ordinal);
         foreach (var node in nodes)
         {
