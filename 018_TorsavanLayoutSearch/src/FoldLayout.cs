@@ -89,7 +89,7 @@ public static class FoldLayout {
         // limit 290.
         m.Limit = Math.Min(m.Total, m.Spent + quota);
         var primary = new StageRun(context, adapted, 14f, Convention.DepartureDefault, options, m, evaluated, quota,
-            isPrimary: true, firstDomain: null, plan, proof).Run();
+            isFirstStage: true, eligibility: null, plan, proof).Run();
         stages.Add(primary.Record);
         runs.Add(primary);
         words = primary.PreparedSpace?.WordCounts?.ToString();
@@ -108,7 +108,7 @@ public static class FoldLayout {
         m.Limit = m.Total;
         // The same evaluated map is passed to both stages, so candidates scored in the first stage
         // are shared with the fallback.
-        var primary8 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, evaluated, null, isPrimary: false, firstDomain: null, plan, proof).Run();
+        var primary8 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, evaluated, null, isFirstStage: false, eligibility: null, plan, proof).Run();
         stages.Add(primary8.Record);
         runs.Add(primary8);
         // Word counts come from the first stage that prepared a space, and are reported as unknown

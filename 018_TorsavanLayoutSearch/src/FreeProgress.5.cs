@@ -593,20 +593,20 @@ internal sealed partial class FreeProgress
 		}
 
 		int end = 0;
-		while (end < _sizes.Count && (_sizes[end].Rung is not { } rung || scales.IndexOf(rung) + 1 <= reach))
+		while (end < _sizes.Count && (_sizes[end].Scale is not { } rung || scales.IndexOf(rung) + 1 <= reach))
 		{
 			end++;
 		}
 
 		if (end < _sizes.Count)
 		{
-			Notes.Add(_sizes[end].Client + " and smaller not sought: reading with the direction costs at most one font rung");
+			Notes.Add(_sizes[end].Name + " and smaller not sought: reading with the direction costs at most one font rung");
 		}
 
 		return end;
 	}
 
-	private IChargeRecorder Tapes(IChargeRecorder next) =>
+	private IChargeRecorder? Tapes(IChargeRecorder? next = null) =>
 		Bank != null && RipUpReplay ? new ChargeTapes { Next = next } : next;
 
 	public long SecondChance(long budget, CancellationToken token, ISyntheticSizeProvider provider) =>
@@ -637,11 +637,11 @@ internal sealed partial class FreeProgress
 	{
 		for (int i = 0; i < _sized.Length; i++)
 		{
-			string label = _sizes[i].Client;
+			string label = _sizes[i].Name;
 			// Sizes are matched by label, at the same index first, otherwise anywhere in the other
 			// list.
-			int match = i < other._sizes.Count && string.Equals(label, other._sizes[i].Client, StringComparison.Ordinal)
-				? i : other._sizes.FindIndex(s => string.Equals(s.Client, label, StringComparison.Ordinal));
+			int match = i < other._sizes.Count && string.Equals(label, other._sizes[i].Name, StringComparison.Ordinal)
+				? i : other._sizes.FindIndex(s => string.Equals(s.Name, label, StringComparison.Ordinal));
 			// Only sizes not yet adapted here are filled; a tight rung flag goes along with the
 			// adapted request.
 			if (_sized[i] is null && match >= 0 && other._sized[match] is { } adapted)

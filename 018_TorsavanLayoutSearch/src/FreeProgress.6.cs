@@ -20,7 +20,7 @@ internal sealed partial class FreeProgress
     {
         if (_sized[at] is not { } sized)
             return null;
-        return (_sizes[at].Name, sized.Context, sized.Request, Inset(at));
+        return (_sizes[at].Name, sized.Read, sized.Request, Inset(at));
     }
 
     internal int Places => _sizes.Count;
@@ -221,7 +221,7 @@ internal sealed partial class FreeProgress
         {
             if (budget <= 0 || Cut(token))
                 return null;
-            var at = _sizes.FindIndex(s => s.Rung == wide);
+            var at = _sizes.FindIndex(s => s.Scale == wide);
             var sized = at < 0 ? null : _sized[at];
             var under = _read.UnderUniformScale(wide);
             // The tight flag is read only when the wide rung was already sized.
@@ -419,7 +419,7 @@ internal sealed partial class FreeProgress
         // same rung took tight boxes, is skipped. Outside the sweep every call skips.
         if (_tightAfter && GridRungSteps is { } grid && rung.StepCount >= grid)
             residual = "not tried, the grid stages drew at this shrink or less";
-        else if (_tightAfter && at > 0 && _sizes[at - 1].Rung == rung && _tightRung?[at - 1] == true)
+        else if (_tightAfter && at > 0 && _sizes[at - 1].Scale == rung && _tightRung?[at - 1] == true)
             residual = "not tried, the rung took its tight boxes already";
         else if (_tightAfter)
             return false;
@@ -465,7 +465,7 @@ internal sealed partial class FreeProgress
             for (var p = 0; p < _sizes.Count && !improved; p++)
             {
                 // Only tight rungs with fewer steps than the held rung are tried.
-                if (!TightRung(p) || _sizes[p].Rung.StepCount >= existing.StepCount)
+                if (!TightRung(p) || _sizes[p].Scale.StepCount >= existing.StepCount)
                     continue;
                 foreach (var side in sides)
                 {

@@ -369,7 +369,7 @@ internal sealed partial class FreeProgress
                 _deferredTried.Add((step.At, step.Upper));
                 var beforeStep = Held;
                 var outcome = Try(step.At, step.Upper, step.Weight, sweeps, ref spent, budget, token, provider,
-                    barriersAdmitted: false, out var pass);
+                    ownSizeOnly: false, out var pass);
                 // A new held drawing moves the held step here; with sweep replacement it also caps
                 // the work at twice what has been spent so far.
                 if (!ReferenceEquals(Held, beforeStep))
@@ -449,7 +449,7 @@ internal sealed partial class FreeProgress
                     while (_sweep < last)
                     {
                         var outcome = Try(at, upper || _sweep >= passes, _sweep % passes, sweeps, ref spent, budget, token,
-                            provider, barriersAdmitted: false, out var pass);
+                            provider, ownSizeOnly: false, out var pass);
                         if (outcome == Tried.Stop)
                         {
                             // A stop with the drawing held at this size under sweep replacement

@@ -80,7 +80,7 @@ internal static class GeometryTerms
         ArgumentNullException.ThrowIfNull(authorized);
         var trav = new List<(int Comp, Torsavan.Layout.Solver.Dyadic X, Torsavan.Layout.Solver.Dyadic Lo,
             Torsavan.Layout.Solver.Dyadic Hi, int Dir, int Residual)>();
-        var inh = new HashSet<(int C, Torsavan.Layout.Solver.Dyadic X, Torsavan.Layout.Solver.Dyadic Y, int Did, int BX, int BY, int AX, int AY)>();
+        var inh = new HashSet<(int C, Torsavan.Layout.Solver.Dyadic X, Torsavan.Layout.Solver.Dyadic Y, int BX, int BY, int AX, int AY)>();
         var anon = 0;
         // Ordinal order fixes which route gets which negative id, so results repeat across runs.
         foreach (var r in routes.OrderBy(static r => r.Id, EdgeId.Ordinal))

@@ -165,8 +165,8 @@ public static class Layout
         // Stage 1 may spend its quota beyond what is already spent, never past the total; with
         // 1000 total, 100 spent and quota 250 the limit is 350.
         m.Limit = Math.Min(m.Total, m.Spent + quotaLength);
-        float da = Convention.DepartureDefault;
-        var s1 = new StageRun(context, adapted, 14f, da, options, m, cache, quotaLength, restartWhenUseful: true, eligibility).Run();
+        var da = Convention.DepartureDefault;
+        var s1 = new StageRun(context, adapted, 14f, da, options, m, cache, quotaLength, isFirstStage: true, eligibility).Run();
         stages.Add(s1.Record); stageRuns.Add(s1);
         // A drawing from stage 1 ends the search even if its quota ran out; stage 2 runs only
         // without one.
@@ -178,7 +178,7 @@ public static class Layout
 
         // Stage 2: priority target 8 at the tight departure, with the whole remaining budget and the same cache.
         m.Limit = m.Total;
-        var s2 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, cache, null, restartWhenUseful: false, eligibility).Run();
+        var s2 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, cache, null, isFirstStage: false, eligibility).Run();
         stages.Add(s2.Record); stageRuns.Add(s2);
         if (s2.Incumbent is { } v2) return Mk(StatusOf(s2.Record.End), null, v2, 8f);
         return s2.Record.End switch

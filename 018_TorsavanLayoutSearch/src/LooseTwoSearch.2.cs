@@ -583,6 +583,8 @@ internal sealed class SearchMeter
 /// <summary>The exception that carries a cooperative stop through the search to its boundary net.</summary>
 internal sealed partial class SearchStopException : Exception
 {
+    public SearchStopException(MeterStop kind) : base("search stopped: " + kind) => Kind = kind;
+
     /// <summary>Which budget ran out.</summary>
     public MeterStop Kind { get; }
 }

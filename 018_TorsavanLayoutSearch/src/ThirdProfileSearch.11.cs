@@ -26,8 +26,13 @@ internal static partial class ThirdProfileSearch
             var req = _ad.Request;
             var returns = req.Analysis?.Returns.Select(x => x.Edge).ToHashSet() ?? new HashSet<EdgeId>();
             bool vertical = req.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
-            var lanes = m.Lanes.Select(l => (Id: l.Id, Lo: l.MinMain, Hi: l.MaxMain))
+            var lanes = m.Lanes.Select(l => (Id: l.Id,
+                    Lo: Dyadic.FromBinary32(vertical ? l.Bounds.Y : l.Bounds.X),
+                    Hi: Dyadic.FromBinary32(vertical ? l.Bounds.Y + l.Bounds.Height : l.Bounds.X + l.Bounds.Width)))
                 .OrderBy(l => l.Lo, DyadicOrder).ToList();
+            // The lane holding a main-axis coordinate, and whether a lane overlaps a travelled span.
+            int LaneOf(Dyadic at) => lanes.FindIndex(l => l.Lo <= at && at <= l.Hi);
+            static bool inside_((LaneId Id, Dyadic Lo, Dyadic Hi) lane, Dyadic lo, Dyadic hi) => lane.Lo < hi && lo < lane.Hi;
             int crossings = 0;
             Dyadic turn = Dyadic.Zero;
             // Routes are visited in ordinal id order so the Dyadic sum is built in the same order
@@ -68,7 +73,7 @@ internal static partial class ThirdProfileSearch
                         if (order.Count == 0 || order[^1] != li) order.Add(li);
                 }
                 if (lanes.Count == 0) continue;
-                var a2 = LaneOf(route.From); var b2 = LaneOf(route.To);
+                var a2 = lanes.FindIndex(l => l.Id == req.Node(route.From).Lane); var b2 = lanes.FindIndex(l => l.Id == req.Node(route.To).Lane);
                 // A route from lane 1 to lane 3 must pass lanes 1, 2 and 3, so it expects 3
                 // entries; when either end has no lane, one entry is expected.
                 int expected = a2 >= 0 && b2 >= 0 ? Math.Abs(b2 - a2) + 1 : 1;
@@ -146,6 +151,13 @@ internal static partial class ThirdProfileSearch
             var cross = Sub(inner.MaxX, inner.MinX);
             var missing = new List<string>();
             var floors = new Dictionary<LaneId, (Dyadic Floor, NativeHeaderReading At)>();
+            // Each bracket is read once per lane, thickness and extent.
+            NativeHeaderReading Buf(LaneId lane, Dyadic thickness, Dyadic extent)
+            {
+                if (!_brackets.TryGetValue((lane, thickness, extent), out var reading))
+                    _brackets[(lane, thickness, extent)] = reading = native.HeaderBracket(_context, _request, lane, thickness, extent, meter);
+                return reading;
+            }
             foreach (var lane in headered)
             {
                 var floor = _context.HeaderBandFloor(lane.Id) ?? Dyadic.Zero;
