@@ -133,7 +133,7 @@ internal static partial class ThirdProfileSearch
             var (height, area) = _needs[(n, level)];
             var authored = _context.NodeAuthoring(n)!.Value;
             var fromSizes = KindRatio.LowerScale(kind,
-                SizeOrigin.IsUserMinimum(_context.NodeSizePolicy(n)), authored.minW, authored.minH);
+                SizeOrigin.IsUserMinimum(_context.NodeSizePolicy(n)), authored.Width, authored.Height);
             // Whichever bound is stronger wins. An authored minimum can raise the scale above what
             // the needs alone require.
             return Math.Max(fromSizes, KindRatio.Least(kind, height, area));
@@ -157,6 +157,19 @@ internal static partial class ThirdProfileSearch
                 .ThenBy(n => n, NodeId.Ordinal).ToList()).ToList();
             var cuts = byKindIds.Select(_ => new List<int>()).ToList();
             var chain = new List<Dictionary<NodeId, (Dyadic Width, Dyadic Height)>>();
+            // The scale steps a kind's members are raised by when boxed at their class's largest
+            // scale under the given cuts.
+            Dyadic RatioWaste(int k, List<int> kindCuts)
+            {
+                long total = 0;
+                foreach (var (lo, hi) in Classes(byKindIds[k].Count, kindCuts))
+                {
+                    var members = byKindIds[k].Skip(lo).Take(hi - lo).ToList();
+                    var common = members.Max(n => scale[n]);
+                    total += members.Sum(n => common - scale[n]);
+                }
+                return Dyadic.FromInteger(total);
+            }
             while (true)
             {
                 // The assignment: every class's boxes at the common scale.

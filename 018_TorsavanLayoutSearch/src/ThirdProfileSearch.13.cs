@@ -332,7 +332,7 @@ internal static partial class ThirdProfileSearch
                 }
                 // The chosen return assignment replaces best only when its key is strictly
                 // smaller.
-                var chosen = ChooseReturns(captures, scoreTies: true);
+                var chosen = ChooseReturns(captures, exhausted: true);
                 if (chosen is not null && (best is null || chosen.Key.CompareTo(best.Key) < 0))
                     best = chosen;
             }
@@ -344,7 +344,7 @@ internal static partial class ThirdProfileSearch
             return _vectorsOpen ? null : StructuralFloorStop(floor, used, proposals, best);
         }
 
-        private (string, StructuralProposal?) ProposeInGroup(int stage, int index, ProposalSlot? slot, long slice,
+        private (string state, StructuralProposal? proposal) ProposeInGroup(int stage, int index, ProposalSlot? slot, long slice,
             ref long used, ref int proposals, ref Result? best, List<Result>? group, bool captureHeld = false,
             IReadOnlyDictionary<(NodeId, Side), EdgeId>? held = null)
         {
@@ -370,7 +370,7 @@ internal static partial class ThirdProfileSearch
             {
                 _order++;
                 var budget = new StageBudget(slice - used, _token);
-                proposal = StructuralProducer.Build(_ad, _ctx, slot!, budget, _options.Profile, enableMultiway: true, dispatcher: !_options.WithoutRegionRoles, split: !_options.WithoutRegionSplitAcross, side: !_options.WithoutRegionSideEntry, ladder: !_options.WithoutRegionLadderRoles, laneRows: _options.RegionLanes, poolBound: !_options.WithoutLanePoolBound, assignmentScreen: !_options.WithoutReturnAssignmentScreen, captureHeld: captureHeld, held: held, decisionSide: !_options.WithoutDecisionEntrySide, forcedBends: !_options.WithoutForcedBends, laneSides: !_options.WithoutLaneSides, decisionBends: !_options.WithoutDecisionBends, branchBends: _options.WithBranchBends, spanBound: _options.WithSpanBound, spanBoundShadow: _options.SpanBoundShadow, memo: _solveMemo, mergeArrival: !_options.WithoutMergeArrival, returnAround: !_options.WithoutReturnAround, crossLaneJogs: !_options.WithoutCrossLaneJogs, returnJoin: !_options.WithoutReturnJoin, sharedStretches: !_options.WithoutSharedStretches, sidewaysTail: !_options.WithoutSidewaysTail, forwardAround: !_options.WithoutForwardAround, ordering: honour);
+                proposal = StructuralProducer.Build(_ad, _ctx, slot!, budget, _options.Profile, newFamilies: true, regionRoles: !_options.WithoutRegionRoles, regionSplit: !_options.WithoutRegionSplitAcross, regionSideEntry: !_options.WithoutRegionSideEntry, regionLadderRoles: !_options.WithoutRegionLadderRoles, regionLanes: _options.RegionLanes, lanePool: !_options.WithoutLanePoolBound, returnScreen: !_options.WithoutReturnAssignmentScreen, captureHeld: captureHeld, heldAtReturns: held, entrySide: !_options.WithoutDecisionEntrySide, forcedBends: !_options.WithoutForcedBends, laneSides: !_options.WithoutLaneSides, decisionBends: !_options.WithoutDecisionBends, branchBends: _options.WithBranchBends, spanBound: _options.WithSpanBound, spanBoundShadow: _options.SpanBoundShadow, solveMemo: _solveMemo, mergeArrival: !_options.WithoutMergeArrival, returnAround: !_options.WithoutReturnAround, crossLaneJogs: !_options.WithoutCrossLaneJogs, returnJoin: !_options.WithoutReturnJoin, sharedStretches: !_options.WithoutSharedStretches, sidewaysTail: !_options.WithoutSidewaysTail, forwardAround: !_options.WithoutForwardAround, honour: honour);
                 // The spent budget is added before judging, because Judge works on the updated
                 // total.
                 used += budget.Spent;

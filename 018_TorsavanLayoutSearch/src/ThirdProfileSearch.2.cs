@@ -507,7 +507,7 @@ internal static partial class ThirdProfileSearch
     internal static StructuralAdmission AdmissionOf(StructuralOptions opt) =>
         !opt.IsolatedStructural && opt.DiagnosticSlot is null
             ? StructuralAdmission.None
-            : new StructuralAdmission(Slice1: true, Slices: true);
+            : new StructuralAdmission(openDegree: true, regionAdmission: true);
 
     // Changing the shape vocabulary changes the cleared slot, so the sanctioned axis versions the labels.
     // Phase N's gate named no router, so the stacked axes leave its spelling unchanged; the carrier router's gate labels its configuration.

@@ -470,7 +470,7 @@ internal static partial class ThirdProfileSearch
         private int _unitIndex;
         public readonly List<ProposalRow> Rows;
         public readonly List<UnitRow> Units;
-        private readonly Dictionary<(NodeId, int), (Dyadic, Dyadic)> _needs;
+        private readonly Dictionary<(NodeId, int), (Dyadic height, Dyadic area)> _needs;
         private readonly HashSet<(NodeId, int)> _missingNeeds;
         private readonly Dictionary<(NodeId, int), int> _lines;
         private readonly Dictionary<string, (AdmittedContext, AdaptedRequest)?> _assigned;
@@ -555,7 +555,7 @@ internal static partial class ThirdProfileSearch
         private readonly Dictionary<(NodeId, int), long> _needCost;
         private readonly Dictionary<string, long> _adaptCost;
         public Prepass4 Prepass;
-        private (UnitOutcome, string)? _foldBlocked;
+        private (UnitOutcome Outcome, string Detail)? _foldBlocked;
         private bool _foldCertified;
         private int? _returnCount;
         private bool _afPremiseBroken;

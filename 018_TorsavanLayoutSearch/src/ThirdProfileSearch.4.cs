@@ -356,10 +356,10 @@ internal static partial class ThirdProfileSearch {
         }
 
         private StageQuality UnitBound(StageQuality floor, int j) {
-            var bound = floor with { Classes = UnitClasses(j) };
             // With text boxes a missing area counts as zero, which keeps the bound optimistic;
             // without text boxes the area is left unset.
-            bound.SizeArea = _textBox ? UnitArea(j) ?? Dyadic.Zero : (Dyadic?)null;
+            var bound = floor with { Classes = UnitClasses(j),
+                SizeArea = _textBox ? UnitArea(j) ?? Dyadic.Zero : (Dyadic?)null };
             return bound;
         }
 

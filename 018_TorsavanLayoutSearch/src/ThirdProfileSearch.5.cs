@@ -69,8 +69,8 @@ internal static partial class ThirdProfileSearch
                 ? "none"
                 : Plural(offers.HeldOffers) + " laned-fan-in/1 offer(s) not made at sides a three-way "
                     + "decision's own branches hold (" + string.Join(", ", offers.Held
-                        .GroupBy(h => (h.Mode, h.Side))
-                        .Select(g => g.Key.Mode + " " + g.Key.Side + " " + Plural(g.Sum(h => h.Lost)))) + ")";
+                        .GroupBy(h => (h.Fork, h.SideHash))
+                        .Select(g => g.Key.Fork + " " + g.Key.SideHash + " " + Plural(g.Sum(h => h.Extra)))) + ")";
             // Registration costs two units per descriptor, one for each of the two new-family
             // stages, and it must fit in what discovery left.
             long registration = 2L * Descriptors.Count;

@@ -179,7 +179,7 @@ internal static partial class ThirdProfileSearch
                         plan.Deferred.Remove((stage, index));
                         started = true; lent++;
                         long left = amount;
-                        var result = RunUnit(stage, index, Descriptors[index], DOf(stage), amount, eligible: 1, ref left, plan);
+                        var result = RunUnit(stage, index, Descriptors[index], DOf(stage), amount, offered: 1, ref left, plan);
                         // This relies on RunUnit having appended the row for this unit last.
                         Units[^1] = Units[^1] with { Detail = Units[^1].Detail + "; started by lending with " + amount + " units" };
                         spent += amount - left; pool += left;
@@ -246,7 +246,7 @@ internal static partial class ThirdProfileSearch
                 // this replay used.
                 long reported = slice;
                 _replay = true;
-                try { result = RunUnit(stage, cut.Index, cut.Descriptor, DOf(stage), slice, eligible: 1, ref reported, plan); }
+                try { result = RunUnit(stage, cut.Index, cut.Descriptor, DOf(stage), slice, offered: 1, ref reported, plan); }
                 finally { _replay = false; }
                 // Keep one row per started unit: fold the rows the run added
                 // into the cut row, which becomes the replay's own outcome.

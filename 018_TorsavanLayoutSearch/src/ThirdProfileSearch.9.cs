@@ -150,7 +150,7 @@ internal static partial class ThirdProfileSearch
                 // Counts only rows added since this phase began, matched by stage name.
                 for (int row = rowsBefore; row < Units.Count; row++)
                 {
-                    if (Units[row].Name == Names[stage])
+                    if (Units[row].Stage == Names[stage])
                         rows++;
                 }
                 return Names[stage] + " " + FormatCount(rows) + " unit(s)";
@@ -286,7 +286,7 @@ internal static partial class ThirdProfileSearch
             SpanBoundWork += Math.Max(0L, built - exceededAt);
         }
 
-        private (string, StructuralProposal) Judge(int stage, int index, ProposalSlot slot, StructuralProposal proposal, long built, long slice,
+        private (string Outcome, StructuralProposal Proposal) Judge(int stage, int index, ProposalSlot slot, StructuralProposal proposal, long built, long slice,
             ref long used, ref int proposals, ref Result best, Dyadic? turnScore = null, int bands = 1, List<Result> group = null)
         {
             string[] names = Names;
