@@ -276,6 +276,69 @@ internal sealed partial class ProtectedFinalization
         return null;
     }
 
+    /// <summary>
+    /// Checks the typed drawing against the drawing the certificate read, value by value, each
+    /// figure and route point charged one unit of the allowance; the work reported is the route
+    /// points walked.
+    /// </summary>
+    private static string? Typed(MaterializedDrawing drawing, Torsavan.Layout.Validation.FinalDrawing certified, long allowance, out long points)
+    {
+        points = 0;
+        long spent = 0;
+        if (drawing.Nodes.Length != certified.Nodes.Length || drawing.Lanes.Length != certified.Lanes.Length
+            || drawing.Routes.Length != certified.Routes.Length || drawing.Labels.Length != certified.Labels.Length)
+            return "the typed drawing holds " + Counts(drawing.Nodes.Length, drawing.Lanes.Length, drawing.Routes.Length, drawing.Labels.Length)
+                + ", the certified one " + Counts(certified.Nodes.Length, certified.Lanes.Length, certified.Routes.Length, certified.Labels.Length);
+        string? Over() => ++spent > allowance ? "the typed check ran past its allowance of " + I(allowance) : null;
+
+        var nodes = certified.Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal);
+        foreach (var n in drawing.Nodes)
+        {
+            if (Over() is { } over) return over;
+            if (!nodes.TryGetValue(n.Id.Value, out var c) || !Box(n.Box, c.X, c.Y, c.Width, c.Height)
+                || !Exact(n.FontPt, c.FontPt) || n.LineCount != c.LineCount)
+                return "the typed node " + n.Id.Value + " is not the certified one";
+        }
+
+        var lanes = certified.Lanes.ToDictionary(l => l.Id, StringComparer.Ordinal);
+        foreach (var l in drawing.Lanes)
+        {
+            if (Over() is { } over) return over;
+            if (!lanes.TryGetValue(l.Id.Value, out var c) || !Box(l.Bounds, c.X, c.Y, c.Width, c.Height)
+                || l.Header.HasValue != c.HeaderBand.HasValue
+                || l.Header is { } h && c.HeaderBand is { } band && !Box(h, band.X, band.Y, band.Width, band.Height)
+                || l.HeaderFontPt.HasValue != c.HeaderFontPt.HasValue
+                || l.HeaderFontPt is { } font && c.HeaderFontPt is { } certifiedFont && !Exact(font, certifiedFont))
+                return "the typed lane " + l.Id.Value + " is not the certified one";
+        }
+
+        var routes = certified.Routes.ToDictionary(r => r.EdgeId, StringComparer.Ordinal);
+        foreach (var r in drawing.Routes)
+        {
+            if (Over() is { } over) return over;
+            if (!routes.TryGetValue(r.Id.Value, out var c) || r.From.Value != c.FromNode || r.To.Value != c.ToNode
+                || r.Points.Length != c.Points.Length)
+                return "the typed route " + r.Id.Value + " is not the certified one";
+            for (var i = 0; i < r.Points.Length; i++)
+            {
+                points++;
+                if (Over() is { } overPoint) return overPoint;
+                if (r.Points[i].X != c.Points[i].X || r.Points[i].Y != c.Points[i].Y)
+                    return "the typed route " + r.Id.Value + " leaves the certified point " + I(i);
+            }
+        }
+
+        var labels = certified.Labels.ToDictionary(l => l.EdgeId, StringComparer.Ordinal);
+        foreach (var l in drawing.Labels)
+        {
+            if (Over() is { } over) return over;
+            if (!labels.TryGetValue(l.Id.Value, out var c) || !Box(l.Box, c.X, c.Y, c.Width, c.Height) || !Exact(l.FontPt, c.FontPt))
+                return "the typed label " + l.Id.Value + " is not the certified one";
+        }
+
+        return null;
+    }
+
     private static bool Box(Box32 b, float x, float y, float width, float height) =>
         b.X == x && b.Y == y && b.Width == width && b.Height == height;
 

@@ -768,5 +768,32 @@ internal static partial class ReferenceCandidate
     internal static bool FontNear(Dyadic font, Dyadic? supplied)
         => supplied is { } value && Math.Abs(D(font) - D(value)) <= FontPrecision;
 
+    /// <summary>
+    /// Whether a drawing is the reference within Precision: every supplied node, lane, label and
+    /// route point stands where the drawing has it.
+    /// </summary>
+    private static bool Same(MaterializedDrawing drawing, ReferenceGeometry reference)
+    {
+        var nodes = drawing.Nodes.ToDictionary(n => n.Id.Value, StringComparer.Ordinal);
+        if (nodes.Count != reference.Nodes.Length
+            || reference.Nodes.Any(n => !nodes.TryGetValue(n.Id.Value, out var node) || !Near(node.Box, n.Box)))
+            return false;
+        var lanes = drawing.Lanes.ToDictionary(l => l.Id.Value, StringComparer.Ordinal);
+        if (reference.Lanes.Any(l => l.Bounds is { } bounds
+                && (!lanes.TryGetValue(l.Id.Value, out var lane) || !Near(lane.Bounds, bounds))))
+            return false;
+        // A label may stand as the drawing's own label or as the shared caption it carries.
+        var labels = new Dictionary<string, Box32>(StringComparer.Ordinal);
+        foreach (var label in drawing.Labels) labels.TryAdd(label.Id.Value, label.Box);
+        foreach (var caption in drawing.Captions)
+            foreach (var owner in caption.Owners) labels.TryAdd(owner.Value, caption.Box);
+        if (reference.Labels.Any(l => !labels.TryGetValue(l.Id.Value, out var box) || !Near(box, l.Box)))
+            return false;
+        var routes = drawing.Routes.ToDictionary(r => r.Id.Value, StringComparer.Ordinal);
+        return reference.Routes.All(r => routes.TryGetValue(r.Id.Value, out var route)
+            && route.Points.Length == r.Points.Length
+            && route.Points.Select((p, i) => Near(p.X, r.Points[i].X) && Near(p.Y, r.Points[i].Y)).All(x => x));
+    }
+
     internal static Box32 ToBox(ReferenceBox box) => new(F(box.X), F(box.Y), F(box.Width), F(box.Height));
 }

@@ -651,7 +651,7 @@ internal sealed partial class Space
         // The half extent used is the one along the first step's axis: the along half for a
         // horizontal step, the away half otherwise.
         Dyadic.TryAdd(ri.Step(0).Axis == Axis.X ? half.Along : half.Away,
-            ConventionProfiles.HasClearancesAtD(_opt.Convention) ? Departure : Convention.LabelToBox, ref along);
+            ConventionProfiles.HasClearancesAtD(_opt.Convention) ? Departure : Convention.LabelToBox, out along);
         return along;
     }
 }
