@@ -239,10 +239,10 @@ internal sealed partial class FreeProgress
 		}
 
 		bool flowIsY = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
-		var positionsBefore = Positions(before);
-		var positionsAfter = Positions(after);
-		double[] offsetsBefore = RunOffsets(positionsBefore, record, run, flowIsY);
-		double[] offsetsAfter = RunOffsets(positionsAfter, record, run, flowIsY);
+		var positionsBefore = NodeCenters(before);
+		var positionsAfter = NodeCenters(after);
+		double[] offsetsBefore = RunMeans(positionsBefore, record.Runs, run, flowIsY);
+		double[] offsetsAfter = RunMeans(positionsAfter, record.Runs, run, flowIsY);
 		for (int i = 0; i < offsetsBefore.Length; i++)
 		{
 			for (int j = 0; j < offsetsBefore.Length; j++)
@@ -370,17 +370,17 @@ internal sealed partial class FreeProgress
 		char axis = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp ? 'v' : 'h';
 		// The pool is scaled by the rung's enlargement, so at 1.5 the fallback box runs from 36,36
 		// to 1404,774.
-		double scale = best.Rung is { } rung ? D(rung.Enlargement) : 1;
+		double scale = best.Rung is { } rung ? Exact(rung.Enlargement) : 1;
 		var pool = NudgeCensus.PoolFromChecks(best.Certificate.ChecksRun);
 		if (pool == null)
 		{
 			pool = _read.InnerRectangle() is { } inner
-				? new NudgeCensus.Box(D(inner.Item1) * scale, D(inner.Item2) * scale, D(inner.Item3) * scale,
-					D(inner.Item4) * scale)
+				? new NudgeCensus.Box(Exact(inner.Item1) * scale, Exact(inner.Item2) * scale, Exact(inner.Item3) * scale,
+					Exact(inner.Item4) * scale)
 				: new NudgeCensus.Box(24 * scale, 24 * scale, 936 * scale, 516 * scale);
 		}
 
-		return NudgeCensus.Of(best.Drawn.Drawing.GeometryJson, floors, null, axis, D(best.Departure), pool);
+		return NudgeCensus.Of(best.Drawn.Drawing.GeometryJson, floors, null, axis, Exact(best.Departure), pool);
 	}
 
 	/// <summary>

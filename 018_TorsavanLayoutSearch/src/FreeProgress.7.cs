@@ -25,6 +25,32 @@ internal sealed partial class FreeProgress
         return dd < -1d ? -1 : dd > 1d ? 1 : 0;
     }
 
+    /// <summary>Whether a line between runs goes up (-1), level (0) or down (1) the flow.</summary>
+    private static int ClimbsBack(Dictionary<string, (double X, double Y)> positions, DrawnRoute32 route,
+        Dictionary<string, int> run, bool flowIsY)
+    {
+        var flow = new FlowFrame { run = run, flowIsY = flowIsY };
+        var at = new RouteFrame { route = route };
+        return RouteDirection(positions, ref flow, ref at);
+    }
+
+    private bool FirstPlace(int place, int sweeps, int first)
+    {
+        var frame = new SeekFrame { owner = this, first = first, sweeps = sweeps };
+        return IsKeptPlace(place, ref frame);
+    }
+
+    /// <summary>One seek pass at a size and place; a found size is written back to found.</summary>
+    private int SeekAt(int at, int place, ref long spent, ref int found, long budget, CancellationToken token,
+        ISyntheticSizeProvider provider, int sweeps, int first)
+    {
+        var frame = new SeekFrame { owner = this, first = first, sweeps = sweeps, budget = budget, token = token,
+            provider = provider, found = found };
+        var step = SeekPass(at, place, ref spent, ref frame);
+        found = frame.found;
+        return step;
+    }
+
     private bool IsKeptPlace(int place, ref FreeProgress.SeekFrame a)
     {
         // Place zero is always kept; the first place is kept as well only under tight departure.
