@@ -86,11 +86,11 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         foreach (var node in adapted.SizedNodes)
         {
             var kind = context.NodeAuthoring(node.Id);
-            var preset = kind is { } k ? NativeQueries.PresetOf(k.kind) : null;
+            var preset = kind is { } k ? NativeQueries.PresetOf(k.Kind) : null;
             if (preset is null)
             {
                 return "UnsupportedMeasurement: node " + node.Id.Value + " has kind "
-                    + (kind?.kind ?? "none") + ", which has no carrier preset";
+                    + (kind?.Kind ?? "none") + ", which has no carrier preset";
             }
             // Passing zero for both block and floor only tests whether the preset has a height
             // relation at all; the value is discarded and only null matters.
@@ -101,17 +101,17 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
             }
             // The cast to a non-null kind is sound because preset was non-null above, and that can
             // only happen when kind has a value.
-            if (PresetOutlineTable.Describes(kind!.Value.kind)
-                && !PresetOutlineTable.NativeConfirmed(kind.Value.kind))
+            if (PresetOutlineTable.Describes(kind!.Value.Kind)
+                && !PresetOutlineTable.NativeConfirmed(kind.Value.Kind))
             {
                 // The table's own limit (carrier-preset-outline-envelope.md §4.2):
                 // an outline whose height relation is guessed, or whose widest
                 // sentence fit is unconfirmed, is refused rather than priced by its
                 // extent parameters. Only the outlines the table spells out pass.
                 return "UnsupportedMeasurement: node " + node.Id.Value + " has kind "
-                    + kind.Value.kind + " (preset " + preset.Value + "), which "
+                    + kind.Value.Kind + " (preset " + preset.Value + "), which "
                     + "preset-outline-table/1 does not confirm: "
-                    + PresetOutlineTable.Unconfirmed(kind.Value.kind);
+                    + PresetOutlineTable.Unconfirmed(kind.Value.Kind);
             }
             var record = Record(context, node.Id);
             if (record is null)
@@ -167,21 +167,21 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         var text = record.Text ?? "";
         // A subtraction result that lies outside the exact domain is treated as a broken
         // invariant, not as a refusal.
-        var contentHeight = adapted.Sizes.Inner.MaxY - adapted.Sizes.Inner.MinY
-            ?? throw new InvalidOperationException("the inner height lies outside the domain");
+        if (!Dyadic.TrySubtract(adapted.Sizes.Inner.MaxY, adapted.Sizes.Inner.MinY, out var contentHeight))
+            throw new InvalidOperationException("the inner height lies outside the domain");
         var floor = NeedFloor(context, node);
         return NativeQueries.NeedIntent(cls, new NativeNeedInput(
-            Body: text,
-            FontSizePt: Exact.FromDyadic(record.FontSizePt),
+            Text: text,
+            SizePt: Exact.FromDyadic(record.FontSizePt),
             Bold: record.Bold ?? false,
             Italic: record.Italic ?? false,
-            Preset: NativeQueries.PresetOf(kind.kind)!.Value,
-            GeometryMinimumWidth: floor.geometry,
-            GeometryMinimumHeight: floor.height,
-            ContentHeight: Exact.FromDyadic(contentHeight),
+            Preset: NativeQueries.PresetOf(kind.Kind)!.Value,
+            FloorWidth: floor.geometry,
+            FloorHeight: floor.height,
+            ProbeHeight: Exact.FromDyadic(contentHeight),
             Paragraphs: NativeQueries.Paragraphs(text),
             BreakOpportunities: ThirdProfileSearch.BreakOpportunities(text),
-            NumLines: level) { Rule = floor.rule });
+            Level: level) { Rule = floor.rule });
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
             return null;
         }
         var kind = context.NodeAuthoring(node)!.Value;
-        var preset = NativeQueries.PresetOf(kind.kind)!.Value;
+        var preset = NativeQueries.PresetOf(kind.Kind)!.Value;
         var geometry = NeedFloor(context, node);
         var heightNeed = HeightNeed(preset, block, geometry.height);
         var widthNeed = width.ToDyadic();
@@ -257,22 +257,22 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         var e = Exact.FromDyadic(extent);
         var band = adapted.Sizes.Inner;
         var shape = NativeQueries.RecordIntent(cls, new NativeFinalInput(
-            Body: record.Text ?? "",
+            Text: record.Text ?? "",
             Role: "header",
-            Style: "slot:heading",
-            ThemeFace: cls.Theme.HeadingFace,
-            BodyPt: NativeQueries.HeaderSizePt,
+            FaceRequested: "slot:heading",
+            FaceExpected: cls.Theme.HeadingFace,
+            SizePt: NativeQueries.HeaderSizePt,
             Bold: false, Italic: false,
             Preset: 1,
             Adjustments: [],
-            Start: NativeQueries.HeaderMarginSide,
-            Top: NativeQueries.HeaderMarginSide,
-            End: NativeQueries.HeaderMarginEnd,
-            Bottom: NativeQueries.HeaderMarginEnd,
+            MarginLeft: NativeQueries.HeaderMarginSide,
+            MarginRight: NativeQueries.HeaderMarginSide,
+            MarginTop: NativeQueries.HeaderMarginEnd,
+            MarginBottom: NativeQueries.HeaderMarginEnd,
             Orientation: orientation,
-            NumLines: 0, AutoWidth: true,
-            X: Exact.FromDyadic(band.MinX), Y: Exact.FromDyadic(band.MinY),
-            W: horizontal ? e : t, H: horizontal ? t : e), purpose: "probe");
+            RotationDeg: 0, Wrap: true,
+            Left: Exact.FromDyadic(band.MinX), Top: Exact.FromDyadic(band.MinY),
+            Width: horizontal ? e : t, Height: horizontal ? t : e), purpose: "probe");
         if (shape is null)
         {
             return new NativeHeaderReading(Dyadic.Zero, Dyadic.Zero, 0,
@@ -372,19 +372,19 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
 
         NativeFinalInput NativeLabelIntent(DrawnLabel label, MeasurementRecord labelRecord,
             Exact height, IReadOnlyList<long> adjustments) => new(
-            Body: labelRecord.Text ?? "",
+            Text: labelRecord.Text ?? "",
             Role: "label",
-            Style: "slot:body",
-            ThemeFace: cls.Theme.BodyFace,
-            BodyPt: Exact.FromDyadic(labelRecord.FontSizePt),
+            FaceRequested: "slot:body",
+            FaceExpected: cls.Theme.BodyFace,
+            SizePt: Exact.FromDyadic(labelRecord.FontSizePt),
             Bold: labelRecord.Bold ?? false, Italic: labelRecord.Italic ?? false,
             Preset: 5,
             Adjustments: adjustments,
-            Start: NativeQueries.LabelMarginSide, Top: NativeQueries.LabelMarginSide,
-            End: NativeQueries.LabelMarginEnd, Bottom: NativeQueries.LabelMarginEnd,
+            MarginLeft: NativeQueries.LabelMarginSide, MarginRight: NativeQueries.LabelMarginSide,
+            MarginTop: NativeQueries.LabelMarginEnd, MarginBottom: NativeQueries.LabelMarginEnd,
             Orientation: "horizontal",
-            NumLines: 0, AutoWidth: false,
-            X: NsExact(label.X), Y: NsExact(label.Y), W: NsExact(label.Width), H: height);
+            RotationDeg: 0, Wrap: false,
+            Left: NsExact(label.X), Top: NsExact(label.Y), Width: NsExact(label.Width), Height: height);
 
         foreach (var n in drawing.Drawing.Nodes)
         {
@@ -393,26 +393,26 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
             var record = context.Records.Single(r => r.Kind == CarrierKind.Node
                 && string.Equals(r.Id, n.Id, StringComparison.Ordinal));
             var spec = adapted.SizedNodes.Single(x => string.Equals(x.Id.Value, n.Id, StringComparison.Ordinal));
-            var preset = NativeQueries.PresetOf(context.NodeAuthoring(spec.Id)!.Value.kind)!.Value;
+            var preset = NativeQueries.PresetOf(context.NodeAuthoring(spec.Id)!.Value.Kind)!.Value;
             ResolveIntent("node " + n.Id, NativeQueries.FinalIntent(cls, new NativeFinalInput(
-                Body: record.Text ?? "",
+                Text: record.Text ?? "",
                 Role: "node",
-                Style: "slot:body",
-                ThemeFace: cls.Theme.BodyFace,
-                BodyPt: Exact.FromDyadic(record.FontSizePt),
+                FaceRequested: "slot:body",
+                FaceExpected: cls.Theme.BodyFace,
+                SizePt: Exact.FromDyadic(record.FontSizePt),
                 Bold: record.Bold ?? false, Italic: record.Italic ?? false,
                 Preset: preset,
                 Adjustments: [],
-                Start: NativeQueries.NodeMarginSide, Top: NativeQueries.NodeMarginSide,
-                End: NativeQueries.NodeMarginEnd, Bottom: NativeQueries.NodeMarginEnd,
+                MarginLeft: NativeQueries.NodeMarginSide, MarginRight: NativeQueries.NodeMarginSide,
+                MarginTop: NativeQueries.NodeMarginEnd, MarginBottom: NativeQueries.NodeMarginEnd,
                 Orientation: "horizontal",
-                NumLines: 0, AutoWidth: true,
-                X: NsExact(n.X), Y: NsExact(n.Y),
-                W: NsExact(n.Width), H: NsExact(n.Height))), node: n.Id);
+                RotationDeg: 0, Wrap: true,
+                Left: NsExact(n.X), Top: NsExact(n.Y),
+                Width: NsExact(n.Width), Height: NsExact(n.Height))), node: n.Id);
         }
         foreach (var l in drawing.Drawing.Labels)
         {
-            var record = context.Records.Single(r => r.Kind == CarrierKind.Edge
+            var record = context.Records.Single(r => r.Kind == CarrierKind.EdgeLabel
                 && string.Equals(r.Id, l.EdgeId, StringComparison.Ordinal));
             // The realized box is the plate that NativeLabel drew; certify THAT box, not the
             // unadjusted one, and refuse rather than miss when no whole-coordinate adjustment
@@ -470,19 +470,19 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
             var side = requested.HeaderSide?.ToString() ?? "";
             var band = lane.HeaderBand!.Value;
             ResolveIntent("header " + lane.Id, NativeQueries.FinalIntent(cls, new NativeFinalInput(
-                Body: record.Text ?? "",
+                Text: record.Text ?? "",
                 Role: "header",
-                Style: "slot:heading",
-                ThemeFace: cls.Theme.HeadingFace,
-                BodyPt: NativeQueries.HeaderSizePt,
+                FaceRequested: "slot:heading",
+                FaceExpected: cls.Theme.HeadingFace,
+                SizePt: NativeQueries.HeaderSizePt,
                 Bold: false, Italic: false,
                 Preset: 1,
                 Adjustments: [],
-                Start: NativeQueries.HeaderMarginSide, Top: NativeQueries.HeaderMarginSide,
-                End: NativeQueries.HeaderMarginEnd, Bottom: NativeQueries.HeaderMarginEnd,
+                MarginLeft: NativeQueries.HeaderMarginSide, MarginRight: NativeQueries.HeaderMarginSide,
+                MarginTop: NativeQueries.HeaderMarginEnd, MarginBottom: NativeQueries.HeaderMarginEnd,
                 Orientation: NativeQueries.HeaderOrientation(side),
-                NumLines: 0, AutoWidth: true,
-                X: NsExact(band.X), Y: NsExact(band.Y), W: NsExact(band.Width), H: NsExact(band.Height))));
+                RotationDeg: 0, Wrap: true,
+                Left: NsExact(band.X), Top: NsExact(band.Y), Width: NsExact(band.Width), Height: NsExact(band.Height))));
         }
         return new NativeGate(texts, certified, missing, failed, readings);
     }
@@ -502,14 +502,14 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
         ArgumentNullException.ThrowIfNull(context);
         var kind = context.NodeAuthoring(node)
             ?? throw new ArgumentException("the context holds no node " + node.Value, nameof(node));
-        var width = Exact.FromDyadic(kind.width);
-        var height = Exact.FromDyadic(kind.height);
+        var width = Exact.FromDyadic(kind.Width);
+        var height = Exact.FromDyadic(kind.Height);
         // Without a size origin, the authored width and height are used unchanged as the floor.
         if (context.SizeOrigin is null)
         {
             return (width, height, "bisect-widest-word-to-authored/1");
         }
-        var bracket = NativeQueries.PresetOf(kind.kind) is { } p
+        var bracket = NativeQueries.PresetOf(kind.Kind) is { } p
             ? NativeQueries.GeometryBracket(p)
             : null;
         // A kind with no preset bracket falls back to a zero policy floor.
