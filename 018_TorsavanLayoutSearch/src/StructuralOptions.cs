@@ -114,6 +114,7 @@ public sealed record StructuralOptions
     public bool WithoutSharedStretches { get; init; }
     public bool WithoutSidewaysTail { get; init; }
     public bool WithoutStrictReading { get; init; }
+    public bool WithoutStructuralFrontier { get; init; }
     public bool WithoutTextBoxSizing { get; init; }
     public bool WithoutUniformScale { get; init; }
 }
