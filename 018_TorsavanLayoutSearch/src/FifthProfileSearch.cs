@@ -142,6 +142,139 @@ internal static class FifthProfileSearch
         => new Torsavan.Layout.Candidate.StructuralResult { Outcome = Torsavan.Layout.Candidate.StructuralOutcome.MeasurementFailure,
             Detail = detail, Policy = policy.ToString(), Budget = budget };
 
+    /// <summary>The production allowance of work-ceiling/3.</summary>
+    const long WorkCeiling = 48000000L;
+
+    /// <summary>The declared limit of rectangle runs.</summary>
+    const int RunLimit = 8;
+
+    /// <summary>
+    /// The search of profile link-compact-lanes/5: one W over the lane reading's and the
+    /// return-label authority's derivations, the usable-area discovery, the validator's recount,
+    /// the bounds and at most eight rectangle runs, each a link-compact-lanes/4 search inside its
+    /// rectangle sharing what is left equally with the rectangles still to run, its winner bound by
+    /// protected finalization against the best so far. A stress run (<paramref name="hench"/>)
+    /// takes the caller's budget as W; <paramref name="bests"/> hears every held candidate by
+    /// rectangle.
+    /// </summary>
+    internal static StructuralLayoutResult Search(AdmittedContext context, long budget, CancellationToken token,
+        LayoutPolicy policy, StructuralOptions opt, ISizeProvider provider, bool hench, Action<int, HeldCandidate>? bests)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(policy);
+        ArgumentNullException.ThrowIfNull(opt);
+        var clock = Stopwatch.StartNew();
+        long w = hench ? budget : Math.Min(budget, WorkCeiling);
+        long spent = 0, labelWork = 0;
+        var fingerprint = AlgorithmFingerprint.ForRun(opt.Profile, opt.NodeSizing, opt.Router);
+        const string prefix = "usable-rectangle/2: ";
+        var mark = opt.Profile;
+        var routerRuns = new List<RouterRunSummary>();
+        var rows = new List<UsableRectangleRow>();
+        (int R, StructuralLayoutResult Result, SealFinalization F)? best = null;
+
+        // The lane reading and the return-label authorities are derived once, inside W.
+        if (context.LaneReading is { Derived: false })
+        {
+            var laneBudget = new StageBudget(Math.Max(0L, w - spent), token);
+            if (EffectiveLanes.TryDerive(context, laneBudget, out _)?.Context is { } laned) context = laned;
+            spent += laneBudget.Spent;
+        }
+        bool processBound = context.ProcessLabels is { Derived: false };
+        if (context.ReturnLabels is { Derived: false } || processBound)
+        {
+            var labelBudget = new StageBudget(Math.Max(0L, w - spent), token);
+            if (ReturnLabelAuthority.TryDerive(context, labelBudget, out _) is { } labelled) context = labelled.Context;
+            labelWork = labelBudget.Spent;
+            spent += labelWork;
+        }
+
+        var discoveryBudget = new StageBudget(Math.Max(0L, w - spent), token);
+        var discovery = UsableArea.Discover(context, discoveryBudget);
+        spent += discoveryBudget.Spent;
+        string labels = ReturnLabelText(context, processBound, labelWork);
+        if (discovery.Stop != UsableAreaStop.Found)
+        {
+            var stop = discovery.Stop switch
+            {
+                UsableAreaStop.ObstacleLimitExceeded => StructuralSearchOutcome.ObstacleLimitExceeded,
+                UsableAreaStop.UsableAreaEmpty => StructuralSearchOutcome.UsableAreaEmpty,
+                UsableAreaStop.Interrupted => token.IsCancellationRequested ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.BudgetEnded,
+                _ => StructuralSearchOutcome.OutOfScope,
+            };
+            return Stopped(stop, discovery.Stop + ": " + discovery.Detail, null, discovery.Stop + labels);
+        }
+
+        // The validator recounts the rectangles from the request; a recount that does not
+        // confirm the discovery is engine-defect evidence and no rectangle runs.
+        var recount = UsableAreaValidator.Recompute(context, Math.Max(0L, w - spent), token);
+        spent += recount.Spent;
+        var difference = recount.Refusal
+            ?? (recount.Rectangles.Length < discovery.Rectangles.Length
+                ? "the validator's recount holds " + I(recount.Rectangles.Length) + " rectangle(s) where the discovery holds " + I(discovery.Rectangles.Length)
+                : FirstDifference(discovery.Rectangles, recount.Rectangles));
+        var inner = opt with { Profile = "link-compact-lanes/4" };
+        long boundWork = 0, runWork = 0;
+        int runs = 0;
+        bool allowanceEnded = false;
+        for (var i = 0; i < discovery.Rectangles.Length; i++)
+        {
+            var r = discovery.Rectangles[i];
+            if (difference is not null) { rows.Add(Row(r, UsableRectangleStatus.NotConfirmedByRecount, difference)); continue; }
+            if (token.IsCancellationRequested) { rows.Add(Row(r, UsableRectangleStatus.NotReachedCancelled, "")); continue; }
+            if (runs == RunLimit) { rows.Add(Row(r, UsableRectangleStatus.NotReachedRunLimit, "")); continue; }
+            if (spent >= w) { allowanceEnded = true; rows.Add(Row(r, UsableRectangleStatus.NotReachedAllowance, "")); continue; }
+            var boundBudget = new StageBudget(w - spent, token);
+            var small = UsableArea.TooSmall(context, r, boundBudget, out var interrupted);
+            spent += boundBudget.Spent;
+            boundWork += boundBudget.Spent;
+            if (interrupted)
+            {
+                allowanceEnded |= !token.IsCancellationRequested;
+                rows.Add(Row(r, token.IsCancellationRequested ? UsableRectangleStatus.NotReachedCancelled : UsableRectangleStatus.NotReachedAllowance, "its bound was cut"));
+                continue;
+            }
+            if (small is not null) { rows.Add(Row(r, UsableRectangleStatus.SkippedByBound, small)); continue; }
+
+            // What is left is shared equally by this run and the runs still allowed after it.
+            long share = (w - spent) / Math.Min(RunLimit - runs, discovery.Rectangles.Length - i);
+            runs++;
+            var finalization = new ProtectedFinalization(context, r, best?.F.Chosen!, options: inner);
+            var run = ThirdProfileSearch.Search(context.WithUsableRectangle(r), share, token, policy, inner, provider,
+                stress: hench, heldProbe: bests is null ? null : HeldFor(bests, r.Index), seal: finalization);
+            spent += run.Spent;
+            runWork += run.Spent;
+            if (run.RouterSummary is { } summary) routerRuns.Add(summary);
+            var f = run.Finalization;
+            var status = f is { Admitted: true, Failure: null } ? UsableRectangleStatus.Drawn
+                : f is { Failure: not null } ? UsableRectangleStatus.VerificationFailed
+                : UsableRectangleStatus.RanNoDrawing;
+            rows.Add(new UsableRectangleRow(r, status, f?.Failure ?? "", run.Spent, run.Outcome, f?.Bound?.RawKey!,
+                f?.EffectiveKey!, f?.SlideImbalance)
+            {
+                Inner = run,
+                Seal = f is null ? null : new SealFigures(f.SealCost, f.Price, f.Reserve, f.Admitted),
+            });
+            // A bound drawing replaces the best only when it ranks strictly ahead of it.
+            if (status == UsableRectangleStatus.Drawn && (best is null || f!.Better == true)) best = (r.Index, run, f!);
+        }
+
+        var winner = best is { } b ? rows.First(x => x.Rectangle.Index == b.R) : null;
+        var (outcome, detail) = Classify(rows, winner, token.IsCancellationRequested, allowanceEnded);
+        var line = I(discovery.Rectangles.Length) + " rectangle(s), " + I(runs) + " run(s); "
+            + string.Join("; ", rows.Select(x => x.ToString())) + labels;
+        var record = new UsableAreaRecord(discovery, [.. rows], best?.R, best?.F.EffectiveKey!, best?.F.Bound?.RawKey!,
+            discovery.Spent, 0, recount.Spent, boundWork, runWork, w, line);
+        return Stopped(outcome, detail.Length > 0 ? Short(detail) : "the drawing of rectangle " + I(best?.R ?? 0), record, line);
+
+        UsableRectangleRow Row(UsableRectangle r, UsableRectangleStatus status, string why)
+            => new(r, status, why, 0, null, null!, null!, null);
+
+        StructuralLayoutResult Stopped(StructuralSearchOutcome ended, string why, UsableAreaRecord? areas, string text)
+            => StopResult(ended, why, prefix, mark, policy, budget, best, discovery, null!, text, null!, clock, spent,
+                false, areas!, context, null!, [], fingerprint!, opt.DiagnosticSlot is not null, rows, routerRuns);
+    }
+
     /// <summary>
     /// Builds the result when the search stops; fields come from the best sealed rectangle when
     /// there is one, otherwise from the last loose run or zero defaults.
