@@ -15,7 +15,8 @@ internal static class InsideRectangleSearch
     {
         ArgumentNullException.ThrowIfNull(result);
         ArgumentNullException.ThrowIfNull(admitted);
-        if (result.Materialized is not null || result.UsableArea is not { } area || token.IsCancellationRequested)
+        if (result.Materialized is not null || result.UsableArea is not { } area || !admitted.InsideRectangleInScope
+            || token.IsCancellationRequested)
             return result;
         long left = Math.Min(budget, 48000000L) - result.Spent, work = 0;
         var inner = opt with { Profile = "link-compact-lanes/4" };
