@@ -267,6 +267,22 @@ internal sealed partial class FreeProgress
                     spent.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 return false;
             }
+            // Whether the sized flow's cells stand in one run at the widest rung before routing,
+            // and failing that, with rows per lane, in one run for each lane; null when cut.
+            bool? AsksOneRun(AdaptedRequest request, Torsavan.Layout.Solver.Dyadic at, bool eachLane, out bool inLanes)
+            {
+                inLanes = false;
+                var check = new StageBudget(budget - spent, token);
+                var whole = FreePlacement.FoldFits(request, at, check, _rules with { StackedLanes = false }, oneRun: true, rung: wide);
+                spent += check.Spent;
+                if (whole is not false || !eachLane)
+                    return whole;
+                check = new StageBudget(budget - spent, token);
+                var each = FreePlacement.FoldFits(request, at, check, _rules with { StackedLanes = false }, oneRun: true, rung: wide, rowsPerLane: true);
+                spent += check.Spent;
+                inLanes = each == true;
+                return each;
+            }
             var departure = _rules.TightDeparture ? Convention.DepartureTight : Convention.DepartureDefault;
             var lanes = _read.LaneCount > 0 && _rules.RowsPerLane;
             var perLane = false;

@@ -248,6 +248,52 @@ internal sealed partial class FreeProgress
 
     bool NoRoom(int at) => _rowsAt.Contains(at) || _aspects.ContainsKey(at);
 
+    /// <summary>
+    /// The own-row sizes: the request at its own size laid out in rows, then in rows at each box
+    /// aspect flatter than the default.
+    /// </summary>
+    void AddOwnRows(AdmittedContext read, FreeRules rules)
+    {
+        _rowsAt.Add(_sizes.Count);
+        _sizes.Add(("own size in rows", read, null));
+        foreach (var aspect in FlatterAspects())
+        {
+            _aspects[_sizes.Count] = aspect;
+            _rowsAt.Add(_sizes.Count);
+            _sizes.Add(("own size at " + BoxAspects.Text(aspect), read, null));
+        }
+    }
+
+    /// <summary>The box aspects flatter than the default one, in box-aspect/1's order.</summary>
+    static IEnumerable<(int P, int Q)> FlatterAspects()
+        => BoxAspects.All.Where(a => a.P * BoxAspects.Default.Q > BoxAspects.Default.P * a.Q);
+
+    /// <summary>Whether a size stands at or above a one-run limit: its rung's step count, the own
+    /// sizes at 1024, reaches the limit.</summary>
+    bool RunsAbove(int at, int above) => (_sizes[at].Scale?.StepCount ?? 1024) >= above;
+
+    /// <summary>
+    /// The cheap-sweeps-first order: at every size, own sizes first, each level's cheap places
+    /// (the first three sweeps in both departures), then every size's other places; a step ranks
+    /// by its size. The own-size steps of the cheap block are counted in _ownSteps.
+    /// </summary>
+    List<(int At, bool Upper, int Weight, int Rank)> CheapFirstOrder(int sweeps, int passes)
+    {
+        int cheap = Math.Min(3, sweeps) * (passes > sweeps ? 2 : 1);
+        var upper = new[] { false, true };
+        var order = new List<(int At, bool Upper, int Weight, int Rank)>();
+        for (int at = 0; at < _sizes.Count; at++)
+            foreach (var level in upper)
+                for (int place = 0; place < Math.Min(cheap, passes); place++)
+                    order.Add((at, level, place, at));
+        _ownSteps = order.Count(o => o.At <= _ownAt);
+        for (int at = 0; at < _sizes.Count; at++)
+            foreach (var level in upper)
+                for (int place = cheap; place < passes; place++)
+                    order.Add((at, level, place, at));
+        return order;
+    }
+
     public bool HeldNoRoom => Held is not null && NoRoom(_heldAt);
 
     public bool HeldLaneRoom => Held is not null && _read.LaneCount > 0 && _heldUpper;
