@@ -470,6 +470,10 @@ internal static partial class ThirdProfileSearch
                     GapAlternative.Unconditioned,
                     GapAlternative.Widened
                 };
+                // Each wave counts a unit once when it enters it, and once more when every gap and
+                // spacing judged all of it.
+                bool rolesEntered = false, forksEntered = false;
+                int rolesJudged = 0, forksJudged = 0;
                 for (int i = 0; i < gaps.Length; i++)
                 {
                     GapAlternative gap = gaps[i];
@@ -585,6 +589,70 @@ internal static partial class ThirdProfileSearch
                 {
                     var scope = Scope();
                     return Back(scope, scope.ProposeAttached(slot, placing, reach, out built, ceiling));
+                }
+                // Wave 11 at its arrangement: every joint role vector over the laned decisions'
+                // role counts in odometer order, each with the sink rows its first proposal opens.
+                (UnitOutcome, long, int, Result?, string)? RolesWave(GapAlternative gap, SpacingPolicy spacing, int k)
+                {
+                    if (!rolesEntered) { rolesEntered = true; RoleWaveUnits++; }
+                    var roles = new int[RoleCounts.Length];
+                    do
+                    {
+                        var vector = new OrdinalVector([.. roles]);
+                        RoleVectorsReached++;
+                        if (Wave(new ProposalSlot(d, gap, spacing, k, 0) { Roles = vector }, RoleSinkCount > 0,
+                                () => RoleRowsBuilt++, () => RoleVectorsBeforeRows++) is { } ended)
+                        {
+                            RoleFirstNotReached ??= "wave 11 first not reached: role vector " + RoleName(vector);
+                            return ended;
+                        }
+                    } while (NextVector(roles, RoleCounts));
+                    if (++rolesJudged == 2 * gaps.Length) RoleWaveCompleted++;
+                    return null;
+                }
+                // Wave 12 at its arrangement: every bus-fork choice of the eligible roots, jointly
+                // with every site of the offered incoming participants, in odometer order.
+                (UnitOutcome, long, int, Result?, string)? ForkWave(GapAlternative gap, SpacingPolicy spacing, int k)
+                {
+                    if (!forksEntered) { forksEntered = true; ForkWaveUnits++; }
+                    int roots = ForkRoots.Count;
+                    var counts = Enumerable.Repeat(2, roots).Concat(IncomingSizes).ToArray();
+                    var choice = new int[counts.Length];
+                    do
+                    {
+                        ForkVectorsReached++;
+                        if (IncomingSizes.Count > 0) IncomingSitesReached++;
+                        var slot = new ProposalSlot(d, gap, spacing, k, 0)
+                        {
+                            Forks = new OrdinalVector([.. choice.Take(roots)]),
+                            Incoming = new OrdinalVector([.. choice.Skip(roots)]),
+                        };
+                        if (Wave(slot, PlacementSinks.Count > 0, () => { }, () => { }) is { } ended)
+                        {
+                            ForkFirstNotReached ??= "wave 12 first not reached: forks " + string.Join(",", choice.Take(roots))
+                                + ", incoming " + string.Join(",", choice.Skip(roots));
+                            return ended;
+                        }
+                    } while (NextVector(choice, counts));
+                    if (++forksJudged == 2 * gaps.Length) ForkWaveCompleted++;
+                    return null;
+                }
+                // One wave slot and the sink rows its first proposal opens; a non-null result ends
+                // the unit.
+                (UnitOutcome, long, int, Result?, string)? Wave(ProposalSlot slot, bool rowsOffered, Action rowBuilt, Action beforeRows)
+                {
+                    var family = new RowReach(LeastPlace(ReturnFamily), true);
+                    int sinkRows = 0;
+                    for (int rows = 0; rows <= sinkRows; rows++)
+                    {
+                        if (rows > 0) rowBuilt();
+                        var proposed = Propose(slot with { SinkRows = rows }, true, family, out _, true);
+                        if (proposed.HasValue)
+                            return proposed.Value;
+                        sinkRows = rowsOffered ? family.Alternatives : 0;
+                        if (rows == 0 && rowsOffered && sinkRows == 0) beforeRows();
+                    }
+                    return _deferredStop ? Deferred(null) : null;
                 }
             }
         }
