@@ -65,7 +65,7 @@ public static class EmptyFrame
         var json = Json(lanes);
         var validation = AdomainValidator.Validate(
             context, json, 14f,
-            DrawingConvention.DrawioCompatible, ValidationCapability.FramePasses | ValidationCapability.LaneBandCoupling,
+            DrawingConvention.V45R9, ValidationCapability.LinkCompactLanes4 | ValidationCapability.LinkCompactLanes4,
             Math.Max(1L, budget - spent), cancellation);
         // When there is no Validated result, Failure is read to get the spent count.
         spent += validation.Validated?.Spent ?? validation.Failure.Spent;
@@ -82,7 +82,7 @@ public static class EmptyFrame
         {
             Scope = new StructuralResult
             {
-                Outcome = StructuralOutcome.DrawingFound, Detail = detail,
+                Outcome = StructuralOutcome.InScope, Detail = detail,
                 Policy = policy.ToString(), Budget = budget, Spent = spent,
             },
             Outcome = StructuralSearchOutcome.FirstValidInDeclaredOrder, Detail = detail,
@@ -116,7 +116,7 @@ public static class EmptyFrame
         var thickness = new Dictionary<string, Dyadic>(StringComparer.Ordinal);
         var caps = new Dictionary<string, Dyadic>(StringComparer.Ordinal);
         foreach (var r in context.Records)
-            if (r.Kind == CarrierKind.TitleBand)
+            if (r.Kind == CarrierKind.LaneHeader)
             {
                 if (r.Thickness is { } t) thickness[r.Id] = t;
                 if (r.MinimumCrossExtent is { } q) caps[r.Id] = q;
@@ -269,7 +269,7 @@ public static class EmptyFrame
             writer.WriteString("profile", "drawing-convention-v4.5-r4");
             writer.WriteNumber("departureLength", departure);
             // The convention field is written only when the profile has an identifier.
-            if (ConventionProfiles.IdOf(ConventionProfile.DrawioCompatible) is { } v) writer.WriteString("convention", v);
+            if (ConventionProfiles.IdOf(ConventionProfile.R9) is { } v) writer.WriteString("convention", v);
             writer.WriteEndObject();
         }
         return Encoding.UTF8.GetString(buffer.ToArray());

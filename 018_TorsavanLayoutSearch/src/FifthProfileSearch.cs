@@ -139,7 +139,7 @@ internal static class FifthProfileSearch
     static string Prefixed(string text, string prefix, string mark) => prefix + mark + "; " + text;
 
     static Torsavan.Layout.Candidate.StructuralResult MeasurementScope(string detail, LayoutPolicy policy, long budget)
-        => new Torsavan.Layout.Candidate.StructuralResult { Outcome = Torsavan.Layout.Candidate.StructuralOutcome.MeasurementFailure,
+        => new Torsavan.Layout.Candidate.StructuralResult { Outcome = Torsavan.Layout.Candidate.StructuralOutcome.RequestRefused,
             Detail = detail, Policy = policy.ToString(), Budget = budget };
 
     /// <summary>The production allowance of work-ceiling/3.</summary>

@@ -67,7 +67,7 @@ public static class FoldLayout {
             m.Absorb(adaptBudget.Spent);
             // A budget end during adaptation is turned into a stop so that the catch below reports
             // it the same way as a stage that ran out.
-            if (outcome.Refusal == AdaptRefusal.BudgetExhausted)
+            if (outcome.Refusal == AdaptRefusal.Interrupted)
                 throw new SearchStopException(m.StopKind);
             if (outcome.Refusal is { } refusal)
                 throw new ArgumentException($"the admitted context is outside the first domain: {refusal} {outcome.Detail}", nameof(context));

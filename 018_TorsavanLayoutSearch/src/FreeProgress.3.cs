@@ -533,10 +533,10 @@ internal sealed partial class FreeProgress
             var validateContext = rung is null ? context : context.AtCanvasOf(_read);
             // A drawing with partitions is checked as classified, every other one as unclassified
             // (RESEARCH_PLAN section 38.206).
-            var routeCap = box.Record.Partitions.IsEmpty ? ValidationCapability.Unclassified : ValidationCapability.Classified;
+            var routeCap = box.Record.Partitions.IsEmpty ? ValidationCapability.LinkCompactLanes4 : ValidationCapability.LinkCompactLanes4Structural;
             // Validation always gets at least one unit so it can report instead of failing at
             // zero; tight departure validates at 8 and the default at 14.
-            var checkedBox = AdomainValidator.Validate(validateContext, held.GeometryJson, tightDeparture ? 8f : 14f, DrawingConvention.ForTranslation, routeCap, _relaxations, Math.Max(1L, budget - spent), token);
+            var checkedBox = AdomainValidator.Validate(validateContext, held.GeometryJson, tightDeparture ? 8f : 14f, DrawingConvention.V45R9, routeCap, _relaxations, Math.Max(1L, budget - spent), token);
             spent += checkedBox.Validated?.Spent ?? checkedBox.Failure!.Spent;
             var validated = checkedBox.Validated;
             // The engine's own permission refuses the drawing too (RESEARCH_PLAN section 38.183).

@@ -253,11 +253,11 @@ internal sealed partial class FreeProgress
             MaterializedDrawing byRung = rung is null ? transformed : UniformScaleDrawing.Scale(transformed, rung);
             AdmittedContext geometryRead = rung is null ? read : read.AtCanvasOf(_read);
             ValidationCapability capability = outcome.Record.Partitions.IsEmpty
-                ? ValidationCapability.GridProjection : ValidationCapability.DirectedTrunkPairing;
+                ? ValidationCapability.LinkCompactLanes4 : ValidationCapability.LinkCompactLanes4Structural;
             // The validator tolerance is 8 for tight passes and 14 otherwise.
             ValidationOutcome checkedOutcome = AdomainValidator.Validate(geometryRead,
                 byRung.GeometryJson, tight ? 8f : 14f,
-                DrawingConvention.RalAnchoredUniformEndpointShortening, capability,
+                DrawingConvention.V45R9, capability,
                 _relaxations, Math.Max(1, budget - spent), token);
             // Exactly one of Validated and Failure is expected to be set.
             spent += checkedOutcome.Validated?.Spent ?? checkedOutcome.Failure!.Spent;

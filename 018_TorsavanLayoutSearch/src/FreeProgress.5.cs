@@ -320,10 +320,10 @@ internal sealed partial class FreeProgress
 		}
 
 		var capability = origin.Drawn.Record.Partitions.IsEmpty
-			? ValidationCapability.Routes
-			: ValidationCapability.RoutesAndPartitions;
+			? ValidationCapability.LinkCompactLanes4
+			: ValidationCapability.LinkCompactLanes4Structural;
 		var outcome = AdomainValidator.Validate(origin.Published, drawing.GeometryJson,
-			origin.Departure == Convention.DepartureTight ? 8f : 14f, DrawingConvention.Free, capability,
+			origin.Departure == Convention.DepartureTight ? 8f : 14f, DrawingConvention.V45R9, capability,
 			_relaxations, budget, token);
 		// Work is charged whether the validator accepts or refuses.
 		Spent += outcome.Validated?.Spent ?? outcome.Failure.Spent;

@@ -154,7 +154,7 @@ public static class Layout
             m.Absorb(ab.Spent);
             // A collaborator fault is turned into the meter's own stop, so it reports as cancelled
             // or out of budget like any other stop.
-            if (ar.Refusal == AdaptRefusal.CollaboratorFault) throw new SearchStopException(m.StopKind);
+            if (ar.Refusal == AdaptRefusal.Interrupted) throw new SearchStopException(m.StopKind);
             if (ar.Refusal is { } refused) throw new ArgumentException("the admitted context is outside the first domain: " + refused + " " + ar.Detail, nameof(context));
             adapted = ar.Adapted!;
         }

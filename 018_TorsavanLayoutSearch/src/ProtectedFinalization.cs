@@ -263,7 +263,7 @@ internal sealed partial class ProtectedFinalization
         }
 
         // A certificate with no convention expects the sidecar to leave out the convention member.
-        var stated = certificate.ConventionKind == DrawingConvention.None ? (string?)null : certificate.Convention;
+        var stated = certificate.ConventionKind == DrawingConvention.V45R4 ? (string?)null : certificate.Convention;
         if (!string.Equals(profile, "drawing-convention-v4.5-r4", StringComparison.Ordinal)
             || length != certified
             || !string.Equals(convention, stated, StringComparison.Ordinal))

@@ -46,16 +46,16 @@ internal static partial class ReferenceCandidate
 
     private static readonly HashSet<ValidationRule> NeverInAnEngineDrawing = new()
     {
-        ValidationRule.Rule8, ValidationRule.Rule9, ValidationRule.Rule10, ValidationRule.Rule11,
-        ValidationRule.Rule12, ValidationRule.Rule13, ValidationRule.Rule14, ValidationRule.Rule19,
-        ValidationRule.Rule21, ValidationRule.Rule22, ValidationRule.Rule23, ValidationRule.Rule24,
-        ValidationRule.Rule25, ValidationRule.Rule26, ValidationRule.Rule32, ValidationRule.Rule33,
-        ValidationRule.Rule34, ValidationRule.Rule35, ValidationRule.Rule38, ValidationRule.Rule39,
-        ValidationRule.Rule40, ValidationRule.Rule41, ValidationRule.Rule42, ValidationRule.Rule43,
-        ValidationRule.Rule44, ValidationRule.Rule49, ValidationRule.Rule50, ValidationRule.Rule80,
-        ValidationRule.Rule114, ValidationRule.Rule116, ValidationRule.Rule159, ValidationRule.Rule160,
-        ValidationRule.Rule161, ValidationRule.Rule162, ValidationRule.Rule163, ValidationRule.Rule152,
-        ValidationRule.Rule153,
+        ValidationRule.MalformedDrawing, ValidationRule.NotBinary32, ValidationRule.DuplicateProperty, ValidationRule.RectangleDomain,
+        ValidationRule.Identity, ValidationRule.Size, ValidationRule.RouteShape, ValidationRule.RouteSelfOverlap,
+        ValidationRule.EndAtPlace, ValidationRule.Heading, ValidationRule.AuthoredSide, ValidationRule.OwnEndpointContact,
+        ValidationRule.OwnEndpointInk, ValidationRule.RouteClearance, ValidationRule.LabelCarrier, ValidationRule.LabelCentred,
+        ValidationRule.LabelInterval, ValidationRule.CarrierTooShort, ValidationRule.LabelClearance, ValidationRule.NodeSeparation,
+        ValidationRule.LaneOrder, ValidationRule.HeaderBand, ValidationRule.HeaderCrossExtent, ValidationRule.NodeInLane,
+        ValidationRule.InnerRectangle, ValidationRule.NodeClearance, ValidationRule.LabelNodeClearance, ValidationRule.NodeRatioOffGrid,
+        ValidationRule.ObstacleClearance, ValidationRule.NodeContentRegion, ValidationRule.IconMemberMismatch, ValidationRule.IconSizeMismatch,
+        ValidationRule.IconGapViolated, ValidationRule.IconOutsideContent, ValidationRule.IconMarginMissing, ValidationRule.UniformScaleFactor,
+        ValidationRule.UniformScaleMismatch,
     };
 
     /// <summary>
@@ -133,7 +133,7 @@ internal static partial class ReferenceCandidate
 
             var relaxed = dense ? opt.Relaxations with { LineCrossings = true } : opt.Relaxations;
             var verdict = AdomainValidator.Validate(laid, drawing.GeometryJson,
-                tight ? 8f : 14f, DrawingIdentity.SearchConvention, ValidationCapability.Iconography, relaxed, 1L << 40, token);
+                tight ? 8f : 14f, DrawingConvention.V45R9, ValidationCapability.LinkCompactLanes4, relaxed, 1L << 40, token);
             // Work is counted from whichever side the verdict carries, so failed passes also count
             // toward spent.
             spent += verdict.Validated?.Spent ?? verdict.Failure.Spent;
@@ -150,7 +150,7 @@ internal static partial class ReferenceCandidate
             var violations = verdict.Failure.Violations.IsDefaultOrEmpty ? ImmutableArray<Violation>.Empty : verdict.Failure.Violations;
             // Any Rule158 violation in a plain pass opens the dense passes, given the floor in the
             // loop's first check.
-            clearance |= violations.Any(x => x.Rule == ValidationRule.Rule158);
+            clearance |= violations.Any(x => x.Rule == ValidationRule.LineCrossing);
             // Possible stays false unless some failed pass had violations and every one of them
             // lay outside NeverInAnEngineDrawing. After reads this flag to decide whether
             // replaying the first press is worth doing. A failure with no violations, only a

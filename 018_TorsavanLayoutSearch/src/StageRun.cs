@@ -239,7 +239,7 @@ internal sealed class StageRun
 
             // After Layout's check bound the request, a leaf refused for its policy domain is a
             // search defect.
-            if (received.Kind == LeafKind.PolicyDomainDefect)
+            if (received.Kind == LeafKind.UnsupportedPolicyDomain)
                 throw new InvalidOperationException(
                     "a leaf was refused for its policy domain after Layout's check bound the request: " + received);
 
@@ -341,7 +341,7 @@ internal sealed class StageRun
         // Only two-object B-rule witnesses can name a side, and either orientation of the pair
         // matches.
         if (ev.Outcome!.WitnessProvenance.Any(p =>
-                p.Rule == ConstraintRule.B
+                p.Rule == ConstraintRule.NodeInLayerGap
                 && p.Objects.Length == 2
                 && (fallbacks.Contains((p.Objects[0], p.Objects[1]))
                     || fallbacks.Contains((p.Objects[1], p.Objects[0])))))
@@ -353,7 +353,7 @@ internal sealed class StageRun
     internal static bool WitnessNamesSketchTie(
         LeafOutcome o, ImmutableArray<SideDecision> trace)
         => o.WitnessProvenance.Any(p =>
-            p.Rule == ConstraintRule.B
+            p.Rule == ConstraintRule.NodeInLayerGap
             && p.Objects.Length == 2
             && trace.Any(t => t.IsSketchTie
                 && ((t.A.Equals(p.Objects[0]) && t.B.Equals(p.Objects[1]))

@@ -49,7 +49,7 @@ public static class StructuralLayout
         {
             return new StructuralLayoutResult
             {
-                Scope = new StructuralResult { Outcome = StructuralOutcome.ContextOutOfScope, Detail = runRefusal, Policy = policy.ToString(), Budget = budget },
+                Scope = new StructuralResult { Outcome = StructuralOutcome.RequestRefused, Detail = runRefusal, Policy = policy.ToString(), Budget = budget },
                 Outcome = StructuralSearchOutcome.OutOfScope,
                 Detail = runRefusal,
             };
@@ -66,7 +66,7 @@ public static class StructuralLayout
         {
             return new StructuralLayoutResult
             {
-                Scope = new StructuralResult { Outcome = StructuralOutcome.ContextOutOfScope, Detail = halting, Policy = policy.ToString(), Budget = budget },
+                Scope = new StructuralResult { Outcome = StructuralOutcome.RequestRefused, Detail = halting, Policy = policy.ToString(), Budget = budget },
                 Outcome = StructuralSearchOutcome.OutOfScope,
                 Detail = halting,
                 Fingerprint = AlgorithmFingerprint.ForNodeSizing(opt.Profile, opt.NodeSizing),
@@ -121,7 +121,7 @@ public static class StructuralLayout
             {
                 return new StructuralLayoutResult
                 {
-                    Scope = new StructuralResult { Outcome = StructuralOutcome.ContextOutOfScope, Detail = refusal, Policy = policy.ToString(), Budget = budget },
+                    Scope = new StructuralResult { Outcome = StructuralOutcome.RequestRefused, Detail = refusal, Policy = policy.ToString(), Budget = budget },
                     Outcome = StructuralSearchOutcome.OutOfScope,
                     Detail = refusal,
                     Fingerprint = opt.NodeSizing is not null
@@ -175,7 +175,7 @@ public static class StructuralLayout
             var refusal = HostSizesRefusal(context, opt);
             return new StructuralLayoutResult
             {
-                Scope = new StructuralResult { Outcome = StructuralOutcome.ContextOutOfScope, Detail = refusal, Policy = policy.ToString(), Budget = budget },
+                Scope = new StructuralResult { Outcome = StructuralOutcome.RequestRefused, Detail = refusal, Policy = policy.ToString(), Budget = budget },
                 Outcome = StructuralSearchOutcome.OutOfScope,
                 Detail = refusal,
             };
@@ -198,7 +198,7 @@ public static class StructuralLayout
         }
         var scope = linkCompactLanes34
             ? StructuralScope.Run(context, budget, cancellation, policy.Family, policy.Version,
-                AdmissionCapability.SizedClosure, opt.Profile == "link-compact-lanes/4")
+                AdmissionCapability.NaturalReturns, opt.Profile == "link-compact-lanes/4")
             : StructuralScope.Run(context, budget, cancellation, policy.Family, policy.Version);
         var spent = scope.Spent;
         var rows = new List<ProposalRow>();
@@ -244,11 +244,11 @@ public static class StructuralLayout
         // The scope step can spend past the budget, so the adapter's slice is clamped at zero.
         var adaptSlice = new StageBudget(Math.Max(0L, budget - spent), cancellation);
         var adapted = ContextAdapter.Adapt(context,
-            ConventionProfile.LinkCompactLanes1,
-            linkCompactLanes34 ? AdmissionCapability.SizedClosure : AdmissionCapability.ResolvedValues,
+            ConventionProfile.R9,
+            linkCompactLanes34 ? AdmissionCapability.NaturalReturns : AdmissionCapability.FirstDomain,
             adaptSlice);
         spent += adaptSlice.Spent;
-        if (adapted.Refusal == AdaptRefusal.DeadlineExhausted)
+        if (adapted.Refusal == AdaptRefusal.Interrupted)
         {
             // A deadline hit while adapting is reported as cancellation when the token fired, and
             // as budget exhaustion otherwise.
@@ -264,8 +264,8 @@ public static class StructuralLayout
         // count slots in all. Because the first crossing-free eligible proposal returns at once,
         // changing this nesting changes which drawing wins.
         foreach (var d in new[] { Convention.DepartureDefault, Convention.DepartureTight })
-        foreach (var axis in new[] { GapAlternative.Preserved, GapAlternative.Increased })
-        foreach (var spacing in new[] { SpacingPolicy.Area, SpacingPolicy.LengthThenArea })
+        foreach (var axis in new[] { GapAlternative.Gmin, GapAlternative.Groom })
+        foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
         for (var arrangement = 0; arrangement < count; arrangement++)
         {
             var slot = new ProposalSlot(d, axis, spacing, arrangement, 0);
@@ -419,17 +419,17 @@ public static class StructuralLayout
             {
                 return Fail(StructuralSearchOutcome.Cancelled, "cancelled during evaluation", fallback);
             }
-            if (leaf.Kind == LeafKind.BudgetExhausted)
+            if (leaf.Kind == LeafKind.Interrupted)
             {
                 return Fail(fallback is null ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.FallbackWithCrossings,
                     "budget ended during evaluation", fallback);
             }
             // Solved counts every proposal that reached validation, whether it passed or failed.
-            if (leaf.Kind is LeafKind.ValidationFailed or LeafKind.Validated)
+            if (leaf.Kind is LeafKind.ValidationFailed or LeafKind.ValidationSucceeded)
             {
                 solved++;
             }
-            if (leaf.Kind != LeafKind.Validated)
+            if (leaf.Kind != LeafKind.ValidationSucceeded)
             {
                 // Long evaluation details are capped at 600 characters, so the proposal table
                 // stays bounded.

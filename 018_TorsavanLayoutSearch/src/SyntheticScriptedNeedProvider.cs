@@ -88,7 +88,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return list[Math.Min(Math.Max(level, 1), list.Count) - 1];
         }
 
-        MeasurementRecord? record = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal));
+        MeasurementRecord? record = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal));
         (string Kind, Dyadic Width, Dyadic Height)? authored = record is null ? null : context.NodeAuthoring(node);
         // Nodes with no run-properties line or no authored kind have no need to report.
         if (record is null || authored is null)
@@ -132,7 +132,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return null;
         }
 
-        bool fry(MeasurementRecord r) => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal);
+        bool fry(MeasurementRecord r) => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal);
         Exact GrowW(Exact text)
         {
             return kind switch
@@ -155,20 +155,20 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             (float _, Dyadic inFrameWidth, Dyadic inFrameHeight) = NodeIcons.InFrame(icon, label.FontSizePt, context.Rung);
             // A text-only icon replaces the label, so the label adds nothing and the need reports
             // zero lines.
-            Exact stackedLabelWidth = icon.Mode == NodeIconMode.TextOnly ? Exact.Of(0) : labelWidth;
-            Exact stackedLabelHeight = icon.Mode == NodeIconMode.TextOnly ? Exact.Of(0) : labelHeight;
+            Exact stackedLabelWidth = icon.Mode == NodeIconMode.IconOnly ? Exact.Of(0) : labelWidth;
+            Exact stackedLabelHeight = icon.Mode == NodeIconMode.IconOnly ? Exact.Of(0) : labelHeight;
             Exact iconWidth = Exact.FromDyadic(inFrameWidth);
             Exact iconHeight = Exact.FromDyadic(inFrameHeight);
             var (overlayWidth, overlayHeight) = icon.Mode switch
             {
-                NodeIconMode.TextOnly => (iconWidth, iconWidth),
+                NodeIconMode.IconOnly => (iconWidth, iconWidth),
                 _ when icon.Beside => (stackedLabelWidth + iconHeight + iconWidth, Max(stackedLabelHeight, iconWidth)),
                 _ => (Max(stackedLabelWidth, iconWidth), stackedLabelHeight + iconHeight + iconWidth),
             };
             return new ScriptedNeed(
                 Quarter(Side(overlayWidth)),
                 Quarter(End(overlayHeight)),
-                icon.Mode == NodeIconMode.TextOnly ? 0 : lines);
+                icon.Mode == NodeIconMode.IconOnly ? 0 : lines);
         }
 
         // Declared insets apply only to the tight reading; otherwise the native margin is scaled
@@ -220,7 +220,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return list.Count;
         }
 
-        string? text = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal))?.Text;
+        string? text = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal))?.Text;
         // Text without a run-properties record still has one level.
         return text is null ? 1 : ThirdProfileSearch.BreakOpportunities(text) + 1;
     }

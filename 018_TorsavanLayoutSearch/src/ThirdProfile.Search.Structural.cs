@@ -31,9 +31,9 @@ internal static partial class ThirdProfileSearch
             // These counters belong to one unit, and the notes appended below read them.
             _structuralOffered = 0;
             _regionPairRefused = 0;
-            foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+            foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
             {
-                foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                 {
                     if (GlobalRowMultiwaySlots(stage, index, d, gap, spacing, slice, ref used, ref proposals, ref best) is { } multiway)
                     {
@@ -51,9 +51,9 @@ internal static partial class ThirdProfileSearch
             // same slice.
             if (best is null && SharedLadder(slice, ref used) is { } shared)
             {
-                foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+                foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
                 {
-                    foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                    foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                     {
                         if (GlobalRowMultiwaySlots(stage, index, d, gap, spacing, slice, ref used, ref proposals, ref best, shared) is { } found)
                         {
@@ -66,9 +66,9 @@ internal static partial class ThirdProfileSearch
             {
                 foreach (int tail in new[] { 1, 2 })
                 {
-                    foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+                    foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
                     {
-                        foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                        foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                         {
                             if (TailSlots(stage, index, d, gap, spacing, tail, slice, ref used, ref proposals, ref best) is { } found)
                             {
@@ -80,9 +80,9 @@ internal static partial class ThirdProfileSearch
             }
             if (best is null && JoinLadder())
             {
-                foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+                foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
                 {
-                    foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                    foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                     {
                         if (JoinSlots(stage, index, d, gap, spacing, slice, ref used, ref proposals, ref best) is { } found)
                         {
@@ -96,9 +96,9 @@ internal static partial class ThirdProfileSearch
             {
                 for (int ring = 1; ring <= depth; ring++)
                 {
-                    foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+                    foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
                     {
-                        foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                        foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                         {
                             if (AroundSlots(stage, index, d, gap, spacing, ring, slice, ref used, ref proposals, ref best) is { } found)
                             {
@@ -199,7 +199,7 @@ internal static partial class ThirdProfileSearch
             bool roles = !_options.WithoutRegionRoles;
             // Regions are walked only once per unit, under the primary gap and even spacing; the
             // walk itself offers every gap and spacing for each cursor.
-            if (gap != GapAlternative.Primary || spacing != SpacingPolicy.Even)
+            if (gap != GapAlternative.Gmin || spacing != SpacingPolicy.UniformRequiredGap)
             {
                 return null;
             }
@@ -425,9 +425,9 @@ internal static partial class ThirdProfileSearch
                     bool settled = refused || scope >= 0;
                     int held = -1;
                     IReadOnlyList<bool>? seen = null;
-                    foreach (var gap in new[] { GapAlternative.Primary, GapAlternative.Alternate })
+                    foreach (var gap in new[] { GapAlternative.Gmin, GapAlternative.Groom })
                     {
-                        foreach (var spacing in new[] { SpacingPolicy.Even, SpacingPolicy.Packed })
+                        foreach (var spacing in new[] { SpacingPolicy.UniformRequiredGap, SpacingPolicy.PerPairMinimum })
                         {
                             // A settled cursor skips every remaining gap and spacing; the loops
                             // keep running, so no early break changes which slot is tried first.

@@ -113,7 +113,7 @@ internal static partial class ThirdProfileSearch
                 return "Interrupted";
             }
 
-            return meter.Cause == RouterMeterCause.Exhausted ? "Interrupted" : null;
+            return meter.Cause == RouterMeterCause.UnitSlice ? "Interrupted" : null;
         }
 
         private static string MeterLabel(RouterMeter meter) =>
@@ -121,9 +121,9 @@ internal static partial class ThirdProfileSearch
 
         private static string StepLabel(RouterStep step) => step.Kind switch
         {
-            RouterStepKind.Interrupted => step.Cause.ToString(),
+            RouterStepKind.Stopped => step.Cause.ToString(),
             RouterStepKind.Ineligible => "Ineligible " + step.Gate,
-            RouterStepKind.GeneratorFault or RouterStepKind.AdapterFault => step.Kind + " " + step.Fault,
+            RouterStepKind.Faulted => step.Kind + " " + step.Fault,
             RouterStepKind.MeterDefect => "MeterDefect " + step.Defect,
             _ => step.Kind.ToString(),
         };

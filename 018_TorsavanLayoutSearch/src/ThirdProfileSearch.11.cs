@@ -273,7 +273,7 @@ internal static partial class ThirdProfileSearch
             foreach (var route in drawing.Routes)
             {
                 if (onReturn.Contains(route.Id)) continue;
-                if (_ad.KindOf(route.From) != ShapeKind.RightHandDecision) continue;
+                if (_ad.KindOf(route.From) != ShapeKind.Decision) continue;
                 for (int i = 1; i + 1 < route.Points.Length; i++)
                 {
                     var a = route.Points[i - 1]; var b = route.Points[i]; var c = route.Points[i + 1];

@@ -222,7 +222,7 @@ internal static partial class ThirdProfileSearch
             {
                 // Only entries with no recorded reason and of branch or label kind may later be
                 // dropped one at a time.
-                if (e.Reason is null && e.Kind is OrderingKind.Branch or OrderingKind.Label)
+                if (e.Reason is null && e.Kind is OrderingKind.AcrossFlowOrder or OrderingKind.AcrossFlowAlignment)
                     (kept ??= []).Add(e);
             }
 

@@ -166,9 +166,9 @@ internal static class UniformScaleSearch
 				// The scaled run promises its own checker (link-compact-lanes/4+structural/1):
 				// admit only under the capability the run was built for — never widened.
 				ValidationCapability need = shrunk.Envelope?.Checker == "link-compact-lanes/4+structural/1"
-					? ValidationCapability.ReferenceAxisDrafting
-					: ValidationCapability.Standard;
-				DrawingConvention convention = shrunk.Drawing?.ConventionKind ?? DrawingConvention.GridDraft;
+					? ValidationCapability.LinkCompactLanes4Structural
+					: ValidationCapability.LinkCompactLanes4;
+				DrawingConvention convention = shrunk.Drawing?.ConventionKind ?? DrawingConvention.V45R9;
 				// Validation work counts against the same spent total as the search, whether it
 				// accepts or refuses.
 				ValidationOutcome repeated = AdomainValidator.Validate(atCanvas, uscaled.GeometryJson, shrunk.DepartureLength, convention, need, opt.Relaxations, 1099511627776L, token);

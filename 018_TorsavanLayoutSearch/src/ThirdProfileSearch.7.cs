@@ -275,7 +275,7 @@ internal static partial class ThirdProfileSearch
                     if (!_assigned.TryGetValue(assignmentKey, out var admitted))
                     {
                         Dictionary<NodeId, NodeSizing> sizings = new Dictionary<NodeId, NodeSizing>();
-                        foreach (MeasurementRecord record in _context.Records.Where((MeasurementRecord r) => r.Kind == CarrierKind.Text))
+                        foreach (MeasurementRecord record in _context.Records.Where((MeasurementRecord r) => r.Kind == CarrierKind.Node))
                         {
                             // This assumes every text record has a matching sized node. First
                             // throws if one is missing.
@@ -299,12 +299,12 @@ internal static partial class ThirdProfileSearch
                         // Adaptation may spend only what is left of the slice. Its spending is
                         // added to used whether it succeeds or fails.
                         StageBudget budget = new StageBudget(slice - used, _token);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_options), budget);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         // When the budget runs out, nothing is cached for this key, so the
                         // adaptation runs again on the next visit. If a cancel was requested,
                         // Latched is set so later units stop as well.
-                        if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
+                        if (adaptation.Refusal == AdaptRefusal.Interrupted)
                         {
                             if (_token.IsCancellationRequested)
                             {
@@ -381,9 +381,9 @@ internal static partial class ThirdProfileSearch
                             return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment is not admitted: " + outcome.ToString());
                         }
                         StageBudget budget = new StageBudget(slice - used, _token);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_options), budget);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
                         used += budget.Spent;
-                        if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
+                        if (adaptation.Refusal == AdaptRefusal.Interrupted)
                         {
                             if (_token.IsCancellationRequested)
                             {
@@ -467,8 +467,8 @@ internal static partial class ThirdProfileSearch
                 int end = (fresh ? TreeWaveEnd : _arrangements);
                 GapAlternative[] gaps = new GapAlternative[2]
                 {
-                    GapAlternative.Unconditioned,
-                    GapAlternative.Widened
+                    GapAlternative.Gmin,
+                    GapAlternative.Groom
                 };
                 // Each wave counts a unit once when it enters it, and once more when every gap and
                 // spacing judged all of it.
@@ -479,8 +479,8 @@ internal static partial class ThirdProfileSearch
                     GapAlternative gap = gaps[i];
                     SpacingPolicy[] spacings = new SpacingPolicy[2]
                     {
-                        SpacingPolicy.Uniform,
-                        SpacingPolicy.Ranked
+                        SpacingPolicy.UniformRequiredGap,
+                        SpacingPolicy.PerPairMinimum
                     };
                     for (int j = 0; j < spacings.Length; j++)
                     {

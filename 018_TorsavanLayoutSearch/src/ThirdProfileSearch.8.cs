@@ -188,7 +188,7 @@ internal static partial class ThirdProfileSearch {
             // The wide gap alternative is tried only when some edge carries a label; without
             // labels each composition is built once, tight.
             var gapAxes = _ad.Request.Edges.Any(e => e.HasLabel)
-                ? new[] { GapAlternative.Tight, GapAlternative.Wide } : [GapAlternative.Tight];
+                ? new[] { GapAlternative.Gmin, GapAlternative.Groom } : [GapAlternative.Gmin];
             ThirdProfileSearch.Result? incumbent = null;
             var proposals = 0;
             var listed = 0;
@@ -212,7 +212,7 @@ internal static partial class ThirdProfileSearch {
             var planBudget = new StageBudget(slice - used, _token);
             // With the laned fold left out, the plan counts as completed so the serpentine half
             // still runs.
-            var planned = _options.WithoutLanedFold ? FoldStepEnd.Completed : unit.Plan(planBudget);
+            var planned = _options.WithoutLanedFold ? FoldStepEnd.Done : unit.Plan(planBudget);
             Absorb(planBudget);
             if (planned == FoldStepEnd.Interrupted)
                 return (UnitOutcome.Interrupted, used, 0, null,

@@ -343,13 +343,13 @@ internal static partial class ThirdProfileSearch
             if (IsStructuralStage(stage))
                 _structuralLeaf = leaf;
 
-            bool solved = leaf.Kind is LeafKind.Rejected or LeafKind.Accepted;
+            bool solved = leaf.Kind is LeafKind.Rejected or LeafKind.ValidationSucceeded;
             // A solved leaf at arrangement int.MaxValue raises RegionValidationBound to the
             // largest spend seen so far.
             if (solved && slot.Arrangement == int.MaxValue)
                 RegionValidationBound = Math.Max(RegionValidationBound, leaf.Spent);
 
-            if (leaf.Kind is LeafKind.Exhausted or LeafKind.Cancelled)
+            if (leaf.Kind is LeafKind.Interrupted or LeafKind.Cancelled)
             {
                 if (leaf.Kind == LeafKind.Cancelled || _token.IsCancellationRequested)
                     Latched = true;
@@ -361,7 +361,7 @@ internal static partial class ThirdProfileSearch
 
             // Long details are cut to 600 characters plus "...". Spend on the row includes both
             // building and evaluation.
-            if (leaf.Kind != LeafKind.Accepted)
+            if (leaf.Kind != LeafKind.ValidationSucceeded)
             {
                 Rows.Add(new ProposalRow(_order, slot, names[stage] + " Evaluation", leaf.Kind + " " + leaf.Name,
                     leaf.Detail.Length > 600 ? leaf.Detail.Substring(0, 600) + "..." : leaf.Detail,
@@ -480,7 +480,7 @@ internal static partial class ThirdProfileSearch
                     if (groupNote != null && step.Emitted)
                         groupNote[0]++;
 
-                    if (step.Kind == RouterStepKind.WholeValid)
+                    if (step.Kind == RouterStepKind.Alternative)
                     {
                         LeafOutcome leaf = step.Leaf;
                         var budget = new StageBudget(slice - used, _token);
@@ -589,7 +589,7 @@ internal static partial class ThirdProfileSearch
                     {
                         terminal = StepLabel(step);
                         note = step.Detail;
-                        return step.Kind == RouterStepKind.Unfunded ? MeterExit(meter) : null;
+                        return step.Kind == RouterStepKind.Stopped ? MeterExit(meter) : null;
                     }
                 }
                 while (repair || alternatives.WholeValid <= 0 && alternatives.Emitted < 8);
