@@ -95,13 +95,13 @@ public static partial class StructuralProducer
             // Each declared pendant entry that is a column link is paired with every three-way
             // decision, so one entry can add several nestings and several side-branch column
             // links.
-            var column = Columns().column;
+            var column = Columns().Column;
             // declared edges only, so the nesting (and any clearance drop) are the same whichever sink arrangement a convention adds
             foreach (var id in _pendants.Entries.Where(_columnLinks.Contains).OrderBy(i => i, EdgeId.Ordinal).ToList())
             {
                 var entry = _e[id];
                 var source = entry.Spec.From;
-                foreach (var d in _req.Nodes.Select(n => n.Id).Where(Three))
+                foreach (var d in _req.Nodes.Select(n => n.Id).Where(_threeWay.Contains))
                 {
                     _b.Step();
                     // The side branch taken is the first forward branch that does not lead back to
@@ -139,7 +139,7 @@ public static partial class StructuralProducer
         /// True only when the view reserves some Right or Bottom side and no Left or Top side;
         /// without a view it is false.
         /// </summary>
-        private bool ExitOnlyBand => View is { } view && view.Reserved.Any(r => r.Side is Side.Right or Side.Bottom) && !view.Reserved.Any(r => r.Side is Side.Left or Side.Top);
+        private bool ExitOnlyBand => View is { } view && view.Reserved.Any(r => r.side is Side.Right or Side.Bottom) && !view.Reserved.Any(r => r.side is Side.Left or Side.Top);
 
         private void Ladders(NodeId? swapped)
         {
@@ -154,7 +154,7 @@ public static partial class StructuralProducer
             foreach (var d in _req.Nodes.Where(n => n.Kind == ShapeKind.Decision).Select(n => n.Id))
             {
                 _b.Step();
-                if (d.Equals(swapped) || (_tee is { } tee && tee.Tee.Equals(d)) || _threeWay.Contains(d)) continue;
+                if (d.Equals(swapped) || (_tee is { } tee && tee.outer.Equals(d)) || _threeWay.Contains(d)) continue;
                 // SE-C1: the space decision shapes alongside its region; the outer/far-entry/forced-far ladder gives it nothing more
                 if (SpaceSide(d) is not null) continue;
                 // SE-C2: a decision keeping its declared Left/Right independent shape does not stand in a ladder
@@ -236,7 +236,7 @@ public static partial class StructuralProducer
                 throw new Failure("ThreeWayPlacesOutsideFamily", $"decision {d.Value}: R1s would send two of its three branches to the flow place; a limit of r1c/1, not a claim that the request is infeasible");
             // A role pick applies only to its own decision; every other decision takes the first
             // role.
-            var role = _rolePick is { } p && p.D.Equals(d) ? p.Role : 0;
+            var role = _rolePick is { } p && p.node.Equals(d) ? p.z : 0;
             var (flow, left, right) = roles[role];
             // The role ids must all be in the same-lane list, or the lookups below throw.
             var byId = inLane.ToDictionary(q => q.Spec.Id);
