@@ -18,4 +18,15 @@ public static class SizePolicy
         if (r.Sign > 0) q += 1;
         return Dyadic.Create(q, -2);
     }
+
+    /// <summary>
+    /// One size per kind (structural/one-size-per-kind-largest-floor-quarter-grid/1): every node of a
+    /// kind takes the kind's largest floor width and largest floor height, each rounded up to the
+    /// quarter point.
+    /// </summary>
+    public static IReadOnlyDictionary<string, (Dyadic Width, Dyadic Height)> Assign(
+        IEnumerable<(string Kind, Dyadic Width, Dyadic Height)> floors) =>
+        floors.GroupBy(f => f.Kind, StringComparer.Ordinal).ToDictionary(g => g.Key,
+            g => (RoundUpToQuarter(g.Select(f => f.Width).Max()), RoundUpToQuarter(g.Select(f => f.Height).Max())),
+            StringComparer.Ordinal);
 }
