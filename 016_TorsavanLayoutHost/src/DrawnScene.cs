@@ -1,6 +1,5 @@
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Model;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Search;
 

@@ -2,15 +2,8 @@ namespace Torsavan.Layout.Host;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
-using Torsavan.Layout.Candidate.ErLayout;
-using Torsavan.Layout.Candidate.Recipes;
-using Torsavan.Layout.Candidate.Recipes.ErLayout;
-using Torsavan.Layout.Model.Core;
-using Torsavan.Layout.Model.Hypergraph;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Search;
-using Torsavan.Layout.Types;
 
 
 /// <summary>

@@ -44,16 +44,16 @@ public static class HostRefusals
     public static HostRefusalReason OfAdmission(ScoreRejection rejection) =>
         rejection switch
         {
-            ScoreRejection.UnsupportedNotation
-                or ScoreRejection.UnknownRelationKind
-                or ScoreRejection.ObstaclesUnsupported
-                or ScoreRejection.ForkUnsupported
-                or ScoreRejection.RouteScopeUnsupported
-                or ScoreRejection.UnadmittedRouteObstacle
-                or ScoreRejection.WaypointUnsupported
-                or ScoreRejection.LaneUnsupported
-                or ScoreRejection.CaptionUnsupported
-                or ScoreRejection.NestingUnsupported => HostRefusalReason.UnsupportedStructure,
+            ScoreRejection.UnsupportedNodeKind
+                or ScoreRejection.OrderingUnknownRelation
+                or ScoreRejection.UnsupportedRequestMember
+                or ScoreRejection.UnsupportedArrowDirection
+                or ScoreRejection.UnsupportedFlowDirection
+                or ScoreRejection.UnknownRequestField
+                or ScoreRejection.UnsupportedPinKind
+                or ScoreRejection.LooseWithoutLanes
+                or ScoreRejection.IconModeUnsupported
+                or ScoreRejection.LooseNodeWithLane => HostRefusalReason.UnsupportedStructure,
             _ => HostRefusalReason.Internal,
         };
 
@@ -65,7 +65,7 @@ public static class HostRefusals
         bool hasObstacles) =>
         // A tight fit over obstacles is the same condition through either door: the refusal is scoped
         // to the room beside the content.
-        hasObstacles && outcome is StructuralSearchOutcome.ObjectOverlapsNode or StructuralSearchOutcome.ObjectsCollide
+        hasObstacles && outcome is StructuralSearchOutcome.NoEligibleDrawingInUsableAreas or StructuralSearchOutcome.UsableRectangleTooSmall
             ? HostRefusalReason.NoRoomBesideContent
         : OfUncutSearch(outcome, scope, clockCut, hasObstacles) is var uncut &&
             clockCut && uncut == HostRefusalReason.Internal
@@ -82,19 +82,18 @@ public static class HostRefusals
     {
         return outcome switch
         {
-            StructuralSearchOutcome.NoPlacementCandidates => OfScope(scope, clockCut),
-            StructuralSearchOutcome.CandidateBudgetExceeded => clockCut
+            StructuralSearchOutcome.OutOfScope => OfScope(scope, clockCut),
+            StructuralSearchOutcome.ProposalCeilingReached => clockCut
                 ? HostRefusalReason.TookTooLong
                 : HostRefusalReason.NoReadableFit,
-            StructuralSearchOutcome.DeadlineReached => HostRefusalReason.TookTooLong,
-            StructuralSearchOutcome.AdjacencyUnsatisfiable or StructuralSearchOutcome.RelativeMetricsUnsupported
-                or StructuralSearchOutcome.OrderingUnsatisfiable
-                or StructuralSearchOutcome.ChainIncomplete or StructuralSearchOutcome.ChainUnsatisfied
-                or StructuralSearchOutcome.ObjectOverlapsNode or StructuralSearchOutcome.ObjectsCollide =>
+            StructuralSearchOutcome.BudgetEnded => HostRefusalReason.TookTooLong,
+            StructuralSearchOutcome.NoEligibleDrawingInDeclaredSearch or StructuralSearchOutcome.MissingMeasurement
+                or StructuralSearchOutcome.PrepassSublimitReached or StructuralSearchOutcome.SealingReserveExhausted
+                or StructuralSearchOutcome.NoEligibleDrawingInUsableAreas or StructuralSearchOutcome.UsableRectangleTooSmall =>
                 HostRefusalReason.NoReadableFit,
-            StructuralSearchOutcome.AllCandidatesObstructed or StructuralSearchOutcome.ConstraintDecompositionUnsupported =>
+            StructuralSearchOutcome.UsableAreaEmpty or StructuralSearchOutcome.UsableRectangleCeilingReached =>
                 HostRefusalReason.NoRoomBesideContent,
-            StructuralSearchOutcome.UnsupportedObjectModel => hasObstacles
+            StructuralSearchOutcome.ObstacleLimitExceeded => hasObstacles
                 ? HostRefusalReason.UnsupportedStructure
                 : HostRefusalReason.Internal,
             _ => HostRefusalReason.Internal,
@@ -107,15 +106,14 @@ public static class HostRefusals
     private static HostRefusalReason OfScope(StructuralOutcome scope, bool clockCut) =>
         scope switch
         {
-            StructuralOutcome.RouteCorridorUnsupported or StructuralOutcome.TreeRootNotSpecial
-                or StructuralOutcome.TreeDepthUnsupported
-                or StructuralOutcome.ConstraintGroupingUnsupported or StructuralOutcome.ForkedComposition =>
+            StructuralOutcome.SharedExitOutsideScope or StructuralOutcome.UnsupportedIrreducibleCycle
+                or StructuralOutcome.UnsupportedHeaderSide or StructuralOutcome.UnsupportedShape =>
                 HostRefusalReason.UnsupportedStructure,
-            StructuralOutcome.EntryChainTooLarge or StructuralOutcome.UnchainableNode =>
+            StructuralOutcome.NodeExceedsUsableCross or StructuralOutcome.NodeExceedsUsableFlow =>
                 HostRefusalReason.NodeTooLarge,
-            StructuralOutcome.ObstacleCollision => HostRefusalReason.NoRoomBesideContent,
-            StructuralOutcome.Unreadable => HostRefusalReason.NoReadableFit,
-            StructuralOutcome.SearchInconclusive => clockCut
+            StructuralOutcome.HardInputNotHonoured => HostRefusalReason.NoRoomBesideContent,
+            StructuralOutcome.RequestRefused => HostRefusalReason.NoReadableFit,
+            StructuralOutcome.BudgetEnded => clockCut
                 ? HostRefusalReason.TookTooLong
                 : HostRefusalReason.NoReadableFit,
             _ => HostRefusalReason.Internal,

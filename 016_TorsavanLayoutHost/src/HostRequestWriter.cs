@@ -173,10 +173,10 @@ public static class HostRequestWriter
         JsonObject size = icon.Size.FixedPt is { } fixedPt
             ? new JsonObject { ["fixedPt"] = fixedPt }
             : new JsonObject { ["fontRatio"] = icon.Size.FontRatio, ["scale"] = icon.Size.Scale };
-        // Any mode other than InlineLeft is written as "iconOnly".
+        // Any mode other than IconText is written as "iconOnly".
         var o = new JsonObject
         {
-            ["mode"] = icon.Mode == HostIconMode.InlineLeft ? "iconText" : "iconOnly",
+            ["mode"] = icon.Mode == HostIconMode.IconText ? "iconText" : "iconOnly",
         };
         // The position is lower-cased from the enum name and left out when absent.
         if (icon.Position is { } position) o["position"] = position.ToString().ToLowerInvariant();
@@ -201,11 +201,11 @@ public static class HostRequestWriter
             (n.Kind, Dyadic.FromBinary32(n.FloorWidth), Dyadic.FromBinary32(n.FloorHeight))));
         // Upgrade only when the host attached rung tables; everything else keeps the current basis.
         var basis = LayoutHost.HasHostTextFit(chart)
-            ? MeasurementBasis.FullFlowchartsWpfRungFit : MeasurementBasis.CurrentProductionCoordinate;
+            ? MeasurementBasis.HostTextFit : MeasurementBasis.Heuristic;
         // The convention moves with the basis, so the full basis always writes the fixed
         // flowcharts-wpf convention and ignores the chart's own measurement convention. Records
         // and the returned input share this one value.
-        var convention = basis == MeasurementBasis.FullFlowchartsWpfRungFit
+        var convention = basis == MeasurementBasis.HostTextFit
             ? "flowcharts-wpf-formattedtext/1" : chart.MeasurementConvention;
         var records = new List<CarrierRecordInput>();
         foreach (var n in chart.Nodes)
@@ -253,7 +253,7 @@ public static class HostRequestWriter
             Measured = new MeasuredText(t.Measured.Width, t.Measured.Height, t.Measured.LineCount),
             MeasurementConvention = convention, Basis = basis,
             // The rung table is attached only on the full basis; the current basis never receives it.
-            Rungs = basis == MeasurementBasis.FullFlowchartsWpfRungFit
+            Rungs = basis == MeasurementBasis.HostTextFit
                 ? t.Rungs.Select(Rung).ToList() : null,
         };
 

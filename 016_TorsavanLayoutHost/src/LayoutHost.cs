@@ -88,6 +88,40 @@ public static class LayoutHost
         return text.Count > 0 && text.All(t => t.Rungs is { Count: > 0 });
     }
 
+    /// <summary>
+    /// Lays out a chart: the request and records HostRequestWriter writes, admitted under the readings of
+    /// ReadingsFor, searched under the structural policy with host-measured or scripted sizes. A drawing,
+    /// or the refusal of the stage that stopped it; a run the token stopped is cut at the deadline.
+    /// </summary>
+    public static HostLayoutResult Run(HostChart chart, CancellationToken cancellation = default)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var (requestJson, records) = HostRequestWriter.Write(chart);
+        var readings = ReadingsFor(chart);
+        string Bound(string reading, string binding) => readings.Contains(reading) ? binding : null;
+        var admitted = ContextAdmission.Admit(requestJson, records, DomainProfile.R8,
+            Bound(SizeOriginReading, SizeOrigin.Binding), Bound("slide-obstacles/1", SlideObstacles.Binding),
+            Bound("preset-kinds/2", PresetKinds.Binding), Bound("loose-bands/1", LooseBands.Binding),
+            Bound(CurrentGeometryReading, CurrentGeometry.Binding), Bound(NodeIconsReading, NodeIcons.Binding),
+            Bound(OrderingReading, OrderingConstraints.Binding), Bound("node-boxes/1", NodeBoxes.Binding));
+        if (!admitted.TryGetValue(out var context))
+            return new HostLayoutResult(null, HostRefusalStage.Admission, admitted.Rejection.ToString(), admitted.Detail ?? "",
+                false, false, 0, clock.Elapsed) { Reason = HostRefusals.OfAdmission(admitted.Rejection) };
+        var run = StructuralLayout.Run(context, Budget, cancellation, LayoutPolicy.Structural,
+            HasHostTextFit(chart) ? HostSizedOptions : ScriptedOptions);
+        var cut = run.StoppedByToken;
+        if (run.Materialized is { } drawn)
+            return new HostLayoutResult(Drawing(drawn, run.UniformScale ?? ""), null, run.Outcome.ToString(), run.Detail,
+                cut, false, run.Spent, clock.Elapsed);
+        return new HostLayoutResult(null, cut ? HostRefusalStage.Deadline : HostRefusalStage.Search, run.Outcome.ToString(),
+            run.Detail, false, cut, run.Spent, clock.Elapsed)
+        {
+            Reason = run.Outcome == StructuralSearchOutcome.Cancelled ? HostRefusalReason.Cancelled
+                : HostRefusals.OfSearch(run.Outcome, run.Scope.Outcome, cut, chart.Obstacles.Count > 0),
+            RefusedNodeId = run.Scope.NodeId,
+        };
+    }
+
     static HostDrawing Drawing(MaterializedDrawing m, string uniformScale)
     {
         // Icons, margins and broken orderings each parse the same geometry JSON separately; nodes
