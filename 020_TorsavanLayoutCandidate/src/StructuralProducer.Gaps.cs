@@ -41,14 +41,14 @@ public static partial class StructuralProducer
         // Fresh empty values for the run's per-arrangement maps, so a run that fills one never
         // writes into another's.
         private static HashSet<NodeId> NoDecisions => [];
-        private static Dictionary<NodeId, (BendLicence Licence, EdgePlan A, EdgePlan B)> NoShared => [];
+        private static Dictionary<NodeId, (BendLicence Licence, EdgePlan Corner, EdgePlan Return)> NoShared => [];
         private static Dictionary<EdgeId, BendLicence> NoBends => [];
         private static Dictionary<NodeId, BendLicence> NoSpaceBends => [];
         private static Dictionary<NodeId, Ladder> NoLadders => [];
         private static HashSet<EdgeId> NoEdges => [];
         private static PendantColumns NoPendants => new();
         private static Dictionary<NodeId, int> NoColumns => [];
-        private static Fourth? NoFourth => null;
+        private static Fourth NoFourth => new();
 
         /// <summary>
         /// One edge end that a place unit may move: the edge, the node it sits on, the partner
