@@ -14,6 +14,9 @@ public static class StandInServers
         app.UseWebSockets();
         // Each stand-in maps its own endpoints here.
         app.MapSentryEnvelopes();
+        app.MapAiGateway();
+        app.MapRelay();
+        app.MapSignIn();
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
