@@ -368,7 +368,7 @@ internal sealed partial class FreeProgress
                 var replayCancelled = false;
                 // The replay charges the recorded work to the budget. If it cannot be charged in
                 // full, the call stops, and a cancel marks Stopped.
-                var kept = Bank!.TryBank(orientationBudget, argument.Item5.Runs, ref replayCancelled);
+                var kept = Bank!.TryBank(orientationBudget, argument.Item5.Runs, out replayCancelled);
                 spent += orientationBudget.Spent;
                 var cut = label + " variant " + number.ToString(CultureInfo.InvariantCulture);
                 if (!kept) { Notes.Add(cut + " Interrupted"); if (replayCancelled) Stopped = true; else Cut(token); return Tried.Stop; }
@@ -377,7 +377,7 @@ internal sealed partial class FreeProgress
                 Notes.Add(cut + " FreeNoFit as in " + argument.Item1);
                 continue;
             }
-            var box = seeding ? FreePlacement.DrawSeeded(adapted, departure, orientationBudget, ref done, sweep, rules with { WithoutCommonRows = true }, rung)
+            var box = seeding ? FreePlacement.DrawSeeded(adapted, departure, orientationBudget, out done, sweep, rules with { WithoutCommonRows = true }, rung)
                 : FreePlacement.Draw(adapted, departure, ring ? 4 + number : number, orientationBudget, sweep, restated with { WithoutCommonRows = true }, rung, rowsPerLane, ring ? _ringMemo[at] : null, unmirrored, Bank);
             spent += orientationBudget.Spent;
             if (seeding) _seedSpent += orientationBudget.Spent;
@@ -533,10 +533,10 @@ internal sealed partial class FreeProgress
             var validateContext = rung is null ? context : context.AtCanvasOf(_read);
             // A drawing with partitions is checked as classified, every other one as unclassified
             // (RESEARCH_PLAN section 38.206).
-            var routeCap = box.Record.Partitions.IsEmpty ? ValidationCapability.Unclassified : ValidationCapability.Classified;
+            var routeCap = box.Record.Partitions.IsEmpty ? ValidationCapability.LinkCompactLanes4 : ValidationCapability.LinkCompactLanes4Structural;
             // Validation always gets at least one unit so it can report instead of failing at
             // zero; tight departure validates at 8 and the default at 14.
-            var checkedBox = AdomainValidator.Validate(validateContext, held.GeometryJson, tightDeparture ? 8f : 14f, DrawingConvention.ForTranslation, routeCap, _relaxations, Math.Max(1L, budget - spent), token);
+            var checkedBox = AdomainValidator.Validate(validateContext, held.GeometryJson, tightDeparture ? 8f : 14f, DrawingConvention.V45R9, routeCap, _relaxations, Math.Max(1L, budget - spent), token);
             spent += checkedBox.Validated?.Spent ?? checkedBox.Failure!.Spent;
             var validated = checkedBox.Validated;
             // The engine's own permission refuses the drawing too (RESEARCH_PLAN section 38.183).

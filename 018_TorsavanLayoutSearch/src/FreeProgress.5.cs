@@ -190,10 +190,10 @@ internal sealed partial class FreeProgress
 	/// </summary>
 	private static FlowDirection Reversed(FlowDirection direction) => direction switch
 	{
-		FlowDirection.LeftToRight => FlowDirection.RightToLeft,
-		FlowDirection.RightToLeft => FlowDirection.LeftToRight,
-		FlowDirection.TopToBottom => FlowDirection.BottomToTop,
-		_ => FlowDirection.TopToBottom,
+		FlowDirection.LeftRight => FlowDirection.RightLeft,
+		FlowDirection.RightLeft => FlowDirection.LeftRight,
+		FlowDirection.TopDown => FlowDirection.BottomUp,
+		_ => FlowDirection.TopDown,
 	};
 
 	/// <summary>
@@ -238,11 +238,11 @@ internal sealed partial class FreeProgress
 			}
 		}
 
-		bool flowIsY = _read.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
-		var positionsBefore = Positions(before);
-		var positionsAfter = Positions(after);
-		double[] offsetsBefore = RunOffsets(positionsBefore, record, run, flowIsY);
-		double[] offsetsAfter = RunOffsets(positionsAfter, record, run, flowIsY);
+		bool flowIsY = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
+		var positionsBefore = NodeCenters(before);
+		var positionsAfter = NodeCenters(after);
+		double[] offsetsBefore = RunMeans(positionsBefore, record.Runs, run, flowIsY);
+		double[] offsetsAfter = RunMeans(positionsAfter, record.Runs, run, flowIsY);
 		for (int i = 0; i < offsetsBefore.Length; i++)
 		{
 			for (int j = 0; j < offsetsBefore.Length; j++)
@@ -320,10 +320,10 @@ internal sealed partial class FreeProgress
 		}
 
 		var capability = origin.Drawn.Record.Partitions.IsEmpty
-			? ValidationCapability.Routes
-			: ValidationCapability.RoutesAndPartitions;
+			? ValidationCapability.LinkCompactLanes4
+			: ValidationCapability.LinkCompactLanes4Structural;
 		var outcome = AdomainValidator.Validate(origin.Published, drawing.GeometryJson,
-			origin.Departure == Convention.DepartureTight ? 8f : 14f, DrawingConvention.Free, capability,
+			origin.Departure == Convention.DepartureTight ? 8f : 14f, DrawingConvention.V45R9, capability,
 			_relaxations, budget, token);
 		// Work is charged whether the validator accepts or refuses.
 		Spent += outcome.Validated?.Spent ?? outcome.Failure.Spent;
@@ -367,20 +367,20 @@ internal sealed partial class FreeProgress
 			floors[node] = floor;
 		}
 
-		char axis = _read.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop ? 'v' : 'h';
+		char axis = _read.Direction is FlowDirection.TopDown or FlowDirection.BottomUp ? 'v' : 'h';
 		// The pool is scaled by the rung's enlargement, so at 1.5 the fallback box runs from 36,36
 		// to 1404,774.
-		double scale = best.Rung is { } rung ? D(rung.Enlargement) : 1;
+		double scale = best.Rung is { } rung ? Exact(rung.Enlargement) : 1;
 		var pool = NudgeCensus.PoolFromChecks(best.Certificate.ChecksRun);
 		if (pool == null)
 		{
 			pool = _read.InnerRectangle() is { } inner
-				? new NudgeCensus.Box(D(inner.Item1) * scale, D(inner.Item2) * scale, D(inner.Item3) * scale,
-					D(inner.Item4) * scale)
+				? new NudgeCensus.Box(Exact(inner.Item1) * scale, Exact(inner.Item2) * scale, Exact(inner.Item3) * scale,
+					Exact(inner.Item4) * scale)
 				: new NudgeCensus.Box(24 * scale, 24 * scale, 936 * scale, 516 * scale);
 		}
 
-		return NudgeCensus.Of(best.Drawn.Drawing.GeometryJson, floors, null, axis, D(best.Departure), pool);
+		return NudgeCensus.Of(best.Drawn.Drawing.GeometryJson, floors, null, axis, Exact(best.Departure), pool);
 	}
 
 	/// <summary>
@@ -593,20 +593,20 @@ internal sealed partial class FreeProgress
 		}
 
 		int end = 0;
-		while (end < _sizes.Count && (_sizes[end].Rung is not { } rung || scales.IndexOf(rung) + 1 <= reach))
+		while (end < _sizes.Count && (_sizes[end].Scale is not { } rung || scales.IndexOf(rung) + 1 <= reach))
 		{
 			end++;
 		}
 
 		if (end < _sizes.Count)
 		{
-			Notes.Add(_sizes[end].Client + " and smaller not sought: reading with the direction costs at most one font rung");
+			Notes.Add(_sizes[end].Name + " and smaller not sought: reading with the direction costs at most one font rung");
 		}
 
 		return end;
 	}
 
-	private IChargeRecorder Tapes(IChargeRecorder next) =>
+	private IChargeRecorder? Tapes(IChargeRecorder? next = null) =>
 		Bank != null && RipUpReplay ? new ChargeTapes { Next = next } : next;
 
 	public long SecondChance(long budget, CancellationToken token, ISyntheticSizeProvider provider) =>
@@ -637,11 +637,11 @@ internal sealed partial class FreeProgress
 	{
 		for (int i = 0; i < _sized.Length; i++)
 		{
-			string label = _sizes[i].Client;
+			string label = _sizes[i].Name;
 			// Sizes are matched by label, at the same index first, otherwise anywhere in the other
 			// list.
-			int match = i < other._sizes.Count && string.Equals(label, other._sizes[i].Client, StringComparison.Ordinal)
-				? i : other._sizes.FindIndex(s => string.Equals(s.Client, label, StringComparison.Ordinal));
+			int match = i < other._sizes.Count && string.Equals(label, other._sizes[i].Name, StringComparison.Ordinal)
+				? i : other._sizes.FindIndex(s => string.Equals(s.Name, label, StringComparison.Ordinal));
 			// Only sizes not yet adapted here are filled; a tight rung flag goes along with the
 			// adapted request.
 			if (_sized[i] is null && match >= 0 && other._sized[match] is { } adapted)

@@ -20,7 +20,7 @@ internal sealed partial class FreeProgress
     {
         if (_sized[at] is not { } sized)
             return null;
-        return (_sizes[at].Name, sized.Context, sized.Request, Inset(at));
+        return (_sizes[at].Name, sized.Read, sized.Request, Inset(at));
     }
 
     internal int Places => _sizes.Count;
@@ -97,7 +97,7 @@ internal sealed partial class FreeProgress
     {
         // Applies only in the second round, to a non-ring sideways flow without lanes.
         if (_second && !ring && drawn.Record is not null && _read.LaneCount <= 0 &&
-            (_read.Direction is FlowDirection.Right or FlowDirection.Left) &&
+            (_read.Direction is FlowDirection.LeftRight or FlowDirection.RightLeft) &&
             drawn.Record.Runs.Any(r => r.Direction == "Up" && r.Members.Length > 1))
             return " has a column read upward, refused";
         return null;
@@ -221,7 +221,7 @@ internal sealed partial class FreeProgress
         {
             if (budget <= 0 || Cut(token))
                 return null;
-            var at = _sizes.FindIndex(s => s.Rung == wide);
+            var at = _sizes.FindIndex(s => s.Scale == wide);
             var sized = at < 0 ? null : _sized[at];
             var under = _read.UnderUniformScale(wide);
             // The tight flag is read only when the wide rung was already sized.
@@ -266,6 +266,22 @@ internal sealed partial class FreeProgress
                 note = "one-run-reserve/1: " + name + " is not sized, work " +
                     spent.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 return false;
+            }
+            // Whether the sized flow's cells stand in one run at the widest rung before routing,
+            // and failing that, with rows per lane, in one run for each lane; null when cut.
+            bool? AsksOneRun(AdaptedRequest request, Torsavan.Layout.Solver.Dyadic at, bool eachLane, out bool inLanes)
+            {
+                inLanes = false;
+                var check = new StageBudget(budget - spent, token);
+                var whole = FreePlacement.FoldFits(request, at, check, _rules with { StackedLanes = false }, oneRun: true, rung: wide);
+                spent += check.Spent;
+                if (whole is not false || !eachLane)
+                    return whole;
+                check = new StageBudget(budget - spent, token);
+                var each = FreePlacement.FoldFits(request, at, check, _rules with { StackedLanes = false }, oneRun: true, rung: wide, rowsPerLane: true);
+                spent += check.Spent;
+                inLanes = each == true;
+                return each;
             }
             var departure = _rules.TightDeparture ? Convention.DepartureTight : Convention.DepartureDefault;
             var lanes = _read.LaneCount > 0 && _rules.RowsPerLane;
@@ -419,7 +435,7 @@ internal sealed partial class FreeProgress
         // same rung took tight boxes, is skipped. Outside the sweep every call skips.
         if (_tightAfter && GridRungSteps is { } grid && rung.StepCount >= grid)
             residual = "not tried, the grid stages drew at this shrink or less";
-        else if (_tightAfter && at > 0 && _sizes[at - 1].Rung == rung && _tightRung?[at - 1] == true)
+        else if (_tightAfter && at > 0 && _sizes[at - 1].Scale == rung && _tightRung?[at - 1] == true)
             residual = "not tried, the rung took its tight boxes already";
         else if (_tightAfter)
             return false;
@@ -465,7 +481,7 @@ internal sealed partial class FreeProgress
             for (var p = 0; p < _sizes.Count && !improved; p++)
             {
                 // Only tight rungs with fewer steps than the held rung are tried.
-                if (!TightRung(p) || _sizes[p].Rung.StepCount >= existing.StepCount)
+                if (!TightRung(p) || _sizes[p].Scale.StepCount >= existing.StepCount)
                     continue;
                 foreach (var side in sides)
                 {

@@ -129,7 +129,7 @@ public static class Layout
         // The domain check runs before any charged work; a mismatch throws and spends nothing.
         if (context.Profile != ConventionProfiles.DomainOf(options.Convention)) throw new DomainProfileMismatchException($"the search runs {options.Convention} on {DomainProfiles.NameOf(ConventionProfiles.DomainOf(options.Convention))}, but the context was admitted under {DomainProfiles.NameOf(context.Profile)}");
         FirstDomainEligibility? eligibility = null;
-        if (options.Policy == ComparisonPolicy.AdmittedFiniteLength)
+        if (options.Policy == ComparisonPolicy.ReadingForwardDagV2)
         {
             var e = FirstDomainEligibilityCheck.Check(context, context.Profile, m.Available, cancellation);
             // The check spends against what is available, and its spending is absorbed so the
@@ -137,10 +137,10 @@ public static class Layout
             m.Absorb(e.Spent);
             switch (e.Kind)
             {
-                case EligibilityKind.Admits: eligibility = e.Proof; break;
-                case EligibilityKind.Unsupported: throw new UnsupportedPolicyDomainException(e.Cause, e.Detail);
+                case EligibilityKind.Eligible: eligibility = e.Proof; break;
+                case EligibilityKind.Refused: throw new UnsupportedPolicyDomainException(e.Cause, e.Detail);
                 case EligibilityKind.Cancelled: return Mk(SearchStatus.Cancelled, null, null, null);
-                case EligibilityKind.BudgetEnded: return Mk(SearchStatus.NoValidDrawing, NoValidReason.BudgetEnded, null, null);
+                case EligibilityKind.BudgetExhausted: return Mk(SearchStatus.NoValidDrawing, NoValidReason.BudgetEnded, null, null);
                 default: throw new InvalidOperationException("the eligibility check ended " + e);
             }
         }
@@ -154,7 +154,7 @@ public static class Layout
             m.Absorb(ab.Spent);
             // A collaborator fault is turned into the meter's own stop, so it reports as cancelled
             // or out of budget like any other stop.
-            if (ar.Refusal == AdaptRefusal.CollaboratorFault) throw new SearchStopException(m.StopKind);
+            if (ar.Refusal == AdaptRefusal.Interrupted) throw new SearchStopException(m.StopKind);
             if (ar.Refusal is { } refused) throw new ArgumentException("the admitted context is outside the first domain: " + refused + " " + ar.Detail, nameof(context));
             adapted = ar.Adapted!;
         }
@@ -165,8 +165,8 @@ public static class Layout
         // Stage 1 may spend its quota beyond what is already spent, never past the total; with
         // 1000 total, 100 spent and quota 250 the limit is 350.
         m.Limit = Math.Min(m.Total, m.Spent + quotaLength);
-        float da = Convention.DepartureDefault;
-        var s1 = new StageRun(context, adapted, 14f, da, options, m, cache, quotaLength, restartWhenUseful: true, eligibility).Run();
+        var da = Convention.DepartureDefault;
+        var s1 = new StageRun(context, adapted, 14f, da, options, m, cache, quotaLength, isFirstStage: true, eligibility).Run();
         stages.Add(s1.Record); stageRuns.Add(s1);
         // A drawing from stage 1 ends the search even if its quota ran out; stage 2 runs only
         // without one.
@@ -178,7 +178,7 @@ public static class Layout
 
         // Stage 2: priority target 8 at the tight departure, with the whole remaining budget and the same cache.
         m.Limit = m.Total;
-        var s2 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, cache, null, restartWhenUseful: false, eligibility).Run();
+        var s2 = new StageRun(context, adapted, 8f, Convention.DepartureTight, options, m, cache, null, isFirstStage: false, eligibility).Run();
         stages.Add(s2.Record); stageRuns.Add(s2);
         if (s2.Incumbent is { } v2) return Mk(StatusOf(s2.Record.End), null, v2, 8f);
         return s2.Record.End switch

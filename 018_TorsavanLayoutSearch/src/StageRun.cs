@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Measurement;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 
@@ -141,16 +140,16 @@ internal sealed class StageRun
             _mode = _opt.ForceMode
                 ?? (_exact && _size <= _opt.ExhaustiveLimit ? SearchMode.Exhaustive : SearchMode.Neighbourhood);
 
-            if (_mode == SearchMode.Exhaustive) { Exhaustive(); end = Incumbent is null ? StageEnd.NothingEvaluated : StageEnd.Finished; }
-            else { Neighbourhood(); end = Incumbent is null ? StageEnd.NoScoredStart : StageEnd.LocalMinimum; }
+            if (_mode == SearchMode.Exhaustive) { Exhaustive(); end = Incumbent is null ? StageEnd.OfferedSpaceExhausted : StageEnd.Exhausted; }
+            else { Neighbourhood(); end = Incumbent is null ? StageEnd.RestartsExhaustedWithoutIncumbent : StageEnd.LocalOptimum; }
         }
         catch (SearchStopException s)
         {
             end = s.Kind switch
             {
                 MeterStop.Cancelled => StageEnd.Cancelled,
-                MeterStop.StageQuota => StageEnd.QuotaEnded,
-                MeterStop.TotalBudget => StageEnd.TotalBudgetEnded,
+                MeterStop.Quota => StageEnd.QuotaEnded,
+                MeterStop.Total => StageEnd.TotalBudgetEnded,
                 _ => StageEnd.TotalBudgetEnded,
             };
         }
@@ -240,7 +239,7 @@ internal sealed class StageRun
 
             // After Layout's check bound the request, a leaf refused for its policy domain is a
             // search defect.
-            if (received.Kind == LeafKind.PolicyDomainDefect)
+            if (received.Kind == LeafKind.UnsupportedPolicyDomain)
                 throw new InvalidOperationException(
                     "a leaf was refused for its policy domain after Layout's check bound the request: " + received);
 
@@ -342,7 +341,7 @@ internal sealed class StageRun
         // Only two-object B-rule witnesses can name a side, and either orientation of the pair
         // matches.
         if (ev.Outcome!.WitnessProvenance.Any(p =>
-                p.Rule == ConstraintRule.B
+                p.Rule == ConstraintRule.NodeInLayerGap
                 && p.Objects.Length == 2
                 && (fallbacks.Contains((p.Objects[0], p.Objects[1]))
                     || fallbacks.Contains((p.Objects[1], p.Objects[0])))))
@@ -354,7 +353,7 @@ internal sealed class StageRun
     internal static bool WitnessNamesSketchTie(
         LeafOutcome o, ImmutableArray<SideDecision> trace)
         => o.WitnessProvenance.Any(p =>
-            p.Rule == ConstraintRule.B
+            p.Rule == ConstraintRule.NodeInLayerGap
             && p.Objects.Length == 2
             && trace.Any(t => t.IsSketchTie
                 && ((t.A.Equals(p.Objects[0]) && t.B.Equals(p.Objects[1]))

@@ -5,6 +5,7 @@ using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
+using Exact = Torsavan.Layout.Measurement.Exact;
 
 namespace Torsavan.Layout.Search;
 
@@ -87,7 +88,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return list[Math.Min(Math.Max(level, 1), list.Count) - 1];
         }
 
-        MeasurementRecord? record = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal));
+        MeasurementRecord? record = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal));
         (string Kind, Dyadic Width, Dyadic Height)? authored = record is null ? null : context.NodeAuthoring(node);
         // Nodes with no run-properties line or no authored kind have no need to report.
         if (record is null || authored is null)
@@ -131,7 +132,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return null;
         }
 
-        bool fry(MeasurementRecord r) => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal);
+        bool fry(MeasurementRecord r) => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal);
         Exact GrowW(Exact text)
         {
             return kind switch
@@ -154,20 +155,20 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             (float _, Dyadic inFrameWidth, Dyadic inFrameHeight) = NodeIcons.InFrame(icon, label.FontSizePt, context.Rung);
             // A text-only icon replaces the label, so the label adds nothing and the need reports
             // zero lines.
-            Exact stackedLabelWidth = icon.Mode == NodeIconMode.TextOnly ? Exact.Of(0) : labelWidth;
-            Exact stackedLabelHeight = icon.Mode == NodeIconMode.TextOnly ? Exact.Of(0) : labelHeight;
+            Exact stackedLabelWidth = icon.Mode == NodeIconMode.IconOnly ? Exact.Of(0) : labelWidth;
+            Exact stackedLabelHeight = icon.Mode == NodeIconMode.IconOnly ? Exact.Of(0) : labelHeight;
             Exact iconWidth = Exact.FromDyadic(inFrameWidth);
             Exact iconHeight = Exact.FromDyadic(inFrameHeight);
             var (overlayWidth, overlayHeight) = icon.Mode switch
             {
-                NodeIconMode.TextOnly => (iconWidth, iconWidth),
+                NodeIconMode.IconOnly => (iconWidth, iconWidth),
                 _ when icon.Beside => (stackedLabelWidth + iconHeight + iconWidth, Max(stackedLabelHeight, iconWidth)),
                 _ => (Max(stackedLabelWidth, iconWidth), stackedLabelHeight + iconHeight + iconWidth),
             };
             return new ScriptedNeed(
                 Quarter(Side(overlayWidth)),
                 Quarter(End(overlayHeight)),
-                icon.Mode == NodeIconMode.TextOnly ? 0 : lines);
+                icon.Mode == NodeIconMode.IconOnly ? 0 : lines);
         }
 
         // Declared insets apply only to the tight reading; otherwise the native margin is scaled
@@ -177,7 +178,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
         Exact end = declared ? Exact.FromDyadic(NodeInset.End) : NativeQueries.NodeMarginEnd * insetShare;
         // The rung enlargement grows only native margins and only when the comparison basis is at
         // least the tallest.
-        if (!declared && context.Rung is { } honoured && context.Comparison.Basis == MeasurementBasis.AtLeastTallest)
+        if (!declared && context.Rung is { } honoured && context.Comparison.Basis == MeasurementBasis.HostTextFit)
         {
             side *= Exact.FromDyadic(honoured.Enlargement);
             end *= Exact.FromDyadic(honoured.Enlargement);
@@ -219,7 +220,7 @@ public sealed class SyntheticScriptedNeedProvider : IContentNeedProvider
             return list.Count;
         }
 
-        string? text = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.RunPropertiesLine && string.Equals(r.Id, node.Value, StringComparison.Ordinal))?.Text;
+        string? text = context.Records.FirstOrDefault(r => r.Kind == CarrierKind.Node && string.Equals(r.Id, node.Value, StringComparison.Ordinal))?.Text;
         // Text without a run-properties record still has one level.
         return text is null ? 1 : ThirdProfileSearch.BreakOpportunities(text) + 1;
     }

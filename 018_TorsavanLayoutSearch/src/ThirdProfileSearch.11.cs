@@ -8,6 +8,7 @@ using Torsavan.Layout.Model.Frames;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
+using Exact = Torsavan.Layout.Measurement.Exact;
 
 namespace Torsavan.Layout.Search;
 
@@ -24,9 +25,14 @@ internal static partial class ThirdProfileSearch
             var m = r.Leaf.Materialized;
             var req = _ad.Request;
             var returns = req.Analysis?.Returns.Select(x => x.Edge).ToHashSet() ?? new HashSet<EdgeId>();
-            bool vertical = req.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
-            var lanes = m.Lanes.Select(l => (Id: l.Id, Lo: l.MinMain, Hi: l.MaxMain))
+            bool vertical = req.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
+            var lanes = m.Lanes.Select(l => (Id: l.Id,
+                    Lo: Dyadic.FromBinary32(vertical ? l.Bounds.Y : l.Bounds.X),
+                    Hi: Dyadic.FromBinary32(vertical ? l.Bounds.Y + l.Bounds.Height : l.Bounds.X + l.Bounds.Width)))
                 .OrderBy(l => l.Lo, DyadicOrder).ToList();
+            // The lane holding a main-axis coordinate, and whether a lane overlaps a travelled span.
+            int LaneOf(Dyadic at) => lanes.FindIndex(l => l.Lo <= at && at <= l.Hi);
+            static bool inside_((LaneId Id, Dyadic Lo, Dyadic Hi) lane, Dyadic lo, Dyadic hi) => lane.Lo < hi && lo < lane.Hi;
             int crossings = 0;
             Dyadic turn = Dyadic.Zero;
             // Routes are visited in ordinal id order so the Dyadic sum is built in the same order
@@ -67,7 +73,7 @@ internal static partial class ThirdProfileSearch
                         if (order.Count == 0 || order[^1] != li) order.Add(li);
                 }
                 if (lanes.Count == 0) continue;
-                var a2 = LaneOf(route.From); var b2 = LaneOf(route.To);
+                var a2 = lanes.FindIndex(l => l.Id == req.Node(route.From).Lane); var b2 = lanes.FindIndex(l => l.Id == req.Node(route.To).Lane);
                 // A route from lane 1 to lane 3 must pass lanes 1, 2 and 3, so it expects 3
                 // entries; when either end has no lane, one entry is expected.
                 int expected = a2 >= 0 && b2 >= 0 ? Math.Abs(b2 - a2) + 1 : 1;
@@ -93,7 +99,7 @@ internal static partial class ThirdProfileSearch
             LeafOutcome leaf, Dyadic? turnScore, int bands)
         {
             // Other profiles get no stage quality and callers receive null.
-            if (biz.Profile != "link-compact-lanes/4") return null;
+            if (_options.Profile != "link-compact-lanes/4") return null;
             var m = leaf.Materialized;
             var classes = new HashSet<((int, int), float, float)>();
             int deepest = 0, containment = 0;
@@ -107,7 +113,7 @@ internal static partial class ThirdProfileSearch
             }
             var envelope = proposal.Envelope;
             (int Ar, int Gap) geometry;
-            if (biz.StageQualityFive && !envelope.Candidate.MultiwayPartitions.IsEmpty
+            if (_options.StageQualityFive && !envelope.Candidate.MultiwayPartitions.IsEmpty
                 && leaf.Validated is { } validated)
                 geometry = GeometryTerms.Of(m, envelope.Candidate, envelope.FoldPlan,
                     envelope.Candidate.SinkArrivals, validated.AuthorizedTransitions);
@@ -125,7 +131,7 @@ internal static partial class ThirdProfileSearch
                 turnScore ?? Dyadic.Zero, bands,
                 slot.D == Convention.DepartureDefault ? 0 : 1)
             { AgainstFlow = arrowheadGap, LinesCompared = !committed,
-              Version = QualityName(biz), SizeArea = _textBox ? DrawnArea(m) : null };
+              Version = QualityName(_options), SizeArea = _textBox ? DrawnArea(m) : null };
             return quality;
         }
 
@@ -135,19 +141,26 @@ internal static partial class ThirdProfileSearch
         /// </summary>
         private (Dictionary<LaneId, HeaderSizing> Sizes, string Reason) HeaderBrackets(INativeSizeSource native, IMeasurementMeter meter)
         {
-            var headered = bjb.Request.Lanes.Where(l => l.HasHeader).ToList();
+            var headered = _request.Request.Lanes.Where(l => l.HasHeader).ToList();
             var sizes = new Dictionary<LaneId, HeaderSizing>();
             // With no headered lanes an empty map and an empty reason are returned.
             if (headered.Count == 0) return (sizes, "");
-            bool vertical = bjb.Request.Map.Direction is FlowDirection.TopToBottom or FlowDirection.BottomToTop;
+            bool vertical = _request.Request.Map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp;
             var thicknessPad = vertical ? Dyadic.FromInteger(12) : Dyadic.FromInteger(8);
-            var inner = bjb.Request.Map.ToPlan(bjb.Sizes.Inner);
+            var inner = _request.Request.Map.ToPlan(_request.Sizes.Inner);
             var cross = Sub(inner.MaxX, inner.MinX);
             var missing = new List<string>();
             var floors = new Dictionary<LaneId, (Dyadic Floor, NativeHeaderReading At)>();
+            // Each bracket is read once per lane, thickness and extent.
+            NativeHeaderReading Buf(LaneId lane, Dyadic thickness, Dyadic extent)
+            {
+                if (!_brackets.TryGetValue((lane, thickness, extent), out var reading))
+                    _brackets[(lane, thickness, extent)] = reading = native.HeaderBracket(_context, _request, lane, thickness, extent, meter);
+                return reading;
+            }
             foreach (var lane in headered)
             {
-                var floor = bix.HeaderBandFloor(lane.Id) ?? Dyadic.Zero;
+                var floor = _context.HeaderBandFloor(lane.Id) ?? Dyadic.Zero;
                 floors[lane.Id] = (floor, Buf(lane.Id, floor, cross));
             }
             foreach (var (laneId, bracket) in floors)
@@ -220,14 +233,14 @@ internal static partial class ThirdProfileSearch
                 // Readings equal to the stored lines and block need no new height.
                 if (r.Item1 == _lines[key] && r.Item2 == _blocks[key]) continue; // stable
                 var fresh = NativeSizeProvider.HeightNeed(
-                    NativeQueries.PresetOf(bix.NodeAuthoring(n.Id).Value.Item1).Value,
+                    NativeQueries.PresetOf(_context.NodeAuthoring(n.Id).Value.Item1).Value,
                     Exact.FromDyadic(r.Item2),
-                    NativeSizeProvider.NeedFloor(bix, n.Id).Item2).Value;
+                    NativeSizeProvider.NeedFloor(_context, n.Id).Item2).Value;
                 // A recomputed height equal to the current one changes nothing.
                 if (fresh == _ad.Sizes.Nodes[n.Id].Height) continue;
                 // A height change whose ratio still holds describes the same grid and is not redone.
                 if (_ratio && RatioHolds(_ad.Sizes.Nodes[n.Id].Height, fresh)) continue;
-                int level = NativeSizeProvider.LevelOf(bix, n.Id, _level);
+                int level = NativeSizeProvider.LevelOf(_context, n.Id, _level);
                 // Counts how often this node was stretched at this level.
                 _rechecks[key] = _rechecks.GetValueOrDefault(key) + 1;
                 // Both the current level and the node's own level get the new need and readings;
@@ -260,7 +273,7 @@ internal static partial class ThirdProfileSearch
             foreach (var route in drawing.Routes)
             {
                 if (onReturn.Contains(route.Id)) continue;
-                if (_ad.KindOf(route.From) != ShapeKind.RightHandDecision) continue;
+                if (_ad.KindOf(route.From) != ShapeKind.Decision) continue;
                 for (int i = 1; i + 1 < route.Points.Length; i++)
                 {
                     var a = route.Points[i - 1]; var b = route.Points[i]; var c = route.Points[i + 1];

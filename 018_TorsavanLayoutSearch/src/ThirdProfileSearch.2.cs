@@ -7,6 +7,7 @@ using Torsavan.Layout.Measurement;
 using Torsavan.Layout.Model.Identity;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
+using Exact = Torsavan.Layout.Measurement.Exact;
 
 namespace Torsavan.Layout.Search;
 
@@ -31,7 +32,7 @@ internal static partial class ThirdProfileSearch
             Exact.FromDyadic(Dyadic.TryAdd(inner.MaxX, -inner.MinX, out Dyadic w) ? w : Dyadic.Zero);
         foreach (
             MeasurementRecord r in context
-                .Records.Where(r => r.Kind == CarrierKind.Label)
+                .Records.Where(r => r.Kind == CarrierKind.EdgeLabel)
                 .OrderBy(r => r.Id, StringComparer.Ordinal)
         )
         {
@@ -425,7 +426,7 @@ internal static partial class ThirdProfileSearch
         // Pending is checked before cancellation, and it never carries a winner.
         if (best?.Pending == true)
         {
-            return (latched ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.Pending, null);
+            return (latched ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.MissingMeasurement, null);
         }
         // Phase N never extends the unattributed enumeration or changes its winner.
         if (fourth && best?.Key is { Crossings: > 0 })
@@ -471,7 +472,7 @@ internal static partial class ThirdProfileSearch
         {
             return (StructuralSearchOutcome.MissingMeasurement, null);
         }
-        return (truncated ? StructuralSearchOutcome.WorkLimit : StructuralSearchOutcome.Infeasible, null);
+        return (truncated ? StructuralSearchOutcome.BudgetEnded : StructuralSearchOutcome.NoEligibleDrawingInDeclaredSearch, null);
     }
 
     // First hop: existing stages keep their placement, the structural ladder sits at its contracted position, phase N's prefix labels its own stages.
@@ -506,7 +507,7 @@ internal static partial class ThirdProfileSearch
     internal static StructuralAdmission AdmissionOf(StructuralOptions opt) =>
         !opt.IsolatedStructural && opt.DiagnosticSlot is null
             ? StructuralAdmission.None
-            : new StructuralAdmission(Slice1: true, Slices: true);
+            : new StructuralAdmission(openDegree: true, regionAdmission: true);
 
     // Changing the shape vocabulary changes the cleared slot, so the sanctioned axis versions the labels.
     // Phase N's gate named no router, so the stacked axes leave its spelling unchanged; the carrier router's gate labels its configuration.

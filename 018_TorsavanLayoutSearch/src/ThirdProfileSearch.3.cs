@@ -11,7 +11,6 @@ using System.Threading;
 using Torsavan.Layout.Candidate;
 using Torsavan.Layout.Evaluation;
 using Torsavan.Layout.Model.Identity;
-using Torsavan.Layout.Numerics;
 using Torsavan.Layout.Scoring;
 using Torsavan.Layout.Solver;
 using Torsavan.Layout.Validation;
@@ -178,7 +177,7 @@ internal static partial class ThirdProfileSearch
         if (best != null && coverage.SizeSearchTruncated)
         {
             StageQuality quality = best.Key.Quality;
-            return Finish(StructuralSearchOutcome.WorkLimit,
+            return Finish(StructuralSearchOutcome.BestFoundAtWorkLimit,
                 "WorkLimit: the allowance of " + N(w)
                 + " units ended before the structural stages completed (first not reached " + coverage.FirstNotReached
                 + "); the best validated drawing among those explored, " + best.StageName
@@ -189,7 +188,7 @@ internal static partial class ThirdProfileSearch
         if (best != null)
         {
             StageQuality quality = best.Key.Quality;
-            return Finish(StructuralSearchOutcome.DeclaredExhaustion,
+            return Finish(StructuralSearchOutcome.BestInDeclaredSearch,
                 best.StageName + (quality == null ? "" : " (" + quality + ")")
                 + "; termination DeclaredExhaustion: every reachable unit of the structural stages was judged; within the structural family alone, no comparison with phase E or tree-waves, no global optimality claimed", best);
         }
@@ -210,6 +209,45 @@ internal static partial class ThirdProfileSearch
             return Finish(StructuralSearchOutcome.NoEligibleDrawingInDeclaredSearch, N(run.Built) + " proposals built, none eligible" + noSlot + rejected, null);
         }
         return Finish(StructuralSearchOutcome.BudgetEnded, "WorkLimit: the allowance of " + N(w) + " units ended with no validated drawing" + noSlot + rejected, null);
+
+        // The run-name mark leads every reason the run writes.
+        string Tag(string text) => mark.Length == 0 ? text : mark + "; " + text;
+        ProposalRow StampRow(ProposalRow r) => r with { Detail = Tag(r.Detail) };
+        UnitRow StampUnit(UnitRow u) => u with { Detail = Tag(u.Detail) };
+
+        // Every outcome after the diagnostic slot carries the sealed winner when there is one,
+        // the run's tables and the structural-isolated/1 fingerprint; a structural-only run is
+        // never a production result, so it stays provisional.
+        StructuralLayoutResult Finish(StructuralSearchOutcome outcome, string detail, Result? winner) => new()
+        {
+            Scope = scope,
+            Outcome = outcome,
+            Detail = Tag(detail + "; " + summary),
+            Drawing = winner?.Leaf.Validated,
+            Materialized = winner?.Leaf.Materialized,
+            Vector = winner?.Leaf.Vector,
+            Envelope = winner?.Envelope,
+            Winner = winner is null ? null : StampRow(winner.Row),
+            DrawingContext = winner?.Context,
+            DepartureLength = winner is null ? null : DepartureOf(winner),
+            Crossings = winner?.Key.Crossings ?? 0,
+            Imbalance = winner?.Imbalance,
+            Router = winner?.Router,
+            RouterSession = winner?.Session,
+            Proposals = ImmutableCollectionsMarshal.AsImmutableArray(run.Rows.Select(StampRow).ToArray()),
+            ProposalsBuilt = run.Built,
+            ProposalsRejectedCheaply = run.Cheap,
+            CandidatesSolvedAndValidated = run.Solved,
+            FirstEligibleTicks = run.FirstEligibleTicks,
+            ElapsedTicks = clock.ElapsedTicks,
+            Spent = spent,
+            Provisional = true,
+            Coverage = coverage,
+            Units = ImmutableCollectionsMarshal.AsImmutableArray(run.Units.Select(StampUnit).ToArray()),
+            Prepass = prepass4,
+            Finalization = finalization,
+            Fingerprint = fingerprint,
+        };
     }
 
     /// <summary>
@@ -231,9 +269,9 @@ internal static partial class ThirdProfileSearch
         // Deferred counts as a first gap here but not in notReached, and judged excludes only
         // NotReached, InsufficientWork and Interrupted. Deferred units are therefore counted as
         // judged.
-        UnitRow first = units.FirstOrDefault(u => u.Outcome is UnitOutcome.Deferred or UnitOutcome.NotReached or UnitOutcome.InsufficientWork);
-        int notReached = units.Count(u => u.Outcome is UnitOutcome.NotReached or UnitOutcome.InsufficientWork);
-        int judged = units.Count(u => !(u.Outcome is UnitOutcome.NotReached or UnitOutcome.InsufficientWork or UnitOutcome.Interrupted));
+        UnitRow first = units.FirstOrDefault(u => u.Outcome is UnitOutcome.Deferred or UnitOutcome.Unreached or UnitOutcome.UnitUnfunded);
+        int notReached = units.Count(u => u.Outcome is UnitOutcome.Unreached or UnitOutcome.UnitUnfunded);
+        int judged = units.Count(u => !(u.Outcome is UnitOutcome.Unreached or UnitOutcome.UnitUnfunded or UnitOutcome.Interrupted));
         // Interrupted units and the caller's unsearched flag both make truncation true, even when
         // no unit is NotReached.
         bool truncated = (notReached > 0 || units.Any(u => u.Outcome == UnitOutcome.Interrupted)) | unsearched;
@@ -428,10 +466,11 @@ internal static partial class ThirdProfileSearch
         private StructuralOptions _options;
         private ISizeProvider _sizes;
         private AdaptedRequest _request;
+        private readonly int _arrangements;
         private int _unitIndex;
         public readonly List<ProposalRow> Rows;
         public readonly List<UnitRow> Units;
-        private readonly Dictionary<(NodeId, int), (Dyadic, Dyadic)> _needs;
+        private readonly Dictionary<(NodeId, int), (Dyadic height, Dyadic area)> _needs;
         private readonly HashSet<(NodeId, int)> _missingNeeds;
         private readonly Dictionary<(NodeId, int), int> _lines;
         private readonly Dictionary<string, (AdmittedContext, AdaptedRequest)?> _assigned;
@@ -516,7 +555,7 @@ internal static partial class ThirdProfileSearch
         private readonly Dictionary<(NodeId, int), long> _needCost;
         private readonly Dictionary<string, long> _adaptCost;
         public Prepass4 Prepass;
-        private (UnitOutcome, string)? _foldBlocked;
+        private (UnitOutcome Outcome, string Detail)? _foldBlocked;
         private bool _foldCertified;
         private int? _returnCount;
         private bool _afPremiseBroken;

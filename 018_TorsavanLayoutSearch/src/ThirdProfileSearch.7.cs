@@ -60,7 +60,7 @@ internal static partial class ThirdProfileSearch
                     {
                         // A chain of n steps ends at step n - 1. For example, with 3 steps the
                         // text reads "ends at step 2".
-                        return (UnitOutcome.ChainEnded, used, 0, null, ChainAt(desc.Level) + " ends at step " + (reached.Count - 1).ToString(CultureInfo.InvariantCulture));
+                        return (UnitOutcome.BeyondChainEnd, used, 0, null, ChainAt(desc.Level) + " ends at step " + (reached.Count - 1).ToString(CultureInfo.InvariantCulture));
                     }
                     if (_assignments.Contains((stage, AssignmentKey(reached[desc.Split]))))
                     {
@@ -83,9 +83,9 @@ internal static partial class ThirdProfileSearch
                         return Stopped(reason);
                     }
                 }
-                else if (_provider is ISyntheticSizeProvider synthetic)
+                else if (_sizes is ISyntheticSizeProvider synthetic)
                 {
-                    foreach (NodeSpec node in _adapted.SizedNodes)
+                    foreach (NodeSpec node in _request.SizedNodes)
                     {
                         // A need that is already cached makes no new provider call. When
                         // materializing, it is still charged ProviderCallUnits so the cost matches
@@ -103,7 +103,7 @@ internal static partial class ThirdProfileSearch
                             return Stopped("before the provider call for node " + node.Id.Value);
                         }
                         (Dyadic, Dyadic)? need;
-                        if (_provider is IContentNeedProvider content)
+                        if (_sizes is IContentNeedProvider content)
                         {
                             ScriptedNeed? scripted = content.Need(_context, node.Id, desc.Level);
                             // A content provider may return no scripted need. Lines are stored
@@ -116,23 +116,23 @@ internal static partial class ThirdProfileSearch
                         }
                         else
                         {
-                            need = synthetic.Need(_adapted, node.Id, desc.Level);
+                            need = synthetic.Need(_request, node.Id, desc.Level);
                         }
                         if (!need.HasValue)
                         {
                             // The first node with no need pair ends the unit. Needs already stored
                             // for earlier nodes stay cached.
-                            return (UnitOutcome.NeedMissing, used, 0, null, "no need pair for node " + node.Id.Value + " at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + "; the flow-span precheck is deferred and prunes nothing");
+                            return (UnitOutcome.MissingMeasurement, used, 0, null, "no need pair for node " + node.Id.Value + " at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + "; the flow-span precheck is deferred and prunes nothing");
                         }
                         _needs[(node.Id, desc.Level)] = need.GetValueOrDefault();
                     }
                 }
                 else
                 {
-                    INativeSizeSource source = (INativeSizeSource)_provider;
+                    INativeSizeSource source = (INativeSizeSource)_sizes;
                     UnitMeter meter = new UnitMeter(Charge);
                     List<NodeId> missing = new List<NodeId>();
-                    foreach (NodeSpec node in _adapted.SizedNodes)
+                    foreach (NodeSpec node in _request.SizedNodes)
                     {
                         // Several requested levels can map to one native level. Needs are cached
                         // under the native level and copied to desc.Level, so the source is asked
@@ -166,7 +166,7 @@ internal static partial class ThirdProfileSearch
                                 // The meter charges inside the query and throws Ended once the
                                 // budget runs out. Nothing is cached for that node, so the query
                                 // runs again on the next visit.
-                                answer = source.Need(_context, _adapted, node.Id, level, meter);
+                                answer = source.Need(_context, _request, node.Id, level, meter);
                             }
                             catch (UnitMeter.Ended)
                             {
@@ -195,7 +195,7 @@ internal static partial class ThirdProfileSearch
                     {
                         // All missing nodes are reported together, and only the count and the
                         // first id appear in the text.
-                        return (UnitOutcome.NeedMissing, used, 0, null, "no answered need at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " for " + missing.Count.ToString(CultureInfo.InvariantCulture) + " node(s), first " + missing[0].Value + "; their intents go to the missing-query file; the flow-span precheck is deferred and prunes nothing");
+                        return (UnitOutcome.MissingMeasurement, used, 0, null, "no answered need at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " for " + missing.Count.ToString(CultureInfo.InvariantCulture) + " node(s), first " + missing[0].Value + "; their intents go to the missing-query file; the flow-span precheck is deferred and prunes nothing");
                     }
                 }
                 if (_textBox)
@@ -211,7 +211,7 @@ internal static partial class ThirdProfileSearch
                     // Building the chain is charged as the square of the sized node count, with at
                     // least 1 unit. For example, 12 nodes cost 144 units, and zero nodes still
                     // cost 1.
-                    long cells = (long)_adapted.SizedNodes.Length * _adapted.SizedNodes.Length;
+                    long cells = (long)_request.SizedNodes.Length * _request.SizedNodes.Length;
                     if (!Charge(Math.Max(1L, cells)))
                     {
                         return Stopped("while the chain at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " was built");
@@ -222,7 +222,7 @@ internal static partial class ThirdProfileSearch
                 }
                 else if (materialize)
                 {
-                    if (!Charge(Math.Max(1L, (long)_adapted.SizedNodes.Length * _adapted.SizedNodes.Length)))
+                    if (!Charge(Math.Max(1L, (long)_request.SizedNodes.Length * _request.SizedNodes.Length)))
                     {
                         return Stopped("while the chain at level " + desc.Level.ToString(CultureInfo.InvariantCulture) + " was opened again");
                     }
@@ -230,7 +230,7 @@ internal static partial class ThirdProfileSearch
                 List<Dictionary<NodeId, (Dyadic, Dyadic)>> chain = _chains[desc.Level];
                 if (desc.Split >= chain.Count)
                 {
-                    return (UnitOutcome.ChainEnded, used, 0, null, ChainAt(desc.Level) + " ends at step " + (chain.Count - 1).ToString(CultureInfo.InvariantCulture));
+                    return (UnitOutcome.BeyondChainEnd, used, 0, null, ChainAt(desc.Level) + " ends at step " + (chain.Count - 1).ToString(CultureInfo.InvariantCulture));
                 }
                 Dictionary<NodeId, (Dyadic, Dyadic)> assignment = chain[desc.Split];
                 string assignmentKey = AssignmentKey(assignment);
@@ -267,7 +267,7 @@ internal static partial class ThirdProfileSearch
                         return (UnitOutcome.PrecheckPruned, used, 0, null, "grid-carry/1: every proposal of this unit was refused at the request's own size for a reason the scale does not change");
                     }
                 }
-                if (_provider is ISyntheticSizeProvider && _ratio)
+                if (_sizes is ISyntheticSizeProvider && _ratio)
                 {
                     // The admission and adaptation for each assignment are cached by key. A null
                     // entry means it was refused, so later visits reuse that refusal without
@@ -275,14 +275,14 @@ internal static partial class ThirdProfileSearch
                     if (!_assigned.TryGetValue(assignmentKey, out var admitted))
                     {
                         Dictionary<NodeId, NodeSizing> sizings = new Dictionary<NodeId, NodeSizing>();
-                        foreach (MeasurementRecord record in _context.Records.Where((MeasurementRecord r) => r.Kind == CarrierKind.Text))
+                        foreach (MeasurementRecord record in _context.Records.Where((MeasurementRecord r) => r.Kind == CarrierKind.Node))
                         {
                             // This assumes every text record has a matching sized node. First
                             // throws if one is missing.
-                            NodeId nodeId = _adapted.SizedNodes.First((NodeSpec n) => string.Equals(n.Id.Value, record.Id, StringComparison.Ordinal)).Id;
+                            NodeId nodeId = _request.SizedNodes.First((NodeSpec n) => string.Equals(n.Id.Value, record.Id, StringComparison.Ordinal)).Id;
                             if (_textBox)
                             {
-                                sizings[nodeId] = TextSizing(nodeId, _adapted.KindOf(nodeId), assignment[nodeId]);
+                                sizings[nodeId] = TextSizing(nodeId, _request.KindOf(nodeId), assignment[nodeId]);
                                 continue;
                             }
                             var (needWidth, needHeight) = _needs[(nodeId, desc.Level)];
@@ -298,15 +298,15 @@ internal static partial class ThirdProfileSearch
                         }
                         // Adaptation may spend only what is left of the slice. Its spending is
                         // added to used whether it succeeds or fails.
-                        StageBudget budget = new StageBudget(slice - used, _cancel);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_solver), budget);
+                        StageBudget budget = new StageBudget(slice - used, _token);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         // When the budget runs out, nothing is cached for this key, so the
                         // adaptation runs again on the next visit. If a cancel was requested,
                         // Latched is set so later units stop as well.
-                        if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
+                        if (adaptation.Refusal == AdaptRefusal.Interrupted)
                         {
-                            if (_cancel.IsCancellationRequested)
+                            if (_token.IsCancellationRequested)
                             {
                                 Latched = true;
                             }
@@ -320,7 +320,7 @@ internal static partial class ThirdProfileSearch
                         _assigned[assignmentKey] = admitted;
                         if (!admitted.HasValue)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "the ratio assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the ratio assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
                         }
                     }
                     else
@@ -337,20 +337,20 @@ internal static partial class ThirdProfileSearch
                     _ctx = admitted.Value.Item1;
                     _ad = Controlled(admitted.Value.Item2);
                 }
-                else if (_provider is ISyntheticSizeProvider)
+                else if (_sizes is ISyntheticSizeProvider)
                 {
                     foreach (var (nodeId, (width, height)) in assignment)
                     {
-                        var admittedSize = _adapted.Sizes.Nodes[nodeId];
+                        var admittedSize = _request.Sizes.Nodes[nodeId];
                         // Without ratio sizing, the assignment has to match the admitted sizes
                         // exactly, since no new context is built for it.
                         if (admittedSize.Width != width || admittedSize.Height != height)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "node " + nodeId.Value + " is " + width.ToFractionString() + " x " + height.ToFractionString() + " in this assignment and " + admittedSize.Width.ToFractionString() + " x " + admittedSize.Height.ToFractionString() + " in the admitted context");
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "node " + nodeId.Value + " is " + width.ToFractionString() + " x " + height.ToFractionString() + " in this assignment and " + admittedSize.Width.ToFractionString() + " x " + admittedSize.Height.ToFractionString() + " in the admitted context");
                         }
                     }
                     _ctx = _context;
-                    _ad = Controlled(_adapted);
+                    _ad = Controlled(_request);
                 }
                 else
                 {
@@ -360,7 +360,7 @@ internal static partial class ThirdProfileSearch
                     {
                         try
                         {
-                            var (sizes, detail) = HeaderBrackets((INativeSizeSource)_provider, new UnitMeter(Charge));
+                            var (sizes, detail) = HeaderBrackets((INativeSizeSource)_sizes, new UnitMeter(Charge));
                             if (sizes == null)
                             {
                                 return (UnitOutcome.MissingMeasurement, used, 0, null, detail);
@@ -380,12 +380,12 @@ internal static partial class ThirdProfileSearch
                             _assigned[assignmentKey] = null;
                             return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment is not admitted: " + outcome.ToString());
                         }
-                        StageBudget budget = new StageBudget(slice - used, _cancel);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.ProofComplete, AdmissionCapability.Bounded, AdmissionOf(_solver), budget);
+                        StageBudget budget = new StageBudget(slice - used, _token);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
                         used += budget.Spent;
-                        if (adaptation.Refusal == AdaptRefusal.UnitBudgetExhausted)
+                        if (adaptation.Refusal == AdaptRefusal.Interrupted)
                         {
-                            if (_cancel.IsCancellationRequested)
+                            if (_token.IsCancellationRequested)
                             {
                                 Latched = true;
                             }
@@ -397,7 +397,7 @@ internal static partial class ThirdProfileSearch
                         _assigned[assignmentKey] = admitted;
                         if (!admitted.HasValue)
                         {
-                            return (UnitOutcome.AdaptationRefused, used, 0, null, "the assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
+                            return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment's request is not adapted: " + adaptation.Refusal.ToString() + " " + adaptation.Detail);
                         }
                     }
                     else
@@ -430,7 +430,7 @@ internal static partial class ThirdProfileSearch
                 }
                 // The precheck is charged one unit per edge and node plus one. For example, 10
                 // edges and 6 nodes cost 17 units.
-                if (!Charge(_adapted.Request.Edges.Length + _adapted.Request.Nodes.Length + 1))
+                if (!Charge(_request.Request.Edges.Length + _request.Request.Nodes.Length + 1))
                 {
                     return Stopped("in the flow-span precheck");
                 }
@@ -439,16 +439,16 @@ internal static partial class ThirdProfileSearch
                 {
                     return (UnitOutcome.PrecheckPruned, used, 0, null, spanReason);
                 }
-                if (_solver.Profile == "link-compact-lanes/4" && !_solver.WithoutLooseClearanceScreen && _ad.Sizes.Loose is LooseScene loose)
+                if (_options.Profile == "link-compact-lanes/4" && !_options.WithoutLooseClearanceScreen && _ad.Sizes.Loose is LooseScene loose)
                 {
-                    StageBudget looseBudget = new StageBudget(slice - used, _cancel);
-                    string? clearance = loose.LabelClearanceShort(d, looseBudget, "the unfolded unit ends before any proposal is built", ref cancelled);
+                    StageBudget looseBudget = new StageBudget(slice - used, _token);
+                    string? clearance = loose.LabelClearanceShort(d, looseBudget, "the unfolded unit ends before any proposal is built", out cancelled);
                     used += looseBudget.Spent;
                     // The cancelled flag is set by the screen through ref when its budget or the
                     // cancel token ends the screen.
                     if (cancelled)
                     {
-                        if (_cancel.IsCancellationRequested)
+                        if (_token.IsCancellationRequested)
                         {
                             Latched = true;
                         }
@@ -462,21 +462,25 @@ internal static partial class ThirdProfileSearch
                 best = null;
                 proposals = 0;
                 // Fresh units cover only the tree-wave range of arrangements, while others cover 0
-                // up to SpineCount.
+                // up to the arrangement count.
                 int first = (fresh ? TreeWaveStart : 0);
-                int end = (fresh ? TreeWaveEnd : SpineCount);
+                int end = (fresh ? TreeWaveEnd : _arrangements);
                 GapAlternative[] gaps = new GapAlternative[2]
                 {
-                    GapAlternative.Unconditioned,
-                    GapAlternative.Widened
+                    GapAlternative.Gmin,
+                    GapAlternative.Groom
                 };
+                // Each wave counts a unit once when it enters it, and once more when every gap and
+                // spacing judged all of it.
+                bool rolesEntered = false, forksEntered = false;
+                int rolesJudged = 0, forksJudged = 0;
                 for (int i = 0; i < gaps.Length; i++)
                 {
                     GapAlternative gap = gaps[i];
                     SpacingPolicy[] spacings = new SpacingPolicy[2]
                     {
-                        SpacingPolicy.Uniform,
-                        SpacingPolicy.Ranked
+                        SpacingPolicy.UniformRequiredGap,
+                        SpacingPolicy.PerPairMinimum
                     };
                     for (int j = 0; j < spacings.Length; j++)
                     {
@@ -562,6 +566,94 @@ internal static partial class ThirdProfileSearch
                 // When every option has been tried, the unit is exhausted, and the best drawing
                 // with the fewest crossings is returned if one was found.
                 return (UnitOutcome.Exhausted, used, proposals, best, (best != null) ? ("best with " + best.Key.Crossings.ToString(CultureInfo.InvariantCulture) + " crossing(s)") : "no eligible drawing");
+
+                // The unit's state as its scope holds it: the scope's rules spend, cut, size and
+                // propose, and what they change is read back into the unit.
+                UnitScope Scope() => new UnitScope { run = this, slice = slice, used = used, desc = desc, proposals = proposals, best = best, stage = stage, index = index, d = d };
+                T Back<T>(UnitScope scope, T value)
+                {
+                    used = scope.used;
+                    proposals = scope.proposals;
+                    best = scope.best;
+                    return value;
+                }
+                bool Charge(long k)
+                {
+                    var scope = Scope();
+                    return Back(scope, scope.Spend(k));
+                }
+                (UnitOutcome, long, int, Result?, string) Stopped(string? where) => Scope().Cut(where ?? "");
+                (UnitOutcome, long, int, Result?, string) Deferred(string? note) => Scope().Stop(note);
+                NodeSizing GatedSizing(KeyValuePair<NodeId, (Dyadic, Dyadic)> kv) => Scope().SizingOf(kv);
+                (UnitOutcome, long, int, Result?, string)? Propose(ProposalSlot slot, bool placing, RowReach? reach, out StructuralProposal built, bool ceiling)
+                {
+                    var scope = Scope();
+                    return Back(scope, scope.ProposeAttached(slot, placing, reach, out built, ceiling));
+                }
+                // Wave 11 at its arrangement: every joint role vector over the laned decisions'
+                // role counts in odometer order, each with the sink rows its first proposal opens.
+                (UnitOutcome, long, int, Result?, string)? RolesWave(GapAlternative gap, SpacingPolicy spacing, int k)
+                {
+                    if (!rolesEntered) { rolesEntered = true; RoleWaveUnits++; }
+                    var roles = new int[RoleCounts.Length];
+                    do
+                    {
+                        var vector = new OrdinalVector([.. roles]);
+                        RoleVectorsReached++;
+                        if (Wave(new ProposalSlot(d, gap, spacing, k, 0) { Roles = vector }, RoleSinkCount > 0,
+                                () => RoleRowsBuilt++, () => RoleVectorsBeforeRows++) is { } ended)
+                        {
+                            RoleFirstNotReached ??= "wave 11 first not reached: role vector " + RoleName(vector);
+                            return ended;
+                        }
+                    } while (NextVector(roles, RoleCounts));
+                    if (++rolesJudged == 2 * gaps.Length) RoleWaveCompleted++;
+                    return null;
+                }
+                // Wave 12 at its arrangement: every bus-fork choice of the eligible roots, jointly
+                // with every site of the offered incoming participants, in odometer order.
+                (UnitOutcome, long, int, Result?, string)? ForkWave(GapAlternative gap, SpacingPolicy spacing, int k)
+                {
+                    if (!forksEntered) { forksEntered = true; ForkWaveUnits++; }
+                    int roots = ForkRoots.Count;
+                    var counts = Enumerable.Repeat(2, roots).Concat(IncomingSizes).ToArray();
+                    var choice = new int[counts.Length];
+                    do
+                    {
+                        ForkVectorsReached++;
+                        if (IncomingSizes.Count > 0) IncomingSitesReached++;
+                        var slot = new ProposalSlot(d, gap, spacing, k, 0)
+                        {
+                            Forks = new OrdinalVector([.. choice.Take(roots)]),
+                            Incoming = new OrdinalVector([.. choice.Skip(roots)]),
+                        };
+                        if (Wave(slot, PlacementSinks.Count > 0, () => { }, () => { }) is { } ended)
+                        {
+                            ForkFirstNotReached ??= "wave 12 first not reached: forks " + string.Join(",", choice.Take(roots))
+                                + ", incoming " + string.Join(",", choice.Skip(roots));
+                            return ended;
+                        }
+                    } while (NextVector(choice, counts));
+                    if (++forksJudged == 2 * gaps.Length) ForkWaveCompleted++;
+                    return null;
+                }
+                // One wave slot and the sink rows its first proposal opens; a non-null result ends
+                // the unit.
+                (UnitOutcome, long, int, Result?, string)? Wave(ProposalSlot slot, bool rowsOffered, Action rowBuilt, Action beforeRows)
+                {
+                    var family = new RowReach(LeastPlace(ReturnFamily), true);
+                    int sinkRows = 0;
+                    for (int rows = 0; rows <= sinkRows; rows++)
+                    {
+                        if (rows > 0) rowBuilt();
+                        var proposed = Propose(slot with { SinkRows = rows }, true, family, out _, true);
+                        if (proposed.HasValue)
+                            return proposed.Value;
+                        sinkRows = rowsOffered ? family.Alternatives : 0;
+                        if (rows == 0 && rowsOffered && sinkRows == 0) beforeRows();
+                    }
+                    return _deferredStop ? Deferred(null) : null;
+                }
             }
         }
     }
