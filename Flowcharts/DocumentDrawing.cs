@@ -1,14 +1,108 @@
+using Flowcharts.Core.Models;
+using OfficePlatform.Contracts.Enums;
+using OfficePlatform.Contracts.Specs;
+using OfficePlatform.Contracts.ValueObjects;
+using Torsavan.Layout.Host;
+using Torsavan.Product.Core.Ai.Models.Document;
+
 namespace Flowcharts;
 
 public sealed partial class Connect
 {
+    /// <summary>Names of the shapes a drawn document puts on the slide: the prefix, then the document's id.</summary>
+    internal const string DrawnPrefix = "flowchart:";
+
+    /// <summary>Text is measured as the host's heuristic: half an em a character, one line.</summary>
+    private const string MeasurementConvention = "flowcharts-heuristic/1";
+    private const float FontPt = 12f;
+
     /// <summary>How the slide's document reached the slide after a turn.</summary>
     private sealed record Drawn(string Engine, bool Applied, string? Refusal, string? Reason);
 
     /// <summary>
-    /// Lays the slide's document out and draws it on the slide. The layout engine's host (016) is
-    /// not in the build yet, so the document is kept and the layout is reported as not applied.
+    /// Lays the slide's document out with the layout engine (016's LayoutHost) and draws the result
+    /// on the slide in place of the last drawing: nodes, routes, labels and lanes.
     /// </summary>
-    private Task<Drawn> DrawDocumentAsync(string slideId, CancellationToken cancellation) =>
-        Task.FromResult(new Drawn("none", false, "layout-unavailable", "The layout engine is not in this build."));
+    private async Task<Drawn> DrawDocumentAsync(string slideId, CancellationToken cancellation)
+    {
+        var document = await _documents.GetAsync(slideId, cancellation);
+        var slide = _slides.Active;
+        slide.DeleteAllByPrefix(DrawnPrefix);
+        if (document is null || document.Logical.Nodes.Count == 0) return new Drawn("torsavan", true, null, null);
+
+        var size = slide.GetSlideSize();
+        var result = LayoutHost.Run(ChartOf(document, size.Width, size.Height), cancellation);
+        if (!result.IsDrawn)
+            return new Drawn("torsavan", false, result.Reason?.ToString() ?? result.Code, result.Detail);
+
+        var drawing = result.Drawing!;
+        var labels = document.Logical.Nodes.ToDictionary(n => n.Id, n => n.Label);
+        foreach (var lane in drawing.Lanes)
+            slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + lane.Id, AutoShapeType.Rectangle, Geometry(lane.Bounds),
+                FillSpec.None(), new LineSpec(Gray), new TextSpec(document.Logical.Groups.FirstOrDefault(g => g.Id == lane.Id)?.Label ?? "",
+                    new FontSpec("Calibri", lane.HeaderFontPt ?? FontPt, Black), TextAlignment.Center)));
+        foreach (var node in drawing.Nodes)
+        {
+            var kind = document.Logical.Nodes.First(n => n.Id == node.Id).Kind;
+            var type = Enum.TryParse<FlowchartShapeType>(kind, ignoreCase: true, out var t) ? t : FlowchartShapeType.Process;
+            slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + node.Id, SlideCommands.AutoShapeFor(type) ?? AutoShapeType.Rectangle,
+                Geometry(node.Box), line: new LineSpec(Black), text: new TextSpec(labels[node.Id],
+                    new FontSpec("Calibri", node.FontPt, Black), TextAlignment.Center, verticalAnchor: VerticalAnchor.Middle)));
+        }
+        foreach (var route in drawing.Routes)
+            slide.AddPolyline(new PolylineSpec(DrawnPrefix + route.EdgeId, route.Points.Select(p => (p.X, p.Y)).ToList(),
+                new LineSpec(Black, 1f, DashStyle.Solid, ArrowSpec.None, ArrowSpec.Triangle)));
+        var edgeLabels = document.Logical.Edges.ToDictionary(e => e.Id, e => e.Label ?? "");
+        foreach (var label in drawing.Labels)
+            slide.AddTextBox(new TextBoxSpec(DrawnPrefix + label.EdgeId + "-label", Geometry(label.Box),
+                new TextSpec(edgeLabels[label.EdgeId], new FontSpec("Calibri", label.FontPt, Black), TextAlignment.Center)));
+        return new Drawn("torsavan", true, null, null);
+    }
+
+    private static readonly OfficeColor Black = new(0, 0, 0);
+    private static readonly OfficeColor Gray = new(128, 128, 128);
+
+    private static ShapeGeometry Geometry(HostRect r) => new(r.X, r.Y, r.Width, r.Height);
+
+    /// <summary>The layout engine's chart of a document: its nodes, edges and lanes, top down or left to right.</summary>
+    internal static HostChart ChartOf(TorsavanDocument document, float slideWidth, float slideHeight)
+    {
+        static HostText Text(string text) =>
+            new(text, new HostFont("Calibri", FontPt), new HostMeasure(Math.Max(1, text.Length) * FontPt / 2, FontPt * 1.2f, 1));
+        var lanes = document.Logical.Groups.Select((g, i) =>
+            new HostLane(g.Id, g.Label, i, HostLaneOrientation.Vertical, HostSide.Top, 24, Text(g.Label))).ToList();
+        var nodes = document.Logical.Nodes.Select(n => new HostNode(n.Id, KindCode(n.Kind),
+            lanes.Count > 0 ? n.GroupId ?? lanes[0].Id : null!, Text(n.Label), HostSizeOrigin.SizeHint, 72, 36)).ToList();
+        var edges = document.Logical.Edges.Select(e =>
+            new HostEdge(e.Id, e.From, e.To, string.IsNullOrEmpty(e.Label) ? null : Text(e.Label))).ToList();
+        var direction = document.Overrides.Layout?.Direction == "LR" ? HostDirection.LeftRight : HostDirection.TopDown;
+        return new HostChart(direction, slideWidth, slideHeight, new HostRect(20, 20, slideWidth - 40, slideHeight - 40), 8,
+            nodes, edges, lanes, [], MeasurementConvention);
+    }
+
+    /// <summary>The layout engine's node kind code of a flowchart shape kind (the preset kind tables' codes).</summary>
+    private static string KindCode(string kind) =>
+        Enum.TryParse<FlowchartShapeType>(kind, ignoreCase: true, out var type) ? type switch
+        {
+            FlowchartShapeType.Decision => "2",
+            FlowchartShapeType.Terminator => "3",
+            FlowchartShapeType.Document => "4",
+            FlowchartShapeType.Data => "5",
+            FlowchartShapeType.Card => "6",
+            FlowchartShapeType.AlternateProcess => "10",
+            FlowchartShapeType.PredefinedProcess => "11",
+            FlowchartShapeType.ManualInput => "12",
+            FlowchartShapeType.ManualOperation => "13",
+            FlowchartShapeType.Connector => "14",
+            FlowchartShapeType.OffpageConnector => "15",
+            FlowchartShapeType.InternalStorage => "16",
+            FlowchartShapeType.MagneticDisk => "17",
+            FlowchartShapeType.PunchedTape => "18",
+            FlowchartShapeType.StoredData => "19",
+            FlowchartShapeType.Display => "20",
+            FlowchartShapeType.Delay => "21",
+            FlowchartShapeType.SummingJunction => "22",
+            FlowchartShapeType.Preparation => "23",
+            _ => "1",
+        } : "1";
 }

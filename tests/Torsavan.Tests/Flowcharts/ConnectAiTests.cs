@@ -47,6 +47,11 @@ public sealed class ConnectAiTests : IAsyncLifetime
         var stop = chunks[^1];
         Assert.Equal(("stop", "applied", 2), ((string?)stop["kind"], (string?)stop["transactionOutcome"], (int?)stop["newRevision"]));
         Assert.Empty(stop["rejectedOps"]!.AsArray());
+        Assert.Equal(("torsavan", false), ((string?)stop["layoutEngine"], (bool?)stop["layoutNotApplied"]));
+        var shapes = Enumerable.Range(1, _session.Slide.Shapes.Count).Select(i => _session.Slide.Shapes[i]).ToList();
+        Assert.Equal(["Order", "Paid?", "Ship"], shapes.Where(s => s.HasTextFrame == NetOffice.OfficeApi.Enums.MsoTriState.msoTrue)
+            .OrderBy(s => s.Top).Select(s => s.TextFrame.TextRange.Text));
+        Assert.Equal(2, shapes.Count(s => s.Type == NetOffice.OfficeApi.Enums.MsoShapeType.msoFreeform));
     }
 
     [Fact]
