@@ -62,7 +62,7 @@ internal sealed partial class FreeProgress
 
     public long Spent { get; private set; }
 
-    public List<string> Notes { get; }
+    public List<string> Notes { get; } = [];
 
     public FreeHeld? Held { get; private set; }
 
