@@ -198,7 +198,7 @@ public static class StructuralLayout
         }
         var scope = linkCompactLanes34
             ? StructuralScope.Run(context, budget, cancellation, policy.Family, policy.Version,
-                AdmissionCapability.NaturalReturns, opt.Profile == "link-compact-lanes/4")
+                AdmissionCapability.SharedInk, opt.Profile == "link-compact-lanes/4")
             : StructuralScope.Run(context, budget, cancellation, policy.Family, policy.Version);
         var spent = scope.Spent;
         var rows = new List<ProposalRow>();
@@ -245,7 +245,7 @@ public static class StructuralLayout
         var adaptSlice = new StageBudget(Math.Max(0L, budget - spent), cancellation);
         var adapted = ContextAdapter.Adapt(context,
             ConventionProfile.R9,
-            linkCompactLanes34 ? AdmissionCapability.NaturalReturns : AdmissionCapability.FirstDomain,
+            linkCompactLanes34 ? AdmissionCapability.SharedInk : AdmissionCapability.FirstDomain,
             adaptSlice);
         spent += adaptSlice.Spent;
         if (adapted.Refusal == AdaptRefusal.Interrupted)

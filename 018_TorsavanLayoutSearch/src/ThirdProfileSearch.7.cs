@@ -299,7 +299,7 @@ internal static partial class ThirdProfileSearch
                         // Adaptation may spend only what is left of the slice. Its spending is
                         // added to used whether it succeeds or fails.
                         StageBudget budget = new StageBudget(slice - used, _token);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(ratioContext, ConventionProfile.R9, AdmissionCapability.SharedInk, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         // When the budget runs out, nothing is cached for this key, so the
                         // adaptation runs again on the next visit. If a cancel was requested,
@@ -381,7 +381,7 @@ internal static partial class ThirdProfileSearch
                             return (UnitOutcome.AssignmentOutsideContext, used, 0, null, "the assignment is not admitted: " + outcome.ToString());
                         }
                         StageBudget budget = new StageBudget(slice - used, _token);
-                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.R9, AdmissionCapability.NaturalReturns, AdmissionOf(_options), budget);
+                        AdaptOutcome adaptation = ContextAdapter.Adapt(nativeContext, ConventionProfile.R9, AdmissionCapability.SharedInk, AdmissionOf(_options), budget);
                         used += budget.Spent;
                         if (adaptation.Refusal == AdaptRefusal.Interrupted)
                         {

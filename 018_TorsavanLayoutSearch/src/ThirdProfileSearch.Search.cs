@@ -34,7 +34,7 @@ internal static partial class ThirdProfileSearch
         mark ??= opt.IsolatedStructural ? IsolatedPrefix : "";
 
         var scope = StructuralScope.Run(context, budget, token, policy.Family, policy.Version,
-            AdmissionCapability.NaturalReturns, fourth, AdmissionOf(opt));
+            AdmissionCapability.SharedInk, fourth, AdmissionOf(opt));
         if (scope.Outcome != StructuralOutcome.InScope)
             return Ended(StructuralSearchOutcome.OutOfScope, scope.Outcome + ": " + scope.Detail, scope.Spent);
 
@@ -44,7 +44,7 @@ internal static partial class ThirdProfileSearch
         long w = stress ? budget : Math.Min(budget, WorkCeiling);
         long sublimit = w / 16, reserve = w / 16;
         var adaptBudget = new StageBudget(sublimit, token);
-        var adaptation = ContextAdapter.Adapt(context, StructuralScope.Convention, AdmissionCapability.NaturalReturns,
+        var adaptation = ContextAdapter.Adapt(context, StructuralScope.Convention, AdmissionCapability.SharedInk,
             AdmissionOf(opt), adaptBudget);
         if (adaptation.Adapted is not { } adapted)
             return Ended(token.IsCancellationRequested ? StructuralSearchOutcome.Cancelled : StructuralSearchOutcome.OutOfScope,
