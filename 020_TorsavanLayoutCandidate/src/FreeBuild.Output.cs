@@ -95,7 +95,7 @@ internal sealed partial class FreeBuild
             + ", " + round.ToString(CultureInfo.InvariantCulture) + " growth round(s)";
         var outcome = FreeOutcome.Drawn(drawing, record, (int)bends, length / (double)U, Cost(), detail,
             sameDirection: _newspaper, oneWay: !SeveralRuns, against: against, strictReading: _rules.StrictReading,
-            bendsFirst: _rules.BendsBeforeCost, mirrored: _mirror, runOrder: _rules.RunOrder, runWraps: _rules.RunWraps,
+            bendsFirst: _rules.BendsBeforeCost, mirrored: _flip, runOrder: _rules.RunOrder, runWraps: _rules.RunWraps,
             foldsBack: FoldTurnsBack(against));
         outcome.Snakes = Snakes();
         outcome.CommonFits = _commonFits;
