@@ -163,7 +163,7 @@ public class LayoutSearchTests
     [InlineData(OptionsRefusal.UndefinedSideRuleRevision)]
     [InlineData(OptionsRefusal.UndefinedMoveSet)]
     [InlineData(OptionsRefusal.UndefinedPolicy)]
-    public void Options_holding_an_undefined_value_are_refused_before_anything_is_spent(OptionsRefusal refusal)
+    public void Options_holding_an_undefined_value_are_refused_by_name(OptionsRefusal refusal)
     {
         var options = refusal switch
         {
