@@ -1,4 +1,4 @@
-// Stand-in servers for what can't be had here (the AI gateway, the relay and Sentry's envelope endpoint).
+// Stand-in servers for what can't be had here (the AI gateway, sign-in, the relay and Sentry's envelope endpoint).
 // They listen on 127.0.0.1 only; the program's settings point at them. Not the real services.
 namespace Torsavan.StandInServers;
 
