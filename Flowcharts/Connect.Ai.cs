@@ -122,8 +122,7 @@ public sealed partial class Connect
         var prompt = (string?)payload?["prompt"] ?? throw new JsonException($"{type}: payload.prompt missing");
         var behavior = type == "aiRefineMermaidStream" ? AiBehavior.Refine : AiBehavior.Generate;
         var slideId = _slides.ActiveSlideId().ToString(CultureInfo.InvariantCulture);
-        if (behavior == AiBehavior.Generate || await _documents.GetAsync(slideId, cancellation) is null)
-            await _documents.SaveAsync(slideId, AiBehaviors.EmptyDocument(slideId), cancellationToken: cancellation);
+        await SeedDocumentAsync(slideId, replace: behavior == AiBehavior.Generate, cancellation);
 
         var clock = Stopwatch.StartNew();
         using var trace = _traces!.StartTurn(type);
@@ -192,6 +191,13 @@ public sealed partial class Connect
         };
     }
 
+    /// <summary>Gives the slide an empty document when it has none (or, to generate anew, in any case).</summary>
+    private async Task SeedDocumentAsync(string slideId, bool replace, CancellationToken cancellation)
+    {
+        if (replace || await _documents.GetAsync(slideId, cancellation) is null)
+            await _documents.SaveAsync(slideId, AiBehaviors.EmptyDocument(slideId), cancellationToken: cancellation);
+    }
+
     /// <summary>Runs the relay's tool calls on the active slide, each in a turn of its own.</summary>
     private sealed class RelayToolRunner(Connect connect) : IRemoteToolCallRunner
     {
@@ -199,8 +205,7 @@ public sealed partial class Connect
             CancellationToken cancellationToken)
         {
             var slideId = connect._slides.ActiveSlideId().ToString(CultureInfo.InvariantCulture);
-            if (await connect._documents.GetAsync(slideId, cancellationToken) is null)
-                await connect._documents.SaveAsync(slideId, AiBehaviors.EmptyDocument(slideId), cancellationToken: cancellationToken);
+            await connect.SeedDocumentAsync(slideId, replace: false, cancellationToken);
             var turn = await connect._mcp!.StartTurnAsync(slideId, cancellationToken);
             (string Json, bool IsError) result;
             try

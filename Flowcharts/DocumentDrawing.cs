@@ -36,17 +36,17 @@ public sealed partial class Connect
             return new Drawn("torsavan", false, result.Reason?.ToString() ?? result.Code, result.Detail);
 
         var drawing = result.Drawing!;
-        var labels = document.Logical.Nodes.ToDictionary(n => n.Id, n => n.Label);
+        var nodes = document.Logical.Nodes.ToDictionary(n => n.Id);
         foreach (var lane in drawing.Lanes)
             slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + lane.Id, AutoShapeType.Rectangle, Geometry(lane.Bounds),
                 FillSpec.None(), new LineSpec(Gray), new TextSpec(document.Logical.Groups.FirstOrDefault(g => g.Id == lane.Id)?.Label ?? "",
                     new FontSpec("Calibri", lane.HeaderFontPt ?? FontPt, Black), TextAlignment.Center)));
         foreach (var node in drawing.Nodes)
         {
-            var kind = document.Logical.Nodes.First(n => n.Id == node.Id).Kind;
-            var type = Enum.TryParse<FlowchartShapeType>(kind, ignoreCase: true, out var t) ? t : FlowchartShapeType.Process;
+            var logical = nodes[node.Id];
+            var type = Enum.TryParse<FlowchartShapeType>(logical.Kind, ignoreCase: true, out var t) ? t : FlowchartShapeType.Process;
             slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + node.Id, SlideCommands.AutoShapeFor(type) ?? AutoShapeType.Rectangle,
-                Geometry(node.Box), line: new LineSpec(Black), text: new TextSpec(labels[node.Id],
+                Geometry(node.Box), line: new LineSpec(Black), text: new TextSpec(logical.Label,
                     new FontSpec("Calibri", node.FontPt, Black), TextAlignment.Center, verticalAnchor: VerticalAnchor.Middle)));
         }
         foreach (var route in drawing.Routes)
