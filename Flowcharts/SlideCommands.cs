@@ -22,6 +22,7 @@ internal sealed class SlideCommands(ISlideService slides, Application applicatio
     internal const string DiagramSettingsKey = "FLOWCHARTS_DIAGRAM_SETTINGS";
 
     private static readonly OfficeColor Black = new(0, 0, 0);
+    private static readonly OfficeColor Gray = new(128, 128, 128);
 
     public ISlide Active => slides.ForActiveSlide();
 
@@ -54,6 +55,7 @@ internal sealed class SlideCommands(ISlideService slides, Application applicatio
         answer = type switch
         {
             "syncCreateShape" => CreateShape(Read<ShapeCreateRequest>(payload)),
+            "syncCreateSubgraph" => CreateSubgraph(Read<SubgraphCreateRequest>(payload)),
             "syncCreateConnector" => CreateConnector(Read<ConnectorCreateRequest>(payload)),
             "syncCreateLabel" => CreateLabel(Read<ConnectorLabelCreateRequest>(payload)),
             "syncMoveShapes" => MoveShapes(Read<SyncMoveShapesRequest>(payload)),
@@ -87,6 +89,15 @@ internal sealed class SlideCommands(ISlideService slides, Application applicatio
                         TextAlignment.Center, verticalAnchor: VerticalAnchor.Middle))).Name,
             };
         return JsonSerializer.SerializeToNode(result, Connect.Json)!;
+    }
+
+    /// <summary>A subgraph's frame, drawn as a drawn document's lane: no fill, a grey line, the label.</summary>
+    private JsonNode CreateSubgraph(SubgraphCreateRequest request)
+    {
+        var shape = Active.AddAutoShape(new AutoShapeSpec(request.Id, AutoShapeType.Rectangle,
+            new ShapeGeometry(request.X, request.Y, request.Width, request.Height), FillSpec.None(), new LineSpec(Gray),
+            new TextSpec(request.Label, new FontSpec("Calibri", 12f, Black), TextAlignment.Center)));
+        return JsonSerializer.SerializeToNode(new SubgraphCreateResult { Success = true, Id = shape.Name }, Connect.Json)!;
     }
 
     private JsonNode CreateConnector(ConnectorCreateRequest request)

@@ -64,6 +64,23 @@ public class ConnectTests
     }
 
     [Fact]
+    public void A_subgraph_is_framed_like_a_lane_and_deleted_by_its_id()
+    {
+        using var session = new ConnectSession(Offline);
+        var created = session.Request("syncCreateSubgraph", JsonNode.Parse(
+            """{"id":"g1","label":"Billing","x":40,"y":30,"width":300,"height":200}"""));
+        Assert.Equal((true, "g1"), ((bool?)created["payload"]!["success"], (string?)created["payload"]!["id"]));
+        var frame = session.Slide.Shapes[1];
+        Assert.Equal(("g1", 40f, 30f, 300f, 200f, "Billing"),
+            (frame.Name, frame.Left, frame.Top, frame.Width, frame.Height, frame.TextFrame.TextRange.Text));
+        Assert.Equal((MsoTriState.msoFalse, 0x808080), (frame.Fill.Visible, frame.Line.ForeColor.RGB));
+        Assert.NotNull(session.Request("syncCreateSubgraph", JsonNode.Parse("""{"id":"g2","x":0,"y":0}"""))["error"]);
+
+        session.Request("syncDeleteShape", JsonNode.Parse("""{"id":"g1"}"""));
+        Assert.Equal(0, session.Slide.Shapes.Count);
+    }
+
+    [Fact]
     public void Diagram_settings_are_stored_on_the_slide_and_bad_payloads_get_an_error_frame()
     {
         using var session = new ConnectSession(Offline);
