@@ -139,12 +139,13 @@ public static partial class StructuralProducer
 
 	/// <summary>
 	/// Raised when a node is claimed as an answer target for one edge while it is already the end
-	/// of another; a null place reads as the shared side in the message.
+	/// of another; a null place reads as the shared side in the message, a null holder as the
+	/// edges already asked for it.
 	/// </summary>
 	sealed class PlaceConflict(NodeId node, Side? place, EdgeId claimant, EdgeId holder)
 		: PlaceDemandConflict("node " + node.Value + " earns " + (place?.ToString() ?? "its shared side")
 			+ " as an answer target for " + claimant.Value
-			+ " but is the edge end for " + holder.Value)
+			+ " but is the edge end for " + (holder?.Value ?? "the edges asked before it"))
 	{
 		public NodeId Node { get; } = node;
 		public Side? Place { get; } = place;
