@@ -85,7 +85,23 @@ public static partial class StructuralProducer
                 }
                 Arrange();
             }
-            else Arrange();
+            else
+            {
+                // A place conflict at place 0 is the proposal's outcome: the canonical survey's
+                // complete assignments are offered as places 1 to N.
+                try { Arrange(); }
+                catch (PlaceDemandConflict conflict)
+                {
+                    var plan = CanonicalSurvey().Plan(5);
+                    return new StructuralProposal
+                    {
+                        Slot = _slot, Outcome = plan.Outcome, Detail = conflict.Message + "; " + plan.Detail,
+                        PlaceAlternatives = plan.Outcome == "PlaceConflict" ? plan.Found.Count : 0,
+                        SinkRowAlternatives = SinkRowAlternatives, SinkRowDomains = SinkRowDomains,
+                        Diagnostics = _diag.ToImmutableSortedDictionary(StringComparer.Ordinal),
+                    };
+                }
+            }
             // A spacing variant that lays out exactly as the minimum uniform gap does is not a
             // new candidate.
             if ((_slot.Gap != GapAlternative.Gmin || _slot.Spacing != SpacingPolicy.UniformRequiredGap) && Duplicate())
