@@ -226,10 +226,12 @@ public static class HostRequestWriter
             // host's binary32 through F32.
             records.Add(r with { Width = F32(w), Height = F32(h) });
         }
+        // A label's box is its measured extent rounded up to the quarter point, the lattice node sizes
+        // settle on: the layout centres a label on its place and draws it exact in binary32.
         foreach (var e in chart.Edges)
             if (e.Label is { } label)
                 records.Add(Record(CarrierKind.EdgeLabel, e.Id, label, convention, basis)
-                    with { Width = label.Measured.Width, Height = label.Measured.Height });
+                    with { Width = Quarter(label.Measured.Width), Height = Quarter(label.Measured.Height) });
         foreach (var l in chart.Lanes)
             if (l.Header is { } header)
                 records.Add(Record(CarrierKind.LaneHeader, l.Id, header, convention, basis)
@@ -270,6 +272,8 @@ public static class HostRequestWriter
         Width = f.Width, LineCount = f.LineCount, LongestLine = f.LongestLine,
         BlockHeight = f.BlockHeight, BreaksWord = f.BreaksWord,
     };
+
+    private static float Quarter(float v) => F32(SizePolicy.RoundUpToQuarter(Dyadic.FromBinary32(v)));
 
     /// <summary>Exact dyadic → the host's binary32 value.</summary>
     internal static float F32(Dyadic d) => (float)Math.ScaleB((double)d.Mantissa, d.Exponent);
