@@ -1,9 +1,11 @@
 using Flowcharts.Core.Models;
+using NetOffice.OfficeApi.Enums;
 using OfficePlatform.Contracts.Enums;
 using OfficePlatform.Contracts.Specs;
 using OfficePlatform.Contracts.ValueObjects;
 using Torsavan.Layout.Host;
 using Torsavan.Product.Core.Ai.Models.Document;
+using Torsavan.Product.Core.Connectors;
 
 namespace Flowcharts;
 
@@ -45,13 +47,18 @@ public sealed partial class Connect
         {
             var logical = nodes[node.Id];
             var type = Enum.TryParse<FlowchartShapeType>(logical.Kind, ignoreCase: true, out var t) ? t : FlowchartShapeType.Process;
+            var fill = document.Overrides.Nodes.GetValueOrDefault(node.Id)?.Fill is { } f ? FillSpec.Solid(ColorOf(f)) : null;
             slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + node.Id, SlideCommands.AutoShapeFor(type) ?? AutoShapeType.Rectangle,
-                Geometry(node.Box), line: new LineSpec(Black), text: new TextSpec(logical.Label,
+                Geometry(node.Box), fill, new LineSpec(Black), new TextSpec(logical.Label,
                     new FontSpec("Calibri", node.FontPt, Black), TextAlignment.Center, verticalAnchor: VerticalAnchor.Middle)));
         }
         foreach (var route in drawing.Routes)
+        {
+            var style = document.Overrides.Edges.GetValueOrDefault(route.EdgeId);
             slide.AddPolyline(new PolylineSpec(DrawnPrefix + route.EdgeId, route.Points.Select(p => (p.X, p.Y)).ToList(),
-                new LineSpec(Black, 1f, DashStyle.Solid, ArrowSpec.None, ArrowSpec.Triangle)));
+                new LineSpec(style?.Color is { } c ? ColorOf(c) : Black, 1f, style?.Style is { } d ? DashOf(d) : DashStyle.Solid,
+                    ArrowSpec.None, style?.ArrowEnd is { } a ? new ArrowSpec(Enum.Parse<ArrowStyle>(a, ignoreCase: true)) : ArrowSpec.Triangle)));
+        }
         var edgeLabels = document.Logical.Edges.ToDictionary(e => e.Id, e => e.Label ?? "");
         foreach (var label in drawing.Labels)
             slide.AddTextBox(new TextBoxSpec(DrawnPrefix + label.EdgeId + "-label", Geometry(label.Box),
@@ -63,6 +70,25 @@ public sealed partial class Connect
     private static readonly OfficeColor Gray = new(128, 128, 128);
 
     private static ShapeGeometry Geometry(HostRect r) => new(r.X, r.Y, r.Width, r.Height);
+
+    /// <summary>
+    /// A colour of the style registry: a <c>#RRGGBB</c> literal, or a theme colour name (dark1 ... accent6)
+    /// read from the presentation's theme.
+    /// </summary>
+    private OfficeColor ColorOf(string value) => value.StartsWith('#')
+        ? new OfficeColor(Convert.ToByte(value[1..3], 16), Convert.ToByte(value[3..5], 16), Convert.ToByte(value[5..7], 16))
+        : OfficeColor.FromOleColor(_application.ActivePresentation.SlideMaster.Theme.ThemeColorScheme
+            .Colors(Enum.Parse<MsoThemeColorSchemeIndex>("msoTheme" + value, ignoreCase: true)).RGB);
+
+    /// <summary>A connector dash of the style registry as the Office layer's dash.</summary>
+    private static DashStyle DashOf(string value) => Enum.Parse<ConnectorDashStyle>(value, ignoreCase: true) switch
+    {
+        ConnectorDashStyle.Dot or ConnectorDashStyle.RoundDot => DashStyle.Dot,
+        ConnectorDashStyle.Dash or ConnectorDashStyle.LongDash => DashStyle.Dash,
+        ConnectorDashStyle.DashDot or ConnectorDashStyle.LongDashDot => DashStyle.DashDot,
+        ConnectorDashStyle.DashDotDot or ConnectorDashStyle.LongDashDotDot => DashStyle.DashDotDot,
+        _ => DashStyle.Solid,
+    };
 
     /// <summary>The layout engine's chart of a document: its nodes, edges and lanes, top down or left to right.</summary>
     internal static HostChart ChartOf(TorsavanDocument document, float slideWidth, float slideHeight)

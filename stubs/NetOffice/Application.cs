@@ -52,6 +52,7 @@ namespace NetOffice.PowerPointApi
         public Application Application { get; }
         public Slides Slides { get; }
         public PageSetup PageSetup { get; } = new PageSetup();
+        public Master SlideMaster { get; } = new Master();
     }
 
     public class PageSetup : COMObject

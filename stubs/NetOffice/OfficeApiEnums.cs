@@ -49,4 +49,11 @@ namespace NetOffice.OfficeApi.Enums
     public enum MsoEditingType { msoEditingAuto = 0, msoEditingCorner = 1 }
 
     public enum MsoSegmentType { msoSegmentLine = 0, msoSegmentCurve = 1 }
+
+    public enum MsoThemeColorSchemeIndex
+    {
+        msoThemeDark1 = 1, msoThemeLight1 = 2, msoThemeDark2 = 3, msoThemeLight2 = 4, msoThemeAccent1 = 5, msoThemeAccent2 = 6,
+        msoThemeAccent3 = 7, msoThemeAccent4 = 8, msoThemeAccent5 = 9, msoThemeAccent6 = 10, msoThemeHyperlink = 11,
+        msoThemeFollowedHyperlink = 12
+    }
 }

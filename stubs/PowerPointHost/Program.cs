@@ -6,7 +6,8 @@
 //                                          (IsBridgeStream) go to HandleBridgeStream, the rest to
 //                                          HandleBridgeRequest, each after the streams before it
 //                                          end; {"type":"$cancel","payload":{"id"}} cancels a stream.
-//   {"type":"$shapes"}                     prints the active slide's shapes.
+//   {"type":"$shapes"}                     prints the active slide's shapes (fill, line colour, dash and
+//                                          end arrowhead included).
 //   {"call":"<bridge method>","args":[...]} a bridge call forwarded by stubs/TaskPaneHost; answered
 //                                          {"result":...} or {"error":...}; a sink argument is given as
 //                                          the string "$sink" (one sink object for every call).
@@ -96,10 +97,16 @@ static JsonNode Shapes(Application application)
             ["autoShape"] = shape.AutoShapeType.ToString(),
             ["left"] = shape.Left, ["top"] = shape.Top, ["width"] = shape.Width, ["height"] = shape.Height,
             ["text"] = shape.HasTextFrame == NetOffice.OfficeApi.Enums.MsoTriState.msoTrue ? shape.TextFrame.TextRange.Text : null,
+            ["fill"] = shape.Fill.Visible == NetOffice.OfficeApi.Enums.MsoTriState.msoTrue ? Hex(shape.Fill.ForeColor.RGB) : null,
+            ["line"] = shape.Line.Visible == NetOffice.OfficeApi.Enums.MsoTriState.msoTrue
+                ? $"{Hex(shape.Line.ForeColor.RGB)} {shape.Line.DashStyle} {shape.Line.EndArrowheadStyle}" : null,
         });
     }
 
     return new JsonObject { ["slideId"] = slide.SlideID, ["shapes"] = shapes };
+
+    // An OLE colour (red in the low byte) as #RRGGBB.
+    static string Hex(int ole) => $"#{ole & 0xFF:X2}{(ole >> 8) & 0xFF:X2}{(ole >> 16) & 0xFF:X2}";
 }
 
 /// <summary>The add-in instance PowerPoint hands to OnConnection (COMAddIn: ProgId and Object).</summary>

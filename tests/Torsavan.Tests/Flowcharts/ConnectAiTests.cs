@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Flowcharts;
 using Microsoft.AspNetCore.Builder;
+using NetOffice.OfficeApi.Enums;
 using Torsavan.StandInServers;
 using Xunit;
 
@@ -111,6 +112,43 @@ public sealed class ConnectAiTests : IAsyncLifetime
 
         var frames = await Stream("aiRefineMermaidStream", "Add: Pack -> Ship");
         Assert.Equal(3, (int?)JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!["newRevision"]);
+    }
+
+    [Fact]
+    public async Task The_drawing_shows_the_style_overrides_with_theme_colours_read_from_the_presentation()
+    {
+        _session.Application.ActivePresentation.SlideMaster.Theme.ThemeColorScheme.Colors(MsoThemeColorSchemeIndex.msoThemeAccent2).RGB = 0x123456;
+        var ids = await Relay("fc_add_nodes", """{"nodes":[{"kind":"process","label":"A"},{"kind":"process","label":"B"}]}""");
+        var edge = (await Relay("fc_add_edges", $$"""{"edges":[{"from":"{{ids[0]}}","to":"{{ids[1]}}"}]}"""))[0];
+        await Relay("fc_set_style", $$"""{"target":{"kind":"node","id":"{{ids[0]}}"},"changes":[{"dim":"color","value":"accent2"}]}""");
+        await Relay("fc_set_style", $$"""{"target":{"kind":"edge","id":"{{edge}}"},"changes":[{"dim":"color","value":"#FF8000"},{"dim":"line","value":"dash"},{"dim":"arrowhead","value":"open"}]}""");
+
+        Assert.Equal(0x123456, Drawn(ids[0]).Fill.ForeColor.RGB);
+        var line = Drawn(edge).Line;
+        Assert.Equal((0x0080FF, MsoLineDashStyle.msoLineDash, MsoArrowheadStyle.msoArrowheadOpen),
+            (line.ForeColor.RGB, line.DashStyle, line.EndArrowheadStyle));
+    }
+
+    private List<NetOffice.PowerPointApi.Shape> Shapes() =>
+        Enumerable.Range(1, _session.Slide.Shapes.Count).Select(i => _session.Slide.Shapes[i]).ToList();
+
+    private NetOffice.PowerPointApi.Shape Drawn(string id) => Shapes().Single(s => s.Name == Connect.DrawnPrefix + id);
+
+    /// <summary>Calls a tool through the relay's MCP side, as the relay does; returns the ids it added.</summary>
+    private async Task<List<string>> Relay(string tool, string arguments)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_servers.BaseAddress() + "/") };
+        JsonObject? session = null;
+        for (var i = 0; i < 200 && session is null; i++, await Task.Delay(50))
+            session = (await http.GetFromJsonAsync<JsonArray>("v1/relay/sessions"))!.OfType<JsonObject>().FirstOrDefault(s => (bool)s["open"]!);
+        var answer = await (await http.PostAsJsonAsync($"v1/relay/sessions/{session!["sessionId"]}/mcp", new JsonObject
+        {
+            ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call",
+            ["params"] = new JsonObject { ["name"] = tool, ["arguments"] = JsonNode.Parse(arguments) },
+        })).Content.ReadFromJsonAsync<JsonObject>();
+        Assert.False((bool)answer!["result"]!["isError"]!, answer.ToJsonString());
+        var text = (string?)answer["result"]!["content"]?[0]?["text"];
+        return JsonNode.Parse(string.IsNullOrEmpty(text) ? "{}" : text)?["added"]?.AsArray().Select(a => (string)a!["id"]!).ToList() ?? [];
     }
 
     /// <summary>A pane sink that hands every chunk to a callback as well.</summary>
