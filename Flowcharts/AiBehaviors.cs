@@ -21,7 +21,8 @@ internal sealed class AiBehaviors : IAiBehaviorCatalog
             .SelectMany(type => McpToolSpecFactory.FromToolType(type)).ToArray();
 
     public static readonly TorsavanKindRegistry Kinds = new(
-        Names<FlowchartShapeType>(), Set("swimlane"), Set("layered"), Set("TB", "LR"), Set("before", "after"));
+        Names<FlowchartShapeType>(), Set("swimlane"), Set("layered"), Set("TB", "LR"),
+        Set("rightOf", "leftOf", "above", "below", "sameRow", "sameColumn"));
 
     public static readonly TorsavanStyleRegistries Styles = new(
         new StyleDimRegistry(Set("dark1", "light1", "dark2", "light2", "accent1", "accent2", "accent3", "accent4",

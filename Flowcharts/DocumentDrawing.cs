@@ -102,8 +102,10 @@ public sealed partial class Connect
         var edges = document.Logical.Edges.Select(e =>
             new HostEdge(e.Id, e.From, e.To, string.IsNullOrEmpty(e.Label) ? null : Text(e.Label))).ToList();
         var direction = document.Overrides.Layout?.Direction == "LR" ? HostDirection.LeftRight : HostDirection.TopDown;
+        var ordering = document.Overrides.Layout?.Constraints?.SelectMany(c =>
+            c.Value.Select(o => new HostOrdering(c.Key, o.Relation, o.AnchorId, 1))).ToList();
         return new HostChart(direction, slideWidth, slideHeight, new HostRect(20, 20, slideWidth - 40, slideHeight - 40), 8,
-            nodes, edges, lanes, [], MeasurementConvention);
+            nodes, edges, lanes, [], MeasurementConvention, Ordering: ordering);
     }
 
     /// <summary>The layout engine's node kind code of a flowchart shape kind (the preset kind tables' codes).</summary>

@@ -129,6 +129,19 @@ public sealed class ConnectAiTests : IAsyncLifetime
             (line.ForeColor.RGB, line.DashStyle, line.EndArrowheadStyle));
     }
 
+    // The engine refuses the two constraints together (a cycle on the x axis), so its refusal shows that
+    // they reached it.
+    [Fact]
+    public async Task The_documents_ordering_constraints_reach_the_layout()
+    {
+        var ids = await Relay("fc_add_nodes", """{"nodes":[{"kind":"process","label":"A"},{"kind":"process","label":"B"}]}""");
+        await Relay("fc_set_layout", $$"""{"constraints":[{"targetId":"{{ids[0]}}","relation":"leftOf","anchorId":"{{ids[1]}}"},{"targetId":"{{ids[0]}}","relation":"rightOf","anchorId":"{{ids[1]}}"}]}""");
+
+        var stop = JsonNode.Parse((await Stream("aiRefineMermaidStream", "Lay it out")).Last(f => f.Kind == "chunk").Json!)!;
+        Assert.True((bool?)stop["layoutNotApplied"]);
+        Assert.EndsWith("form a cycle on the slide's x axis", (string?)stop["layoutRefusalReason"]);
+    }
+
     private List<NetOffice.PowerPointApi.Shape> Shapes() =>
         Enumerable.Range(1, _session.Slide.Shapes.Count).Select(i => _session.Slide.Shapes[i]).ToList();
 
