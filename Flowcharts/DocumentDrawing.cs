@@ -29,14 +29,19 @@ public sealed partial class Connect
     {
         var document = await _documents.GetAsync(slideId, cancellation);
         var slide = _slides.Active;
-        slide.DeleteAllByPrefix(DrawnPrefix);
-        if (document is null || document.Logical.Nodes.Count == 0) return new Drawn("torsavan", true, null, null);
+        if (document is null || document.Logical.Nodes.Count == 0)
+        {
+            slide.DeleteAllByPrefix(DrawnPrefix);
+            return new Drawn("torsavan", true, null, null);
+        }
 
         var size = slide.GetSlideSize();
         var result = LayoutHost.Run(ChartOf(document, size.Width, size.Height), cancellation);
+        // A refused layout leaves the last drawing on the slide.
         if (!result.IsDrawn)
             return new Drawn("torsavan", false, result.Reason?.ToString() ?? result.Code, result.Detail);
 
+        slide.DeleteAllByPrefix(DrawnPrefix);
         var drawing = result.Drawing!;
         var nodes = document.Logical.Nodes.ToDictionary(n => n.Id);
         foreach (var lane in drawing.Lanes)

@@ -142,6 +142,17 @@ public sealed class ConnectAiTests : IAsyncLifetime
         Assert.EndsWith("form a cycle on the slide's x axis", (string?)stop["layoutRefusalReason"]);
     }
 
+    [Fact]
+    public async Task A_refused_layout_leaves_the_last_drawing_on_the_slide()
+    {
+        await Stream("aiGenerateMermaidStream", "Draw: A -> B");
+        var frames = await Stream("aiRefineMermaidStream", "Add: " + new string('w', 400) + " -> C");
+
+        var stop = JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!;
+        Assert.Equal(("applied", true), ((string?)stop["transactionOutcome"], (bool?)stop["layoutNotApplied"]));
+        Assert.Equal(["A", "B"], Shapes().Where(s => s.HasTextFrame == MsoTriState.msoTrue).Select(s => s.TextFrame.TextRange.Text).Order());
+    }
+
     private List<NetOffice.PowerPointApi.Shape> Shapes() =>
         Enumerable.Range(1, _session.Slide.Shapes.Count).Select(i => _session.Slide.Shapes[i]).ToList();
 
