@@ -1,9 +1,11 @@
 using Flowcharts.Core.Models;
+using NetOffice.OfficeApi.Enums;
 using OfficePlatform.Contracts.Enums;
 using OfficePlatform.Contracts.Specs;
 using OfficePlatform.Contracts.ValueObjects;
 using Torsavan.Layout.Host;
 using Torsavan.Product.Core.Ai.Models.Document;
+using Torsavan.Product.Core.Connectors;
 
 namespace Flowcharts;
 
@@ -27,14 +29,19 @@ public sealed partial class Connect
     {
         var document = await _documents.GetAsync(slideId, cancellation);
         var slide = _slides.Active;
-        slide.DeleteAllByPrefix(DrawnPrefix);
-        if (document is null || document.Logical.Nodes.Count == 0) return new Drawn("torsavan", true, null, null);
+        if (document is null || document.Logical.Nodes.Count == 0)
+        {
+            slide.DeleteAllByPrefix(DrawnPrefix);
+            return new Drawn("torsavan", true, null, null);
+        }
 
         var size = slide.GetSlideSize();
         var result = LayoutHost.Run(ChartOf(document, size.Width, size.Height), cancellation);
+        // A refused layout leaves the last drawing on the slide.
         if (!result.IsDrawn)
             return new Drawn("torsavan", false, result.Reason?.ToString() ?? result.Code, result.Detail);
 
+        slide.DeleteAllByPrefix(DrawnPrefix);
         var drawing = result.Drawing!;
         var nodes = document.Logical.Nodes.ToDictionary(n => n.Id);
         foreach (var lane in drawing.Lanes)
@@ -45,13 +52,18 @@ public sealed partial class Connect
         {
             var logical = nodes[node.Id];
             var type = Enum.TryParse<FlowchartShapeType>(logical.Kind, ignoreCase: true, out var t) ? t : FlowchartShapeType.Process;
+            var fill = document.Overrides.Nodes.GetValueOrDefault(node.Id)?.Fill is { } f ? FillSpec.Solid(ColorOf(f)) : null;
             slide.AddAutoShape(new AutoShapeSpec(DrawnPrefix + node.Id, SlideCommands.AutoShapeFor(type) ?? AutoShapeType.Rectangle,
-                Geometry(node.Box), line: new LineSpec(Black), text: new TextSpec(logical.Label,
+                Geometry(node.Box), fill, new LineSpec(Black), new TextSpec(logical.Label,
                     new FontSpec("Calibri", node.FontPt, Black), TextAlignment.Center, verticalAnchor: VerticalAnchor.Middle)));
         }
         foreach (var route in drawing.Routes)
+        {
+            var style = document.Overrides.Edges.GetValueOrDefault(route.EdgeId);
             slide.AddPolyline(new PolylineSpec(DrawnPrefix + route.EdgeId, route.Points.Select(p => (p.X, p.Y)).ToList(),
-                new LineSpec(Black, 1f, DashStyle.Solid, ArrowSpec.None, ArrowSpec.Triangle)));
+                new LineSpec(style?.Color is { } c ? ColorOf(c) : Black, 1f, style?.Style is { } d ? DashOf(d) : DashStyle.Solid,
+                    ArrowSpec.None, style?.ArrowEnd is { } a ? new ArrowSpec(Enum.Parse<ArrowStyle>(a, ignoreCase: true)) : ArrowSpec.Triangle)));
+        }
         var edgeLabels = document.Logical.Edges.ToDictionary(e => e.Id, e => e.Label ?? "");
         foreach (var label in drawing.Labels)
             slide.AddTextBox(new TextBoxSpec(DrawnPrefix + label.EdgeId + "-label", Geometry(label.Box),
@@ -63,6 +75,25 @@ public sealed partial class Connect
     private static readonly OfficeColor Gray = new(128, 128, 128);
 
     private static ShapeGeometry Geometry(HostRect r) => new(r.X, r.Y, r.Width, r.Height);
+
+    /// <summary>
+    /// A colour of the style registry: a <c>#RRGGBB</c> literal, or a theme colour name (dark1 ... accent6)
+    /// read from the presentation's theme.
+    /// </summary>
+    private OfficeColor ColorOf(string value) => value.StartsWith('#')
+        ? new OfficeColor(Convert.ToByte(value[1..3], 16), Convert.ToByte(value[3..5], 16), Convert.ToByte(value[5..7], 16))
+        : OfficeColor.FromOleColor(_application.ActivePresentation.SlideMaster.Theme.ThemeColorScheme
+            .Colors(Enum.Parse<MsoThemeColorSchemeIndex>("msoTheme" + value, ignoreCase: true)).RGB);
+
+    /// <summary>A connector dash of the style registry as the Office layer's dash.</summary>
+    private static DashStyle DashOf(string value) => Enum.Parse<ConnectorDashStyle>(value, ignoreCase: true) switch
+    {
+        ConnectorDashStyle.Dot or ConnectorDashStyle.RoundDot => DashStyle.Dot,
+        ConnectorDashStyle.Dash or ConnectorDashStyle.LongDash => DashStyle.Dash,
+        ConnectorDashStyle.DashDot or ConnectorDashStyle.LongDashDot => DashStyle.DashDot,
+        ConnectorDashStyle.DashDotDot or ConnectorDashStyle.LongDashDotDot => DashStyle.DashDotDot,
+        _ => DashStyle.Solid,
+    };
 
     /// <summary>The layout engine's chart of a document: its nodes, edges and lanes, top down or left to right.</summary>
     internal static HostChart ChartOf(TorsavanDocument document, float slideWidth, float slideHeight)
@@ -76,8 +107,10 @@ public sealed partial class Connect
         var edges = document.Logical.Edges.Select(e =>
             new HostEdge(e.Id, e.From, e.To, string.IsNullOrEmpty(e.Label) ? null : Text(e.Label))).ToList();
         var direction = document.Overrides.Layout?.Direction == "LR" ? HostDirection.LeftRight : HostDirection.TopDown;
+        var ordering = document.Overrides.Layout?.Constraints?.SelectMany(c =>
+            c.Value.Select(o => new HostOrdering(c.Key, o.Relation, o.AnchorId, 1))).ToList();
         return new HostChart(direction, slideWidth, slideHeight, new HostRect(20, 20, slideWidth - 40, slideHeight - 40), 8,
-            nodes, edges, lanes, [], MeasurementConvention);
+            nodes, edges, lanes, [], MeasurementConvention, Ordering: ordering);
     }
 
     /// <summary>The layout engine's node kind code of a flowchart shape kind (the preset kind tables' codes).</summary>
