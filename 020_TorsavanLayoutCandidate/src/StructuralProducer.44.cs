@@ -444,7 +444,7 @@ public static partial class StructuralProducer
             }
             var fwd = p.Spec.From.Equals(m.Node);
             // The straight slot always comes first. After it, PlaceOrder is followed, leaving out
-            // Left when m is the source and Down when m is the target.
+            // Top when m is the source and Down when m is the target.
             var order = new List<Side> { slot };
             foreach (var s in PlaceOrder)
             {
@@ -452,7 +452,7 @@ public static partial class StructuralProducer
                 {
                     continue;
                 }
-                if (s != (fwd ? Side.Left : Side.Bottom))
+                if (s != (fwd ? Side.Top : Side.Bottom))
                 {
                     order.Add(s);
                 }
@@ -511,14 +511,14 @@ public static partial class StructuralProducer
                 var atS = atSource ?? (atTarget == op
                     ? Free(u, f) ? f : Side.Bottom : f);
                 var atT = atTarget ?? (atS == f
-                    ? Free(v, op) ? op : Side.Left : op);
+                    ? Free(v, op) ? op : Side.Top : op);
                 if (atS == f && atT == op)
                 {
                     Set(p, Shape.Across, f, op, f == Side.Right ? 1 : -1);
                 }
-                else if (atS == f && atT == Side.Left)
+                else if (atS == f && atT == Side.Top)
                 {
-                    Set(p, Shape.SideDown, f, Side.Left, f == Side.Right ? 1 : -1);
+                    Set(p, Shape.SideDown, f, Side.Top, f == Side.Right ? 1 : -1);
                 }
                 else if (atS == Side.Bottom && atT == op)
                 {
@@ -532,14 +532,14 @@ public static partial class StructuralProducer
             else
             {
                 // Within a lane, a missing end is filled to match the forced one. An across start
-                // gets the opposite side if that side is free, otherwise Left. A Left entry
-                // implies a Down start, and a Down start implies a Left entry.
+                // gets the opposite side if that side is free, otherwise Top. A Top entry
+                // implies a Down start, and a Down start implies a Top entry.
                 if (atSource is Side.Left or Side.Right &&
                     atTarget is null)
                 {
                     atTarget = Free(v, Opposite(atSource.Value))
                         ? Opposite(atSource.Value)
-                        : Side.Left;
+                        : Side.Top;
                 }
                 else if (atTarget is Side.Left or Side.Right &&
                     atSource is null)
@@ -548,29 +548,29 @@ public static partial class StructuralProducer
                         ? Opposite(atTarget.Value)
                         : Side.Bottom;
                 }
-                else if (atTarget == Side.Left && atSource is null)
+                else if (atTarget == Side.Top && atSource is null)
                 {
                     atSource = Side.Bottom;
                 }
                 else if (atSource == Side.Bottom && atTarget is null)
                 {
-                    atTarget = Side.Left;
+                    atTarget = Side.Top;
                 }
-                // With nothing forced, the default is Down into Left, which is the straight Down
+                // With nothing forced, the default is Down into Top, which is the straight Down
                 // shape.
                 var cs = atSource ?? Side.Bottom;
-                var e = atTarget ?? Side.Left;
+                var e = atTarget ?? Side.Top;
                 switch (cs, e)
                 {
-                    case (Side.Bottom, Side.Left):
-                        Set(p, Shape.Down, Side.Bottom, Side.Left, 1);
+                    case (Side.Bottom, Side.Top):
+                        Set(p, Shape.Down, Side.Bottom, Side.Top, 1);
                         break;
                     case (Side.Left or Side.Right, var te)
                         when te == Opposite(cs):
                         Set(p, Shape.Across, cs, te, cs == Side.Right ? 1 : -1);
                         break;
-                    case (Side.Left or Side.Right, Side.Left):
-                        Set(p, Shape.SideDown, cs, Side.Left, cs == Side.Right ? 1 : -1);
+                    case (Side.Left or Side.Right, Side.Top):
+                        Set(p, Shape.SideDown, cs, Side.Top, cs == Side.Right ? 1 : -1);
                         break;
                     case (Side.Bottom, var te) when te is Side.Left or Side.Right:
                         Set(p, Shape.DownSide, Side.Bottom, te, SignInto(te));
