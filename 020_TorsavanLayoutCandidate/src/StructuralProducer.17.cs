@@ -749,7 +749,7 @@ public static partial class StructuralProducer
                 // it (candidate/53 §2; sirl-012).
                 latest = SpineStraight(r3, latest);
                 if (!latest.Assigned && !_deferred.Contains(latest.Spec.Id))
-                    Attempt(latest, () => TryStraight(latest));
+                    Attempt(latest, () => { if (_solved && Forced(latest)) Bent(latest); else TryStraight(latest); });
                 // Edges with a safe deferral are left out of this join. The remaining feeders are
                 // attempted in order, and any already assigned are left to Attempt.
                 var feeders = ForwardIn(r3).Where(p => !SafeDeferral(p, r3)).ToList();
