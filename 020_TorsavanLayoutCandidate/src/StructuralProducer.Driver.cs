@@ -53,8 +53,8 @@ public static partial class StructuralProducer
                 _label[e.Id] = (s.Width, s.Height);
             }
             _headerMin = new Dyadic[_lanes];
-            // Headers read across a flow that runs sideways stand on end.
-            HeaderBands(_map.Direction is FlowDirection.LeftRight or FlowDirection.RightLeft);
+            // A flow that runs up or down has its header bands across it, their thickness vertical.
+            HeaderBands(_map.Direction is FlowDirection.TopDown or FlowDirection.BottomUp);
         }
 
         /// <summary>
