@@ -180,8 +180,8 @@ public static partial class StructuralProducer
                     // first arrangement naming the subject is its fork.
                     e = arrangement[e.Choice];
                 }
-                else if (e.Kind is ArrangementKind.Tee or ArrangementKind.ThreeWay
-                    or ArrangementKind.Placement)
+                else if (e.Kind is ArrangementKind.Split or ArrangementKind.FanIn
+                    or ArrangementKind.Role)
                 {
                     TakeTreeOffer(e);
                 }
