@@ -220,9 +220,9 @@ internal static partial class ThirdProfileSearch
             List<OrderingEntry>? kept = null;
             foreach (var e in _ctx.Ordering)
             {
-                // Only entries with no recorded reason and of branch or label kind may later be
-                // dropped one at a time.
-                if (e.Reason is null && e.Kind is OrderingKind.AcrossFlowOrder or OrderingKind.AcrossFlowAlignment)
+                // Only entries with no recorded reason and of along-flow or same-level kind, the
+                // ones 020's row map opens and takes, may later be dropped one at a time.
+                if (e.Reason is null && e.Kind is OrderingKind.AlongFlowOrder or OrderingKind.SameLevel)
                     (kept ??= []).Add(e);
             }
 
