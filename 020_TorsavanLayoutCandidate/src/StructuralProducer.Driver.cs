@@ -225,11 +225,12 @@ public static partial class StructuralProducer
 
         /// <summary>
         /// The open ordering entries as local rows: a same-level pair shares a row, an along-flow
-        /// pair keeps its later node one band gap below the earlier.
+        /// pair keeps its later node one band gap below the earlier. An entry the row map found in
+        /// conflict (GridRows runs first) is left out: a preference, never a pin.
         /// </summary>
         private void RegionOrderingRows(DifferenceSystem<string, string> sys, Dictionary<NodeId, Variable> v)
         {
-            foreach (var e in OrderingOpen())
+            foreach (var e in OrderingOpen().Except(_orderingConflicts ?? []))
             {
                 _b.Step();
                 if (e.Kind == OrderingKind.SameLevel)
