@@ -79,8 +79,8 @@ public static partial class StructuralProducer
             Set(p, Shape.SideBack, Opposite(into), into, SideSign(Opposite(into)));
         }
 
-        /// <summary>A cross-lane return enters the side of its target facing its source's lane.</summary>
-        private void HigherReturn(EdgePlan p) => ReachEdge(p, Facing(LaneOf(p.Spec.To), LaneOf(p.Spec.From)), p.Spec.To);
+        /// <summary>A cross-lane return takes the shape of the side its return alternative assigns it (CrossLaneReturn).</summary>
+        private void HigherReturn(EdgePlan p) => CrossLaneReturn(p);
 
         /// <summary>A same-lane return with no forward column from its target down to its source is refused.</summary>
         private void ProcessTargetMissed(EdgePlan p) => throw new Failure("ProcessTargetMissed", "return "
