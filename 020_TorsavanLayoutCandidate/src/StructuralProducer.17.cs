@@ -796,13 +796,13 @@ public static partial class StructuralProducer
             Note("arrangement", string.Join("; ", AllSorted().Select(p =>
                 p.Spec.Id.Value + " = " + p.Shape + InTrunkNote(p))));
             At("the forward decision branch check", null);
-            // The final check covers current forward edges that ended up neither Across nor Down.
+            // The final check covers current forward decision branches that ended up neither Across nor Down.
             // Unless branch bends are on, only Right and Up shapes, or one of the listed exempt
             // families, may remain.
             foreach (var p in _e.Values.Where(p => p is
             {
                 Shape: not (Shape.Across or Shape.Down),
-                Return: false,
+                Return: false, DecisionBranch: true,
             }))
             {
                 // veil-hold/1's sink arrival edge (sirl-d6/65 panel;
