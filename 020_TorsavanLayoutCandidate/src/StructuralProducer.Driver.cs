@@ -83,7 +83,10 @@ public static partial class StructuralProducer
                     _forced = plan.Found[_slot.Place - 1];
                     Note("place-choice/1", "place " + Inv.S(_slot.Place) + ": " + Describe(plan.Found[_slot.Place - 1]));
                 }
-                Arrange();
+                // A place alternative that meets a conflict of its own is refused, as a return
+                // alternative is (ForcedRoute raises it by design).
+                try { Arrange(); }
+                catch (PlaceDemandConflict e) { throw new Failure("PlaceConflict", "place " + Inv.S(_slot.Place) + " (" + Describe(_forced) + "): " + e.Message); }
             }
             else
             {
