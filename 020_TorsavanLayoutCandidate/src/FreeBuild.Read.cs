@@ -70,8 +70,8 @@ internal sealed partial class FreeBuild
             _ends[_to[e]]++;
         }
         _left = (int[])_ends.Clone();
-        // A node sending two or three forward lines with no authored exit sends them as one split
-        // tree, which leaves it by one end.
+        // A decision sending two or three forward lines with no authored exit sends them as one
+        // split tree, which leaves it by one end (the validator anchors such a tree at a decision only).
         _forks.Clear();
         _forkOf = new int[_m];
         Array.Fill(_forkOf, -1);
@@ -80,7 +80,7 @@ internal sealed partial class FreeBuild
             var members = new List<int>();
             for (int e = 0; e < _m; e++)
                 if (_from[e] == v && !_ret[e] && _authFrom[e] is null) members.Add(e);
-            if (members.Count is < 2 or > 3) continue;
+            if (members.Count is < 2 or > 3 || _kind[v] != ShapeKind.Decision) continue;
             foreach (int e in members) _forkOf[e] = _forks.Count;
             _forks.Add((v, members));
             _left[v] -= members.Count - 1;
