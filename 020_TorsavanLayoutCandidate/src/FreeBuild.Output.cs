@@ -74,7 +74,10 @@ internal sealed partial class FreeBuild
             var ids = (_forkOrder[t] ?? members).Select(e => _req.Edges[e].Id).ToImmutableArray();
             var tree = new TreeChoice(false, _id[v], site, ids) { Multiway = true, Topology = "bus", LastResort = LastResortOf(t, v, members) };
             trees.Add(Materializer.FreeMultiwayRecord(tree, drawn, _b));
-            partitions.Add(SideSplits ? SidePartition(v, site, ids) : TreePartition(v, site, ids));
+            // The partition lists the tree's branches in ordinal edge order, as the validator
+            // rebuilds it; the tree record keeps their travel order.
+            var ordinal = ids.Sort(EdgeIdOrder);
+            partitions.Add(SideSplits ? SidePartition(v, site, ordinal) : TreePartition(v, site, ordinal));
         }
         for (int k = 0; k < _banks.Count; k++)
         {
