@@ -129,17 +129,15 @@ public sealed class ConnectAiTests : IAsyncLifetime
             (line.ForeColor.RGB, line.DashStyle, line.EndArrowheadStyle));
     }
 
-    // The engine refuses the two constraints together (a cycle on the x axis), so its refusal shows that
-    // they reached it.
+    // A -> B and A -> C put B and C on one row; the constraint "C above B" puts C's row before B's.
     [Fact]
-    public async Task The_documents_ordering_constraints_reach_the_layout()
+    public async Task An_ordering_constraint_puts_its_node_before_its_anchor()
     {
-        var ids = await Relay("fc_add_nodes", """{"nodes":[{"kind":"process","label":"A"},{"kind":"process","label":"B"}]}""");
-        await Relay("fc_set_layout", $$"""{"constraints":[{"targetId":"{{ids[0]}}","relation":"leftOf","anchorId":"{{ids[1]}}"},{"targetId":"{{ids[0]}}","relation":"rightOf","anchorId":"{{ids[1]}}"}]}""");
+        var ids = await Relay("fc_add_nodes", """{"nodes":[{"kind":"process","label":"A"},{"kind":"process","label":"B"},{"kind":"process","label":"C"},{"kind":"process","label":"D"}]}""");
+        await Relay("fc_add_edges", $$"""{"edges":[{"from":"{{ids[0]}}","to":"{{ids[1]}}"},{"from":"{{ids[0]}}","to":"{{ids[2]}}"},{"from":"{{ids[2]}}","to":"{{ids[3]}}"}]}""");
+        await Relay("fc_set_layout", $$"""{"constraints":[{"targetId":"{{ids[2]}}","relation":"above","anchorId":"{{ids[1]}}"}]}""");
 
-        var stop = JsonNode.Parse((await Stream("aiRefineMermaidStream", "Lay it out")).Last(f => f.Kind == "chunk").Json!)!;
-        Assert.True((bool?)stop["layoutNotApplied"]);
-        Assert.EndsWith("form a cycle on the slide's x axis", (string?)stop["layoutRefusalReason"]);
+        Assert.True(Drawn(ids[2]).Top + Drawn(ids[2]).Height <= Drawn(ids[1]).Top);
     }
 
     [Fact]
