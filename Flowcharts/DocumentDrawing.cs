@@ -72,7 +72,7 @@ public sealed partial class Connect
     }
 
     private static readonly OfficeColor Black = new(0, 0, 0);
-    private static readonly OfficeColor Gray = new(128, 128, 128);
+    internal static readonly OfficeColor Gray = new(128, 128, 128);
 
     private static ShapeGeometry Geometry(HostRect r) => new(r.X, r.Y, r.Width, r.Height);
 

@@ -22,7 +22,6 @@ internal sealed class SlideCommands(ISlideService slides, Application applicatio
     internal const string DiagramSettingsKey = "FLOWCHARTS_DIAGRAM_SETTINGS";
 
     private static readonly OfficeColor Black = new(0, 0, 0);
-    private static readonly OfficeColor Gray = new(128, 128, 128);
 
     public ISlide Active => slides.ForActiveSlide();
 
@@ -95,7 +94,7 @@ internal sealed class SlideCommands(ISlideService slides, Application applicatio
     private JsonNode CreateSubgraph(SubgraphCreateRequest request)
     {
         var shape = Active.AddAutoShape(new AutoShapeSpec(request.Id, AutoShapeType.Rectangle,
-            new ShapeGeometry(request.X, request.Y, request.Width, request.Height), FillSpec.None(), new LineSpec(Gray),
+            new ShapeGeometry(request.X, request.Y, request.Width, request.Height), FillSpec.None(), new LineSpec(Connect.Gray),
             new TextSpec(request.Label, new FontSpec("Calibri", 12f, Black), TextAlignment.Center)));
         return JsonSerializer.SerializeToNode(new SubgraphCreateResult { Success = true, Id = shape.Name }, Connect.Json)!;
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Immutable;
 using Torsavan.Layout.Optimizer;
 using Torsavan.Layout.Scoring;
 
@@ -23,8 +22,8 @@ public sealed partial class FoldUnit
         // The fold bounds order the flow by Kahn's algorithm, as the fold plan does over its forward
         // edges: the request's natural returns are left out, or a loop would read as a cycle.
         var r = adapted.Request;
-        var returns = (r.Analysis?.Returns ?? ImmutableArray<NaturalReturn>.Empty).Select(x => x.Edge).ToHashSet();
-        var forward = new DomainRequest(r.Map, r.Nodes, r.Lanes, [.. r.Edges.Where(e => !returns.Contains(e.Id))], r.Capability, r.Analysis, r.OpenDegree);
+        var returns = r.Analysis?.Returns.Select(x => x.Edge).ToHashSet() ?? [];
+        var forward = new DomainRequest(r.Map, r.Nodes, r.Lanes, [.. r.Edges.Where(e => !returns.Contains(e.Id))], r.Capability, r.Analysis, r.OpenDegree, r.BeyondSharedInkDegree);
         var proposals = FoldBounds.Propose(forward, adapted.Sizes, ConventionProfile.R9, Convention.DepartureDefault, b);
         if (proposals.Status == FoldProposalStatus.Cancelled || b.Cancellation.IsCancellationRequested)
             return (null, FoldStepEnd.Interrupted);
