@@ -98,17 +98,8 @@ public sealed class ConnectAiTests : IAsyncLifetime
     public async Task The_relay_is_offered_the_refine_tools_and_its_calls_edit_the_document()
     {
         using var http = new HttpClient { BaseAddress = new Uri(_servers.BaseAddress() + "/") };
-        JsonObject? session = null;
-        for (var i = 0; i < 200 && session is null; i++, await Task.Delay(50))
-            session = (await http.GetFromJsonAsync<JsonArray>("v1/relay/sessions"))!.OfType<JsonObject>().FirstOrDefault(s => (bool)s["open"]!);
-        Assert.Contains("fc_add_nodes", session!["toolNames"]!.AsArray().Select(n => (string?)n));
-
-        var answer = await (await http.PostAsJsonAsync($"v1/relay/sessions/{session["sessionId"]}/mcp", new JsonObject
-        {
-            ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call",
-            ["params"] = new JsonObject { ["name"] = "fc_add_nodes", ["arguments"] = JsonNode.Parse("""{"nodes":[{"kind":"process","label":"Ship"}]}""") },
-        })).Content.ReadFromJsonAsync<JsonObject>();
-        Assert.False((bool)answer!["result"]!["isError"]!);
+        Assert.Contains("fc_add_nodes", (await RelaySession(http))["toolNames"]!.AsArray().Select(n => (string?)n));
+        await Relay("fc_add_nodes", """{"nodes":[{"kind":"process","label":"Ship"}]}""");
 
         var frames = await Stream("aiRefineMermaidStream", "Add: Pack -> Ship");
         Assert.Equal(3, (int?)JsonNode.Parse(frames.Last(f => f.Kind == "chunk").Json!)!["newRevision"]);
@@ -156,14 +147,20 @@ public sealed class ConnectAiTests : IAsyncLifetime
 
     private NetOffice.PowerPointApi.Shape Drawn(string id) => Shapes().Single(s => s.Name == Connect.DrawnPrefix + id);
 
+    /// <summary>The relay's open session, once the connector has opened it.</summary>
+    private static async Task<JsonObject> RelaySession(HttpClient http)
+    {
+        JsonObject? session = null;
+        for (var i = 0; i < 200 && session is null; i++, await Task.Delay(50))
+            session = (await http.GetFromJsonAsync<JsonArray>("v1/relay/sessions"))!.OfType<JsonObject>().FirstOrDefault(s => (bool)s["open"]!);
+        return session!;
+    }
+
     /// <summary>Calls a tool through the relay's MCP side, as the relay does; returns the ids it added.</summary>
     private async Task<List<string>> Relay(string tool, string arguments)
     {
         using var http = new HttpClient { BaseAddress = new Uri(_servers.BaseAddress() + "/") };
-        JsonObject? session = null;
-        for (var i = 0; i < 200 && session is null; i++, await Task.Delay(50))
-            session = (await http.GetFromJsonAsync<JsonArray>("v1/relay/sessions"))!.OfType<JsonObject>().FirstOrDefault(s => (bool)s["open"]!);
-        var answer = await (await http.PostAsJsonAsync($"v1/relay/sessions/{session!["sessionId"]}/mcp", new JsonObject
+        var answer = await (await http.PostAsJsonAsync($"v1/relay/sessions/{(await RelaySession(http))["sessionId"]}/mcp", new JsonObject
         {
             ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call",
             ["params"] = new JsonObject { ["name"] = tool, ["arguments"] = JsonNode.Parse(arguments) },
