@@ -83,7 +83,7 @@ internal sealed partial class FreeBuild
         {
             var (w, members) = _banks[k];
             var ids = (_bankOrder[k] ?? members).Select(e => _req.Edges[e].Id).ToImmutableArray();
-            trees.Add(Materializer.FreeBankRecord(new TreeChoice(true, _id[w], Physical(Side.Top), ids) { Incoming = true }, drawn));
+            trees.Add(Materializer.FreeBankRecord(new TreeChoice(true, _id[w], Physical(Side.Top), ids) { Incoming = true, Construction = IncomingConstructions.Bank }, drawn));
         }
         for (int j = 0; j < _joins.Count; j++)
             if (!_joinParted[j]) trees.Add(JoinRecord(_joins[j].Base, _joins[j].Arms));
