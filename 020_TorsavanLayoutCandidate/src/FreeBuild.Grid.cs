@@ -108,8 +108,14 @@ internal sealed partial class FreeBuild
 
     private long aij((long X, long Y) p) => _across ? p.Y : p.X;
 
-    /// <summary>A layout vector on the slide: the flow's axis is the slide's vertical unless across.</summary>
-    private static (long, long) SlideVector(long x, long y) => (x, y);
+    /// <summary>A plan vector on the slide, as FrameMap.ToSlide maps it: the plan's flow runs down.</summary>
+    private (long, long) SlideVector(long x, long y) => _map.Direction switch
+    {
+        FlowDirection.LeftRight => (y, x),
+        FlowDirection.BottomUp => (x, -y),
+        FlowDirection.RightLeft => (-y, x),
+        _ => (x, y),
+    };
 
     /// <summary>Whether a step runs against the flow.</summary>
     private bool AgainstFlow((long X, long Y) from, (long X, long Y) to) => aii(to) < aii(from);

@@ -37,7 +37,8 @@ internal sealed partial class FreeBuild
             index[node.Id] = v;
             if (!_a.Sizes.Nodes.TryGetValue(node.Id, out var size))
                 throw new Refusal("FreeNodeUnsized", "node " + node.Id.Value + " has no admitted size");
-            (_w[v], _h[v]) = Axes(Units(size.Width), Units(size.Height));
+            var planned = _map.ToPlan(size);
+            (_w[v], _h[v]) = Axes(Units(planned.Width), Units(planned.Height));
             _laneOf[v] = _lanes > 0 ? Math.Max(0, _req.LaneIndex(node.Lane)) : 0;
         }
         var edges = _req.Edges;
@@ -62,7 +63,8 @@ internal sealed partial class FreeBuild
             if (edge.HasLabel && _a.Sizes.Labels.TryGetValue(edge.Id, out var label))
             {
                 _lab[e] = true;
-                (_lw[e], _lh[e]) = Axes(Units(label.Width), Units(label.Height));
+                var box = _map.ToPlan(label);
+                (_lw[e], _lh[e]) = Axes(Units(box.Width), Units(box.Height));
             }
             if (edge.FromSide is { } fromSide) _authFrom[e] = PlanSide(fromSide, edge.Id);
             if (edge.ToSide is { } toSide) _authTo[e] = PlanSide(toSide, edge.Id);
@@ -88,7 +90,7 @@ internal sealed partial class FreeBuild
         _dE = Units(_d);
         _clear = Units(Convention.RouteToBox);
         _arrive = Units(Convention.ProtectedArrival);
-        var inner = _a.Sizes.Inner;
+        var inner = _map.ToPlan(_a.Sizes.Inner);
         (_ix0, _iy0) = Axes(Units(inner.MinX), Units(inner.MinY));
         (_ix1, _iy1) = Axes(Units(inner.MaxX), Units(inner.MaxY));
         (_poolX0, _poolY0, _poolX1, _poolY1) = (_ix0, _iy0, _ix1, _iy1);
@@ -106,7 +108,7 @@ internal sealed partial class FreeBuild
         SideLines();
     }
 
-    /// <summary>A slide width and height as layout (across, along) lengths.</summary>
+    /// <summary>A plan width and height as layout (across, along) lengths.</summary>
     private (long, long) Axes(long x, long y) => _across ? (y, x) : (x, y);
 
     private static double ToDouble(Dyadic d) => (double)d.Mantissa * Math.Pow(2, d.Exponent);
