@@ -23,6 +23,17 @@ public static partial class StructuralProducer
         private int Order(EdgePlan p) => _depth.GetValueOrDefault(p.Spec.To) - _depth.GetValueOrDefault(p.Spec.From);
 
         /// <summary>
+        /// A decision branch in its fork pass: one in its own lane is left Right for the walk's
+        /// in-lane rules (flow place, swap, ladder side) where they run, under the fourth profile,
+        /// a fan-in offer or a merge; any other goes straight or bent.
+        /// </summary>
+        private void DownRightWrap(EdgePlan p)
+        {
+            if (LaneOf(p.Spec.From) != LaneOf(p.Spec.To) || _fanInOffer == null && !Merged && !_v4) Straight(p);
+            else if (!p.Assigned) p.Shape = Shape.Right;
+        }
+
+        /// <summary>
         /// Any other entry: on a licensed bend's <paramref name="bend"/> side into the target's
         /// top, else straight or bent as the places allow; an edge already placed stays.
         /// </summary>
@@ -33,16 +44,15 @@ public static partial class StructuralProducer
             else Straight(p);
         }
 
-        /// <summary>A ladder's second branch leaves the decision's <paramref name="side"/>.</summary>
+        /// <summary>
+        /// A ladder's second branch leaves the decision's <paramref name="side"/> across into its
+        /// target's opposite side, a shape the forward decision branch check admits; into another
+        /// lane only when that side faces it and the target's side is free, else down onto its Top.
+        /// </summary>
         private void LadderBranch(EdgePlan p, Side side)
         {
-            if (LaneOf(p.Spec.From) == LaneOf(p.Spec.To))
-            {
-                p.CorridorOffset = CeilInt(Max(Add(HW(p.Spec.From), Add(_d, HalfStroke)), Add(HW(p.Spec.To), Add(_d, HalfStroke)),
-                    Add(HW(p.Spec.From), _d), Add(HW(p.Spec.To), ProtectedArrival)));
-                Set(p, Shape.ForwardU, side, side, SideSign(side));
-            }
-            else if (side == Facing(LaneOf(p.Spec.From), LaneOf(p.Spec.To)) && Free(p.Spec.To, Opposite(side)))
+            if (LaneOf(p.Spec.From) == LaneOf(p.Spec.To)
+                || side == Facing(LaneOf(p.Spec.From), LaneOf(p.Spec.To)) && Free(p.Spec.To, Opposite(side)))
                 Set(p, Shape.Across, side, Opposite(side), SideSign(side));
             else Set(p, Shape.SideDown, side, Side.Top, SideSign(side));
         }
