@@ -319,7 +319,7 @@ public static partial class StructuralProducer
                     // whatever the ordinary preferences would score.
                     if (_v4 && _structuralBends.TryGetValue(p.Spec.Id, out var licence))
                         Attempt(p, () => StructuralBend(p, s, licence));
-                    else Attempt(p, () => Straight(p));
+                    else Attempt(p, () => DownRightWrap(p));
                 }
                 // r1c/7's sequence 2: the decision's own forward edges drawn
                 // to their nearest side, nearest target box first (then edge

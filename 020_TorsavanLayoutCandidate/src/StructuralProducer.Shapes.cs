@@ -23,6 +23,17 @@ public static partial class StructuralProducer
         private int Order(EdgePlan p) => _depth.GetValueOrDefault(p.Spec.To) - _depth.GetValueOrDefault(p.Spec.From);
 
         /// <summary>
+        /// A decision's branch in its fork pass: one in the decision's own lane stays open (Right)
+        /// for the in-lane rules that read it (under /4, a merge or a fan-in offer); any other is
+        /// drawn now, straight or bent as the places allow.
+        /// </summary>
+        private void DownRightWrap(EdgePlan p)
+        {
+            if (!p.Assigned && LaneOf(p.Spec.From) == LaneOf(p.Spec.To) && (_fanInOffer != null || Merged || _v4)) p.Shape = Shape.Right;
+            else Straight(p);
+        }
+
+        /// <summary>
         /// Any other entry: on a licensed bend's <paramref name="bend"/> side into the target's
         /// top, else straight or bent as the places allow; an edge already placed stays.
         /// </summary>
