@@ -44,16 +44,15 @@ public static partial class StructuralProducer
             else Straight(p);
         }
 
-        /// <summary>A ladder's second branch leaves the decision's <paramref name="side"/>.</summary>
+        /// <summary>
+        /// A ladder's second branch leaves the decision's <paramref name="side"/> across into its
+        /// target (in the decision's lane, the region's column link); into another lane it drops
+        /// onto the target's Top when the target's facing side is not free.
+        /// </summary>
         private void LadderBranch(EdgePlan p, Side side)
         {
-            if (LaneOf(p.Spec.From) == LaneOf(p.Spec.To))
-            {
-                p.CorridorOffset = CeilInt(Max(Add(HW(p.Spec.From), Add(_d, HalfStroke)), Add(HW(p.Spec.To), Add(_d, HalfStroke)),
-                    Add(HW(p.Spec.From), _d), Add(HW(p.Spec.To), ProtectedArrival)));
-                Set(p, Shape.ForwardU, side, side, SideSign(side));
-            }
-            else if (side == Facing(LaneOf(p.Spec.From), LaneOf(p.Spec.To)) && Free(p.Spec.To, Opposite(side)))
+            if (LaneOf(p.Spec.From) == LaneOf(p.Spec.To)
+                || side == Facing(LaneOf(p.Spec.From), LaneOf(p.Spec.To)) && Free(p.Spec.To, Opposite(side)))
                 Set(p, Shape.Across, side, Opposite(side), SideSign(side));
             else Set(p, Shape.SideDown, side, Side.Top, SideSign(side));
         }
