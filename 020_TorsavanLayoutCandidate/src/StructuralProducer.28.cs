@@ -258,20 +258,20 @@ public static partial class StructuralProducer
                         var dep = p.Tree == null ? ProtectedArrival : LT;
                         // The direction follows which end the link arrives at, not Sign, because
                         // the protected clearance is measured from the target's header.
-                        if (p.To == Side.Top) sys.AddConstraint(ix[f], ix[t], Add(HW(t), dep), Why("ProtectedArrival", p.Spec.Id.Value));
+                        if (p.To == Side.Left) sys.AddConstraint(ix[f], ix[t], Add(HW(t), dep), Why("ProtectedArrival", p.Spec.Id.Value));
                         else sys.AddConstraint(ix[t], ix[f], Add(HW(t), dep), Why("ProtectedArrival", p.Spec.Id.Value));
                         break;
                     }
                     case Shape.BackSide:
                     {
-                        if (p.To == Side.Top) sys.AddConstraint(ix[f], ix[t], Add(HW(t), ProtectedArrival), Why("ProtectedArrival", p.Spec.Id.Value));
+                        if (p.To == Side.Left) sys.AddConstraint(ix[f], ix[t], Add(HW(t), ProtectedArrival), Why("ProtectedArrival", p.Spec.Id.Value));
                         else sys.AddConstraint(ix[t], ix[f], Add(HW(t), ProtectedArrival), Why("ProtectedArrival", p.Spec.Id.Value));
                         break;
                     }
                     case Shape.SideBack:
                     {
                         var gap = Add(Add(HW(t), ProtectedArrival), p.CorridorOffset);
-                        if (p.To == Side.Top) sys.AddConstraint(ix[f], ix[t], gap, Why("ProtectedArrival", p.Spec.Id.Value));
+                        if (p.To == Side.Left) sys.AddConstraint(ix[f], ix[t], gap, Why("ProtectedArrival", p.Spec.Id.Value));
                         else sys.AddConstraint(ix[t], ix[f], gap, Why("ProtectedArrival", p.Spec.Id.Value));
                         break;
                     }
