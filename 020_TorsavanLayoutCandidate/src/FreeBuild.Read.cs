@@ -86,7 +86,9 @@ internal sealed partial class FreeBuild
             _left[v] -= members.Count - 1;
         }
         _dE = Units(_d);
-        _clear = Units(Convention.RouteToBox);
+        // A route keeps D plus half a stroke from the boxes, as the validator holds a chart departing
+        // with D (8 under clearance-eight/1): 8.75 at D 8, 14.75 at D 14.
+        _clear = Units(Convention.NodeToSegmentR7(_rules.ClearanceEight ? Convention.DepartureTight : _d, false));
         _arrive = Units(Convention.ProtectedArrival);
         var inner = _a.Sizes.Inner;
         (_ix0, _iy0) = Axes(Units(inner.MinX), Units(inner.MinY));
