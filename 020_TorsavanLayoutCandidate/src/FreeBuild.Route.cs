@@ -16,8 +16,9 @@ internal sealed partial class FreeBuild
     /// <summary>
     /// Gives every line its two sides: first the sides the request, split trees, banks and
     /// cross-lane returns pin; then each join's shared side; then every other end the free side
-    /// that costs least, a straight claim taking its own side. Throws a Refusal when an end finds
-    /// no side.
+    /// that costs least, a straight claim taking its own side: the returns' ends first (last when
+    /// the round places returns last), then the other lines, nearest first. Throws a Refusal when
+    /// an end finds no side.
     /// </summary>
     private void AssignPorts()
     {
@@ -74,7 +75,7 @@ internal sealed partial class FreeBuild
             if (pick is null) throw new Refusal("FreeJoinSide", "the entries of " + _id[w].Value + " find no side they may share");
             foreach (int e in arms) Put(e, false, pick.Value);
         }
-        for (int e = 0; e < _m; e++)
+        foreach (int e in Enumerable.Range(0, _m).OrderBy(d => _ret[d] ? (_returnsLast ? int.MaxValue : -1) : CellsApart(d)))
         {
             foreach (bool isOut in (bool[])[true, false])
             {
@@ -106,6 +107,11 @@ internal sealed partial class FreeBuild
             }
         }
     }
+
+    /// <summary>How many rows and columns apart a line's two ends stand. The nearest lines take their
+    /// sides and are routed first, ties in line order, as the first commit lays a node's lines: a
+    /// join's arms and a fork's drops nearest first, a decision's own edges nearest target first.</summary>
+    private int CellsApart(int e) => Math.Abs(_col[_to[e]] - _col[_from[e]]) + Math.Abs(_row[_to[e]] - _row[_from[e]]);
 
     /// <summary>The line a cell's holder stands for: a trunk's follower counts as its lead.</summary>
     private int Group(int e) => _trunkLead.Length != 0 && _trunkLead[e] >= 0 ? _trunkLead[e] : e;
@@ -238,8 +244,9 @@ internal sealed partial class FreeBuild
 
     /// <summary>
     /// Routes every line on the grid just laid: the lines of <paramref name="front"/> first, then
-    /// those the rip-ups put first, then the rest in order (lines entering a lane inside another's
-    /// span first, returns last when asked, freed lines after the ones holding their places).
+    /// those the rip-ups put first, then the rest nearest first (lines entering a lane inside
+    /// another's span first, returns last when asked, freed lines after the ones holding their
+    /// places).
     /// Split trees and banks take the paths their builds laid, and a trunk's members are laid
     /// together. Labels are placed after each line, or after all of them when placed after routing.
     /// Returns the first line that fails, its reason in _why, or -1 when every line stands.
@@ -265,7 +272,7 @@ internal sealed partial class FreeBuild
         }
         foreach (int e in front ?? []) Take(e);
         foreach (int e in _first) Take(e);
-        var rest = Enumerable.Range(0, _m).Where(e => !order.Contains(e)).ToList();
+        var rest = Enumerable.Range(0, _m).Where(e => !order.Contains(e)).OrderBy(CellsApart).ToList();
         if (_lanes > 0) EnteringFirst(rest);
         foreach (int e in rest) if (!(_returnsLast && _ret[e]) && !_freed.Contains(e)) Take(e);
         foreach (int e in rest) Take(e);
