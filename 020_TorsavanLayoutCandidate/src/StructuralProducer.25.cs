@@ -294,8 +294,8 @@ public static partial class StructuralProducer
 
         /// <summary>
         /// The side facing from <paramref name="u"/> toward <paramref name="v"/>: across
-        /// columns, the first facing side free at the target; within one column, the side
-        /// the step difference points to.
+        /// columns, the side a column link between them gives, else the first facing side free
+        /// at the target; within one column, the side the step difference points to.
         /// </summary>
         private Side FacingInLane(NodeId u, NodeId v)
         {
@@ -311,6 +311,12 @@ public static partial class StructuralProducer
                         && LicensedBend(q) && column[q.Spec.To] == column[u]);
                     if (owner != null && Free(v, owner.From)) { return owner.From; }
                 }
+                // An SE-R1 column link between the two columns relates them, as the link order
+                // reads it: the side it enters or leaves the target's column by faces the source.
+                var link = AllSorted().FirstOrDefault(q => q.Shape == Shape.Across && _columnLinks.Contains(q.Spec.Id)
+                    && (column[q.Spec.From] == column[u] && column[q.Spec.To] == column[v] || column[q.Spec.From] == column[v] && column[q.Spec.To] == column[u]));
+                var linked = link == null ? (Side?)null : column[link.Spec.To] == column[v] ? link.To : link.From;
+                if (linked is { } side && Free(v, side)) { return side; }
                 foreach (var candidateFace in new[] { Side.Left, Side.Right })
                 {
                     Side face = LooseTwoProducer.FacingOrder(_a.Sizes.LooseTwo, u, candidateFace);
