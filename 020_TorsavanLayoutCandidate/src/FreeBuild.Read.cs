@@ -14,8 +14,8 @@ internal sealed partial class FreeBuild
     /// <summary>
     /// Reads the request: nodes and lines in request order, sizes in layout units (the axes
     /// swapped when the runs lie across), lanes, returns, labels, authored sides, each node's ends,
-    /// and the split trees of nodes that send two or three forward lines; then the clearances and
-    /// the inner rectangle.
+    /// and the split trees of decisions that send two or three forward lines and of fan-outs; then
+    /// the clearances and the inner rectangle.
     /// </summary>
     private void Read()
     {
@@ -73,7 +73,8 @@ internal sealed partial class FreeBuild
         }
         _left = (int[])_ends.Clone();
         // A decision sending two or three forward lines with no authored exit sends them as one
-        // split tree, which leaves it by one end (the validator anchors such a tree at a decision only).
+        // split tree, which leaves it by one end; another node with more than four ends sends its four
+        // or more as one (FanOut), as the validator anchors a tree at a decision or at such a node.
         _forks.Clear();
         _forkOf = new int[_m];
         Array.Fill(_forkOf, -1);
@@ -82,7 +83,11 @@ internal sealed partial class FreeBuild
             var members = new List<int>();
             for (int e = 0; e < _m; e++)
                 if (_from[e] == v && !_ret[e] && _authFrom[e] is null) members.Add(e);
-            if (members.Count is < 2 or > 3 || _kind[v] != ShapeKind.Decision) continue;
+            if (members.Count is < 2 or > 3 || _kind[v] != ShapeKind.Decision)
+            {
+                if (FanOut(v, _ends[v]) is not { } fan) continue;
+                members = fan;
+            }
             foreach (int e in members) _forkOf[e] = _forks.Count;
             _forks.Add((v, members));
             _left[v] -= members.Count - 1;
