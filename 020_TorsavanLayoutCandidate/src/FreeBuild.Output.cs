@@ -79,18 +79,20 @@ internal sealed partial class FreeBuild
             var ordinal = ids.Sort(EdgeIdOrder);
             partitions.Add(SideSplits ? SidePartition(v, site, ordinal) : TreePartition(v, site, ordinal));
         }
+        var incoming = ImmutableArray.CreateBuilder<IncomingPartitionChoice>(_banks.Count);
         for (int k = 0; k < _banks.Count; k++)
         {
             var (w, members) = _banks[k];
             var ids = (_bankOrder[k] ?? members).Select(e => _req.Edges[e].Id).ToImmutableArray();
             trees.Add(Materializer.FreeBankRecord(new TreeChoice(true, _id[w], Physical(Side.Top), ids) { Incoming = true, Construction = IncomingConstructions.Bank }, drawn));
+            incoming.Add(IncomingPartition(w));
         }
         for (int j = 0; j < _joins.Count; j++)
             if (!_joinParted[j]) trees.Add(JoinRecord(_joins[j].Base, _joins[j].Arms));
         TrunkRecords(drawn, trees, partitions);
         var runs = new List<FreeRun>();
         for (int r = 0; r < _runs; r++) runs.AddRange(RecordRuns(r, Direction(_way[r])));
-        var record = new FreeRecord(FreePlacement.Version, [.. runs]) { Partitions = partitions.ToImmutable() };
+        var record = new FreeRecord(FreePlacement.Version, [.. runs]) { Partitions = partitions.ToImmutable(), Incoming = incoming.MoveToImmutable() };
         var drawing = Materializer.Free(nodes.MoveToImmutable(), drawn, labels.ToImmutable(), lanes.MoveToImmutable(), trees.ToImmutable(), _d, record);
         var (bends, length) = Totals();
         string detail = _k.ToString(CultureInfo.InvariantCulture) + " rank(s) per run in " + _runs.ToString(CultureInfo.InvariantCulture)
@@ -103,6 +105,27 @@ internal sealed partial class FreeBuild
         outcome.Snakes = Snakes();
         outcome.CommonFits = _commonFits;
         return outcome;
+    }
+
+    /// <summary>
+    /// A bank's target's incoming partition, as the validator rebuilds it from the routes: every
+    /// forward arrival in ordinal edge order at the place it enters by, then one group per place in
+    /// the order back, right, left, flow (the bank at the back, a side's several arrivals
+    /// side-aligned, a lone arrival straight or bent as its route runs).
+    /// </summary>
+    private IncomingPartitionChoice IncomingPartition(int w)
+    {
+        var arrivals = Enumerable.Range(0, _m).Where(e => _to[e] == w && !_ret[e]).OrderBy(e => _req.Edges[e].Id, Comparer<EdgeId>.Create(EdgeIdOrder)).ToList();
+        var groups = ImmutableArray.CreateBuilder<IncomingGroupChoice>();
+        foreach (var side in (Side[])[Side.Top, Side.Right, Side.Left, Side.Bottom])
+        {
+            var members = arrivals.Where(e => Plan(_sTo[e]) == side).ToList();
+            if (members.Count == 0) continue;
+            var construction = members.Count > 1 ? side == Side.Top ? IncomingConstructions.Bank : IncomingConstructions.SideAligned
+                : _path[members[0]].Count == 2 ? IncomingConstructions.Straight : IncomingConstructions.Bent;
+            groups.Add(new IncomingGroupChoice(Physical(_sTo[members[0]]), construction, [.. members.Select(e => _req.Edges[e].Id)], members.Count > 1));
+        }
+        return new IncomingPartitionChoice(_id[w], [.. arrivals.Select(e => new IncomingArrivalChoice(_req.Edges[e].Id, Physical(_sTo[e])))], groups.ToImmutable());
     }
 
     /// <summary>
