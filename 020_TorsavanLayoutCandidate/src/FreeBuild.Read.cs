@@ -96,7 +96,11 @@ internal sealed partial class FreeBuild
         // A route keeps D plus half a stroke from the boxes, as the validator holds a chart departing
         // with D (8 under clearance-eight/1): 8.75 at D 8, 14.75 at D 14.
         _clear = Units(Convention.NodeToSegmentR7(_rules.ClearanceEight ? Convention.DepartureTight : _d, false));
-        _arrive = Units(Convention.ProtectedArrival);
+        // An end arrives the protected arrival from its box and no nearer than a tree's terminal reach,
+        // D plus half a stroke rounded up (15 at D 14), as the validator holds a tree's terminal and the
+        // first commit's producers keep it (LT, TrunkLength): a bank's stem and a join's nearest
+        // junction stand in this pad.
+        _arrive = Math.Max(Units(Convention.ProtectedArrival), (Units(Convention.NodeToSegmentR7(_d, false)) + U - 1) / U * U);
         var inner = _map.ToPlan(_a.Sizes.Inner);
         (_ix0, _iy0) = Axes(Units(inner.MinX), Units(inner.MinY));
         (_ix1, _iy1) = Axes(Units(inner.MaxX), Units(inner.MaxY));
