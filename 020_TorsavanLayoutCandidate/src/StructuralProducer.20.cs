@@ -130,7 +130,7 @@ public static partial class StructuralProducer
             // and the choice fails rather than drop the label.
             if (pick.Shape == Shape.SideDown && p.Spec.HasLabel)
                 throw new Failure("UnsupportedLabelPlacement", $"entry {p.Spec.Id.Value} would join Top through a SideDown arm, which has no flow segment of its own to carry its label");
-            SetShared(p, pick.Shape, pick.From, pick.Place, pick.Sign, join: true);
+            Set(p, pick.Shape, pick.From, pick.Place, pick.Sign);
             Note($"join {v.Value} {pick.Place}", $"displaced entry {p.Spec.Id.Value} takes option ({pick.Order}) {pick.Place} as {pick.Shape}{(options.Count > 1 ? $" of {Inv.S(options.Count)} options" : "")}");
         }
 

@@ -117,6 +117,23 @@ public class StructuralProductionTests
         Assert.Null(proposal.Envelope);
     }
 
+    // A step that also skips past two nested decisions into their join (n0 -> n6 beside the branches
+    // meeting there), under the region slot: its preferred place at the join is held by the join's
+    // exit, so it is offered the join's free Left as an entry of its own; its source's Bottom is
+    // taken, so the slot ends in a place conflict the search reads, not a throw.
+    [Fact]
+    public void An_entry_displaced_from_a_held_place_is_offered_the_free_ones()
+    {
+        var (adapted, context) = Admit("n0,n1?,n2,n3?,n4,n5,n6,n7", "e0:n0:n1,e1:n1:n2,e2:n1:n3,e3:n3:n4,e4:n3:n5,e5:n2:n6,e6:n4:n6,e7:n5:n6,e8:n0:n6,e9:n6:n7");
+        var slot = new ProposalSlot(Torsavan.Layout.Candidate.Convention.DepartureDefault, GapAlternative.Gmin, SpacingPolicy.UniformRequiredGap, int.MaxValue)
+            { Regions = new OrdinalVector([1, 0, 1, 0]) };
+
+        var proposal = StructuralProducer.Build(adapted, context, slot, new StageBudget(50_000_000), "link-compact-lanes/4");
+
+        Assert.Contains("(b) left, as option 1", proposal.Diagnostics["displaced e8"]);
+        Assert.Equal("PlaceSurveyIncomplete", proposal.Outcome);
+    }
+
     // A spacing variant of a chain lays out as the minimum uniform gap does, so it is a duplicate.
     [Theory]
     [InlineData(GapAlternative.Groom, SpacingPolicy.UniformRequiredGap)]
