@@ -20,8 +20,9 @@ internal sealed class AiBehaviors : IAiBehaviorCatalog
         new[] { typeof(NodeTools), typeof(EdgeTools), typeof(GroupTools), typeof(StyleTools), typeof(HistoryTools) }
             .SelectMany(type => McpToolSpecFactory.FromToolType(type)).ToArray();
 
+    // Node kinds compare ignoring case, as the drawing reads a node's kind (DocumentDrawing).
     public static readonly TorsavanKindRegistry Kinds = new(
-        Names<FlowchartShapeType>(), Set("swimlane"), Set("layered"), Set("TB", "LR"),
+        new HashSet<string>(Names<FlowchartShapeType>(), StringComparer.OrdinalIgnoreCase), Set("swimlane"), Set("layered"), Set("TB", "LR"),
         Set("rightOf", "leftOf", "above", "below", "sameRow", "sameColumn"));
 
     public static readonly TorsavanStyleRegistries Styles = new(

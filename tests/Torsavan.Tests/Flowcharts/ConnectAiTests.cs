@@ -120,6 +120,15 @@ public sealed class ConnectAiTests : IAsyncLifetime
             (line.ForeColor.RGB, line.DashStyle, line.EndArrowheadStyle));
     }
 
+    // A kind the registry lists passes in any case and is drawn as its shape (other-kinds through the relay).
+    [Fact]
+    public async Task A_node_kind_in_lower_case_is_added_and_drawn_as_its_shape()
+    {
+        var ids = await Relay("fc_add_nodes", """{"nodes":[{"kind":"manualinput","label":"Scan form"}]}""");
+
+        Assert.Equal(MsoAutoShapeType.msoShapeFlowchartManualInput, Drawn(ids[0]).AutoShapeType);
+    }
+
     // A -> B and A -> C put B and C on one row; the constraint "C above B" puts C's row before B's.
     [Fact]
     public async Task An_ordering_constraint_puts_its_node_before_its_anchor()
