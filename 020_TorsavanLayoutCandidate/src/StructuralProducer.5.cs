@@ -69,13 +69,14 @@ public static partial class StructuralProducer
         if (targets.Count != 2 || targets[0].To.Equals(targets[1].To)) return null;
         // A branch's spine node: its target's run of single forward exits inside d's lane,
         // followed to the first node two forward edges arrive at; null when the run forks, leaves
-        // the lane or ends first.
+        // the lane or ends first, or when the target is that node itself (a branch straight into
+        // the join has no step of its own for the tee's chain to walk back from).
         NodeId Spine(NodeId n)
         {
             var seen = new HashSet<NodeId>();
             while (n is not null && seen.Add(n) && Equals(req.Node(n)?.Lane, lane))
             {
-                if (forward.Count(e => e.To.Equals(n)) >= 2) return n;
+                if (forward.Count(e => e.To.Equals(n)) >= 2) return seen.Count > 1 ? n : null;
                 var exits = forward.Where(e => e.From.Equals(n)).ToList();
                 if (exits.Count != 1) return null;
                 n = exits[0].To;
