@@ -201,7 +201,8 @@ internal sealed partial class FreeBuild
 
     /// <summary>
     /// The grid cell a line leaves a node's side by: on the port's own grid line, at the first grid
-    /// point beyond the box; -1 when there is none.
+    /// point beyond the box's clearance, which blocks the cells between it and the port (StubClosed);
+    /// -1 when there is none.
     /// </summary>
     private int Gate(int v, Side s, int e)
     {
@@ -213,13 +214,13 @@ internal sealed partial class FreeBuild
             if (j < 0) return -1;
             i = i < 0 ? ~i : i;
             if (ox < 0) i--;
-            while (i >= 0 && i < _nx && (ox > 0 ? _xs[i] <= px : _xs[i] >= px)) i += ox;
+            while (i >= 0 && i < _nx && (ox > 0 ? _xs[i] < px + _clear : _xs[i] > px - _clear)) i += ox;
             return i >= 0 && i < _nx ? V(i, j) : -1;
         }
         if (i < 0) return -1;
         j = j < 0 ? ~j : j;
         if (oy < 0) j--;
-        while (j >= 0 && j < _ny && (oy > 0 ? _ys[j] <= py : _ys[j] >= py)) j += oy;
+        while (j >= 0 && j < _ny && (oy > 0 ? _ys[j] < py + _clear : _ys[j] > py - _clear)) j += oy;
         return j >= 0 && j < _ny ? V(i, j) : -1;
     }
 
