@@ -73,8 +73,10 @@ internal sealed partial class FreeBuild
         }
         _left = (int[])_ends.Clone();
         // A decision sending two or three forward lines with no authored exit sends them as one
-        // split tree, which leaves it by one end, when it is a family decision of multiway-split/1 as
-        // the validator reads one (two of them in its lane, or more ends than its sides take, its
+        // split tree, which leaves it by one end, when the first commit's Fork (three or more under
+        // Rows, else four) or RoomFork (more ends than its sides take, under RoomSplits) collects them,
+        // as ForkRanks drops a tree into the next rank, and it is a family decision of multiway-split/1
+        // as the validator reads one (two of them in its lane, or more ends than its sides take, its
         // entries counted as one); another node with more than four ends sends its four or more as
         // one (FanOut), as the validator anchors a tree at a decision or at such a node.
         _forks.Clear();
@@ -86,7 +88,7 @@ internal sealed partial class FreeBuild
             for (int e = 0; e < _m; e++)
                 if (_from[e] == v && !_ret[e] && _authFrom[e] is null) members.Add(e);
             int exits = Enumerable.Range(0, _m).Count(e => _from[e] == v);
-            if (members.Count is < 2 or > 3 || _kind[v] != ShapeKind.Decision
+            if (members.Count is < 2 or > 3 || _kind[v] != ShapeKind.Decision || (Fork(v) ?? RoomFork(v, _ends[v] - exits, exits)) is null
                 || members.Count(e => _laneOf[_to[e]] == _laneOf[v]) < 2 && Math.Min(_ends[v] - exits, 1) + exits <= 4)
             {
                 if (FanOut(v, _ends[v]) is not { } fan) continue;
