@@ -73,12 +73,12 @@ internal sealed partial class FreeBuild
         }
         _left = (int[])_ends.Clone();
         // A decision sending two or three forward lines with no authored exit sends them as one
-        // split tree, which leaves it by one end, when the first commit's Fork (three or more under
-        // Rows, else four) or RoomFork (more ends than its sides take, under RoomSplits) collects them,
-        // as ForkRanks drops a tree into the next rank, and it is a family decision of multiway-split/1
-        // as the validator reads one (two of them in its lane, or more ends than its sides take, its
-        // entries counted as one); another node with more than four ends sends its four or more as
-        // one (FanOut), as the validator anchors a tree at a decision or at such a node.
+        // split tree, which leaves it by one end (and which ForkRanks drops into the next rank), when
+        // the first commit's Fork (three or more under Rows, else four) or RoomFork (more ends than
+        // its sides take, under RoomSplits) collects them and it is a family decision of
+        // multiway-split/1 as the validator reads one (two of them in its lane, or more ends than its
+        // sides take, its entries counted as one); another node with more than four ends sends its
+        // four or more as one (FanOut), as the validator anchors a tree at a decision or at such a node.
         _forks.Clear();
         _forkOf = new int[_m];
         Array.Fill(_forkOf, -1);
