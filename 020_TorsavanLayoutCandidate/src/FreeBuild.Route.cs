@@ -168,8 +168,8 @@ internal sealed partial class FreeBuild
         var (ix, iy) = Out(_sTo[e]);
         int start = s * 4 + Heading(ox, oy), inward = Heading(-ix, -iy);
         int ti = t / _ny, tj = t % _ny;
+        // Charged a step per state taken from the queue, as TrunkReach searches the same grid.
         long size = (long)_nx * _ny * 4;
-        _b.Charge(size);
         var best = new long[size];
         Array.Fill(best, long.MaxValue);
         var parent = new int[size];
