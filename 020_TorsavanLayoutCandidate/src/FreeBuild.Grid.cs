@@ -201,26 +201,28 @@ internal sealed partial class FreeBuild
 
     /// <summary>
     /// The grid cell a line leaves a node's side by: on the port's own grid line, at the first grid
-    /// point beyond the box's clearance, which blocks the cells between it and the port (StubClosed);
-    /// -1 when there is none.
+    /// point beyond the box's clearance, which blocks the cells between it and the port (StubClosed),
+    /// or beyond line e's label where it is set beside this side before routing, as the gutter's pad
+    /// holds it (D, the label and 19456); -1 when there is none.
     /// </summary>
     private int Gate(int v, Side s, int e)
     {
         var (px, py) = Port(v, s);
         var (ox, oy) = Out(s);
+        long clear = e >= 0 && _from[e] == v && _sFrom[e] == s && PreLabelled(e) ? Math.Max(_clear, _dE + (ox != 0 ? _lw[e] : _lh[e]) + 19456) : _clear;
         int i = Array.BinarySearch(_xs, px), j = Array.BinarySearch(_ys, py);
         if (ox != 0)
         {
             if (j < 0) return -1;
             i = i < 0 ? ~i : i;
             if (ox < 0) i--;
-            while (i >= 0 && i < _nx && (ox > 0 ? _xs[i] < px + _clear : _xs[i] > px - _clear)) i += ox;
+            while (i >= 0 && i < _nx && (ox > 0 ? _xs[i] < px + clear : _xs[i] > px - clear)) i += ox;
             return i >= 0 && i < _nx ? V(i, j) : -1;
         }
         if (i < 0) return -1;
         j = j < 0 ? ~j : j;
         if (oy < 0) j--;
-        while (j >= 0 && j < _ny && (oy > 0 ? _ys[j] < py + _clear : _ys[j] > py - _clear)) j += oy;
+        while (j >= 0 && j < _ny && (oy > 0 ? _ys[j] < py + clear : _ys[j] > py - clear)) j += oy;
         return j >= 0 && j < _ny ? V(i, j) : -1;
     }
 
