@@ -33,8 +33,7 @@ public static class TypedFraction
                 if (t == "-0") throw new FractionRefusal("FractionNegativeZero");
                 if (!IsDecimal(t)) throw new FractionRefusal("FractionLeadingZeroOrNotDecimal");
             }
-            // IsDecimal accepts one trailing line feed, so the line feed is trimmed before
-            // parsing.
+            // IsDecimal has accepted both digit strings, so they parse as decimal integers.
             BigInteger sn = BigInteger.Parse(ns.Value.TrimEnd('\n'), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
             BigInteger sd = BigInteger.Parse(ds.Value.TrimEnd('\n'), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
             // A string form is required exactly when the value is outside the safe range; inside it,
@@ -74,7 +73,7 @@ public static class TypedFraction
 
     private static bool IsDecimal(string s)
     {
-        string t = s.EndsWith('\n') ? s[..^1] : s;
+        string t = s;
         int i = t.StartsWith('-') ? 1 : 0;
         if (i >= t.Length) return false;
         // A leading zero is allowed only as the whole number. The "-0" case has already been

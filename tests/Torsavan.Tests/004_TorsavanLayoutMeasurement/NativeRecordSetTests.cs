@@ -62,6 +62,7 @@ public class NativeRecordSetTests
     [InlineData("epoch", NativeVerdict.QueryRefused, "IdentityMembers")]
     [InlineData("float", NativeVerdict.QueryRefused, "NonCanonicalValue")]
     [InlineData("scale", NativeVerdict.UnsupportedContext, "UnsupportedCaptureContext")]
+    [InlineData("line feed", NativeVerdict.QueryRefused, "FractionLeadingZeroOrNotDecimal")]
     public void A_malformed_query_is_refused_with_its_rule(string fault, NativeVerdict verdict, string rule)
     {
         var query = Query();
@@ -71,6 +72,8 @@ public class NativeRecordSetTests
             "text" => query.With("text", JNode.Of("Reject")),
             "epoch" => query.With("identity", identity.Without("epoch")),
             "float" => query.With("identity", identity.With("rotationDeg", new JFloat(0.5))),
+            "line feed" => query.With("identity", identity.With("size",
+                new JObj(("den", JNode.Of("1")), ("num", JNode.Of("9007199254740993\n"))))),
             _ => query.With("identity", identity.With("capture", ((JObj)identity["capture"]).With("pxPerPt", JNode.Of(2L)))),
         };
 
