@@ -633,7 +633,7 @@ internal sealed partial class Run
                     }
                     // The check applies only when the nearer member drops. Then the farther member
                     // must have the shorter run: dist[i] > dist[g] requires runs[i] < runs[g].
-                    if (((dist[i] > dist[g]) ? drop[g] : drop[i]) && (dist[i] > dist[g]) != (runs[i] < runs[g]))
+                    if (((dist[i] > dist[g]) ? drop[g] : drop[i]) && !((dist[i] > dist[g]) ? runs[i] < runs[g] : runs[g] < runs[i]))
                     {
                         this.Comb2Breach(id, members[i], members[g], "join in the wrong order on its " + side[i] + " side: the farther must join nearer the anchor");
                     }
