@@ -99,11 +99,12 @@ internal sealed partial class Run
             }
         }
 
-        // Positional checks run only when the counts agree. A length mismatch is already reported
-        // by the two presence scans above, so skipping here keeps one cause from being reported
+        // Positional checks run only when the counts agree. A length mismatch is reported once
+        // here, so skipping the positional checks keeps one cause from being reported
         // again for every shifted index.
         if (t.SplitPoints.Length != parts.Length)
         {
+            Bad(ValidationRule.MultiwayOwnership, "multiway tree " + Id + " records " + t.SplitPoints.Length + " split points; rebuilt from the routes it has " + parts.Length, new[] { Id });
             return;
         }
 
