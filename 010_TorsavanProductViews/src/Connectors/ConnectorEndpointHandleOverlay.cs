@@ -235,9 +235,17 @@ namespace Torsavan.Product.Views.Connectors
                 Hide();
                 return;
             }
-            // At least one polyline has two or more points. The whole list is still kept, so
-            // shorter or null entries stay in it.
-            ShowHighlightCore(slidePolylines!, (ArrowheadSpec.None, ArrowheadSpec.None));
+            // At least one polyline has two or more points. Null entries are dropped; shorter
+            // entries stay in the list.
+            var kept = new List<IReadOnlyList<PointF>>(slidePolylines!.Count);
+            foreach (IReadOnlyList<PointF> polyline in slidePolylines!)
+            {
+                if (polyline is not null)
+                {
+                    kept.Add(polyline);
+                }
+            }
+            ShowHighlightCore(kept, (ArrowheadSpec.None, ArrowheadSpec.None));
         }
 
         /// <summary>
