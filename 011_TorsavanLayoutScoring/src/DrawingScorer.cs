@@ -266,9 +266,9 @@ public static class DrawingScorer
             Dyadic dy = exact.AbsDiff(nodes[a].CentreY, nodes[b].CentreY);
             offsets.Add(new PairOffset(a, b, dx, dy));
             if (dx > epsilon) r4.Add((a, b));
-            // Both counts use the same offsets. A pair misaligned on both axes is also in r4, so
-            // both is a subset of r4.
-            if (dx > epsilon && dy > epsilon) both.Add((a, b));
+            // Both counts use the same offsets. A pair in r4 is misaligned on an axis, so r4 is a
+            // subset of both.
+            if (dx > epsilon || dy > epsilon) both.Add((a, b));
         }
 
         // ---- R6 (crossings) ----
