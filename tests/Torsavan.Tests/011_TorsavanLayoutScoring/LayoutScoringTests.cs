@@ -168,6 +168,18 @@ public class LayoutScoringTests
     }
 
     [Fact]
+    public void A_fold_plan_is_checked_against_its_band_order_not_its_band_numbers()
+    {
+        var context = Admit(Request("TopDown", [("a", "1"), ("b", "2")], [("e", "a", "b")]), Input("a", "b"));
+        // a stands in band 1 and b in band 0, so a -> b goes forward only when band 1 is read first.
+        FoldBands Plan(params int[] order) =>
+            new(context.Request.Nodes.Keys.Select(n => KeyValuePair.Create(n, n.Value == "a" ? 1 : 0)), 2, false, order);
+
+        Assert.Null(FoldPlanCheck.Check(context, Plan(1, 0)).Refusal);
+        Assert.Equal(FoldPlanRefusal.BandOrderViolated, FoldPlanCheck.Check(context, Plan(0, 1)).Refusal);
+    }
+
+    [Fact]
     public void A_drawing_that_breaks_the_request_is_refused()
     {
         var context = Admit(Request("TopDown", [("a", "1"), ("b", "2")], [("e", "a", "b")]), Input("a", "b"));
