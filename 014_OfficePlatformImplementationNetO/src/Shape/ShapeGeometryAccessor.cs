@@ -97,13 +97,13 @@ internal sealed class ShapeGeometryAccessor
 
     public void SetFlip(bool horizontal, bool vertical)
     {
-        // Flip toggles the current state, so passing true on a shape already flipped undoes the
-        // flip; false does nothing either way.
-        if (horizontal)
+        // Flip toggles the current state, so each axis is flipped only when its current state
+        // differs from the requested one.
+        if (horizontal != _source.IsFlippedHorizontally)
         {
             _source.Flip(MsoFlipCmd.msoFlipHorizontal);
         }
-        if (vertical)
+        if (vertical != _source.IsFlippedVertically)
         {
             _source.Flip(MsoFlipCmd.msoFlipVertical);
         }
