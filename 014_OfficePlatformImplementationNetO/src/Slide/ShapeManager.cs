@@ -359,9 +359,8 @@ internal sealed class ShapeManager
     // Shared Line-equality guard. Apply only when actual != spec.
     private static void ApplyLineIfChanged(IShape handle, LineSpec? specLine)
     {
-        // specLine is nullable but dereferenced directly; a null Line throws here instead of being
-        // skipped as in the auto-shape path.
-        if (!specLine.Equals(handle.ReadLine()))
+        // A null Line means "leave as is", as in the auto-shape path.
+        if (specLine is not null && !specLine.Equals(handle.ReadLine()))
         {
             handle.ApplyLine(specLine);
         }

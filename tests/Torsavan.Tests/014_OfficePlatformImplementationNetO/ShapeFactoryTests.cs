@@ -103,6 +103,20 @@ public class ShapeFactoryTests
     }
 
     [Fact]
+    public void PolylineWithoutLineIsRedrawnInPlace()
+    {
+        var (app, native) = SlideFixture.NewApp();
+        var slide = new NetOfficeSlideService(app).ForActiveSlide();
+        var points = new[] { (0f, 0f), (50f, 40f) };
+        var first = slide.AddPolyline(new PolylineSpec("p", points, null));
+
+        var second = slide.AddPolyline(new PolylineSpec("p", points, null));
+
+        Assert.Same(((NetOfficeShape)first).NativeShape, ((NetOfficeShape)second).NativeShape);
+        Assert.Equal(1, native.Shapes.Count);
+    }
+
+    [Fact]
     public void PolylineNeedsTwoPoints()
     {
         var (app, _) = SlideFixture.NewApp();
