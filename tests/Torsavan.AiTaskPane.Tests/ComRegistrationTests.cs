@@ -30,6 +30,20 @@ namespace Torsavan.AiTaskPane.Tests
             Assert.Equal(3, Read(@"Software\Microsoft\Office\PowerPoint\Addins\Torsavan.AiTaskPane.Connect", "LoadBehavior"));
         }
 
+        [Fact]
+        public void Register_does_not_mark_the_pane_control_safe_for_scripting_or_initializing()
+        {
+            ComRegistration.Register();
+
+            const string categories = @"Software\Classes\CLSID\{3FE8A09B-7C2D-4F1E-A55B-3DA8C92E6B41}\Implemented Categories\";
+            using (RegistryKey scripting = Registry.CurrentUser.OpenSubKey(categories + "{7DD95801-9882-11CF-9FA9-00AA006C42C4}"))
+            using (RegistryKey initializing = Registry.CurrentUser.OpenSubKey(categories + "{7DD95802-9882-11CF-9FA9-00AA006C42C4}"))
+            {
+                Assert.Null(scripting);
+                Assert.Null(initializing);
+            }
+        }
+
         private static object Read(string path, string name)
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path))

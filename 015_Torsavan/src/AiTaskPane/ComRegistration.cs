@@ -105,11 +105,11 @@ namespace Torsavan.AiTaskPane
                                 var asmVer = typeof(ComRegistration).Assembly.GetName().Version;
                                 version.SetValue("", asmVer != null ? $"{asmVer.Major}.{asmVer.Minor}" : "1.0");
                             }
-                            // These three keys carry no values. Their presence lists the class
-                            // under the categories named by the constants.
+                            // The control category key carries no value. Its presence lists the class
+                            // under that category. The initializing and scripting category keys are removed.
                             clsidKey.CreateSubKey($@"Implemented Categories\{CatidControl}").Close();
-                            clsidKey.CreateSubKey($@"Implemented Categories\{CatidSafeForInitializing}").Close();
-                            clsidKey.CreateSubKey($@"Implemented Categories\{CatidSafeForScripting}").Close();
+                            clsidKey.DeleteSubKey($@"Implemented Categories\{CatidSafeForInitializing}", false);
+                            clsidKey.DeleteSubKey($@"Implemented Categories\{CatidSafeForScripting}", false);
                         }
                     }
                 }
