@@ -42,9 +42,10 @@ internal static partial class ThirdProfileSearch
         {
             // Replay only spends what the stages left of their own budget, so the reserve stays
             // untouched and spent stays within W minus the reserve.
-            var (replayed, replayWork, replayNote) = run.Replay(Math.Max(0L, structuralBudget - stageWork), schedule, _ => true, best);
+            long replayCredit = Math.Max(0L, structuralBudget - stageWork);
+            var (replayed, replayUnspent, replayNote) = run.Replay(replayCredit, schedule, _ => true, best);
             best = replayed;
-            spent += replayWork;
+            spent += replayCredit - replayUnspent;
             replayDetail = "; " + replayNote;
         }
 

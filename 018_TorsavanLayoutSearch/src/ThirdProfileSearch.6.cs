@@ -270,7 +270,7 @@ internal static partial class ThirdProfileSearch
                 return slice - reported;
             });
             string coverage = "conserving-slices/1 replay on " + FormatUnits(credit) + " units left above the sealing reserve: " + FormatUnits(cuts.Count) + " cut unit(s), " + FormatUnits(replayed) + " run again, " + FormatUnits(finished) + " of them to their end, " + FormatUnits(used) + " units spent";
-            return (best, used, coverage);
+            return (best, credit - used, coverage);
         }
     }
 }

@@ -98,6 +98,25 @@ public class LayoutSearchTests
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_structural_search_on_conserving_slices_reports_the_work_it_spent_not_its_allowance(bool isolated)
+    {
+        StructuralOptions Four(bool conserving) => StructuralOptions.Default with
+        {
+            Profile = "link-compact-lanes/4", SyntheticSizes = SyntheticScriptedNeedProvider.Text,
+            ConservingSlices = conserving, IsolatedStructural = isolated,
+        };
+
+        var plain = StructuralLayout.Run(Admit(), Budget, CancellationToken.None, LayoutPolicy.Structural, Four(false));
+        var conserving = StructuralLayout.Run(Admit(), Budget, CancellationToken.None, LayoutPolicy.Structural, Four(true));
+
+        // No unit is cut short, so the replay runs nothing and spends nothing.
+        Assert.NotNull(conserving.Drawing);
+        Assert.Equal(plain.Spent, conserving.Spent);
+    }
+
+    [Theory]
     [InlineData(true, StructuralOutcome.InScope, "every check before the producer passed")]
     [InlineData(false, StructuralOutcome.RequestRefused, "UndeterminedLaneOrder")]
     public void The_scope_check_alone_answers_whether_the_structural_family_takes_the_chart(bool ordered, StructuralOutcome outcome, string detail)
