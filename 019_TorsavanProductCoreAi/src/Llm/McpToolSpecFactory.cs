@@ -90,9 +90,9 @@ public static class McpToolSpecFactory
                 continue;
             }
 
-            // The lookup key is the attribute's explicit name when set, otherwise the method name,
+            // The lookup key is the tool name the SDK advertises for the method,
             // so enrich keys must match that final name.
-            string toolName = method.GetCustomAttribute<McpServerToolAttribute>()!.Name ?? method.Name;
+            string toolName = McpServerTool.Create(method).ProtocolTool.Name;
 
             Action<JsonObject>? enrich = null;
             // A missing dictionary or absent key leaves enrich null and the pure generated schema
