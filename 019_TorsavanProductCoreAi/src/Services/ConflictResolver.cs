@@ -484,6 +484,8 @@ public static class ConflictResolver
                 rejections.Add(new($"updateEdges:{op.Id}", merge.WasLeftOut(gone) ? "group-removed-mid-turn" : "removed-mid-turn", w.EdgeSubject(cur, merge)));
                 return;
             }
+            rejections.Add(new($"updateEdges:{op.Id}", "missing-id", w.EdgeSubject(cur, merge)));
+            return;
         }
 
         // A null op field means "keep the old value" — if the user yielded a field it stays old, but the
@@ -690,9 +692,23 @@ public static class ConflictResolver
             return;
         }
 
-        // Child groups whose ParentGroupId names this group are left as they are. Only nodes are
-        // moved to the root here.
+        // Its edges go with it, so an attached edge the user worked on this turn keeps the group in place.
+        var workedOnEdge = w.Edges.FirstOrDefault(e => (e.From == op.Id || e.To == op.Id) && merge.WorkedOn(e.Id));
+        if (workedOnEdge is not null)
+        {
+            merge.CountDropped();
+            rejections.Add(new($"removeGroups:{op.Id}", "edited-mid-turn", w.EdgeSubject(workedOnEdge, merge)));
+            return;
+        }
+
+        // Child groups whose ParentGroupId names this group and nodes inside it are moved to the
+        // root here; edges ending on it go with it, along with their overrides.
         w.Groups.RemoveAll(g => g.Id == op.Id);
+        for (var i = 0; i < w.Groups.Count; i++)
+            if (w.Groups[i].ParentGroupId == op.Id) w.Groups[i] = w.Groups[i] with { ParentGroupId = null };
+        var removedEdgeIds = w.Edges.Where(e => e.From == op.Id || e.To == op.Id).Select(e => e.Id).ToList();
+        w.Edges.RemoveAll(e => e.From == op.Id || e.To == op.Id);
+        foreach (var edgeId in removedEdgeIds) w.EdgeOverrides.Remove(edgeId);
         // Orphan any node that still references it
         for (var i = 0; i < w.Nodes.Count; i++)
             if (w.Nodes[i].GroupId == op.Id) w.Nodes[i] = w.Nodes[i] with { GroupId = null };

@@ -96,6 +96,28 @@ public sealed class TurnTests(StandIns standIns)
     }
 
     [Fact]
+    public async Task RemovingAGroupOrRewiringAnEdgeLeavesNoDanglingReference()
+    {
+        var start = Ai.Doc(new LogicalNode("a", "process", "A"), new LogicalNode("b", "process", "B"));
+        start = start with { Logical = start.Logical with
+        {
+            Groups = [new LogicalGroup("g", "Sales", "swimlane"), new LogicalGroup("h", "Team", "swimlane", "g")],
+            Edges = [new LogicalEdge("e1", "a", "g"), new LogicalEdge("e2", "a", "b")],
+        } };
+        var (services, store, _) = Ai.Core(start);
+        var server = services.GetRequiredService<TorsavanMcpServer>();
+        await server.StartTurnAsync("slide-1");
+        await Ai.Call(services, "updateEdges", """{"edges":[{"id":"e2","to":"ghost"}]}""");
+        await Ai.Call(services, "removeGroups", """{"groups":[{"id":"g"}]}""");
+        var outcome = await server.EndTurnAsync();
+
+        Assert.Equal(["missing-id"], outcome.RejectedOps.Select(r => r.Reason));
+        var doc = (await store.GetAsync("slide-1"))!;
+        Assert.Null(Assert.Single(doc.Logical.Groups).ParentGroupId);
+        Assert.Equal(("a", "b"), (Assert.Single(doc.Logical.Edges).From, doc.Logical.Edges[0].To));
+    }
+
+    [Fact]
     public async Task UndoRunsTheHostsStepAndAnnouncesIt()
     {
         var history = new OneStepHistory();
