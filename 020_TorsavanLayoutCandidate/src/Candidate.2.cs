@@ -173,6 +173,11 @@ public sealed class Candidate : IEquatable<Candidate>
                     return CandidateOutcome.Refuse(CandidateRefusal.NullEntry,
                         "a role choice holds a default port list or a null port");
                 }
+                var pairList = pairs is null ? [] : Copy(b, pairs);
+                if (pairList.Any(p => p?.First is null || p.Second is null))
+                {
+                    return CandidateOutcome.Refuse(CandidateRefusal.NullEntry, "a pair choice holds a null entry");
+                }
                 // The object initializer runs each init accessor in order, and each one re-folds
                 // the key, so the last assignment leaves the key covering every record.
                 return CandidateOutcome.Ok(new Candidate(request, arrangement!, edgeList, gapList, sepList, crossList,
@@ -180,7 +185,7 @@ public sealed class Candidate : IEquatable<Candidate>
                 {
                     Licences = ImmutableCollectionsMarshal.AsImmutableArray(usedLicences.ToArray()),
                     Binding = usedLicences.Count > 0 ? binding : null,
-                    PairChoices = pairs is null ? ImmutableArray<PairChoice>.Empty : ImmutableCollectionsMarshal.AsImmutableArray(pairs.ToArray()),
+                    PairChoices = pairs is null ? ImmutableArray<PairChoice>.Empty : ImmutableCollectionsMarshal.AsImmutableArray(pairList.ToArray()),
                     RoleChoices = ImmutableCollectionsMarshal.AsImmutableArray(roleList.ToArray()),
                     Placement = placement,
                     IncomingPartitions = ImmutableCollectionsMarshal.AsImmutableArray(partitions.ToArray()),
@@ -419,6 +424,7 @@ public sealed class Candidate : IEquatable<Candidate>
             Licences = _licences, Binding = Binding, PairChoices = _pairs, RoleChoices = _roles,
             Placement = _placement, IncomingPartitions = _incoming, LanedFold = record,
             LaneColumns = _laneColumns,
+            MultiwayPartitions = _multiway, RegionPlacement = _regions, AroundRoutes = _around,
         };
     }
 
@@ -446,6 +452,7 @@ public sealed class Candidate : IEquatable<Candidate>
             Licences = _licences, Binding = Binding, PairChoices = _pairs, RoleChoices = _roles,
             Placement = _placement, IncomingPartitions = _incoming, LanedFold = _lanedFold,
             LaneColumns = record,
+            MultiwayPartitions = _multiway, RegionPlacement = _regions, AroundRoutes = _around,
         };
     }
 
