@@ -17,8 +17,8 @@ internal sealed partial class FreeBuild
 
     private sealed partial record RipState
     {
-        public Side[] From { get; init; }
-        public Side[] To { get; init; }
+        public Side[] From { get; init; } = From;
+        public Side[] To { get; init; } = To;
 
         /// <summary>
         /// Two states match only when all five arrays agree element by element and in order; a
