@@ -49,7 +49,7 @@ internal sealed partial class FreeBuild
             if (StackedSideLabel(e))
             {
                 Raise(_padLo, _sFrom[e] == Side.Right ? 0 : 1,
-                    _sFrom[e] == Side.Right ? _col[_from[e]] + 1 : _col[_from[e]],
+                    _sFrom[e] == Side.Right ? RightGutter(_from[e]) : _col[_from[e]],
                     _dE + _lw[e] / 2);
             }
             if (PreLabelled(e))
