@@ -147,8 +147,9 @@ public sealed partial class FreeOutcome
     {
         var form = CompareForm(other);
         if (form != 0) return form;
-        // With BendsFirst, a bend difference decides even against a lower cost.
-        if (BendsFirst && Bends != other.Bends)
+        // With BendsFirst, a bend difference between two drawings decides even against a lower cost.
+        if (BendsFirst && Drawing is not null && other.Drawing is not null
+            && Bends != other.Bends)
             return Bends.CompareTo(other.Bends);
         return Cost.CompareTo(other.Cost);
     }

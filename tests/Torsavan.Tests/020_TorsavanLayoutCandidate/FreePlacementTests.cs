@@ -49,6 +49,33 @@ public class FreePlacementTests
         Assert.Equal(["cd", "ce"], drawing.Labels.Select(l => l.Id.Value).Order());
     }
 
+    // With bends before cost, a drawing with bends still ranks ahead of a refusal (which has none).
+    [Fact]
+    public void ADrawingWithBendsRanksAheadOfARefusalWhenBendsComeFirst()
+    {
+        var nodes = new (string Id, ShapeKind Kind)[] { ("a", ShapeKind.Terminator), ("b", ShapeKind.Process), ("c", ShapeKind.Decision), ("d", ShapeKind.Process), ("e", ShapeKind.Terminator) }
+            .Select(n => new NodeSpec(Ok(NodeId.Create(n.Id)), n.Kind, null!)).ToImmutableArray();
+        var edges = new (string Id, string From, string To, bool Label)[] { ("ab", "a", "b", false), ("bc", "b", "c", false), ("cd", "c", "d", true), ("ce", "c", "e", true) }
+            .Select(e => new EdgeSpec(Ok(EdgeId.Create(e.Id)), Ok(NodeId.Create(e.From)), Ok(NodeId.Create(e.To)), null, null, e.Label)).ToImmutableArray();
+        var request = new DomainRequest(FrameMap.TopDown, nodes, ImmutableArray<LaneSpec>.Empty, edges);
+        var sizes = new AdmittedSizes(
+            nodes.ToImmutableDictionary(n => n.Id, _ => Ok(Size<Slide>.Create(D(72), D(36)))),
+            edges.Where(e => e.HasLabel).ToImmutableDictionary(e => e.Id, _ => Ok(Size<Slide>.Create(D(16), D(10)))),
+            ImmutableDictionary<LaneId, Dyadic>.Empty,
+            Ok(Rect<Slide>.Create(new Pt<Slide>(D(0), D(0)), new Pt<Slide>(D(600), D(800)))));
+        var adapted = new AdaptedRequest(request, sizes, DrawingFacts.TestDefaults(request), "test");
+        var rules = FreeRules.Default with { BendsBeforeCost = true };
+
+        var drawn = FreePlacement.Draw(adapted, Convention.DepartureDefault, 0, new StageBudget(50_000_000), rules: rules);
+        var refused = FreePlacement.Draw(adapted, Convention.DepartureDefault, 8, new StageBudget(50_000_000), rules: rules);
+
+        Assert.NotNull(drawn.Drawing);
+        Assert.True(drawn.Bends > 0, drawn.Detail);
+        Assert.NotNull(refused.Refusal);
+        Assert.True(drawn.CompareRank(refused) < 0);
+        Assert.True(refused.CompareRank(drawn) > 0);
+    }
+
     private static bool OnSide(Box32 b, PhysicalPlace side, (float X, float Y) p) => side switch
     {
         PhysicalPlace.Left => p.X == b.X && p.Y >= b.Y && p.Y <= b.Y + b.Height,
