@@ -67,16 +67,18 @@ public static class NodeInset
                 foreach (var node in property.Value.EnumerateArray())
                 {
                     writer.WriteStartObject();
+                    // The comparison uses the raw token, so a node id only matches when its
+                    // serialized spelling equals the output of CodeUnitText.Quote.
+                    var declares = node.TryGetProperty("nodeId", out var id) && declaring.Contains(id.GetRawText());
                     // Every existing property of the node is copied before any inset is
-                    // considered.
+                    // written, except the margins of a declaring node, which the inset replaces.
                     foreach (var part in node.EnumerateObject())
                     {
+                        if (declares && part.Name == "margins") continue;
                         writer.WritePropertyName(part.Name);
                         Copy(writer, part.Value);
                     }
-                    // The comparison uses the raw token, so a node id only matches when its
-                    // serialized spelling equals the output of CodeUnitText.Quote.
-                    if (node.TryGetProperty("nodeId", out var id) && declaring.Contains(id.GetRawText()))
+                    if (declares)
                     {
                         writer.WriteStartObject("margins");
                         Number(writer, "l", Side);
