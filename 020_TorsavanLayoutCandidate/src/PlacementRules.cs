@@ -140,7 +140,7 @@ public static class PlacementRules
         var byEdge = drawing.Routes.ToDictionary(r => r.Id);
         foreach (var label in drawing.Labels)
             if (byEdge.TryGetValue(label.Id, out var r)
-                && r.Points.Length > 2 && Carrier(r.Points, label.Box) != 0)
+                && r.Points.Length > 2 && Carrier(r.Points, label.Box) > 0)
                 carriers++;
         return (corners, excess, carriers);
     }
