@@ -260,7 +260,9 @@ public static class Prepass
         var nodes = request.Nodes.Select(n => n.Id).OrderBy(n => n, NodeId.Ordinal).ToList();
         var edges = request.Edges.OrderBy(e => e.Id, EdgeId.Ordinal).Select(e => (e.Id, e.From, e.To)).ToList();
         var before = b.Spent;
-        var result = Extract(nodes, edges, request.Analysis, b);
+        var result = Extract(nodes, edges, request.Analysis ?? StructuralAnalyzer.Analyze(
+            request.Nodes.Select(n => n.Id).ToList(),
+            request.Edges.Select(e => (e.Id, e.From, e.To)).ToList(), b), b);
         request.Kept[0] = System.Tuple.Create(result, b.Spent - before);
         return result;
     }
