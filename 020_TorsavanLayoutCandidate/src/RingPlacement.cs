@@ -57,7 +57,7 @@ public static class RingPlacement
 
         // Walked in reverse topological order, every forward successor already
         // has its final height when a vertex is reached.
-        for (int i = n - 1; i >= 0; i--)
+        for (int i = order.Length - 1; i >= 0; i--)
         {
             int v = order[i];
             level[v] = 1;
@@ -330,6 +330,7 @@ public static class RingPlacement
         bool[] used = new bool[lines];
         for (int v = 0; v < at.Length; v++)
         {
+            if (at[v] < 0) continue;
             extent[at[v]] = Math.Max(extent[at[v]], size[v]);
             used[at[v]] = true;
         }

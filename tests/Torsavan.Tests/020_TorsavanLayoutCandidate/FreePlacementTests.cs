@@ -76,6 +76,16 @@ public class FreePlacementTests
         Assert.True(refused.CompareRank(drawn) > 0);
     }
 
+    // a -> b -> c -> b: b and c sit on a forward cycle, so they are left out of the topological
+    // order and the main path is a alone.
+    [Fact]
+    public void TheMainPathLeavesOutTheVerticesOfAForwardCycle()
+    {
+        var path = RingPlacement.MainPath(3, [0, 1, 2], [1, 2, 1], [false, false, false], ["a", "b", "c"], new StageBudget(1_000_000));
+
+        Assert.Equal([0], path);
+    }
+
     private static bool OnSide(Box32 b, PhysicalPlace side, (float X, float Y) p) => side switch
     {
         PhysicalPlace.Left => p.X == b.X && p.Y >= b.Y && p.Y <= b.Y + b.Height,
