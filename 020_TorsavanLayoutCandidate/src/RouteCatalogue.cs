@@ -21,8 +21,10 @@ public static class RouteCatalogue
     {
         // Each place is mapped to its plan side first, so the table is always read in the plan
         // frame whatever the physical orientation.
-        PlaceMap.ToPlan(map, source).TryGetValue(out var from);
-        PlaceMap.ToPlan(map, target).TryGetValue(out var to);
+        if (!PlaceMap.ToPlan(map, source).TryGetValue(out var from))
+            throw new ArgumentException("The place has no plan side under this frame map.", nameof(source));
+        if (!PlaceMap.ToPlan(map, target).TryGetValue(out var to))
+            throw new ArgumentException("The place has no plan side under this frame map.", nameof(target));
         return ForPlan(from, to);
     }
 
