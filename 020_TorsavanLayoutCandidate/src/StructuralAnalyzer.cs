@@ -53,9 +53,9 @@ public static class StructuralAnalyzer
             ins[edges[k].Item3].Add(k);
         }
         var comp = Components(n, edges, outs, b); // §2.1
-        // This takes the largest component number plus one. With zero nodes, Max throws on the
-        // empty array.
-        int compCount = comp.Max() + 1;
+        // This takes the largest component number plus one. With zero nodes there are no
+        // components.
+        int compCount = n == 0 ? 0 : comp.Max() + 1;
 
         var entryless = Enumerable.Range(0, n).Where(i => ins[i].Count == 0).ToArray();
         int[] anchors;
