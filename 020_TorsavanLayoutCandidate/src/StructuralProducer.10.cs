@@ -234,7 +234,7 @@ public static partial class StructuralProducer
                 var p = order[i];
                 var node = index[p.Node];
                 var back = -1;
-                if (p.Kind is RegionPositionKind.Branch or RegionPositionKind.Merge && p.Edge is { } eid)
+                if (p.Kind is RegionPositionKind.Branch or RegionPositionKind.Merge or RegionPositionKind.Chain && p.Edge is { } eid)
                 { b.Step(); back = index[request.Edge(eid).From]; }
                 // Role positions always get six slots, whatever their domain. Only slots 4 and 5
                 // are filled.
