@@ -299,6 +299,8 @@ public static partial class StructuralProducer
                     // out-claim priced the outer corridor by re-sorting
                     // the very enters the fork then pushed inward).
                     var s = Facing(LaneOf(n), LaneOf(p.Spec.To));
+                    // An edge already drawn by a decision bend is not attempted again.
+                    if (DecisionBendPlaced(p)) continue;
                     // C4's third ruling (rollup/73, candidate/18 §5.2):
                     // a branch entering a family terminal on its far side
                     // and its draw size would call for the turn directly
@@ -307,10 +309,8 @@ public static partial class StructuralProducer
                     // stands, and the verdict carries this candidate's
                     // terminal-box Mixed witness), never when a licence owns
                     // it (the ladder's own far-entry carve).
-                    if (_v4 && _threeWay.Contains(p.Spec.To))
+                    if (_v4 && _threeWay.Contains(p.Spec.To) && !_structuralBends.ContainsKey(p.Spec.Id))
                         throw EntryOnSide(p, Opposite(s));
-                    // An edge already drawn by a decision bend is not attempted again.
-                    if (DecisionBendPlaced(p)) continue;
                     // bend-licence/2 (sir-13): the host decision's
                     // licensed bend is drawn on the pinned convention —
                     // turn down onto the host's lane, run ALONG join
