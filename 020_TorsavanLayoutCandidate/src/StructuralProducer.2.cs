@@ -101,6 +101,9 @@ public static partial class StructuralProducer
 				// Branches into the lane reach the decision itself or an eligible target; the
 				// remaining branches are shells.
 				var inLane = branches.Where(e => e.To.Equals(d) || eligibleSet.Contains(e.To)).OrderBy(e => Rank(e.To), IntOrder).ThenBy(e => e.Id, EdgeId.Ordinal).ToList();
+				// A candidate with no branch into the lane has nothing to place and is dropped.
+				if (inLane.Count == 0)
+					continue;
 				// When the first in-lane target itself leads to the second, the order flips so the
 				// downstream target takes the south slot and the upstream one takes the side.
 				if (inLane.Count == 2 && Leads(inLane[0].To, inLane[1].To))

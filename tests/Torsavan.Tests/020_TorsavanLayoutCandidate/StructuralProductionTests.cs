@@ -145,4 +145,20 @@ public class StructuralProductionTests
         Assert.True(proposal.Duplicate);
         Assert.Null(proposal.Envelope);
     }
+
+    // A laned decision whose branches reach no target of its own (x is also fed by a, y is a
+    // sink): the laned placement has no member, so the slot past the listed arrangements is out
+    // of range, not a throw.
+    [Fact]
+    public void A_laned_decision_with_no_branch_into_its_lane_has_no_placement()
+    {
+        var (_, context) = Admit("a:L1,d?:L1,x:L1,y:L1,z:L1", "e1:a:d,e2:a:x,e3:d:x,e4:d:y,e5:x:z");
+        var adapted = ContextAdapter.Adapt(context, StructuralScope.Convention, AdmissionCapability.SharedInk).Adapted!;
+        var past = StructuralProducer.ArrangementCount(adapted, context, "link-compact-lanes/4");
+        var slot = new ProposalSlot(Torsavan.Layout.Candidate.Convention.DepartureDefault, GapAlternative.Gmin, SpacingPolicy.UniformRequiredGap, past);
+
+        var proposal = StructuralProducer.Build(adapted, context, slot, new StageBudget(50_000_000), "link-compact-lanes/4");
+
+        Assert.Equal("ArrangementOutOfRange", proposal.Outcome);
+    }
 }
