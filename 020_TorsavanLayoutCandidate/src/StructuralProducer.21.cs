@@ -137,9 +137,9 @@ public static partial class StructuralProducer
             // continuation.
             if (decisionBranches.Count > 1) return false;
 
-            // Picks the arm with the smallest LatestSourceInsertionIndex, breaking ties by ordinal
+            // Picks the arm with the largest LatestSourceInsertionIndex, breaking ties by ordinal
             // id, so the choice does not depend on the order of ForwardIn.
-            var latest = qualifiedArms.OrderBy(p => LatestSourceInsertionIndex(p), IntOrder).ThenBy(p => p.Spec.Id, EdgeId.Ordinal).First();
+            var latest = qualifiedArms.OrderByDescending(p => LatestSourceInsertionIndex(p), IntOrder).ThenBy(p => p.Spec.Id, EdgeId.Ordinal).First();
             var s = latest.Spec.From;
             // The comb needs at least one arm from a source other than s that is a structural
             // hoist placed at the bottom. Without one, the plain shapes are left to handle the
