@@ -17,7 +17,7 @@ public static partial class StructuralProducer
         {
             var off = new Dictionary<NodeId, Dyadic>();
             // Roots get offset zero. These are nodes that are not the target of a same-lane across
-            // link, and are not placed by a tee, up link, row position, fork, bank, side, multiway
+            // link, and are not placed by a tee, down link, row position, fork, bank, side, multiway
             // or region rule. Every other node gets its offset propagated from a root in the loop
             // below.
             foreach (var n in _req.Nodes
@@ -27,7 +27,7 @@ public static partial class StructuralProducer
             {
                 if (_tee is { } t && t.Item2.Equals(n.Id))
                     continue;
-                if (_v2 && _e.Values.Any(p => p.Shape == Shape.Up && p.Spec.To.Equals(n.Id)))
+                if (_v2 && _e.Values.Any(p => p.Shape == Shape.Down && p.Spec.To.Equals(n.Id)))
                     continue;
                 if (_rows.Any(r => r.IndexOf(n.Id) > 0))
                     continue;

@@ -161,4 +161,21 @@ public class StructuralProductionTests
 
         Assert.Equal("ArrangementOutOfRange", proposal.Outcome);
     }
+
+    // A decision whose second branch runs across into a step that then runs down into the join:
+    // the join takes the step's column offset, so the down edge stays in one column.
+    [Fact]
+    public void A_step_entered_across_runs_down_into_the_join_in_its_own_column()
+    {
+        var (_, context) = Admit("a,b?,c,d,e", "e1:a:b,e2:b:c,e3:b:d,e4:d:e,e5:c:e");
+        var adapted = ContextAdapter.Adapt(context, StructuralScope.Convention, AdmissionCapability.SharedInk).Adapted!;
+        var slot = new ProposalSlot(Torsavan.Layout.Candidate.Convention.DepartureDefault, GapAlternative.Gmin, SpacingPolicy.UniformRequiredGap, 0);
+
+        var proposal = StructuralProducer.Build(adapted, context, slot, new StageBudget(50_000_000), "link-compact-lanes/4");
+
+        Assert.Null(proposal.Outcome);
+        Assert.Equal("e1 = Down; e2 = Down; e3 = Across; e4 = Down; e5 = DownSide", proposal.Diagnostics["arrangement"]);
+        var at = Centres(Assert.IsType<ProposalEnvelope>(proposal.Envelope));
+        Assert.Equal(at[("d", Axis.X)], at[("e", Axis.X)]);
+    }
 }
