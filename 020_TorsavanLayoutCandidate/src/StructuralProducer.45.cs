@@ -52,10 +52,10 @@ public static partial class StructuralProducer
             if (memo.Interrupted.TryGetValue(memoKey, out var stoppedAfter))
             {
                 memo.InterruptedReads++;
-                // A structure whose solve was stopped earlier is refused outright when this build
-                // has no more steps left than that solve had already spent, since a repeat would
-                // stop again at or before that point.
-                if (_b.Remaining <= stoppedAfter)
+                // A structure whose solve was stopped earlier, and has no cached result since, is
+                // refused outright when this build has no more steps left than that solve had
+                // already spent, since a repeat would stop again at or before that point.
+                if (_b.Remaining <= stoppedAfter && !memo.Entries.ContainsKey(memoKey))
                     throw new Failure("SideSolveBeyondAllowance", "side-solve/1: this structure's solve stopped after " + Inv.S(stoppedAfter) + " steps earlier in this search, and this build has " + Inv.S(_b.Remaining) + " left");
             }
             if (memo.Entries.TryGetValue(memoKey, out var entry))
