@@ -86,6 +86,7 @@ public sealed class RouterStep
             Defect = Defect,
             Gate = Gate,
             Fault = Fault,
+            Leaf = Leaf,
             Detail = Detail,
         };
     }
