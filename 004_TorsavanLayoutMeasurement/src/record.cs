@@ -252,11 +252,11 @@ public static class NativeShape
     }
 
     /// <summary>
-    /// One trailing newline is tolerated; the rest must be exactly 64 lowercase hex digits.
+    /// Exactly 64 lowercase hex digits.
     /// </summary>
     public static bool IsHash(string s)
     {
-        var body = s.EndsWith('\n') ? s[..^1] : s;
+        var body = s;
         return body.Length == 64 && body.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     }
 
