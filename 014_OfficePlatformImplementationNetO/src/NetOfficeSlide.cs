@@ -128,8 +128,7 @@ namespace OfficePlatform.Implementation.NetOffice
             try
             {
                 var shape = _wrapShape(_factory.AddPolyline(spec));
-                // Line is applied here with no null check, unlike AddAutoShape and AddLine.
-                shape.ApplyLine(spec.Line);
+                if (spec.Line != null) shape.ApplyLine(spec.Line);
                 if (spec.MetadataTag != null) shape.MetadataTag = spec.MetadataTag;
                 return shape;
             }
@@ -145,7 +144,7 @@ namespace OfficePlatform.Implementation.NetOffice
             try
             {
                 var shape = _wrapShape(_factory.AddBezier(spec));
-                shape.ApplyLine(spec.Line);
+                if (spec.Line != null) shape.ApplyLine(spec.Line);
                 if (spec.MetadataTag != null) shape.MetadataTag = spec.MetadataTag;
                 return shape;
             }
