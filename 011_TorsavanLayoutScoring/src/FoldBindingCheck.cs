@@ -240,9 +240,8 @@ public static class FoldBindingCheck
         foreach (var edge in request.Edges.Values.OrderBy(x => x.Id, EdgeId.Ordinal))
         {
             int f = plan.Bands[edge.From], t = plan.Bands[edge.To];
-            // Comparison is by band number, not by reading position; an edge into a lower-numbered
-            // band is refused even if that band is read later.
-            if (t < f)
+            // Comparison is by reading position, not by band number.
+            if (plan.PositionOf(t) < plan.PositionOf(f))
             {
                 return No(FoldBindingRefusal.BandOrderViolated,
                     "edge " + edge.Id.Value + " goes from band " + f.ToString(CultureInfo.InvariantCulture) + " back to band " + t.ToString(CultureInfo.InvariantCulture));
