@@ -539,7 +539,7 @@ sealed partial class FreeBuild
                 long lo = c == 0 ? long.MinValue : _colLeft[c - 1] + _colW[c - 1];
                 long hi = c == _cols ? long.MaxValue : _colLeft[c];
                 if (boundary < lo || boundary > hi) continue;
-                int side = c == _col[a] + 1 ? 0 : c == _col[a] ? 1 : -1;
+                int side = c == RightGutter(a) ? 0 : c == _col[a] ? 1 : -1;
                 long need = _dE + _lw[e] / 2;
                 // Only the columns at the source's own edges take padding first; a column that
                 // already has it grows instead.
@@ -548,7 +548,7 @@ sealed partial class FreeBuild
             }
         }
         if (_col[a] != _col[b] || _run[a] != _run[b]) return null;
-        if (_sFrom[e] is Side.Left or Side.Right) return Add(_tv, _sFrom[e] == Side.Left ? _col[a] : _col[a] + 1);
+        if (_sFrom[e] is Side.Left or Side.Right) return Add(_tv, _sFrom[e] == Side.Left ? _col[a] : RightGutter(a));
         if (_why != "no room for the label") return null;
         int band = Hg(_run[a], Math.Min(_row[a], _row[b]) + 1);
         // Room under the row for the label's height plus end zone and a unit margin.
