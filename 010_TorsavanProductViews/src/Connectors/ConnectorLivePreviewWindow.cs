@@ -94,8 +94,8 @@ public class ConnectorLivePreviewWindow : Window, IConnectorLivePreviewRenderer
     // ===== Live SVG icon overlays =====
     private IReadOnlyList<LiveIconPreview> _icons = Array.Empty<LiveIconPreview>();
 
-    // SVG path string → (geometry, strokeWidth); null entries cache unparseable strings.
-    private readonly Dictionary<string, (Geometry Geometry, float StrokeWidth)?> _iconGeometryBySvg =
+    // SVG path string → (geometry, view-box width); null entries cache unparseable strings.
+    private readonly Dictionary<string, (Geometry Geometry, float ViewBoxWidth)?> _iconGeometryBySvg =
         new(StringComparer.Ordinal);
 
     private readonly Dictionary<string, Pen> _iconPenByHex = new(StringComparer.OrdinalIgnoreCase);
@@ -406,8 +406,8 @@ public class ConnectorLivePreviewWindow : Window, IConnectorLivePreviewRenderer
 
             var parsed = GetIconGeometry(ico.Svg);
             if (parsed is null) continue;
-            (Geometry geo, float strokeW) = parsed.Value;
-            double scale = slideWDip / strokeW;
+            (Geometry geo, float viewBoxW) = parsed.Value;
+            double scale = slideWDip / viewBoxW;
 
             var pen = GetIconPen(ico.TintColorHex);
             // Transforms are pushed in order, translate then scale. Geometry coordinates are
@@ -428,23 +428,23 @@ public class ConnectorLivePreviewWindow : Window, IConnectorLivePreviewRenderer
         }
     }
 
-    private (Geometry Geometry, float StrokeWidth)? GetIconGeometry(string svg)
+    private (Geometry Geometry, float ViewBoxWidth)? GetIconGeometry(string svg)
     {
         // A cached null is also returned here, so an SVG that failed to parse is never parsed
         // again on later repaints.
         if (_iconGeometryBySvg.TryGetValue(svg, out var cached))
             return cached;
 
-        (Geometry Geometry, float StrokeWidth)? parsed = null;
+        (Geometry Geometry, float ViewBoxWidth)? parsed = null;
         try
         {
             (System.Collections.Generic.IReadOnlyList<Torsavan.Product.Core.Helpers.SvgStrokeElement> elements,
-             float strokeWidth) = Torsavan.Product.Core.Helpers.SvgStrokeElementParser.Parse(svg);
+             float viewBoxWidth) = Torsavan.Product.Core.Helpers.SvgStrokeElementParser.Parse(svg);
             var geo = SvgStrokeGeometry.Build(elements);
-            // A null geometry or a non-positive stroke width counts as unparseable and is cached
+            // A null geometry or a non-positive view-box width counts as unparseable and is cached
             // as null, just like a throw.
-            if (geo != null && strokeWidth > 0)
-                parsed = (geo, strokeWidth);
+            if (geo != null && viewBoxWidth > 0)
+                parsed = (geo, viewBoxWidth);
         }
         catch (Exception ex)
         {
