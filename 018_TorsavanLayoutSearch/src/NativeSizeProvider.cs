@@ -27,7 +27,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
     public const string NamePrefix = "native-record-set/";
 
     /// <summary>The sole divergence the search makes when recording the native size
-    /// <em>source</em> (integration-plan.md §6.3): the binding's single font applies to
+    /// <em>source</em>: the binding's single font applies to
     /// every text region, and its one slot <c>Inter</c> is also named <c>theme</c>. Static
     /// measurement and final records draw that divergence as an exception to
     /// <c>recordVocabulary</c> — the legacy operand outside the closed vocabulary is
@@ -307,8 +307,7 @@ public sealed class NativeSizeProvider : INativeSizeSource, ISizeProvider
     }
 
     /// <summary>
-    /// The search's own native text-gate policy (schema-contracts.md §9.6.3,
-    /// integration-plan.md §6.3): every realized text area — each node rectangle, each
+    /// The search's own native text-gate policy (schema-contracts.md §9.6.3): every realized text area — each node rectangle, each
     /// plated label (the re-place adjustment that realizes the box's emu extents), each
     /// band — is drawn as the real OOXML object, then every final-box question resolved
     /// against the searched space and certified. Certification of <em>every</em> area is

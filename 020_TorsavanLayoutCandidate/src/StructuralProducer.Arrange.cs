@@ -345,8 +345,7 @@ public static partial class StructuralProducer
                 // a current merge decision pushes up-right as a unit ahead
                 // of this one, as do ITS ancestors in-lane toward this
                 // fork — the walk below reversed so the lane ends first
-                // (issue #23; review/10002128 thread 5; SPEC.md "Merge
-                // precedence"). This widens the gate above to the shared
+                // (SPEC.md "Merge precedence"). This widens the gate above to the shared
                 // SUCCESSORS of those ancestors and the exits they own
                 // (sirl-d6/62/sirl-3a50 "Merge-descendant precedence";
                 // sirl-118/sir-15's absent A-first scheduler — and with
@@ -695,7 +694,7 @@ public static partial class StructuralProducer
             // surviving Right edge in identity order, each settling
             // through the whole vector — the ladder's own topmost
             // through-branch then lands the case_a
-            // Across(90)/Across(0)/Down(-90) joint (issue #15's two-
+            // Across(90)/Across(0)/Down(-90) joint (a two-
             // Across answer would publish Across(90)/Across(90)/
             // Up(+90), the joint family's portrait-turn property; and
             // written last without a count test, the same rule would
