@@ -29,7 +29,7 @@ internal static class X
     { if (!a.TryScaleByPowerOfTwo(-1, out var r)) throw new NumericDomainException("half"); return r; }
     public static Dyadic Mul(Dyadic a, Dyadic b)
     {
-        // The mantissas are multiplied in long arithmetic, and TryCreate decides whether that
+        // The mantissas are BigIntegers, multiplied exactly, and TryCreate decides whether that
         // product lies in the Dyadic domain.
         if (!Dyadic.TryCreate(a.Mantissa * b.Mantissa, a.Exponent + b.Exponent, out var r))
             throw new NumericDomainException("product");

@@ -219,7 +219,7 @@ internal sealed partial class Run
         {
             var inter = Clip(pts, horizontal, cut, keepAbove);
             if (inter.Count == 0) continue;
-            // closing is true for the half that lies inward of the port: below the cut for left
+            // closing is true for the half that lies outward of the port: below the cut for left
             // and top, above it for right and bottom.
             var closing = place is PlaceName.Left or PlaceName.Top ? !keepAbove : keepAbove;
             var meets = kind switch

@@ -367,7 +367,7 @@ internal sealed partial class FreeBuild
                 var across2 = da != 0 ? _row[c] - _row[b] : _col[c] - _col[b];
                 // Each pair of arms must reach the seat line in a nesting order. Two at one
                 // distance would meet. An arm on the line itself must be the farthest. On one side
-                // of the line, an arm farther across must also be farther along, else their paths
+                // of the line, an arm farther across must be nearer along, else their paths
                 // cross.
                 if (d2 == d
                     || across == 0 && d < d2

@@ -539,8 +539,8 @@ public sealed partial class LaneSerpentineUnit
         }
         catch (StageBudget.StopException)
         {
-            // A budget stop leaves the enumerator where it stopped, and the next call to Next
-            // resumes from it.
+            // A budget stop ends the enumerator (an iterator that throws is finished); the caller
+            // gives the unit up when it is Interrupted.
             return (FoldStepEnd.Interrupted, null);
         }
     }

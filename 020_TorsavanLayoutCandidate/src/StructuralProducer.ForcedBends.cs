@@ -206,9 +206,9 @@ public static partial class StructuralProducer
                     {
                         continue;
                     }
-                    // The sign of the lane difference gives the direction of travel. For example,
-                    // going from lane 3 to lane 1 gives +1, so an onward edge qualifies only if it
-                    // heads to a lane below 1.
+                    // The sign of the lane difference points from x's lane back to the return's
+                    // source lane. For example, a return from lane 3 to lane 1 gives +1, so an
+                    // onward edge qualifies only if it heads to a lane above 1, on that side.
                     var returnTravel = Math.Sign(LaneOf(ret.Spec.From) - LaneOf(x));
                     foreach (var onward in flows)
                     {
@@ -220,8 +220,8 @@ public static partial class StructuralProducer
                             continue;
                         }
                         var y = onward.Spec.To;
-                        // An onward edge that stays in x's lane, or turns back toward the return's
-                        // lane, is not bent.
+                        // An onward edge that stays in x's lane, or heads away from the return's
+                        // side, is not bent.
                         if (LaneOf(y) == LaneOf(x) ||
                             Math.Sign(LaneOf(y) - LaneOf(x)) != returnTravel)
                         {

@@ -231,7 +231,7 @@ public static partial class StructuralProducer
                 .ThenBy(e => e.Id, EdgeId.Ordinal)
                 .ToList();
             // Two in-lane targets are ordered by forward depth and then by id. If the first target
-            // reaches the second, the list is reversed so the downstream target is second. Only
+            // reaches the second, the list is reversed so the downstream target is first. Only
             // the first entry's branch takes the normal Down side.
             if (inLane.Count == 2 && Reaches(inLane[0].To, inLane[1].To))
             {

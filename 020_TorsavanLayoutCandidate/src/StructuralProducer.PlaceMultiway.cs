@@ -195,8 +195,8 @@ public static partial class StructuralProducer
                 t.Straight = _e[s.Through.Edge];
             }
 
-            // Continuing arms on a bus all share one row, and each of them comes after every
-            // non-continuing member of the structure.
+            // Continuing arms on a bus all share one row, and every non-continuing member of the
+            // structure comes in a later row than each of them.
             if (bus)
             {
                 var cont = ms.Where(m => m.Kind == MultiwayKind.Continue).ToList();

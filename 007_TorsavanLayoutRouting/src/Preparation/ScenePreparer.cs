@@ -258,8 +258,8 @@ internal static class ScenePreparer
         for (var index = 0; index < problem.Fixed.Routes.Length; index++)
         {
             var route = problem.Fixed.Routes[index];
-            // The admission covers one tick per point and one per segment, so it stays within 2n-1
-            // ticks for n points.
+            // The admission charges FixedPointUnits for each of the n points; its ticks, one per
+            // point and one per segment, only poll the meter.
             var pointAdmission = gate.AdmitBulk(route.Points.Length, FixedPointUnits);
             var fromNode = nodeCanonical[nodeLookup.Find(gate, route.From)];
             var toNode = nodeCanonical[nodeLookup.Find(gate, route.To)];
