@@ -3,7 +3,7 @@ using Flowcharts;
 using NetOffice.OfficeApi.Enums;
 using OfficePlatform.Implementation.NetOffice.Diagnostics;
 using Serilog;
-using Torsavan.Tests._002_TorsavanProductCoreObservability;
+using Torsavan.Tests.ProductCoreObservability;
 using Xunit;
 
 namespace Torsavan.Tests.FlowchartsStart;

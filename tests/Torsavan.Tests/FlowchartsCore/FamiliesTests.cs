@@ -3,7 +3,7 @@ using Flowcharts.Core.Families.It;
 using Torsavan.Product.Core.Containers;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class FamiliesTests
 {

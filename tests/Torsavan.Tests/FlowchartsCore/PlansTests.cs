@@ -6,7 +6,7 @@ using Torsavan.Product.Core.Connectors;
 using Torsavan.Product.Core.Models;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class PlansTests
 {

@@ -2,7 +2,7 @@ using Flowcharts.Core.Models;
 using Flowcharts.Core.Utils;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class SettingsSerializationTests
 {

@@ -3,7 +3,7 @@ using System.Text;
 using Torsavan.Layout.Measurement;
 using Xunit;
 
-namespace Torsavan.Tests._004_TorsavanLayoutMeasurement;
+namespace Torsavan.Tests.LayoutMeasurement;
 
 public class SnapshotTests
 {

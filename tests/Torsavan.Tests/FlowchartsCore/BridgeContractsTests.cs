@@ -2,7 +2,7 @@ using Flowcharts.Core.Bridge;
 using Flowcharts.Core.Models;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class BridgeContractsTests
 {

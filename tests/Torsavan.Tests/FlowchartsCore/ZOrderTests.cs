@@ -1,7 +1,7 @@
 using Flowcharts.Core.ZOrder;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class ZOrderTests
 {

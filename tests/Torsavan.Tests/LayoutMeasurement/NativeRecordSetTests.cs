@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using Torsavan.Layout.Measurement;
 using Xunit;
 
-namespace Torsavan.Tests._004_TorsavanLayoutMeasurement;
+namespace Torsavan.Tests.LayoutMeasurement;
 
 public class NativeRecordSetTests
 {

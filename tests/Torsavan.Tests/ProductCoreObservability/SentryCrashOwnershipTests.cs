@@ -5,7 +5,7 @@ using Sentry.Protocol;
 using Torsavan.Product.Core.Observability;
 using Xunit;
 
-namespace Torsavan.Tests._002_TorsavanProductCoreObservability;
+namespace Torsavan.Tests.ProductCoreObservability;
 
 public class SentryCrashOwnershipTests
 {

@@ -3,7 +3,7 @@ using System.Text;
 using Torsavan.Product.Core.Observability;
 using Xunit;
 
-namespace Torsavan.Tests._002_TorsavanProductCoreObservability;
+namespace Torsavan.Tests.ProductCoreObservability;
 
 // SentrySdk is process-wide: every test that reaches it runs in this one collection, one at a time.
 [Collection("SentrySdk")]

@@ -1,7 +1,7 @@
 using Torsavan.Product.Core.Observability;
 using Xunit;
 
-namespace Torsavan.Tests._002_TorsavanProductCoreObservability;
+namespace Torsavan.Tests.ProductCoreObservability;
 
 public class ObservabilityRulesTests
 {

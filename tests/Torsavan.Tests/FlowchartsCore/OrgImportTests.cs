@@ -2,7 +2,7 @@ using Flowcharts.Core.Families.Org.Import;
 using Flowcharts.Core.Families.Org.Model;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class OrgImportTests
 {

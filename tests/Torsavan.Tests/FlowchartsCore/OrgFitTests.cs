@@ -5,7 +5,7 @@ using Flowcharts.Core.Layout;
 using Flowcharts.Core.Models;
 using Xunit;
 
-namespace Torsavan.Tests._017_FlowchartsCore;
+namespace Torsavan.Tests.FlowchartsCore;
 
 public class OrgFitTests
 {

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Torsavan.StandInServers;
 
-namespace Torsavan.Tests._002_TorsavanProductCoreObservability;
+namespace Torsavan.Tests.ProductCoreObservability;
 
 /// <summary>The stand-in envelope endpoint started in-process, and the items it received.</summary>
 internal sealed class StandInSentry : IAsyncDisposable
