@@ -38,8 +38,8 @@ public sealed partial class FoldUnit
         }
 
         var rankList = rank.Select(kv => (kv.Key, kv.Value)).ToList();
-        // Planned extents and rank cells (je's sibling jo) read the composed geometry.
-        var extents = new jo { bandOf = bandOf, signs = signs, rank = rank, centres = centres, dnd = this, routes = routes, labels = labels };
+        // Planned extents and rank cells (TurnShapes's sibling PlannedExtents) read the composed geometry.
+        var extents = new PlannedExtents { bandOf = bandOf, signs = signs, rank = rank, centres = centres, dnd = this, routes = routes, labels = labels };
         var laneOrder = _req.Nodes.GroupBy(extents.dng).Select(extents.dnh).ToList();
 
         var choices = new List<EdgeChoice>();

@@ -91,7 +91,7 @@ public sealed partial class FoldUnit
         var turnRoutes = new Dictionary<EdgeId, List<(Dyadic, Dyadic)>>();
         var turnLabels = new Dictionary<EdgeId, (Dyadic, Dyadic, Dyadic, Dyadic, int, Dyadic)>();
         var turnPlaces = new Dictionary<EdgeId, (Side, Side)>();
-        var scope = new jb { dlw = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
+        var scope = new Composition { dlw = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
         var doubled = new List<FoldTurn>();
         var straightNotes = new List<string>();
         Dyadic? uniform = null;
@@ -144,15 +144,15 @@ public sealed partial class FoldUnit
                             bool entryFree = !coil && !next.Used.Contains((edge.To, Side.Left)) && !doubles.Contains((edge.To, Side.Left));
                             string? shape = null;
                             var why = new List<string>();
-                            // The turn shapes (je) read the boundary's bands, floor and gutter and
-                            // the turn's own state (jf, jg); these hand it over and take back the
+                            // The turn shapes (TurnShapes) read the boundary's bands, floor and gutter and
+                            // the turn's own state (RaiseRequest, TurnState); these hand it over and take back the
                             // raise and the shape.
-                            var turn = new je { from = prev, to = next, dml = new jd { floor = floor, dmh = new jc { uniform = uniform, dmf = scope } } };
-                            (jf, jg) Frame() => (new jf { raise = raise }, new jg { positioned = positioned, why = why, edge = edge, shape = shape, label = label, exitSide = exitSide, relX = relX, nw = nw, exitC = exitC, relY = relY });
+                            var turn = new TurnShapes { from = prev, to = next, dml = new Boundary { floor = floor, dmh = new RoutingPass { uniform = uniform, dmf = scope } } };
+                            (RaiseRequest, TurnState) Frame() => (new RaiseRequest { raise = raise }, new TurnState { positioned = positioned, why = why, edge = edge, shape = shape, label = label, exitSide = exitSide, relX = relX, nw = nw, exitC = exitC, relY = relY });
                             void Straight() { var (fa, fg) = Frame(); turn.dmp(ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
                             void Offset(Func<Dyadic> origin, string name) { var (fa, fg) = Frame(); turn.dmq(origin, name, ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
                             Dyadic joinTarget() => turn.dmr();
-                            Dyadic gutter() => new jh { placedBands = bands.Take(i + 1).ToList(), dms = turn }.dmt();
+                            Dyadic gutter() => new GutterRun { placedBands = bands.Take(i + 1).ToList(), dms = turn }.dmt();
                             Dyadic AtFloor(Dyadic x) => turn.dmn(x);
                             // The bands placed so far and the turn's route keep within the inner
                             // rectangle's flow extent.

@@ -9,9 +9,9 @@ using Torsavan.Layout.Solver;
 
 public sealed partial class FoldUnit
 {
-    private sealed partial class je
+    private sealed partial class TurnShapes
     {
-        internal void dmp(ref jf a, ref jg b)
+        internal void dmp(ref RaiseRequest a, ref TurnState b)
         {
             var poreg = dml.dmh.dmf.dlw._d; var label = b.label;
             var ls = StructuralProducer.LinkGap(poreg, label?.Width, FoldUnit.Zero);
@@ -43,7 +43,7 @@ public sealed partial class FoldUnit
             }
             b.shape = "straight-join";
         }
-        internal void dmq(Func<Dyadic> flowOrigin, string name, ref jf a, ref jg b)
+        internal void dmq(Func<Dyadic> flowOrigin, string name, ref RaiseRequest a, ref TurnState b)
         {
             // An unpositioned target takes its row origin from the caller's flowOrigin rather than
             // from to.OY.
@@ -80,10 +80,10 @@ public sealed partial class FoldUnit
         }
     }
 
-    private sealed class jh
+    private sealed class GutterRun
     {
         public List<Placed> placedBands;
-        public je dms;
+        public TurnShapes dms;
 
         internal Dyadic dmt()
         {
@@ -99,7 +99,7 @@ public sealed partial class FoldUnit
 
     }
 
-    private sealed class jo
+    private sealed class PlannedExtents
     {
         public Dictionary<NodeId, int> bandOf;
         public int[] signs;
@@ -120,8 +120,8 @@ public sealed partial class FoldUnit
             IReadOnlyList<NodeId> ids =
             [
                 .. g.OrderBy(dni, FoldUnit.IntOrder)
-                    .ThenBy(dnj, Comparer<Dyadic>.Create(FoldUnit.ij.ddw.dkc))
-                    .Select(FoldUnit.ij.ddw.dkd),
+                    .ThenBy(dnj, Comparer<Dyadic>.Create(FoldUnit.CellComparisons.ddw.dkc))
+                    .Select(FoldUnit.CellComparisons.ddw.dkd),
             ];
             return (r, lane, ids);
         }
@@ -177,10 +177,10 @@ public sealed partial class FoldUnit
         }
     }
 
-    private sealed class jp
+    private sealed class BandRanks
     {
         public int band;
-        public jo dnl;
+        public PlannedExtents dnl;
 
         internal bool dnn(KeyValuePair<NodeId, (Dyadic cx, Dyadic cy)> kv)
         {
@@ -201,13 +201,13 @@ public sealed partial class FoldUnit
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct jf
+    private struct RaiseRequest
     {
         public Dyadic? raise;
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct jg
+    private struct TurnState
     {
         public bool positioned;
         public List<string> why;

@@ -5,13 +5,13 @@ using Torsavan.Layout.Solver;
 
 namespace Torsavan.Layout.Candidate;
 
-/// <summary>The state a boundary's turn shapes (FoldUnit.7's je) read and write: the two bands of
+/// <summary>The state a boundary's turn shapes (FoldUnit.TurnShapes.cs's TurnShapes) read and write: the two bands of
 /// the boundary, the floor and uniform gutter they are placed under, and the composition's turn
 /// routes, sides and labels.</summary>
 public sealed partial class FoldUnit
 {
     /// <summary>The composition: the unit, the least gutter and the turns recorded so far.</summary>
-    private sealed class jb
+    private sealed class Composition
     {
         public FoldUnit dlw;
         public Dyadic gutterMin;
@@ -21,24 +21,24 @@ public sealed partial class FoldUnit
     }
 
     /// <summary>One routing pass: the uniform gutter width, when the pass uses one.</summary>
-    private sealed class jc
+    private sealed class RoutingPass
     {
-        public jb dmf;
+        public Composition dmf;
         public Dyadic? uniform;
     }
 
     /// <summary>One boundary: the raised floor for the next band's offset, when there is one.</summary>
-    private sealed class jd
+    private sealed class Boundary
     {
-        public jc dmh;
+        public RoutingPass dmh;
         public Dyadic? floor;
     }
 
-    private sealed partial class je
+    private sealed partial class TurnShapes
     {
         /// <summary>The boundary's previous and next bands.</summary>
         public Placed from, to;
-        public jd dml;
+        public Boundary dml;
 
         /// <summary>The next band's offset along the fold: the largest of the least values, at
         /// least the boundary's floor, and at least one uniform gutter past the previous band.</summary>
@@ -54,7 +54,7 @@ public sealed partial class FoldUnit
         /// turn edge finds the band placed: one that needs the band further along raises the
         /// boundary's floor, and the boundary is routed again; one whose row does not meet the
         /// placed band is refused.</summary>
-        internal bool dmo(Dyadic ox, Dyadic oy, ref jf a, ref jg b)
+        internal bool dmo(Dyadic ox, Dyadic oy, ref RaiseRequest a, ref TurnState b)
         {
             if (!b.positioned)
             {
@@ -78,9 +78,9 @@ public sealed partial class FoldUnit
     }
 
     /// <summary>The shared comparisons of the envelope's rank cells.</summary>
-    private sealed class ij
+    private sealed class CellComparisons
     {
-        internal static readonly ij ddw = new();
+        internal static readonly CellComparisons ddw = new();
 
         internal int dkc(Dyadic p, Dyadic q) => p.CompareTo(q);
 
