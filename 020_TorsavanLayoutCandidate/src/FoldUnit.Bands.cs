@@ -41,7 +41,7 @@ public sealed partial class FoldUnit
             nodes, inside.Select(e => (e.Id, e.From, e.To)).ToList(), b);
         var request = new DomainRequest(_req.Map, [.. _req.Nodes.Where(n => members.Contains(n.Id))], _req.Lanes,
             [.. inside], _req.Capability, analysis, _req.OpenDegree);
-        var adapted = _a with { Request = request, Loose = null };
+        var adapted = _adapted with { Request = request, Loose = null };
         var view = Original(b).For(reserved, ports);
         var stream = new BandStream(nodes, reversed, adapted, view,
             StructuralProducer.ArrangementCount(adapted, _ctx, _profile, view));
@@ -56,7 +56,7 @@ public sealed partial class FoldUnit
         while (s.Retained.Count <= pick && !s.Exhausted)
         {
             b.Step();
-            var slot = new ProposalSlot(_d, GapAlternative.Gmin, SpacingPolicy.PerPairMinimum, s.Cursor++, 0);
+            var slot = new ProposalSlot(_spacing, GapAlternative.Gmin, SpacingPolicy.PerPairMinimum, s.Cursor++, 0);
             var built = StructuralProducer.Build(
                 s.Adapted, _ctx, slot, b,
                 null, _profile, true, s.View,
@@ -131,7 +131,7 @@ public sealed partial class FoldUnit
 
     /// <summary>The slot of the stream's candidate at place.</summary>
     internal ProposalSlot SlotOf(FoldComposition c, int place) =>
-        new(_d, GapAlternative.Gmin, SpacingPolicy.PerPairMinimum, c.Index, place);
+        new(_spacing, GapAlternative.Gmin, SpacingPolicy.PerPairMinimum, c.Index, place);
 
     /// <summary>One composition of the port vector and band tuple: the composed candidate; or the
     /// band whose retained proposals ran out; or the refusal's outcome and detail.</summary>

@@ -39,8 +39,8 @@ public sealed partial class FoldUnit
 
         var rankList = rank.Select(kv => (kv.Key, kv.Value)).ToList();
         // Planned extents and rank cells (TurnShapes's sibling PlannedExtents) read the composed geometry.
-        var extents = new PlannedExtents { bandOf = bandOf, signs = signs, rank = rank, centres = centres, dnd = this, routes = routes, labels = labels };
-        var laneOrder = _req.Nodes.GroupBy(extents.dng).Select(extents.dnh).ToList();
+        var extents = new PlannedExtents { bandOf = bandOf, signs = signs, rank = rank, centres = centres, unit = this, routes = routes, labels = labels };
+        var laneOrder = _req.Nodes.GroupBy(extents.CellKey).Select(extents.OrderedCell).ToList();
 
         var choices = new List<EdgeChoice>();
         var gaps = new List<TrackGap>();
@@ -70,7 +70,7 @@ public sealed partial class FoldUnit
 
         // This first build carries no separations; it only supplies the pair rows that the
         // separation search below walks.
-        var co = Candidate.Create(_req, rankList, laneOrder, choices, gaps, [], [], [], labelChoices, b, _d, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
+        var co = Candidate.Create(_req, rankList, laneOrder, choices, gaps, [], [], [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
         Stop(co, b);
         if (co.Candidate is null)
             throw new Refused("CandidateRefused", co.Refusal + " " + co.Detail);
@@ -92,7 +92,7 @@ public sealed partial class FoldUnit
                 // Node pairs always use the fixed NodeGap; other pairs use the clearance the
                 // convention states for that axis.
                 var gap = node ? NodeGap : Convention.StatedClearance(co.Candidate, A!, B!, ax).Value;
-                (Dyadic Lo, Dyadic Hi) ba = extents.dnk(A!, ax), bb = extents.dnk(B!, ax);
+                (Dyadic Lo, Dyadic Hi) ba = extents.Extent(A!, ax), bb = extents.Extent(B!, ax);
                 var limit = beyond ? Sub(bb.Lo, ba.Hi) : Sub(ba.Lo, bb.Hi);
                 if (limit >= gap) { made = new SeparationChoice(A!, B!, ax, beyond); break; }
             }
@@ -109,7 +109,7 @@ public sealed partial class FoldUnit
 
         // The candidate is built a second time so the separation choices and crossing permissions
         // found on the first build are part of the checked result.
-        var cg = Candidate.Create(_req, rankList, laneOrder, choices, gaps, seps, perms, [], labelChoices, b, _d, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
+        var cg = Candidate.Create(_req, rankList, laneOrder, choices, gaps, seps, perms, [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
         Stop(cg, b);
         if (cg.Candidate is null)
             throw new Refused("CandidateRefused", cg.Refusal + " " + cg.Detail);
@@ -161,7 +161,7 @@ public sealed partial class FoldUnit
                     w.Steps[s].TrackAxis == Axis.X ? pts[s].X : pts[s].Y));
         }
 
-        var env = ProposalEnvelope.Bind(ProposalFamilies.Structural, cg.Candidate, _a.Sizes,
+        var env = ProposalEnvelope.Bind(ProposalFamilies.Structural, cg.Candidate, _adapted.Sizes,
             StructuralProducer.PolicyOf(_profile), plan, null, evidence, commits, HardInputs.None, restr,
             StructuralProducer.CheckerOf(_profile));
 

@@ -33,9 +33,9 @@ public sealed partial class FoldUnit
         for (int i = 0; i < k; i++)
         {
             // The cuts are end indices into _order: band i takes the nodes from the previous cut
-            // up to Cuts[i], and the last band runs to _n. Cuts must ascend, or a band comes out
+            // up to Cuts[i], and the last band runs to _nodeCount. Cuts must ascend, or a band comes out
             // empty.
-            int end = i < k - 1 ? c.Cuts[i] : _n;
+            int end = i < k - 1 ? c.Cuts[i] : _nodeCount;
             var group = new List<NodeId>();
             for (int j = at; j < end; j++) { group.Add(_order[j]); bandOf[_order[j]] = i; }
             at = end; groups.Add(group);
@@ -81,17 +81,17 @@ public sealed partial class FoldUnit
             if (t.Count > 1 && flowPorts[i]) throw new Refused("TwoTurnBoundaryOutsideProducer", $"boundary {i + 1} has {t.Count} turn edges; this producer composes a boundary with two turn edges through its side ports only");
             B.Add(t);
         }
-        var inner = map.ToPlan(_a.Sizes.Inner);
+        var inner = map.ToPlan(_adapted.Sizes.Inner);
         var innerW = Sub(inner.MaxX, inner.MinX);
         var innerH = Sub(inner.MaxY, inner.MinY);
-        var gutterMin = _d > NodeGap ? _d : NodeGap;
+        var gutterMin = _spacing > NodeGap ? _spacing : NodeGap;
         // Band 0 is the origin of the composition, and every other band's offset is placed
         // relative to it before the whole is centred.
         bands[0].OX = Zero; bands[0].OY = Zero;
         var turnRoutes = new Dictionary<EdgeId, List<(Dyadic, Dyadic)>>();
         var turnLabels = new Dictionary<EdgeId, (Dyadic, Dyadic, Dyadic, Dyadic, int, Dyadic)>();
         var turnPlaces = new Dictionary<EdgeId, (Side, Side)>();
-        var scope = new Composition { dlw = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
+        var scope = new Composition { unit = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
         var doubled = new List<FoldTurn>();
         var straightNotes = new List<string>();
         Dyadic? uniform = null;
@@ -147,13 +147,13 @@ public sealed partial class FoldUnit
                             // The turn shapes (TurnShapes) read the boundary's bands, floor and gutter and
                             // the turn's own state (RaiseRequest, TurnState); these hand it over and take back the
                             // raise and the shape.
-                            var turn = new TurnShapes { from = prev, to = next, dml = new Boundary { floor = floor, dmh = new RoutingPass { uniform = uniform, dmf = scope } } };
+                            var turn = new TurnShapes { from = prev, to = next, boundary = new Boundary { floor = floor, pass = new RoutingPass { uniform = uniform, composition = scope } } };
                             (RaiseRequest, TurnState) Frame() => (new RaiseRequest { raise = raise }, new TurnState { positioned = positioned, why = why, edge = edge, shape = shape, label = label, exitSide = exitSide, relX = relX, nw = nw, exitC = exitC, relY = relY });
-                            void Straight() { var (fa, fg) = Frame(); turn.dmp(ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
-                            void Offset(Func<Dyadic> origin, string name) { var (fa, fg) = Frame(); turn.dmq(origin, name, ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
-                            Dyadic joinTarget() => turn.dmr();
-                            Dyadic gutter() => new GutterRun { placedBands = bands.Take(i + 1).ToList(), dms = turn }.dmt();
-                            Dyadic AtFloor(Dyadic x) => turn.dmn(x);
+                            void Straight() { var (fa, fg) = Frame(); turn.Straight(ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
+                            void Offset(Func<Dyadic> origin, string name) { var (fa, fg) = Frame(); turn.Offset(origin, name, ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
+                            Dyadic joinTarget() => turn.JoinTarget();
+                            Dyadic gutter() => new GutterRun { placedBands = bands.Take(i + 1).ToList(), shapes = turn }.FlowOrigin();
+                            Dyadic AtFloor(Dyadic x) => turn.NextOffset(x);
                             // The bands placed so far and the turn's route keep within the inner
                             // rectangle's flow extent.
                             bool Within()
@@ -200,19 +200,19 @@ public sealed partial class FoldUnit
                                             // spacing plus half a stroke. It also leaves room for
                                             // a terminal at the entry and for the spacing below
                                             // the exit cap.
-                                            ctx = Max(Add(Add(cut, _d), HalfStroke), Add(col.Item2, Terminal), Add(cap.Item2, _d));
+                                            ctx = Max(Add(Add(cut, _spacing), HalfStroke), Add(col.Item2, Terminal), Add(cap.Item2, _spacing));
                                             // The run may overshoot the band ends by at most one
                                             // track, the spacing plus 3/2. Beyond that no
                                             // end-around is produced.
-                                            if (Sub(ctx, cut) > Add(_d, Dyadic.Create(3, -1)))
+                                            if (Sub(ctx, cut) > Add(_spacing, Dyadic.Create(3, -1)))
                                                 why.Add($"an end-around would run {Sub(ctx, cut).ToFractionString()} beyond the flow ends, more than one track");
                                             else shape = "end-around";
                                         }
                                         else
                                         {
                                             var dir = Min(prev.OY, next.OY);
-                                            ctx = Min(Sub(Sub(dir, _d), HalfStroke), Sub(col.Item2, Terminal), Sub(cap.Item2, _d));
-                                            if (Sub(dir, ctx) > Add(_d, Dyadic.Create(3, -1)))
+                                            ctx = Min(Sub(Sub(dir, _spacing), HalfStroke), Sub(col.Item2, Terminal), Sub(cap.Item2, _spacing));
+                                            if (Sub(dir, ctx) > Add(_spacing, Dyadic.Create(3, -1)))
                                                 why.Add($"an end-around would run {Sub(dir, ctx).ToFractionString()} beyond the flow ends, more than one track");
                                             else shape = "end-around";
                                         }

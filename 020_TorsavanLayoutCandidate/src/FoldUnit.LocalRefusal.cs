@@ -99,7 +99,7 @@ public sealed partial class FoldUnit
                 b.Step();
                 if (!nd.Tight) continue;
                 var labelNode = AxisGap(a0, a1, nd.Item3, nd.Item4, a2, a3, nd.Item5, nd.Item6);
-                if (labelNode is { } v && v.CompareTo(_d) < 0)
+                if (labelNode is { } v && v.CompareTo(_spacing) < 0)
                     return "label " + labels[i].Key.Value + " and node " + nd.Name + " are " + v.ToFractionString() + " apart, below D";
             }
         }
@@ -122,7 +122,7 @@ public sealed partial class FoldUnit
                 // The ink box is already widened by half the stroke, so this bound keeps the
                 // centreline D clear. For example, with D 12 and a half stroke of 1, the box must
                 // stay 11 away.
-                if (pointToNode is { } v && v.CompareTo(Sub(_d, HalfStroke)) < 0)
+                if (pointToNode is { } v && v.CompareTo(Sub(_spacing, HalfStroke)) < 0)
                     return "the ink of " + ink.Edge.Value + "#" + Inv.S(ink.Segment) + " and node " + nd.Name + " are closer than D";
             }
         }
@@ -218,7 +218,7 @@ public sealed partial class FoldUnit
         var emanating = x02.Decomposed
             ? x02.Decompositions[0].Attachments.Where(a => a.Kind == "pendant").Select(a => a.Boundary[0]).ToHashSet()
             : new HashSet<EdgeId>();
-        var band = BendLicences.Compute(_req, _ctx, _a.Sizes.Inner, () => b.Step());
+        var band = BendLicences.Compute(_req, _ctx, _adapted.Sizes.Inner, () => b.Step());
         _original = new BandView(_req, ly, rw, iy, oy, hr, hl, _req.Analysis.IsSeriesParallel, emanating, band);
         return _original;
     }

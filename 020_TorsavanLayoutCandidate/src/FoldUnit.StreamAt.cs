@@ -28,7 +28,7 @@ public sealed partial class FoldUnit
         // index per band after the first.
         int idx = band == 0 ? 0 : c.Cuts[band - 1];
         // The last band runs to the chain end, so Cuts needs only K-1 entries.
-        int end = band < tu - 1 ? c.Cuts[band] : _n;
+        int end = band < tu - 1 ? c.Cuts[band] : _nodeCount;
         var slice = new List<NodeId>();
         // The slice keeps chain order; reversal is passed as a flag rather than applied here.
         for (int j = idx; j < end; j++) slice.Add(_order[j]);

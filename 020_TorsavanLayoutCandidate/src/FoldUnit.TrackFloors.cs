@@ -113,12 +113,12 @@ public sealed partial class FoldUnit
 
     (Dyadic W, Dyadic H) HalfOf(NodeId n)
     {
-        var s = _req.Map.ToPlan(_a.Sizes.Nodes[n]);
+        var s = _req.Map.ToPlan(_adapted.Sizes.Nodes[n]);
         return (Half(s.Width), Half(s.Height));
     }
     (Dyadic W, Dyadic H) LabelOf(EdgeId e)
     {
-        var s = _req.Map.ToPlan(_a.Sizes.Labels[e]);
+        var s = _req.Map.ToPlan(_adapted.Sizes.Labels[e]);
         return (s.Width, s.Height);
     }
 

@@ -11,30 +11,30 @@ public sealed partial class FoldUnit
 {
     private sealed partial class TurnShapes
     {
-        internal void dmp(ref RaiseRequest a, ref TurnState b)
+        internal void Straight(ref RaiseRequest a, ref TurnState b)
         {
-            var poreg = dml.dmh.dmf.dlw._d; var label = b.label;
+            var poreg = boundary.pass.composition.unit._spacing; var label = b.label;
             var ls = StructuralProducer.LinkGap(poreg, label?.Width, FoldUnit.Zero);
             // Try the straight join first. It is rejected unless the exit row clears the gutter
-            // after the label gap. When dmo refuses, no route, sides or label are recorded for
+            // after the label gap. When PlaceNext refuses, no route, sides or label are recorded for
             // this edge.
-            if (!dmo(dmn(FoldUnit.Add(from.X1, dml.dmh.dmf.gutterMin), FoldUnit.Sub(FoldUnit.Add(b.exitSide, ls), FoldUnit.Sub(b.relX, b.nw))), FoldUnit.Sub(b.exitC.Y, b.relY), ref a, ref b))
+            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Sub(FoldUnit.Add(b.exitSide, ls), FoldUnit.Sub(b.relX, b.nw))), FoldUnit.Sub(b.exitC.Y, b.relY), ref a, ref b))
             {
                 return;
             }
             var mxStraight = FoldUnit.Sub(FoldUnit.Add(to.OX, b.relX), b.nw);
-            dml.dmh.dmf.turnRoutes[b.edge.Id] =
+            boundary.pass.composition.turnRoutes[b.edge.Id] =
             [
                 (b.exitSide, b.exitC.Y),
                 (mxStraight, b.exitC.Y),
             ];
-            dml.dmh.dmf.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
+            boundary.pass.composition.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
             if (b.label is { } lb)
             {
                 // The label starts one spacing unit past the exit side and is centred vertically
                 // on the exit row.
-                var ox = FoldUnit.Add(b.exitSide, dml.dmh.dmf.dlw._d);
-                dml.dmh.dmf.turnLabels[b.edge.Id] = (
+                var ox = FoldUnit.Add(b.exitSide, boundary.pass.composition.unit._spacing);
+                boundary.pass.composition.turnLabels[b.edge.Id] = (
                     ox, FoldUnit.Add(ox, lb.Width),
                     FoldUnit.Sub(b.exitC.Y, FoldUnit.Half(lb.Height)),
                     FoldUnit.Add(b.exitC.Y, FoldUnit.Half(lb.Height)),
@@ -43,17 +43,17 @@ public sealed partial class FoldUnit
             }
             b.shape = "straight-join";
         }
-        internal void dmq(Func<Dyadic> flowOrigin, string name, ref RaiseRequest a, ref TurnState b)
+        internal void Offset(Func<Dyadic> flowOrigin, string name, ref RaiseRequest a, ref TurnState b)
         {
             // An unpositioned target takes its row origin from the caller's flowOrigin rather than
             // from to.OY.
             var y2 = b.positioned ? to.OY : flowOrigin();
             // The turn pocket shifts to this row's own side clearance:
             // clear of the limb, pocket-to-pocket full gutter.
-            var pk = FoldUnit.Max(FoldUnit.Add(FoldUnit.Add(from.X1, dml.dmh.dmf.dlw._d), FoldUnit.HalfStroke), FoldUnit.Add(b.exitSide, dml.dmh.dmf.dlw._d));
+            var pk = FoldUnit.Max(FoldUnit.Add(FoldUnit.Add(from.X1, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Add(b.exitSide, boundary.pass.composition.unit._spacing));
             // The turn must fit both a spacing unit plus half a stroke past pk and a terminal
-            // length before the entry point. If dmo refuses, the edge is left unrouted.
-            if (!dmo(dmn(FoldUnit.Add(from.X1, dml.dmh.dmf.gutterMin), FoldUnit.Add(FoldUnit.Add(pk, dml.dmh.dmf.dlw._d), FoldUnit.HalfStroke), FoldUnit.Sub(FoldUnit.Add(pk, FoldUnit.Terminal), FoldUnit.Sub(b.relX, b.nw))),
+            // length before the entry point. If PlaceNext refuses, the edge is left unrouted.
+            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Add(FoldUnit.Add(pk, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Sub(FoldUnit.Add(pk, FoldUnit.Terminal), FoldUnit.Sub(b.relX, b.nw))),
                 y2, ref a, ref b))
             {
                 return;
@@ -62,17 +62,17 @@ public sealed partial class FoldUnit
             var mx2 = FoldUnit.Sub(FoldUnit.Add(to.OX, b.relX), b.nw);
             // The four points run out to the pocket, down to the target's entry row, then across
             // into the node.
-            dml.dmh.dmf.turnRoutes[b.edge.Id] =
+            boundary.pass.composition.turnRoutes[b.edge.Id] =
             [
                 (b.exitSide, b.exitC.Y),
                 (pk, b.exitC.Y),
                 (pk, y2Top),
                 (mx2, y2Top),
             ];
-            dml.dmh.dmf.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
+            boundary.pass.composition.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
             b.shape = name;
         }
-        internal Dyadic dmr()
+        internal Dyadic JoinTarget()
         {
             // On a positive sign, the target row is stacked so its bottom meets the source's Y1.
             // Otherwise the target row starts at the source's own top.
@@ -83,16 +83,16 @@ public sealed partial class FoldUnit
     private sealed class GutterRun
     {
         public List<Placed> placedBands;
-        public TurnShapes dms;
+        public TurnShapes shapes;
 
-        internal Dyadic dmt()
+        internal Dyadic FlowOrigin()
         {
             // On a non-positive sign, the next band sits its full height above the lowest placed
             // bottom. Otherwise it starts at the smallest top. Both calls need placedBands to be
             // non-empty, because Aggregate throws on an empty sequence.
-            if (dms.to.Sign <= 0)
+            if (shapes.to.Sign <= 0)
             {
-                return FoldUnit.Sub(placedBands.Select(x => x.Y1).Aggregate((p, q) => FoldUnit.Max(p, q)), dms.to.Height);
+                return FoldUnit.Sub(placedBands.Select(x => x.Y1).Aggregate((p, q) => FoldUnit.Max(p, q)), shapes.to.Height);
             }
             return placedBands.Select(x => x.OY).Aggregate((p, q) => FoldUnit.Min(p, q));
         }
@@ -105,45 +105,45 @@ public sealed partial class FoldUnit
         public int[] signs;
         public Dictionary<NodeId, int> rank;
         public Dictionary<NodeId, (Dyadic cx, Dyadic cy)> centres;
-        public FoldUnit dnd;
+        public FoldUnit unit;
         public Dictionary<EdgeId, List<(Dyadic, Dyadic)>> routes;
         public Dictionary<EdgeId, (Dyadic labelL, Dyadic labelR, Dyadic labelT, Dyadic labelB, int labelSide, Dyadic labelCx)> labels;
 
-        internal (int, LaneId) dng(NodeSpec n)
+        internal (int, LaneId) CellKey(NodeSpec n)
         {
             return (rank[n.Id], n.Lane);
         }
 
-        internal (int, LaneId, IReadOnlyList<NodeId>) dnh(IGrouping<(int, LaneId), NodeSpec> g)
+        internal (int, LaneId, IReadOnlyList<NodeId>) OrderedCell(IGrouping<(int, LaneId), NodeSpec> g)
         {
             var (r, lane) = g.Key;
             IReadOnlyList<NodeId> ids =
             [
-                .. g.OrderBy(dni, FoldUnit.IntOrder)
-                    .ThenBy(dnj, Comparer<Dyadic>.Create(FoldUnit.CellComparisons.ddw.dkc))
-                    .Select(FoldUnit.CellComparisons.ddw.dkd),
+                .. g.OrderBy(BandIndex, FoldUnit.IntOrder)
+                    .ThenBy(CentreX, Comparer<Dyadic>.Create(FoldUnit.CellComparisons.Instance.Compare))
+                    .Select(FoldUnit.CellComparisons.Instance.IdOf),
             ];
             return (r, lane, ids);
         }
 
-        internal int dni(NodeSpec n)
+        internal int BandIndex(NodeSpec n)
         {
             return bandOf[n.Id];
         }
 
-        internal Dyadic dnj(NodeSpec n)
+        internal Dyadic CentreX(NodeSpec n)
         {
             return centres[n.Id].cx;
         }
 
-        internal (Dyadic, Dyadic) dnk(ObjRef o, Axis axis)
+        internal (Dyadic, Dyadic) Extent(ObjRef o, Axis axis)
         {
             switch (o.Kind)
             {
                 case ObjKind.Node:
                 {
                     var node = (NodeId)o.Id;
-                    var (halfW, halfH) = dnd.HalfOf(node);
+                    var (halfW, halfH) = unit.HalfOf(node);
                     var (cx, cy) = centres[node];
                     // Any axis other than X is treated as Y.
                     return axis != Axis.X
@@ -180,23 +180,23 @@ public sealed partial class FoldUnit
     private sealed class BandRanks
     {
         public int band;
-        public PlannedExtents dnl;
+        public PlannedExtents extents;
 
-        internal bool dnn(KeyValuePair<NodeId, (Dyadic cx, Dyadic cy)> kv)
+        internal bool InBandForOrder(KeyValuePair<NodeId, (Dyadic cx, Dyadic cy)> kv)
         {
-            return dnl.bandOf[kv.Key] == band;
+            return extents.bandOf[kv.Key] == band;
         }
 
-        internal int dno(Dyadic p, Dyadic q)
+        internal int CompareAlongBand(Dyadic p, Dyadic q)
         {
             // Multiplying by the band's sign reverses the order for bands that run the other way.
             // A sign of zero makes every pair compare equal.
-            return dnl.signs[band] * p.CompareTo(q);
+            return extents.signs[band] * p.CompareTo(q);
         }
 
-        internal bool dnp(KeyValuePair<NodeId, (Dyadic cx, Dyadic cy)> kv)
+        internal bool InBandForRanks(KeyValuePair<NodeId, (Dyadic cx, Dyadic cy)> kv)
         {
-            return dnl.bandOf[kv.Key] == band;
+            return extents.bandOf[kv.Key] == band;
         }
     }
 

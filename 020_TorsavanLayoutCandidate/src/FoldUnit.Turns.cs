@@ -13,7 +13,7 @@ public sealed partial class FoldUnit
     /// <summary>The composition: the unit, the least gutter and the turns recorded so far.</summary>
     private sealed class Composition
     {
-        public FoldUnit dlw;
+        public FoldUnit unit;
         public Dyadic gutterMin;
         public Dictionary<EdgeId, List<(Dyadic, Dyadic)>> turnRoutes;
         public Dictionary<EdgeId, (Dyadic, Dyadic, Dyadic, Dyadic, int, Dyadic)> turnLabels;
@@ -23,14 +23,14 @@ public sealed partial class FoldUnit
     /// <summary>One routing pass: the uniform gutter width, when the pass uses one.</summary>
     private sealed class RoutingPass
     {
-        public Composition dmf;
+        public Composition composition;
         public Dyadic? uniform;
     }
 
     /// <summary>One boundary: the raised floor for the next band's offset, when there is one.</summary>
     private sealed class Boundary
     {
-        public RoutingPass dmh;
+        public RoutingPass pass;
         public Dyadic? floor;
     }
 
@@ -38,15 +38,15 @@ public sealed partial class FoldUnit
     {
         /// <summary>The boundary's previous and next bands.</summary>
         public Placed from, to;
-        public Boundary dml;
+        public Boundary boundary;
 
         /// <summary>The next band's offset along the fold: the largest of the least values, at
         /// least the boundary's floor, and at least one uniform gutter past the previous band.</summary>
-        internal Dyadic dmn(params Dyadic[] least)
+        internal Dyadic NextOffset(params Dyadic[] least)
         {
             var x = FoldUnit.Max(least);
-            if (dml.floor is { } floor) x = FoldUnit.Max(x, floor);
-            if (dml.dmh.uniform is { } uniform) x = FoldUnit.Max(x, FoldUnit.Add(from.X1, uniform));
+            if (boundary.floor is { } floor) x = FoldUnit.Max(x, floor);
+            if (boundary.pass.uniform is { } uniform) x = FoldUnit.Max(x, FoldUnit.Add(from.X1, uniform));
             return x;
         }
 
@@ -54,7 +54,7 @@ public sealed partial class FoldUnit
         /// turn edge finds the band placed: one that needs the band further along raises the
         /// boundary's floor, and the boundary is routed again; one whose row does not meet the
         /// placed band is refused.</summary>
-        internal bool dmo(Dyadic ox, Dyadic oy, ref RaiseRequest a, ref TurnState b)
+        internal bool PlaceNext(Dyadic ox, Dyadic oy, ref RaiseRequest a, ref TurnState b)
         {
             if (!b.positioned)
             {
@@ -80,10 +80,10 @@ public sealed partial class FoldUnit
     /// <summary>The shared comparisons of the envelope's rank cells.</summary>
     private sealed class CellComparisons
     {
-        internal static readonly CellComparisons ddw = new();
+        internal static readonly CellComparisons Instance = new();
 
-        internal int dkc(Dyadic p, Dyadic q) => p.CompareTo(q);
+        internal int Compare(Dyadic p, Dyadic q) => p.CompareTo(q);
 
-        internal NodeId dkd(NodeSpec n) => n.Id;
+        internal NodeId IdOf(NodeSpec n) => n.Id;
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class FoldUnit
 {
     public const string Serpentine = "serpentine"; public const string Staircase = "staircase"; public const string Newspaper = "newspaper";
     public const int CompositionCeiling = 96; public const int BandProposalCeiling = 96;
-    private readonly AdaptedRequest _a; private readonly AdmittedContext _ctx; private readonly Dyadic _d;
+    private readonly AdaptedRequest _adapted; private readonly AdmittedContext _ctx; private readonly Dyadic _spacing;
     private readonly string _profile; private readonly DomainRequest _req;
     private readonly ImmutableArray<NodeId> _order;
     private readonly HashSet<EdgeId> _returns;
@@ -29,11 +29,11 @@ public sealed partial class FoldUnit
     private readonly ImmutableSortedDictionary<NodeId, NodeId> _ipdom;
     private readonly ImmutableArray<ThreeWayBlock> _blocks;
     private readonly Prepass4 _prepass;
-    private readonly int _n;
+    private readonly int _nodeCount;
     private Dyadic _body;
     private BandView _original;
     private readonly Dictionary<NodeId, int> _pos = new();
-    private readonly Dictionary<(int, int), (bool Fits, Dyadic Need)> _l0 = new();
+    private readonly Dictionary<(int, int), (bool Fits, Dyadic Need)> _segments = new();
     private readonly Dictionary<(int, int, int), bool> _feasible = new();
     private bool[] _legal = Array.Empty<bool>();
     private bool[] _region = Array.Empty<bool>();
@@ -50,14 +50,14 @@ public sealed partial class FoldUnit
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(prepass);
         ArgumentNullException.ThrowIfNull(profile);
-        _a = adapted;
+        _adapted = adapted;
         _ctx = context;
-        _d = d;
+        _spacing = d;
         _profile = profile;
         _req = adapted.Request;
         _order = prepass.CanonicalOrder;
-        _n = _order.Length;
-        for (int i = 0; i < _n; i++)
+        _nodeCount = _order.Length;
+        for (int i = 0; i < _nodeCount; i++)
         {
             _pos[_order[i]] = i;
         }
@@ -93,10 +93,10 @@ public sealed partial class FoldUnit
     private void PlanCore(StageBudget b)
     {
         FrameMap map = _req.Map;
-        var inner = map.ToPlan(_a.Sizes.Inner);
+        var inner = map.ToPlan(_adapted.Sizes.Inner);
         Dyadic header = _req.Lanes
             .Where(l => l.HasHeader)
-            .Select(l => _a.Sizes.HeaderThickness[l.Id])
+            .Select(l => _adapted.Sizes.HeaderThickness[l.Id])
             .DefaultIfEmpty(Zero)
             .Aggregate((p, q) => p >= q ? p : q);
         // Each band must fit the inner frame height minus the tallest lane header and one node
@@ -104,23 +104,23 @@ public sealed partial class FoldUnit
         _body = Sub(Sub(Sub(inner.MaxY, inner.MinY), header), NodeGap);
         // A cut index q lies between two nodes, from 1 to n-1, so fewer than two nodes leave no
         // cut at all. The unit then stops with a Limit and KLow stays null.
-        if (_n < 2)
+        if (_nodeCount < 2)
         {
             Limit = "BranchRegionExceedsBand: fewer than two nodes, so no cut exists";
             return;
         }
 
-        _legal = new bool[_n];
-        _region = new bool[_n];
-        _turns = new int[_n];
-        _minFrom = new int[_n];
+        _legal = new bool[_nodeCount];
+        _region = new bool[_nodeCount];
+        _turns = new int[_nodeCount];
+        _minFrom = new int[_nodeCount];
         // Index 0 is never a cut and stays false. _minFrom starts at n, which means no forward
         // edge crosses that cut yet.
-        for (int q = 1; q < _n; q++)
+        for (int q = 1; q < _nodeCount; q++)
         {
             _legal[q] = true;
             _region[q] = true;
-            _minFrom[q] = _n;
+            _minFrom[q] = _nodeCount;
         }
 
         foreach (EdgeSpec edge in _forward)
@@ -165,7 +165,7 @@ public sealed partial class FoldUnit
         {
             // The q < n guard keeps a block that reaches the last node from indexing past the
             // arrays.
-            for (int q = block.Low + 1; q <= block.High && q < _n; q++)
+            for (int q = block.Low + 1; q <= block.High && q < _nodeCount; q++)
             {
                 b.Step();
                 _legal[q] = false;
@@ -202,7 +202,7 @@ public sealed partial class FoldUnit
                     }
                 }
             }
-            for (int q = _pos[decision.Id] + 1; q <= end && q < _n; q++)
+            for (int q = _pos[decision.Id] + 1; q <= end && q < _nodeCount; q++)
             {
                 b.Step();
                 _region[q] = false;
@@ -215,7 +215,7 @@ public sealed partial class FoldUnit
         // every k. The first k that is feasible becomes k_lo.
         foreach (int family in new[] { 0, 1 })
         {
-            for (int k = 2; k <= _n; k++)
+            for (int k = 2; k <= _nodeCount; k++)
             {
                 b.Step();
                 if (Feasible(family, 0, k, b))
@@ -279,11 +279,11 @@ public sealed partial class FoldUnit
         bool found = false;
         if (r == 1)
         {
-            found = Segment(p, _n, b).Fits;
+            found = Segment(p, _nodeCount, b).Fits;
         }
         else
         {
-            for (int q = p + 1; q <= _n - (r - 1) && !found; q++)
+            for (int q = p + 1; q <= _nodeCount - (r - 1) && !found; q++)
             {
                 b.Step();
                 if (InFamily(family, q) && _minFrom[q] >= p && Segment(p, q, b).Fits && Feasible(family, q, r - 1, b))
@@ -303,7 +303,7 @@ public sealed partial class FoldUnit
     /// </summary>
     private (bool Fits, Dyadic Need) Segment(int p, int q, StageBudget b)
     {
-        if (_l0.TryGetValue((p, q), out var cached))
+        if (_segments.TryGetValue((p, q), out var cached))
         {
             return cached;
         }
@@ -317,7 +317,7 @@ public sealed partial class FoldUnit
             .Where(e => members.Contains(e.From) && members.Contains(e.To))
             .OrderBy(e => e.Id, EdgeId.Ordinal)
             .ToList();
-        Dictionary<NodeId, Dyadic> half = members.ToDictionary(n => n, n => Half(map.ToPlan(_a.Sizes.Nodes[n]).Height));
+        Dictionary<NodeId, Dyadic> half = members.ToDictionary(n => n, n => Half(map.ToPlan(_adapted.Sizes.Nodes[n]).Height));
         // Each node starts with its top at zero, so its center starts at half its height.
         Dictionary<NodeId, Dyadic> center = members.ToDictionary(n => n, n => half[n]);
         Dictionary<NodeId, int> indegree = members.ToDictionary(n => n, n => 0);
@@ -329,7 +329,7 @@ public sealed partial class FoldUnit
         // Roots are queued in canonical order, which keeps the traversal deterministic.
         var ready = new Queue<NodeId>(members.Where(n => indegree[n] == 0).OrderBy(n => _pos[n], IntOrder));
         Dyadic extent = Zero;
-        Dyadic gap = Max(new[] { Add(_d, Inset), NodeGap });
+        Dyadic gap = Max(new[] { Add(_spacing, Inset), NodeGap });
         Dyadic labelPad = Dyadic.FromInteger(28L);
         while (ready.Count > 0)
         {
@@ -349,7 +349,7 @@ public sealed partial class FoldUnit
                 // above the source's center.
                 if (Strict(edge, b))
                 {
-                    Dyadic step = edge.HasLabel ? Add(map.ToPlan(_a.Sizes.Labels[edge.Id]).Height, labelPad) : gap;
+                    Dyadic step = edge.HasLabel ? Add(map.ToPlan(_adapted.Sizes.Labels[edge.Id]).Height, labelPad) : gap;
                     Dyadic below = Add(Add(Add(center[node], half[node]), step), half[target]);
                     if (below > center[target])
                     {
@@ -367,7 +367,7 @@ public sealed partial class FoldUnit
             }
         }
         var result = (extent <= _body, extent);
-        _l0[(p, q)] = result;
+        _segments[(p, q)] = result;
         return result;
     }
 
@@ -423,7 +423,7 @@ public sealed partial class FoldUnit
         for (int band = 0; band < k - 1; band++)
         {
             int cut = -1;
-            for (int q = start + 1; q < _n; q++)
+            for (int q = start + 1; q < _nodeCount; q++)
             {
                 b.Step();
                 if (InFamily(_family, q) && _minFrom[q] >= start && Segment(start, q, b).Fits)
@@ -433,14 +433,14 @@ public sealed partial class FoldUnit
             }
             if (cut < 0)
             {
-                var rest = Segment(start, _n, b);
+                var rest = Segment(start, _nodeCount, b);
                 return "band " + Inv.S(band) + " from " + _order[start].Value
                     + " has no admissible cut after it; to the end it needs " + rest.Need.ToFractionString()
                     + " against " + _body.ToFractionString();
             }
             start = cut;
         }
-        var last = Segment(start, _n, b);
+        var last = Segment(start, _nodeCount, b);
         return "band " + Inv.S(k - 1) + " from " + _order[start].Value + " needs " + last.Need.ToFractionString()
             + " against " + _body.ToFractionString();
     }
@@ -451,7 +451,7 @@ public sealed partial class FoldUnit
     /// </summary>
     private string Classify(StageBudget b)
     {
-        for (int k = 2; k <= _n; k++)
+        for (int k = 2; k <= _nodeCount; k++)
         {
             b.Step();
             if (Feasible(2, 0, k, b))
@@ -460,11 +460,11 @@ public sealed partial class FoldUnit
             }
         }
         int start = 0;
-        for (int q = 1; q <= _n; q++)
+        for (int q = 1; q <= _nodeCount; q++)
         {
             // Runs end at legal, crossed cuts or at n. The short-circuit on q >= n keeps _legal[n]
             // from being read.
-            if (q >= _n || _legal[q] && _turns[q] >= 1)
+            if (q >= _nodeCount || _legal[q] && _turns[q] >= 1)
             {
                 var piece = Segment(start, q, b);
                 if (!piece.Fits)
@@ -499,7 +499,7 @@ public sealed partial class FoldUnit
             b.Enter(StagePhase.FoldPrepass);
             // Only k_lo, k_lo+1 and k_lo+2 are offered, and never more than n. The checks use <=
             // limit, so the list can grow one past the limit before it stops.
-            for (int k = kLow; k <= Math.Min(kLow + 2, _n) && compositions.Count <= limit; k++)
+            for (int k = kLow; k <= Math.Min(kLow + 2, _nodeCount) && compositions.Count <= limit; k++)
             {
                 var sets = new List<ImmutableArray<int>>();
                 Enumerate(0, k, new List<int>(), sets, b);
@@ -571,13 +571,13 @@ public sealed partial class FoldUnit
         b.Step();
         if (r == 1)
         {
-            if (Segment(p, _n, b).Fits)
+            if (Segment(p, _nodeCount, b).Fits)
             {
                 sets.Add(ImmutableCollectionsMarshal.AsImmutableArray(cuts.ToArray()));
             }
             return;
         }
-        for (int q = p + 1; q <= _n - (r - 1); q++)
+        for (int q = p + 1; q <= _nodeCount - (r - 1); q++)
         {
             b.Step();
             if (InFamily(_family, q) && _minFrom[q] >= p && Segment(p, q, b).Fits && Feasible(_family, q, r - 1, b))
@@ -598,7 +598,7 @@ public sealed partial class FoldUnit
         int turns = cuts.Sum(q => _turns[q]);
         var needs = new List<Dyadic>();
         int start = 0;
-        foreach (int end in cuts.Append(_n))
+        foreach (int end in cuts.Append(_nodeCount))
         {
             needs.Add(Segment(start, end, b).Need);
             start = end;
