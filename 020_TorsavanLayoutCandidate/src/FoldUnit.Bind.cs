@@ -70,14 +70,14 @@ public sealed partial class FoldUnit
 
         // This first build carries no separations; it only supplies the pair rows that the
         // separation search below walks.
-        var co = Candidate.Create(_req, rankList, laneOrder, choices, gaps, [], [], [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
-        Stop(co, b);
-        if (co.Candidate is null)
-            throw new Refused("CandidateRefused", co.Refusal + " " + co.Detail);
+        var firstBuild = Candidate.Create(_req, rankList, laneOrder, choices, gaps, [], [], [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
+        Stop(firstBuild, b);
+        if (firstBuild.Candidate is null)
+            throw new Refused("CandidateRefused", firstBuild.Refusal + " " + firstBuild.Detail);
 
         var seps = new List<SeparationChoice>();
         var perms = new List<CrossingPermission>();
-        foreach (var (A, B, pr) in PairUniverse.Rows(co.Candidate))
+        foreach (var (A, B, pr) in PairUniverse.Rows(firstBuild.Candidate))
         {
             var node = pr == PairRow.NodeNode;
             if (!node && !PairRows.NeedsSeparationChoice(pr)) continue;
@@ -91,7 +91,7 @@ public sealed partial class FoldUnit
             {
                 // Node pairs always use the fixed NodeGap; other pairs use the clearance the
                 // convention states for that axis.
-                var gap = node ? NodeGap : Convention.StatedClearance(co.Candidate, A!, B!, ax).Value;
+                var gap = node ? NodeGap : Convention.StatedClearance(firstBuild.Candidate, A!, B!, ax).Value;
                 (Dyadic Lo, Dyadic Hi) ba = extents.Extent(A!, ax), bb = extents.Extent(B!, ax);
                 var limit = beyond ? Sub(bb.Lo, ba.Hi) : Sub(ba.Lo, bb.Hi);
                 if (limit >= gap) { made = new SeparationChoice(A!, B!, ax, beyond); break; }
@@ -109,10 +109,10 @@ public sealed partial class FoldUnit
 
         // The candidate is built a second time so the separation choices and crossing permissions
         // found on the first build are part of the checked result.
-        var cg = Candidate.Create(_req, rankList, laneOrder, choices, gaps, seps, perms, [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
-        Stop(cg, b);
-        if (cg.Candidate is null)
-            throw new Refused("CandidateRefused", cg.Refusal + " " + cg.Detail);
+        var finalBuild = Candidate.Create(_req, rankList, laneOrder, choices, gaps, seps, perms, [], labelChoices, b, _spacing, ConventionProfile.R9, trees.Count > 0 ? trees : null, pairs: (pairs.Count > 0 ? pairs : null));
+        Stop(finalBuild, b);
+        if (finalBuild.Candidate is null)
+            throw new Refused("CandidateRefused", finalBuild.Refusal + " " + finalBuild.Detail);
 
         var commits = new List<EdgeCommitment>();
         var evidence = new List<ReturnEvidence>();
@@ -161,7 +161,7 @@ public sealed partial class FoldUnit
                     w.Steps[s].TrackAxis == Axis.X ? pts[s].X : pts[s].Y));
         }
 
-        var env = ProposalEnvelope.Bind(ProposalFamilies.Structural, cg.Candidate, _adapted.Sizes,
+        var env = ProposalEnvelope.Bind(ProposalFamilies.Structural, finalBuild.Candidate, _adapted.Sizes,
             StructuralProducer.PolicyOf(_profile), plan, null, evidence, commits, HardInputs.None, restr,
             StructuralProducer.CheckerOf(_profile));
 

@@ -46,7 +46,7 @@ public sealed partial class FoldUnit
             var stream = StreamOf(nodes, sign[i] < 0, i > 0 && flowPorts[i - 1], i < k - 1 && flowPorts[i], b);
             var outgoing = i < k - 1 ? turns(i) : new List<EdgeSpec>();
             var incoming = i > 0 ? turns(i - 1) : new List<EdgeSpec>();
-            BandLayout L1; string hint;
+            BandLayout layout; string hint;
             // Retained proposals for this band are tried in order until one passes the near-side
             // check. An exhausted list throws Beyond, and a reason is attached only when some
             // proposal was already skipped.
@@ -54,32 +54,32 @@ public sealed partial class FoldUnit
             {
                 var found = Retained(stream, picks[i], b)
                     ?? throw new Beyond(i, picks[i] > 0 ? NearSideNone(i, stream, outgoing, incoming, b) : null);
-                if (NearSideRefusal(i, nodes, found.Item1, outgoing, incoming, b) is null) { (L1, hint) = found; break; }
+                if (NearSideRefusal(i, nodes, found.Item1, outgoing, incoming, b) is null) { (layout, hint) = found; break; }
                 NearSideSkipped++;
                 picks[i]++;
             }
 
             string origin = hint + (picks[i] > 0 ? $" (retained band proposal {picks[i]})" : "");
-            var local = LocalBox(nodes, L1, b);
-            var placed = new Placed { Index = i, Sign = sign[i], Nodes = nodes, Layout = L1, Local = local };
+            var local = LocalBox(nodes, layout, b);
+            var placed = new Placed { Index = i, Sign = sign[i], Nodes = nodes, Layout = layout, Local = local };
             // Every side that an in-band edge takes at either endpoint is recorded, so that a turn
             // later treats that side as taken and does not choose it.
-            foreach (var pl in L1.Places) { var s = _req.Edge(pl.Key); placed.Used.Add((s.From, placed.Map(pl.Value.Exit))); placed.Used.Add((s.To, placed.Map(pl.Value.Entry))); }
+            foreach (var pl in layout.Places) { var s = _req.Edge(pl.Key); placed.Used.Add((s.From, placed.Map(pl.Value.Exit))); placed.Used.Add((s.To, placed.Map(pl.Value.Entry))); }
             bands.Add(placed);
             diag[$"band {i}"] = (sign[i] > 0 ? "+" : "-") + " " + string.Join(",", nodes.Select(n => n.Value)) + "; layout " + origin;
         }
         // The turn edges of boundary i run from band i to band i + 1.
         List<EdgeSpec> turns(int i) => _forward.Where(e => bandOf[e.From] == i && bandOf[e.To] == i + 1).OrderBy(e => e.Id, EdgeId.Ordinal).ToList();
         // The gutter between band i and band i + 1 as last placed.
-        Dyadic UnifiedFloor(int i) => Sub(bands[i + 1].OX, bands[i].X1);
-        var B = new List<List<EdgeSpec>>();
+        Dyadic GutterWidth(int i) => Sub(bands[i + 1].OX, bands[i].X1);
+        var boundaryTurns = new List<List<EdgeSpec>>();
         for (int i = 0; i + 1 < k; i++)
         {
             var t = turns(i);
             // With flow ports a boundary may carry only one turn edge. Two turn edges are composed
             // only through side ports.
             if (t.Count > 1 && flowPorts[i]) throw new Refused("TwoTurnBoundaryOutsideProducer", $"boundary {i + 1} has {t.Count} turn edges; this producer composes a boundary with two turn edges through its side ports only");
-            B.Add(t);
+            boundaryTurns.Add(t);
         }
         var inner = map.ToPlan(_adapted.Sizes.Inner);
         var innerW = Sub(inner.MaxX, inner.MinX);
@@ -92,7 +92,7 @@ public sealed partial class FoldUnit
         var turnLabels = new Dictionary<EdgeId, (Dyadic, Dyadic, Dyadic, Dyadic, int, Dyadic)>();
         var turnPlaces = new Dictionary<EdgeId, (Side, Side)>();
         var scope = new Composition { unit = this, gutterMin = gutterMin, turnRoutes = turnRoutes, turnLabels = turnLabels, turnPlaces = turnPlaces };
-        var doubled = new List<FoldTurn>();
+        var foldTurns = new List<FoldTurn>();
         var straightNotes = new List<string>();
         Dyadic? uniform = null;
         // The outer loop repeats while the shared column tracks lay some band out again. Each pass
@@ -106,25 +106,25 @@ public sealed partial class FoldUnit
             // already agree, one attempt is enough.
             for (int attempt = 0; attempt < 2; attempt++)
             {
-                turnRoutes.Clear(); turnLabels.Clear(); turnPlaces.Clear(); doubled.Clear();
+                turnRoutes.Clear(); turnLabels.Clear(); turnPlaces.Clear(); foldTurns.Clear();
                 for (int i = 0; i + 1 < k; i++)
                 {
                     b.Step();
                     var prev = bands[i]; var next = bands[i + 1];
                     var form = c.Forms[i];
-                    var coil = flowPorts[i];
+                    var flowPort = flowPorts[i];
                     Dyadic? floor = null;
                     // Routing a boundary can ask for a raised floor. The boundary is then routed
                     // again from its first turn edge with that floor, and the turns it recorded
                     // before are dropped.
                     while (true)
                     {
-                        doubled.RemoveAll(t => t.From == i);
-                        var doubles = new HashSet<(NodeId, Side)>();
+                        foldTurns.RemoveAll(t => t.From == i);
+                        var takenSides = new HashSet<(NodeId, Side)>();
                         Dyadic? raise = null;
-                        for (int tj = 0; tj < B[i].Count && raise is null; tj++)
+                        for (int tj = 0; tj < boundaryTurns[i].Count && raise is null; tj++)
                         {
-                            var edge = B[i][tj];
+                            var edge = boundaryTurns[i][tj];
                             // After the first turn edge of a boundary the next band already has
                             // its offset, so later turn edges read its position instead of placing
                             // it.
@@ -140,8 +140,8 @@ public sealed partial class FoldUnit
                             // A turn may leave by the exit's right side only when no in-band edge
                             // and no earlier turn of this boundary uses it. Flow ports rule the
                             // straight join out entirely.
-                            bool exitFree = !coil && !prev.Used.Contains((edge.From, Side.Right)) && !doubles.Contains((edge.From, Side.Right));
-                            bool entryFree = !coil && !next.Used.Contains((edge.To, Side.Left)) && !doubles.Contains((edge.To, Side.Left));
+                            bool exitFree = !flowPort && !prev.Used.Contains((edge.From, Side.Right)) && !takenSides.Contains((edge.From, Side.Right));
+                            bool entryFree = !flowPort && !next.Used.Contains((edge.To, Side.Left)) && !takenSides.Contains((edge.To, Side.Left));
                             string? shape = null;
                             var why = new List<string>();
                             // The turn shapes (TurnShapes) read the boundary's bands, floor and gutter and
@@ -149,8 +149,8 @@ public sealed partial class FoldUnit
                             // raise and the shape.
                             var turn = new TurnShapes { from = prev, to = next, boundary = new Boundary { floor = floor, pass = new RoutingPass { uniform = uniform, composition = scope } } };
                             (RaiseRequest, TurnState) Frame() => (new RaiseRequest { raise = raise }, new TurnState { positioned = positioned, why = why, edge = edge, shape = shape, label = label, exitSide = exitSide, relX = relX, nw = nw, exitC = exitC, relY = relY });
-                            void Straight() { var (fa, fg) = Frame(); turn.Straight(ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
-                            void Offset(Func<Dyadic> origin, string name) { var (fa, fg) = Frame(); turn.Offset(origin, name, ref fa, ref fg); raise = fa.raise; shape = fg.shape; }
+                            void Straight() { var (request, state) = Frame(); turn.Straight(ref request, ref state); raise = request.raise; shape = state.shape; }
+                            void Offset(Func<Dyadic> origin, string name) { var (request, state) = Frame(); turn.Offset(origin, name, ref request, ref state); raise = request.raise; shape = state.shape; }
                             Dyadic joinTarget() => turn.JoinTarget();
                             Dyadic gutter() => new GutterRun { placedBands = bands.Take(i + 1).ToList(), shapes = turn }.FlowOrigin();
                             Dyadic AtFloor(Dyadic x) => turn.NextOffset(x);
@@ -169,21 +169,21 @@ public sealed partial class FoldUnit
                             if (form == Serpentine)
                             {
                                 var outer = prev.Sign > 0 ? Side.Bottom : Side.Top;
-                                var inner2 = next.Sign > 0 ? Side.Top : Side.Bottom;
+                                var entryOuter = next.Sign > 0 ? Side.Top : Side.Bottom;
                                 if (exitFree && entryFree)
                                 {
                                     Straight();
                                     if (shape is not null && !Within()) Dead($"a straight join puts band {i + 1} beyond the inner rectangle's flow extent");
                                 }
-                                else if (!coil) why.Add("the exit's side toward the next band or the entry's side toward the previous band is taken");
+                                else if (!flowPort) why.Add("the exit's side toward the next band or the entry's side toward the previous band is taken");
                                 if (raise is null)
                                 {
-                                    if (shape is null && coil && label is not null)
+                                    if (shape is null && flowPort && label is not null)
                                         why.Add("an end-around carries no label in this producer");
                                     // An end-around uses the outer sides, the bottom for a + band
                                     // and the top for a - band. It is tried only with flow ports
                                     // and no label, and only when both outer sides are free.
-                                    if (shape is null && coil && label is null && !prev.Used.Contains((edge.From, outer)) && !next.Used.Contains((edge.To, inner2)))
+                                    if (shape is null && flowPort && label is null && !prev.Used.Contains((edge.From, outer)) && !next.Used.Contains((edge.To, entryOuter)))
                                     {
                                         // The next band sits one minimum gutter to the right of
                                         // the previous band, and its vertical offset lines the
@@ -192,34 +192,34 @@ public sealed partial class FoldUnit
                                         var boxX = Add(next.OX, relX); var busY = Add(next.OY, relY);
                                         var cap = (exitC.Item1, Add(exitC.Item2, prev.Sign > 0 ? sy : -sy));
                                         var col = (boxX, Add(busY, prev.Sign > 0 ? nh : -nh));
-                                        Dyadic ctx;
+                                        Dyadic runY;
                                         if (prev.Sign > 0)
                                         {
-                                            var cut = Max(prev.Y1, next.Y1);
+                                            var bandsBottom = Max(prev.Y1, next.Y1);
                                             // The horizontal run clears the band ends by the track
                                             // spacing plus half a stroke. It also leaves room for
                                             // a terminal at the entry and for the spacing below
                                             // the exit cap.
-                                            ctx = Max(Add(Add(cut, _spacing), HalfStroke), Add(col.Item2, Terminal), Add(cap.Item2, _spacing));
+                                            runY = Max(Add(Add(bandsBottom, _spacing), HalfStroke), Add(col.Item2, Terminal), Add(cap.Item2, _spacing));
                                             // The run may overshoot the band ends by at most one
                                             // track, the spacing plus 3/2. Beyond that no
                                             // end-around is produced.
-                                            if (Sub(ctx, cut) > Add(_spacing, Dyadic.Create(3, -1)))
-                                                why.Add($"an end-around would run {Sub(ctx, cut).ToFractionString()} beyond the flow ends, more than one track");
+                                            if (Sub(runY, bandsBottom) > Add(_spacing, Dyadic.Create(3, -1)))
+                                                why.Add($"an end-around would run {Sub(runY, bandsBottom).ToFractionString()} beyond the flow ends, more than one track");
                                             else shape = "end-around";
                                         }
                                         else
                                         {
-                                            var dir = Min(prev.OY, next.OY);
-                                            ctx = Min(Sub(Sub(dir, _spacing), HalfStroke), Sub(col.Item2, Terminal), Sub(cap.Item2, _spacing));
-                                            if (Sub(dir, ctx) > Add(_spacing, Dyadic.Create(3, -1)))
-                                                why.Add($"an end-around would run {Sub(dir, ctx).ToFractionString()} beyond the flow ends, more than one track");
+                                            var bandsTop = Min(prev.OY, next.OY);
+                                            runY = Min(Sub(Sub(bandsTop, _spacing), HalfStroke), Sub(col.Item2, Terminal), Sub(cap.Item2, _spacing));
+                                            if (Sub(bandsTop, runY) > Add(_spacing, Dyadic.Create(3, -1)))
+                                                why.Add($"an end-around would run {Sub(bandsTop, runY).ToFractionString()} beyond the flow ends, more than one track");
                                             else shape = "end-around";
                                         }
                                         if (shape is not null)
                                         {
-                                            turnRoutes[edge.Id] = [cap, (exitC.Item1, ctx), (boxX, ctx), col];
-                                            turnPlaces[edge.Id] = (outer, inner2);
+                                            turnRoutes[edge.Id] = [cap, (exitC.Item1, runY), (boxX, runY), col];
+                                            turnPlaces[edge.Id] = (outer, entryOuter);
                                             if (!Within()) Dead("an end-around runs beyond the inner rectangle's flow extent");
                                         }
                                     }
@@ -269,19 +269,19 @@ public sealed partial class FoldUnit
                             // A raise request ends this pass over the boundary, and the outer loop
                             // routes it again with the new floor.
                             if (raise is not null) break;
-                            if (shape is null) throw new Refused("TurnShapeNotFound", $"boundary {i + 1} ({form}, {edge.Id.Value}{(B[i].Count > 1 ? $", turn {tj + 1} of {B[i].Count}" : "")}): {(why.Count == 0 ? "no turn shape of the form fits" : string.Join("; ", why))}");
-                            doubled.Add(new(edge.Id, i, shape));
+                            if (shape is null) throw new Refused("TurnShapeNotFound", $"boundary {i + 1} ({form}, {edge.Id.Value}{(boundaryTurns[i].Count > 1 ? $", turn {tj + 1} of {boundaryTurns[i].Count}" : "")}): {(why.Count == 0 ? "no turn shape of the form fits" : string.Join("; ", why))}");
+                            foldTurns.Add(new(edge.Id, i, shape));
                             var (fromSide, toSide) = turnPlaces[edge.Id];
                             // The sides this turn takes are reserved, so that a second turn edge
                             // on the same boundary cannot choose them.
-                            doubles.Add((edge.From, fromSide)); doubles.Add((edge.To, toSide));
+                            takenSides.Add((edge.From, fromSide)); takenSides.Add((edge.To, toSide));
                         }
                         if (raise is null) break;
                         floor = raise;
                     }
                 }
                 if (k < 3 || uniform is not null) break;
-                var widths = Enumerable.Range(0, k - 1).Select(UnifiedFloor).ToList();
+                var widths = Enumerable.Range(0, k - 1).Select(GutterWidth).ToList();
                 var widthMax = widths.Aggregate((p, q) => Max(p, q));
                 if (widths.All(w => w == widthMax))
                     break;
@@ -289,7 +289,7 @@ public sealed partial class FoldUnit
             }
             // TrackFloors returns the bands that must be laid out again with row floors on shared
             // column tracks, or null when none need it.
-            var aligned = TrackFloors(bands, B, doubled, sign, b, straightNotes);
+            var aligned = TrackFloors(bands, boundaryTurns, foldTurns, sign, b, straightNotes);
             if (aligned is null) break;
             foreach (var (gi, floors) in aligned)
             {
@@ -316,7 +316,7 @@ public sealed partial class FoldUnit
                 // The relaid band must pass the same local and near-side checks as the first
                 // layout, since its ports may have moved.
                 var refusal = NearSideRefusal(gi, bands[gi].Nodes, lay2,
-                    gi < k - 1 ? B[gi] : new List<EdgeSpec>(), gi > 0 ? B[gi - 1] : new List<EdgeSpec>(), b);
+                    gi < k - 1 ? boundaryTurns[gi] : new List<EdgeSpec>(), gi > 0 ? boundaryTurns[gi - 1] : new List<EdgeSpec>(), b);
                 if (refusal is not null) throw new Refused("FoldNearSide", $"band {gi} laid out again on the shared column tracks: {refusal}");
                 var retainedPlaced = new Placed
                 {
@@ -384,8 +384,8 @@ public sealed partial class FoldUnit
         // in binary32, or the whole composition is refused.
         foreach (var v in centres.Values.SelectMany(p => new[] { p.X, p.Y }).Concat(bends.Values.SelectMany(r => r.SelectMany(p => new[] { p.X, p.Y }))).Concat(labels.Values.SelectMany(l => new[] { l.X0, l.X1, l.Y0, l.Y1 })).Concat(bands.SelectMany(x => new[] { x.OX, x.OY })))
             if (!IsBinary32(v)) throw new Refused("NonRepresentableOutput", $"{v.ToFractionString()} is not binary32-exact");
-        var boundary = Zero;
-        foreach (var t in doubled)
+        var turnScore = Zero;
+        foreach (var t in foldTurns)
         {
             var rt = bends[t.Edge];
             bool any = false;
@@ -396,20 +396,20 @@ public sealed partial class FoldUnit
             {
                 if (rt[b2].Y == rt[b2 + 1].Y) { any = true; continue; }
                 int edgeSign = any ? sign[t.From + 1] : sign[t.From];
-                var dw = Sub(rt[b2 + 1].Y, rt[b2].Y);
-                if (dw.Sign != edgeSign) boundary = Add(boundary, dw.Sign > 0 ? dw : -dw);
+                var dy = Sub(rt[b2 + 1].Y, rt[b2].Y);
+                if (dy.Sign != edgeSign) turnScore = Add(turnScore, dy.Sign > 0 ? dy : -dy);
             }
         }
         var gutters = new List<string>();
         for (int i = 0; i + 1 < k; i++) gutters.Add(Sub(bands[i + 1].OX, bands[i].X1).ToFractionString());
-        diag["fold"] = "fold/2 with fold-reading/2: composition " + c + ", k " + k + ", cuts " + string.Join(",", c.Cuts.Select(x => x.ToString(CultureInfo.InvariantCulture))) + ", signs " + string.Join(",", sign.Select(s => s > 0 ? "+" : "-")) + ", turns " + string.Join(", ", doubled.Select(t => t.Edge.Value + " " + t.Shape)) + ", turn score " + boundary.ToFractionString() + ", ports " + string.Join(",", flowPorts.Select(x => x ? "flow" : "side")) + ", gutters " + string.Join(",", gutters) + ", band boxes " + string.Join("; ", bands.Select(p => p.OX.ToFractionString() + "," + p.OY.ToFractionString() + " " + p.Width.ToFractionString() + " x " + p.Height.ToFractionString())) + (TwoTurnException ? ", two-turn exception family" : "");
+        diag["fold"] = "fold/2 with fold-reading/2: composition " + c + ", k " + k + ", cuts " + string.Join(",", c.Cuts.Select(x => x.ToString(CultureInfo.InvariantCulture))) + ", signs " + string.Join(",", sign.Select(s => s > 0 ? "+" : "-")) + ", turns " + string.Join(", ", foldTurns.Select(t => t.Edge.Value + " " + t.Shape)) + ", turn score " + turnScore.ToFractionString() + ", ports " + string.Join(",", flowPorts.Select(x => x ? "flow" : "side")) + ", gutters " + string.Join(",", gutters) + ", band boxes " + string.Join("; ", bands.Select(p => p.OX.ToFractionString() + "," + p.OY.ToFractionString() + " " + p.Width.ToFractionString() + " x " + p.Height.ToFractionString())) + (TwoTurnException ? ", two-turn exception family" : "");
         // The plan is marked serpentine as soon as any band has a negative sign, and aligned
         // otherwise.
         FoldPlan plan = new(bandOf.Select(kv => new KeyValuePair<NodeId, int>(kv.Key, kv.Value)), k, sign.Any(s => s < 0) ? FoldForm.Serpentine : FoldForm.Newspaper, null);
         // Form entries are shifted by one, with "none" for band 0, so that they line up with the
         // signs and offsets of each band.
-        var structural = new StructuralFold([.. sign], ["none", .. c.Forms], [.. bands.Select(x => (x.OX, x.OY))], [.. doubled]);
-        structural.TwoTurnBody = B.Any(t => t.Count > 1) ? _body : null;
+        var structural = new StructuralFold([.. sign], ["none", .. c.Forms], [.. bands.Select(x => (x.OX, x.OY))], [.. foldTurns]);
+        structural.TwoTurnBody = boundaryTurns.Any(t => t.Count > 1) ? _body : null;
         plan.Structural = structural;
 
         var trees = new List<TreeChoice>();
@@ -433,6 +433,6 @@ public sealed partial class FoldUnit
         return new FoldComposed(new StructuralProposal
         {
             Slot = slot, Envelope = envelope, Diagnostics = diag.ToImmutableSortedDictionary(StringComparer.Ordinal)
-        }, boundary, k);
+        }, turnScore, k);
     }
 }

@@ -35,26 +35,26 @@ public sealed partial class FoldUnit
             return null;
         }
         // Tight is false only for decision shapes, so the D clearance checks below skip them.
-        var ny = new List<(string Name, bool Tight, Dyadic, Dyadic, Dyadic, Dyadic)>();
+        var nodeBoxes = new List<(string Name, bool Tight, Dyadic, Dyadic, Dyadic, Dyadic)>();
         // Ordinal order fixes which refusal is found first, so the message is the same for the
         // same band.
         foreach (var id in nodes.OrderBy(n => n, NodeId.Ordinal))
         {
             var (hw, hh) = HalfOf(id);
             var (cx, cy) = layout.Centres[id];
-            ny.Add((id.Value, _req.Node(id).Kind != ShapeKind.Decision, Sub(cx, hw), Add(cx, hw), Sub(cy, hh), Add(cy, hh)));
+            nodeBoxes.Add((id.Value, _req.Node(id).Kind != ShapeKind.Decision, Sub(cx, hw), Add(cx, hw), Sub(cy, hh), Add(cy, hh)));
         }
         var gap = NodeGap;
-        for (int i = 0; i < ny.Count; i++)
-            for (int jj = i + 1; jj < ny.Count; jj++)
+        for (int i = 0; i < nodeBoxes.Count; i++)
+            for (int j = i + 1; j < nodeBoxes.Count; j++)
             {
                 // Every pair check draws on the budget, so the pairwise loops cannot run past the
                 // stage's step allowance.
                 b.Step();
-                var nd = ny[i];
-                var right = AxisGap(nd.Item3, nd.Item4, ny[jj].Item3, ny[jj].Item4, nd.Item5, nd.Item6, ny[jj].Item5, ny[jj].Item6);
-                if (right is { } r && r.CompareTo(gap) < 0)
-                    return "nodes " + nd.Name + " and " + ny[jj].Name + " are " + r.ToFractionString() + " apart, below 16";
+                var nd = nodeBoxes[i];
+                var apart = AxisGap(nd.Item3, nd.Item4, nodeBoxes[j].Item3, nodeBoxes[j].Item4, nd.Item5, nd.Item6, nodeBoxes[j].Item5, nodeBoxes[j].Item6);
+                if (apart is { } r && r.CompareTo(gap) < 0)
+                    return "nodes " + nd.Name + " and " + nodeBoxes[j].Name + " are " + r.ToFractionString() + " apart, below 16";
             }
         var inks = new List<(EdgeId Edge, int Segment, Dyadic, Dyadic, Dyadic, Dyadic, bool Horizontal, (Dyadic, Dyadic, Dyadic) Target)>();
         foreach (var (e, pts) in layout.Routes.OrderBy(kv => kv.Key, EdgeId.Ordinal))
@@ -77,13 +77,13 @@ public sealed partial class FoldUnit
         for (int i = 0; i < labels.Count; i++)
         {
             var (a0, a1, a2, a3, onSegment, _) = layout.Labels[labels[i].Key];
-            for (int jj = i + 1; jj < labels.Count; jj++)
+            for (int j = i + 1; j < labels.Count; j++)
             {
                 b.Step();
-                var (c0, c1, c2, c3, _, _) = layout.Labels[labels[jj].Key];
-                var right = AxisGap(a0, a1, c0, c1, a2, a3, c2, c3);
-                if (right is { } r && r.CompareTo(labelGap) < 0)
-                    return "labels " + labels[i].Key.Value + " and " + labels[jj].Key.Value + " are " + r.ToFractionString() + " apart, below 4";
+                var (c0, c1, c2, c3, _, _) = layout.Labels[labels[j].Key];
+                var apart = AxisGap(a0, a1, c0, c1, a2, a3, c2, c3);
+                if (apart is { } r && r.CompareTo(labelGap) < 0)
+                    return "labels " + labels[i].Key.Value + " and " + labels[j].Key.Value + " are " + r.ToFractionString() + " apart, below 4";
             }
             foreach (var (edge, segment, ix0, ix1, iy0, iy1, _, _) in inks)
             {
@@ -94,7 +94,7 @@ public sealed partial class FoldUnit
                 if (labelInk is { } v && v.CompareTo(labelGap) < 0)
                     return "label " + labels[i].Key.Value + " and the ink of " + edge.Value + "#" + Inv.S(segment) + " are " + v.ToFractionString() + " apart, below 4";
             }
-            foreach (var nd in ny)
+            foreach (var nd in nodeBoxes)
             {
                 b.Step();
                 if (!nd.Tight) continue;
@@ -110,7 +110,7 @@ public sealed partial class FoldUnit
             var spec = _req.Edge(ink.Edge);
             // Index of the route's last segment; a route of n points has n - 1 segments.
             int last = layout.Routes[ink.Edge].Count - 2;
-            foreach (var nd in ny)
+            foreach (var nd in nodeBoxes)
             {
                 b.Step();
                 if (!nd.Tight) continue;
@@ -132,11 +132,11 @@ public sealed partial class FoldUnit
             foreach (var e in layout.Trees[t].Item4)
                 treeOf[e] = t;
         for (int i = 0; i < inks.Count; i++)
-            for (int jj = i + 1; jj < inks.Count; jj++)
+            for (int j = i + 1; j < inks.Count; j++)
             {
                 b.Step();
                 var (edge, _, a0, a1, a2, a3, ah, at) = inks[i];
-                var (oEdge, _, b0, b1, b2, b3, bh, bt) = inks[jj];
+                var (oEdge, _, b0, b1, b2, b3, bh, bt) = inks[j];
                 // Only parallel segments of different edges on the same track coordinate can share
                 // a stretch.
                 if (edge.Equals(oEdge) || ah != bh || at.Item1 != bt.Item1) continue;
@@ -148,7 +148,7 @@ public sealed partial class FoldUnit
                 // Closed ranges: segments meeting only at a single point still count as sharing
                 // the stretch.
                 if (lo.CompareTo(hi) <= 0)
-                    return "routes " + edge.Value + "#" + Inv.S(inks[i].Segment) + " and " + oEdge.Value + "#" + Inv.S(inks[jj].Segment) + " lie on one track over a shared stretch";
+                    return "routes " + edge.Value + "#" + Inv.S(inks[i].Segment) + " and " + oEdge.Value + "#" + Inv.S(inks[j].Segment) + " lie on one track over a shared stretch";
             }
         return null;
     }
@@ -159,27 +159,27 @@ public sealed partial class FoldUnit
         // The result is built once per unit; later calls return the cached view whatever budget
         // they are given.
         if (_original is not null) return _original;
-        var ly = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
-        var hl = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
-        var rw = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
-        var hr = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
-        var iy = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
-        var oy = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var depth = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var forwardOut = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var toSink = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var forwardIn = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var entries = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
+        var exits = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
         var indeg = _req.Nodes.ToDictionary(n => n.Id, _ => 0);
 
         // In and out degrees use all edges; the forward set feeds the layering below.
         foreach (var e in _req.Edges)
         {
             b.Step();
-            iy[e.To]++;
-            oy[e.From]++;
+            entries[e.To]++;
+            exits[e.From]++;
         }
         foreach (var e in _forward)
         {
             b.Step();
-            hr[e.To]++;
+            forwardIn[e.To]++;
             indeg[e.To]++;
-            hl[e.From]++;
+            forwardOut[e.From]++;
         }
 
         var order = new List<NodeId>();
@@ -203,14 +203,14 @@ public sealed partial class FoldUnit
             foreach (var e in _forward.Where(e => e.To.Equals(v)))
             {
                 b.Step();
-                ly[v] = Math.Max(ly[v], ly[e.From] + 1);
+                depth[v] = Math.Max(depth[v], depth[e.From] + 1);
             }
         // Reverse topological pass: each node's distance to its farthest forward sink.
         for (int i = order.Count - 1; i >= 0; i--)
             foreach (var e in _forward.Where(e => e.From.Equals(order[i])))
             {
                 b.Step();
-                rw[order[i]] = Math.Max(rw[order[i]], rw[e.To] + 1);
+                toSink[order[i]] = Math.Max(toSink[order[i]], toSink[e.To] + 1);
             }
         var x02 = _prepass.X02;
         // Only the first decomposition's pendant attachments are used, each taken by its first
@@ -218,8 +218,8 @@ public sealed partial class FoldUnit
         var emanating = x02.Decomposed
             ? x02.Decompositions[0].Attachments.Where(a => a.Kind == "pendant").Select(a => a.Boundary[0]).ToHashSet()
             : new HashSet<EdgeId>();
-        var band = BendLicences.Compute(_req, _ctx, _adapted.Sizes.Inner, () => b.Step());
-        _original = new BandView(_req, ly, rw, iy, oy, hr, hl, _req.Analysis.IsSeriesParallel, emanating, band);
+        var licences = BendLicences.Compute(_req, _ctx, _adapted.Sizes.Inner, () => b.Step());
+        _original = new BandView(_req, depth, toSink, entries, exits, forwardIn, forwardOut, _req.Analysis.IsSeriesParallel, emanating, licences);
         return _original;
     }
 

@@ -52,10 +52,10 @@ public sealed partial class FoldUnit
                 if (!same) break;
                 // Maps a turn's source row into the global column and subtracts the target's
                 // signed row; with bases 0, signs +1 and -1, rows 2 and 3 give offset 5.
-                int d = bases[l] + signs[l] * col[e.From]
+                int turnOffset = bases[l] + signs[l] * col[e.From]
                     - signs[l + 1] * col[e.To];
-                if (offset is { } o && o != d) { same = false; break; }
-                offset = d;
+                if (offset is { } o && o != turnOffset) { same = false; break; }
+                offset = turnOffset;
             }
             group[l + 1] = same ? group[l] : group[l] + 1;
             // A band that starts a new group restarts its global columns at base 0.
@@ -89,14 +89,14 @@ public sealed partial class FoldUnit
                 b.Step();
                 int c = Math.Min(bases[band] + signs[band] * j,
                     bases[band] + signs[band] * (j + 1));
-                var need_ = need[(group[band], c)];
+                var groupNeed = need[(group[band], c)];
                 // Gaps already at the group's largest need are left out, so the result holds only
                 // rows that must grow.
-                if (Sub(rowY[band][j + 1], rowY[band][j]) >= need_) continue;
+                if (Sub(rowY[band][j + 1], rowY[band][j]) >= groupNeed) continue;
                 floors ??= new Dictionary<int, Dictionary<int, Dyadic>>();
-                if (!floors.TryGetValue(band, out var fb))
-                    floors[band] = fb = new Dictionary<int, Dyadic>();
-                fb[j] = need_;
+                if (!floors.TryGetValue(band, out var bandFloors))
+                    floors[band] = bandFloors = new Dictionary<int, Dyadic>();
+                bandFloors[j] = groupNeed;
             }
         if (floors is null) notes.Add("tracks " +
             string.Join("; ", Enumerable.Range(0, count).Select(i =>

@@ -11,66 +11,66 @@ public sealed partial class FoldUnit
 {
     private sealed partial class TurnShapes
     {
-        internal void Straight(ref RaiseRequest a, ref TurnState b)
+        internal void Straight(ref RaiseRequest request, ref TurnState state)
         {
-            var poreg = boundary.pass.composition.unit._spacing; var label = b.label;
-            var ls = StructuralProducer.LinkGap(poreg, label?.Width, FoldUnit.Zero);
+            var spacing = boundary.pass.composition.unit._spacing; var label = state.label;
+            var ls = StructuralProducer.LinkGap(spacing, label?.Width, FoldUnit.Zero);
             // Try the straight join first. It is rejected unless the exit row clears the gutter
             // after the label gap. When PlaceNext refuses, no route, sides or label are recorded for
             // this edge.
-            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Sub(FoldUnit.Add(b.exitSide, ls), FoldUnit.Sub(b.relX, b.nw))), FoldUnit.Sub(b.exitC.Y, b.relY), ref a, ref b))
+            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Sub(FoldUnit.Add(state.exitSide, ls), FoldUnit.Sub(state.relX, state.nw))), FoldUnit.Sub(state.exitC.Y, state.relY), ref request, ref state))
             {
                 return;
             }
-            var mxStraight = FoldUnit.Sub(FoldUnit.Add(to.OX, b.relX), b.nw);
-            boundary.pass.composition.turnRoutes[b.edge.Id] =
+            var mxStraight = FoldUnit.Sub(FoldUnit.Add(to.OX, state.relX), state.nw);
+            boundary.pass.composition.turnRoutes[state.edge.Id] =
             [
-                (b.exitSide, b.exitC.Y),
-                (mxStraight, b.exitC.Y),
+                (state.exitSide, state.exitC.Y),
+                (mxStraight, state.exitC.Y),
             ];
-            boundary.pass.composition.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
-            if (b.label is { } lb)
+            boundary.pass.composition.turnPlaces[state.edge.Id] = (Side.Right, Side.Left);
+            if (state.label is { } lb)
             {
                 // The label starts one spacing unit past the exit side and is centred vertically
                 // on the exit row.
-                var ox = FoldUnit.Add(b.exitSide, boundary.pass.composition.unit._spacing);
-                boundary.pass.composition.turnLabels[b.edge.Id] = (
+                var ox = FoldUnit.Add(state.exitSide, boundary.pass.composition.unit._spacing);
+                boundary.pass.composition.turnLabels[state.edge.Id] = (
                     ox, FoldUnit.Add(ox, lb.Width),
-                    FoldUnit.Sub(b.exitC.Y, FoldUnit.Half(lb.Height)),
-                    FoldUnit.Add(b.exitC.Y, FoldUnit.Half(lb.Height)),
+                    FoldUnit.Sub(state.exitC.Y, FoldUnit.Half(lb.Height)),
+                    FoldUnit.Add(state.exitC.Y, FoldUnit.Half(lb.Height)),
                     0,
-                    FoldUnit.Add(poreg, FoldUnit.Half(lb.Width)));
+                    FoldUnit.Add(spacing, FoldUnit.Half(lb.Width)));
             }
-            b.shape = "straight-join";
+            state.shape = "straight-join";
         }
-        internal void Offset(Func<Dyadic> flowOrigin, string name, ref RaiseRequest a, ref TurnState b)
+        internal void Offset(Func<Dyadic> flowOrigin, string name, ref RaiseRequest request, ref TurnState state)
         {
             // An unpositioned target takes its row origin from the caller's flowOrigin rather than
             // from to.OY.
-            var y2 = b.positioned ? to.OY : flowOrigin();
+            var y2 = state.positioned ? to.OY : flowOrigin();
             // The turn pocket shifts to this row's own side clearance:
             // clear of the limb, pocket-to-pocket full gutter.
-            var pk = FoldUnit.Max(FoldUnit.Add(FoldUnit.Add(from.X1, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Add(b.exitSide, boundary.pass.composition.unit._spacing));
+            var pk = FoldUnit.Max(FoldUnit.Add(FoldUnit.Add(from.X1, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Add(state.exitSide, boundary.pass.composition.unit._spacing));
             // The turn must fit both a spacing unit plus half a stroke past pk and a terminal
             // length before the entry point. If PlaceNext refuses, the edge is left unrouted.
-            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Add(FoldUnit.Add(pk, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Sub(FoldUnit.Add(pk, FoldUnit.Terminal), FoldUnit.Sub(b.relX, b.nw))),
-                y2, ref a, ref b))
+            if (!PlaceNext(NextOffset(FoldUnit.Add(from.X1, boundary.pass.composition.gutterMin), FoldUnit.Add(FoldUnit.Add(pk, boundary.pass.composition.unit._spacing), FoldUnit.HalfStroke), FoldUnit.Sub(FoldUnit.Add(pk, FoldUnit.Terminal), FoldUnit.Sub(state.relX, state.nw))),
+                y2, ref request, ref state))
             {
                 return;
             }
-            var y2Top = FoldUnit.Add(to.OY, b.relY);
-            var mx2 = FoldUnit.Sub(FoldUnit.Add(to.OX, b.relX), b.nw);
+            var y2Top = FoldUnit.Add(to.OY, state.relY);
+            var mx2 = FoldUnit.Sub(FoldUnit.Add(to.OX, state.relX), state.nw);
             // The four points run out to the pocket, down to the target's entry row, then across
             // into the node.
-            boundary.pass.composition.turnRoutes[b.edge.Id] =
+            boundary.pass.composition.turnRoutes[state.edge.Id] =
             [
-                (b.exitSide, b.exitC.Y),
-                (pk, b.exitC.Y),
+                (state.exitSide, state.exitC.Y),
+                (pk, state.exitC.Y),
                 (pk, y2Top),
                 (mx2, y2Top),
             ];
-            boundary.pass.composition.turnPlaces[b.edge.Id] = (Side.Right, Side.Left);
-            b.shape = name;
+            boundary.pass.composition.turnPlaces[state.edge.Id] = (Side.Right, Side.Left);
+            state.shape = name;
         }
         internal Dyadic JoinTarget()
         {

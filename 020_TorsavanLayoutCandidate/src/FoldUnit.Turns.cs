@@ -54,9 +54,9 @@ public sealed partial class FoldUnit
         /// turn edge finds the band placed: one that needs the band further along raises the
         /// boundary's floor, and the boundary is routed again; one whose row does not meet the
         /// placed band is refused.</summary>
-        internal bool PlaceNext(Dyadic ox, Dyadic oy, ref RaiseRequest a, ref TurnState b)
+        internal bool PlaceNext(Dyadic ox, Dyadic oy, ref RaiseRequest request, ref TurnState state)
         {
-            if (!b.positioned)
+            if (!state.positioned)
             {
                 to.OX = ox;
                 to.OY = oy;
@@ -64,12 +64,12 @@ public sealed partial class FoldUnit
             }
             if (ox > to.OX)
             {
-                a.raise = ox;
+                request.raise = ox;
                 return false;
             }
             if (oy != to.OY)
             {
-                b.why.Add("turn " + b.edge.Id.Value + " would need band " + Inv.S(to.Index) + " placed at "
+                state.why.Add("turn " + state.edge.Id.Value + " would need band " + Inv.S(to.Index) + " placed at "
                     + oy.ToFractionString() + " along the flow, where the boundary's first turn put it at " + to.OY.ToFractionString());
                 return false;
             }
