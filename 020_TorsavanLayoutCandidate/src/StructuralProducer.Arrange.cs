@@ -370,8 +370,7 @@ public static partial class StructuralProducer
                     // suggests. The fork-branch conveyor stays caused; an
                     // arrangement-only pair uses its bend on the target's
                     // lane — the conveyor's past — even when the other
-                    // branch's box ends up there instead (review/10002190
-                    // thread 2, broad-check 1).
+                    // branch's box ends up there instead.
                     var sunk = inLane.Count == 2 ? PairSide(n) : null;
                     // A pair side published for this decision bypasses every reordering below and
                     // places both branches across.
@@ -456,7 +455,7 @@ public static partial class StructuralProducer
                     // the terminal seated IN that half-open column span) is
                     // drawing-time, not claim-time (rollup/121); every
                     // ordinary access outside the admitted family holds the
-                    // withheld edge whole (review/10004724 case F).
+                    // withheld edge whole.
                     var held = RegionRole(n, inLane, own);
                     // A tee on this decision places both branches itself. The first gets the true
                     // flag and the second the false flag.
@@ -580,8 +579,7 @@ public static partial class StructuralProducer
                 // the three-way roles are its wave, the cross-lane boxes
                 // below are the Released initial-entry lane constraint, and
                 // the same-lane case is a publication — skip the return and
-                // let the skeleton honest-block (review/10004676 answer 2;
-                // candidate/24).
+                // let the skeleton honest-block (candidate/24).
                 if (_v4 && _threeWay.Contains(h))
                     throw new Failure("ThreeWayReturnOutsideFamily", "return "
                         + p.Spec.Id.Value + " enters three-way decision " + h.Value
@@ -804,8 +802,8 @@ public static partial class StructuralProducer
                 Return: false, DecisionBranch: true,
             }))
             {
-                // veil-hold/1's sink arrival edge (sirl-d6/65 panel;
-                // review/10004663 case E): the record's pin moves
+                // veil-hold/1's sink arrival edge (sirl-d6/65 panel):
+                // the record's pin moves
                 // exactly this edge's turn column off the own-
                 // address cross — its shape is its geometry,
                 // judged against the indicator's own sides NOT
