@@ -29,14 +29,12 @@ internal static class FoldPlanCheck
         if (plan.Bands.Count != context.Request.Nodes.Count)
             return (FoldPlanRefusal.FoldPlanMalformed, "the plan names a node outside the request");
         for (var i = 0; i < k; i++) if (!occupied[i]) return (FoldPlanRefusal.FoldPlanMalformed, "band " + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + " is empty");
-        var position = new int[k];
-        for (var i = 0; i < k; i++) position[plan.BandOrder[i]] = i;
         // Edges are visited in ordinal id order so that the same violation is reported on every
         // run.
         foreach (var edge in context.Request.Edges.Values.OrderBy(x => x.Id, EdgeId.Ordinal))
         {
             // An edge may stay in its band or go forward; only a move to a band earlier in the band order is refused.
-            if (position[plan.Bands[edge.To]] < position[plan.Bands[edge.From]])
+            if (plan.PositionOf(plan.Bands[edge.To]) < plan.PositionOf(plan.Bands[edge.From]))
                 return (FoldPlanRefusal.BandOrderViolated, "edge " + edge.Id.Value + " goes from band " + plan.Bands[edge.From].ToString(System.Globalization.CultureInfo.InvariantCulture) + " back to band " + plan.Bands[edge.To].ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         return (null, "");
