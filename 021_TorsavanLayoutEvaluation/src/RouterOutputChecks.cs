@@ -82,7 +82,7 @@ internal static class RouterOutputChecks
             {
                 return RouterOutputVerdict.Of(RouterOutputFault.RouteSet, edge.Id);
             }
-            if (!Supplied(edge, route.FromSide, route.ToSide))
+            if (!edge.PortPairs.Any(p => p.From == route.FromSide && p.To == route.ToSide))
             {
                 return RouterOutputVerdict.Of(RouterOutputFault.Sides, edge.Id);
             }
@@ -342,18 +342,6 @@ internal static class RouterOutputChecks
             }
         }
         return null;
-    }
-
-    private static bool Supplied(RouterEdge edge, Side from, Side to)
-    {
-        foreach (var pair in edge.PortPairs)
-        {
-            if (pair.From == from && pair.To == to)
-            {
-                return true;
-            }
-        }
-        return false;
     }
 
     private static Point PortOf(RouterNode node, Side side) =>
