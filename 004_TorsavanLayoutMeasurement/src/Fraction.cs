@@ -34,8 +34,8 @@ public static class TypedFraction
                 if (!IsDecimal(t)) throw new FractionRefusal("FractionLeadingZeroOrNotDecimal");
             }
             // IsDecimal has accepted both digit strings, so they parse as decimal integers.
-            BigInteger sn = BigInteger.Parse(ns.Value.TrimEnd('\n'), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
-            BigInteger sd = BigInteger.Parse(ds.Value.TrimEnd('\n'), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            BigInteger sn = BigInteger.Parse(ns.Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            BigInteger sd = BigInteger.Parse(ds.Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
             // A string form is required exactly when the value is outside the safe range; inside it,
             // the string form is a verdict.
             if (BigInteger.Abs(sn) <= RecordJson.SafeMagnitude && sd <= RecordJson.SafeMagnitude) throw new FractionRefusal("FractionStringFormInsideSafeRange");
@@ -71,9 +71,8 @@ public static class TypedFraction
                         ("num", JNode.Of(v.Num.ToString(CultureInfo.InvariantCulture))));
     }
 
-    private static bool IsDecimal(string s)
+    private static bool IsDecimal(string t)
     {
-        string t = s;
         int i = t.StartsWith('-') ? 1 : 0;
         if (i >= t.Length) return false;
         // A leading zero is allowed only as the whole number. The "-0" case has already been

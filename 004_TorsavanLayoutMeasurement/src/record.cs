@@ -256,8 +256,7 @@ public static class NativeShape
     /// </summary>
     public static bool IsHash(string s)
     {
-        var body = s;
-        return body.Length == 64 && body.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+        return s.Length == 64 && s.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     }
 
     // ---- The pure projection model ----
