@@ -630,13 +630,9 @@ public static class ConflictResolver
             return;
         }
 
-        // Incident edges are gathered before RemoveAll so their overrides can be cleared too.
-        // Otherwise EdgeOverrides would keep entries for edges that no longer exist.
         w.Nodes.RemoveAll(n => n.Id == op.Id);
-        var removedEdgeIds = w.Edges.Where(e => e.From == op.Id || e.To == op.Id).Select(e => e.Id).ToList();
-        w.Edges.RemoveAll(e => e.From == op.Id || e.To == op.Id);
+        RemoveEdgesEndingOn(op.Id, w);
         w.NodeOverrides.Remove(op.Id);
-        foreach (var edgeId in removedEdgeIds) w.EdgeOverrides.Remove(edgeId);
         if (w.LayoutConstraints is not null)
         {
             w.LayoutConstraints.Remove(op.Id);
@@ -649,6 +645,15 @@ public static class ConflictResolver
                 else w.LayoutConstraints[key] = filtered;
             }
         }
+    }
+
+    private static void RemoveEdgesEndingOn(string id, WorkingState w)
+    {
+        // Incident edges are gathered before RemoveAll so their overrides can be cleared too.
+        // Otherwise EdgeOverrides would keep entries for edges that no longer exist.
+        var removedEdgeIds = w.Edges.Where(e => e.From == id || e.To == id).Select(e => e.Id).ToList();
+        w.Edges.RemoveAll(e => e.From == id || e.To == id);
+        foreach (var edgeId in removedEdgeIds) w.EdgeOverrides.Remove(edgeId);
     }
 
     private static void ApplyRemoveGroup(
@@ -706,9 +711,7 @@ public static class ConflictResolver
         w.Groups.RemoveAll(g => g.Id == op.Id);
         for (var i = 0; i < w.Groups.Count; i++)
             if (w.Groups[i].ParentGroupId == op.Id) w.Groups[i] = w.Groups[i] with { ParentGroupId = null };
-        var removedEdgeIds = w.Edges.Where(e => e.From == op.Id || e.To == op.Id).Select(e => e.Id).ToList();
-        w.Edges.RemoveAll(e => e.From == op.Id || e.To == op.Id);
-        foreach (var edgeId in removedEdgeIds) w.EdgeOverrides.Remove(edgeId);
+        RemoveEdgesEndingOn(op.Id, w);
         // Orphan any node that still references it
         for (var i = 0; i < w.Nodes.Count; i++)
             if (w.Nodes[i].GroupId == op.Id) w.Nodes[i] = w.Nodes[i] with { GroupId = null };
