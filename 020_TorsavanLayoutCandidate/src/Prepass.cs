@@ -18,9 +18,7 @@ public static class Prepass
             b.Enter(StagePhase.Factory);
             // When the request carries no precomputed analysis, one is built here from the node
             // and edge ids, charged against the same budget.
-            var structure = request.Analysis ?? StructuralAnalyzer.Analyze(
-                request.Nodes.Select(n => n.Id).ToList(),
-                request.Edges.Select(e => (e.Id, e.From, e.To)).ToList(), b);
+            var structure = AnalysisOf(request, b);
             var returns = structure.Returns;
             // Nodes and edges are sorted by ordinal id so every later walk, tie-break and output
             // order is independent of request order.
@@ -248,6 +246,12 @@ public static class Prepass
         return [.. done];
     }
 
+    // The request's precomputed analysis, or one built from its node and edge ids under b.
+    private static StructuralAnalysis AnalysisOf(DomainRequest request, StageBudget b) =>
+        request.Analysis ?? StructuralAnalyzer.Analyze(
+            request.Nodes.Select(n => n.Id).ToList(),
+            request.Edges.Select(e => (e.Id, e.From, e.To)).ToList(), b);
+
     internal static X02Result ExtractOf(DomainRequest request, StageBudget b)
     {
         // Slot 0 caches the result with the steps it cost; replaying those steps charges a cached
@@ -260,9 +264,7 @@ public static class Prepass
         var nodes = request.Nodes.Select(n => n.Id).OrderBy(n => n, NodeId.Ordinal).ToList();
         var edges = request.Edges.OrderBy(e => e.Id, EdgeId.Ordinal).Select(e => (e.Id, e.From, e.To)).ToList();
         var before = b.Spent;
-        var result = Extract(nodes, edges, request.Analysis ?? StructuralAnalyzer.Analyze(
-            request.Nodes.Select(n => n.Id).ToList(),
-            request.Edges.Select(e => (e.Id, e.From, e.To)).ToList(), b), b);
+        var result = Extract(nodes, edges, AnalysisOf(request, b), b);
         request.Kept[0] = System.Tuple.Create(result, b.Spent - before);
         return result;
     }
