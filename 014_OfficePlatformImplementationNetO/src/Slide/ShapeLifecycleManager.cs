@@ -244,9 +244,8 @@ internal sealed class ShapeLifecycleManager : IShapeDeleteAdapter
         if (names is null)
             throw new ArgumentNullException(nameof(names));
 
-        // ToDictionary throws ArgumentException when two shapes share a name, so a slide with
-        // duplicate names makes the whole batch delete fail before anything is removed.
-        var comShapes = _source.GetAll().ToDictionary(s => s.Name, StringComparer.Ordinal);
+        // Where two shapes share a name the first is kept, the one Delete(name) would remove.
+        var comShapes = _source.GetAll().DistinctBy(s => s.Name, StringComparer.Ordinal).ToDictionary(s => s.Name, StringComparer.Ordinal);
         var deleted = 0;
         var notFound = new List<string>();
 
@@ -301,9 +300,9 @@ internal sealed class ShapeLifecycleManager : IShapeDeleteAdapter
         if (orders is null)
             throw new ArgumentNullException(nameof(orders));
 
-        // This uses the default string comparer, which is ordinal, and it throws on duplicate
-        // shape names just as the batch delete does.
-        var comShapes = _source.GetAll().ToDictionary(s => s.Name);
+        // This uses the default string comparer, which is ordinal; where two shapes share a name
+        // the first is kept, as in the batch delete.
+        var comShapes = _source.GetAll().DistinctBy(s => s.Name).ToDictionary(s => s.Name);
         var missing = new List<string>();
         var applied = 0;
 

@@ -87,14 +87,17 @@ public class ShapeLifecycleTests
     }
 
     [Fact]
-    public void DuplicateNamesFailTheBatchDelete()
+    public void DuplicateNamesTakeTheFirstShapeInBatchDeleteAndZOrders()
     {
         var (app, native) = SlideFixture.NewApp();
-        native.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 0, 0, 10, 10).Name = "dup";
-        native.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 0, 0, 10, 10).Name = "dup";
+        foreach (var name in new[] { "dup", "dup", "other" })
+            native.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, 0, 0, 10, 10).Name = name;
         var slide = new NetOfficeSlideService(app).ForActiveSlide();
 
-        Assert.Throws<ArgumentException>(() => slide.Delete(new[] { "dup" }));
-        Assert.Equal(2, native.Shapes.Count);
+        var orders = slide.ApplyZOrders(new Dictionary<string, int> { ["dup"] = (int)MsoZOrderCmd.msoBringToFront });
+        Assert.Equal(1, orders.AppliedCount);
+        Assert.Equal(new[] { "dup", "other", "dup" }, Names(slide));
+        Assert.Equal(1, slide.Delete(new[] { "dup" }).DeletedCount);
+        Assert.Equal(new[] { "other", "dup" }, Names(slide));
     }
 }
