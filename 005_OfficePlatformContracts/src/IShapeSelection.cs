@@ -14,7 +14,7 @@ namespace OfficePlatform.Contracts
         void Distribute(DistributeCommand command, bool relativeToSlide);
         /// <summary>Groups the selected shapes; null when fewer than two are selected.</summary>
         IShape Group();
-        /// <summary>Ungroups every selected group and returns how many were ungrouped.</summary>
+        /// <summary>Ungroups every selected group and returns how many shapes they became.</summary>
         int UngroupAll();
     }
 }

@@ -120,8 +120,8 @@ namespace OfficePlatform.Implementation.NetOffice
         }
 
         /// <summary>
-        /// Returns how many group shapes were ungrouped; shapes that are not groups and shapes that
-        /// throw are skipped without stopping the loop.
+        /// Returns how many shapes the ungrouped groups became, as IShapeSelectionSource promises;
+        /// shapes that are not groups and shapes that throw are skipped without stopping the loop.
         /// </summary>
         public int UngroupAll()
         {
@@ -139,8 +139,7 @@ namespace OfficePlatform.Implementation.NetOffice
                     var shape = shapeRange[i];
                     if (shape.Type == global::NetOffice.OfficeApi.Enums.MsoShapeType.msoGroup)
                     {
-                        shape.Ungroup();
-                        ungrouped++;
+                        ungrouped += shape.Ungroup().Count;
                     }
                 }
                 catch { }

@@ -67,7 +67,7 @@ public class SlideServiceTests
         var group = selection.Group();
         Assert.Equal(1, native.Shapes.Count);
         Assert.Equal(new ShapeGeometry(0, 10, 210, 20), group.ReadGeometry());
-        Assert.Equal(1, selection.UngroupAll());
+        Assert.Equal(3, selection.UngroupAll());
         Assert.Equal(new[] { "a", "b", "c" }, slide.GetAll().Select(s => s.Name));
     }
 
