@@ -202,6 +202,7 @@ public sealed class Candidate : IEquatable<Candidate>
                 {
                     Licences = ImmutableCollectionsMarshal.AsImmutableArray(usedLicences.ToArray()),
                     Binding = usedLicences.Count > 0 ? binding : null,
+                    Placement = placement,
                     IncomingPartitions = ImmutableCollectionsMarshal.AsImmutableArray(partitions.ToArray()),
                     MultiwayPartitions = multiwayChoices,
                     RegionPlacement = regions,
@@ -209,7 +210,7 @@ public sealed class Candidate : IEquatable<Candidate>
                 })
                 : Paired(request, arrangement!, edgeList, gapList, sepList, crossList, windowList, labelList,
                     departureLength ?? Convention.DepartureDefault, profile, treeList, usedLicences, binding,
-                    Copy(b, pairs), partitions, multiwayChoices, regions, aroundChoices);
+                    Copy(b, pairs), partitions, multiwayChoices, regions, aroundChoices, placement);
         }
         catch (StageBudget.StopException stop)
         {
@@ -228,7 +229,7 @@ public sealed class Candidate : IEquatable<Candidate>
         List<AlignmentWindow> w, List<LabelChoice> l, Dyadic departure, ConventionProfile profile,
         List<TreeChoice> t, List<UsedLicence> u, LicenceBinding? binding, List<PairChoice> pc,
         List<IncomingPartitionChoice> ip, ImmutableArray<MultiwayPartitionChoice> mw,
-        RegionPlacementChoice? regions, ImmutableArray<EdgeId> ar)
+        RegionPlacementChoice? regions, ImmutableArray<EdgeId> ar, PlacementChoice? placement)
     {
         // A null pair, or a pair with either side null, refuses before any candidate is built.
         foreach (var pair in pc)
@@ -245,6 +246,7 @@ public sealed class Candidate : IEquatable<Candidate>
             {
                 Licences = ImmutableCollectionsMarshal.AsImmutableArray(u.ToArray()),
                 Binding = u.Count > 0 ? binding : null,
+                Placement = placement,
                 IncomingPartitions = ImmutableCollectionsMarshal.AsImmutableArray(ip.ToArray()),
                 MultiwayPartitions = mw, RegionPlacement = regions, AroundRoutes = ar,
             }
@@ -253,6 +255,7 @@ public sealed class Candidate : IEquatable<Candidate>
                 Licences = ImmutableCollectionsMarshal.AsImmutableArray(u.ToArray()),
                 Binding = u.Count > 0 ? binding : null,
                 PairChoices = ImmutableCollectionsMarshal.AsImmutableArray(pc.ToArray()),
+                Placement = placement,
                 IncomingPartitions = ImmutableCollectionsMarshal.AsImmutableArray(ip.ToArray()),
                 MultiwayPartitions = mw, RegionPlacement = regions, AroundRoutes = ar,
             };

@@ -103,4 +103,23 @@ public class CandidateTests
         Assert.Null(made.Candidate);
         Assert.Equal(CandidateRefusal.UndefinedProfile, made.Refusal);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_placement_stated_without_roles_is_kept_on_the_candidate_and_in_its_key(bool paired)
+    {
+        var admitted = Admit(ShapeKind.Process, [Down("e")]).Admitted!;
+        PairChoice[]? pairs = paired ? [new PairChoice(N("a"), true, N("b"), true)] : null;
+        Candidate Make(PlacementChoice? placement) => Candidate.Create(admitted, [(N("a"), 0), (N("b"), 1)],
+            [(0, null, [N("a")]), (1, null, [N("b")])],
+            [new EdgeChoice(E("e"), PhysicalPlace.Bottom, PhysicalPlace.Top, RouteWord.Of(new Step(Axis.Y, 1)))],
+            [], [], [], [], [], pairs: pairs, placement: placement).Candidate!;
+        var stated = new PlacementChoice([], [], [E("e")]);
+        var made = Make(stated);
+        Assert.Same(stated, made.Placement);
+        Assert.Equal([E("e")], made.SinkArrivals.ToArray());
+        Assert.NotEqual(Make(null).CanonicalKey, made.CanonicalKey);
+    }
+
 }
