@@ -24,7 +24,7 @@ public static class PlaceF32Port
     public static (float X, float Y) Point(float x, float y, float width, float height, Place place, bool flipH = false, bool flipV = false)
     {
         // The arithmetic is done in double and rounded to float only at the end. A zero width or
-        // height makes the fractions 0/0 = NaN.
+        // height takes the fraction 0 on that axis, so the port stands at the node's position.
         double w = width, h = height;
         double hw = w * 0.5, hh = h * 0.5;
         var effective = place switch
@@ -36,7 +36,7 @@ public static class PlaceF32Port
         };
         double u = effective switch { Place.Left => 0.0, Place.Right => w, _ => hw };
         double v = effective switch { Place.Top => 0.0, Place.Bottom => h, _ => hh };
-        double fx = u / w, fy = v / h;
+        double fx = w == 0 ? 0.0 : u / w, fy = h == 0 ? 0.0 : v / h;
         // A flip mirrors the local fraction after the side has already been swapped above. Both
         // steps apply together, so removing either changes the result.
         if (flipH) fx = 1.0 - fx;
