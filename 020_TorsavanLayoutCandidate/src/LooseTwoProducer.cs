@@ -118,7 +118,7 @@ internal static partial class LooseTwoProducer
     /// <summary>The facing-side rule: where <paramref name="source"/> reserves its Left side and not its Right one, the two cross sides swap; every other side stays.</summary>
     internal static Side FacingOrder(LooseTwoScene? scene, NodeId source, Side s)
         => scene is { IsBound: true } && scene.Reserves(source, Side.Left) && !scene.Reserves(source, Side.Right)
-            ? (s == Side.Left ? Side.Right : Side.Left) : s;
+            ? (s == Side.Left ? Side.Right : s == Side.Right ? Side.Left : s) : s;
 
     /// <summary>The down collector's column write at the target's own key. One budget step.</summary>
     internal static void SideColumn(ref Dictionary<NodeId, (NodeId Source, int Sign, Dyadic Reach)>? targets,
