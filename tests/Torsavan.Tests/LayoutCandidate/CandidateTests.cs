@@ -103,4 +103,33 @@ public class CandidateTests
         Assert.Null(made.Candidate);
         Assert.Equal(CandidateRefusal.UndefinedProfile, made.Refusal);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_placement_stated_without_roles_is_kept_on_the_candidate_and_in_its_key(bool paired)
+    {
+        var admitted = Admit(ShapeKind.Process, [Down("e")]).Admitted!;
+        PairChoice[]? pairs = paired ? [new PairChoice(N("a"), true, N("b"), true)] : null;
+        Candidate Make(PlacementChoice? placement) => Candidate.Create(admitted, [(N("a"), 0), (N("b"), 1)],
+            [(0, null, [N("a")]), (1, null, [N("b")])],
+            [new EdgeChoice(E("e"), PhysicalPlace.Bottom, PhysicalPlace.Top, RouteWord.Of(new Step(Axis.Y, 1)))],
+            [], [], [], [], [], pairs: pairs, placement: placement).Candidate!;
+        var stated = new PlacementChoice([], [], [E("e")]);
+        var made = Make(stated);
+        Assert.Same(stated, made.Placement);
+        Assert.Equal([E("e")], made.SinkArrivals.ToArray());
+        Assert.NotEqual(Make(null).CanonicalKey, made.CanonicalKey);
+    }
+
+    [Theory]
+    [InlineData(0f, 30f, PlaceF32Port.Place.Left, 10f, 35f)]
+    [InlineData(0f, 30f, PlaceF32Port.Place.Top, 10f, 20f)]
+    [InlineData(40f, 0f, PlaceF32Port.Place.Right, 50f, 20f)]
+    [InlineData(40f, 0f, PlaceF32Port.Place.Bottom, 30f, 20f)]
+    public void A_port_on_a_node_of_zero_width_or_height_stands_on_that_axis_at_the_node_position(
+        float width, float height, PlaceF32Port.Place place, float x, float y)
+    {
+        Assert.Equal((x, y), PlaceF32Port.Point(10f, 20f, width, height, place));
+    }
 }
