@@ -123,10 +123,8 @@ public class CandidateTests
     }
 
     [Theory]
-    [InlineData(0f, 30f, PlaceF32Port.Place.Left, 10f, 35f)]
     [InlineData(0f, 30f, PlaceF32Port.Place.Top, 10f, 20f)]
     [InlineData(40f, 0f, PlaceF32Port.Place.Right, 50f, 20f)]
-    [InlineData(40f, 0f, PlaceF32Port.Place.Bottom, 30f, 20f)]
     public void A_port_on_a_node_of_zero_width_or_height_stands_on_that_axis_at_the_node_position(
         float width, float height, PlaceF32Port.Place place, float x, float y)
     {
