@@ -271,11 +271,11 @@ internal sealed partial class FreeBuild
             _b.Step();
             if (_from[e] != v || _ret[e]) continue;
             // Fork branches stay at the tree's site; every other line is grouped by its leaving
-            // side in the fixed order South, North, then all others.
+            // side in the fixed order South, North, East, then West.
             if (_forkOf[e] >= 0) { branches.Add((_req.Edges[e].Id, site)); continue; }
             var place = Physical(_sFrom[e]);
             branches.Add((_req.Edges[e].Id, place));
-            var side = _sFrom[e] == Side.Bottom ? 0 : _sFrom[e] == Side.Top ? 1 : 2;
+            var side = _sFrom[e] == Side.Bottom ? 0 : _sFrom[e] == Side.Top ? 1 : _sFrom[e] == Side.Right ? 2 : 3;
             if (!groups.TryGetValue(side, out var group)) groups[side] = group = (place, new());
             group.Ids.Add(_req.Edges[e].Id);
         }

@@ -76,6 +76,34 @@ public class FreePlacementTests
         Assert.True(refused.CompareRank(drawn) > 0);
     }
 
+    // A fan-out whose two far lines leave by opposite cross sides: each side is a site of its own,
+    // holding only the lines that leave by it.
+    [Fact]
+    public void FarLinesLeavingBothCrossSidesOfAFanOutTakeASiteEach()
+    {
+        var es = new[] { "sp", "pa", "pb", "px", "py", "ax", "by" };
+        var nodes = "spabxy".Select(n => new NodeSpec(Ok(NodeId.Create(n.ToString())), n == 's' ? ShapeKind.Terminator : ShapeKind.Process, null!)).ToImmutableArray();
+        var edges = es.Select(e => new EdgeSpec(Ok(EdgeId.Create(e)), Ok(NodeId.Create(e[..1])), Ok(NodeId.Create(e[1..])), null, null, false)).ToImmutableArray();
+        var request = new DomainRequest(FrameMap.TopDown, nodes, ImmutableArray<LaneSpec>.Empty, edges);
+        var sizes = new AdmittedSizes(
+            nodes.ToImmutableDictionary(n => n.Id, _ => Ok(Size<Slide>.Create(D(72), D(36)))),
+            ImmutableDictionary<EdgeId, Size<Slide>>.Empty,
+            ImmutableDictionary<LaneId, Dyadic>.Empty,
+            Ok(Rect<Slide>.Create(new Pt<Slide>(D(0), D(0)), new Pt<Slide>(D(1000), D(1000)))));
+        var adapted = new AdaptedRequest(request, sizes, DrawingFacts.TestDefaults(request), "test");
+        var rules = FreeRules.Default with { FanOut = true, FarBranches = true };
+
+        var outcome = FreePlacement.Draw(adapted, Convention.DepartureDefault, 0, new StageBudget(50_000_000), rules: rules);
+
+        Assert.NotNull(outcome.Drawing);
+        var partition = Assert.Single(outcome.Record!.Partitions);
+        var branchSite = partition.Branches.ToDictionary(b => b.Edge.Value, b => b.Site);
+        Assert.Equal(new[] { PhysicalPlace.Left, PhysicalPlace.Right }, new[] { branchSite["px"], branchSite["py"] });
+        foreach (var site in partition.Sites)
+            Assert.All(site.Members, m => Assert.Equal(site.Site, branchSite[m.Value]));
+        Assert.Equal(partition.Sites.Length, partition.Sites.Select(s => s.Site).Distinct().Count());
+    }
+
     // a -> b -> c -> b: b and c sit on a forward cycle, so they are left out of the topological
     // order and the main path is a alone.
     [Fact]
